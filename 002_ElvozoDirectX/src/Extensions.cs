@@ -100,6 +100,7 @@ public static class Extensions
     }
 
 
+#if ELVOZO_WPF_DUPLICATE_ENGINE_EXTENSIONS // also in Elvozo.DirectX.Extensions of the engine assembly (001); built there only, two copies make the extension calls ambiguous
     /// <summary>
     /// Create new color for the specified <paramref name="color"/> where each color component is clipped (saturated)
     /// if it is below zero or above 1.0
@@ -144,6 +145,7 @@ public static class Extensions
 
         return saturatedColor;
     }
+#endif
 
     /// <summary>
     /// Create new color for the specified <paramref name="color"/> where each color component is clipped (saturated)
@@ -181,6 +183,7 @@ public static class Extensions
         return saturatedColor;
     }
 
+#if ELVOZO_WPF_DUPLICATE_ENGINE_EXTENSIONS // also in Elvozo.DirectX.Extensions of the engine assembly (001); built there only, two copies make the extension calls ambiguous
     /// <summary>
     /// Create Color4 for the specified color3 parameter and set alpha value to 1.
     /// </summary>
@@ -213,6 +216,7 @@ public static class Extensions
         // The alpha channel is dropped and not applied to RGB.
         return new Color3(color.Red, color.Green, color.Blue);
     }
+#endif
 
 
     /// <summary>
@@ -393,6 +397,7 @@ public static class Extensions
         };
     }
 
+#if ELVOZO_WPF_DUPLICATE_ENGINE_EXTENSIONS // also in Elvozo.DirectX.Extensions of the engine assembly (001); built there only, two copies make the extension calls ambiguous
     /// <summary>
     /// Compare 2 matrices
     /// </summary>
@@ -404,6 +409,7 @@ public static class Extensions
         // The matrix m1 is taken by value and then passed by reference to the comparer.
         return CommonUtils.CompareMatricesFast(ref m1, ref m2);
     }
+#endif
 
 
     /// <summary>

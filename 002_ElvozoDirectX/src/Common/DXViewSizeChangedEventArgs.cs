@@ -45,3 +45,8 @@ namespace Elvozo.DirectX.Common
         }
     }
 }
+
+namespace Elvozo.DirectX.Common
+{
+    public delegate void DXViewSizeChangedEventHandler(object sender, DXViewSizeChangedEventArgs e);
+}

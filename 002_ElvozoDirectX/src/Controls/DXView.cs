@@ -11,6 +11,7 @@ using SharpDX.Direct3D;
 using Elvozo.DirectX.Common;
 using Elvozo.DirectX.Models;
 using Elvozo.DirectX.PostProcessing;
+using Elvozo.DirectX.Logs;
 
 namespace Elvozo.DirectX.Controls
 {

@@ -8,6 +8,8 @@ using System.Windows.Media;
 using System.Windows.Media.Media3D;
 using Elvozo.DirectX.Cameras;
 using Elvozo.DirectX.Models;
+using Elvozo.DirectX.Logs;
+using Elvozo.DirectX.Utilities;
 using Point = System.Windows.Point;
 
 namespace Elvozo.DirectX.Controls
@@ -23,7 +25,7 @@ namespace Elvozo.DirectX.Controls
     /// </code>
     /// </summary>
     [ContentProperty("Viewport3D")]
-    public class DXViewportView : DXView, IUpdateableObject
+    public class DXViewportView : DXView, IDependencyPropertyChangedHandler
     {
         private static readonly object LogSource = null; // used in Log.DebugInfo and other Log calls
 
@@ -118,7 +120,7 @@ namespace Elvozo.DirectX.Controls
         private Camera _viewport3DCamera;
 
         private WpfVisual3DCollectionNode _wpfVisual3DCollectionNode;
-        private DependencyPropertyObserver _viewport3DCameraObserver;
+        private DependencyPropertyChangedManager _viewport3DCameraObserver;
 
 
         #region Constructors
@@ -643,11 +645,11 @@ namespace Elvozo.DirectX.Controls
         {
             ReleaseWpfCameraObserver();
 
-            _viewport3DCameraObserver = new DependencyPropertyObserver(this, viewport3D, true, false);
-            _viewport3DCameraObserver.Observe(System.Windows.Controls.Viewport3D.CameraProperty, typeof(System.Windows.Controls.Viewport3D));
+            _viewport3DCameraObserver = new DependencyPropertyChangedManager(this, viewport3D, true, false);
+            _viewport3DCameraObserver.SubscribePropertyChanged(System.Windows.Controls.Viewport3D.CameraProperty, typeof(System.Windows.Controls.Viewport3D));
         }
 
-        void IUpdateableObject.OnDependencyPropertyChanged(DependencyProperty dependencyProperty)
+        void IDependencyPropertyChangedHandler.OnDependencyPropertyChanged(DependencyProperty dependencyProperty)
         {
             var viewport3D = Viewport3D;
 

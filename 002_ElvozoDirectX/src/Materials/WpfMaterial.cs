@@ -9,6 +9,7 @@ using System.Windows.Media.Imaging;
 using System.Windows.Media.Media3D;
 using System.Windows.Shapes;
 using Direct3D11 = SharpDX.Direct3D11;
+using Elvozo.DirectX.Logs;
 
 namespace Elvozo.DirectX.Materials 
 {

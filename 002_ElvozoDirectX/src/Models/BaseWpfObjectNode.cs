@@ -6,6 +6,7 @@ using System.Windows;
 using Elvozo.DirectX.Common;
 using Elvozo.DirectX.Controls;
 using Elvozo.DirectX.Materials;
+using Elvozo.DirectX.Utilities;
 
 namespace Elvozo.DirectX.Models
 {
@@ -118,17 +119,16 @@ namespace Elvozo.DirectX.Models
             if (_dependencyPropertyChangedManager != null)
                 throw new Exception("InitializeDependencyPropertyChangedManager must not be called twice");
 
-            // callSetValueMethod and autoConnectPropertyObject are both false, so the manager only
-            // reports changes back through
-            // IObjectWithOriginalWpfObject.OnDependencyPropertyChanged and does not itself push
+            // The manager only reports changes back through
+            // IDependencyPropertyChangedHandler.OnDependencyPropertyChanged and does not itself push
             // values.
-            _dependencyPropertyChangedManager = new DependencyPropertyChangedManager(this, wpfObject, callSetValueMethod: false, autoConnectPropertyObject: false);
+            _dependencyPropertyChangedManager = new DependencyPropertyChangedManager(this, wpfObject);
 
             this._dependencyPropertyDirtyFlagsInfo = dependencyPropertyDirtyFlagsInfo;
 
             int propertiesCount = dependencyPropertyDirtyFlagsInfo.Length;
             for (int i = 0; i < propertiesCount; i++)
-                _dependencyPropertyChangedManager.SubscribeDependencyPropertyChanged(dependencyPropertyDirtyFlagsInfo[i].DependencyProperty, dependencyPropertyDirtyFlagsInfo[i].OwnerType);
+                _dependencyPropertyChangedManager.SubscribePropertyChanged(dependencyPropertyDirtyFlagsInfo[i].DependencyProperty, dependencyPropertyDirtyFlagsInfo[i].OwnerType);
 
             // HandleDXAttributeCollectionProperty may have run before the manager existed; in that
             // case it only set the flag, so the DXAttributeCollectionProperty subscription is made
@@ -157,7 +157,7 @@ namespace Elvozo.DirectX.Models
             // is then created here, and a later InitializeDependencyPropertyChangedManager call
             // will throw.
             if (_dependencyPropertyChangedManager == null)
-                _dependencyPropertyChangedManager = new DependencyPropertyChangedManager(this, wpfObject, callSetValueMethod: false, autoConnectPropertyObject: false);
+                _dependencyPropertyChangedManager = new DependencyPropertyChangedManager(this, wpfObject);
 
             // The array grows by exactly one each call, e.g. 3 tracked entries become a new array
             // of 4 with the added entry last; lookups scan it linearly.
@@ -176,10 +176,10 @@ namespace Elvozo.DirectX.Models
                 
             this._dependencyPropertyDirtyFlagsInfo = newArray;
 
-            _dependencyPropertyChangedManager.SubscribeDependencyPropertyChanged(dependencyPropertyInfo.DependencyProperty, dependencyPropertyInfo.OwnerType);
+            _dependencyPropertyChangedManager.SubscribePropertyChanged(dependencyPropertyInfo.DependencyProperty, dependencyPropertyInfo.OwnerType);
         }
 
-        void IObjectWithOriginalWpfObject.OnDependencyPropertyChanged(DependencyProperty changedProperty)
+        void IDependencyPropertyChangedHandler.OnDependencyPropertyChanged(DependencyProperty changedProperty)
         {
             // DXAttributeCollectionProperty is handled before the tracked list so that a replaced
             // collection refreshes the rendering queue even when that property is not in the list.
@@ -398,7 +398,7 @@ namespace Elvozo.DirectX.Models
                 // Skipping an already tracked property avoids a duplicate subscription for the
                 // same DependencyProperty.
                 if (!this._dependencyPropertyDirtyFlagsInfo.Any(propertyWithDirtyFlag => propertyWithDirtyFlag.DependencyProperty == DXView.DXAttributeCollectionProperty)) // connect DXAttributeCollectionProperty only when not already connected
-                    _dependencyPropertyChangedManager.SubscribeDependencyPropertyChanged(DXView.DXAttributeCollectionProperty, wpfObject.GetType());
+                    _dependencyPropertyChangedManager.SubscribePropertyChanged(DXView.DXAttributeCollectionProperty, wpfObject.GetType());
             }
 
             UpdateCustomRenderingQueueFromDXAttribute();

@@ -7,6 +7,7 @@ using System.Windows.Media;
 using System.Windows.Media.Media3D;
 using Elvozo.DirectX.Materials;
 using Elvozo.DirectX.Utilities;
+using Elvozo.DirectX.Logs;
 using SharpDX;
 using SharpDX.Direct3D;
 using SharpDX.Direct3D11;
@@ -481,14 +482,14 @@ namespace Elvozo.DirectX.Models
                 }
                 catch (Exception ex)
                 {
-                    DXEngineDiagnostics.StreamingMessage(BindingHelperKey, Id, "Error calculating normals", ex);
+                    Log.Error(BindingHelperKey, Id, "Error calculating normals", ex);
                     meshNormals = null;
                 }
             }
 
             if (meshNormals == null)
             {
-                DXEngineDiagnostics.StreamingMessage(BindingHelperKey, Id, "Cannot create wpf normals array");
+                Log.Warn(BindingHelperKey, Id, "Cannot create wpf normals array");
                 return 0;
             }
 
@@ -499,7 +500,7 @@ namespace Elvozo.DirectX.Models
             // In such case the missing normals are left as zero vectors
             if (meshNormalsArray.Length < meshPositionsCount)
             {
-                DXEngineDiagnostics.StreamingWarning(BindingHelperKey, Id, "Normals collection length ({0}) is smaller than positions count ({1})", meshNormalsArray.Length, meshPositionsArray.Length);
+                Log.Write(LogCategory.Warning, Id, "Normals collection length ({0}) is smaller than positions count ({1})", meshNormalsArray.Length, meshPositionsArray.Length);
 
                 var extendedNormalsArray = new Vector3D[meshPositionsCount];
                 Array.Copy(meshNormalsArray, extendedNormalsArray, meshNormalsArray.Length);

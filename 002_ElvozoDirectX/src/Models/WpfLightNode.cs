@@ -5,6 +5,7 @@ using Elvozo.DirectX;
 using Elvozo.DirectX.Common;
 using Elvozo.DirectX.Controls;
 using Elvozo.DirectX.Lights;
+using Elvozo.DirectX.Utilities;
 using SharpDX;
 using AmbientLight = Elvozo.DirectX.Lights.AmbientLight;
 using DirectionalLight = Elvozo.DirectX.Lights.DirectionalLight;
@@ -53,7 +54,7 @@ namespace Elvozo.DirectX.Models
         /// </summary>
         private bool _lastIsWorldMatrixChanged;
 
-        private DXPropertyTracker _propertyTracker;
+        private DependencyPropertyChangedManager _propertyTracker;
 
         /// <summary>
         /// Reference to the wrapped WPF Light object.
@@ -86,11 +87,11 @@ namespace Elvozo.DirectX.Models
                 WpfLight.Changed += WpfLightOnChanged;
                 isWorldMatrixChanged = true;
 
-                _propertyTracker = new DXPropertyTracker(this, WpfLight, false, false);
+                _propertyTracker = new DependencyPropertyChangedManager(this, WpfLight, false, false);
                 // Color, position and the other light values arrive through the Changed event;
                 // only Transform is tracked here, so that a transform change marks this node's
                 // transformation as dirty.
-                _propertyTracker.AddTrackedProperty(Model3D.TransformProperty, typeof(Model3D)); // track only Transform change
+                _propertyTracker.SubscribePropertyChanged(Model3D.TransformProperty, typeof(Model3D)); // track only Transform change
             }
 
             // Runs before a DXScene exists, so light is still null and only the node Transform is

@@ -8,6 +8,8 @@ using SharpDX;
 using SharpDX.Direct3D11;
 using DX11 = SharpDX.Direct3D11;
 using Elvozo.DirectX.Common;
+using Elvozo.DirectX.Logs;
+using Elvozo.DirectX.Utilities;
 using DXPoint3D = SharpDX.Vector3;
 using DXMatrix = SharpDX.Matrix;
 using DXColor = SharpDX.Color;
@@ -45,7 +47,7 @@ namespace Elvozo.DirectX.Models
         /// </summary>
         private ChildrenComparer<Model3D, SceneNode> _childrenComparer;
 
-        private FrameworkObjectListener _frameworkObjectListener;
+        private DependencyPropertyChangedManager _frameworkObjectListener;
 
         public bool IsCheckingChildrenForChanges;
 
@@ -408,7 +410,7 @@ namespace Elvozo.DirectX.Models
                 newSceneNode.IsVisible = false;
                 newSceneNode.Tag = model3D;
 
-                DXDebug.Write(_lockObject, Id,
+                Log.Write(LogCategory.Warning, Id,
                               "Cannot create SceneNode from Visual3D of type: {0} - creating new Dummy SceneNode with Id: {1}",
                               model3D == null ? "<null>" : model3D.GetType().Name,
                               newSceneNode.Id);

@@ -5,6 +5,7 @@ using System.Windows.Media;
 using System.Windows.Media.Media3D;
 using Elvozo.DirectX.Common;
 using Elvozo.DirectX.Materials;
+using Elvozo.DirectX.Logs;
 
 using Matrix = SharpDX.Matrix;
 using Color4 = SharpDX.Color4;
@@ -18,7 +19,7 @@ namespace Elvozo.DirectX.Models
     public class WpfModel3DPolygonLineNode : BaseWpfObjectNode
     {
         /// <summary>
-        /// Used only as the trace lock object passed to WpfHelper.Trace.
+        /// Used only as the sender object passed to Log.Warn.
         /// </summary>
         private static readonly object _dummyLockObject = new object(); // used only as an object for message lock;
 
@@ -66,7 +67,7 @@ namespace Elvozo.DirectX.Models
 
                 if (PolygonIndicesProperty == null)
                 {
-                    WpfHelper.Trace(_dummyLockObject, Id, "PolygonIndicesProperty cannot be created in WpfMeshPolygonLineNode");
+                    Log.Warn(_dummyLockObject, Id, "PolygonIndicesProperty cannot be created in WpfMeshPolygonLineNode");
                 }
             }
         }

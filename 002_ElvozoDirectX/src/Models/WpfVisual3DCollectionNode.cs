@@ -5,6 +5,7 @@ using System.Windows.Media.Media3D;
 using Elvozo.DirectX;
 using Elvozo.DirectX.Effects;
 
+using Elvozo.DirectX.Logs;
 namespace Elvozo.DirectX.Models
 {
     /// <summary>
@@ -12,7 +13,6 @@ namespace Elvozo.DirectX.Models
     /// </summary>
     public class WpfVisual3DCollectionNode : BaseWpfObjectNode
     {
-        private static readonly TraceContext _traceContext = TraceContext.Get("WpfSceneNode");
 
         // private members also used but internal WPF _visual3DCollection collections
         private static bool _visual3DCollectionVersionFieldInfoSearched;
@@ -423,7 +423,7 @@ namespace Elvozo.DirectX.Models
 
                 resultSceneNode = dummySceneNode;
 
-                _traceContext.WriteLine(Id, TraceType.Warning, "Cannot create SceneNode from Visual3D of type: {0} - creating new Dummy SceneNode with Id: {1}", visual3D == null ? "<null>" : visual3D.GetType().Name, dummySceneNode.Id);
+                Log.Write(LogCategory.Warning, Id, "Cannot create SceneNode from Visual3D of type: {0} - creating new Dummy SceneNode with Id: {1}", visual3D == null ? "<null>" : visual3D.GetType().Name, dummySceneNode.Id);
             }
 
             AddChild(resultSceneNode);

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Windows;
+using Elvozo.DirectX.Logs;
 
 namespace Elvozo.DirectX.Utilities
 {
@@ -160,7 +161,7 @@ namespace Elvozo.DirectX.Utilities
                     {
                         // The nested try keeps a failure while logging from escaping to the WPF
                         // thread as well.
-                        DXDiagnostics.Write(null, string.Format("Unhandled exception in OnDependencyPropertyChanged handler for property '{0}' in object '{1}': {2}", dependencyProperty.Name, this.TargetObject.GetType().Name, exc.Message), exc);
+                        Log.Write(LogCategory.Error, string.Format("Unhandled exception in OnDependencyPropertyChanged handler for property '{0}' in object '{1}': {2}", dependencyProperty.Name, this.TargetObject.GetType().Name, exc.Message), exc);
                     }
                     catch { } // just swallow; nothing to do 
                 }
