@@ -39,4 +39,25 @@ static class NumberValidator
     {
         return (IsPositive(size.Width) && IsPositive(size.Height));
     }
+
+    public static bool IsNumber(double val)
+    {
+        return !Double.IsNaN(val);
+    }
+
+    public static bool IsValid(double val) => IsFinite(val);
+
+    public static bool IsValidDouble(double val) => IsFinite(val);
+
+    public static bool IsValidNumber(double val) => IsFinite(val);
+
+    public static bool IsValid(System.Windows.Size size) => IsPositive(size);
+
+    public static bool IsValidSize(System.Windows.Size size) => IsPositive(size);
+
+    public static bool IsValid(Size3D size) => IsNonNegative(size);
+
+    public static bool IsValidSize3D(Size3D size) => IsPositive(size);
+
+    public static bool IsValidNonNegativeSize3D(Size3D size) => IsNonNegative(size);
 }

@@ -446,6 +446,15 @@ namespace Elvozo.Visuals
 		}
 
 		/// <summary>
+		/// Returns the dependency property name from the name of the static field that is initialized (StartPositionProperty gives StartPosition).
+		/// </summary>
+		protected static string DepPropName([System.Runtime.CompilerServices.CallerMemberName] string fieldName = null)
+		{
+			const string suffix = "Property";
+			return fieldName != null && fieldName.EndsWith(suffix, StringComparison.Ordinal) ? fieldName.Substring(0, fieldName.Length - suffix.Length) : fieldName;
+		}
+
+		/// <summary>
 		/// Called when a property that affects the model is changed; updates the content.
 		/// </summary>
 		/// <param name="obj">The DependencyObject.</param>
