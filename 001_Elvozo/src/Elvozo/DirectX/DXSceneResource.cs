@@ -19,7 +19,7 @@ namespace Elvozo.DirectX
         /// <summary>
         /// Gets a boolean value that specifies whether the resource has been initalized (InitalizeResources was called).
         /// </summary>
-        public bool IsInitialized { get; private set; }
+        public bool IsInitialized { get; protected set; }
 
 
 

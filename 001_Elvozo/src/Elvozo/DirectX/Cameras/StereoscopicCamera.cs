@@ -264,7 +264,7 @@ namespace Elvozo.DirectX.Cameras
 			if (InvertLeftRightView)            // this field is used to invert left-right eyes (some user like this and some an other, we noticed that this mainly deppeds on the projecdtor)
 				separationFactor *= -1;
 
-			if (CurrentEye == Eye.LeftEye)
+			if (CurrentEye == Eye.Left)
 				separationFactor *= -1;         // left eye is on the left side of the camera, so we need to reverse direction
 
 			_cameraPosition = camPos + (camRight * separationFactor);
@@ -285,7 +285,7 @@ namespace Elvozo.DirectX.Cameras
 			// +0.01745 rad for the right eye.
 			if (MathUtil.IsZero(Parallax) == false)
 			{
-				float horizontalOffsetAngle = CurrentEye == Eye.LeftEye ? -Parallax : Parallax;
+				float horizontalOffsetAngle = CurrentEye == Eye.Left ? -Parallax : Parallax;
 				horizontalOffsetAngle *= oneDegreeInRadian;
 
 				Matrix3x3 rotationMatrix = Matrix3x3.RotationAxis(camUp, horizontalOffsetAngle);
