@@ -1,4 +1,5 @@
 using System;
+using Elvozo.Common.Models;
 using Elvozo.DirectX.Materials;
 using SharpDX;
 

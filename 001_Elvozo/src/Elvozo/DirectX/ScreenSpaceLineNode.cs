@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using SharpDX;
 using SharpDX.Direct3D;
+using Elvozo.Common.Models;
 using Elvozo.DirectX.Materials;
 
 // ReSharper disable once CheckNamespace

@@ -123,44 +123,44 @@ public class DirectionalLightShader : SharedDXDeviceResource, IStandardShader
     private void InitializeStandardShader()
     {
         if (_vertexShader == null)
-            _vertexShader = parentDXDevice.EffectsManager.GetVertexShader(VertexShaderFileNameNoTexture, _inputElements, out _inputLayout, createSharedResource: true);
+            _vertexShader = parentDXDevice.EffectsManager.GetVertexShader(VertexShaderFileNameNoTexture, _inputElements, out _inputLayout, throwExceptionIfNotFound: true);
 
         if (_pixelShader == null)
-            _pixelShader = parentDXDevice.EffectsManager.GetPixelShader(PixelShaderFileNameNoTexture, createSharedResource: true);
+            _pixelShader = parentDXDevice.EffectsManager.GetPixelShader(PixelShaderFileNameNoTexture, throwExceptionIfNotFound: true);
     }
     private void InitializeStandardWithTextureShader()
     {
         if (_vertexShaderTexture == null)
-            _vertexShaderTexture = parentDXDevice.EffectsManager.GetVertexShader(VertexShaderFileNameTexture, _inputElements, out _inputLayoutTexture, createSharedResource: true);
+            _vertexShaderTexture = parentDXDevice.EffectsManager.GetVertexShader(VertexShaderFileNameTexture, _inputElements, out _inputLayoutTexture, throwExceptionIfNotFound: true);
 
         if (_pixelShaderTexture == null)
-            _pixelShaderTexture = parentDXDevice.EffectsManager.GetPixelShader(PixelShaderFileNameTexture, createSharedResource: true);
+            _pixelShaderTexture = parentDXDevice.EffectsManager.GetPixelShader(PixelShaderFileNameTexture, throwExceptionIfNotFound: true);
     }
 
     private void InitializePerPixelShader()
     {
         if (_perPixelVertexShader == null)
-            _perPixelVertexShader = parentDXDevice.EffectsManager.GetVertexShader(PerPixelVertexShaderFileNameNoTexture, _inputElements, out _perPixelInputLayout, createSharedResource: true);
+            _perPixelVertexShader = parentDXDevice.EffectsManager.GetVertexShader(PerPixelVertexShaderFileNameNoTexture, _inputElements, out _perPixelInputLayout, throwExceptionIfNotFound: true);
 
         if (_perPixelPixelShader == null)
-            _perPixelPixelShader = parentDXDevice.EffectsManager.GetPixelShader(PerPixelPixelShaderFileNameNoTexture, createSharedResource: true);
+            _perPixelPixelShader = parentDXDevice.EffectsManager.GetPixelShader(PerPixelPixelShaderFileNameNoTexture, throwExceptionIfNotFound: true);
 
         // The two-sided pixel shader is loaded only when the current material is two-sided. As a
         // result, PreloadShaders loads it only if _isTwoSided is already true.
         if (_isTwoSided)
         {
             if (_perPixelPixelShaderTwoSided == null)
-                _perPixelPixelShaderTwoSided = parentDXDevice.EffectsManager.GetPixelShader(PerPixelPixelShaderFileNameNoTextureTwoSided, createSharedResource: true);
+                _perPixelPixelShaderTwoSided = parentDXDevice.EffectsManager.GetPixelShader(PerPixelPixelShaderFileNameNoTextureTwoSided, throwExceptionIfNotFound: true);
         }
     }
 
     private void InitializePerPixelWithTextureShader()
     {
         if (_perPixelVertexShaderTexture == null)
-            _perPixelVertexShaderTexture = parentDXDevice.EffectsManager.GetVertexShader(PerPixelVertexShaderFileNameTexture, _inputElements, out _perPixelInputLayoutTexture, createSharedResource: true);
+            _perPixelVertexShaderTexture = parentDXDevice.EffectsManager.GetVertexShader(PerPixelVertexShaderFileNameTexture, _inputElements, out _perPixelInputLayoutTexture, throwExceptionIfNotFound: true);
 
         if (_perPixelPixelShaderTexture == null)
-            _perPixelPixelShaderTexture = parentDXDevice.EffectsManager.GetPixelShader(PerPixelPixelShaderFileNameTexture, createSharedResource: true);
+            _perPixelPixelShaderTexture = parentDXDevice.EffectsManager.GetPixelShader(PerPixelPixelShaderFileNameTexture, throwExceptionIfNotFound: true);
     }
 
 

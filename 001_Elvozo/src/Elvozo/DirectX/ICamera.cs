@@ -1,7 +1,8 @@
 using System;
+using Elvozo.DirectX.Cameras;
 using SharpDX;
 
-namespace Elvozo.DirectX.Cameras
+namespace Elvozo.DirectX
 {
     /// <summary>
     /// ICamera defines the view and projection that are used to render a DXScene.
