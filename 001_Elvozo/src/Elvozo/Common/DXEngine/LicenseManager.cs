@@ -1,0 +1,41 @@
+using System;
+
+namespace Elvozo.Common.DXEngine
+{
+    /// <summary>
+    /// LicenseManager checks the license of a licensed component (see LicenseInstaller).
+    /// This build holds no license key verifier, so no license is accepted: the first check shows the
+    /// not-licensed MessageDialog, and closing it reports a SecurityException (see MessageDialog and ExceptionReporter).
+    /// </summary>
+    internal static class LicenseManager
+    {
+        private static readonly object _syncRoot = new object();
+        private static bool _isNotLicensedReported;
+
+        public static void SetLicense(object licensedObject)
+        {
+            if (licensedObject == null)
+                throw new ArgumentNullException("licensedObject");
+
+            lock (_syncRoot)
+            {
+                // One dialog is shown for all licensed components of the application.
+                if (_isNotLicensedReported)
+                    return;
+
+                _isNotLicensedReported = true;
+            }
+
+            var messageDialog = new MessageDialog()
+            {
+                WindowTitle = ProductInfo.ProductName,
+                Heading = ProductInfo.ProductName + " is not licensed",
+                Message = string.Format("{0} ({1}) is used without a valid license.\r\nLicenses can be purchased on {2}", ProductInfo.ProductName, licensedObject.GetType().Name, ProductInfo.PurchaseLink),
+                ShowCancelButton = false,
+                ExitOnClose = true
+            };
+
+            messageDialog.ShowLicensingWindow(false);
+        }
+    }
+}
