@@ -97,7 +97,7 @@ internal class ModelGeometryHandle
 
     public Visual3D? Visual
     {
-        get => WeakRefHelper.GetWeakReferenceTarget<Visual3D>(_visual3dWeakReference);
+        get => WeakRefHelper.GetTarget<Visual3D>(_visual3dWeakReference);
         set
         {
             if (value != null)
@@ -112,7 +112,7 @@ internal class ModelGeometryHandle
     }
     public Viewport3D? Viewport
     {
-        get => WeakRefHelper.GetWeakReferenceTarget<Viewport3D>(_viewport3DWeakReference);
+        get => WeakRefHelper.GetTarget<Viewport3D>(_viewport3DWeakReference);
         set
         {
             if (value != null)
@@ -142,7 +142,7 @@ internal class ModelGeometryHandle
 
     public GeometryModel3D? GeometryModel
     {
-        get => WeakRefHelper.GetWeakReferenceTarget<GeometryModel3D>(_geometryModel3DWeakReference);
+        get => WeakRefHelper.GetTarget<GeometryModel3D>(_geometryModel3DWeakReference);
     }
     #endregion
 

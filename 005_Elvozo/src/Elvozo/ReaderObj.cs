@@ -180,7 +180,7 @@ namespace Elvozo
         {
             _objFileName = objFileName;
 
-            using (Stream stream = FileOpener.OpenFileStream(objFileName, null, true, out _objDirectoryName))
+            using (Stream stream = FileOpener.OpenStream(objFileName, null, true, out _objDirectoryName))
             {
                 using (StreamReader sr = new StreamReader(stream))
                 {
@@ -680,7 +680,7 @@ namespace Elvozo
             }
 
             if (fileName != null)
-                return FileOpener.OpenFileStream(fileName, null, false, out _);
+                return FileOpener.OpenStream(fileName, null, false, out _);
 
             return null;
         }

@@ -660,7 +660,7 @@ namespace Elvozo.Cameras
                 }
                 else
                 {
-                    if (CameraLight == null && ShowCameraLight != ShowCameraLightType.Off)
+                    if (CameraLight == null && ShowCameraLight != ShowCameraLightType.Never)
                         UpdateCameraLight();
                 }
             }

@@ -117,7 +117,7 @@ public class BaseTargetPositionCamera : SphericalCamera, IFitIntoViewCamera
         if (!m_isFirstUpdateChecked)
         {
             if (!System.ComponentModel.DesignerProperties.GetIsInDesignMode(this))
-                j.er.fe();
+                LicenseChecker.Instance.CheckLicense();
 
             m_isFirstUpdateChecked = true;
         }

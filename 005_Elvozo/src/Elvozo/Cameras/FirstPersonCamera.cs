@@ -261,7 +261,7 @@ public class FirstPersonCamera : SphericalCamera, IMovableCamera
 			AnimationController.AutoReverse = false;
 			AnimationController.AutoStopAnimation = true;
 
-			AnimationController.StartAnimation(useCompositionTarget: true);
+			AnimationController.StartAnimation(subscribeToRenderingEvent: true);
 		}
 	}
 

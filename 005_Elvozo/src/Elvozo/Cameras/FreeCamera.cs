@@ -314,7 +314,7 @@ public class FreeCamera : BaseCamera, IMovableCamera, IFitIntoViewCamera
         AnimationController.AutoReverse              = false;
         AnimationController.AutoStopAnimation        = true;
 
-        AnimationController.StartAnimation(resetAnimation: true); // reset animation
+        AnimationController.StartAnimation(subscribeToRenderingEvent: true); // reset animation
     }
 
 

@@ -272,7 +272,7 @@ public class SphericalCamera : BaseCamera
         AnimationController.AutoReverse     = false;
         AnimationController.AutoStopAnimation = true;
 
-        AnimationController.StartAnimation(suppressInitialPositionChange: true);
+        AnimationController.StartAnimation(subscribeToRenderingEvent: true);
     }
 
     /// <summary>

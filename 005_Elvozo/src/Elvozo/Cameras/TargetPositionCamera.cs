@@ -300,7 +300,7 @@ public class TargetPositionCamera : BaseTargetPositionCamera, IMovableCamera
         AnimationController.AutoReverse     = false;
         AnimationController.AutoStopAnimation = true;
 
-        AnimationController.StartAnimation(suppressInitialPositionChange: true);
+        AnimationController.StartAnimation(subscribeToRenderingEvent: true);
     }
 
 
@@ -354,7 +354,7 @@ public class TargetPositionCamera : BaseTargetPositionCamera, IMovableCamera
         AnimationController.AutoReverse       = false;
         AnimationController.AutoStopAnimation = true;
 
-        AnimationController.StartAnimation(suppressInitialPositionChange: true);
+        AnimationController.StartAnimation(subscribeToRenderingEvent: true);
     }
     #endregion
 

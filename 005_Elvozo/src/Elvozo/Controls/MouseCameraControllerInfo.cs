@@ -283,7 +283,7 @@ namespace Elvozo.Controls
 
         private bool CreateMouseAndKeyboardControl(MouseCameraController.MouseAndKeyboardConditions mouseAndKeyboardConditionState, int row, double textHeight)
         {
-            if (mouseAndKeyboardConditionState == MouseCameraController.MouseAndKeyboardConditions.None)
+            if (mouseAndKeyboardConditionState == MouseCameraController.MouseAndKeyboardConditions.Disabled)
                 return false;
 
             if ((mouseAndKeyboardConditionState & MouseCameraController.MouseAndKeyboardConditions.ControlKey) != 0)
@@ -401,19 +401,19 @@ namespace Elvozo.Controls
                 _rotateCameraConditionsPropertyPath = new PropertyPath(MouseCameraController.RotateCameraConditionsProperty);
 
             _rotationExpressionObserver = new PropertyWatcher(mouseCameraController, _rotateCameraConditionsPropertyPath, false);
-            _rotationExpressionObserver.ValueChanged += ExpressionObserver_ValueChanged;
+            _rotationExpressionObserver.Changed += ExpressionObserver_ValueChanged;
 
             if (_moveCameraConditionsPropertyPath == null)
                 _moveCameraConditionsPropertyPath = new PropertyPath(MouseCameraController.MoveCameraConditionsProperty);
 
             _moveExpressionObserver = new PropertyWatcher(mouseCameraController, _moveCameraConditionsPropertyPath, false);
-            _moveExpressionObserver.ValueChanged += ExpressionObserver_ValueChanged;
+            _moveExpressionObserver.Changed += ExpressionObserver_ValueChanged;
 
             if (_quickZoomConditionsPropertyPath == null)
                 _quickZoomConditionsPropertyPath = new PropertyPath(MouseCameraController.QuickZoomConditionsProperty);
 
             _quickZoomExpressionObserver = new PropertyWatcher(mouseCameraController, _quickZoomConditionsPropertyPath, false);
-            _quickZoomExpressionObserver.ValueChanged += ExpressionObserver_ValueChanged;
+            _quickZoomExpressionObserver.Changed += ExpressionObserver_ValueChanged;
         }
 
         private void StopObserver()

@@ -447,7 +447,7 @@ public class ObjModelVisual3D : BaseVisual3D, IUriContext
             if (UsedReaderObj == null)
                 UsedReaderObj = new ReaderObj();
 
-            Stream? fileStream = FileOpener.GetStream(Source, this, isBasePathFileContent: true, baseUriString: out _baseUriString);
+            Stream? fileStream = FileOpener.OpenStream(Source, this, false, out _baseUriString);
             if (fileStream != null)
             {
                 using (fileStream)
@@ -502,7 +502,7 @@ public class ObjModelVisual3D : BaseVisual3D, IUriContext
             return null;
 
         string? innerBaseUriString;
-        return FileOpener.GetStream(new Uri(path, UriKind.RelativeOrAbsolute), this, isBasePathFileContent: false, out innerBaseUriString);
+        return FileOpener.OpenStream(new Uri(path, UriKind.RelativeOrAbsolute), this, false, out innerBaseUriString);
     }
 
     private void RefreshTransforms()

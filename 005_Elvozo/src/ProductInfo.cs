@@ -1,0 +1,19 @@
+using System.Reflection;
+
+/// <summary>
+/// Product information of this assembly.
+/// </summary>
+internal static class ProductInfo
+{
+    /// <summary>
+    /// Returns the product id of the assembly: its product name (AssemblyProductAttribute) or, when not set, its name.
+    /// </summary>
+    internal static string cj(Assembly assembly)
+    {
+        var productAttribute = assembly.GetCustomAttribute<AssemblyProductAttribute>();
+        if (productAttribute != null && !string.IsNullOrEmpty(productAttribute.Product))
+            return productAttribute.Product;
+
+        return assembly.GetName().Name;
+    }
+}
