@@ -10,6 +10,7 @@ using System.Windows.Media.Media3D;
 using System.Windows.Shapes;
 using Direct3D11 = SharpDX.Direct3D11;
 using Elvozo.DirectX.Logs;
+using Elvozo.Utilities;
 
 namespace Elvozo.DirectX.Materials 
 {

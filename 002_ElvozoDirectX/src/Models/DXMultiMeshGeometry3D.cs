@@ -413,9 +413,9 @@ namespace Elvozo.DirectX.Models
             base.InputLayoutType = InputLayoutType.PositionNormalTexture;
             // Immutable usage means the data can only be given at creation time, so any change
             // goes through RecreateMesh.
-            _vertexBuffer = SharpDX.Direct3D11.Buffer.Create(parentDXDevice.Device, BindFlags.VertexBuffer, _tempPositionNormalTextureArray, DXUtils.SizeOf<PositionNormalTexture>() * totalVertices, SharpDX.Direct3D11.ResourceUsage.Immutable, CpuAccessFlags.None, ResourceOptionFlags.None, structureByteStride: DXUtils.SizeOf<PositionNormalTexture>());
+            _vertexBuffer = SharpDX.Direct3D11.Buffer.Create(parentDXDevice.Device, BindFlags.VertexBuffer, _tempPositionNormalTextureArray, SharpDX.Utilities.SizeOf<PositionNormalTexture>() * totalVertices, SharpDX.Direct3D11.ResourceUsage.Immutable, CpuAccessFlags.None, ResourceOptionFlags.None, structureByteStride: SharpDX.Utilities.SizeOf<PositionNormalTexture>());
 
-            base.VertexBufferBindings = new VertexBufferBinding[] { new VertexBufferBinding(_vertexBuffer, DXUtils.SizeOf<PositionNormalTexture>(), 0) };
+            base.VertexBufferBindings = new VertexBufferBinding[] { new VertexBufferBinding(_vertexBuffer, SharpDX.Utilities.SizeOf<PositionNormalTexture>(), 0) };
             base.VertexCount = _tempPositionNormalTextureArray.Length;
 
             if (parentDXDevice.IsDebugDevice && _vertexBuffer != null)

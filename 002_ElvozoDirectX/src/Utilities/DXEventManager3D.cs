@@ -526,9 +526,9 @@ namespace Elvozo.DirectX.Utilities
                 // With two touches on the same object, the second touch raises only TouchDown and
                 // no new TouchEnter.
                 if (prevHitEventSource3D != lastHitEventSource3D)
-                    lastHitEventSource3D.RaisePreviewTouchEnter3DEvent(touchEventArgs);
+                    lastHitEventSource3D.RaiseTouchEnter(touchEventArgs);
                 
-                lastHitEventSource3D.RaisePreviewTouchDown3DEvent(touchEventArgs);
+                lastHitEventSource3D.RaiseTouchDown(touchEventArgs);
             }
         }
 
@@ -552,13 +552,13 @@ namespace Elvozo.DirectX.Utilities
                 if (prevHitEventSource3D != null)
                 {
                     var touchEventArgs = new Common.EventManager3D.Touch3DEventArgs(e, _lastPosition, prevHitEventSource3D, this.lastRayHitResult);
-                    prevHitEventSource3D.RaisePreviewTouchLeave3DEvent(touchEventArgs);
+                    prevHitEventSource3D.RaiseTouchLeave(touchEventArgs);
                 }
                 
                 if (lastHitEventSource3D != null)
                 {
                     var touchEventArgs = new Common.EventManager3D.Touch3DEventArgs(e, _lastPosition, lastHitEventSource3D, this.lastRayHitResult);
-                    lastHitEventSource3D.RaisePreviewTouchEnter3DEvent(touchEventArgs);
+                    lastHitEventSource3D.RaiseTouchEnter(touchEventArgs);
                 }
             }
             else if(prevHitEventSource3D != null)
@@ -566,7 +566,7 @@ namespace Elvozo.DirectX.Utilities
                 // This runs only when the hit source is unchanged and not null, so
                 // lastHitEventSource3D equals prevHitEventSource3D here.
                 var touchEventArgs = new Common.EventManager3D.Touch3DEventArgs(e, _lastPosition, lastHitEventSource3D, this.lastRayHitResult);
-                lastHitEventSource3D.RaisePreviewTouchMove3DEvent(touchEventArgs);
+                lastHitEventSource3D.RaiseTouchMove(touchEventArgs);
             }
         }
 
@@ -579,7 +579,7 @@ namespace Elvozo.DirectX.Utilities
             // The position is the last one stored by touch down or move, not the point where the
             // touch was lifted.
             var touchEventArgs = new Common.EventManager3D.Touch3DEventArgs(e, _lastPosition, lastHitEventSource3D, this.lastRayHitResult);
-            lastHitEventSource3D.RaisePreviewTouchUp3DEvent(touchEventArgs);
+            lastHitEventSource3D.RaiseTouchUp(touchEventArgs);
         }
 
 
@@ -589,7 +589,7 @@ namespace Elvozo.DirectX.Utilities
                 return;
 
             var touchEventArgs = new Common.EventManager3D.Touch3DEventArgs(e, _lastPosition, lastHitEventSource3D, this.lastRayHitResult);
-            lastHitEventSource3D.RaisePreviewTouchLeave3DEvent(touchEventArgs);
+            lastHitEventSource3D.RaiseTouchLeave(touchEventArgs);
 
             // The source is cleared after the leave, so a later touch down on the same object
             // raises TouchEnter again.
@@ -620,7 +620,7 @@ namespace Elvozo.DirectX.Utilities
                 e.Handled = true;
 
                 var manipulation3DEventArgs = new Common.EventManager3D.Manipulation3DEventArgs<ManipulationStartedEventArgs>(e, _lastPosition, lastHitEventSource3D, lastRayHitResult);
-                lastHitEventSource3D.RaisePreviewManipulationStarted3DEvent(manipulation3DEventArgs);
+                lastHitEventSource3D.RaiseManipulationStarted(manipulation3DEventArgs);
             }
         }
 
@@ -632,7 +632,7 @@ namespace Elvozo.DirectX.Utilities
             e.Handled = true;
 
             var manipulation3DEventArgs = new Common.EventManager3D.Manipulation3DEventArgs<ManipulationCompletedEventArgs>(e, _lastPosition, lastHitEventSource3D, lastRayHitResult);
-            lastHitEventSource3D.RaisePreviewManipulationCompleted3DEvent(manipulation3DEventArgs);
+            lastHitEventSource3D.RaiseManipulationCompleted(manipulation3DEventArgs);
 
             // Both fields are reset here, so the next input hit-tests from scratch and moves are
             // no longer suppressed.
@@ -650,7 +650,7 @@ namespace Elvozo.DirectX.Utilities
             e.Handled = true;
 
             var manipulation3DEventArgs = new Common.EventManager3D.Manipulation3DEventArgs<ManipulationDeltaEventArgs>(e, _lastPosition, lastHitEventSource3D, lastRayHitResult);
-            lastHitEventSource3D.RaisePreviewManipulationDelta3DEvent(manipulation3DEventArgs);
+            lastHitEventSource3D.RaiseManipulationDelta(manipulation3DEventArgs);
         }
 
 
@@ -802,7 +802,7 @@ namespace Elvozo.DirectX.Utilities
             
             // Every Raise method builds its args from _lastPosition and lastRayHitResult. They
             // must run after the hit test for the same input.
-            eventSource3D.RaisePreviewMouseButtonDown3DEvent(new Common.EventManager3D.MouseButton3DEventArgs(mouseEventArg, _lastPosition, eventSource3D, this.lastRayHitResult));
+            eventSource3D.RaiseMouseDown(new Common.EventManager3D.MouseButton3DEventArgs(mouseEventArg, _lastPosition, eventSource3D, this.lastRayHitResult));
         }
 
         void RaisePreviewMouseButtonUp3DEvent(BaseEventSource3D eventSource3D, MouseButtonEventArgs mouseEventArg)
@@ -810,7 +810,7 @@ namespace Elvozo.DirectX.Utilities
             if (eventSource3D == null)
                 return;
             
-            eventSource3D.RaisePreviewMouseButtonUp3DEvent(new Common.EventManager3D.MouseButton3DEventArgs(mouseEventArg, _lastPosition, eventSource3D, this.lastRayHitResult));
+            eventSource3D.RaiseMouseUp(new Common.EventManager3D.MouseButton3DEventArgs(mouseEventArg, _lastPosition, eventSource3D, this.lastRayHitResult));
         }
 
         void RaisePreviewMouseClick3DEvent(BaseEventSource3D eventSource3D, MouseButtonEventArgs mouseEventArg)
@@ -818,7 +818,7 @@ namespace Elvozo.DirectX.Utilities
             if (eventSource3D == null)
                 return;
             
-            eventSource3D.RaisePreviewMouseClick3DEvent(new Common.EventManager3D.MouseButton3DEventArgs(mouseEventArg, _lastPosition, eventSource3D, this.lastRayHitResult));
+            eventSource3D.RaiseMouseClick(new Common.EventManager3D.MouseButton3DEventArgs(mouseEventArg, _lastPosition, eventSource3D, this.lastRayHitResult));
         }
 
         void RaisePreviewMouseDoubleClick3DEvent(BaseEventSource3D eventSource3D, MouseButtonEventArgs mouseEventArg)
@@ -826,7 +826,7 @@ namespace Elvozo.DirectX.Utilities
             if (eventSource3D == null)
                 return;
             
-            eventSource3D.RaisePreviewMouseDoubleClick3DEvent(new Common.EventManager3D.MouseButton3DEventArgs(mouseEventArg, _lastPosition, eventSource3D, this.lastRayHitResult));
+            eventSource3D.RaiseMouseDoubleClick(new Common.EventManager3D.MouseButton3DEventArgs(mouseEventArg, _lastPosition, eventSource3D, this.lastRayHitResult));
         }
 
         void RaisePreviewMouseEnter3DEvent(BaseEventSource3D eventSource3D, MouseEventArgs mouseEventArg)
@@ -834,7 +834,7 @@ namespace Elvozo.DirectX.Utilities
             if (eventSource3D == null)
                 return;
             
-            eventSource3D.RaisePreviewMouseEnter3DEvent(new Common.EventManager3D.Mouse3DEventArgs(mouseEventArg, _lastPosition, eventSource3D, this.lastRayHitResult));
+            eventSource3D.RaiseMouseEnter(new Common.EventManager3D.Mouse3DEventArgs(mouseEventArg, _lastPosition, eventSource3D, this.lastRayHitResult));
         }
 
         void RaisePreviewMouseLeave3DEvent(BaseEventSource3D eventSource3D, MouseEventArgs mouseEventArg)
@@ -842,7 +842,7 @@ namespace Elvozo.DirectX.Utilities
             if (eventSource3D == null)
                 return;
             
-            eventSource3D.RaisePreviewMouseLeave3DEvent(new Common.EventManager3D.Mouse3DEventArgs(mouseEventArg, _lastPosition, eventSource3D, this.lastRayHitResult));
+            eventSource3D.RaiseMouseLeave(new Common.EventManager3D.Mouse3DEventArgs(mouseEventArg, _lastPosition, eventSource3D, this.lastRayHitResult));
         }
 
         void RaisePreviewMouseMove3DEvent(BaseEventSource3D eventSource3D, MouseEventArgs mouseEventArg)
@@ -850,7 +850,7 @@ namespace Elvozo.DirectX.Utilities
             if (eventSource3D == null)
                 return;
             
-            eventSource3D.RaisePreviewMouseMove3DEvent(new Common.EventManager3D.Mouse3DEventArgs(mouseEventArg, _lastPosition, eventSource3D, this.lastRayHitResult));
+            eventSource3D.RaiseMouseMove(new Common.EventManager3D.Mouse3DEventArgs(mouseEventArg, _lastPosition, eventSource3D, this.lastRayHitResult));
         }
 
         void RaisePreviewMouseWheel3DEvent(BaseEventSource3D eventSource3D, MouseWheelEventArgs mouseEventArg)
@@ -858,7 +858,7 @@ namespace Elvozo.DirectX.Utilities
             if (eventSource3D == null)
                 return;
             
-            eventSource3D.RaisePreviewMouseWheel3DEvent(new Common.EventManager3D.MouseWheel3DEventArgs(mouseEventArg, _lastPosition, eventSource3D, this.lastRayHitResult));
+            eventSource3D.RaiseMouseWheel(new Common.EventManager3D.MouseWheel3DEventArgs(mouseEventArg, _lastPosition, eventSource3D, this.lastRayHitResult));
         }
     }
 }
