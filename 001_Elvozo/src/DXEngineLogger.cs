@@ -464,7 +464,7 @@ internal static class DXEngineLogger
             {
                 // Writes to the debugger output when IsWritingLogToOutput is set; any exception
                 // from it is swallowed.
-                af.b(newMessage);
+                DebugOutput.WriteLine(newMessage);
             }
             catch
             {

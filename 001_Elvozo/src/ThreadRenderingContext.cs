@@ -68,6 +68,33 @@ internal class ThreadRenderingContext
 
 
     /// <summary>
+    /// Only the super-shader lights buffer is updated here; the lights data is marshaled into _dataBuffer
+    /// (the class holds the lights array) and copied to the buffer. The update is skipped while the buffer is not created.
+    /// </summary>
+    public void UpdateLightsConstants(DeviceContext deviceContext, ref LightPacker.LightsConstantBuffer lightsConstants)
+    {
+        if (superShaderLightsConstantBuffer == null || lightsConstants == null)
+            return;
+
+        if (_dataBuffer == null)
+            _dataBuffer = new byte[LightPacker.LightsConstantBuffer.SizeInBytes];
+
+        var dataBufferHandle = System.Runtime.InteropServices.GCHandle.Alloc(_dataBuffer, System.Runtime.InteropServices.GCHandleType.Pinned);
+        try
+        {
+            IntPtr dataPointer = dataBufferHandle.AddrOfPinnedObject();
+            System.Runtime.InteropServices.Marshal.StructureToPtr(lightsConstants, dataPointer, false);
+
+            deviceContext.UpdateSubresource(new DataBox(dataPointer), superShaderLightsConstantBuffer);
+        }
+        finally
+        {
+            dataBufferHandle.Free();
+        }
+    }
+
+
+    /// <summary>
     /// Flag that specifies if super-shader lights constant buffer was used for this thread in latest render.
     /// </summary>
     public bool UseSuperShaderLights

@@ -94,6 +94,7 @@ internal class WaitUntilRenderedController : IDisposable
             throw new Exception("SetWaitingInBackgroundUntilRendered was called multiple times. To call SetWaitingInBackgroundUntilRendered again, first call the method with null as parameter to disable existing waiting.");
 
         _waitingCompletedAction = waitingCompletedAction;
+        IsWaitingEnabled = true;
     }
 
     /// <summary>
@@ -143,7 +144,7 @@ internal class WaitUntilRenderedController : IDisposable
             // check and the call.
             var waitingCompletedAction = _waitingCompletedAction;
 
-            if (waitingCompletedAction != null && Interlocked.CompareExchange(ref _hasWaitingCompleted, 0, 1) == 0)
+            if (waitingCompletedAction != null && Interlocked.CompareExchange(ref _hasWaitingCompleted, 1, 0) == 0)
                 waitingCompletedAction();
         }
         else
@@ -180,7 +181,7 @@ internal class WaitUntilRenderedController : IDisposable
 
         var waitingCompletedAction = _waitingCompletedAction;
 
-        if (waitingCompletedAction != null && Interlocked.CompareExchange(ref _hasWaitingCompleted, 0, 1) == 0)
+        if (waitingCompletedAction != null && Interlocked.CompareExchange(ref _hasWaitingCompleted, 1, 0) == 0)
             waitingCompletedAction();
     }
 

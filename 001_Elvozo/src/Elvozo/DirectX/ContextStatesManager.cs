@@ -61,6 +61,11 @@ namespace Elvozo.DirectX
             DepthStencilState = 0x4,
             GeometryShadersUsed = 0x10,
             PrimitiveTopology = 0x20,
+
+            // Thresholds compared with pendingStateChanges by the rendering loops: any recorded change
+            // requires the default states to be restored before the next effect pass or mesh is rendered.
+            OnEffectPass = BlendState,
+            OnMeshTransform = BlendState,
         }
         
         /// <summary>

@@ -448,7 +448,7 @@ namespace Elvozo.DirectX
         /// <returns>System.Version</returns>
         private static Version GetDXGIVersionFromDevice(Device device)
         {
-            var guid = Utilities.GetGuidFromType(typeof(SharpDX.DXGI.Device4));
+            var guid = SharpDX.Utilities.GetGuidFromType(typeof(SharpDX.DXGI.Device4));
 
 
             IntPtr comObject;
@@ -464,7 +464,7 @@ namespace Elvozo.DirectX
 
 
             // Try Device3
-            guid = Utilities.GetGuidFromType(typeof(SharpDX.DXGI.Device3));
+            guid = SharpDX.Utilities.GetGuidFromType(typeof(SharpDX.DXGI.Device3));
             queryInterfaceResult = ((IUnknown)device).QueryInterface(ref guid, out comObject);
             
             if (queryInterfaceResult == Result.Ok && comObject != IntPtr.Zero)
@@ -475,7 +475,7 @@ namespace Elvozo.DirectX
 
 
             // Try Device2
-            guid = Utilities.GetGuidFromType(typeof(SharpDX.DXGI.Device2));
+            guid = SharpDX.Utilities.GetGuidFromType(typeof(SharpDX.DXGI.Device2));
             queryInterfaceResult = ((IUnknown)device).QueryInterface(ref guid, out comObject);
             
             if (queryInterfaceResult == Result.Ok && comObject != IntPtr.Zero)
@@ -747,13 +747,13 @@ namespace Elvozo.DirectX
         /// <param name="width">width</param>
         /// <param name="height">height</param>
         /// <param name="sampleDescription">sampleDescription</param>
-        /// <param name="isRenderTarget">isRenderTarget</param>
-        /// <param name="isSharedResource">isSharedResource</param>
-        /// <param name="isStagingTexture">isStagingTexture</param>
+        /// <param name="createRenderTarget">createRenderTarget</param>
+        /// <param name="createAsShared">createAsShared</param>
+        /// <param name="createAsCPUReadTexture">createAsCPUReadTexture</param>
         /// <returns>Texture2DDescription</returns>
-        public Texture2DDescription CreateTexture2DDescription(int width, int height, SampleDescription sampleDescription, bool isRenderTarget, bool isSharedResource, bool isStagingTexture)
+        public Texture2DDescription CreateTexture2DDescription(int width, int height, SampleDescription sampleDescription, bool createRenderTarget, bool createAsShared, bool createAsCPUReadTexture)
         {
-            return CreateTexture2DDescription(width, height, sampleDescription, isRenderTarget, isSharedResource, isStagingTexture, isShaderResource: false, format: StandardBufferFormat);
+            return CreateTexture2DDescription(width, height, sampleDescription, createRenderTarget, createAsShared, createAsCPUReadTexture, isShaderResource: false, format: StandardBufferFormat);
         }
 
         /// <summary>
@@ -762,13 +762,13 @@ namespace Elvozo.DirectX
         /// <param name="width">width</param>
         /// <param name="height">height</param>
         /// <param name="sampleDescription">sampleDescription</param>
-        /// <param name="isRenderTarget">isRenderTarget</param>
-        /// <param name="isSharedResource">isSharedResource</param>
-        /// <param name="isStagingTexture">isStagingTexture</param>
+        /// <param name="createRenderTarget">createRenderTarget</param>
+        /// <param name="createAsShared">createAsShared</param>
+        /// <param name="createAsCPUReadTexture">createAsCPUReadTexture</param>
         /// <param name="isShaderResource">isShaderResource</param>
         /// <param name="format">format</param>
         /// <returns>Texture2D</returns>
-        public virtual Texture2DDescription CreateTexture2DDescription(int width, int height, SampleDescription sampleDescription, bool isRenderTarget, bool isSharedResource, bool isStagingTexture, bool isShaderResource, Format format)
+        public virtual Texture2DDescription CreateTexture2DDescription(int width, int height, SampleDescription sampleDescription, bool createRenderTarget, bool createAsShared, bool createAsCPUReadTexture, bool isShaderResource, Format format)
         {
             var surfaceDesc = new Texture2DDescription
                                 {
@@ -782,7 +782,7 @@ namespace Elvozo.DirectX
                                     BindFlags = BindFlags.None,
                                 };
 
-            if (isStagingTexture)
+            if (createAsCPUReadTexture)
             {
                 surfaceDesc.Usage          = ResourceUsage.Staging;
                 surfaceDesc.CpuAccessFlags = CpuAccessFlags.Read;
@@ -793,7 +793,7 @@ namespace Elvozo.DirectX
                 surfaceDesc.CpuAccessFlags = CpuAccessFlags.None;
 
 
-                if (isRenderTarget)
+                if (createRenderTarget)
                     surfaceDesc.BindFlags |= BindFlags.RenderTarget;
 
                 if (isShaderResource)
@@ -802,7 +802,7 @@ namespace Elvozo.DirectX
                 // The shared flag replaces the bind flags set above. A shared texture is always a
                 // render target, and it is also a shader resource unless it is multisampled on a
                 // device below feature level 10_0.
-                if (isSharedResource)
+                if (createAsShared)
                 {
                     surfaceDesc.OptionFlags = ResourceOptionFlags.Shared;
 

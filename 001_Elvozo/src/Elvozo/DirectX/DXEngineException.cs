@@ -31,6 +31,22 @@ namespace Elvozo.DirectX
     }
 
     /// <summary>
+    /// Exception that is thrown when the DirectX device cannot be created.
+    /// </summary>
+    public class DeviceCreationException : DXEngineException
+    {
+        public DeviceCreationException(string message)
+            : base(message)
+        {
+        }
+
+        public DeviceCreationException(string message, Exception innerException)
+            : base(message, innerException)
+        {
+        }
+    }
+
+    /// <summary>
     /// Exception that is thrown when the device cannot be created with any of the required feature levels.
     /// </summary>
     public class FeatureLevelsNotSupportedException : DXEngineException

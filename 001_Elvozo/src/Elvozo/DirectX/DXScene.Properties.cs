@@ -22,12 +22,12 @@ namespace Elvozo.DirectX
         /// <summary>
         /// <see cref="IsCurrentlyWaitingUntilRendered"/> returns true when background threads are waiting until rendering is completed.
         /// </summary>
-        public bool IsCurrentlyWaitingUntilRendered { get { return waitUntilRendered != null && waitUntilRendered.IsCurrentlyWaitingUntilRendered; } }
+        public bool IsCurrentlyWaitingUntilRendered { get { return waitUntilRendered != null && waitUntilRendered.IsWaitingForFrame; } }
 
         /// <summary>
         /// <see cref="IsWaitingUntilRenderedEnabled"/> returns true when background threads are allowed to wait until rendering is completed.
         /// </summary>
-        public bool IsWaitingUntilRenderedEnabled { get { return waitUntilRendered != null && waitUntilRendered.IsEnabled; } }
+        public bool IsWaitingUntilRenderedEnabled { get { return waitUntilRendered != null && waitUntilRendered.IsWaitingEnabled; } }
 
         /// <summary>
         /// <see cref="BackgroundWaitingUntilRenderedThresholdTimeMs"/> defines the threshold time (in milliseconds) that is used when waiting for background threads until rendering is completed.

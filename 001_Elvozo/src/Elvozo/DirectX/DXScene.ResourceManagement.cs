@@ -932,7 +932,7 @@ namespace Elvozo.DirectX
                 if (waitUntilRendered == null)
                     waitUntilRendered = new WaitUntilRenderedController();
 
-                waitUntilRendered.SetRenderingCompleteAction(renderingCompleteAction);
+                waitUntilRendered.SetPendingAction(renderingCompleteAction);
             }
         }
 

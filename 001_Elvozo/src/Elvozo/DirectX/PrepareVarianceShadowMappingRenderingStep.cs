@@ -593,7 +593,7 @@ namespace Elvozo.DirectX
             // Shadow map texture and ShaderResourceView that is used in shader to access the shadow map texture
             VarianceShadowDepthEffect.CreateShadowRenderTarget(dxDevice, shadowMapSize, Format.R32G32_Float, "ShadowDepth", out _shadowMapTexture, out _shadowMapTextureDescription, out _shadowMapRenderTargetView, out _shadowMapShaderResourceView);
 
-            _shadowMapDepthStencilView = dxDevice.CreateDepthStencilView(shadowMapSize, shadowMapSize, DXDevice.NoMultisamplingSampleDescription, debugName: "DepthStencilBuffer");
+            _shadowMapDepthStencilView = dxDevice.CreateDepthStencilView(shadowMapSize, shadowMapSize, DXDevice.NoMultisamplingSampleDescription, name: "DepthStencilBuffer");
 
             // The base view gets a generic debug name; it is renamed so tools can tell it apart.
             if (dxDevice.IsDebugDevice) // Also set the debug name of _shadowMapDepthStencilView if it is a debug device

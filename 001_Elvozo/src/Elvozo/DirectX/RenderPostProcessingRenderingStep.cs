@@ -333,7 +333,7 @@ namespace Elvozo.DirectX
 
             // Reset states
             contextStatesManager.RestoreDefaultStates(commonStates, true);
-            contextStatesManager.Reset(applyStates: true);
+            contextStatesManager.Reset(true);
             contextStatesManager.BlendState = commonStates.DefaultBlendState;
             contextStatesManager.DepthStencilState = commonStates.DefaultOpaqueDepthStencilState;
             contextStatesManager.SetRasterizerState(commonStates.DefaultRasterizerState, true);
@@ -376,18 +376,18 @@ namespace Elvozo.DirectX
                         renderingContext.DeviceContext.CopyResource(renderingContext.CurrentBackBuffer, currentBackBuffer);
                     }
 
-                    // skipDeviceContextUpdate is true, so only the rendering context's bookkeeping
+                    // bindNewRenderTargetsToDeviceContext is false, so only the rendering context's bookkeeping
                     // is restored and the device context is not rebound here.
                     renderingContext.SetBackBuffer(currentBackBuffer, currentBackBufferDescription, currentRenderTargetView, currentDepthStencilView,
-                        superSamplingCount: currentSupersamplingCount, skipDeviceContextUpdate: true);
+                        currentSupersamplingCount: currentSupersamplingCount, bindNewRenderTargetsToDeviceContext: false);
                 }
                 else
                 {
                     // In this case, the post processing step moved the actual back buffer from multisampled texture to non-multisampled texture (or the vice versa) so we need to copy the actual back buffer
 
                     // First set it to the resource that is needed in the original back buffer (without a depth stencil view)
-                    renderingContext.SetBackBuffer(currentBackBuffer, currentBackBufferDescription, currentRenderTargetView, depthStencilView: null, superSamplingCount: currentSupersamplingCount,
-                        skipDeviceContextUpdate: true);
+                    renderingContext.SetBackBuffer(currentBackBuffer, currentBackBufferDescription, currentRenderTargetView, depthStencilView: null, currentSupersamplingCount: currentSupersamplingCount,
+                        bindNewRenderTargetsToDeviceContext: false);
 
 
                     var resourceViewDescription = new ShaderResourceViewDescription();
@@ -415,7 +415,7 @@ namespace Elvozo.DirectX
                             width:          DestinationBackBufferDescription.Width,
                             height:         DestinationBackBufferDescription.Height,
                             sampleDescription: DestinationBackBufferDescription.SampleDescription,
-                            isRenderTarget: true, hasShaderResource: true, hasDepthStencil: false);
+                            createRenderTarget: true, createAsShared: false, createAsCPUReadTexture: false, isShaderResource: true, format: DestinationBackBufferDescription.Format);
 
                         nonMultiSampledResource = renderingContext.DXDevice.CreateTexture2D(multisampledTextureDescription);
                         renderingContext.DeviceContext.CopyResource(DestinationBackBuffer, nonMultiSampledResource);
@@ -442,8 +442,8 @@ namespace Elvozo.DirectX
 
                     // Rebinding with the saved depth-stencil view returns the context to its state
                     // at the start of the step.
-                    renderingContext.SetBackBuffer(currentBackBuffer, currentBackBufferDescription, currentRenderTargetView, currentDepthStencilView, superSamplingCount: currentSupersamplingCount,
-                        skipDeviceContextUpdate: true);
+                    renderingContext.SetBackBuffer(currentBackBuffer, currentBackBufferDescription, currentRenderTargetView, currentDepthStencilView, currentSupersamplingCount: currentSupersamplingCount,
+                        bindNewRenderTargetsToDeviceContext: false);
                 }
             }
         }
@@ -453,7 +453,7 @@ namespace Elvozo.DirectX
         {
             // There is no depth buffer here and the super-sampling count is fixed at 1. Unlike the
             // multi-process path, the stored SuperSamplingCount is not used.
-            renderingContext.SetBackBuffer(DestinationBackBuffer, DestinationBackBufferDescription, DestinationRenderTargetView, depthStencilView: null, superSamplingCount: 1, skipDeviceContextUpdate: false);
+            renderingContext.SetBackBuffer(DestinationBackBuffer, DestinationBackBufferDescription, DestinationRenderTargetView, depthStencilView: null, currentSupersamplingCount: 1, bindNewRenderTargetsToDeviceContext: true);
             PostProcesses[0].Render(renderingContext, SourceShaderResourceView);
 
             // This unbinds the source view so that later steps can use that texture as a render
@@ -474,7 +474,7 @@ namespace Elvozo.DirectX
             ShaderResourceView currentShaderResourceView = SourceShaderResourceView;
             
             // Set back to additional back-buffer
-            renderingContext.SetBackBuffer(AdditionalBackBuffer, AdditionalBackBufferDescription, AdditionalRenderTargetView, null, SuperSamplingCount, skipDeviceContextUpdate: false);
+            renderingContext.SetBackBuffer(AdditionalBackBuffer, AdditionalBackBufferDescription, AdditionalRenderTargetView, null, SuperSamplingCount, bindNewRenderTargetsToDeviceContext: true);
 
             // Every process except the last alternates between the two swap buffers. The first
             // writes to the additional buffer, the second to the source buffer, and so on. With
@@ -491,12 +491,12 @@ namespace Elvozo.DirectX
                 if (renderingContext.CurrentRenderTargetView == SourceRenderTargetView)
                 {
                     currentShaderResourceView = SourceShaderResourceView;
-                    renderingContext.SetBackBuffer(AdditionalBackBuffer, AdditionalBackBufferDescription, AdditionalRenderTargetView, null, SuperSamplingCount, skipDeviceContextUpdate: false);
+                    renderingContext.SetBackBuffer(AdditionalBackBuffer, AdditionalBackBufferDescription, AdditionalRenderTargetView, null, SuperSamplingCount, bindNewRenderTargetsToDeviceContext: true);
                 }
                 else
                 {
                     currentShaderResourceView = AdditionalShaderResourceView;
-                    renderingContext.SetBackBuffer(SourceBackBuffer, SourceBackBufferDescription, SourceRenderTargetView, null, SuperSamplingCount, skipDeviceContextUpdate: false);
+                    renderingContext.SetBackBuffer(SourceBackBuffer, SourceBackBufferDescription, SourceRenderTargetView, null, SuperSamplingCount, bindNewRenderTargetsToDeviceContext: true);
                 }
 
                 // Because rendering context's current shader resource view can also be the currentShaderResourceView 
@@ -512,7 +512,7 @@ namespace Elvozo.DirectX
 
             // The final process always writes to the destination buffer, whatever parity the loop
             // ended on. currentShaderResourceView holds the output of the last swap pass.
-            renderingContext.SetBackBuffer(DestinationBackBuffer, DestinationBackBufferDescription, DestinationRenderTargetView, null, SuperSamplingCount, skipDeviceContextUpdate: false);
+            renderingContext.SetBackBuffer(DestinationBackBuffer, DestinationBackBufferDescription, DestinationRenderTargetView, null, SuperSamplingCount, bindNewRenderTargetsToDeviceContext: true);
 
             PostProcesses[PostProcesses.Count - 1].Render(renderingContext, currentShaderResourceView);
         }

@@ -32,7 +32,7 @@ namespace Elvozo.DirectX
         public override void RenderGeometry(RenderingContext renderingContext)
         {
             DeviceContext context = renderingContext.DeviceContext;
-            ContexStatesManager statesManager = renderingContext.ContextStatesManager;
+            ContextStatesManager statesManager = renderingContext.ContextStatesManager;
 
             // Mesh buffers take slots 0 to Length-1, so the instance buffer's slot must equal
             // VertexBufferBindings.Length to match the input layout order.

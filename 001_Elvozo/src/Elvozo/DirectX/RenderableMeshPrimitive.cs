@@ -27,6 +27,11 @@ namespace Elvozo.DirectX
             this.IsFrontCounterClockwise = meshBase.IsFrontCounterClockwise;
         }
 
+        public RenderableMeshPrimitive(MeshBase meshBase)
+            : this(meshBase, (Material)null)
+        {
+        }
+
         public RenderableMeshPrimitive(MeshBase meshBase, Material material)
             : base(meshBase, material,
                    meshBase.PrimitiveTopology, meshBase.InputLayoutType,

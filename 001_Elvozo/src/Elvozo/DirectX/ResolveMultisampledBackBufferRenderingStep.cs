@@ -57,6 +57,7 @@ namespace Elvozo.DirectX
                                                        renderingContext.FinalBackBufferDescription,
                                                        renderingContext.FinalRenderTargetView,
                                                        null,
+                                                       renderingContext.CurrentSupersamplingCount,
                                                        false);
                     }
                 }

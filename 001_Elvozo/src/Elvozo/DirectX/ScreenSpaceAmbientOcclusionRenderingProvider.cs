@@ -327,7 +327,7 @@ namespace Elvozo.DirectX
             // an exception is thrown.
             if (!dxScene.RenderingSteps.Contains(nextRenderObjectsRenderingStep))
             {
-                nextRenderObjectsRenderingStep = dxScene.RenderingSteps.FindLast<RenderObjectsRenderingStep>(onlyEnabledRenderingSteps: false);
+                nextRenderObjectsRenderingStep = dxScene.RenderingSteps.FindLast<RenderObjectsRenderingStep>(searchInChildRenderingSteps: false);
             }
 
             if (nextRenderObjectsRenderingStep == null)

@@ -120,7 +120,7 @@ namespace Elvozo.DirectX
             contextStatesManager.DepthStencilState = commonStates.DefaultOpaqueDepthStencilState;
 
            // Later steps then draw into the final back buffer instead of the eye buffer.
-           renderingContext.SetBackBuffer(renderingContext.FinalBackBuffer, renderingContext.FinalBackBufferDescription, renderingContext.FinalRenderTargetView);
+           renderingContext.SetBackBuffer(renderingContext.FinalBackBuffer, renderingContext.FinalBackBufferDescription, renderingContext.FinalRenderTargetView, null, 1, true);
         }
 
 

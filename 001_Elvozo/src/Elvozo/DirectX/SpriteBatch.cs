@@ -383,7 +383,7 @@ namespace Elvozo.DirectX
 
             // The identity applied here is replaced by the transform that Begin always queues
             // first.
-            spriteEffect.ApplyBatchTransform(isMatrixSame: true, transform: ref currentTransform);
+            spriteEffect.ApplyBatchTransform(isTransformMatrixIdentity: true, transformMatrix: ref currentTransform);
             spriteEffect.ApplyBatchStates(currentBlendState, currentSamplerState, currentDepthStencilState, currentRasterizerState);
 
 
@@ -470,7 +470,7 @@ namespace Elvozo.DirectX
                     {
                         // The queued matrix replaces the current one instead of being combined
                         // with it; it already includes the screen transform.
-                        spriteEffect.ApplyBatchTransform(isMatrixSame: false, transform: ref transformCommand.Transform);
+                        spriteEffect.ApplyBatchTransform(isTransformMatrixIdentity: false, transformMatrix: ref transformCommand.Transform);
                     }
                     else
                     {
@@ -655,7 +655,7 @@ namespace Elvozo.DirectX
             _indicesBuffer = D3D11.Buffer.Create(parentDXScene.Device, D3D11.BindFlags.IndexBuffer, _quadIndices,
                                                  sizeInBytes:               indicesCount * sizeof(int), 
                                                  usage:                     D3D11.ResourceUsage.Default,
-                                                 cpuAccessFlags:            D3D11.CpuAccessFlags.None,
+                                                 accessFlags:               D3D11.CpuAccessFlags.None,
                                                  optionFlags:               D3D11.ResourceOptionFlags.None,
                                                  structureByteStride:       sizeof(int));
 

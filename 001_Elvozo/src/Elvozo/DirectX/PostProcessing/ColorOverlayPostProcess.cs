@@ -76,7 +76,7 @@ public class ColorOverlayPostProcess : SimplePixelShaderPostProcess
 
         // The buffer is bound to pixel shader slot 0, where the overlay shader reads these
         // constants.
-        renderingContext.ContextStatesManager.SetPixelShaderConstantBuffer(_colorOverlayPpConstantsBuffer, 0, requiresMultiSampleSupport: true);
+        renderingContext.ContextStatesManager.SetPixelShaderConstantBuffer(_colorOverlayPpConstantsBuffer, 0, forceOverrideExistingBuffer: true);
     }
 
     private void InitializeBuffers()
