@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.InteropServices;
 using SharpDX;
 using SharpDX.Direct3D;
 using SharpDX.Direct3D11;
@@ -195,6 +196,26 @@ namespace Elvozo.DirectX
 
 
             throw new InvalidOperationException("Cannot read Position because the vertex buffer type is not supported: " + typeof(T).Name);
+        }
+
+
+        /// <summary>
+        /// Copies a class or a struct with explicit layout (arrays are marshaled by value) into the bytes array
+        /// and then into the constant buffer. The bytes array must be as big as the constant buffer.
+        /// </summary>
+        internal static void UpdateConstantBuffer(DeviceContext deviceContext, object data, byte[] bytes, SharpDX.Direct3D11.Buffer constantBuffer)
+        {
+            var handle = GCHandle.Alloc(bytes, GCHandleType.Pinned);
+            try
+            {
+                Marshal.StructureToPtr(data, handle.AddrOfPinnedObject(), false);
+            }
+            finally
+            {
+                handle.Free();
+            }
+
+            deviceContext.UpdateSubresource(bytes, constantBuffer);
         }
     }
 }

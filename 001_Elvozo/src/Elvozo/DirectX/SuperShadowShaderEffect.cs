@@ -69,7 +69,7 @@ namespace Elvozo.DirectX
 
             // Takes the SuperShader from a StandardEffect and then disposes that effect, so this
             // effect is the one that ends up owning and disposing the shader.
-            var standardEffect = dxDevice.EffectsManager.GetEffect<StandardEffect>(createIfDoesNotExists: true, initializeResources: true);
+            var standardEffect = dxDevice.EffectsManager.GetEffect<StandardEffect>(createNewEffectInstanceIfNotFound: true, exactlyMatchType: true);
             if (standardEffect != null)
             {
                 _superShader = standardEffect.GetSuperShader(); // Steal instance of SuperShader from StandardEffect

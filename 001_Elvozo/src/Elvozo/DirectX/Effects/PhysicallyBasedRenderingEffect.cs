@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Runtime.InteropServices;
+using Elvozo.DirectX.Lights;
 using Elvozo.DirectX.Materials;
 using SharpDX;
 using SharpDX.Direct3D11;
@@ -691,6 +693,106 @@ namespace Elvozo.DirectX.Effects
 
             // No geometry shader
             contextStatesManager.SetGeometryShader(null);
+        }
+
+        /// <summary>
+        /// Sets the camera constant buffer and the lights constant buffer. When the scene has only up to 3 directional lights (and ambient lights),
+        /// the directional lights buffer and the directional lights pixel shaders are used; otherwise all lights are packed into the positional lights buffer.
+        /// </summary>
+        protected override void OnApplyPerFrameSettings(ICamera camera, IList<ILight> lights, RenderingContext renderingContext)
+        {
+            _renderingContext = renderingContext;
+
+            var context = renderingContext.DeviceContext;
+
+            _perFrameCameraValues.ViewProjection = camera.GetViewProjection();
+            _perFrameCameraValues.CameraPosition = camera.GetCameraPosition();
+
+            context.UpdateSubresource(ref _perFrameCameraValues, _cameraConstantBuffer);
+
+
+            _hasDirectionalLights = !LightPacker.ExceedsSimpleLighting(lights, null);
+
+            if (_hasDirectionalLights)
+            {
+                _perDirectionalLightsConstants.AmbientColor = LightPacker.SumAmbientColor(lights);
+
+                Array.Clear(_perDirectionalLightsConstants.Lights, 0, _perDirectionalLightsConstants.Lights.Length);
+                LightPacker.PackDirectionalLights(lights, _perDirectionalLightsConstants.Lights, 0);
+
+                if (_perDirectionalLightsConstantsAsByteArray == null)
+                    _perDirectionalLightsConstantsAsByteArray = new byte[DirectionalLightsConstants.SizeInBytes];
+
+                CommonUtils.UpdateConstantBuffer(context, _perDirectionalLightsConstants, _perDirectionalLightsConstantsAsByteArray, _perDirectionalLightsConstantBuffer);
+            }
+            else
+            {
+                LightPacker.PackLightBuffer(lights, ref _perLightsConstants);
+
+                if (_perLightsConstantsAsByteArray == null)
+                    _perLightsConstantsAsByteArray = new byte[LightPacker.LightsConstantBuffer.SizeInBytes];
+
+                CommonUtils.UpdateConstantBuffer(context, _perLightsConstants, _perLightsConstantsAsByteArray, _perLightsConstantBuffer);
+            }
+
+            _lightsUpdated = true;
+
+            // The shadow matrix may have changed, so the per object matrices are uploaded again for the first object
+            _matricesInitialized = false;
+            _perObjectMatricesConstantsValue.World = Matrix.Zero;
+        }
+
+        /// <summary>
+        /// Sets the data of the light that casts the shadow; only the first ShadowLightData is used (null or an empty array disables shadows).
+        /// ShadowThreshold and ShadowDepthBias must be set before calling this method.
+        /// </summary>
+        public void SetShadowMappingParameters(ShadowLightData[] shadowLightsData, RenderingContext renderingContext)
+        {
+            if (shadowLightsData == null || shadowLightsData.Length == 0 || shadowLightsData[0] == null || shadowLightsData[0].ShadowDepthView == null)
+            {
+                _shadowSettingsChanged = _hasShadowView;
+                _hasShadowView = false;
+                return;
+            }
+
+            PrepareShadowRelatedResources();
+
+            var shadowLightData = shadowLightsData[0];
+
+            _wasCameraMatrix = shadowLightData.LightViewProjection;
+            _wasCameraFrameNumber = renderingContext.FrameNumber;
+
+            _shadowLightIndex = renderingContext.DXScene != null ? renderingContext.DXScene.Lights.IndexOf(shadowLightData.ShadowLight) : -1;
+
+            // The shadow threshold and depth bias are passed to the shader in the NearPlane and FarPlane fields of the shadow lights buffer.
+            _shadowLightsConstants.ShadowLightCount = 1;
+            _shadowLightsConstants.NearPlane = ShadowThreshold;
+            _shadowLightsConstants.FarPlane = ShadowDepthBias;
+            _shadowLightsConstants.ShadowWVPs[0] = shadowLightData.LightViewProjection;
+
+            if (shadowLightData.ShadowLight is ISpotLight spotLight)
+                LightPacker.PackSpotLight(spotLight, ref _shadowLightsConstants.ShadowLights[0]);
+            else if (shadowLightData.ShadowLight is IDirectionalLight directionalLight)
+                LightPacker.PackDirectionalLight(directionalLight, ref _shadowLightsConstants.ShadowLights[0]);
+
+            _shadowLightsConstants.ShadowLights[0].Position = shadowLightData.LightPosition;
+
+            if (_shadowLightsConstantsAsByteArray == null)
+                _shadowLightsConstantsAsByteArray = new byte[LightPacker.ShadowLightsBuffer.SizeInBytes];
+
+            CommonUtils.UpdateConstantBuffer(renderingContext.DeviceContext, _shadowLightsConstants, _shadowLightsConstantsAsByteArray, _shadowMatricesConstantBuffer);
+
+            if (_shadowDepthTextures == null)
+                _shadowDepthTextures = new ShaderResourceView[1];
+
+            _shadowDepthTextures[0] = shadowLightData.ShadowDepthView;
+
+            _hasShadowView = true;
+            _shadowSettingsChanged = true;
+
+            // WorldShadow matrices must be calculated again with the new shadow matrix
+            _matricesInitialized = false;
+            _perObjectMatricesConstantsValue.World = Matrix.Zero;
         }
 
         private void PrepareShadowRelatedResources()

@@ -772,6 +772,287 @@ namespace Elvozo.DirectX.Effects
 
         #endregion
 
+        #region ApplyMaterial
+        /// <summary>
+        /// Sets the shaders, constant buffers and states to render the lines with the specified line material
+        /// (ILineMaterial with optional ILinePattern, IPolyLine, IVertexColorMaterial, ILineRenderingTechnique, IZBufferStateMaterial, IHiddenLineMaterial and LineCapMaterial).
+        /// Triangle meshes are rendered as wireframe.
+        /// </summary>
+        public override void ApplyMaterial(Material material, RenderablePrimitiveBase renderableGeometry)
+        {
+            var lineMaterial = material as Materials.ILineMaterial;
+            if (lineMaterial == null || _contextStatesManager == null)
+                return;
+
+            var renderablePrimitive = renderableGeometry as RenderablePrimitive;
+            bool isWireframe = renderablePrimitive != null && (renderablePrimitive.PrimitiveTopology == PrimitiveTopology.TriangleList || renderablePrimitive.PrimitiveTopology == PrimitiveTopology.TriangleStrip);
+
+            var polyLine = material as Materials.IPolyLine;
+            bool isPolyLine = polyLine != null && polyLine.IsPolyLine;
+
+            var linePattern = material as Materials.ILinePattern;
+            bool useLinePattern = linePattern != null && linePattern.LinePattern != NoPatternLinePattern;
+
+            var vertexColorMaterial = material as Materials.IVertexColorMaterial;
+            bool perPositionColorIsUsed = vertexColorMaterial != null && vertexColorMaterial.VertexColorsVertexBufferBinding.Buffer != null;
+
+            bool useDepthBias = lineMaterial.DepthBias != 0 || lineMaterial.DynamicDepthBiasFactor != 0;
+
+            bool useGeometryShader = _useGeometryShader_ForStandardLines;
+            bool isAntialiased = _isUsingAntialiasedEdges;
+
+            var lineRenderingTechnique = material as Materials.ILineRenderingTechnique;
+            if (lineRenderingTechnique != null)
+            {
+                if (lineRenderingTechnique.UseGeometryShaderFor3DLines.HasValue)
+                    useGeometryShader = lineRenderingTechnique.UseGeometryShaderFor3DLines.Value && this.UseGeometryShader;
+
+                if (lineRenderingTechnique.RenderAntialiased3DLines.HasValue)
+                    isAntialiased = lineRenderingTechnique.RenderAntialiased3DLines.Value;
+            }
+
+            var lineCapMaterial = material as Materials.LineCapMaterial;
+
+            float lineThickness = lineMaterial.LineThickness * _globalWorldLineThicknessFactor;
+
+            Matrix worldViewProjection;
+            if (renderableGeometry.IsWorldMatrixIdentity)
+                worldViewProjection = _cameraViewProjectionMatrix;
+            else
+                worldViewProjection = renderableGeometry.WorldMatrix * _cameraViewProjectionMatrix;
+
+
+            // Vertex shader
+            InitializeVertexShaderIfNeeded(useDepthBias, perPositionColorIsUsed);
+
+            if (perPositionColorIsUsed || useDepthBias)
+            {
+                if (perPositionColorIsUsed)
+                {
+                    _contextStatesManager.InputLayout = _thickLine_WithBiasAndPerVertexColor_InputLayout.Resource;
+                    _contextStatesManager.SetVertexShader(_thickLine_WithBiasAndPerVertexColor_VertexShaderWrapper.Resource);
+
+                    var colorsBinding = vertexColorMaterial.VertexColorsVertexBufferBinding;
+                    _contextStatesManager.SetVertexBuffer(1, colorsBinding.Buffer, colorsBinding.Stride, colorsBinding.Offset);
+                }
+                else
+                {
+                    _contextStatesManager.InputLayout = _thickLine_WithBias_InputLayout.Resource;
+                    _contextStatesManager.SetVertexShader(_thickLine_WithBias_VertexShaderWrapper.Resource);
+                }
+
+                _thickLine_PerVertexDataStruct.ViewProjection = worldViewProjection;
+                _thickLine_PerVertexDataStruct.ViewportWidth = _viewportWidth;
+                _thickLine_PerVertexDataStruct.ViewportHeight = _viewportHeight;
+
+                _deviceContext.UpdateSubresource(ref _thickLine_PerVertexDataStruct, _thickLine_PerVertexDataConstantsBuffer);
+                _contextStatesManager.SetVertexShaderConstantBuffer(_thickLine_PerVertexDataConstantsBuffer, 0);
+
+                // The bias shaders compute the depth bias from the camera position and far plane distance
+                _contextStatesManager.SetVertexShaderConstantBuffer(_thickLinePerFrameCameraConstantsBuffer, 1);
+            }
+            else
+            {
+                _contextStatesManager.InputLayout = _thickLine_NoBias_InputLayout.Resource;
+                _contextStatesManager.SetVertexShader(_thickLine_NoBias_VertexShaderWrapper.Resource);
+
+                _thickLine_NoBias_PerVertexDataStruct.ViewProjectionMatrix = worldViewProjection;
+
+                _deviceContext.UpdateSubresource(ref _thickLine_NoBias_PerVertexDataStruct, _thickLine_NoBias_PerVertexDataConstantsBuffer);
+                _contextStatesManager.SetVertexShaderConstantBuffer(_thickLine_NoBias_PerVertexDataConstantsBuffer, 0);
+            }
+
+
+            // Geometry shader (expands lines into quads with the specified thickness)
+            GeometryShader geometryShader = null;
+
+            if (useGeometryShader)
+            {
+                if (lineCapMaterial != null)
+                    geometryShader = ApplyLineCapGeometryShader(lineCapMaterial, lineThickness);
+                else
+                    geometryShader = ApplyLineGeometryShader(isWireframe, useLinePattern, isPolyLine, perPositionColorIsUsed, lineThickness);
+            }
+
+            _contextStatesManager.SetGeometryShader(geometryShader);
+
+
+            // Pixel shader
+            Color4 lineColor = lineMaterial.LineColor;
+            bool hasTransparency = lineColor.Alpha < 1 || (material is Materials.ITransparentMaterial transparentMaterial && transparentMaterial.HasTransparency);
+
+            // Colors are premultiplied by alpha because PremultipliedAlphaBlend is used for transparent lines
+            if (lineColor.Alpha < 1)
+                lineColor = new Color4(lineColor.Red * lineColor.Alpha, lineColor.Green * lineColor.Alpha, lineColor.Blue * lineColor.Alpha, lineColor.Alpha);
+
+            InitializePixelShaderIfNeeded(perPositionColorIsUsed, useLinePattern);
+
+            if (useLinePattern)
+            {
+                _thickLinePixelShader_PerFrameCameraConstantsStructWithPattern.Color = lineColor;
+                _thickLinePixelShader_PerFrameCameraConstantsStructWithPattern.PatternValue = linePattern.LinePattern;
+
+                _deviceContext.UpdateSubresource(ref _thickLinePixelShader_PerFrameCameraConstantsStructWithPattern, _thickLinePixelShader_PerFrameCameraConstantsBufferWithPattern);
+                _contextStatesManager.SetPixelShaderConstantBuffer(_thickLinePixelShader_PerFrameCameraConstantsBufferWithPattern, 0);
+
+                _contextStatesManager.SetPixelShader(perPositionColorIsUsed ? _thickLine_WithPerPixelColor_And_Pattern_PixelShaderWrapper.Resource : _thickLine_WithPattern_PixelShaderWrapper.Resource);
+            }
+            else
+            {
+                _thickLinePixelShader_PerFrameCameraConstantsStruct.Color = lineColor;
+
+                _deviceContext.UpdateSubresource(ref _thickLinePixelShader_PerFrameCameraConstantsStruct, _thickLinePixelShader_PerFrameCameraConstantsBuffer);
+                _contextStatesManager.SetPixelShaderConstantBuffer(_thickLinePixelShader_PerFrameCameraConstantsBuffer, 0);
+
+                _contextStatesManager.SetPixelShader(perPositionColorIsUsed ? _thickLine_WithPerPixelColor_PixelShaderWrapper.Resource : _thickLine_PixelShaderWrapper.Resource);
+            }
+
+
+            // States
+            _contextStatesManager.SetRasterizerState(GetRasterizerState(isAntialiased), renderableGeometry.IsFrontCounterClockwise);
+
+            if (this.OverrideBlendState != null)
+                _contextStatesManager.BlendState = this.OverrideBlendState;
+            else
+                _contextStatesManager.BlendState = hasTransparency ? _parentDXDevice.CommonStates.PremultipliedAlphaBlend : _parentDXDevice.CommonStates.Opaque;
+
+            var commonStates = _parentDXDevice.CommonStates;
+            var hiddenLineMaterial = material as Materials.IHiddenLineMaterial;
+            var zBufferStateMaterial = material as Materials.IZBufferStateMaterial;
+
+            if (hiddenLineMaterial != null && hiddenLineMaterial.IsRenderingOnlyHiddenLines)
+                _contextStatesManager.DepthStencilState = commonStates.RenderOnlyHiddenObjects;
+            else if (zBufferStateMaterial != null && !zBufferStateMaterial.ReadZBuffer)
+                _contextStatesManager.DepthStencilState = zBufferStateMaterial.WriteZBuffer ? commonStates.DepthWrite : commonStates.DepthNone;
+            else if (zBufferStateMaterial != null && !zBufferStateMaterial.WriteZBuffer)
+                _contextStatesManager.DepthStencilState = commonStates.DepthRead;
+            else
+                _contextStatesManager.DepthStencilState = hasTransparency ? commonStates.DefaultTransparentDepthStencilState : commonStates.DefaultOpaqueDepthStencilState;
+        }
+
+        private GeometryShader ApplyLineGeometryShader(bool isWireframe, bool useLinePattern, bool isPolyLine, bool perPositionColorIsUsed, float lineThickness)
+        {
+            InitializeGeometryShaderIfNeeded(isWireframe, useLinePattern, isPolyLine, perPositionColorIsUsed);
+
+            SharedDXResourceWrapper<GeometryShader> geometryShaderWrapper;
+
+            if (isWireframe)
+                geometryShaderWrapper = useLinePattern ? _thickWireframeWithPatternGeometryShaderWrapper : _thickWireframeGeometryShaderWrapper;
+            else if (isPolyLine)
+                geometryShaderWrapper = perPositionColorIsUsed ? _thickPolyLineWithPerPositionColorGeometryShaderWrapper : _thickPolyLineGeometryShaderWrapper;
+            else if (useLinePattern)
+                geometryShaderWrapper = perPositionColorIsUsed ? _thickLineWithPerPositionColorAndPatternGeometryShaderWrapper : _thickLineWithPatternGeometryShaderWrapper;
+            else
+                geometryShaderWrapper = perPositionColorIsUsed ? _thickLineWithPerPositionColorGeometryShaderWrapper : _thickLineGeometryShaderWrapper;
+
+            if (geometryShaderWrapper == null) // geometry shaders are not supported (feature level lower than 10_0)
+                return null;
+
+            if (isPolyLine)
+            {
+                _thickLinePolyLineGeometryShader_PerFrameCameraConstantsStruct.ViewportWidth = _viewportWidth;
+                _thickLinePolyLineGeometryShader_PerFrameCameraConstantsStruct.ViewportHeight = _viewportHeight;
+                _thickLinePolyLineGeometryShader_PerFrameCameraConstantsStruct.DpiScale = _dpiScale;
+                _thickLinePolyLineGeometryShader_PerFrameCameraConstantsStruct.SupersamplingFactor = _renderTargetSupersamplingFactor;
+
+                _deviceContext.UpdateSubresource(ref _thickLinePolyLineGeometryShader_PerFrameCameraConstantsStruct, _thickLinePolyLineGeometryShader_PerFrameCameraConstantsBuffer);
+                _contextStatesManager.SetGeometryShaderConstantBuffer(_thickLinePolyLineGeometryShader_PerFrameCameraConstantsBuffer, 1);
+            }
+
+            if (useLinePattern && !isPolyLine)
+            {
+                _thickLineGeometryShader_PerFrameCameraConstantsStructWithPattern.Thickness = lineThickness;
+                _thickLineGeometryShader_PerFrameCameraConstantsStructWithPattern.ViewportWidth = _viewportWidth;
+                _thickLineGeometryShader_PerFrameCameraConstantsStructWithPattern.ViewportHeight = _viewportHeight;
+                _thickLineGeometryShader_PerFrameCameraConstantsStructWithPattern.DpiScale = _dpiScale;
+                _thickLineGeometryShader_PerFrameCameraConstantsStructWithPattern.SupersamplingFactor = _renderTargetSupersamplingFactor;
+
+                _deviceContext.UpdateSubresource(ref _thickLineGeometryShader_PerFrameCameraConstantsStructWithPattern, _thickLineGeometryShader_PerFrameCameraConstantsBufferWithPattern);
+                _contextStatesManager.SetGeometryShaderConstantBuffer(_thickLineGeometryShader_PerFrameCameraConstantsBufferWithPattern, 0);
+            }
+            else
+            {
+                // Thickness in screen pixels is scaled by the DPI scale and supersampling factor
+                _thickLineGeometryShader_PerFrameCameraConstantsStruct.ThicknessFactor = lineThickness * _dpiScale * _renderTargetSupersamplingFactor;
+                _thickLineGeometryShader_PerFrameCameraConstantsStruct.ScreenWidth = _viewportWidth;
+                _thickLineGeometryShader_PerFrameCameraConstantsStruct.ScreenHeight = _viewportHeight;
+
+                _deviceContext.UpdateSubresource(ref _thickLineGeometryShader_PerFrameCameraConstantsStruct, _thickLineGeometryShader_PerFrameCameraConstantsBuffer);
+                _contextStatesManager.SetGeometryShaderConstantBuffer(_thickLineGeometryShader_PerFrameCameraConstantsBuffer, 0);
+            }
+
+            return geometryShaderWrapper.Resource;
+        }
+
+        private unsafe GeometryShader ApplyLineCapGeometryShader(Materials.LineCapMaterial lineCapMaterial, float lineThickness)
+        {
+            if (_parentDXDevice.DeviceCapabilities.FeatureLevel < SharpDX.Direct3D.FeatureLevel.Level_10_0)
+                return null;
+
+            InitializeLineCapGeometryShaderIfNeeded();
+
+            float relativeSize, capLength;
+            lineCapMaterial.CalculateCapSize(lineThickness, out relativeSize, out capLength);
+
+            // The cap is at the start of the line when its relative position is 0 and at the end when it is 1
+            bool isStartCap = lineCapMaterial.StartRelativeCapPosition <= 0;
+            float startCapLength = isStartCap ? capLength : 0;
+            float endCapLength = isStartCap ? 0 : capLength;
+
+            var outlinePoints = lineCapMaterial.OutlinePoints;
+
+            if (outlinePoints.Length <= 4)
+            {
+                _thickLineCap4Shader_PerFrameConstantStruct.Thickness = lineThickness;
+                _thickLineCap4Shader_PerFrameConstantStruct.ViewportWidth = _viewportWidth;
+                _thickLineCap4Shader_PerFrameConstantStruct.ViewportHeight = _viewportHeight;
+                _thickLineCap4Shader_PerFrameConstantStruct.DpiScale = _dpiScale;
+                _thickLineCap4Shader_PerFrameConstantStruct.SupersamplingFactor = _renderTargetSupersamplingFactor;
+                _thickLineCap4Shader_PerFrameConstantStruct.StartCapLength = startCapLength;
+                _thickLineCap4Shader_PerFrameConstantStruct.EndCapLength = endCapLength;
+                _thickLineCap4Shader_PerFrameConstantStruct.CapScale = relativeSize;
+                _thickLineCap4Shader_PerFrameConstantStruct.CapFlags = outlinePoints.Length;
+                _thickLineCap4Shader_PerFrameConstantStruct.Vertex0 = outlinePoints.Length > 0 ? outlinePoints[0] : Vector2.Zero;
+                _thickLineCap4Shader_PerFrameConstantStruct.Vertex1 = outlinePoints.Length > 1 ? outlinePoints[1] : Vector2.Zero;
+                _thickLineCap4Shader_PerFrameConstantStruct.Vertex2 = outlinePoints.Length > 2 ? outlinePoints[2] : Vector2.Zero;
+                _thickLineCap4Shader_PerFrameConstantStruct.Vertex3 = outlinePoints.Length > 3 ? outlinePoints[3] : Vector2.Zero;
+
+                _deviceContext.UpdateSubresource(ref _thickLineCap4Shader_PerFrameConstantStruct, _thickLineCap4Shader_PerFrameConstantsBuffer);
+                _contextStatesManager.SetGeometryShaderConstantBuffer(_thickLineCap4Shader_PerFrameConstantsBuffer, 0);
+
+                return _thickLineCap4GeometryShaderWrapper != null ? _thickLineCap4GeometryShaderWrapper.Resource : null;
+            }
+
+            _thickLineCap16Shader_PerFrameConstantStruct.Thickness = lineThickness;
+            _thickLineCap16Shader_PerFrameConstantStruct.ViewportWidth = _viewportWidth;
+            _thickLineCap16Shader_PerFrameConstantStruct.ViewportHeight = _viewportHeight;
+            _thickLineCap16Shader_PerFrameConstantStruct.DpiScale = _dpiScale;
+            _thickLineCap16Shader_PerFrameConstantStruct.SupersamplingFactor = _renderTargetSupersamplingFactor;
+            _thickLineCap16Shader_PerFrameConstantStruct.StartCapLength = startCapLength;
+            _thickLineCap16Shader_PerFrameConstantStruct.EndCapLength = endCapLength;
+            _thickLineCap16Shader_PerFrameConstantStruct.CapScale = relativeSize;
+            _thickLineCap16Shader_PerFrameConstantStruct.PatternValue = outlinePoints.Length;
+
+            // Outline points (up to 16) are stored as float4 registers (x, y, 0, 0) after the settings
+            fixed (float* padding = _thickLineCap16Shader_PerFrameConstantStruct.Padding)
+            {
+                for (int i = 0; i < 16; i++)
+                {
+                    var point = i < outlinePoints.Length ? outlinePoints[i] : Vector2.Zero;
+                    padding[i * 4] = point.X;
+                    padding[i * 4 + 1] = point.Y;
+                    padding[i * 4 + 2] = 0;
+                    padding[i * 4 + 3] = 0;
+                }
+            }
+
+            _deviceContext.UpdateSubresource(ref _thickLineCap16Shader_PerFrameConstantStruct, _thickLineCap16Shader_PerFrameConstantsBuffer);
+            _contextStatesManager.SetGeometryShaderConstantBuffer(_thickLineCap16Shader_PerFrameConstantsBuffer, 0);
+
+            return _thickLineCap16GeometryShaderWrapper != null ? _thickLineCap16GeometryShaderWrapper.Resource : null;
+        }
+        #endregion
+
         #region GetRasterizerState
         /// <summary>
         /// Returns custom WireFrame RasterizerState when it is set; otherwise returns the wireframe rasterizer state without culling.

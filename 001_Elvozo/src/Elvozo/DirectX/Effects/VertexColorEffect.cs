@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
 
@@ -6,6 +7,7 @@ using SharpDX;
 using SharpDX.Direct3D;
 using SharpDX.Direct3D11;
 using SharpDX.DXGI;
+using Elvozo.DirectX.Lights;
 
 namespace Elvozo.DirectX.Effects
 {
@@ -228,6 +230,42 @@ namespace Elvozo.DirectX.Effects
 
             _perObjectBuffer = new VertexColorConstants();
             _perObjectConstantsBuffer = parentDXDevice.CreateConstantBuffer(VertexColorConstants.StructSize, "VertexColor_perObjectConstantsBuffer");
+        }
+
+        /// <summary>
+        /// Sets the camera constant buffer and the lights constant buffer: up to 3 directional lights are packed into the
+        /// directional lights buffer; when there are more lights (or point and spot lights), all lights are packed into the lights buffer
+        /// and the multi-lights pixel shader is used.
+        /// </summary>
+        protected override void OnApplyPerFrameSettings(ICamera camera, IList<ILight> lights, RenderingContext renderingContext)
+        {
+            _renderingContext = renderingContext;
+            _contextStatesManager = renderingContext.ContextStatesManager;
+
+            DeviceContext d3dDeviceContext = renderingContext.DeviceContext;
+
+            _perFrameBuffer.ViewProjection = camera.GetViewProjection();
+            _perFrameBuffer.LightPosition = camera.GetCameraPosition();
+            _perFrameBuffer.DepthBias = camera.FarPlaneDistance;
+
+            d3dDeviceContext.UpdateSubresource(ref _perFrameBuffer, _perFrameConstantsBuffer);
+
+            _usePerFrameLightsBuffer = LightPacker.ExceedsSimpleLighting(lights, renderingContext.DXScene);
+
+            if (_usePerFrameLightsBuffer)
+            {
+                LightPacker.PackLightBuffer(lights, ref _perFrameLightsBuffer);
+
+                if (_perFrameLightsBufferBytes == null)
+                    _perFrameLightsBufferBytes = new byte[LightPacker.LightsConstantBuffer.SizeInBytes];
+
+                CommonUtils.UpdateConstantBuffer(d3dDeviceContext, _perFrameLightsBuffer, _perFrameLightsBufferBytes, _perFrameLightsConstantBuffer);
+            }
+            else
+            {
+                LightPacker.PackLightingData(lights, ref _parallelDirectionalLightsBuffer);
+                d3dDeviceContext.UpdateSubresource(ref _parallelDirectionalLightsBuffer, _parallelDirectionalLightsConstantsBuffer);
+            }
         }
 
         /// <summary>

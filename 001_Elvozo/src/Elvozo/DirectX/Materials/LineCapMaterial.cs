@@ -1,3 +1,4 @@
+using Elvozo.Common.Models;
 using SharpDX;
 
 namespace Elvozo.DirectX.Materials

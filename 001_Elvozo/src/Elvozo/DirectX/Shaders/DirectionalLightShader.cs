@@ -451,7 +451,7 @@ public class DirectionalLightShader : SharedDXDeviceResource, IStandardShader
         // null first entry all fall back to the untextured shaders.
         if (diffuseTextureMaterial != null && diffuseTextureMaterial.DiffuseTextures != null && diffuseTextureMaterial.DiffuseTextures.Length > 0 && diffuseTextureMaterial.DiffuseTextures[0] != null)
         {
-            _contextStatesManager.SetPixelShaderResource(diffuseTextureMaterial.DiffuseTextures[0], textureSlotIndex: 0);
+            _contextStatesManager.SetPixelShaderResource(diffuseTextureMaterial.DiffuseTextures[0], slot: 0);
 
             SamplerState samplerState;
             if (diffuseTextureMaterial.SamplerStates != null && diffuseTextureMaterial.SamplerStates.Length > 0)
@@ -459,7 +459,7 @@ public class DirectionalLightShader : SharedDXDeviceResource, IStandardShader
             else
                 samplerState = _renderingContext.CommonStates.WrapSampler;
 
-            _contextStatesManager.SetSamplerState(samplerState, samplerSlotIndex: 0);
+            _contextStatesManager.SetSamplerState(samplerState, slot: 0);
 
             // A textured material's blend state replaces any emissive-only override set earlier in
             // this method. A null TextureBlendState clears the override, leaving the choice to
@@ -679,12 +679,12 @@ public class DirectionalLightShader : SharedDXDeviceResource, IStandardShader
         // changed. Slot 2 is also rebound whenever the object data was uploaded.
         if (shouldReapplyVSConstants)
         {
-            _contextStatesManager.SetVertexShaderConstantBuffer(_perFrameCameraConstantsBuffer, slotIndex: 0, constantChanged: false);
-            _contextStatesManager.SetVertexShaderConstantBuffer(_perFrameDirectionalLightsConstantsBuffer, slotIndex: 1, constantChanged: false);
+            _contextStatesManager.SetVertexShaderConstantBuffer(_perFrameCameraConstantsBuffer, slot: 0, forceOverrideExistingBuffer: false);
+            _contextStatesManager.SetVertexShaderConstantBuffer(_perFrameDirectionalLightsConstantsBuffer, slot: 1, forceOverrideExistingBuffer: false);
         }
 
         if (materialDataChanged || shouldReapplyVSConstants)
-            _contextStatesManager.SetVertexShaderConstantBuffer(_perObjectConstantsBuffer, slotIndex: 2, constantChanged: true);
+            _contextStatesManager.SetVertexShaderConstantBuffer(_perObjectConstantsBuffer, slot: 2, forceOverrideExistingBuffer: true);
     }
 
     private void ApplyPixelShaderConstants(bool shouldReapplyPSConstants, bool materialDataChanged)
@@ -693,12 +693,12 @@ public class DirectionalLightShader : SharedDXDeviceResource, IStandardShader
         // lights, 2 for the object.
         if (shouldReapplyPSConstants)
         {
-            _contextStatesManager.SetPixelShaderConstantBuffer(_perFrameCameraConstantsBuffer, slotIndex: 0, constantChanged: false);
-            _contextStatesManager.SetPixelShaderConstantBuffer(_perFrameDirectionalLightsConstantsBuffer, slotIndex: 1, constantChanged: false);
+            _contextStatesManager.SetPixelShaderConstantBuffer(_perFrameCameraConstantsBuffer, slot: 0, forceOverrideExistingBuffer: false);
+            _contextStatesManager.SetPixelShaderConstantBuffer(_perFrameDirectionalLightsConstantsBuffer, slot: 1, forceOverrideExistingBuffer: false);
         }
 
         if (materialDataChanged || shouldReapplyPSConstants)
-            _contextStatesManager.SetPixelShaderConstantBuffer(_perObjectConstantsBuffer, slotIndex: 2, constantChanged: true);
+            _contextStatesManager.SetPixelShaderConstantBuffer(_perObjectConstantsBuffer, slot: 2, forceOverrideExistingBuffer: true);
     }
 
 
