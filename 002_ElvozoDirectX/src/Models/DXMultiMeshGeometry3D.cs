@@ -7,6 +7,7 @@ using System.Windows.Media;
 using System.Windows.Media.Media3D;
 using Elvozo.DirectX.Materials;
 using Elvozo.DirectX.Utilities;
+using Elvozo.DirectX.Logs;
 using SharpDX;
 using SharpDX.Direct3D;
 using SharpDX.Direct3D11;
@@ -412,9 +413,9 @@ namespace Elvozo.DirectX.Models
             base.InputLayoutType = InputLayoutType.PositionNormalTexture;
             // Immutable usage means the data can only be given at creation time, so any change
             // goes through RecreateMesh.
-            _vertexBuffer = SharpDX.Direct3D11.Buffer.Create(parentDXDevice.Device, BindFlags.VertexBuffer, _tempPositionNormalTextureArray, DXUtils.SizeOf<PositionNormalTexture>() * totalVertices, SharpDX.Direct3D11.ResourceUsage.Immutable, CpuAccessFlags.None, ResourceOptionFlags.None, structureByteStride: DXUtils.SizeOf<PositionNormalTexture>());
+            _vertexBuffer = SharpDX.Direct3D11.Buffer.Create(parentDXDevice.Device, BindFlags.VertexBuffer, _tempPositionNormalTextureArray, SharpDX.Utilities.SizeOf<PositionNormalTexture>() * totalVertices, SharpDX.Direct3D11.ResourceUsage.Immutable, CpuAccessFlags.None, ResourceOptionFlags.None, structureByteStride: SharpDX.Utilities.SizeOf<PositionNormalTexture>());
 
-            base.VertexBufferBindings = new VertexBufferBinding[] { new VertexBufferBinding(_vertexBuffer, DXUtils.SizeOf<PositionNormalTexture>(), 0) };
+            base.VertexBufferBindings = new VertexBufferBinding[] { new VertexBufferBinding(_vertexBuffer, SharpDX.Utilities.SizeOf<PositionNormalTexture>(), 0) };
             base.VertexCount = _tempPositionNormalTextureArray.Length;
 
             if (parentDXDevice.IsDebugDevice && _vertexBuffer != null)
@@ -481,14 +482,14 @@ namespace Elvozo.DirectX.Models
                 }
                 catch (Exception ex)
                 {
-                    DXEngineDiagnostics.StreamingMessage(BindingHelperKey, Id, "Error calculating normals", ex);
+                    Log.Error(BindingHelperKey, Id, "Error calculating normals", ex);
                     meshNormals = null;
                 }
             }
 
             if (meshNormals == null)
             {
-                DXEngineDiagnostics.StreamingMessage(BindingHelperKey, Id, "Cannot create wpf normals array");
+                Log.Warn(BindingHelperKey, Id, "Cannot create wpf normals array");
                 return 0;
             }
 
@@ -499,7 +500,7 @@ namespace Elvozo.DirectX.Models
             // In such case the missing normals are left as zero vectors
             if (meshNormalsArray.Length < meshPositionsCount)
             {
-                DXEngineDiagnostics.StreamingWarning(BindingHelperKey, Id, "Normals collection length ({0}) is smaller than positions count ({1})", meshNormalsArray.Length, meshPositionsArray.Length);
+                Log.Write(LogCategory.Warning, Id, "Normals collection length ({0}) is smaller than positions count ({1})", meshNormalsArray.Length, meshPositionsArray.Length);
 
                 var extendedNormalsArray = new Vector3D[meshPositionsCount];
                 Array.Copy(meshNormalsArray, extendedNormalsArray, meshNormalsArray.Length);
