@@ -25,7 +25,7 @@ namespace Zenletix.SpikemarkWeb.Tests
             using var client = _program.Connect();
 
             Assert.Equal(WebSocketSharp.WebSocketState.Open, client.ReadyState);
-            Assert.NotNull(Pendant.GetSelectedMotor());
+            Assert.Equal(8000, Pendant.GetSelectedMotor().Position.MaxForward);
         }
 
         [Theory]

@@ -8,8 +8,6 @@ using WebSocketSharp;
 using Xunit;
 using Zenletix.Spikemark;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace Zenletix.SpikemarkWeb.Tests
 {
     /// <summary>
