@@ -48,6 +48,21 @@ internal class CachedCommandList
         private set { _sourceEffect = value; }
     }
 
+    /// <summary>
+    /// Frame number when the command list was stored.
+    /// </summary>
+    public int FrameNumber { get; private set; }
+
+    /// <summary>
+    /// Index of the first rendered object (in the rendering queue) that is rendered by the command list.
+    /// </summary>
+    public int FirstObjectIndex { get; private set; }
+
+    /// <summary>
+    /// Index of the last rendered object (in the rendering queue) that is rendered by the command list.
+    /// </summary>
+    public int LastObjectIndex { get; private set; }
+
 
     public CachedCommandList(int ownerThreadId)
     {
@@ -73,6 +88,18 @@ internal class CachedCommandList
 
         Commands = commandList;
         SourceEffect = effect;
+    }
+
+    /// <summary>
+    /// Stores the command list that renders the objects from firstObjectIndex to lastObjectIndex in the specified frame.
+    /// </summary>
+    public void Store(int threadId, int frameNumber, int firstObjectIndex, int lastObjectIndex, CommandList commandList, Effect effect)
+    {
+        Initialize(threadId, -1, -1, -1, commandList, effect);
+
+        FrameNumber = frameNumber;
+        FirstObjectIndex = firstObjectIndex;
+        LastObjectIndex = lastObjectIndex;
     }
 
     public void Reset()

@@ -171,8 +171,8 @@ internal class ThreadRenderingContext
     /// </summary>
     public void Release(bool clearAll = true)
     {
-        if (commandListCache != null && commandListCache.CommandList != null)
-            commandListCache.DisposeCommandList();
+        if (commandListCache != null && commandListCache.Commands != null)
+            commandListCache.Reset();
 
         if (clearAll)
         {

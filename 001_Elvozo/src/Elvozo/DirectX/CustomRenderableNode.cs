@@ -127,13 +127,13 @@ namespace Elvozo.DirectX
             // new child bounds.
             if ((DirtyFlags & (SceneNodeDirtyFlags.TransformChanged | SceneNodeDirtyFlags.ParentTransformChanged)) != 0)
             {
-                UpdateWorldMatrix(updateWorldInverseTransposeMatrix: true);
+                UpdateWorldMatrix(forceUpdate: true);
                 // forceUpdate is required because a ParentTransformChanged flag alone would not
                 // pass the TransformChanged check inside UpdateBounds.
                 UpdateBounds(forceUpdate: true);
 
                 if ((DirtyFlags & SceneNodeDirtyFlags.TransformChanged) != 0)
-                    NotifyAllParentSceneNodesChange(SceneNodeDirtyFlags.ChildBoundsChanged, updateBoundsIfNotDirty: true);
+                    NotifyAllParentSceneNodesChange(SceneNodeDirtyFlags.ChildBoundsChanged, updateOnlyUntilSetFlag: true);
             }
             else
                 UpdateBounds();
@@ -206,7 +206,7 @@ namespace Elvozo.DirectX
 
             NotifySceneNodeChange(SceneNodeDirtyFlags.BoundsChanged); // Set SceneNodeDirtyFlags.BoundsChanged flag
             // Parent nodes aggregate child bounds, so they must be told to recompute them.
-            NotifyAllParentSceneNodesChange(SceneNodeDirtyFlags.ChildBoundsChanged, updateBoundsIfNotDirty: true); // Notify all parents that their Child bounds has changed
+            NotifyAllParentSceneNodesChange(SceneNodeDirtyFlags.ChildBoundsChanged, updateOnlyUntilSetFlag: true); // Notify all parents that their Child bounds has changed
 
             return true;
         }

@@ -17,6 +17,11 @@ namespace Elvozo.DirectX
         /// </summary>
         protected DXDevice parentDXDevice;
 
+        /// <summary>
+        /// Gets the parent DXDevice that this resource is created on (null when the resource is not initialized).
+        /// </summary>
+        public DXDevice ParentDXDevice { get { return parentDXDevice; } }
+
 
         /// <summary>
         /// Gets a boolean value that specifies whether the resources

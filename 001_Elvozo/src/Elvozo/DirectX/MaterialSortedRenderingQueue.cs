@@ -82,7 +82,7 @@ namespace Elvozo.DirectX
                     sortedIndexes[i] = i;
             }
 
-            bool resetMaterialFlags = SortUtility.SortByMaterial(renderablePrimitives, sortedIndexes, cnt, areSortedIndexesValid);
+            bool resetMaterialFlags = SortUtility.SortByStateAscending(renderablePrimitives, sortedIndexes, cnt, areSortedIndexesValid);
             areSortedIndexesValid = true;
 
 

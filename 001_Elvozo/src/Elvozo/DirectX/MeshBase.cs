@@ -96,6 +96,11 @@ namespace Elvozo.DirectX
 
         public Bounds Bounds;
 
+        /// <summary>
+        /// Gets a boolean that specifies if the Bounds of this SubMesh are set.
+        /// </summary>
+        public bool HasBounds { get { return Bounds != null; } }
+
 
         public SubMesh(string name = null)
         {

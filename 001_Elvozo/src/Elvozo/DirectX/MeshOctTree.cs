@@ -51,7 +51,7 @@ namespace Elvozo.DirectX
             if (Bounds.IsBoundingBoxEmpty(ref boundingBox))
                 boundingBox = Bounds.CalculateBoundingBox(vertexBufferArray);
 
-            RootNode = new MeshOctTreeNode(parentOctTree: this, nodeLevel: 1, boundingBox: boundingBox);
+            RootNode = new MeshOctTreeNode(parentMeshOctTree: this, nodeLevel: 1, boundingBox: boundingBox);
 
             // With no indices, the vertices are read in order as a triangle list, so 9 vertices
             // give 3 triangles.
@@ -123,7 +123,7 @@ namespace Elvozo.DirectX
 
             // Bounding boxes are shrunk to the triangles actually added, including the root box,
             // so a box passed in by the caller may end up smaller.
-            RootNode.Optimize(optimizeBoundingBoxes: true, optimizeRootBoundingBox: true);
+            RootNode.Optimize(removeEmptyChildNodes: true, moveSingleChildToParent: true);
         }
 
 
@@ -144,7 +144,7 @@ namespace Elvozo.DirectX
             if (Bounds.IsBoundingBoxEmpty(ref boundingBox))
                 boundingBox = Bounds.CalculateBoundingBox(positionsArray);
 
-            RootNode = new MeshOctTreeNode(parentOctTree: this, nodeLevel: 1, boundingBox: boundingBox);
+            RootNode = new MeshOctTreeNode(parentMeshOctTree: this, nodeLevel: 1, boundingBox: boundingBox);
 
 
             if (indicesArray == null || indicesArray.Length == 0) // we need all triangles
@@ -199,7 +199,7 @@ namespace Elvozo.DirectX
                 count++;
             }
 
-            RootNode.Optimize(optimizeBoundingBoxes: true, optimizeRootBoundingBox: true);
+            RootNode.Optimize(removeEmptyChildNodes: true, moveSingleChildToParent: true);
         }
 
 
@@ -254,7 +254,7 @@ namespace Elvozo.DirectX
         {
             int nodesCount = 0;
             // Only nodes exactly at nodeLevel are counted. The root is level 1.
-            MeshOctTreeNode.CollectNodesCountInLevel(RootNode, nodeLevel, recursiveSearchIfNotFound: false, count: ref nodesCount);
+            MeshOctTreeNode.CollectNodesCountInLevel(RootNode, nodeLevel, countChildNodes: false, nodesCount: ref nodesCount);
 
             return nodesCount;
         }
@@ -268,7 +268,7 @@ namespace Elvozo.DirectX
             int nodesCount = 0;
             // Starting at level 1 with recursive search, this counts every node in the tree, the
             // root included.
-            MeshOctTreeNode.CollectNodesCountInLevel(RootNode, 1, recursiveSearchIfNotFound: true, count: ref nodesCount);
+            MeshOctTreeNode.CollectNodesCountInLevel(RootNode, 1, countChildNodes: true, nodesCount: ref nodesCount);
 
             return nodesCount;
         }
@@ -322,7 +322,7 @@ namespace Elvozo.DirectX
                 childNodesCounts.Clear();
                 boundsList.Clear();
                 MeshOctTreeNode.CollectNodesTrianglesCountInLevel(RootNode, levelIndex, childNodesCounts);
-                MeshOctTreeNode.CollectBoundingBoxesInLevel(RootNode, levelIndex, getActualBoundingBox: true, collectOnlyNodesWithTriangles: true, boundsList: boundsList);
+                MeshOctTreeNode.CollectBoundingBoxesInLevel(RootNode, levelIndex, getActualBoundingBox: true, collectOnlyNodesWithTriangles: true, boundingBoxes: boundsList);
 
                 var itemsCount = childNodesCounts.Sum();
                 allItemsCount += itemsCount;

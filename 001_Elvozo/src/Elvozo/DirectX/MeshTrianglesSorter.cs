@@ -281,7 +281,7 @@ namespace Elvozo.DirectX
             // The sort uses _helperIndicesArray in place, so the previous order is carried
             // forward. If the triangles barely moved between frames the data is close to sorted,
             // and checkIfAlreadySorted lets the sort skip work.
-            bool hasChanged = SortUtility.Sort(_helperDistanceArray, _helperIndicesArray, trianglesCount, checkIfAlreadySorted);
+            bool hasChanged = SortUtility.SortDescending(_helperDistanceArray, _helperIndicesArray, trianglesCount, checkIfAlreadySorted);
 
             // The index buffer is rebuilt only when the order changed, so callers can use the
             // return value to decide whether to upload the indices again.

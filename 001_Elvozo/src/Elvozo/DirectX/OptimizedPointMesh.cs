@@ -259,7 +259,7 @@ namespace Elvozo.DirectX
         /// <param name="dxDevice">DXDevice.</param>
         protected override void OnInitializeResources(DXDevice dxDevice)
         {
-            int vertexSize = Utilities.SizeOf<T>();
+            int vertexSize = SharpDX.Utilities.SizeOf<T>();
 
             // Immutable buffer, so the vertex data cannot be changed after creation. A new mesh is
             // needed for different vertices.
@@ -487,7 +487,7 @@ namespace Elvozo.DirectX
                 {
                     // The length of the cross product with a unit direction is the distance from
                     // the point to the infinite ray line.
-                    var distVector = Vector3.Cross(ray.Direction, _pointSegments[i].bounds.Center - ray.Position);
+                    var distVector = Vector3.Cross(ray.Direction, (_pointSegments[i].bounds.Minimum + _pointSegments[i].bounds.Maximum) * 0.5f - ray.Position);
                     var distance2 = distVector.Length();
                     if (distance2 < minDistance)
                     {

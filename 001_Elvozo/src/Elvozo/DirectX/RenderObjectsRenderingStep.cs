@@ -420,7 +420,7 @@ namespace Elvozo.DirectX
                     else
                         usedBackgroundThreadsCount++;
 
-                    if (cm.commandListCache != null && cm.commandListCache.CommandList != null)
+                    if (cm.commandListCache != null && cm.commandListCache.Commands != null)
                         canCacheStandardCommandListInSwapChain = true;
                 }
             }
@@ -749,7 +749,7 @@ namespace Elvozo.DirectX
 
                     CachedCommandList commandListCache = cm.commandListCache;
 
-                    if (commandListCache != null && commandListCache.CommandList != null)
+                    if (commandListCache != null && commandListCache.Commands != null)
                     {
                         if (useCachedCommandLists && cm.perFrameCameraConstantBuffer != null)
                         {
@@ -772,11 +772,11 @@ namespace Elvozo.DirectX
                             usedCommandListCount++;
                         }
 
-                        immediateContext.ExecuteCommandList(commandListCache.CommandList, false);
+                        immediateContext.ExecuteCommandList(commandListCache.Commands, false);
 
                         // Without caching, each list is used once and freed right after execution.
                         if (!useCachedCommandLists)
-                            commandListCache.Free();
+                            commandListCache.Reset();
                     }
 
 
@@ -1063,14 +1063,14 @@ namespace Elvozo.DirectX
                     break;
 
 
-                if (cachedCommandList != null && cachedCommandList.CommandList != null)
+                if (cachedCommandList != null && cachedCommandList.Commands != null)
                 {
                     // this exact CommandList was already created - it will be executed on the main thread
                     if (cachedCommandList.FirstObjectIndex == firstRenderingTask && cachedCommandList.LastObjectIndex == lastRenderingTask)
                         continue;
 
                     // this command list is different - free it and render again
-                    cachedCommandList.Free();
+                    cachedCommandList.Reset();
                 }
 
 

@@ -49,6 +49,7 @@ namespace Elvozo.DirectX
             OtherChange                 = (1 << 18),
 
             // useful constants
+            NodeDirtyFlagsMask          = ChildChanged | RenderingQueueChanged | OtherChange, // changes of node properties that have no separate change notification
             SceneNodeCreated            = 0xFFFFF,
             All                         = 0xFFFFFF,
         }

@@ -411,7 +411,7 @@ namespace Elvozo.DirectX
                 
                 Bounds.Clear();
                 NotifySceneNodeChange(SceneNodeDirtyFlags.BoundsChanged);
-                NotifyAllParentSceneNodesChange(SceneNodeDirtyFlags.ChildBoundsChanged, applyToSelf: true);
+                NotifyAllParentSceneNodesChange(SceneNodeDirtyFlags.ChildBoundsChanged, updateOnlyUntilSetFlag: true);
 
                 return true;
             }
@@ -448,7 +448,7 @@ namespace Elvozo.DirectX
                 this.Bounds.Transform(Transform);
 
             NotifySceneNodeChange(SceneNodeDirtyFlags.BoundsChanged);
-            NotifyAllParentSceneNodesChange(SceneNodeDirtyFlags.ChildBoundsChanged, applyToSelf: true);
+            NotifyAllParentSceneNodesChange(SceneNodeDirtyFlags.ChildBoundsChanged, updateOnlyUntilSetFlag: true);
             return true;
         }
         #endregion

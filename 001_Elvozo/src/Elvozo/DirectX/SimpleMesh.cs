@@ -53,7 +53,7 @@ namespace Elvozo.DirectX
             if (_vertexBuffer != null)
                 return;
 
-            int vertexSize = Utilities.SizeOf<T>();
+            int vertexSize = SharpDX.Utilities.SizeOf<T>();
 
             if (_createDynamicVertexBuffer)
                 _vertexBuffer = Buffer.Create(dxDevice.Device, BindFlags.VertexBuffer, _vertices, _vertices.Length * vertexSize, ResourceUsage.Dynamic, CpuAccessFlags.Write, ResourceOptionFlags.None, vertexSize);

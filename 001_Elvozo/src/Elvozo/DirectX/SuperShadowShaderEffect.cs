@@ -227,7 +227,7 @@ namespace Elvozo.DirectX
 
             bool usePerPixelLighting = InstancedObjectsEffect.IsUsingPerPixelShader(effectiveShaderEffect);
 
-            _superInstancedShader.ApplyShaders(usePerPixelLighting, useMorphing: false, useTexture: false, useImageBasedLighting: false);
+            _superInstancedShader.ApplyShaders(usePerPixelLighting);
         }
 
         /// <summary>

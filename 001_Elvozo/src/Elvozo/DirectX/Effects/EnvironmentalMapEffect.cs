@@ -147,7 +147,7 @@ namespace Elvozo.DirectX.Effects
                 _noDiffuseShaderResourceView.Dispose();
             
             // Create shader view with reflection color
-            _noDiffuseShaderResourceView = RenderingEffectsHelper.CreateTextureShaderViewFromRGBA(new SharpDX.Color4(reflectionColor, 1), parentDXDevice);
+            _noDiffuseShaderResourceView = OnePixelTexture.CreateOnePixelTexture(parentDXDevice.Device, new SharpDX.Color4(reflectionColor, 1));
 
             _reflectionColor = reflectionColor;
 

@@ -45,7 +45,7 @@ namespace Elvozo.DirectX.Effects
             parentDXDevice = dxDevice;
 
             // Reuse the SuperShader from the StandardEffect
-            StandardEffect standardEffect = dxDevice.EffectsManager.GetEffect<StandardEffect>(createIfNotExist: true, increaseUsageCount: true);
+            StandardEffect standardEffect = dxDevice.EffectsManager.GetEffect<StandardEffect>(createNewEffectInstanceIfNotFound: true, exactlyMatchType: true);
             if (standardEffect != null)
             {
                 _superShader = standardEffect.GetSuperShader();

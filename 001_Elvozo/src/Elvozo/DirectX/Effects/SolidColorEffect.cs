@@ -419,7 +419,7 @@ namespace Elvozo.DirectX.Effects
             if (renderableInstancedObjects != null && renderableGeometry.IsVisible && !isRenderingInShadowMap) // IsVisible is false when this object is not in the view frustum (visible in current camera view)
             {
                 if (_instancedObjectsEffect == null)
-                    _instancedObjectsEffect = _renderingContext.DXDevice.EffectsManager.GetEffect<InstancedObjectsEffect>(createNewEffectIfMissing: true, raiseErrorIfNotFound: true);
+                    _instancedObjectsEffect = _renderingContext.DXDevice.EffectsManager.GetEffect<InstancedObjectsEffect>(createNewEffectInstanceIfNotFound: true, exactlyMatchType: true);
 
                 if (_instancedObjectsEffect != null)
                 {
@@ -467,7 +467,7 @@ namespace Elvozo.DirectX.Effects
             if (lineMaterial != null && renderableGeometry.IsVisible && !isRenderingInShadowMap)  // IsVisible is false when this object is not in the view frustum (visible in current camera view)
             {
                 if (_thickLineEffect == null)
-                    _thickLineEffect = _renderingContext.DXDevice.EffectsManager.GetEffect<ThickLineEffect>(createNewEffectIfMissing: true, raiseErrorIfNotFound: true);
+                    _thickLineEffect = _renderingContext.DXDevice.EffectsManager.GetEffect<ThickLineEffect>(createNewEffectInstanceIfNotFound: true, exactlyMatchType: true);
 
                 if (_thickLineEffect != null)
                 {

@@ -157,7 +157,7 @@ namespace Elvozo.DirectX.Effects
 
                 // The buffer is bound with force because another effect may have replaced slot b0
                 // since the last batch.
-                _contextStatesManager.SetVertexShaderConstantBuffer(_perObjectConstantsBuffer, slot: 0, force: true);
+                _contextStatesManager.SetVertexShaderConstantBuffer(_perObjectConstantsBuffer, slot: 0, forceOverrideExistingBuffer: true);
             }
         }
 
@@ -180,7 +180,7 @@ namespace Elvozo.DirectX.Effects
             _contextStatesManager.BlendState = blendState;
             _contextStatesManager.SetSamplerState(samplerState, 0);
             _contextStatesManager.DepthStencilState = depthStencilState;
-            _contextStatesManager.SetRasterizerState(rasterizerState);
+            _contextStatesManager.SetRasterizerState(rasterizerState, null);
         }
 
 

@@ -153,18 +153,18 @@ namespace Elvozo.DirectX.Materials
             // Size is 16 bytes per Color4, e.g. 1000 positions give a 16000-byte buffer; the last
             // argument is the structure stride.
             _vertexColorsBuffer = Buffer.Create(parentDXDevice.Device, BindFlags.VertexBuffer, _positionColors,
-                Utilities.SizeOf<Color4>() * vertexCount,
+                SharpDX.Utilities.SizeOf<Color4>() * vertexCount,
                 CreateDynamicBuffer ? ResourceUsage.Dynamic : ResourceUsage.Immutable,
                 CreateDynamicBuffer ? CpuAccessFlags.Write : CpuAccessFlags.None,
                 ResourceOptionFlags.None,
-                Utilities.SizeOf<Color4>());
+                SharpDX.Utilities.SizeOf<Color4>());
 
             _vertexColorsBufferElementsCount = vertexCount;
             // Records how the buffer was actually created, because CreateDynamicBuffer can change
             // afterwards and the fast path must trust only the real buffer.
             _vertexColorBufferIsDynamic = CreateDynamicBuffer;
 
-            VertexColorsVertexBufferBinding = new VertexBufferBinding(_vertexColorsBuffer, Utilities.SizeOf<Color4>(), 0);
+            VertexColorsVertexBufferBinding = new VertexBufferBinding(_vertexColorsBuffer, SharpDX.Utilities.SizeOf<Color4>(), 0);
 
             if (parentDXDevice.IsDebugDevice)
                 _vertexColorsBuffer.DebugName = (Name ?? "VertexColorsMaterial") + "-VertexBuffer";
@@ -188,7 +188,7 @@ namespace Elvozo.DirectX.Materials
         {
             // Reuses a shared effect and increases its usage count; Dispose later calls Dispose on
             // it to release that count.
-            _vertexColorEffect = dxDevice.EffectsManager.GetEffect<VertexColorEffect>(createIfNotExist: false, increaseUsageCount: true);
+            _vertexColorEffect = dxDevice.EffectsManager.GetEffect<VertexColorEffect>(createNewEffectInstanceIfNotFound: false, exactlyMatchType: true);
             if (_vertexColorEffect == null)
             {
                 // When no shared instance exists, a new one is created and registered so that

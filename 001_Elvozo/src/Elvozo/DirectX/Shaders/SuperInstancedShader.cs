@@ -30,6 +30,7 @@ namespace Elvozo.DirectX.Shaders
 
         private LightPacker.LightsConstantBuffer _perFrameLightsConstanBuffer;
         private Buffer _perFrameLightsConstantBuffer;
+        private byte[] _perFrameLightsConstantBufferBytes;
 
         private LightPacker.ShadowCameraData _perFrameCameraConstantBufferData;
         private Buffer _perFrameCameraConstantBuffer;
@@ -298,6 +299,39 @@ namespace Elvozo.DirectX.Shaders
             // The initial contents are uploaded once, at creation. Nothing here changes them
             // afterwards.
             renderingContext.DeviceContext.UpdateSubresource(ref _screenSpaceScaleDataBufferData, _screenSpaceScaleDataBuffer);
+        }
+
+        /// <summary>
+        /// Sets the camera and lights constant buffers; must be called once per frame before SetMaterialConstantBuffer and ApplyShaders.
+        /// </summary>
+        /// <param name="camera">camera</param>
+        /// <param name="lights">lights</param>
+        /// <param name="renderingContext">RenderingContext</param>
+        public void ApplyPerFrameSettings(ICamera camera, System.Collections.Generic.IList<Lights.ILight> lights, RenderingContext renderingContext)
+        {
+            if (!IsInitialized)
+                InitializeResources(renderingContext.DXDevice);
+
+            _renderingContext = renderingContext;
+            _contextStatesManager = renderingContext.ContextStatesManager;
+
+            var context = renderingContext.DeviceContext;
+
+            _perFrameCameraConstantBufferData.ViewProjection = camera.GetViewProjection();
+            _perFrameCameraConstantBufferData.LightPosition = camera.GetCameraPosition(); // camera position
+            _perFrameCameraConstantBufferData.DepthBias = camera.FarPlaneDistance;
+
+            context.UpdateSubresource(ref _perFrameCameraConstantBufferData, _perFrameCameraConstantBuffer);
+
+            LightPacker.PackLightBuffer(lights, ref _perFrameLightsConstanBuffer);
+
+            if (_perFrameLightsConstantBufferBytes == null)
+                _perFrameLightsConstantBufferBytes = new byte[LightPacker.LightsConstantBuffer.SizeInBytes];
+
+            CommonUtils.UpdateConstantBuffer(context, _perFrameLightsConstanBuffer, _perFrameLightsConstantBufferBytes, _perFrameLightsConstantBuffer);
+
+            // The constant buffers must be bound again for the first object in this frame
+            _firstIterationDone = true;
         }
 
         /// <summary>

@@ -390,6 +390,18 @@ namespace Elvozo.DirectX.Shaders
                 contextStatesManager.SetPixelShaderResource(ssaoShadowMap, 2);
         }
 
+        /// <summary>
+        /// Prepares the pixel shader slots for an effect that uses the SuperShader's settings but its own pixel shader and resources
+        /// (for example EnvironmentalMapEffect): the textures that ApplyMaterial bound to slots 0 to 2 are unbound so that the effect can bind its own.
+        /// </summary>
+        public void ApplyMaterialOverrides()
+        {
+            var contextStatesManager = _renderingContext.ContextStatesManager;
+
+            for (int i = 0; i < 3; i++)
+                contextStatesManager.SetPixelShaderResource(null, i);
+        }
+
         private void PackLightsForRenderingPass(int renderingPassIndex)
         {
             _renderingPassIndex = renderingPassIndex;
