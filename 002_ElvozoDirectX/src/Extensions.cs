@@ -286,7 +286,7 @@ public static class Extensions
     ///  Convert from a Point to a SharpDX Vector2
     ///  </summary>
     ///  <returns>Vector2</returns>
-    public static Vector2 ToVector2(this Point point)
+    public static Vector2 ToVector2(this System.Windows.Point point)
     {
         return new Vector2((float)point.X, (float)point.Y);
     }

@@ -93,7 +93,7 @@ namespace Elvozo.DirectX
                 {
                     _instancedObjectsPrimitive.IsBackFaceMaterial = value;
 
-                    NotifySceneNodeChange(SceneNodeDirtyFlags.RenderablesChanged);
+                    NotifySceneNodeChange(SceneNodeDirtyFlags.RenderingPrimitiveDirty);
                 }
             }
         }
@@ -259,7 +259,7 @@ namespace Elvozo.DirectX
                 if (_instancedObjectsPrimitive != null)
                     _instancedObjectsPrimitive.UseScreenSpaceScaling = value;
 
-                NotifySceneNodeChange(SceneNodeDirtyFlags.RenderablesChanged);
+                NotifySceneNodeChange(SceneNodeDirtyFlags.RenderingPrimitiveDirty);
             }
         }
 
@@ -279,7 +279,7 @@ namespace Elvozo.DirectX
                 if (_instancedObjectsPrimitive != null)
                     _instancedObjectsPrimitive.UseInstanceIdColor = value;
 
-                NotifySceneNodeChange(SceneNodeDirtyFlags.RenderablesChanged);
+                NotifySceneNodeChange(SceneNodeDirtyFlags.RenderingPrimitiveDirty);
             }
         }
 
@@ -358,7 +358,7 @@ namespace Elvozo.DirectX
                 ReleaseInstanceBuffer();
 
                 if (ParentDXScene != null)
-                    ParentDXScene.NotifyChange(DXScene.ChangeNotifications.ManualSceneVerticesChange);
+                    ParentDXScene.NotifyChange(DXScene.ChangeNotifications.MeshVertexBufferDataChanged);
             }
             else
             {
@@ -374,14 +374,14 @@ namespace Elvozo.DirectX
             }
 
 
-            SceneNodeDirtyFlags flags = SceneNodeDirtyFlags.RenderablesChanged | SceneNodeDirtyFlags.BufferChanged;
+            SceneNodeDirtyFlags flags = SceneNodeDirtyFlags.RenderingPrimitiveDirty | SceneNodeDirtyFlags.MeshVertexBufferDataChanged;
             
             if (updateBounds)
             {
-                flags |= SceneNodeDirtyFlags.BoundsNeedsLayoutOrTransformUpdateFlag;
+                flags |= SceneNodeDirtyFlags.BoundsChanged;
 
                 // Parents must refit even when this node's own bounds are recomputed lazily later.
-                NotifyAllParentSceneNodesChange(SceneNodeDirtyFlags.BoundsForceFitFlag, forceUpdate: true);
+                NotifyAllParentSceneNodesChange(SceneNodeDirtyFlags.ChildBoundsChanged, updateOnlyUntilSetFlag: false);
             }
 
 
@@ -454,7 +454,7 @@ namespace Elvozo.DirectX
                 updateBounds = true;
                 
                 if (ParentDXScene != null)
-                    ParentDXScene.NotifyChange(DXScene.ChangeNotifications.ManualSceneVerticesChange);
+                    ParentDXScene.NotifyChange(DXScene.ChangeNotifications.MeshVertexBufferDataChanged);
             }
             else
             {
@@ -473,13 +473,13 @@ namespace Elvozo.DirectX
             _instancesCount = instancesCount;
             _startInstanceIndex = 0;
             
-            NotifySceneNodeChange(SceneNodeDirtyFlags.RenderablesChanged | SceneNodeDirtyFlags.BufferChanged);
+            NotifySceneNodeChange(SceneNodeDirtyFlags.RenderingPrimitiveDirty | SceneNodeDirtyFlags.MeshVertexBufferDataChanged);
 
             if (updateBounds)
             {
-                NotifySceneNodeChange(SceneNodeDirtyFlags.BoundsNeedsLayoutOrTransformUpdateFlag);
+                NotifySceneNodeChange(SceneNodeDirtyFlags.BoundsChanged);
 
-                NotifyAllParentSceneNodesChange(SceneNodeDirtyFlags.BoundsForceFitFlag, forceUpdate: true);
+                NotifyAllParentSceneNodesChange(SceneNodeDirtyFlags.ChildBoundsChanged, updateOnlyUntilSetFlag: false);
             }
         }
 
@@ -500,7 +500,7 @@ namespace Elvozo.DirectX
             if (_instancedObjectsPrimitive != null)
                 _instancedObjectsPrimitive.UseInstanceObjectColor = false;
 
-            NotifySceneNodeChange(SceneNodeDirtyFlags.RenderablesChanged);
+            NotifySceneNodeChange(SceneNodeDirtyFlags.RenderingPrimitiveDirty);
         }
 
         /// <summary>
@@ -513,7 +513,7 @@ namespace Elvozo.DirectX
             if (_instancedObjectsPrimitive != null)
                 _instancedObjectsPrimitive.UseInstanceObjectColor = true;
 
-            NotifySceneNodeChange(SceneNodeDirtyFlags.RenderablesChanged);
+            NotifySceneNodeChange(SceneNodeDirtyFlags.RenderingPrimitiveDirty);
         }
 
         /// <summary>
@@ -574,7 +574,7 @@ namespace Elvozo.DirectX
                 }
             }
 
-            NotifySceneNodeChange(SceneNodeDirtyFlags.BoundsNeedsTransformUpdateFlag);
+            NotifySceneNodeChange(SceneNodeDirtyFlags.BoundsChanged);
         }
 
         /// <summary> 
@@ -591,7 +591,7 @@ namespace Elvozo.DirectX
             if (_instancesData == null ||
                 DXMesh == null ||
                 IsUpdatingBounds == false ||
-                !forceUpdate && ((DirtyFlags & SceneNodeDirtyFlags.UpdateBoundsFlags) == 0)) // return if we do not need to update the Bounds
+                !forceUpdate && ((DirtyFlags & (SceneNodeDirtyFlags.BoundsChanged | SceneNodeDirtyFlags.ChildBoundsChanged | SceneNodeDirtyFlags.MeshChanged)) == 0)) // return if we do not need to update the Bounds
                 return false;
 
             // The cached mesh bounds are taken once from DXMesh. Changing the mesh bounds later
@@ -702,18 +702,18 @@ namespace Elvozo.DirectX
             {
                 Bounds.Transform(Transform);
 
-                if ((DirtyFlags & SceneNodeDirtyFlags.TransformDirtyFlag) != 0)
+                if ((DirtyFlags & SceneNodeDirtyFlags.TransformChanged) != 0)
                     boundsWereChanged = true;
             }
 
 
             if (boundsWereChanged)
             {
-                NotifySceneNodeChange(SceneNodeDirtyFlags.BoundsNeedsLayoutOrTransformUpdateFlag);
+                NotifySceneNodeChange(SceneNodeDirtyFlags.BoundsChanged);
 
                 // This can happen when transformation is used (so the _meshBoundsWithTransform needs to be recalculated) 
                 // or when custom BoundingBox is used
-                NotifyAllParentSceneNodesChange(SceneNodeDirtyFlags.BoundsForceFitFlag, forceUpdate: true);
+                NotifyAllParentSceneNodesChange(SceneNodeDirtyFlags.ChildBoundsChanged, updateOnlyUntilSetFlag: false);
             }
 
             return boundsWereChanged;
@@ -758,7 +758,7 @@ namespace Elvozo.DirectX
 
             _standardMaterial.HasOnlyEmissiveColor = IsSolidColorMaterial;
 
-            NotifySceneNodeChange(SceneNodeDirtyFlags.RenderablesChanged);
+            NotifySceneNodeChange(SceneNodeDirtyFlags.RenderingPrimitiveDirty);
         }
 
         /// <summary>

@@ -76,6 +76,11 @@ namespace Elvozo.DirectX.Controls
         /// </summary>
         public event EventHandler<EventArgs> Disposing;
 
+        /// <summary>
+        /// Gets a value that is true while Dispose is releasing the resources of this instance.
+        /// </summary>
+        public bool IsDisposing { get; private set; }
+
         // This is a backing field for the Disposables property.
         private DisposeList _disposeList;
 
@@ -487,7 +492,7 @@ namespace Elvozo.DirectX.Controls
                 // The scene takes premultiplied colors, so a half-transparent color has its RGB
                 // scaled by its alpha.
                 dxView.dxScene.BackgroundColor = newColor.ToPremultipliedColor4();
-                dxView.dxScene.NotifyChange(DXScene.ChangeNotifications.BackgroundColorChange);
+                dxView.dxScene.NotifyChange(DXScene.ChangeNotifications.BackgroundColorChanged);
             }
         }
 
@@ -1542,7 +1547,7 @@ namespace Elvozo.DirectX.Controls
             {
                 UpdateAspectRatio(dxScene.Width, dxScene.Height);
 
-                dxScene.NotifyChange(DXScene.ChangeNotifications.CameraParameterChange);
+                dxScene.NotifyChange(DXScene.ChangeNotifications.CameraChanged);
             }
         }
 
@@ -1702,12 +1707,6 @@ namespace Elvozo.DirectX.Controls
                         Log.Write(LogCategory.Error, string.Format("Unhandled SharpDXException (ResultCode: {0}) in Update: {1}", dxEx.ResultCode, dxEx.Message), dxEx);
                     }
                     catch { }
-            }
-            finally
-            {
-                // Per-frame caches and frame objects are released even when the update fails.
-                RenderingCache.Reset(false);
-                FrameObjects.Current.Dispose();
             }
         }
 
@@ -2254,7 +2253,7 @@ namespace Elvozo.DirectX.Controls
         /// </summary>
         public void DumpRenderingSteps()
         {
-            DebugHelper.WriteLine(GetRenderingStepsDumpString());
+            System.Diagnostics.Debug.WriteLine(GetRenderingStepsDumpString());
         }
 
         private void HandleChildDXViewDispose(DXView childDXView)
@@ -2318,6 +2317,8 @@ namespace Elvozo.DirectX.Controls
                     // resources.
                     UnsubscribeSceneRendering();
 
+                    IsDisposing = true;
+
                     var handler = Disposing;
                     if (handler != null)
                         handler(this, EventArgs.Empty);
@@ -2348,7 +2349,7 @@ namespace Elvozo.DirectX.Controls
 
                     if (_isDXDeviceOwner && dxDevice != null)
                     {
-                        if (dxDevice.IsAnyDXSceneRegistered())
+                        if (!dxDevice.IsAnyDXSceneRegistered())
                         {
                             dxDevice.Dispose();
                             dxDevice = null;
@@ -2372,6 +2373,7 @@ namespace Elvozo.DirectX.Controls
             {
                 // IsDisposed is set even when an exception leaves the block above.
                 IsDisposed = true;
+                IsDisposing = false;
             }
         }
 
@@ -2818,7 +2820,7 @@ namespace Elvozo.DirectX.Controls
 
             // The whole scene is marked changed so the first frame in the new window is rendered
             // completely.
-            dxScene.NotifyChange(DXScene.ChangeNotifications.AnyChange);
+            dxScene.NotifyChange(DXScene.ChangeNotifications.OtherChange);
 
             OnDXRenderSizeChanged();
 
@@ -2987,9 +2989,9 @@ namespace Elvozo.DirectX.Controls
             // && binds tighter than ||, so a null dxScene always returns. Otherwise this returns
             // only when both stored and new sizes are defined and equal and no forced update is
             // pending.
-            if (NumberHelper.IsSame(_d3DHostWidth, aWidth) && NumberHelper.IsSame(_d3DHostHeight, aHeight) &&
-                !NumberHelper.IsUndefined(_d3DHostWidth) && !NumberHelper.IsUndefined(_d3DHostHeight) &&
-                !NumberHelper.IsUndefined(aWidth) && !NumberHelper.IsUndefined(aHeight) &&
+            if (Elvozo.Utilities.MathUtils.IsSame(_d3DHostWidth, aWidth) && Elvozo.Utilities.MathUtils.IsSame(_d3DHostHeight, aHeight) &&
+                _d3DHostWidth > 0 && _d3DHostHeight > 0 &&
+                aWidth > 0 && aHeight > 0 &&
                 !_forceD3DHostPositionAndSize || dxScene == null)
                 return;
 

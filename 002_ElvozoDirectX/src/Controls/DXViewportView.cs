@@ -287,8 +287,8 @@ namespace Elvozo.DirectX.Controls
                 viewport3D.VerticalAlignment = VerticalAlignment.Stretch;
 
                 double actualWidth, actualHeight;
-                if (this.GetActualWidthHeight(out actualWidth, out actualHeight))
-                    SetWpfDesiredSize(actualWidth, actualHeight);
+                if (LayoutHelper.GetRenderSize(this, out actualWidth, out actualHeight))
+                    DXView_SizeChanged(actualWidth, actualHeight);
 
                 rootViewport3D = viewport3D;
             }
@@ -409,7 +409,7 @@ namespace Elvozo.DirectX.Controls
                 viewport3d.DataContext = DataContext;
         }
 
-        internal override void SetWpfDesiredSize(double actualWidth, double actualHeight)
+        internal override void DXView_SizeChanged(double actualWidth, double actualHeight)
         {
             var viewport3D = Viewport3D;
 
@@ -499,12 +499,11 @@ namespace Elvozo.DirectX.Controls
                 else
                     nameToSet = Name + ".Children";
 
-                _wpfVisual3DCollectionNode = new WpfVisual3DCollectionNode(viewport3D.Children, rendering3DMode, nameToSet, null);
+                _wpfVisual3DCollectionNode = new WpfVisual3DCollectionNode(viewport3D.Children, nameToSet);
             }
 
             if (dxScene != null)
             {
-                try
                 {
                     if (dxScene.RootNode != null)
                     {
@@ -537,11 +536,6 @@ namespace Elvozo.DirectX.Controls
                         dxScene.RootNode = new SceneNode(RootSceneNodeName);
 
                     dxScene.RootNode.AddChild(_wpfVisual3DCollectionNode);
-                }
-                finally
-                {
-                    WpfDXRayHitTestWpfModel3DResult.IsUsingHitTest(false);
-                    WpfObjectsFactory.ToggledMaterialsScope.Dispose();
                 }
 
                 // The camera is updated only after the root node exists, because UpdateWpfCamera
@@ -678,9 +672,7 @@ namespace Elvozo.DirectX.Controls
 
             if (DXScene != null)
             {
-                // The previous view projection matrix is used so the ray matches the frame that is
-                // currently on screen.
-                SharpDX.Ray hitRay = DXScene.GetRayFromCamera((int)position.X, (int)position.Y, usePreviousViewProjectionMatrix: true, useCurrentViewport: true);
+                SharpDX.Ray hitRay = DXScene.GetRayFromCamera((int)position.X, (int)position.Y);
                 // Additional scenes are hit tested through their master scene, which holds the
                 // shared scene content.
                 if (DXScene.MasterDXScene != null)
@@ -717,7 +709,7 @@ namespace Elvozo.DirectX.Controls
 
             if (DXScene != null)
             {
-                SharpDX.Ray hitRay = DXScene.GetRayFromCamera((int)position.X, (int)position.Y, usePreviousViewProjectionMatrix: true, useCurrentViewport: true);
+                SharpDX.Ray hitRay = DXScene.GetRayFromCamera((int)position.X, (int)position.Y);
                 if (DXScene.MasterDXScene != null)
                     hitTestResults = DXScene.MasterDXScene.GetAllHitObjects(hitRay);
                 else
@@ -815,7 +807,7 @@ namespace Elvozo.DirectX.Controls
                 if (dxScene != null && dxScene.RootNode == _wpfVisual3DCollectionNode)
                 {
                     dxScene.RootNode = null;
-                    dxScene.NotifyChange(DXScene.ChangeNotifications.SceneNodeTreeChanged);
+                    dxScene.NotifyChange(DXScene.ChangeNotifications.SceneNodesCountChanged);
                 }
 
                 _wpfVisual3DCollectionNode.Dispose();

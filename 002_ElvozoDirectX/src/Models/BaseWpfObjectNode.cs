@@ -50,7 +50,7 @@ namespace Elvozo.DirectX.Models
             this.wpfObject = wpfObject;
 
             if (string.IsNullOrEmpty(name) && wpfObject != null)
-                name = WpfObjectNodesHelper.GetObjectName(wpfObject);
+                name = wpfObject.GetValue(FrameworkElement.NameProperty) as string;
 
             this.Name = name;
         }
@@ -187,10 +187,10 @@ namespace Elvozo.DirectX.Models
             {
                 // ChildNodes is marked dirty because the queue change is also pushed to the child
                 // ObjectNodes by UpdateCustomRenderingQueueFromDXAttribute.
-                NotifySceneNodeChange(SceneNode.SceneNodeDirtyFlags.ChildNodes);
+                NotifySceneNodeChange(SceneNode.SceneNodeDirtyFlags.ChildChanged);
 
                 if (parentDXScene != null)
-                    parentDXScene.NotifyChange(DXScene.ChangeNotifications.NodeChanged);
+                    parentDXScene.NotifyChange(DXScene.ChangeNotifications.SceneNodesPropertiesChanged);
                 
                 UpdateCustomRenderingQueueFromDXAttribute();
             }
@@ -496,12 +496,12 @@ namespace Elvozo.DirectX.Models
             {
                 if (attributeType == DXAttributeType.CustomRenderingQueue)
                 {
-                    NotifySceneNodeChange(SceneNode.SceneNodeDirtyFlags.ChildNodes);
+                    NotifySceneNodeChange(SceneNode.SceneNodeDirtyFlags.ChildChanged);
 
                     // NodeRenderingQueueChanged is sent here, while a replaced collection in
                     // OnDependencyPropertyChanged sends NodeChanged.
                     if (parentDXScene != null)
-                        parentDXScene.NotifyChange(DXScene.ChangeNotifications.NodeRenderingQueueChanged);
+                        parentDXScene.NotifyChange(DXScene.ChangeNotifications.SceneNodesPropertiesChanged);
 
                     UpdateCustomRenderingQueueFromDXAttribute();
                 }

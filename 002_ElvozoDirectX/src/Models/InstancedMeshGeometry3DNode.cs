@@ -79,7 +79,7 @@ public class InstancedMeshGeometry3DNode : BaseWpfObjectNode, IRayHitTestedObjec
             {
                 _renderableObject.IsBackFaceMaterial = value;
                 
-                NotifySceneNodeChange(SceneNodeDirtyFlags.RenderMaterialDirty);
+                NotifySceneNodeChange(SceneNodeDirtyFlags.MaterialChanged);
             }
         }
     }
@@ -305,7 +305,7 @@ public class InstancedMeshGeometry3DNode : BaseWpfObjectNode, IRayHitTestedObjec
                 _renderableObject.UseScreenSpaceScaling = value;
 
             // Update material
-            NotifySceneNodeChange(SceneNodeDirtyFlags.RenderMaterialDirty);
+            NotifySceneNodeChange(SceneNodeDirtyFlags.MaterialChanged);
         }
     }
 
@@ -330,7 +330,7 @@ public class InstancedMeshGeometry3DNode : BaseWpfObjectNode, IRayHitTestedObjec
                 _renderableObject.UseInstanceIdColor = value;
 
             // Update material
-            NotifySceneNodeChange(SceneNodeDirtyFlags.RenderMaterialDirty);
+            NotifySceneNodeChange(SceneNodeDirtyFlags.MaterialChanged);
         }
     }
 
@@ -373,7 +373,7 @@ public class InstancedMeshGeometry3DNode : BaseWpfObjectNode, IRayHitTestedObjec
 
         // Set dirty flags for WPF properties
         SetDirtyFlagsForWpfProperties(
-            new WpfPropertyInfo(Visual3D.TransformProperty, typeof(Visual3D), SceneNodeDirtyFlags.TransformDirty, null));
+            new WpfPropertyInfo(Visual3D.TransformProperty, typeof(Visual3D), SceneNodeDirtyFlags.TransformChanged, null));
 
         RegisterWpfPropertyChangeNotification();
     }
@@ -426,7 +426,7 @@ public class InstancedMeshGeometry3DNode : BaseWpfObjectNode, IRayHitTestedObjec
             // The scene is told that a shared buffer was removed so that it stops referencing the
             // disposed buffer.
             if (parentDXScene != null)
-                parentDXScene.NotifyChange(DXScene.ChangeNotifications.SharedBuffersDirty);
+                parentDXScene.NotifyChange(DXScene.ChangeNotifications.MeshVertexBufferDataChanged);
         }
         else
         {
@@ -436,15 +436,15 @@ public class InstancedMeshGeometry3DNode : BaseWpfObjectNode, IRayHitTestedObjec
             UpdateInstanceBuffer();
         }
 
-        var dirtyFlags = SceneNodeDirtyFlags.RenderMaterialDirty |
-                         SceneNodeDirtyFlags.RenderObjectsDirty;
+        var dirtyFlags = SceneNodeDirtyFlags.MaterialChanged |
+                         SceneNodeDirtyFlags.RenderingPrimitiveDirty;
 
         if (updateBounds)
         {
-            dirtyFlags |= SceneNodeDirtyFlags.BoundsDirty;
+            dirtyFlags |= SceneNodeDirtyFlags.BoundsChanged;
 
             // Inform all parents that Bounds have changed (we do not need to inform them on every Update; so we inform them here)
-            NotifyAllParentSceneNodesChange(SceneNodeDirtyFlags.ChildBoundsDirty, sendToThisSceneNode: true);
+            NotifyAllParentSceneNodesChange(SceneNodeDirtyFlags.ChildBoundsChanged);
         }
 
         NotifySceneNodeChange(dirtyFlags);
@@ -499,7 +499,7 @@ public class InstancedMeshGeometry3DNode : BaseWpfObjectNode, IRayHitTestedObjec
             updateBounds = true;
 
             if (parentDXScene != null)
-                parentDXScene.NotifyChange(DXScene.ChangeNotifications.SharedBuffersDirty); // this is the only proper way to notify parentScene that some shared buffer is removed
+                parentDXScene.NotifyChange(DXScene.ChangeNotifications.MeshVertexBufferDataChanged); // this is the only proper way to notify parentScene that some shared buffer is removed
         }
         else
         {
@@ -518,15 +518,15 @@ public class InstancedMeshGeometry3DNode : BaseWpfObjectNode, IRayHitTestedObjec
         _startInstanceIndex = 0;
         
 
-        NotifySceneNodeChange(SceneNodeDirtyFlags.RenderMaterialDirty | 
-                              SceneNodeDirtyFlags.RenderObjectsDirty);
+        NotifySceneNodeChange(SceneNodeDirtyFlags.MaterialChanged | 
+                              SceneNodeDirtyFlags.RenderingPrimitiveDirty);
             
         if (updateBounds)
         {
-            NotifySceneNodeChange(SceneNodeDirtyFlags.BoundsDirty);
+            NotifySceneNodeChange(SceneNodeDirtyFlags.BoundsChanged);
 
             // Inform all parents that Bounds have changed (we do not need to inform them on every Update; so we inform them here)
-            NotifyAllParentSceneNodesChange(SceneNodeDirtyFlags.ChildBoundsDirty, sendToThisSceneNode: true);
+            NotifyAllParentSceneNodesChange(SceneNodeDirtyFlags.ChildBoundsChanged);
         }
     }
 
@@ -546,7 +546,7 @@ public class InstancedMeshGeometry3DNode : BaseWpfObjectNode, IRayHitTestedObjec
         if (_renderableObject != null)
             _renderableObject.UseInstanceObjectColor = false;
 
-        NotifySceneNodeChange(SceneNodeDirtyFlags.RenderMaterialDirty);
+        NotifySceneNodeChange(SceneNodeDirtyFlags.MaterialChanged);
     }
 
     /// <summary>
@@ -560,7 +560,7 @@ public class InstancedMeshGeometry3DNode : BaseWpfObjectNode, IRayHitTestedObjec
         if (_renderableObject != null)
             _renderableObject.UseInstanceObjectColor = true;
 
-        NotifySceneNodeChange(SceneNodeDirtyFlags.RenderMaterialDirty);
+        NotifySceneNodeChange(SceneNodeDirtyFlags.MaterialChanged);
     }
 
     public override void Update()
@@ -577,7 +577,7 @@ public class InstancedMeshGeometry3DNode : BaseWpfObjectNode, IRayHitTestedObjec
         if (_instanceBuffer == null && ParentDXScene != null)
             UpdateInstanceBuffer();
 
-        if ((DirtyFlags & SceneNodeDirtyFlags.TransformDirty) != 0)
+        if ((DirtyFlags & SceneNodeDirtyFlags.TransformChanged) != 0)
         {
             if (_instancedGeometryVisual3D != null)
             {
@@ -586,7 +586,7 @@ public class InstancedMeshGeometry3DNode : BaseWpfObjectNode, IRayHitTestedObjec
                 else
                     Transform.Update(_instancedGeometryVisual3D.Transform);
 
-                NotifyAllParentSceneNodesChange(SceneNodeDirtyFlags.ChildBoundsDirty, true);
+                NotifyAllParentSceneNodesChange(SceneNodeDirtyFlags.ChildBoundsChanged, true);
             }
             else
             {
@@ -596,7 +596,7 @@ public class InstancedMeshGeometry3DNode : BaseWpfObjectNode, IRayHitTestedObjec
 
         // Screen-space-scaled bounds depend on the camera, so any camera change forces a bounds
         // recalculation.
-        if (UseScreenSpaceScaling && parentDXScene.HasDirtyFlag(DXScene.ChangeNotifications.Camera))
+        if (UseScreenSpaceScaling && parentDXScene.HasDirtyFlag(DXScene.ChangeNotifications.CameraChanged))
             UpdateBounds(forceUpdate: true);
     }
 
@@ -617,7 +617,7 @@ public class InstancedMeshGeometry3DNode : BaseWpfObjectNode, IRayHitTestedObjec
             }
         }
 
-        NotifySceneNodeChange(SceneNodeDirtyFlags.RenderDataDirty);
+        NotifySceneNodeChange(SceneNodeDirtyFlags.RenderingPrimitiveDirty);
     }
 
     public override bool UpdateBounds(bool forceUpdate = false)
@@ -625,7 +625,7 @@ public class InstancedMeshGeometry3DNode : BaseWpfObjectNode, IRayHitTestedObjec
         // Bounds are only recalculated when instance data and a mesh exist, updating is enabled,
         // and either the caller forces it or render data or bounds are dirty.
         if (_instancesData == null || DXMesh == null || IsUpdatingBounds == false ||
-            (forceUpdate == false && (DirtyFlags & (SceneNodeDirtyFlags.RenderDataDirty | SceneNodeDirtyFlags.BoundsDirty)) == 0))
+            (forceUpdate == false && (DirtyFlags & (SceneNodeDirtyFlags.RenderingPrimitiveDirty | SceneNodeDirtyFlags.BoundsChanged)) == 0))
             return false;
 
         // We lazy initialize _instancedObjectBounds here because we need DXMeshGeometry3D that is not yet initialized at the constructor (we wait for DXDevice to be created)
@@ -730,14 +730,14 @@ public class InstancedMeshGeometry3DNode : BaseWpfObjectNode, IRayHitTestedObjec
 
             // If we apply Transform to Bounds it means that the bounds has changed so we need to set boundsHasChange to true
             // Update can be called for example when one of the parent node transform change and then we need to transform the child Bounds
-            if ((DirtyFlags & SceneNodeDirtyFlags.TransformDirty) != 0)
+            if ((DirtyFlags & SceneNodeDirtyFlags.TransformChanged) != 0)
                 boundsHasChange = true;
         }
 
         if (boundsHasChange)
         {
-            NotifySceneNodeChange(SceneNodeDirtyFlags.BoundsDirty);
-            NotifyAllParentSceneNodesChange(SceneNodeDirtyFlags.ChildBoundsDirty, sendToThisSceneNode: true);
+            NotifySceneNodeChange(SceneNodeDirtyFlags.BoundsChanged);
+            NotifyAllParentSceneNodesChange(SceneNodeDirtyFlags.ChildBoundsChanged);
         }
 
         return boundsHasChange;
@@ -823,7 +823,7 @@ public class InstancedMeshGeometry3DNode : BaseWpfObjectNode, IRayHitTestedObjec
             {
                 DXMesh.Update(true);
 
-                NotifySceneNodeChange(SceneNodeDirtyFlags.RenderObjectsDirty);
+                NotifySceneNodeChange(SceneNodeDirtyFlags.RenderingPrimitiveDirty);
             }
 
             if (Bounds == null)
@@ -861,7 +861,7 @@ public class InstancedMeshGeometry3DNode : BaseWpfObjectNode, IRayHitTestedObjec
             Bounds = null;
         }
 
-        NotifySceneNodeChange(SceneNodeDirtyFlags.RenderObjectsDirty);
+        NotifySceneNodeChange(SceneNodeDirtyFlags.RenderingPrimitiveDirty);
     }
 
 
@@ -922,7 +922,7 @@ public class InstancedMeshGeometry3DNode : BaseWpfObjectNode, IRayHitTestedObjec
         _standardMaterial.HasOnlyEmissiveColor = IsSolidColorMaterial;
 
 
-        NotifySceneNodeChange(SceneNodeDirtyFlags.RenderMaterialDirty);
+        NotifySceneNodeChange(SceneNodeDirtyFlags.MaterialChanged);
     }
 
     /// <summary>

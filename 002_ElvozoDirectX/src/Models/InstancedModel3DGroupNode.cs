@@ -119,7 +119,7 @@ public class InstancedModel3DGroupNode : BaseWpfObjectNode, IShadowCastingNode
 
         // Only marks the node as TransformDirty; Update reads the new WPF transform, so a
         // Transform change costs nothing until the next frame.
-        SetDirtyFlagsForProperties(new PropertyUpdateHandlingInfo[] { new PropertyUpdateHandlingInfo(Visual3D.TransformProperty, typeof(Visual3D), SceneNodeDirtyFlags.TransformDirty, delegate(DependencyProperty property) { 
+        SetDirtyFlagsForProperties(new PropertyUpdateHandlingInfo[] { new PropertyUpdateHandlingInfo(Visual3D.TransformProperty, typeof(Visual3D), SceneNodeDirtyFlags.TransformChanged, delegate(DependencyProperty property) { 
             // Transform will be updated in Update method
         } ) });
 
@@ -154,13 +154,13 @@ public class InstancedModel3DGroupNode : BaseWpfObjectNode, IShadowCastingNode
 
         UpdateTransformForInstanceData();
 
-        NotifySceneNodeChange(SceneNodeDirtyFlags.RenderableObjectCollectDirty | SceneNodeDirtyFlags.InstanceDataChanged);
+        NotifySceneNodeChange(SceneNodeDirtyFlags.RenderingPrimitiveDirty | SceneNodeDirtyFlags.MeshVertexBufferDataChanged);
 
         if (updateBounds)
         {
             NotifySceneNodeChange(SceneNodeDirtyFlags.BoundsChanged); // make sure the bounds will be updated
             // Parents are told too, because their bounds include the instances.
-            NotifyAllParentSceneNodesChange(SceneNodeDirtyFlags.ChildBoundsChanged, notifyOnlyResourceParentNodes: true);
+            NotifyAllParentSceneNodesChange(SceneNodeDirtyFlags.ChildBoundsChanged);
         }
     }
 
@@ -376,7 +376,7 @@ public class InstancedModel3DGroupNode : BaseWpfObjectNode, IShadowCastingNode
     {
         // Reads the WPF transform only here, once per frame, whatever the number of Transform
         // changes before it.
-        if ((DirtyFlags & SceneNodeDirtyFlags.TransformDirty) != 0)
+        if ((DirtyFlags & SceneNodeDirtyFlags.TransformChanged) != 0)
         {
             if (_instancedModelGroupVisual3D != null)
             {
@@ -386,10 +386,10 @@ public class InstancedModel3DGroupNode : BaseWpfObjectNode, IShadowCastingNode
                     Transform = null; // no transformation
             }
 
-            NotifyAllParentSceneNodesChange(SceneNodeDirtyFlags.ChildBoundsChanged, notifyOnlyResourceParentNodes: true);
+            NotifyAllParentSceneNodesChange(SceneNodeDirtyFlags.ChildBoundsChanged);
             // Children that share resources have to refresh their world matrices from the new
             // transform.
-            NotifyAllChildSceneNodesChange(SceneNodeDirtyFlags.ParentWorldMatrixChanged, notifyOnlyResourceChildNodes: true); // notify all SceneNodes with SharedResource
+            NotifyAllChildSceneNodesChange(SceneNodeDirtyFlags.ParentTransformChanged); // notify all SceneNodes with SharedResource
         }
 
         base.Update();
@@ -480,7 +480,7 @@ public class InstancedModel3DGroupNode : BaseWpfObjectNode, IShadowCastingNode
                 // all copies.
                 Bounds.Transform(Transform);
 
-                if ((DirtyFlags & SceneNodeDirtyFlags.TransformDirty) != 0)
+                if ((DirtyFlags & SceneNodeDirtyFlags.TransformChanged) != 0)
                     boundsChanged = true;
             }
         }
@@ -495,7 +495,7 @@ public class InstancedModel3DGroupNode : BaseWpfObjectNode, IShadowCastingNode
             }
 
             NotifySceneNodeChange(SceneNodeDirtyFlags.BoundsChanged); // make sure the bounds will be updated
-            NotifyAllParentSceneNodesChange(SceneNodeDirtyFlags.ChildBoundsChanged, notifyOnlyResourceParentNodes: true);
+            NotifyAllParentSceneNodesChange(SceneNodeDirtyFlags.ChildBoundsChanged);
         }
 
         return boundsChanged;

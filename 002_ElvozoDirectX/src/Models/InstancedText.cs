@@ -267,7 +267,7 @@ public class InstancedText
 		_instancedTextGroup.UpdateText(this, this.Text);
 
 		// Parents are notified because the text's bounds may have moved.
-		_instancedTextGroup.NotifyAllParentSceneNodesChange(SceneNode.SceneNodeDirtyFlags.ChildBoundsChanged, notifyOnlyResourceParentNodes: true);
+		_instancedTextGroup.NotifyAllParentSceneNodesChange(SceneNode.SceneNodeDirtyFlags.ChildBoundsChanged);
 	}
 
 	/// <summary>
@@ -282,7 +282,7 @@ public class InstancedText
 		this.WorldMatrix = newWorldMatrix;
 		_instancedTextGroup.UpdateText(this, this.Text);
 
-		_instancedTextGroup.NotifyAllParentSceneNodesChange(SceneNode.SceneNodeDirtyFlags.ChildBoundsChanged, notifyOnlyResourceParentNodes: true);
+		_instancedTextGroup.NotifyAllParentSceneNodesChange(SceneNode.SceneNodeDirtyFlags.ChildBoundsChanged);
     }
 
     /// <summary>

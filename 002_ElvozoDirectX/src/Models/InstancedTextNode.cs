@@ -279,9 +279,9 @@ namespace Elvozo.DirectX.Models
 
             // Parents are told so they recompute their bounds, since the new text can extend this
             // node's bounds.
-            NotifyAllParentSceneNodesChange(SceneNodeDirtyFlags.HasChildrenChanged, updateOnlyActualContentChange: true); // bounds changed
+            NotifyAllParentSceneNodesChange(SceneNodeDirtyFlags.ChildBoundsChanged); // bounds changed
 
-            NotifySceneNodeChange(SceneNodeDirtyFlags.BoundsChanged | SceneNodeDirtyFlags.ObjectVisualPropertiesChanged);
+            NotifySceneNodeChange(SceneNodeDirtyFlags.BoundsChanged | SceneNodeDirtyFlags.RenderingPrimitiveDirty);
 
             // GPU buffers are rebuilt in Update and not here, so many AddText calls cost only one
             // upload.
@@ -311,7 +311,7 @@ namespace Elvozo.DirectX.Models
             int[] charInfosIndexes, instanceDataIndexes;
             instancedText.GetInstanceIndexes(out charInfosIndexes, out instanceDataIndexes);
             
-            NotifySceneNodeChange(SceneNodeDirtyFlags.ObjectVisualPropertiesChanged);
+            NotifySceneNodeChange(SceneNodeDirtyFlags.RenderingPrimitiveDirty);
 
             // The freed slots are written to the GPU on the next Update.
             m_needsUpdate = true;

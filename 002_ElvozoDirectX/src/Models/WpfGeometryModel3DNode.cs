@@ -139,7 +139,7 @@ namespace Elvozo.DirectX.Models
             this.GeometryModel3D = geometryModel3D;
             _getOrCreateMeshGeometry3D = true;
             
-            CheckDXAttributeCollection(isCalledFromConstructor: true);
+            CheckDXAttributeCollection(true);
             if (this.dxAttributeCollection != null)
             {
                 _isCastingShadow = this.dxAttributeCollection.GetValueOrDefault<bool>(DXAttributeType.IsCastingShadow, true);
@@ -190,7 +190,7 @@ namespace Elvozo.DirectX.Models
                     new FieldChangedEventArgs(GeometryModel3D.BackMaterialProperty, typeof(GeometryModel3D), SceneNodeDirtyFlags.MaterialChanged, GeometryModelBackMaterialChanged),
 
                     // Need to call OnMeshGeometry3DChanged to generate DXMesh
-                    new FieldChangedEventArgs(GeometryModel3D.GeometryProperty, typeof(GeometryModel3D), SceneNodeDirtyFlags.None, OnMeshGeometry3DChanged),
+                    new FieldChangedEventArgs(GeometryModel3D.GeometryProperty, typeof(GeometryModel3D), SceneNodeDirtyFlags.Unchanged, OnMeshGeometry3DChanged),
                     new FieldChangedEventArgs(Model3D.TransformProperty, typeof(Model3D), SceneNodeDirtyFlags.TransformChanged, null)
                 });
 
@@ -780,7 +780,7 @@ namespace Elvozo.DirectX.Models
         {
             // Material-only changes never update the bounds; only a mesh, vertex buffer or
             // transform change, or forceUpdate, does.
-            if (!forceUpdate && (base.DirtyFlags & (SceneNodeDirtyFlags.MeshChanged | SceneNodeDirtyFlags.VertexBufferChanged | SceneNodeDirtyFlags.TransformChanged)) == 0)
+            if (!forceUpdate && (base.DirtyFlags & (SceneNodeDirtyFlags.MeshChanged | SceneNodeDirtyFlags.MeshVertexBufferDataChanged | SceneNodeDirtyFlags.TransformChanged)) == 0)
                 return false;
 
             bool useMeshBounds;
@@ -923,7 +923,7 @@ namespace Elvozo.DirectX.Models
 
             // The world matrix is updated first so sorting uses the current transform and not a
             // stale one.
-            if (this.DirtyFlags != SceneNodeDirtyFlags.None)
+            if (this.DirtyFlags != SceneNodeDirtyFlags.Unchanged)
                 base.UpdateWorldMatrix(false);
 
             bool meshIsSorted = this.DXMesh.SortTrianglesByCameraDistance(cameraPosition, this.WorldMatrix, transformCamera, executeManualSortingIfNeeded: false);
@@ -956,10 +956,10 @@ namespace Elvozo.DirectX.Models
             var customRenderingQueue = GetCustomRenderingQueue();
 
             // Check if we need to update renderable object
-            if (this.DirtyFlags != SceneNodeDirtyFlags.None ||
+            if (this.DirtyFlags != SceneNodeDirtyFlags.Unchanged ||
                 _renderableObjectVersion != DXMesh.Version ||
                 _usedRenderingQueue == null ||
-                this.renderingQueue != customRenderingQueue)
+                this._customRenderingQueue != customRenderingQueue)
             {
                 // If only transformation was changed, then we can update only WorldMatrix on existing renderable object
                 if (this.DirtyFlags == (SceneNodeDirtyFlags.TransformChanged | SceneNodeDirtyFlags.BoundsChanged))
@@ -1114,7 +1114,7 @@ namespace Elvozo.DirectX.Models
 
                 // The custom queue is stored, not the used one, so a change of the custom queue is
                 // caught by the check at the top of this method.
-                this.renderingQueue = customRenderingQueue;
+                this._customRenderingQueue = customRenderingQueue;
                 _usedRenderingQueue = usedRenderingQueue;
             }
         }
@@ -1156,7 +1156,7 @@ namespace Elvozo.DirectX.Models
                     if ((_renderablePrimitiveFront != null && _renderablePrimitiveFront.OriginalObject != DXMesh) ||
                         (_renderablePrimitiveBack != null && _renderablePrimitiveBack.OriginalObject != DXMesh))
                     {
-                        var changedFlags = SceneNodeDirtyFlags.None;
+                        var changedFlags = SceneNodeDirtyFlags.Unchanged;
 
                         if (isVertexBufferDirty && DXMesh.VertexBufferBindings != null)
                         {
@@ -1166,7 +1166,7 @@ namespace Elvozo.DirectX.Models
                             if (_renderablePrimitiveBack != null)
                                 _renderablePrimitiveBack.ChangeVertexBuffer(DXMesh.VertexBufferBindings[0], 0);
 
-                            changedFlags |= SceneNodeDirtyFlags.VertexBufferChanged;
+                            changedFlags |= SceneNodeDirtyFlags.MeshVertexBufferDataChanged;
                         }
 
                         if (isIndexBufferDirty)
@@ -1177,7 +1177,7 @@ namespace Elvozo.DirectX.Models
                             if (_renderablePrimitiveBack != null)
                                 _renderablePrimitiveBack.ChangeIndexBuffers(DXMesh.IndexBuffer, 0, DXMesh.TriangleIndicesCount);
 
-                            changedFlags |= SceneNodeDirtyFlags.IndexBufferChanged;
+                            changedFlags |= SceneNodeDirtyFlags.MeshIndexBufferDataChanged;
                         }
 
                         UpdateBounds(forceUpdate: true);

@@ -75,7 +75,7 @@ namespace Elvozo.DirectX.Models
             WpfLight = wpfWpfLight;
 
             if (string.IsNullOrEmpty(name))
-                name = ReflectionUtils.GetWpfObjectName(wpfWpfLight);
+                name = wpfWpfLight.GetValue(FrameworkElement.NameProperty) as string;
 
             Name = name;
 
@@ -118,7 +118,7 @@ namespace Elvozo.DirectX.Models
         {
             // Recomputing the transform is left to Update, which runs before rendering, instead of
             // doing the work inside the property callback.
-            NotifySceneNodeChange(SceneNodeDirtyFlags.TransformationDirty);
+            NotifySceneNodeChange(SceneNodeDirtyFlags.TransformChanged);
         }
 
         /// <summary>
@@ -131,7 +131,7 @@ namespace Elvozo.DirectX.Models
             // Material sorting is recalculated only when the shadow flag really changed, which
             // avoids extra scene work for attribute changes that have no effect.
             if (light is IShadowCastingLight && ApplyAttributes((IShadowCastingLight) light, WpfLight))
-                parentDXScene.NotifyChange(DXScene.ChangeNotifications.RecalculateMaterialSorting);
+                parentDXScene.NotifyChange(DXScene.ChangeNotifications.LightPropertiesChanged);
         }
         #endregion
 
@@ -193,7 +193,7 @@ namespace Elvozo.DirectX.Models
         {
             // An identity or missing WPF transform sets Transform to null, which lets the scene
             // treat the world matrix as identity.
-            if ((DirtyFlags & SceneNodeDirtyFlags.TransformationDirty) != 0)
+            if ((DirtyFlags & SceneNodeDirtyFlags.TransformChanged) != 0)
             {
                 var wpfTransform = WpfLight.Transform;
 
@@ -368,7 +368,7 @@ namespace Elvozo.DirectX.Models
 
             // notify scene to begin new render loop
             if (parentDXScene != null)
-                parentDXScene.NotifyChange(DXScene.ChangeNotifications.RecalculateMaterialSorting);
+                parentDXScene.NotifyChange(DXScene.ChangeNotifications.LightPropertiesChanged);
         }
 
 

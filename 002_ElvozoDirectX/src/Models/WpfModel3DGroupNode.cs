@@ -151,11 +151,11 @@ namespace Elvozo.DirectX.Models
             if (!model3DGroup.IsFrozen)
             {
                 // To detect transform changes, we attach to Model3D.TransformProperty and check for changes there
-                AttachToWpfFrameworkProperties(new AttachFrameworkObjectInfo(Model3D.TransformProperty, typeof(Model3D),
-                                                                             desiredNotifyChangeFlags: SceneNodeDirtyFlags.TransformChanged,
-                                                                             changedPropertyCallback: OnTransformPropertyChanged));
+                InitializeDependencyPropertyChangedManager(new WpfDependencyPropertyWithSceneNodeChange(Model3D.TransformProperty, typeof(Model3D),
+                                                                             SceneNodeDirtyFlags.TransformChanged,
+                                                                             OnTransformPropertyChanged));
 
-                UpdateUsedRenderingQueueFromAttachedProperties();
+                HandleDXAttributeCollectionProperty();
             }
         }
 
@@ -173,8 +173,8 @@ namespace Elvozo.DirectX.Models
 
                 // The transform moves this node's bounds, so parents must recompute their bounds
                 // and children their world matrices.
-                NotifyAllParentSceneNodesChange(SceneNodeDirtyFlags.ChildBoundsChanged, updateBoundingBoxes: true);
-                NotifyAllChildSceneNodesChange(SceneNodeDirtyFlags.WorldMatrixChanged, updateBoundingBoxes: true);
+                NotifyAllParentSceneNodesChange(SceneNodeDirtyFlags.ChildBoundsChanged);
+                NotifyAllChildSceneNodesChange(SceneNodeDirtyFlags.WorldMatrixChanged);
 
                 _transformIsDirty = false;
             }
@@ -317,7 +317,7 @@ namespace Elvozo.DirectX.Models
                     childNodes[i] = _childrenComparer.NewSceneNodes[i];
                 }
 
-                NotifySceneNodeChange(SceneNodeDirtyFlags.ChildrenSortingChanged);
+                NotifySceneNodeChange(SceneNodeDirtyFlags.ChildMoved);
             }
             else if (compareResult == (ComparedObjectState.Equal | ComparedObjectState.Deleted) || compareResult == ComparedObjectState.Deleted)
             {
@@ -359,7 +359,7 @@ namespace Elvozo.DirectX.Models
                     }
                 }
 
-                NotifySceneNodeChange(SceneNodeDirtyFlags.ChildAdded | SceneNodeDirtyFlags.ChildRemoved | SceneNodeDirtyFlags.ChildrenSortingChanged);
+                NotifySceneNodeChange(SceneNodeDirtyFlags.ChildAdded | SceneNodeDirtyFlags.ChildRemoved | SceneNodeDirtyFlags.ChildMoved);
             }
 
             // Refresh the snapshot of the children
@@ -426,7 +426,7 @@ namespace Elvozo.DirectX.Models
 
         public override void CollectRenderableObjects()
         {
-            customRenderingQueue = GetCustomRenderingQueue();
+            _customRenderingQueue = GetCustomRenderingQueue();
         }
 
         #region Dispose

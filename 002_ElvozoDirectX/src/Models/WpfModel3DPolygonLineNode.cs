@@ -152,11 +152,11 @@ namespace Elvozo.DirectX.Models
             if (!_model3D.IsFrozen)
             {
                 // Track dependency properties on Model3D
-                AddTrackedProperties(new WpfObjectTracker[] { new WpfObjectTracker(Model3D.TransformProperty, typeof(Model3D), SceneNodeDirtyFlags.TransformationDirty, OnTransformPropertyChanged) });
+                AddTrackedProperties(new WpfObjectTracker[] { new WpfObjectTracker(Model3D.TransformProperty, typeof(Model3D), SceneNodeDirtyFlags.TransformChanged, OnTransformPropertyChanged) });
 
                 if (_geometryModel3D != null)
                 {
-                    AddTrackedProperty(new WpfObjectTracker(GeometryModel3D.GeometryProperty, typeof(GeometryModel3D), SceneNodeDirtyFlags.MeshDirty, OnGeometryPropertyChanged));
+                    AddTrackedProperty(new WpfObjectTracker(GeometryModel3D.GeometryProperty, typeof(GeometryModel3D), SceneNodeDirtyFlags.MeshChanged, OnGeometryPropertyChanged));
                 }
                 else
                 {
@@ -186,7 +186,7 @@ namespace Elvozo.DirectX.Models
 
                 // A transform change moves this node's bounds, so every ancestor must recompute
                 // its bounds.
-                NotifyAllParentSceneNodesChange(SceneNodeDirtyFlags.BoundsAreDirty, true);
+                NotifyAllParentSceneNodesChange(SceneNodeDirtyFlags.ChildBoundsChanged, true);
 
                 _isTransformationDirty = false;
             }
@@ -206,7 +206,7 @@ namespace Elvozo.DirectX.Models
                     UpdatePolygonData();
 
                 // If TransformationDirty or GeometryModelDirty is set - then call UpdateWorldMatrix
-                if ((DirtyFlags & (SceneNodeDirtyFlags.TransformationDirty | SceneNodeDirtyFlags.GeometryModelDirty)) != 0)
+                if ((DirtyFlags & (SceneNodeDirtyFlags.TransformChanged | SceneNodeDirtyFlags.MeshChanged)) != 0)
                 {
                     UpdateWorldMatrix(true);
                     UpdateBounds(true);
@@ -241,7 +241,7 @@ namespace Elvozo.DirectX.Models
 
             _listDiffHelper = new ListDiffHelper<Model3D, SceneNode>(childrenVisual3D, childNodes);
 
-            NotifySceneNodeChange(SceneNodeDirtyFlags.ChildSceneNodesCollectionDirty | SceneNodeDirtyFlags.ChildSceneNodeRemoved);
+            NotifySceneNodeChange(SceneNodeDirtyFlags.ChildAdded | SceneNodeDirtyFlags.ChildRemoved);
         }
 
         private void AddModel3DNode(Model3D model3D)
@@ -266,13 +266,13 @@ namespace Elvozo.DirectX.Models
             {
                 UpdateListItems();
 
-                if ((DirtyFlags & (SceneNodeDirtyFlags.TransformationDirty | SceneNodeDirtyFlags.BoundsAreDirty)) != 0)
+                if ((DirtyFlags & (SceneNodeDirtyFlags.TransformChanged | SceneNodeDirtyFlags.ChildBoundsChanged)) != 0)
                 {
                     UpdateWorldMatrix(true);
                     UpdateBounds(true);
 
                     // Children must combine their world matrices again with this group's new one.
-                    NotifyAllChildSceneNodesChange(SceneNodeDirtyFlags.TransformationDirty, true);
+                    NotifyAllChildSceneNodesChange(SceneNodeDirtyFlags.TransformChanged, true);
                 }
 
                 base.Update();
@@ -319,7 +319,7 @@ namespace Elvozo.DirectX.Models
                 }
 
                 // Notify only once for multiple added items
-                NotifySceneNodeChange(SceneNodeDirtyFlags.ChildSceneNodesCollectionDirty);
+                NotifySceneNodeChange(SceneNodeDirtyFlags.ChildAdded);
             }
             else if (overallListState == (ComparedObjectState.Equal | ComparedObjectState.Moved) ||
                      overallListState == (ComparedObjectState.Moved))
@@ -334,7 +334,7 @@ namespace Elvozo.DirectX.Models
                 }
 
                 // Notify only once for multiple moved items
-                NotifySceneNodeChange(SceneNodeDirtyFlags.ChildSceneNodesMoved);
+                NotifySceneNodeChange(SceneNodeDirtyFlags.ChildMoved);
             }
             else if (overallListState == (ComparedObjectState.Equal | ComparedObjectState.Deleted) ||
                      overallListState == (ComparedObjectState.Deleted))
@@ -347,7 +347,7 @@ namespace Elvozo.DirectX.Models
                 }
 
                 // Notify only once for multiple deleted items
-                NotifySceneNodeChange(SceneNodeDirtyFlags.ChildSceneNodeRemoved);
+                NotifySceneNodeChange(SceneNodeDirtyFlags.ChildRemoved);
             }
             else
             {
@@ -381,7 +381,7 @@ namespace Elvozo.DirectX.Models
                     }
                 }
 
-                NotifySceneNodeChange(SceneNodeDirtyFlags.ChildSceneNodesCollectionDirty | SceneNodeDirtyFlags.ChildSceneNodeRemoved | SceneNodeDirtyFlags.ChildSceneNodesMoved);
+                NotifySceneNodeChange(SceneNodeDirtyFlags.ChildAdded | SceneNodeDirtyFlags.ChildRemoved | SceneNodeDirtyFlags.ChildMoved);
             }
 
             // Moves the current state into the helper so the next diff starts from this frame.
@@ -490,7 +490,7 @@ namespace Elvozo.DirectX.Models
             _updatePolygonData = false;
 
             // Also sent for unfrozen groups, where the data was cleared rather than built.
-            NotifySceneNodeChange(SceneNodeDirtyFlags.MeshDirty);
+            NotifySceneNodeChange(SceneNodeDirtyFlags.MeshChanged);
         }
 
         // we return true if Bounds are changed
@@ -503,7 +503,7 @@ namespace Elvozo.DirectX.Models
         /// <returns>True if Bounds are changed or false if are not changed</returns>
         public override bool UpdateBounds(bool forceUpdate = false)
         {
-            if (forceUpdate || (DirtyFlags & SceneNodeDirtyFlags.AllAffectingBounds) != 0)
+            if (forceUpdate || (DirtyFlags & (SceneNodeDirtyFlags.BoundsChanged | SceneNodeDirtyFlags.ChildBoundsChanged | SceneNodeDirtyFlags.TransformChanged | SceneNodeDirtyFlags.MeshChanged)) != 0)
             {
                 bool areBoundsChanged = false;
 
@@ -530,7 +530,7 @@ namespace Elvozo.DirectX.Models
                 if (areBoundsChanged)
                 {
                     NotifySceneNodeChange(SceneNodeDirtyFlags.BoundsChanged);
-                    NotifyAllParentSceneNodesChange(SceneNodeDirtyFlags.BoundsAreDirty, true);
+                    NotifyAllParentSceneNodesChange(SceneNodeDirtyFlags.ChildBoundsChanged, true);
                 }
 
                 return areBoundsChanged;

@@ -169,23 +169,23 @@ namespace Elvozo.DirectX.Models
 
             Transform = modelVisual3D.Transform.ToDXTransform();
 
-            AttachToWpfFrameworkProperties(new AttachFrameworkObjectInfo(Visual3D.TransformProperty, typeof(Visual3D),
-                                                                         desiredNotifyChangeFlags: SceneNodeDirtyFlags.TransformChanged,
-                                                                         changedPropertyCallback: OnTransformPropertyChanged),
-                                           new AttachFrameworkObjectInfo(ModelVisual3D.ContentProperty, typeof(Visual3D),
-                                                                         desiredNotifyChangeFlags: SceneNodeDirtyFlags.None,
-                                                                         changedPropertyCallback: OnContentPropertyChanged)
+            InitializeDependencyPropertyChangedManager(new WpfDependencyPropertyWithSceneNodeChange(Visual3D.TransformProperty, typeof(Visual3D),
+                                                                         SceneNodeDirtyFlags.TransformChanged,
+                                                                         OnTransformPropertyChanged),
+                                           new WpfDependencyPropertyWithSceneNodeChange(ModelVisual3D.ContentProperty, typeof(Visual3D),
+                                                                         SceneNodeDirtyFlags.Unchanged,
+                                                                         OnContentPropertyChanged)
                                           );
 
             // Changes to these line attributes only set a flag; line settings are applied again in
             // the next Update.
-            AttachToWpfFrameworkAttributes(new DXAttributeType[] { DXAttributeType.LineDepthBias, DXAttributeType.LineDynamicDepthBiasFactor, DXAttributeType.ReadZBuffer,
+            AddDXAttributeCollectionChanged(new DXAttributeType[] { DXAttributeType.LineDepthBias, DXAttributeType.LineDynamicDepthBiasFactor, DXAttributeType.ReadZBuffer,
                                                                       DXAttributeType.LinePattern, DXAttributeType.LinePatternScale, DXAttributeType.LinePatternOffset },
-                                           SceneNodeDirtyFlags.AttributesChanged,
-                                           DXScene.ChangeNotifications.LinesRenderingPropertyChange,
+                                           SceneNodeDirtyFlags.MaterialPropertiesChanged,
+                                           DXScene.ChangeNotifications.MaterialPropertiesChanged,
                                            OnLineRenderingPropertiesChanged);
 
-            UpdateUsedRenderingQueueFromAttachedProperties();
+            HandleDXAttributeCollectionProperty();
 
             _children = modelVisual3D.Children;
 
@@ -325,7 +325,7 @@ namespace Elvozo.DirectX.Models
         {
             // Handle content, attribute and transform changes
 
-            SceneNodeDirtyFlags dirtyFlags = SceneNodeDirtyFlags.None;
+            SceneNodeDirtyFlags dirtyFlags = SceneNodeDirtyFlags.Unchanged;
 
             if (_contentHasChanged)
             {
@@ -362,8 +362,8 @@ namespace Elvozo.DirectX.Models
                 else
                     Transform.Update(ModelVisual3D.Transform);
 
-                NotifyAllParentSceneNodesChange(SceneNodeDirtyFlags.ChildBoundsChanged, updateBoundingBoxes: true);
-                NotifyAllChildSceneNodesChange(SceneNodeDirtyFlags.WorldMatrixChanged, updateBoundingBoxes: true);
+                NotifyAllParentSceneNodesChange(SceneNodeDirtyFlags.ChildBoundsChanged);
+                NotifyAllChildSceneNodesChange(SceneNodeDirtyFlags.WorldMatrixChanged);
 
                 _transformHasChanged = false;
 
@@ -424,7 +424,7 @@ namespace Elvozo.DirectX.Models
 
             // Bounds are recomputed only when the child set, the order, the transform or the child
             // bounds changed.
-            if ((DirtyFlags & (SceneNodeDirtyFlags.ChildAdded | SceneNodeDirtyFlags.ChildRemoved | SceneNodeDirtyFlags.ChildrenSortingChanged |
+            if ((DirtyFlags & (SceneNodeDirtyFlags.ChildAdded | SceneNodeDirtyFlags.ChildRemoved | SceneNodeDirtyFlags.ChildMoved |
                                SceneNodeDirtyFlags.TransformChanged | SceneNodeDirtyFlags.ChildBoundsChanged)) != 0)
                 UpdateBounds(false);
 
@@ -444,7 +444,7 @@ namespace Elvozo.DirectX.Models
         protected SceneNodeDirtyFlags RecreateContentSceneNode()
         {
             SceneNode oldMeshObjectNode = _contentSceneNode;
-            var dirtyFlags = SceneNodeDirtyFlags.None;
+            var dirtyFlags = SceneNodeDirtyFlags.Unchanged;
 
             _contentSceneNodeIsCustomSceneNode = false;
 
@@ -481,7 +481,7 @@ namespace Elvozo.DirectX.Models
                 // The model's own name is used only when this node has a name.
                 if (!String.IsNullOrEmpty(name))
                 {
-                    var modelName = ModelNameHelper.GetModelName(newContentModel);
+                    var modelName = newContentModel.GetValue(FrameworkElement.NameProperty) as string;
 
                     if (!String.IsNullOrEmpty(modelName))
                         name = modelName;
@@ -593,7 +593,7 @@ namespace Elvozo.DirectX.Models
                 return;
 
             // Refreshes dxAttributeCollection, which may then be null.
-            CheckDXAttributeCollection(checkCoordinateSystemPlacement: true);
+            CheckDXAttributeCollection(true);
 
             if (dxAttributeCollection != null)
             {
@@ -635,7 +635,7 @@ namespace Elvozo.DirectX.Models
 
         private SceneNodeDirtyFlags UpdateChildNodesInternal()
         {
-            var dirtyFlags = SceneNodeDirtyFlags.None;
+            var dirtyFlags = SceneNodeDirtyFlags.Unchanged;
 
             UpdateOrCreateChildrenSceneNode(ref dirtyFlags);
 
@@ -723,7 +723,7 @@ namespace Elvozo.DirectX.Models
 
         public override void CollectRenderableObjects()
         {
-            customRenderingQueue = GetCustomRenderingQueue();
+            _customRenderingQueue = GetCustomRenderingQueue();
         }
 
         protected override void Dispose(bool disposing)

@@ -437,7 +437,7 @@ namespace Elvozo.DirectX.Models
             if (_originalNodeInstance != null)
                 return false;
 
-            if (!forceUpdate && ((this.DirtyFlags & SceneNodeDirtyFlags.BoundsDirty) == 0))
+            if (!forceUpdate && ((this.DirtyFlags & SceneNodeDirtyFlags.BoundsChanged) == 0))
                 return false;
 
 
@@ -462,8 +462,8 @@ namespace Elvozo.DirectX.Models
                 this.Bounds.Clear();
             }
 
-            base.NotifySceneNodeChange(SceneNodeDirtyFlags.BoundsLocalChange);
-            base.NotifyAllParentSceneNodesChange(SceneNodeDirtyFlags.BoundsWorldChange);
+            base.NotifySceneNodeChange(SceneNodeDirtyFlags.BoundsChanged);
+            base.NotifyAllParentSceneNodesChange(SceneNodeDirtyFlags.ChildBoundsChanged);
 
             return true;
         }
@@ -494,7 +494,7 @@ namespace Elvozo.DirectX.Models
                 }
             }
 
-            NotifySceneNodeChange(SceneNodeDirtyFlags.RenderablePrimitiveChange);
+            NotifySceneNodeChange(SceneNodeDirtyFlags.RenderingPrimitiveDirty);
         }
 
 

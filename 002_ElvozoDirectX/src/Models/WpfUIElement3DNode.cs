@@ -49,7 +49,7 @@ namespace Elvozo.DirectX.Models
         {
             if (namedObjects != null && namedObjects.Count > 0)
             {
-                _namedObjectsHintPaths = WpfSceneUtils.ConvertToNamedObjectsHintPaths(namedObjects);
+                _namedObjectsHintPaths = WpfObjectNameScope.ConvertDictionary(namedObjects);
             }
 
             Init(uiElement3D, materialEffect);
@@ -70,15 +70,15 @@ namespace Elvozo.DirectX.Models
              
             var dependencyPropertiesToRegister = new DependencyPropertyInfo[] 
             {
-                new DependencyPropertyInfo(Visual3D.TransformProperty, typeof(Visual3D), SceneNodeDirtyFlags.TransformDirty, OnTransformChange),
-                new DependencyPropertyInfo(UIElement3D.VisibilityProperty, typeof(UIElement3D), SceneNodeDirtyFlags.AddSceneNodeChange | SceneNodeDirtyFlags.RemoveSceneNodeChange, OnVisibilityChanged),
+                new DependencyPropertyInfo(Visual3D.TransformProperty, typeof(Visual3D), SceneNodeDirtyFlags.TransformChanged, OnTransformChange),
+                new DependencyPropertyInfo(UIElement3D.VisibilityProperty, typeof(UIElement3D), SceneNodeDirtyFlags.ChildAdded | SceneNodeDirtyFlags.ChildRemoved, OnVisibilityChanged),
             };
             
             RegisterDependencyProperties(dependencyPropertiesToRegister);
 
             if (WpfModelPropertyAccessor.Instance.IsModelPropertySupported && WpfModelPropertyAccessor.Instance.ModelProperty != null)
             {
-                var dependencyPropertyInfo = new DependencyPropertyInfo(WpfModelPropertyAccessor.Instance.ModelProperty, WpfModelPropertyAccessor.Instance.ModelPropertyOwnerType, SceneNodeDirtyFlags.ContentChange, OnModelSourcePropertyChanged);
+                var dependencyPropertyInfo = new DependencyPropertyInfo(WpfModelPropertyAccessor.Instance.ModelProperty, WpfModelPropertyAccessor.Instance.ModelPropertyOwnerType, SceneNodeDirtyFlags.ChildChanged, OnModelSourcePropertyChanged);
                 RegisterDependencyProperty(dependencyPropertyInfo);
             }
             
@@ -187,8 +187,8 @@ namespace Elvozo.DirectX.Models
                     _isRecreateModelNodeNeeded = false;
                     _isUpdateTransformNeeded   = false;
 
-                    NotifySceneNodeChange(SceneNodeDirtyFlags.RemoveSceneNodeChange | SceneNodeDirtyFlags.IsVisibleChanged);
-                    NotifyAllParentSceneNodesChange(SceneNodeDirtyFlags.BoundingBoxChange, true);
+                    NotifySceneNodeChange(SceneNodeDirtyFlags.ChildRemoved | SceneNodeDirtyFlags.IsVisibleChanged);
+                    NotifyAllParentSceneNodesChange(SceneNodeDirtyFlags.ChildBoundsChanged, true);
                 }
 
                 // Returning skips base.Update, so hidden nodes do no further work until visibility
@@ -225,10 +225,10 @@ namespace Elvozo.DirectX.Models
                     Transform.Update(UIElement3D.Transform);
 
 
-                NotifyAllParentSceneNodesChange(SceneNodeDirtyFlags.BoundingBoxChange, true);
+                NotifyAllParentSceneNodesChange(SceneNodeDirtyFlags.ChildBoundsChanged, true);
                 // Only immediate children are flagged; deeper levels are left to react to their
                 // parent's world matrix change.
-                NotifyAllChildSceneNodesChange(SceneNodeDirtyFlags.WorldMatrixChanged, onlyImmediateChildren: true);
+                NotifyAllChildSceneNodesChange(SceneNodeDirtyFlags.WorldMatrixChanged);
                 
                 _isUpdateTransformNeeded = false;
             }
@@ -279,18 +279,18 @@ namespace Elvozo.DirectX.Models
                 // so we only have to reset _isRecreateModelNodeNeeded
                 _isRecreateModelNodeNeeded = false;
 
-                return SceneNodeDirtyFlags.None;
+                return SceneNodeDirtyFlags.Unchanged;
             }
 
 
-            var currentDirtyFlags = SceneNodeDirtyFlags.None;
+            var currentDirtyFlags = SceneNodeDirtyFlags.Unchanged;
 
             // ClearResources also removes every child node, so the old wrapped-model node is
             // dropped before a new one is added.
             if (_wrappedModelSceneNode != null)
             {
                 ClearResources();
-                currentDirtyFlags |= SceneNodeDirtyFlags.RemoveSceneNodeChange;
+                currentDirtyFlags |= SceneNodeDirtyFlags.ChildRemoved;
             }
 
 
@@ -312,7 +312,7 @@ namespace Elvozo.DirectX.Models
                 if (_wrappedModelSceneNode != null)
                 {
                     AddChild(_wrappedModelSceneNode);
-                    currentDirtyFlags |= SceneNodeDirtyFlags.AddSceneNodeChange;
+                    currentDirtyFlags |= SceneNodeDirtyFlags.ChildAdded;
                 }
 
                 // The model is cached even when the factory returns null, so the same unsupported

@@ -60,7 +60,7 @@ namespace Elvozo.DirectX.Models
             
             if (namedObjects != null && namedObjects.Count > 0)
             {
-                _namedObjectsHintPaths = WpfSceneUtils.ConvertToNamedObjectsHintPaths(namedObjects);
+                _namedObjectsHintPaths = WpfObjectNameScope.ConvertDictionary(namedObjects);
             }
             else
             {
@@ -127,7 +127,7 @@ namespace Elvozo.DirectX.Models
         protected override void OnWorldMatrixChanged()
         {
             // Always call NotifySceneNodeChange
-            NotifySceneNodeChange(SceneNodeDirtyFlags.ChildWorldMatrixChanged);
+            NotifySceneNodeChange(SceneNodeDirtyFlags.WorldMatrixChanged);
         }
         
         #region RecreateDirtySceneNodes and related methods
@@ -171,7 +171,7 @@ namespace Elvozo.DirectX.Models
                 }
 
                 // notify about the new added SceneNode change
-                NotifySceneNodeChange(SceneNodeDirtyFlags.AddSceneNodeChange);
+                NotifySceneNodeChange(SceneNodeDirtyFlags.ChildAdded);
             }
             else if (visual3dCollectionState == (Common.ComparedObjectState.Equal | Common.ComparedObjectState.Moved) || 
                      visual3dCollectionState == Common.ComparedObjectState.Moved)
@@ -184,7 +184,7 @@ namespace Elvozo.DirectX.Models
                 }
 
                 // notify about the moved SceneNode
-                NotifySceneNodeChange(SceneNodeDirtyFlags.ChildOrderChange);
+                NotifySceneNodeChange(SceneNodeDirtyFlags.ChildMoved);
             }
             else if (visual3dCollectionState == (Common.ComparedObjectState.Equal | Common.ComparedObjectState.Deleted) || 
                      visual3dCollectionState == Common.ComparedObjectState.Deleted)
@@ -196,7 +196,7 @@ namespace Elvozo.DirectX.Models
                 }
 
                 // notify about the removed SceneNode
-                NotifySceneNodeChange(SceneNodeDirtyFlags.RemoveSceneNodeChange);
+                NotifySceneNodeChange(SceneNodeDirtyFlags.ChildRemoved);
             }
             else
             {
@@ -235,7 +235,7 @@ namespace Elvozo.DirectX.Models
                 }
 
                 // notify about the added, removed and reordered SceneNodes
-                NotifySceneNodeChange(SceneNodeDirtyFlags.AddSceneNodeChange | SceneNodeDirtyFlags.RemoveSceneNodeChange | SceneNodeDirtyFlags.ChildOrderChange);
+                NotifySceneNodeChange(SceneNodeDirtyFlags.ChildAdded | SceneNodeDirtyFlags.ChildRemoved | SceneNodeDirtyFlags.ChildMoved);
             }
 
 
@@ -299,7 +299,7 @@ namespace Elvozo.DirectX.Models
 
                 }
 
-                NotifySceneNodeChange(SceneNodeDirtyFlags.RemoveSceneNodeChange);
+                NotifySceneNodeChange(SceneNodeDirtyFlags.ChildRemoved);
             }
 
 
@@ -310,7 +310,7 @@ namespace Elvozo.DirectX.Models
                     AddChildVisual3DSceneNode(addedVisuals[i]);
                 }
 
-                NotifySceneNodeChange(SceneNodeDirtyFlags.AddSceneNodeChange);
+                NotifySceneNodeChange(SceneNodeDirtyFlags.ChildAdded);
             }
         }
         
@@ -371,10 +371,10 @@ namespace Elvozo.DirectX.Models
         {
             int newVisualsCount = Visuals.Count;
 
-            SceneNodeDirtyFlags currentFlags = SceneNodeDirtyFlags.None;
+            SceneNodeDirtyFlags currentFlags = SceneNodeDirtyFlags.Unchanged;
             if (ChildNodesCount > 0)
             {
-                currentFlags = SceneNodeDirtyFlags.RemoveSceneNodeChange;
+                currentFlags = SceneNodeDirtyFlags.ChildRemoved;
                 ClearChildNodes();
             }
 
@@ -385,7 +385,7 @@ namespace Elvozo.DirectX.Models
                     AddChildVisual3DSceneNode(Visuals[i]);
                 }
 
-                currentFlags |= SceneNodeDirtyFlags.AddSceneNodeChange;
+                currentFlags |= SceneNodeDirtyFlags.ChildAdded;
             }
 
 

@@ -81,7 +81,7 @@ namespace Elvozo.DirectX.Models
 
                 _hasChangedDepthBias = true;
 
-                NotifySceneNodeChange(SceneNodeDirtyFlags.NeedsValuesUpdate);
+                NotifySceneNodeChange(SceneNodeDirtyFlags.OtherChange);
             }
         }
 
@@ -100,7 +100,7 @@ namespace Elvozo.DirectX.Models
 
                 _hasChangedDepthBias = true;
 
-                NotifySceneNodeChange(SceneNodeDirtyFlags.NeedsValuesUpdate);
+                NotifySceneNodeChange(SceneNodeDirtyFlags.OtherChange);
             }
         }
 
@@ -119,12 +119,12 @@ namespace Elvozo.DirectX.Models
 
                 _hasChangedReadZBuffer = true;
 
-                NotifySceneNodeChange(SceneNodeDirtyFlags.NeedsValuesUpdate);
+                NotifySceneNodeChange(SceneNodeDirtyFlags.OtherChange);
 
                 // The scene must be rebuilt so effects read the new ReadZBuffer value when
                 // renderables are collected again.
                 if (parentDXScene != null)
-                    parentDXScene.NotifyChange(DXScene.ChangeNotifications.RebuildScene); // This is needed so we set some effect properties
+                    parentDXScene.NotifyChange(DXScene.ChangeNotifications.EffectsChanged); // This is needed so we set some effect properties
             }
         }
 
@@ -156,8 +156,8 @@ namespace Elvozo.DirectX.Models
                 else
                     Transform.Update(_wireframeVisual3D.Transform);
 
-                NotifyAllParentSceneNodesChange(SceneNodeDirtyFlags.BoundsBelowChanged, notifyOnlyVisibleNodes: true);
-                NotifyAllChildSceneNodesChange(SceneNodeDirtyFlags.BoundsTransformChanged, notifyOnlyVisibleNodes: true);
+                NotifyAllParentSceneNodesChange(SceneNodeDirtyFlags.ChildBoundsChanged);
+                NotifyAllChildSceneNodesChange(SceneNodeDirtyFlags.ParentTransformChanged);
             }
 
             if (_rootNode != null)
@@ -336,7 +336,7 @@ namespace Elvozo.DirectX.Models
                 // It is much easier to just call Dispose() and let the DXEngine recreate all the child nodes when needed.
                 FreeResourcesAndNodes();
 
-                NotifySceneNodeChange(SceneNodeDirtyFlags.SceneNodesChanged);
+                NotifySceneNodeChange(SceneNodeDirtyFlags.ChildChanged);
                 return;
             }
 
@@ -494,7 +494,7 @@ namespace Elvozo.DirectX.Models
 
                 _currentOriginalModel = null;
 
-                NotifySceneNodeChange(SceneNodeDirtyFlags.SceneNodesChanged);
+                NotifySceneNodeChange(SceneNodeDirtyFlags.ChildChanged);
             }
 
 
@@ -563,7 +563,7 @@ namespace Elvozo.DirectX.Models
             if (_rootNode != null && _rootNode.IsVisible != IsVisible)
             {
                 _rootNode.IsVisible = IsVisible;
-                _rootNode.NotifySceneNodeChange(SceneNodeDirtyFlags.VisibleFlagChanged);            
+                _rootNode.NotifySceneNodeChange(SceneNodeDirtyFlags.IsVisibleChanged);            
             }
 
             // Remove lines node
@@ -572,7 +572,7 @@ namespace Elvozo.DirectX.Models
                 RemoveChild(_polygonLinesNode);
                 _polygonLinesNode.Dispose();
                 _polygonLinesNode = null;
-                NotifySceneNodeChange(SceneNodeDirtyFlags.SceneNodesChanged);
+                NotifySceneNodeChange(SceneNodeDirtyFlags.ChildChanged);
             }
 
             // Create WpfModel3DPolygonLineNode
@@ -598,9 +598,9 @@ namespace Elvozo.DirectX.Models
             // Without the bool argument the call comes from Update, so only a values update is
             // requested rather than a scene rebuild.
             if (callNotifySceneNodeChange)
-                NotifySceneNodeChange(SceneNodeDirtyFlags.BoundsChanged | SceneNodeDirtyFlags.SceneNodesChanged);
+                NotifySceneNodeChange(SceneNodeDirtyFlags.BoundsChanged | SceneNodeDirtyFlags.ChildChanged);
             else
-                NotifySceneNodeChange(SceneNodeDirtyFlags.NeedsValuesUpdate);
+                NotifySceneNodeChange(SceneNodeDirtyFlags.OtherChange);
 
             // Stored after the rebuild so the next call can tell whether the wireframe type
             // changed.

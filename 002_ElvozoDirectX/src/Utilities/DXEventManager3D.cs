@@ -451,7 +451,7 @@ namespace Elvozo.DirectX.Utilities
             if (lastHitEventSource3D != null && lastHitEventSource3D == _pressedEventSource3D)
             {
                 // Sources that do not perform double clicks get a second Click instead.
-                if (_isDoubleClick && lastHitEventSource3D.PerformsMouseDoubleClick)
+                if (_isDoubleClick && lastHitEventSource3D.WantMouseDoubleClickEvents)
                     RaisePreviewMouseDoubleClick3DEvent(lastHitEventSource3D, e);
                 else
                     RaisePreviewMouseClick3DEvent(lastHitEventSource3D, e);
@@ -773,12 +773,12 @@ namespace Elvozo.DirectX.Utilities
         {
             // A node is skipped when it is excluded itself or belongs to an excluded WPF Visual3D.
             if (_excludedSceneNodes != null && _excludedSceneNodes.Contains(sceneNode))
-                return DXHitTestOptions.HitTestFilterResult.DoSkip;
+                return DXHitTestOptions.HitTestFilterResult.ContinueSkipSelfAndChildren;
 
             if (_excludedWpfVisuals != null)
             {
                 // Only nodes created from WPF objects can be matched against excluded Visual3D
-                // objects. Other nodes fall through to CheckNode.
+                // objects. Other nodes fall through to Continue.
                 var baseWpfObjectNode = sceneNode as BaseWpfObjectNode;
                 if (baseWpfObjectNode != null)
                 {
@@ -786,12 +786,12 @@ namespace Elvozo.DirectX.Utilities
                     for (int i = 0; i < wpfObjectsCount; i++)
                     {
                         if (baseWpfObjectNode.IsMyWpfObject(_excludedWpfVisuals[i]))
-                            return DXHitTestOptions.HitTestFilterResult.DoSkip;
+                            return DXHitTestOptions.HitTestFilterResult.ContinueSkipSelfAndChildren;
                     }
                 }
             }
 
-            return DXHitTestOptions.HitTestFilterResult.CheckNode;
+            return DXHitTestOptions.HitTestFilterResult.Continue;
         }
 
 

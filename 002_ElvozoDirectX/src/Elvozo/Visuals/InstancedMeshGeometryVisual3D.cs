@@ -220,7 +220,7 @@ namespace Elvozo.Visuals
 
                     // Because UseAlphaBlend is a core property and is used to set if the object should be rendered in the opaque stage or in the blending stage,
                     // a scene update is required after changing the value.
-                    InstancedMeshGeometry3DNode.NotifySceneNodeChange(SceneNode.SceneNodeDirtyFlags.StructureChanged);
+                    InstancedMeshGeometry3DNode.NotifySceneNodeChange(SceneNode.SceneNodeDirtyFlags.MeshChanged);
                 }
             }
         }
