@@ -827,11 +827,11 @@ namespace Elvozo.DirectX
             DXHitTestOptions.HitTestFilterResult hitTestFilterResult;
             if (DXHitTestOptions.HitTestFilterCallback != null)
             {
-                // The callback is called on every visited node before its bounds are tested. Exit
+                // The callback is called on every visited node before its bounds are tested. Stop
                 // prunes the node and its whole subtree.
                 hitTestFilterResult = DXHitTestOptions.HitTestFilterCallback(sceneNode);
 
-                if (hitTestFilterResult == DXHitTestOptions.HitTestFilterResult.Exit)
+                if (hitTestFilterResult == DXHitTestOptions.HitTestFilterResult.Stop)
                     return;
             }
             else
