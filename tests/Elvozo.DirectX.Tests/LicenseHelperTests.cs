@@ -1,0 +1,34 @@
+using System;
+using Elvozo.Licensing.DXEngine;
+using Xunit;
+
+namespace Elvozo.DirectX.Tests
+{
+    // LicenseHelper.SetLicense keeps the license that the application sets; the license can be set only once per process.
+    public class LicenseHelperTests
+    {
+        [Theory]
+        [InlineData(null, "SingleDeveloperLicense", "key", "licenseOwner")]
+        [InlineData("Owner", null, "key", "licenseType")]
+        [InlineData("Owner", "SingleDeveloperLicense", null, "license")]
+        public void SetLicense_RejectsNullArguments(string licenseOwner, string licenseType, string license, string parameterName)
+        {
+            var exception = Assert.Throws<ArgumentNullException>(() => LicenseHelper.SetLicense(licenseOwner, licenseType, license));
+            Assert.Equal(parameterName, exception.ParamName);
+        }
+
+        [Fact]
+        public void SetLicense_RejectsUnknownLicenseTypes_AcceptsAKnownOne_AndCanBeCalledOnlyOnce()
+        {
+            // The type must contain one of the listed names (compared case-sensitively).
+            Assert.Throws<ArgumentException>(() => LicenseHelper.SetLicense("Owner", "", "key"));
+            Assert.Throws<ArgumentException>(() => LicenseHelper.SetLicense("Owner", "DeveloperLicense", "key"));
+            Assert.Throws<ArgumentException>(() => LicenseHelper.SetLicense("Owner", "teamdeveloperlicense", "key"));
+
+            LicenseHelper.SetLicense("Owner", "TeamDeveloperLicense", "key");
+
+            Assert.Throws<InvalidOperationException>(() => LicenseHelper.SetLicense("Owner", "TeamDeveloperLicense", "key"));
+            Assert.Throws<InvalidOperationException>(() => LicenseHelper.SetLicense("Other", "SiteDeveloperLicense", "other"));
+        }
+    }
+}
