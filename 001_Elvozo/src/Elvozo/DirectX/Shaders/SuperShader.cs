@@ -411,6 +411,7 @@ namespace Elvozo.DirectX.Shaders
 
             var passLights = new List<ILight>(LightPacker.MaxLights + 1);
             int skipCount = renderingPassIndex * LightPacker.MaxLights;
+            int packedLightsCount = 0;
 
             if (_lights != null)
             {
@@ -428,9 +429,14 @@ namespace Elvozo.DirectX.Shaders
                         continue;
 
                     if (skipCount > 0)
+                    {
                         skipCount--;
-                    else if (passLights.Count < LightPacker.MaxLights + 1)
+                    }
+                    else if (packedLightsCount < LightPacker.MaxLights)
+                    {
                         passLights.Add(light);
+                        packedLightsCount++;
+                    }
                 }
             }
 

@@ -1,0 +1,103 @@
+using System.Collections.Generic;
+using SharpDX;
+using Xunit;
+
+namespace Elvozo.DirectX.Tests
+{
+    public class MeshOctTreeTests
+    {
+        // Two horizontal grids of 10 x 10 quads (400 triangles) from (0, 0) to (10, 10): the first at z = 0, the second at z = 5.
+        private static void CreateTwoLayers(out PositionNormalTexture[] vertices, out int[] indices)
+        {
+            var vertexList = new List<PositionNormalTexture>();
+            var indexList = new List<int>();
+
+            foreach (float z in new[] { 0f, 5f })
+            {
+                int startIndex = vertexList.Count;
+
+                for (int y = 0; y <= 10; y++)
+                    for (int x = 0; x <= 10; x++)
+                        vertexList.Add(new PositionNormalTexture(new Vector3(x, y, z), Vector3.UnitZ, new Vector2(x / 10f, y / 10f)));
+
+                for (int y = 0; y < 10; y++)
+                {
+                    for (int x = 0; x < 10; x++)
+                    {
+                        int i0 = startIndex + y * 11 + x;
+                        indexList.AddRange(new[] { i0, i0 + 1, i0 + 12, i0, i0 + 12, i0 + 11 });
+                    }
+                }
+            }
+
+            vertices = vertexList.ToArray();
+            indices = indexList.ToArray();
+        }
+
+        private static DXHitTestContext CreateHitTestContext()
+        {
+            return new DXHitTestContext(new DXHitTestOptions());
+        }
+
+        [Theory]
+        [InlineData(2.3f, 7.6f, -10f, 1f)]   // from below: hits z = 0 first
+        [InlineData(8.9f, 0.4f, 20f, -1f)]   // from above: hits z = 5 first
+        [InlineData(5.5f, 5.2f, 2f, 1f)]     // from between the layers: only z = 5
+        public void HitTest_FindsTheSameClosestTriangleAsTestingAllTriangles(float x, float y, float z, float directionZ)
+        {
+            CreateTwoLayers(out var vertices, out var indices);
+            var octTree = new MeshOctTree(vertices, indices, maxNodeLevel: 4);
+            var ray = new Ray(new Vector3(x, y, z), new Vector3(0, 0, directionZ));
+
+            var octTreeHit = octTree.HitTest(ref ray, CreateHitTestContext());
+            var expectedHit = HitTester.HitTest(ray, vertices, indices, false, 0, false);
+
+            Assert.NotNull(octTreeHit);
+            Assert.NotNull(expectedHit);
+            Assert.Equal(expectedHit.TriangleIndex, octTreeHit.TriangleIndex);
+            Assert.Equal(expectedHit.DistanceToRayOrigin, octTreeHit.DistanceToRayOrigin, 4);
+            Assert.Equal(x, octTreeHit.HitPosition.X, 4);
+            Assert.Equal(y, octTreeHit.HitPosition.Y, 4);
+        }
+
+        [Fact]
+        public void GetAllHitResults_ReturnsHitsOfBothLayersSortedByDistance()
+        {
+            CreateTwoLayers(out var vertices, out var indices);
+            var octTree = new MeshOctTree(vertices, indices);
+            var ray = new Ray(new Vector3(3.3f, 4.4f, 30f), new Vector3(0, 0, -1));
+
+            var hits = octTree.GetAllHitResults(ref ray, CreateHitTestContext());
+
+            Assert.Equal(2, hits.Count);
+            Assert.Equal(25f, hits[0].DistanceToRayOrigin, 4);
+            Assert.Equal(30f, hits[1].DistanceToRayOrigin, 4);
+            Assert.True(hits[0].TriangleIndex >= 200);  // triangles of the second layer follow the first 200
+            Assert.True(hits[1].TriangleIndex < 200);
+        }
+
+        [Theory]
+        [InlineData(11f, 5f, -10f, 0f, 0f, 1f)]  // passes beside the mesh
+        [InlineData(5f, 5f, -10f, 0f, 0f, -1f)]  // points away from the mesh
+        [InlineData(5f, 5f, 2f, 1f, 0f, 0f)]     // parallel to the layers
+        public void HitTest_ReturnsNullWhenTheRayMissesTheMesh(float x, float y, float z, float dx, float dy, float dz)
+        {
+            CreateTwoLayers(out var vertices, out var indices);
+            var octTree = new MeshOctTree(vertices, indices);
+            var ray = new Ray(new Vector3(x, y, z), new Vector3(dx, dy, dz));
+
+            Assert.Null(octTree.HitTest(ref ray, CreateHitTestContext()));
+            Assert.Empty(octTree.GetAllHitResults(ref ray, CreateHitTestContext()));
+        }
+
+        [Fact]
+        public void OctTree_KeepsEveryTriangleInItsNodes()
+        {
+            CreateTwoLayers(out var vertices, out var indices);
+            var octTree = new MeshOctTree(vertices, indices, maxNodeLevel: 3);
+
+            Assert.Equal(indices.Length / 3, MeshOctTree.GetTrianglesCountInLevel(octTree.RootNode));
+            Assert.True(octTree.GetNodesCountInLevel(2) > 1);
+        }
+    }
+}
