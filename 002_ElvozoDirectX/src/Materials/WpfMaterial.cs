@@ -1946,6 +1946,25 @@ namespace Elvozo.DirectX.Materials
 		}
 
 
+		/// <summary>
+		/// Returns true when the WPF material can be rendered (it is not null and is not an empty MaterialGroup).
+		/// </summary>
+		internal static bool IsUsableMaterial(System.Windows.Media.Media3D.Material wpfMaterial)
+		{
+			if (wpfMaterial is MaterialGroup materialGroup)
+			{
+				foreach (System.Windows.Media.Media3D.Material childMaterial in materialGroup.Children)
+				{
+					if (IsUsableMaterial(childMaterial))
+						return true;
+				}
+
+				return false;
+			}
+
+			return wpfMaterial != null;
+		}
+
 		internal static bool MaterialContainsBrush(System.Windows.Media.Media3D.Material wpfMaterial)
 		{
 			if (wpfMaterial == null)

@@ -415,14 +415,14 @@ namespace Elvozo.DirectX.Models
             return HitTest(ref localRay, hitTestContext, startTriangleIndex, true);
         }
 
-        public DXRayHitTestResult HitTest(ref Ray localRay, DXHitTestContext hitTestContext, int startTriangleIndex, bool getOnlyNextHitTest)
+        public DXRayHitTestResult HitTest(ref Ray localRay, DXHitTestContext hitTestContext, int startTriangleIndex, bool stopOnFirstHit)
         {
             if (_positions == null || _indices == null)
                 return null;
 
             if (_meshOctTree != null)
             {
-                if (!getOnlyNextHitTest)
+                if (!stopOnFirstHit)
                     return _meshOctTree.HitTest(ref localRay, hitTestContext);
 
                 if (_octTreeHitHelper == null || _octTreeHitHelper.OctTree != _meshOctTree)
@@ -431,7 +431,7 @@ namespace Elvozo.DirectX.Models
                 return _octTreeHitHelper.GetNextHitTestResult(ref localRay, hitTestContext, startTriangleIndex);
             }
 
-            return HitTester.HitTest(localRay, _positions, _indices, hitTestContext.HitTestParameters.GetOnlyFrontFacingTriangles, startTriangleIndex, getOnlyNextHitTest);
+            return HitTester.HitTest(localRay, _positions, _indices, hitTestContext.HitTestParameters.GetOnlyFrontFacingTriangles, startTriangleIndex, stopOnFirstHit);
         }
 
         /// <summary>

@@ -190,12 +190,12 @@ namespace Elvozo.DirectX.Models
                 }
             }
 
-            // AfterObjectCreated runs once, after construction and after MaterialEffect has been
+            // InitializeActionInDXAttributes runs once, after construction and after MaterialEffect has been
             // assigned. Nodes returned by registered creators also get this call.
             var baseWpfNodeObject = retObject as BaseWpfObjectNode;
 
             if (baseWpfNodeObject != null)
-                baseWpfNodeObject.AfterObjectCreated();
+                baseWpfNodeObject.InitializeActionInDXAttributes();
 
             return retObject;
         }
@@ -255,7 +255,7 @@ namespace Elvozo.DirectX.Models
                     {
                         retObject = creatorFunction(model3D, defaultMaterialEffect, parentDXScene, model3DName);
 
-                        // A node from a creator skips AfterObjectCreated, unlike the built-in
+                        // A node from a creator skips InitializeActionInDXAttributes, unlike the built-in
                         // paths below.
                         if (retObject != null)
                             return retObject;
@@ -390,7 +390,7 @@ namespace Elvozo.DirectX.Models
             var baseWpfNodeObject = retObject as BaseWpfObjectNode;
 
             if (baseWpfNodeObject != null)
-                baseWpfNodeObject.AfterObjectCreated();
+                baseWpfNodeObject.InitializeActionInDXAttributes();
 
             return retObject;
         }
@@ -533,7 +533,7 @@ namespace Elvozo.DirectX.Models
                             if (dxAttributeCollection != null)
                             {
                                 var lineMaterial = drawingContextLineNode.LineMaterial as LineMaterial;
-                                BaseWpfObjectNode.ApplyCustomAttributesToLineMaterial(dxAttributeCollection, lineMaterial, -1);
+                                BaseWpfObjectNode.SetLineMaterialParametersBasedOnDXAttributes(dxAttributeCollection, lineMaterial, -1);
                             }
                         }
                             

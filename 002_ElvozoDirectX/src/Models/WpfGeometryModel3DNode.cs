@@ -184,17 +184,17 @@ namespace Elvozo.DirectX.Models
             // Adding change listeners requires a lot of memory, so add them only when GeometryModel3D is not Frozen
             if (!GeometryModel3D.IsFrozen && !_areChangeListenersAdded)
             {
-                AddDependencyPropertyChangeListeners(new FieldChangedEventArgs[]
+                InitializeDependencyPropertyChangedManager(new WpfDependencyPropertyWithSceneNodeChange[]
                 {
-                    new FieldChangedEventArgs(GeometryModel3D.MaterialProperty, typeof(GeometryModel3D), SceneNodeDirtyFlags.MaterialChanged, GeometryModelMaterialChanged),
-                    new FieldChangedEventArgs(GeometryModel3D.BackMaterialProperty, typeof(GeometryModel3D), SceneNodeDirtyFlags.MaterialChanged, GeometryModelBackMaterialChanged),
+                    new WpfDependencyPropertyWithSceneNodeChange(GeometryModel3D.MaterialProperty, typeof(GeometryModel3D), SceneNodeDirtyFlags.MaterialChanged, GeometryModelMaterialChanged),
+                    new WpfDependencyPropertyWithSceneNodeChange(GeometryModel3D.BackMaterialProperty, typeof(GeometryModel3D), SceneNodeDirtyFlags.MaterialChanged, GeometryModelBackMaterialChanged),
 
                     // Need to call OnMeshGeometry3DChanged to generate DXMesh
-                    new FieldChangedEventArgs(GeometryModel3D.GeometryProperty, typeof(GeometryModel3D), SceneNodeDirtyFlags.Unchanged, OnMeshGeometry3DChanged),
-                    new FieldChangedEventArgs(Model3D.TransformProperty, typeof(Model3D), SceneNodeDirtyFlags.TransformChanged, null)
+                    new WpfDependencyPropertyWithSceneNodeChange(GeometryModel3D.GeometryProperty, typeof(GeometryModel3D), SceneNodeDirtyFlags.Unchanged, OnMeshGeometry3DChanged),
+                    new WpfDependencyPropertyWithSceneNodeChange(Model3D.TransformProperty, typeof(Model3D), SceneNodeDirtyFlags.TransformChanged, null)
                 });
 
-                base.InitializeSupportedDependencyPropertiesList();
+                base.HandleDXAttributeCollectionProperty();
 
                 _areChangeListenersAdded = true;
             }
@@ -245,9 +245,9 @@ namespace Elvozo.DirectX.Models
             _isBackMaterialAssigned = DirectX.Materials.WpfMaterial.IsUsableMaterial(GeometryModel3D.BackMaterial);
 
             if (_isMaterialAssigned)
-                _usedMaterialHasColors = DirectX.Materials.WpfMaterial.UsesColors(GeometryModel3D.Material);
+                _usedMaterialHasColors = DirectX.Materials.WpfMaterial.MaterialContainsBrush(GeometryModel3D.Material);
             else if (_isBackMaterialAssigned)
-                _usedMaterialHasColors = DirectX.Materials.WpfMaterial.UsesColors(GeometryModel3D.BackMaterial);
+                _usedMaterialHasColors = DirectX.Materials.WpfMaterial.MaterialContainsBrush(GeometryModel3D.BackMaterial);
             else
                 _usedMaterialHasColors = false;
 
@@ -255,9 +255,9 @@ namespace Elvozo.DirectX.Models
                 UpdateMaterialColorsInfo();
 
             if (_isMaterialAssigned)
-                _usedTextureCoordinatesBounds = DirectX.Materials.WpfMaterial.GetUsedTextureCoordinatesBounds(GeometryModel3D.Material, _geometryTextureCoordinatesBounds);
+                _usedTextureCoordinatesBounds = DirectX.Materials.WpfMaterial.GetAbsoluteMappingViewPort(GeometryModel3D.Material, _geometryTextureCoordinatesBounds);
             else if (_isBackMaterialAssigned)
-                _usedTextureCoordinatesBounds = DirectX.Materials.WpfMaterial.GetUsedTextureCoordinatesBounds(GeometryModel3D.BackMaterial, _geometryTextureCoordinatesBounds);
+                _usedTextureCoordinatesBounds = DirectX.Materials.WpfMaterial.GetAbsoluteMappingViewPort(GeometryModel3D.BackMaterial, _geometryTextureCoordinatesBounds);
             else
                 _usedTextureCoordinatesBounds = Rect.Empty;
 
@@ -337,7 +337,7 @@ namespace Elvozo.DirectX.Models
                 _isBackMaterialAssigned = DirectX.Materials.WpfMaterial.IsUsableMaterial(newBackMaterial);
 
                 if (_isBackMaterialAssigned)
-                    _usedMaterialHasColors = DirectX.Materials.WpfMaterial.UsesColors(newBackMaterial);
+                    _usedMaterialHasColors = DirectX.Materials.WpfMaterial.MaterialContainsBrush(newBackMaterial);
             }
 
             // Version checks catch edits made directly to the engine materials, which do not raise
@@ -360,7 +360,7 @@ namespace Elvozo.DirectX.Models
             {
                 _isMaterialAssigned = DirectX.Materials.WpfMaterial.IsUsableMaterial(newFrontMaterial);
                 if (_isMaterialAssigned)
-                    _usedMaterialHasColors = DirectX.Materials.WpfMaterial.UsesColors(newFrontMaterial);
+                    _usedMaterialHasColors = DirectX.Materials.WpfMaterial.MaterialContainsBrush(newFrontMaterial);
             }
 
 
@@ -373,18 +373,18 @@ namespace Elvozo.DirectX.Models
             // changed, the back material's bounds are used.
             if (_geometryModelBackMaterialChanged)
             {
-                newUsedTextureCoordinatesBounds = DirectX.Materials.WpfMaterial.GetUsedTextureCoordinatesBounds(newBackMaterial, _geometryTextureCoordinatesBounds);
+                newUsedTextureCoordinatesBounds = DirectX.Materials.WpfMaterial.GetAbsoluteMappingViewPort(newBackMaterial, _geometryTextureCoordinatesBounds);
             }
             else if (_geometryModelMaterialChanged)
             {
-                newUsedTextureCoordinatesBounds = DirectX.Materials.WpfMaterial.GetUsedTextureCoordinatesBounds(newFrontMaterial, _geometryTextureCoordinatesBounds);
+                newUsedTextureCoordinatesBounds = DirectX.Materials.WpfMaterial.GetAbsoluteMappingViewPort(newFrontMaterial, _geometryTextureCoordinatesBounds);
             }
             else if (_geometryTextureCoordinatesBoundsChanged)
             {
                 if (newFrontMaterial != null)
-                    newUsedTextureCoordinatesBounds = DirectX.Materials.WpfMaterial.GetUsedTextureCoordinatesBounds(newFrontMaterial, _geometryTextureCoordinatesBounds);
+                    newUsedTextureCoordinatesBounds = DirectX.Materials.WpfMaterial.GetAbsoluteMappingViewPort(newFrontMaterial, _geometryTextureCoordinatesBounds);
                 else
-                    newUsedTextureCoordinatesBounds = DirectX.Materials.WpfMaterial.GetUsedTextureCoordinatesBounds(newBackMaterial, _geometryTextureCoordinatesBounds);
+                    newUsedTextureCoordinatesBounds = DirectX.Materials.WpfMaterial.GetAbsoluteMappingViewPort(newBackMaterial, _geometryTextureCoordinatesBounds);
             }
             else
             {
@@ -405,12 +405,12 @@ namespace Elvozo.DirectX.Models
 
             // A bounds change alone updates the front material only when that material uses
             // colours, since the texture coordinates affect only those materials.
-            if (_geometryModelMaterialChanged || (_geometryTextureCoordinatesBoundsChanged && _frontMaterial != null && DirectX.Materials.WpfMaterial.UsesColors(newFrontMaterial)))
+            if (_geometryModelMaterialChanged || (_geometryTextureCoordinatesBoundsChanged && _frontMaterial != null && DirectX.Materials.WpfMaterial.MaterialContainsBrush(newFrontMaterial)))
             {
                 SetUsedDXMaterial(false); // check if DXMaterial is still valid and if not, set new DXMaterial
             }
 
-            if (this._geometryModelBackMaterialChanged || (this._geometryTextureCoordinatesBoundsChanged && this._backMaterial != null && DirectX.Materials.WpfMaterial.UsesColors(newBackMaterial)))
+            if (this._geometryModelBackMaterialChanged || (this._geometryTextureCoordinatesBoundsChanged && this._backMaterial != null && DirectX.Materials.WpfMaterial.MaterialContainsBrush(newBackMaterial)))
             {
                 SetUsedDXMaterial(true); // check if DXMaterial is still valid and if not, set new DXMaterial
             }
@@ -485,7 +485,7 @@ namespace Elvozo.DirectX.Models
                 materialToUse = GeometryModel3D.Material;
             }
 
-            var hasImageTransparency = DirectX.Materials.WpfMaterial.UsesAlphaTextureWithoutChecks(materialToUse);
+            var hasImageTransparency = DirectX.Materials.MaterialUtils.UsesAlphaChannel(materialToUse);
 
             // Now change the used material
             var dxMaterial = newDXMaterial as DirectX.Materials.WpfMaterial;
@@ -580,7 +580,7 @@ namespace Elvozo.DirectX.Models
             // Create new used DXMaterial
             if (materialToUse != null)
             {
-                newDXMaterial = DirectX.Materials.WpfMaterial.GetUsedDXMaterial(materialToUse, this.parentDXScene.DXDevice, checkMaterialAlphaChannel: true); // This method can return null if material is not supported
+                newDXMaterial = DirectX.Materials.WpfMaterial.GetUsedDXMaterial(materialToUse, this.parentDXScene.DXDevice); // This method can return null if material is not supported
                 if (newDXMaterial != null)
                 {
                     if (!newDXMaterial.IsInitialized)
@@ -1292,6 +1292,26 @@ namespace Elvozo.DirectX.Models
             }
         }
         
+
+        /// <summary>
+        /// Applies the line settings from the DXAttributeCollection of the parent ModelVisual3D (or of the GeometryModel3D) to the used line materials.
+        /// </summary>
+        internal void UpdateLineMaterialSettings()
+        {
+            var parentModelVisual3DNode = ParentNode as WpfModelVisual3DNode;
+            var lineAttributes = parentModelVisual3DNode != null ? parentModelVisual3DNode.ModelVisual3D.GetValue(DXView.DXAttributeCollectionProperty) as DXAttributeCollection : null;
+
+            if (lineAttributes == null)
+            {
+                CheckDXAttributeCollection(true);
+                lineAttributes = dxAttributeCollection;
+            }
+
+            SetLineMaterialParametersBasedOnDXAttributes(lineAttributes, _frontMaterial as LineMaterial);
+            SetLineMaterialParametersBasedOnDXAttributes(lineAttributes, _backMaterial as LineMaterial);
+
+            NotifySceneNodeChange(SceneNodeDirtyFlags.MaterialPropertiesChanged);
+        }
 
         /// <summary>
         /// GenerateOctTreeForMeshIfNeeded generates new OctTree in DXMesh.OctTree when needed.

@@ -398,7 +398,7 @@ namespace Elvozo.DirectX.Models
 
         private void AddChildNodeFromModel3D(Model3D model3D)
         {
-            var newSceneNode = SceneNodeFactory.CreateFromModel3D(model3D, MaterialEffect, parentDXScene, _namedObjects, imagesCache: null);
+            var newSceneNode = SceneNodeFactory.CreateFromModel3D(model3D, MaterialEffect, parentDXScene, _namedObjects);
 
             // A placeholder node keeps childNodes aligned index-for-index with Children, which the
             // comparer depends on.

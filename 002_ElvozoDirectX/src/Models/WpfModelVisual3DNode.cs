@@ -94,6 +94,11 @@ namespace Elvozo.DirectX.Models
         }
 
         /// <summary>
+        /// Set by a child WpfGeometryModel3DNode when its material is rendered from a WPF brush into a bitmap.
+        /// </summary>
+        internal bool IsRenderToBitmapNeeded { get; set; }
+
+        /// <summary>
         /// Gets or sets a value if the children should always be checked for additions and removals.
         /// </summary>
         public static bool IsCheckingChildrenForChangesDefaultValue { get; set; }
@@ -489,7 +494,7 @@ namespace Elvozo.DirectX.Models
 
                 // Custom node creation is not attempted for deferred content.
                 bool attemptToCreateCustomSceneNode = !_hasDeferredContent;
-                _contentSceneNode = SceneNodeFactory.CreateFromModel3D(newContentModel, MaterialEffect, attemptToCreateCustomSceneNode, parentDXScene, _namedObjects, name);
+                _contentSceneNode = SceneNodeFactory.CreateFromModel3DInternal(newContentModel, MaterialEffect, !attemptToCreateCustomSceneNode, parentDXScene, _namedObjects, name);
 
                 CheckAttributeCollectionForCoordinateSystemPlacement();
 
@@ -597,14 +602,14 @@ namespace Elvozo.DirectX.Models
 
             if (dxAttributeCollection != null)
             {
-                var renderingQueue = WpfModelVisual3DNode.GetGeometryModelRenderingQueueFromDXAttributeCollection(dxAttributeCollection, parentDXScene);
+                var renderingQueue = BaseWpfObjectNode.GetCustomRenderingQueueFromDXAttribute(dxAttributeCollection, parentDXScene);
 
                 var screenSpaceLineNode = _contentSceneNode as ScreenSpaceLineNode;
                 if (screenSpaceLineNode != null)
                 {
                     var wireMaterial  = screenSpaceLineNode.LineMaterial as Elvozo.DirectX.Materials.LineMaterial;
                     // A depth bias of -1 is passed for these line nodes.
-                    WpfModelVisual3DNode.UpdateLinePropertiesFromDXAttributeCollection(dxAttributeCollection, wireMaterial, lineDepthBias: -1);
+                    BaseWpfObjectNode.SetLineMaterialParametersBasedOnDXAttributes(dxAttributeCollection, wireMaterial, -1);
 
                     if (renderingQueue != null)
                         screenSpaceLineNode.CustomRenderingQueue = renderingQueue;
@@ -620,7 +625,7 @@ namespace Elvozo.DirectX.Models
                         if (screenSpaceLineNodeForChild != null)
                         {
                             var wireMaterial = screenSpaceLineNodeForChild.LineMaterial as Elvozo.DirectX.Materials.LineMaterial;
-                            WpfModelVisual3DNode.UpdateLinePropertiesFromDXAttributeCollection(dxAttributeCollection, wireMaterial, lineDepthBias: -1);
+                            BaseWpfObjectNode.SetLineMaterialParametersBasedOnDXAttributes(dxAttributeCollection, wireMaterial, -1);
 
                             if (renderingQueue != null)
                                 screenSpaceLineNodeForChild.CustomRenderingQueue = renderingQueue;

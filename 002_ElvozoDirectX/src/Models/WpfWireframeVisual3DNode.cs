@@ -551,7 +551,7 @@ namespace Elvozo.DirectX.Models
             // model root node is built.
             if (_rootNode == null && !(wireframeType == WpfNodePropertiesReader.WireframeTypes.ObjectLines && showPolygonLines))
             {
-                _rootNode = SceneNodeFactory.CreateFromModel3D(originalModel, parentDXScene: parentDXScene);
+                _rootNode = SceneNodeFactory.CreateFromModel3D(originalModel, null, parentDXScene);
              
                 AddChild(_rootNode);
 
