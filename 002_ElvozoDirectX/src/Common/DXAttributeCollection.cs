@@ -115,3 +115,20 @@ namespace Elvozo.DirectX
         }
     }
 }
+
+namespace Elvozo.DirectX
+{
+    /// <summary>
+    /// Thrown when a DXAttribute has a value of a type that cannot be used for that attribute.
+    /// </summary>
+    public class DXAttributeException : DXEngineException
+    {
+        public DXAttributeType AttributeType { get; private set; }
+
+        public DXAttributeException(DXAttributeType attributeType, string message)
+            : base(message)
+        {
+            AttributeType = attributeType;
+        }
+    }
+}

@@ -1711,8 +1711,8 @@ namespace Elvozo.DirectX.Materials
 
 		private static Direct3D11.ShaderResourceView LoadTexture2DFromMemory(DXDevice dxDevice, byte[] pixels, int width, int height, int stride, SharpDX.DXGI.Format format, long debugObjectId, bool hasPreMultipliedAlpha, out bool hasTransparency)
 		{
-			// Mip maps are generated only when filtering is neither anisotropic nor linear.
-			bool generateMipMaps = dxDevice.CommonStates.TextureFiltering != TextureFilteringType.Anisotropic && dxDevice.CommonStates.TextureFiltering != TextureFilteringType.Linear;
+			// Mip maps are generated only for filtering that samples them (trilinear and anisotropic).
+			bool generateMipMaps = dxDevice.CommonStates.TextureFiltering != TextureFilteringTypes.Point && dxDevice.CommonStates.TextureFiltering != TextureFilteringTypes.Bilinear;
 
 			Direct3D11.ShaderResourceView textureShaderResourceView;
 			if (hasPreMultipliedAlpha)
@@ -1881,7 +1881,7 @@ namespace Elvozo.DirectX.Materials
 				if (dxDevice == null)
 				{
 					if (_staticDXDeviceResourcesCache == null)
-						_staticDXDeviceResourcesCache = Common.DXDeviceResourcesCache.CreateStaticCache();
+						_staticDXDeviceResourcesCache = Common.DXDeviceResourcesCache.GetTestCache();
 
 					dxDeviceResourcesCache = _staticDXDeviceResourcesCache;
 				}
@@ -1931,7 +1931,7 @@ namespace Elvozo.DirectX.Materials
 				if (parentDXDevice == null)
 				{
 					if (_staticDXDeviceResourcesCache == null)
-						_staticDXDeviceResourcesCache = Common.DXDeviceResourcesCache.CreateStaticCache();
+						_staticDXDeviceResourcesCache = Common.DXDeviceResourcesCache.GetTestCache();
 
 					dxDeviceResourcesCache = _staticDXDeviceResourcesCache;
 				}

@@ -14,6 +14,7 @@ using System.Windows;
 using Elvozo.DirectX.Controls;
 using SharpDX.Direct3D11;
 using Elvozo.DirectX.Logs;
+using Elvozo.Common.Models;
 using Point = System.Windows.Point;
 
 namespace Elvozo.DirectX.Models

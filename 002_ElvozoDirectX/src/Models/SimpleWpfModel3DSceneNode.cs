@@ -21,6 +21,12 @@ namespace Elvozo.DirectX.Models
         /// </summary>
         public Model3D Model3D { get; private set; }
 
+        public SimpleWpfModel3DSceneNode(Model3D model3D, string name = null)
+            : base(model3D, name)
+        {
+            Model3D = model3D;
+        }
+
 
         /// <summary>
         /// CollectRenderableObjects
@@ -29,7 +35,7 @@ namespace Elvozo.DirectX.Models
         {
             // This node draws nothing itself; its queue comes only from the custom rendering
             // queue, and children render on their own.
-            RenderablesForCurrentRender = GetCustomRenderingQueue();
+            _customRenderingQueue = GetCustomRenderingQueue();
         }
     }
 }

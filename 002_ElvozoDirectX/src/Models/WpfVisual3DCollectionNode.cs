@@ -438,7 +438,7 @@ namespace Elvozo.DirectX.Models
 
         public override void CollectRenderableObjects()
         {
-            _renderableOpaqueObjects = GetCustomRenderingQueue();
+            _customRenderingQueue = GetCustomRenderingQueue();
         }
 
         protected override void Dispose(bool disposing)
