@@ -7,7 +7,6 @@ using System.Windows.Media;
 using System.Windows.Media.Media3D;
 using Elvozo.DirectX.Effects;
 using Elvozo.DirectX.Materials;
-using Elvozo.DirectX.Models.Utilities;
 using SharpDX;
 using Transform3D = System.Windows.Media.Media3D.Transform3D;
 
@@ -64,6 +63,30 @@ namespace Elvozo.DirectX.Models
         public Visual3D WireframeVisual3D
         {
             get { return _wireframeVisual3D; }
+        }
+
+        /// <summary>
+        /// Creates the node for the toolkit's WireframeVisual3D (its properties are read by reflection, see WpfNodePropertiesReader).
+        /// </summary>
+        /// <param name="wireframeVisual3D">WireframeVisual3D</param>
+        /// <param name="name">name of the node</param>
+        public WpfWireframeVisual3DNode(ModelVisual3D wireframeVisual3D, string name = null)
+            : base(wireframeVisual3D, name)
+        {
+            if (wireframeVisual3D == null)
+                throw new ArgumentNullException(nameof(wireframeVisual3D));
+
+            _wireframeVisual3D = wireframeVisual3D;
+            Transform = wireframeVisual3D.Transform.ToDXTransform();
+
+            _wpfReader = new WpfNodePropertiesReader(wireframeVisual3D);
+            _wpfReader.SetIsInsideDXEngine();
+
+            InitializeDependencyPropertyChangedManager(new WpfDependencyPropertyWithSceneNodeChange(Visual3D.TransformProperty, typeof(Visual3D), SceneNodeDirtyFlags.TransformChanged,
+                                                                                                    changedProperty => _needsModelUpdate = true));
+
+            var isVisibleChangedMethodInfo = typeof(WpfWireframeVisual3DNode).GetMethod(nameof(OnBaseVisual3DIsVisibleChanged), System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            WpfObjectsTypesHelper.Instance.ReplaceCoerceValueCallback(wireframeVisual3D, this, isVisibleChangedMethodInfo);
         }
 
         /// <summary>
@@ -805,7 +828,7 @@ namespace Elvozo.DirectX.Models
                 if (_polygonLinesNode == null)
                 {
                     // If material is not preset but complexLine effect is used then use _lineMaterial as a base material
-                    material_OnlyBackMaterial = _lineMaterial ?? _solidFillMaterial; 
+                    material_OnlyBackMaterial = (Material)_lineMaterial ?? _solidFillMaterial; 
                     backEffect = _complexLineEffect;
                 }
                 else
@@ -825,7 +848,7 @@ namespace Elvozo.DirectX.Models
                 else
                 {
                     effect_OnlyFront = null;
-                    material_OnlyFrontMaterial = _lineMaterial ?? _solidFillMaterial;
+                    material_OnlyFrontMaterial = (Material)_lineMaterial ?? _solidFillMaterial;
                 }
 
                 material_OnlyBackMaterial = null;                
