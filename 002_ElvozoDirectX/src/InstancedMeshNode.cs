@@ -823,15 +823,15 @@ namespace Elvozo.DirectX
                 _instanceBuffer = Buffer.Create<InstanceData>(ParentDXScene.Device,
                                                               bindFlags,
                                                               _instancesData,
-                                                              Utilities.SizeOf<InstanceData>() * _instancesData.Length,
+                                                              SharpDX.Utilities.SizeOf<InstanceData>() * _instancesData.Length,
                                                               resourceUsage,
                                                               cpuAccessFlags,
                                                               resourceOptionFlags,
-                                                              Utilities.SizeOf<InstanceData>());
+                                                              SharpDX.Utilities.SizeOf<InstanceData>());
 
 
                 
-                _instanceBufferBinding = new VertexBufferBinding(_instanceBuffer, Utilities.SizeOf<InstanceData>(), 0);
+                _instanceBufferBinding = new VertexBufferBinding(_instanceBuffer, SharpDX.Utilities.SizeOf<InstanceData>(), 0);
 
 
                 _dynamicInstanceBufferLength = _instancesData.Length;
@@ -851,7 +851,7 @@ namespace Elvozo.DirectX
             if (dxDevice.IsMeasuringMeshUpdateStatistics)
             {
                 dxDevice.MeshUpdatesCount++;
-                dxDevice.MeshBytesUploaded += Utilities.SizeOf<InstanceData>() * _instancesData.Length;
+                dxDevice.MeshBytesUploaded += SharpDX.Utilities.SizeOf<InstanceData>() * _instancesData.Length;
             }
         }
 

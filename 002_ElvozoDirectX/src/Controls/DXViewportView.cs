@@ -35,6 +35,19 @@ namespace Elvozo.DirectX.Controls
             DependencyProperty.Register("DXViewportView", typeof (WeakReference), typeof (DXViewportView));
 
         /// <summary>
+        /// Returns the DXViewportView that shows the specified Viewport3D (the reference stored by the view in DXViewportViewProperty or in the Viewport3D.Tag), or null.
+        /// </summary>
+        public static DXViewportView GetDXViewportView(System.Windows.Controls.Viewport3D viewport3D)
+        {
+            if (viewport3D == null)
+                return null;
+
+            var weakReference = (WpfInteropSettings.Instance.IsSharingEnabled ? viewport3D.GetValue(DXViewportViewProperty) : viewport3D.Tag) as WeakReference;
+
+            return weakReference != null ? weakReference.Target as DXViewportView : null;
+        }
+
+        /// <summary>
         /// Viewport3D  property defines standard WPF Viewport3D object that will be rendered inside DXViewportView.
         /// </summary>
         public System.Windows.Controls.Viewport3D Viewport3D

@@ -178,7 +178,7 @@ public class InstancedText
 		// Hiding only sets alpha to 0, so the triangles stay in the buffers and Show does not need
 		// to rebuild them.
 		var transparentColor = Color.FromArgb(0, 0, 0, 0);
-		_instancedTextGroup.ChangeColor(this, ref transparentColor); // Set transparent color - hides the text
+		_instancedTextGroup.UpdateCharsColor(this, ref transparentColor); // Set transparent color - hides the text
 
 		this.IsVisible = false;
 	}
@@ -226,7 +226,7 @@ public class InstancedText
 
 		// The node is updated before Color is stored, so if it throws, Color still holds the old
 		// value.
-		_instancedTextGroup.ChangeColor(this, ref color);
+		_instancedTextGroup.UpdateCharsColor(this, ref color);
 
 		this.Color = color;
 	}
@@ -242,7 +242,7 @@ public class InstancedText
 
 		// The node moves the existing triangles by the vector; the matrix offset is then shifted
 		// by the same amount, for example an offset of (1,2,3) moved by (0,0,5) becomes (1,2,8).
-		_instancedTextGroup.MoveText(this, ref moveVector);
+		_instancedTextGroup.UpdateCharsPositionOffset(this, ref moveVector);
 
 		var newWorldMatrix = this.WorldMatrix;
 		newWorldMatrix.OffsetX += moveVector.X;
@@ -264,7 +264,7 @@ public class InstancedText
 		this.WorldMatrix = newWorldMatrix;
 		// The text is rebuilt with its current string so the new matrix is applied to every
 		// triangle.
-		_instancedTextGroup.UpdateText(this, this.Text);
+		_instancedTextGroup.SetText(this, this.Text);
 
 		// Parents are notified because the text's bounds may have moved.
 		_instancedTextGroup.NotifyAllParentSceneNodesChange(SceneNode.SceneNodeDirtyFlags.ChildBoundsChanged);
@@ -280,7 +280,7 @@ public class InstancedText
 		CheckIfNotRemoved();
 
 		this.WorldMatrix = newWorldMatrix;
-		_instancedTextGroup.UpdateText(this, this.Text);
+		_instancedTextGroup.SetText(this, this.Text);
 
 		_instancedTextGroup.NotifyAllParentSceneNodesChange(SceneNode.SceneNodeDirtyFlags.ChildBoundsChanged);
     }
@@ -358,7 +358,7 @@ public class InstancedText
 
 		// The node rebuilds the geometry before Text is updated; if it throws, Text keeps the old
 		// string.
-		_instancedTextGroup.UpdateText(this, newText);
+		_instancedTextGroup.SetText(this, newText);
 		this.Text = newText;
 	}
 

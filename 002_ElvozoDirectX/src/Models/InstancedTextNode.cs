@@ -295,8 +295,9 @@ namespace Elvozo.DirectX.Models
             if (instancedText == null)
                 return;
 
-            // A text belonging to another node holds indexes into that node's lists.
-            if (!instancedText.IsInInstanceTextNode(this))
+            // Remove detaches the text from this node; it throws for a text of another node (whose
+            // indexes point into that node's lists) and returns false for a removed text.
+            if (!instancedText.Remove(this))
                 return;
 
             RemoveCharacters(instancedText);
@@ -309,7 +310,7 @@ namespace Elvozo.DirectX.Models
         private void RemoveCharacters(InstancedText instancedText)
         {
             int[] charInfosIndexes, instanceDataIndexes;
-            instancedText.GetInstanceIndexes(out charInfosIndexes, out instanceDataIndexes);
+            instancedText.GetIndexes(out charInfosIndexes, out instanceDataIndexes);
             
             NotifySceneNodeChange(SceneNodeDirtyFlags.RenderingPrimitiveDirty);
 
@@ -348,7 +349,7 @@ namespace Elvozo.DirectX.Models
 
             // Clearing the indexes makes a second RemoveCharacters call on the same text return at
             // the null check without freeing its slots twice.
-            instancedText.SetInstanceIndexes(null, null, Rect3D.Empty);
+            instancedText.SetIndexes(null, null, Rect3D.Empty);
         }
 
         /// <summary>
@@ -452,7 +453,7 @@ namespace Elvozo.DirectX.Models
 
 
                 // Create the instance data object and offset it by the appropriate amount
-                var instanceData = new InstanceData(currentCharWorld, instancedText.IsVisible ? instancedText.Color : BackgroundColor);
+                var instanceData = new InstanceData(currentCharWorld.ToMatrix(), (instancedText.IsVisible ? instancedText.Color : BackgroundColor).ToColor4());
 
                 // Add the instance data onto the list of characters to draw, push back
                 // both the QuadInstanceData index and the m_instanceDataArray index for the instance
@@ -512,7 +513,7 @@ namespace Elvozo.DirectX.Models
 
             // ToArray copies the indexes because the two lists are shared scratch buffers that the
             // next SetText call clears.
-            instancedText.SetInstanceIndexes(m_charPositionIndexesList.ToArray(), m_instanceDataIndexesList.ToArray(), textBounds);
+            instancedText.SetIndexes(m_charPositionIndexesList.ToArray(), m_instanceDataIndexesList.ToArray(), textBounds);
             
             // Add new text bounds to InstancedTextNode bounds
             if (!textBounds.IsEmpty)
@@ -860,7 +861,7 @@ namespace Elvozo.DirectX.Models
             var newColor4 = newColor.ToColor4();
 
             int[] charInfosIndices, instanceDataIndices;
-            instancedText.GetInstanceIndexes(out charInfosIndices, out instanceDataIndices);
+            instancedText.GetIndexes(out charInfosIndices, out instanceDataIndices);
 
             for (int i = 0; i < charInfosIndices.Length; i++)
             {
@@ -884,7 +885,7 @@ namespace Elvozo.DirectX.Models
             var positionOffsetV3 = positionOffset.ToVector3();
 
             int[] charInfosIndices, instanceDataIndices;
-            instancedText.GetInstanceIndexes(out charInfosIndices, out instanceDataIndices);
+            instancedText.GetIndexes(out charInfosIndices, out instanceDataIndices);
 
             for (int i = 0; i < charInfosIndices.Length; i++)
             {

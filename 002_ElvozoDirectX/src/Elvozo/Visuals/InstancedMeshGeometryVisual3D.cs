@@ -12,6 +12,7 @@ using SharpDX;
 using SharpDX.Direct3D11;
 using GraphicsProfile = Elvozo.DirectX.GraphicsProfile;
 using SceneNode = Elvozo.DirectX.SceneNode;
+using Material = System.Windows.Media.Media3D.Material;
 
 namespace Elvozo.Visuals
 {
@@ -396,7 +397,7 @@ namespace Elvozo.Visuals
                 if (_wpfViewport3D == null) // the visual is not shown in the WPF 3D objects, it is shown only when this visual is added to the Viewport3D
                     return;
 
-                _dxView = p.Instance.i(_wpfViewport3D);
+                _dxView = DXViewportView.GetDXViewportView(_wpfViewport3D);
             }
 
             // Decides the rendering mode only once. After _isChecked_UseWpf3DRendering is true,

@@ -151,7 +151,7 @@ namespace Elvozo.Visuals
                 if (_wpfViewport3D == null) // the visual is not shown in the WPF 3D objects, it is shown only when this visual is added to the Viewport3D
                     return;
 
-                _dxView = p.Instance.i(_wpfViewport3D);
+                _dxView = DXViewportView.GetDXViewportView(_wpfViewport3D);
             }
 
             // The rendering mode is decided once, as in InstancedMeshGeometryVisual3D.
