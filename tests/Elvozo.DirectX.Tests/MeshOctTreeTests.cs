@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using SharpDX;
 using Xunit;
 
@@ -91,13 +92,32 @@ namespace Elvozo.DirectX.Tests
         }
 
         [Fact]
-        public void OctTree_KeepsEveryTriangleInItsNodes()
+        public void OctTree_KeepsEveryTriangleAndCountsNodesInEachLevel()
         {
             CreateTwoLayers(out var vertices, out var indices);
             var octTree = new MeshOctTree(vertices, indices, maxNodeLevel: 3);
 
             Assert.Equal(indices.Length / 3, MeshOctTree.GetTrianglesCountInLevel(octTree.RootNode));
-            Assert.True(octTree.GetNodesCountInLevel(2) > 1);
+
+            var nodesInLevels = new int[octTree.MaxNodeLevel + 1];
+            CountNodes(octTree.RootNode, nodesInLevels);
+
+            Assert.True(nodesInLevels[2] > 1);
+            for (int level = 1; level <= octTree.MaxNodeLevel; level++)
+                Assert.Equal(nodesInLevels[level], octTree.GetNodesCountInLevel(level));
+
+            Assert.Equal(nodesInLevels.Sum(), octTree.GetNodesCountInAllLevels());
+        }
+
+        private static void CountNodes(MeshOctTreeNode node, int[] nodesInLevels)
+        {
+            nodesInLevels[node.NodeLevel]++;
+
+            if (node.ChildNodes != null)
+            {
+                foreach (var childNode in node.ChildNodes)
+                    CountNodes(childNode, nodesInLevels);
+            }
         }
     }
 }

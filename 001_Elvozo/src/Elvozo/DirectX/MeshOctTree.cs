@@ -252,9 +252,12 @@ namespace Elvozo.DirectX
         /// <returns></returns>
         public int GetNodesCountInLevel(int nodeLevel)
         {
+            // Only nodes exactly at nodeLevel are counted. The root is level 1 (the only node in that level).
+            if (nodeLevel <= 1)
+                return nodeLevel == 1 ? 1 : 0;
+
             int nodesCount = 0;
-            // Only nodes exactly at nodeLevel are counted. The root is level 1.
-            MeshOctTreeNode.CollectNodesCountInLevel(RootNode, nodeLevel, countChildNodes: false, nodesCount: ref nodesCount);
+            MeshOctTreeNode.CollectNodesCountInLevel(RootNode, nodeLevel, countChildNodes: true, nodesCount: ref nodesCount);
 
             return nodesCount;
         }
@@ -265,10 +268,10 @@ namespace Elvozo.DirectX
         /// <returns></returns>
         public int GetNodesCountInAllLevels()
         {
+            // This counts every node in the tree, the root included.
             int nodesCount = 0;
-            // Starting at level 1 with recursive search, this counts every node in the tree, the
-            // root included.
-            MeshOctTreeNode.CollectNodesCountInLevel(RootNode, 1, countChildNodes: true, nodesCount: ref nodesCount);
+            for (int nodeLevel = 1; nodeLevel <= MaxNodeLevel; nodeLevel++)
+                nodesCount += GetNodesCountInLevel(nodeLevel);
 
             return nodesCount;
         }
