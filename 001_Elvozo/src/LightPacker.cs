@@ -258,6 +258,25 @@ internal class LightPacker
     return true;
   }
 
+  /// <summary>
+  /// Packs the light that casts the shadow (spot or directional light) with its view-projection matrix into the shadow lights buffer.
+  /// The shadow threshold and depth bias are passed to the shader in the NearPlane and FarPlane fields.
+  /// </summary>
+  public static void PackShadowLight(ShadowLightData shadowLightData, float shadowThreshold, float shadowDepthBias, ref ShadowLightsBuffer shadowLightsBuffer)
+  {
+    shadowLightsBuffer.ShadowLightCount = 1;
+    shadowLightsBuffer.NearPlane = shadowThreshold;
+    shadowLightsBuffer.FarPlane = shadowDepthBias;
+    shadowLightsBuffer.ShadowWVPs[0] = shadowLightData.LightViewProjection;
+
+    if (shadowLightData.ShadowLight is ISpotLight spotLight)
+      PackSpotLight(spotLight, ref shadowLightsBuffer.ShadowLights[0]);
+    else if (shadowLightData.ShadowLight is IDirectionalLight directionalLight)
+      PackDirectionalLight(directionalLight, ref shadowLightsBuffer.ShadowLights[0]);
+
+    shadowLightsBuffer.ShadowLights[0].Position = shadowLightData.LightPosition;
+  }
+
   public static bool RequiresComplexLighting(DXScene scene)
   {
     return ExceedsSimpleLighting(scene.Lights, scene);

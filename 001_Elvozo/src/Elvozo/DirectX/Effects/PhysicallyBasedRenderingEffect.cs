@@ -764,18 +764,7 @@ namespace Elvozo.DirectX.Effects
 
             _shadowLightIndex = renderingContext.DXScene != null ? renderingContext.DXScene.Lights.IndexOf(shadowLightData.ShadowLight) : -1;
 
-            // The shadow threshold and depth bias are passed to the shader in the NearPlane and FarPlane fields of the shadow lights buffer.
-            _shadowLightsConstants.ShadowLightCount = 1;
-            _shadowLightsConstants.NearPlane = ShadowThreshold;
-            _shadowLightsConstants.FarPlane = ShadowDepthBias;
-            _shadowLightsConstants.ShadowWVPs[0] = shadowLightData.LightViewProjection;
-
-            if (shadowLightData.ShadowLight is ISpotLight spotLight)
-                LightPacker.PackSpotLight(spotLight, ref _shadowLightsConstants.ShadowLights[0]);
-            else if (shadowLightData.ShadowLight is IDirectionalLight directionalLight)
-                LightPacker.PackDirectionalLight(directionalLight, ref _shadowLightsConstants.ShadowLights[0]);
-
-            _shadowLightsConstants.ShadowLights[0].Position = shadowLightData.LightPosition;
+            LightPacker.PackShadowLight(shadowLightData, ShadowThreshold, ShadowDepthBias, ref _shadowLightsConstants);
 
             if (_shadowLightsConstantsAsByteArray == null)
                 _shadowLightsConstantsAsByteArray = new byte[LightPacker.ShadowLightsBuffer.SizeInBytes];

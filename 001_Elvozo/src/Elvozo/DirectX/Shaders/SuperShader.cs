@@ -147,18 +147,7 @@ namespace Elvozo.DirectX.Shaders
                 _shadowLightsDataBytes = new byte[LightPacker.ShadowLightsBuffer.SizeInBytes];
             }
 
-            // The shadow threshold and depth bias are passed to the shader in the NearPlane and FarPlane fields of the shadow lights buffer.
-            _shadowLightsData.ShadowLightCount = 1;
-            _shadowLightsData.NearPlane = ShadowThreshold;
-            _shadowLightsData.FarPlane = ShadowDepthBias;
-            _shadowLightsData.ShadowWVPs[0] = shadowLightData.LightViewProjection;
-
-            if (shadowLightData.ShadowLight is ISpotLight spotLight)
-                LightPacker.PackSpotLight(spotLight, ref _shadowLightsData.ShadowLights[0]);
-            else if (shadowLightData.ShadowLight is IDirectionalLight directionalLight)
-                LightPacker.PackDirectionalLight(directionalLight, ref _shadowLightsData.ShadowLights[0]);
-
-            _shadowLightsData.ShadowLights[0].Position = shadowLightData.LightPosition;
+            LightPacker.PackShadowLight(shadowLightData, ShadowThreshold, ShadowDepthBias, ref _shadowLightsData);
 
             CommonUtils.UpdateConstantBuffer(renderingContext.DeviceContext, _shadowLightsData, _shadowLightsDataBytes, _shadowLightsConstantsBuffer);
             _shadowDepthView = shadowLightData.ShadowDepthView;
