@@ -33,6 +33,11 @@ namespace Elvozo.DirectX.Effects
         public float DepthBias { get; set; }
 
         /// <summary>
+        /// Gets or sets the factor that increases the depth bias with the distance from the camera.
+        /// </summary>
+        public float DynamicDepthBiasFactor { get; set; }
+
+        /// <summary>
         /// Gets or sets a boolean that specifies if the depth buffer is read (when false the lines are rendered over other objects).
         /// </summary>
         public bool ReadZBuffer { get; set; }
@@ -63,6 +68,7 @@ namespace Elvozo.DirectX.Effects
 
             _lineSettings.LineThickness = LineThickness;
             _lineSettings.DepthBias = DepthBias;
+            _lineSettings.DynamicDepthBiasFactor = DynamicDepthBiasFactor;
             _lineSettings.ReadZBuffer = ReadZBuffer;
 
             base.ApplyMaterial(_lineSettings, renderableGeometry);
