@@ -589,6 +589,14 @@ public static class Extensions
                                                      (float)wpfMatrix.OffsetX, (float)wpfMatrix.OffsetY, (float)wpfMatrix.OffsetZ, (float)wpfMatrix.M44);
     }
 
+    /// <summary>
+    /// Returns true when the resource was initialized with the specified DXDevice.
+    /// </summary>
+    public static bool IsSameDXDevice(this DXDeviceResource dxDeviceResource, DXDevice dxDevice)
+    {
+        return ReferenceEquals(dxDeviceResource.ParentDXDevice, dxDevice);
+    }
+
     public static DXMeshGeometry3D GetUsedDXMeshGeometry3D(this System.Windows.Media.Media3D.MeshGeometry3D meshGeometry, DXDevice parentDXDevice)
     {
         return DXMeshGeometry3D.GetUsedDXMeshGeometry3D(meshGeometry, parentDXDevice);

@@ -401,11 +401,30 @@ namespace Elvozo.DirectX.Models
         /// when geometry providers are disabled, the tag is absent or not an isolines object, or
         /// line caps are unsupported.
         /// </summary>
+        // Creates the engine's ScreenSpaceLineNode for line data read from a Model3D's tag (see IsolinesInfo):
+        // connected lines are rendered as line strips; color, thickness and depth offset go to the line material.
+        private static ScreenSpaceLineNode CreateScreenSpaceLineNode(Vector3[] positions, bool isConnectedLines, bool renderAsLineStrip, bool shareOriginalDataArray,
+                                                                     Color4 lineColor, float lineThickness, float depthOffset, LineCap lineCapStart, LineCap lineCapEnd, string name)
+        {
+            return new ScreenSpaceLineNode(positions, renderAsLineStrip, false, lineCapStart, lineCapEnd, CreateIsolinesLineMaterial(lineColor, lineThickness, depthOffset), name);
+        }
+
+        private static ScreenSpaceLineNode CreateScreenSpaceLineNode(ICollection<Vector3[]> multiPositions, bool isConnectedLines, bool renderAsLineStrip, bool shareOriginalDataArray,
+                                                                     Color4 lineColor, float lineThickness, float depthOffset, LineCap lineCapStart, LineCap lineCapEnd, string name)
+        {
+            return new ScreenSpaceLineNode(multiPositions, renderAsLineStrip, false, lineCapStart, lineCapEnd, CreateIsolinesLineMaterial(lineColor, lineThickness, depthOffset), name);
+        }
+
+        private static LineMaterial CreateIsolinesLineMaterial(Color4 lineColor, float lineThickness, float depthOffset)
+        {
+            return new LineMaterial(lineColor, lineThickness) { DepthBias = depthOffset };
+        }
+
         internal static SceneNode CreateLineNodeFromModel3DOrNull(Model3D model3D, bool skipCreatorFunctions, bool renderConnectedLinesAsDisconnected, bool renderMultiPolyLinesWithOneDrawCall, bool hardwareAccelerate3DLineCaps, out bool lineGeometryMaterialChanged)
         {
             lineGeometryMaterialChanged = false;
 
-            if (!DXDiagnostics.Instance.IsGeometryProvidersEnabled)
+            if (!GeometryProvidersDiagnostics.Instance.IsGeometryProvidersEnabled)
                 return null;
 
 
@@ -414,8 +433,8 @@ namespace Elvozo.DirectX.Models
             object model3DTagObject;
             // A custom tag property from diagnostics takes precedence over
             // FrameworkElement.TagProperty.
-            if (DXDiagnostics.Instance.GeometryProvidersTagPropertyDependencyObject != null)
-                model3DTagObject = model3D.GetValue(DXDiagnostics.Instance.GeometryProvidersTagPropertyDependencyObject);
+            if (GeometryProvidersDiagnostics.Instance.GeometryProvidersTagPropertyDependencyObject != null)
+                model3DTagObject = model3D.GetValue(GeometryProvidersDiagnostics.Instance.GeometryProvidersTagPropertyDependencyObject);
             else
                 model3DTagObject = model3D.GetValue(FrameworkElement.TagProperty);
 
@@ -447,7 +466,7 @@ namespace Elvozo.DirectX.Models
                         {
                             if (renderMultiPolyLinesWithOneDrawCall)
                             {
-                                newDrawingContextLineNode = new ScreenSpaceLineNode(isolinesInfo.MultiPolyLinePositions,
+                                newDrawingContextLineNode = CreateScreenSpaceLineNode(isolinesInfo.MultiPolyLinePositions,
                                                                                    isolinesInfo.IsConnectedLines,
                                                                                    isConnectedLines,
                                                                                    isolinesInfo.ShareOriginalDataArray,
@@ -475,7 +494,7 @@ namespace Elvozo.DirectX.Models
 
                                 foreach (var linePositionArray in isolinesInfo.MultiPolyLinePositions)
                                 {
-                                    var newScreenSpaceLineNode = new ScreenSpaceLineNode(linePositionArray,
+                                    var newScreenSpaceLineNode = CreateScreenSpaceLineNode(linePositionArray,
                                                                                         isolinesInfo.IsConnectedLines,
                                                                                         isConnectedLines,
                                                                                         isolinesInfo.ShareOriginalDataArray,
@@ -494,7 +513,7 @@ namespace Elvozo.DirectX.Models
                         }
                         else if (isolinesInfo.LinePositions != null)
                         {
-                            newDrawingContextLineNode = new ScreenSpaceLineNode(isolinesInfo.LinePositions,
+                            newDrawingContextLineNode = CreateScreenSpaceLineNode(isolinesInfo.LinePositions,
                                                                                isolinesInfo.IsConnectedLines,
                                                                                isConnectedLines,
                                                                                isolinesInfo.ShareOriginalDataArray,
@@ -521,8 +540,8 @@ namespace Elvozo.DirectX.Models
                         // Unregistering drops the diagnostics entry for this model unless
                         // KeepProvidersTagObjects is set. It also runs when no line node was
                         // created.
-                        if (!DXDiagnostics.Instance.KeepProvidersTagObjects)
-                            DXDiagnostics.Instance.UnregisterLine(model3D);
+                        if (!GeometryProvidersDiagnostics.Instance.KeepProvidersTagObjects)
+                            GeometryProvidersDiagnostics.Instance.UnregisterLine(model3D);
 
 
                         // Custom attributes are applied only to a bare ScreenSpaceLineNode;
@@ -546,7 +565,7 @@ namespace Elvozo.DirectX.Models
                     // An isolines object whose capped lines could not be drawn, and which has no
                     // geometry of its own, would render nothing, so the provider trace is printed.
                     if (meshGeometry3D != null && meshGeometry3D.Geometry == null)
-                        DXDiagnostics.Instance.PrintLastGeometryProviderObjectCreationTraceShort();
+                        GeometryProvidersDiagnostics.Instance.PrintLastGeometryProviderObjectCreationTraceShort();
                 }
             }
 

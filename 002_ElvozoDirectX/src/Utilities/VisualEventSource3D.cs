@@ -29,7 +29,7 @@ namespace Elvozo.DirectX.Utilities
                     return base.Name;
 
                 if (_targetVisual3D != null)
-                    return _targetVisual3D.GetName();
+                    return _targetVisual3D.GetValue(System.Windows.FrameworkElement.NameProperty) as string;
 
                 // Null when neither a name nor a target visual is set.
                 return null; 
