@@ -679,7 +679,7 @@ namespace Elvozo.DirectX
 
 
             // Compute new bounding box
-            var transformedBoundingBox = InstancedMeshGeometry3DNode.CalculateTransformedBoundingBox(_instancesData, meshBoundsWithTransform, startInstanceIndex, instancesCount);
+            var transformedBoundingBox = InstancedMeshGeometry3DNode.GetBoundingBox(_instancesData, meshBoundsWithTransform, startInstanceIndex, instancesCount);
 
             bool boundsWereChanged = false;
             

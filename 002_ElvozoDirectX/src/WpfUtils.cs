@@ -425,6 +425,82 @@ namespace Elvozo.DirectX
         }
 
         /// <summary>
+        /// Returns the ImageBrush of the DiffuseMaterial (or of the first DiffuseMaterial with an ImageBrush in a MaterialGroup), or null.
+        /// </summary>
+        public static ImageBrush TryGetImageBrushFromMaterial(System.Windows.Media.Media3D.Material material)
+        {
+            if (material is DiffuseMaterial diffuseMaterial)
+                return diffuseMaterial.Brush as ImageBrush;
+
+            if (material is MaterialGroup materialGroup)
+            {
+                foreach (var childMaterial in materialGroup.Children)
+                {
+                    var imageBrush = TryGetImageBrushFromMaterial(childMaterial);
+                    if (imageBrush != null)
+                        return imageBrush;
+                }
+            }
+
+            return null;
+        }
+
+        /// <summary>
+        /// Returns the SpecularMaterial (the material itself or the first SpecularMaterial in a MaterialGroup), or null.
+        /// </summary>
+        public static SpecularMaterial GetSpecularMaterial(this System.Windows.Media.Media3D.Material material)
+        {
+            if (material is SpecularMaterial specularMaterial)
+                return specularMaterial;
+
+            if (material is MaterialGroup materialGroup)
+            {
+                foreach (var childMaterial in materialGroup.Children)
+                {
+                    var childSpecularMaterial = GetSpecularMaterial(childMaterial);
+                    if (childSpecularMaterial != null)
+                        return childSpecularMaterial;
+                }
+            }
+
+            return null;
+        }
+
+        /// <summary>
+        /// Returns the diffuse color of the material (the color of a SolidColorBrush of the DiffuseMaterial multiplied by the brush opacity, or DiffuseMaterial.Color when it has no brush), or defaultColor.
+        /// </summary>
+        public static Color GetDiffuseColor(this System.Windows.Media.Media3D.Material material, Color defaultColor)
+        {
+            if (material is DiffuseMaterial diffuseMaterial)
+            {
+                if (diffuseMaterial.Brush is SolidColorBrush solidColorBrush)
+                {
+                    var color = solidColorBrush.Color;
+                    if (solidColorBrush.Opacity < 1)
+                        color.A = (byte)(color.A * solidColorBrush.Opacity);
+
+                    return color;
+                }
+
+                if (diffuseMaterial.Brush == null)
+                    return diffuseMaterial.Color;
+
+                return defaultColor;
+            }
+
+            if (material is MaterialGroup materialGroup)
+            {
+                foreach (var childMaterial in materialGroup.Children)
+                {
+                    if (childMaterial is DiffuseMaterial)
+                        return GetDiffuseColor(childMaterial, defaultColor);
+                }
+            }
+
+            return defaultColor;
+        }
+
+        /// <summary>
         /// Method creates a new RenderTargetBitmap from the provided brushes.
         /// The size of the RenderTargetBitmap is determined by the largest ImageBrush ImageSource.
         /// <para>

@@ -271,11 +271,11 @@ namespace Elvozo.DirectX.Materials
         private static byte[] ProcessImageContent(byte[] imageContent, int imageSize, FlipBitmapType flipBitmapType)
         {
             if (flipBitmapType == FlipBitmapType.FlipX)
-                return ImageFlipHelper.FlipHorizontal(imageContent, imageSize, imageSize);
+                return WpfUtils.FlipImageHorizontaly(imageContent, imageSize, imageSize);
             if (flipBitmapType == FlipBitmapType.FlipY)
-                return ImageFlipHelper.FlipVertical(imageContent, imageSize, imageSize);
+                return WpfUtils.FlipImageVerticaly(imageContent, imageSize, imageSize);
             if (flipBitmapType == FlipBitmapType.FlipXY)
-                return ImageFlipHelper.FlipBoth(imageContent, imageSize, imageSize);
+                return WpfUtils.FlipImageHorizontalAndVerticaly(imageContent, imageSize, imageSize);
 
             return imageContent;
         }

@@ -784,7 +784,7 @@ namespace Elvozo.DirectX.Materials
 										transform = new MatrixTransform(matrix);
 									}
 
-									_sourceImageSource = CanvasToTextureConverter.RenderTransformedImageSource(_sourceImageSource, (int)width, (int)height, transform, true);
+									_sourceImageSource = WpfUtils.CreateRenderTargetBitmapFromImageSource(_sourceImageSource, (int)width, (int)height, transform, true);
 									// The rendered image is unique to this material, so it must
 									// not be looked up in the shared texture cache.
 									_renderedBrushConvertedToDXTexture = true;
@@ -994,7 +994,7 @@ namespace Elvozo.DirectX.Materials
 			int bitmapWidth = (int)rectangle.Width;
 			int bitmapHeight = (int)rectangle.Height;
 
-			var renderTargetBitmap = CanvasToTextureConverter.RenderElementToBitmap(rectangle, bitmapWidth, bitmapHeight, null, true);
+			var renderTargetBitmap = WpfUtils.CreateRenderTargetBitmapFromUIElement(rectangle, bitmapWidth, bitmapHeight, null, true);
 
 			_renderedBrushConvertedToDXTexture = true;
 			_sourceImageSource = renderTargetBitmap;
@@ -1155,7 +1155,7 @@ namespace Elvozo.DirectX.Materials
 					}
 					else
 					{
-						var imageSize = CanvasToTextureConverter.GetImageSourcePixelSize(imageSource);
+						var imageSize = WpfUtils.GetImageSourceSize(imageSource);
 
 						if (imageSize.Width == 0 || imageSize.Height == 0)
 						{
@@ -1179,7 +1179,7 @@ namespace Elvozo.DirectX.Materials
 						}
 					}
 
-					bitmapSource = CanvasToTextureConverter.RenderImageSourceToBitmap(imageSource, width, height, true);
+					bitmapSource = WpfUtils.CreateRenderTargetBitmapFromImageSource(imageSource, width, height, true);
 
 					IsRenderToBitmapRequired = true;
 					// A freshly rendered bitmap has no stable identity to cache by.
@@ -1534,7 +1534,7 @@ namespace Elvozo.DirectX.Materials
 		/// <returns>ShaderResourceView = texture</returns>
 		public static SharpDX.Direct3D11.ShaderResourceView LoadTexture2D(DXDevice dxDevice, string fileName, out TextureInfo textureInfo)
 		{
-			System.Windows.Media.Imaging.BitmapImage bitmap = CanvasToTextureConverter.LoadBitmapImage(fileName);
+			System.Windows.Media.Imaging.BitmapImage bitmap = WpfUtils.CreateBitmapImage(fileName);
 
 			// It is important to freeze bitmap so it can be sent to another thread
 			bitmap.Freeze();

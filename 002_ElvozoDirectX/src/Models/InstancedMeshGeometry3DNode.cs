@@ -346,7 +346,7 @@ public class InstancedMeshGeometry3DNode : BaseWpfObjectNode, IRayHitTestedObjec
         if (instancedGeometryVisual3D.InstancesData != null)
             SetInstanceData(instancedGeometryVisual3D.InstancesData);
 
-        instancedGeometryVisual3D.MeshNode = this;
+        instancedGeometryVisual3D.InstancedMeshGeometry3DNode = this;
         
 
         UseDynamicInstanceBuffer = instancedGeometryVisual3D.UseDynamicInstanceBuffer;
@@ -368,14 +368,12 @@ public class InstancedMeshGeometry3DNode : BaseWpfObjectNode, IRayHitTestedObjec
             Transform = instancedGeometryVisual3D.Transform.ToDXTransform();
 
         if (instancedGeometryVisual3D._useSingleObjectColor)
-            UseSingleObjectColor(instancedGeometryVisual3D._singleObjectColor);
+            UseSingleObjectColor(instancedGeometryVisual3D._objectColor);
 
 
         // Set dirty flags for WPF properties
-        SetDirtyFlagsForWpfProperties(
-            new WpfPropertyInfo(Visual3D.TransformProperty, typeof(Visual3D), SceneNodeDirtyFlags.TransformChanged, null));
-
-        RegisterWpfPropertyChangeNotification();
+        InitializeDependencyPropertyChangedManager(
+            new WpfDependencyPropertyWithSceneNodeChange(Visual3D.TransformProperty, typeof(Visual3D), SceneNodeDirtyFlags.TransformChanged, null));
     }
 
     public InstancedMeshGeometry3DNode(MeshGeometry3D meshGeometry3D, SpecularMaterial specularMaterial = null, string name = null)
@@ -1120,7 +1118,7 @@ public class InstancedMeshGeometry3DNode : BaseWpfObjectNode, IRayHitTestedObjec
             if (DXMesh.IsInitialized)
             {
                 // This can be for example the cause when sharing the MeshGeometry3D of SceneNode and SceneNode being in two scenes (with different DXDevice)
-                DXScene.TraceWriteLine(TraceCategory, base.Id, "Cached DXMesh was created on another device. Recreating DXMesh.");
+                Elvozo.DirectX.Logs.Log.Write(Elvozo.DirectX.Logs.LogCategory.Warning, base.Id, "Cached DXMesh was created on another device. Recreating DXMesh.");
 
                 DXMesh.Dispose();
             }

@@ -9,6 +9,8 @@ using Elvozo.Visuals;
 
 namespace Elvozo.DirectX.Models;
 
+using Material = System.Windows.Media.Media3D.Material;
+
 /// <summary>
 /// InstancedModel3DGroupNode derives from BaseWpfObjectNode and renders instances of all models from the Model3DGroup of an InstancedModelGroupVisual3D.
 /// </summary>
@@ -105,7 +107,7 @@ public class InstancedModel3DGroupNode : BaseWpfObjectNode, IShadowCastingNode
 
         _instancedModelGroupVisual3D = instancedModelGroupVisual3D;
         // Gives the visual a back-reference to this node.
-        instancedModelGroupVisual3D._wpfObjectNode = this;
+        instancedModelGroupVisual3D.InstancedModel3DGroupNode = this;
 
         IsVisible = instancedModelGroupVisual3D.IsVisible;
 
@@ -119,11 +121,10 @@ public class InstancedModel3DGroupNode : BaseWpfObjectNode, IShadowCastingNode
 
         // Only marks the node as TransformDirty; Update reads the new WPF transform, so a
         // Transform change costs nothing until the next frame.
-        SetDirtyFlagsForProperties(new PropertyUpdateHandlingInfo[] { new PropertyUpdateHandlingInfo(Visual3D.TransformProperty, typeof(Visual3D), SceneNodeDirtyFlags.TransformChanged, delegate(DependencyProperty property) { 
+        InitializeDependencyPropertyChangedManager(new WpfDependencyPropertyWithSceneNodeChange[] { new WpfDependencyPropertyWithSceneNodeChange(Visual3D.TransformProperty, typeof(Visual3D), SceneNodeDirtyFlags.TransformChanged, delegate(DependencyProperty property) { 
             // Transform will be updated in Update method
         } ) });
 
-        RegisterPropertyChangedHandlers();
 
         // Set before Initialize so that every child created there starts out casting shadows.
         _isCastingShadow = true;
@@ -333,7 +334,7 @@ public class InstancedModel3DGroupNode : BaseWpfObjectNode, IShadowCastingNode
         foreach (var instancedMeshGeometry3DNode in ChildNodes.OfType<InstancedMeshGeometry3DNode>())
         {
             if (instancedMeshGeometry3DNode != _firstIsntancedMeshGeometry3DNode)
-                instancedMeshGeometry3DNode.SetInstanceBuffer(newInstanceBuffer, sizeof(float) * 20, instancesLength, _instancesData, enableDynamicInstanceBuffer: true);
+                instancedMeshGeometry3DNode.SetInstanceBuffer(newInstanceBuffer, sizeof(float) * 20, instancesLength, _instancesData);
         }
     }
 
@@ -461,7 +462,7 @@ public class InstancedModel3DGroupNode : BaseWpfObjectNode, IShadowCastingNode
         {
             // Combines the model bounds with each copy's data, so stretched or moved copies widen
             // the box.
-            var newBoundingBox = InstancedMeshGeometry3DNode.CalculateInstancedBounds(_instancesData, _dxEngineModelBounds, 0, _instancesData.Length);
+            var newBoundingBox = InstancedMeshGeometry3DNode.GetBoundingBox(_instancesData, _dxEngineModelBounds, 0, _instancesData.Length);
 
             if (Bounds == null)
             {
@@ -510,6 +511,6 @@ public class InstancedModel3DGroupNode : BaseWpfObjectNode, IShadowCastingNode
     public override void CollectRenderableObjects()
     {
         // This node adds nothing to the queue itself; its child mesh nodes do the drawing.
-        ParentRenderableObjectsQueue = GetCustomRenderingQueue();
+        _customRenderingQueue = GetCustomRenderingQueue();
     }
 }

@@ -466,6 +466,16 @@ namespace Elvozo.Visuals
 
 
         /// <summary>
+        /// Freezes the MeshGeometry3D (when it can be frozen) so that the mesh data can be read while DXEngine creates its buffers.
+        /// </summary>
+        internal void FreezeMesh()
+        {
+            var meshGeometry3D = MeshGeometry3D;
+            if (meshGeometry3D != null && !meshGeometry3D.IsFrozen && meshGeometry3D.CanFreeze)
+                meshGeometry3D.Freeze();
+        }
+
+        /// <summary>
         /// UseSingleObjectColor sets all instances to use the specified objectColor as the single color and turns off the instance id color.
         /// <para>
         /// This property can be combined with IsSolidColorMaterial - if this property is set to false (and IsSolidColorMaterial is true)
