@@ -425,6 +425,18 @@ namespace Elvozo.DirectX
         }
 
         /// <summary>
+        /// Returns the name (x:Name) of the material of the GeometryModel3D, or null.
+        /// </summary>
+        public static string ReadModelMaterialName(this Model3D model3D)
+        {
+            var geometryModel3D = model3D as GeometryModel3D;
+            if (geometryModel3D == null || geometryModel3D.Material == null)
+                return null;
+
+            return geometryModel3D.Material.GetValue(FrameworkElement.NameProperty) as string;
+        }
+
+        /// <summary>
         /// Returns the ImageBrush of the DiffuseMaterial (or of the first DiffuseMaterial with an ImageBrush in a MaterialGroup), or null.
         /// </summary>
         public static ImageBrush TryGetImageBrushFromMaterial(System.Windows.Media.Media3D.Material material)

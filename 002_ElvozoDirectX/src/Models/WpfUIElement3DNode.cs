@@ -68,21 +68,21 @@ namespace Elvozo.DirectX.Models
             _currentVisibility = uiElement3D.Visibility == Visibility.Visible;
 
              
-            var dependencyPropertiesToRegister = new DependencyPropertyInfo[] 
+            var dependencyPropertiesToRegister = new WpfDependencyPropertyWithSceneNodeChange[] 
             {
-                new DependencyPropertyInfo(Visual3D.TransformProperty, typeof(Visual3D), SceneNodeDirtyFlags.TransformChanged, OnTransformChange),
-                new DependencyPropertyInfo(UIElement3D.VisibilityProperty, typeof(UIElement3D), SceneNodeDirtyFlags.ChildAdded | SceneNodeDirtyFlags.ChildRemoved, OnVisibilityChanged),
+                new WpfDependencyPropertyWithSceneNodeChange(Visual3D.TransformProperty, typeof(Visual3D), SceneNodeDirtyFlags.TransformChanged, OnTransformChange),
+                new WpfDependencyPropertyWithSceneNodeChange(UIElement3D.VisibilityProperty, typeof(UIElement3D), SceneNodeDirtyFlags.ChildAdded | SceneNodeDirtyFlags.ChildRemoved, OnVisibilityChanged),
             };
             
-            RegisterDependencyProperties(dependencyPropertiesToRegister);
+            InitializeDependencyPropertyChangedManager(dependencyPropertiesToRegister);
 
             if (WpfModelPropertyAccessor.Instance.IsModelPropertySupported && WpfModelPropertyAccessor.Instance.ModelProperty != null)
             {
-                var dependencyPropertyInfo = new DependencyPropertyInfo(WpfModelPropertyAccessor.Instance.ModelProperty, WpfModelPropertyAccessor.Instance.ModelPropertyOwnerType, SceneNodeDirtyFlags.ChildChanged, OnModelSourcePropertyChanged);
-                RegisterDependencyProperty(dependencyPropertyInfo);
+                var dependencyPropertyInfo = new WpfDependencyPropertyWithSceneNodeChange(WpfModelPropertyAccessor.Instance.ModelProperty, WpfModelPropertyAccessor.Instance.ModelPropertyOwnerType, SceneNodeDirtyFlags.ChildChanged, OnModelSourcePropertyChanged);
+                AddDependencyPropertyChangedManagerProperty(dependencyPropertyInfo);
             }
             
-            LookForDependencyProperties();
+            HandleDXAttributeCollectionProperty();
 
 
             // Instance of UIElement3D can host many children - for example Viewport3DVisual or ModelVisual3D, ...
@@ -346,7 +346,7 @@ namespace Elvozo.DirectX.Models
 
         public override void CollectRenderableObjects()
         {
-            _renderableOpaqueObjects = GetCustomRenderingQueue();
+            _customRenderingQueue = GetCustomRenderingQueue();
         }
 
         #endregion
