@@ -8,7 +8,6 @@ using System.Windows;
 using Elvozo.DirectX;
 using Matrix = SharpDX.Matrix;
 using Ray = SharpDX.Ray;
-using Elvozo.Models;
 using Elvozo.DirectX.Materials;
 using Elvozo.Utilities;
 using Vector3D = System.Windows.Media.Media3D.Vector3D;
@@ -359,7 +358,7 @@ namespace Elvozo.DirectX.Models
                 // Texture coordinates are only prepared for diffuse-textured materials. When this
                 // is built, meshesTextureCoordinates gets exactly one entry per mesh, with null
                 // where a mesh has no usable coordinates.
-                if (WpfMaterial.HasDiffuseTexture(wpfMaterial) && meshDetails.MeshGeometries.Count > 0)
+                if (WpfMaterial.MaterialContainsBrush(wpfMaterial) && meshDetails.MeshGeometries.Count > 0)
                 {
                     meshesTextureCoordinates = new List<IList<Point>>(meshDetails.MeshGeometries.Count);
 
@@ -377,10 +376,10 @@ namespace Elvozo.DirectX.Models
                             if (textureCount > 0)
                             {
                                 // When using packed textures, we still assign fittedTextureCoordinatesRect just once at first material - we assume that all packed textures have same size
-                                if (WpfMaterial.ShouldPackDiffuseTexturePoints(wpfMaterial))
-                                    fittedTextureCoordinatesRect = textureCoordinates.ToPackedPointsBounds(textureCount);
+                                if (WpfMaterial.MaterialRequiresTileViewPort(wpfMaterial))
+                                    fittedTextureCoordinatesRect = textureCoordinates.GetTextureCoordinatesBounds(textureCount);
 
-                                currentFittedTextureCoordinatesRect = WpfMaterial.GetFittedTextureCoordinatesRect(wpfMaterial, fittedTextureCoordinatesRect);
+                                currentFittedTextureCoordinatesRect = WpfMaterial.GetAbsoluteMappingViewPort(wpfMaterial, fittedTextureCoordinatesRect);
                             }
                         }
                         else
@@ -392,7 +391,7 @@ namespace Elvozo.DirectX.Models
                         if (!currentFittedTextureCoordinatesRect.IsEmpty)
                         {
                             // Use GetFittedTextureCoordinatesArray to return texture coordinates that are located in the loaded texture in DirectX TextureManager (or TexturePacker from this texture part is also loaded)
-                            IList<Point> fittedTextureCoordinates = textureCoordinates.GetFittedTextureCoordinatesArray(textureCount, currentFittedTextureCoordinatesRect.X, currentFittedTextureCoordinatesRect.Y, currentFittedTextureCoordinatesRect.Width, currentFittedTextureCoordinatesRect.Height);
+                            IList<Point> fittedTextureCoordinates = textureCoordinates.GetTransformedTextureCoordinates(textureCount, currentFittedTextureCoordinatesRect.X, currentFittedTextureCoordinatesRect.Y, currentFittedTextureCoordinatesRect.Width, currentFittedTextureCoordinatesRect.Height);
                             meshesTextureCoordinates.Add(fittedTextureCoordinates);
                         }
                         else
@@ -1011,9 +1010,9 @@ namespace Elvozo.DirectX.Models
 
                 // MultiMeshGeometry returns TriangleIndex in range from 0 to this.MultiMeshGeometry3D.TriangleIndicesCount
                 // But, the MeshGeometry3D has its own indices of the hit triangles - update the TriangleIndex accordingly
-                dxHitResult.TriangleIndex = this.DXMultiMeshGeometry3D.ConvertTriangleIndexInMeshGeometryTriangleIndex(dxHitResult.TriangleIndex);
+                dxHitResult.TriangleIndex = this.DXMultiMeshGeometry3D.GetTriangleIndexInMesh(dxHitResult.TriangleIndex);
 
-                // This reads HitSubMeshIndex and HitMeshIndex stored on the shared mesh by the
+                // This reads _lastIntersectedSubMeshIndex and _lastIntersectedMeshIndex stored on the shared mesh by the
                 // HitTest call just above, so nothing may run another hit test in between.
                 var wpfHitModel3D = GetHitGeometryModel3D();
 
@@ -1070,7 +1069,7 @@ namespace Elvozo.DirectX.Models
 
                 // MultiMeshGeometry returns TriangleIndex in range from 0 to this.MultiMeshGeometry3D.TriangleIndicesCount
                 // But, the MeshGeometry3D has its own indices of the hit triangles - update the TriangleIndex accordingly
-                dxHitResult.TriangleIndex = this.DXMultiMeshGeometry3D.ConvertTriangleIndexInMeshGeometryTriangleIndex(dxHitResult.TriangleIndex);
+                dxHitResult.TriangleIndex = this.DXMultiMeshGeometry3D.GetTriangleIndexInMesh(dxHitResult.TriangleIndex);
 
                 var wpfHitModel3D = GetHitGeometryModel3D();
 
@@ -1109,7 +1108,7 @@ namespace Elvozo.DirectX.Models
 
             if (subMeshIndex != -1 && meshIndex != -1)
             {
-                var startTriangleIndex = this.DXMultiMeshGeometry3D.GetMeshGeometry3DStartTriangleIndex(subMeshIndex, meshIndex);
+                var startTriangleIndex = this.DXMultiMeshGeometry3D.GetMeshTriangleStartIndex(subMeshIndex, meshIndex);
                 return startTriangleIndex;
             }
 
@@ -1136,7 +1135,7 @@ namespace Elvozo.DirectX.Models
         }
 
         /// <summary>
-        /// Finds the hit GeometryModel3D based on the HitSubMeshIndex and HitMeshIndex values
+        /// Finds the hit GeometryModel3D based on the _lastIntersectedSubMeshIndex and _lastIntersectedMeshIndex values
         /// </summary>
         private GeometryModel3D GetHitGeometryModel3D()
         {
@@ -1145,8 +1144,8 @@ namespace Elvozo.DirectX.Models
 
 
             // These index values come from the last HitTest on DXMultiMeshGeometry3D.
-            var subMeshIndex = this.DXMultiMeshGeometry3D.HitSubMeshIndex;
-            var meshIndex    = this.DXMultiMeshGeometry3D.HitMeshIndex;
+            var subMeshIndex = this.DXMultiMeshGeometry3D._lastIntersectedSubMeshIndex;
+            var meshIndex    = this.DXMultiMeshGeometry3D._lastIntersectedMeshIndex;
 
 
             if (_meshDetailsWithMaterial != null)
