@@ -63,7 +63,7 @@ namespace Elvozo.DirectX.Models
             // null, every polygon query returns nothing.
             if (PolygonIndicesProperty == null)
             {
-                PolygonIndicesProperty = DXPropertyManager.Instance.PolygonIndicesProperty;
+                PolygonIndicesProperty = GetToolkitPolygonIndicesProperty();
 
                 if (PolygonIndicesProperty == null)
                 {
@@ -96,6 +96,16 @@ namespace Elvozo.DirectX.Models
         private bool _useModelColor;
 
         private static DependencyProperty PolygonIndicesProperty;
+
+        // The PolygonIndices attached property of MeshGeometry3D is defined by the toolkit (Elvozo.Utilities.MeshUtils.PolygonIndicesProperty);
+        // it is found by name, so this returns null when the toolkit does not define it.
+        private static DependencyProperty GetToolkitPolygonIndicesProperty()
+        {
+            var meshUtilsType = Type.GetType("Elvozo.Utilities.MeshUtils, Elvozo.PowerToys", throwOnError: false);
+            var fieldInfo = meshUtilsType != null ? meshUtilsType.GetField("PolygonIndicesProperty", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static) : null;
+
+            return fieldInfo != null ? fieldInfo.GetValue(null) as DependencyProperty : null;
+        }
 
         private struct PolygonLineData
         {
@@ -152,11 +162,11 @@ namespace Elvozo.DirectX.Models
             if (!_model3D.IsFrozen)
             {
                 // Track dependency properties on Model3D
-                AddTrackedProperties(new WpfObjectTracker[] { new WpfObjectTracker(Model3D.TransformProperty, typeof(Model3D), SceneNodeDirtyFlags.TransformChanged, OnTransformPropertyChanged) });
+                InitializeDependencyPropertyChangedManager(new WpfDependencyPropertyWithSceneNodeChange[] { new WpfDependencyPropertyWithSceneNodeChange(Model3D.TransformProperty, typeof(Model3D), SceneNodeDirtyFlags.TransformChanged, OnTransformPropertyChanged) });
 
                 if (_geometryModel3D != null)
                 {
-                    AddTrackedProperty(new WpfObjectTracker(GeometryModel3D.GeometryProperty, typeof(GeometryModel3D), SceneNodeDirtyFlags.MeshChanged, OnGeometryPropertyChanged));
+                    AddDependencyPropertyChangedManagerProperty(new WpfDependencyPropertyWithSceneNodeChange(GeometryModel3D.GeometryProperty, typeof(GeometryModel3D), SceneNodeDirtyFlags.MeshChanged, OnGeometryPropertyChanged));
                 }
                 else
                 {
@@ -164,8 +174,6 @@ namespace Elvozo.DirectX.Models
                     // into this node's own line meshes by UpdatePolygonData.
                     CreateModel3DGroupChildrenNodes();
                 }
-
-                StartTracking();
             }
 
             base.OnInitializeResources(dxScene);
@@ -513,7 +521,7 @@ namespace Elvozo.DirectX.Models
                     // the model's own Transform.
                     var rect3D = _model3D.Bounds;
                     // Empty WPF bounds leave the previous Bounds unchanged and report no change.
-                    if (!Rect3DHelper.IsEmpty(rect3D))
+                    if (!rect3D.IsEmpty)
                     {
                         if (Bounds == null)
                         {
@@ -658,7 +666,7 @@ namespace Elvozo.DirectX.Models
                             if (geometryModel3D == model3D)
                                 transformToApply = transform;
                             else
-                                transformToApply = VisualTreeHelperEx.CombineTransform(geometryModel3D.Transform, transform);
+                                transformToApply = Elvozo.Utilities.TransformationsHelper.CombineTransform3D(geometryModel3D.Transform, transform);
 
                             AddModelPolygonsPositions(meshGeometry3D.Positions, polygonIndicesNullable, transformToApply, oldPositions);
                         }
@@ -782,7 +790,7 @@ namespace Elvozo.DirectX.Models
                         Transform3D transformToApply = parentTransform;
 
                         if (geometryModel3D != model3D && geometryModel3D.Transform != null)
-                            transformToApply = VisualTreeHelperEx.CombineTransform(geometryModel3D.Transform, parentTransform);
+                            transformToApply = Elvozo.Utilities.TransformationsHelper.CombineTransform3D(geometryModel3D.Transform, parentTransform);
 
                         var positions = new List<Vector3>();
                         // A bad index in one mesh throws here; the catch drops that mesh's lines
@@ -799,7 +807,7 @@ namespace Elvozo.DirectX.Models
                         {
                             // The front material is preferred and the back material is used when
                             // it is missing; wpfColor is the fallback when no color can be found.
-                            var useWpfColor = VisualTreeHelperEx.GetWpfMaterialColor(geometryModel3D.Material ?? geometryModel3D.BackMaterial, wpfColor);
+                            var useWpfColor = WpfUtils.GetDiffuseColor(geometryModel3D.Material ?? geometryModel3D.BackMaterial, wpfColor);
                             lineDataList.Add(new PolygonLineData(useWpfColor.ToColor4(), positions.ToArray()));
                         }
                     }
@@ -810,7 +818,7 @@ namespace Elvozo.DirectX.Models
                 var model3DGroup = model3D as Model3DGroup;
                 if (model3DGroup != null)
                 {
-                    var combinedTransform = VisualTreeHelperEx.CombineTransform(model3DGroup.Transform, parentTransform);
+                    var combinedTransform = Elvozo.Utilities.TransformationsHelper.CombineTransform3D(model3DGroup.Transform, parentTransform);
 
                     foreach (var childVisual3D in model3DGroup.Children)
                     {
