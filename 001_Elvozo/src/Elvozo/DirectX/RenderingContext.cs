@@ -259,7 +259,7 @@ namespace Elvozo.DirectX
         /// <param name="deviceContext">DeveceContext</param>
         /// <param name="contextStatesManager">ContextStatesManager</param>
         /// <param name="name">name</param>
-        public RenderingContext(DXScene dxScene, SharpDX.Direct3D11.DeviceContext deviceContext, ContextStatesManager contextStatesManager, string name = null) : this(dxScene, deviceContext, contextStatesManager, null, null)
+        public RenderingContext(DXScene dxScene, SharpDX.Direct3D11.DeviceContext deviceContext, ContextStatesManager contextStatesManager, string name = null) : this(dxScene, deviceContext, contextStatesManager, null, name)
         {
         }
 
