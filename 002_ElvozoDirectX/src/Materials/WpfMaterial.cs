@@ -1600,7 +1600,7 @@ namespace Elvozo.DirectX.Materials
 
 				// The buffer is sized for 4 bytes per pixel because every non-Bgr32 path is
 				// converted to Pbgra32 before copying.
-				byte[] pixels = TempBuffersCache.GetByteBuffer(bitmapPixelHeight * modifiedStride);
+				byte[] pixels = Elvozo.DirectX.Utilities.StringBuilderCache.Instance.GetBytes(bitmapPixelHeight * modifiedStride);
 
 				SharpDX.DXGI.Format textureDXGIFormat;
 				bool hasPreMultipliedAlpha;
