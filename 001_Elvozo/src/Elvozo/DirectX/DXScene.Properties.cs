@@ -781,7 +781,7 @@ namespace Elvozo.DirectX
 
                 // The camera is detached from its previous owner before it is hooked to this
                 // scene, so CameraChanged stays subscribed only once.
-                if (value != null && value.ParentDXScene != null && value.ParentDXScene == this)
+                if (value != null && value.ParentDXScene != null && value.ParentDXScene != this)
                     throw new DXEngineException("Cannot assign camera to DXScene if the camera is already assigned to another DXScene.");
 
                 if (_camera != null)
