@@ -72,7 +72,15 @@ namespace Elvozo.DirectX.Controls
             _dxScene = dxScene;
 
             if (_dxScene != null)
+            {
+                // The frames are copied from the CPU readable StagingBackBuffer (not shared with WPF)
+                _dxScene.UseSharedWpfTexture = false;
+
+                if (_dxScene.BackBuffer != null && _dxScene.StagingBackBuffer == null)
+                    _dxScene.CreateAndUseStagingBuffer();
+
                 _dxScene.BackBufferReady += OnBackBufferReady;
+            }
         }
 
         /// <summary>
