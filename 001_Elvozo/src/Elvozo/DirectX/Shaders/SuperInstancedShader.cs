@@ -348,8 +348,7 @@ namespace Elvozo.DirectX.Shaders
             // also reads it to decide whether the constant buffers must be bound again.
             _firstIterationDone = false;
 
-            // _renderingContext is never assigned in this class, so something outside it must set
-            // it before materials can be applied.
+            // _renderingContext is set by ApplyPerFrameSettings, which must be called before materials can be applied.
             if (_renderingContext == null)
                 throw new DXEngineException("SetMaterialConstantBuffer called without calling ApplyPerFrameSettings. This is usually caused by not registering the effect to EffectsManager.");
 
