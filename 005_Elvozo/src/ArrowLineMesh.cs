@@ -593,7 +593,7 @@ internal class ArrowLineMesh : LineMeshBase
         var capRatio = capGeometry.Width / directionLength;
         int removedPointsCount;
 
-        if (capGeometry.IsArrow)
+        if (capGeometry.IsReferencePointOnlyOffset)
         {
             var coveredLength = 0.0;
             removedPointsCount = 0;

@@ -671,7 +671,7 @@ internal class CappedLineMesh : LineMeshBase
         // line cap may have shorter length to fit into the available space
         var arrowLengthMultiplier = capGeometry.Width / length;
 
-        if (capGeometry.ShortenArrowHeadIfNeeded)
+        if (capGeometry.IsReferencePointOnlyOffset)
             arrowLengthMultiplier = Math.Min(arrowLengthMultiplier, LinesUpdater.Instance.MaxLineArrowLength);
 
         return actualOffsetDirection * arrowLengthMultiplier;

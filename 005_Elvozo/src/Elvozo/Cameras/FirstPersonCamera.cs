@@ -246,7 +246,7 @@ public class FirstPersonCamera : SphericalCamera, IMovableCamera
 			if (IsRotating)
 				StopRotation();
 
-			NormalizeAngles(normalizeBank: true);
+			NormalizeAngles(true);
 
 			var cameraAnimationNode = new Elvozo.Animation.CameraAnimationNode(this);
 			cameraAnimationNode.RotationTrack.Keys.Add(new Elvozo.Animation.CameraRotationKeyFrame(0, Heading, Attitude));

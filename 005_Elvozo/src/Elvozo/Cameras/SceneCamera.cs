@@ -95,7 +95,7 @@ public class SceneCamera : BaseTargetRect3DCamera
         if (viewport3D == null)
             return Rect3D.Empty;
 
-        var sceneBounds = Elvozo.Utilities.ModelUtils.GetBounds(viewport3D.Children, contentTransformation: null, getInvisibleBounds: false);
+        var sceneBounds = Elvozo.Utilities.ModelUtils.GetBounds(viewport3D.Children, transform: null, checkOnlyBounds: false);
 
         return sceneBounds;
     }

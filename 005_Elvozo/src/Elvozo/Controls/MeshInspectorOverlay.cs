@@ -724,7 +724,7 @@ public class MeshInspectorOverlay : Canvas
                 {
                     var position3D = keyValuePair.Key;
 
-                    var position3DScreen = new Point3D(position3D.X, position3D.Y, position3D.Z);
+                    var position3DScreen = new Point3D(position3D.HashX, position3D.HashY, position3D.HashZ);
                     var position2DScreen = camera.Point3DTo2D(position3DScreen);
 
                     // Skip if outside

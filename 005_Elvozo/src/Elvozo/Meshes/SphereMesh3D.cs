@@ -79,9 +79,9 @@ public class SphereMesh3D : IMesh3D
     public SphereMesh3D(Point3D centerPosition, double radius, int segments, bool generateTextureCoordinates)
     {
         if (segments < 3)
-            throw new ArgumentException(Strings.SphereMesh3D_SegmentsMin, nameof(segments));
+            throw new ArgumentException(StringRes.SphereMesh3D_SegmentsMin, nameof(segments));
         if (radius <= 0)
-            throw new ArgumentException(Strings.SphereMesh3D_RadiusMustNotBe0, nameof(radius));
+            throw new ArgumentException(StringRes.SphereMesh3D_RadiusMustNotBe0, nameof(radius));
 
         _centerPosition = centerPosition;
         _radius = radius;

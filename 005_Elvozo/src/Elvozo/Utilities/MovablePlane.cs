@@ -277,7 +277,7 @@ public class MovablePlane
                 (PlaneXDirection.X + PlaneYDirection.X) * Length,
                 (PlaneXDirection.Y + PlaneYDirection.Y) * Length,
                 (PlaneXDirection.Z + PlaneYDirection.Z) * Length),
-            Radius, TubeSegmentsCount, smoothNormals: false, perpendicularStartCap: true, perpendicularEndCap: true);
+            Radius, TubeSegmentsCount, generateTextureCoordinates: false, isStartPositionClosed: true, isEndPositionClosed: true);
 
         var tubeLineMesh2 = new TubeLineMesh3D(
             new Point3D(
@@ -288,7 +288,7 @@ public class MovablePlane
                 (PlaneXDirection.X + PlaneYDirection.X) * Length,
                 (PlaneXDirection.Y + PlaneYDirection.Y) * Length,
                 (PlaneXDirection.Z + PlaneYDirection.Z) * Length),
-            Radius, TubeSegmentsCount, smoothNormals: false, perpendicularStartCap: true, perpendicularEndCap: true);
+            Radius, TubeSegmentsCount, generateTextureCoordinates: false, isStartPositionClosed: true, isEndPositionClosed: true);
 
         var meshGeometry3D = MeshUtils.CombineMeshes(tubeLineMesh.Geometry, tubeLineMesh2.Geometry);
 

@@ -160,7 +160,7 @@ public class Triangulator
             if (polygon == null)
                 continue;
 
-            var polygonAnalyzer = new PolygonAnalyzer(polygon, addCheckPoints: true, isYAxisUp);
+            var polygonAnalyzer = new PolygonAnalyzer(polygon, optimizePositions: true, isYAxisUp);
             polygonAnalyzers.Add(polygonAnalyzer);
 
             var currentPolygonArea = Math.Abs(polygonAnalyzer.PolygonArea);

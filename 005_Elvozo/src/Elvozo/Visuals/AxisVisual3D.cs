@@ -36,7 +36,7 @@ namespace Elvozo.Visuals
         /// Initializes a new <see cref="AxisVisual3D"/> instance.
         /// </summary>
         public AxisVisual3D()
-            : base(addSingleLineManipulator: false)
+            : base(isLineStrip: false)
         {
         }
 
@@ -45,7 +45,7 @@ namespace Elvozo.Visuals
         /// </summary>
         /// <param name="name">Visual3D name</param>
         public AxisVisual3D(string name)
-            : base(addSingleLineManipulator: false, name: name)
+            : base(isLineStrip: false, name: name)
         {
         }
 
@@ -66,7 +66,7 @@ namespace Elvozo.Visuals
                                                               endCap: LineCap.ArrowAnchor);
 
             if (IsSoftwareGeneratedMesh)
-                UpdateMeshInfo();
+                OnGeometryChanged();
         }
     }
 }

@@ -223,7 +223,7 @@ namespace Elvozo.Visuals
                 return;
 
             var camera = Camera;
-            if (camera == null || !camera.IsValid(throwExceptionIfNotValid: false))
+            if (camera == null || !camera.IsValid(checkAllProperties: false))
                 return;
 
             var pos1 = AxisTitleTextBlockVisual3D.Position;

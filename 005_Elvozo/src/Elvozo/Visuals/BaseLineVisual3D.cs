@@ -51,6 +51,19 @@ public abstract class BaseLineVisual3D : BaseVisual3D
         new PropertyMetadata(LineCap.Flat, BaseVisual3D.OnPropertyChanged));
 
     /// <summary>
+    /// Occurs when the software generated line mesh is created again.
+    /// </summary>
+    public event EventHandler? GeometryChanged;
+
+    /// <summary>
+    /// Raises the GeometryChanged event; called after the software generated line mesh is created.
+    /// </summary>
+    protected void OnGeometryChanged()
+    {
+        GeometryChanged?.Invoke(this, EventArgs.Empty);
+    }
+
+    /// <summary>
     /// Gets a value indicating whether the lines are shown with a mesh that is generated in software.
     /// </summary>
     public bool IsSoftwareGeneratedMesh { get; internal set; }

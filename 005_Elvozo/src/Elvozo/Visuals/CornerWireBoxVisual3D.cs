@@ -156,7 +156,7 @@ public class CornerWireBoxVisual3D : WireBoxVisual3D
             Content = Line3DFactory.CreateLines3D(coordinates2D, LineThickness, LineColor, LineCap.Flat, LineCap.Flat, joinType: 1, miterLimit: 6, isLineClosed: false, parentVisual: this, parentViewport3D: null);
 
             if (IsSoftwareGeneratedMesh)
-                UpdatePositions();
+                OnGeometryChanged();
 
             return;
         }
@@ -196,11 +196,11 @@ public class CornerWireBoxVisual3D : WireBoxVisual3D
         }
 
         // Do not freeze coordinated - because of GetPositions and SetPositions methods.
-        SetPositions(coordinates, isFrozen: false);
+        SetPositions(coordinates, raisePropertyChangedEvent: false);
 
         Content = Line3DFactory.CreateLines3D(coordinates, LineThickness, LineColor, LineCap.Flat, LineCap.Flat, isLineClosed: false, lineSegmentInfoUri: null, alwaysCreateLine3D: false, parentVisual: this, parentViewport3D: null);
         
         if (IsSoftwareGeneratedMesh)
-            UpdatePositions();
+            OnGeometryChanged();
     }
 }

@@ -205,21 +205,21 @@ namespace Elvozo.Visuals
             }
             else
             {
-                SetPositions(null, updatePointsCollection: false);
+                SetPositions(null, raisePropertyChangedEvent: false);
                 _positions.Clear();
             }
 
-            ArcPointGenerator.CalculateArcPositions(CircleCenterPosition, CircleNormal, ZeroAngleDirection,
+            ArcPointGenerator.AppendArcPoints(CircleCenterPosition, CircleNormal, ZeroAngleDirection,
                                   Radius * HorizontalStretchFactor, Radius,
                                   StartAngle, EndAngle, Segments, _positions);
 
-            SetPositions(_positions, updatePointsCollection: false);
+            SetPositions(_positions, raisePropertyChangedEvent: false);
 
             Content = Elvozo.Models.Line3DFactory.GetArcModel(_positions, StartAngle, EndAngle, Segments,
                                   LineThickness, LineColor, StartLineCap, EndLineCap, MiterLimit, false, this, null);
 
             if (IsSoftwareGeneratedMesh)
-                UpdateNormalMeshes();
+                OnGeometryChanged();
         }
     }
 }

@@ -97,7 +97,7 @@ namespace Elvozo.Visuals
                           StartLineCap, EndLineCap, false, this, null);
 
             if (IsSoftwareGeneratedMesh)
-                UpdateNormalMeshes();
+                OnGeometryChanged();
         }
     }
 }

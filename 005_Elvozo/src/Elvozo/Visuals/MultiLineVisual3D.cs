@@ -65,7 +65,7 @@ namespace Elvozo.Visuals
                                                            null);
 
             if (this.IsSoftwareGeneratedMesh)
-                UpdateMaterialForManutalyCreatedMesh();
+                OnGeometryChanged();
         }
     }
 }

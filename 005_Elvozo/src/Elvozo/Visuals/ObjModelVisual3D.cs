@@ -324,7 +324,7 @@ public class ObjModelVisual3D : BaseVisual3D, IUriContext
             var newMaterial = (Material?)e.NewValue;
 
            
-            ModelUtils.ReplaceMaterial(thisObject._loadedModel3D, oldMaterial, newMaterial, replaceBackMaterial: false);
+            ModelUtils.ReplaceMaterial(thisObject._loadedModel3D, oldMaterial, newMaterial, isBackMaterial: false);
         }
     }
     #endregion
@@ -359,7 +359,7 @@ public class ObjModelVisual3D : BaseVisual3D, IUriContext
             var newMaterial = (Material?)e.NewValue;
 
             
-            ModelUtils.ReplaceMaterial(thisObject._loadedModel3D, oldMaterial, newMaterial, replaceBackMaterial: true);
+            ModelUtils.ReplaceMaterial(thisObject._loadedModel3D, oldMaterial, newMaterial, isBackMaterial: true);
         }
     }
     #endregion

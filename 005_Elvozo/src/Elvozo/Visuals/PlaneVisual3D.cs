@@ -5,7 +5,6 @@ using System.Windows.Media.Media3D;
 using Elvozo.Cameras;
 using Elvozo.Common;
 using Elvozo.Meshes;
-using Elvozo.Plotting;
 using Elvozo.Utilities;
 
 namespace Elvozo.Visuals;
@@ -296,11 +295,11 @@ public class PlaneVisual3D : BaseModelVisual3D
                 else
                 {
                     // Note we create standard plane mesh
-                    var planeMesh = new PlaneMesh3D(positionCenter: new Point3D(0, 0, 0), 
-                                                    normal:         new Vector3D(0, 0, 1), 
-                                                    heightDirection: new Vector3D(0, 1, 0), 
+                    var planeMesh = new PlaneMesh3D(centerPosition: new Point3D(0, 0, 0), 
+                                                    planeNormal:    new Vector3D(0, 0, 1), 
+                                                    planeHeightDirection: new Vector3D(0, 1, 0), 
                                                     size:           new Size(1, 1), 
-                                                    widthCellsCount: widthCells, heightCellsCount: heightCells);
+                                                    widthSegments: widthCells, heightSegments: heightCells);
 
                     usedMeshGeometry = planeMesh.Geometry;
                     usedMeshGeometry.Freeze();

@@ -92,7 +92,7 @@ namespace Elvozo.Visuals
             Content = Line3DFactory.CreateLineMesh(linePositions, LineThickness, LineColor, true, IsClosed, StartLineCap, EndLineCap, 1, MiterLimit, false, this, null);
             
             if (IsSoftwareGeneratedMesh)
-                RefreshMeshOnChanged();
+                OnGeometryChanged();
         }
     }
 }

@@ -111,7 +111,7 @@ namespace Elvozo.Visuals
             Content = Line3DFactory.CreateLineMesh(rectanglePositions, LineThickness, LineColor, true, true, LineCap.Flat, LineCap.Flat, 1, MiterLimit, false, this, null);
 
             if (IsSoftwareGeneratedMesh)
-                RefreshMeshOnChanged();
+                OnGeometryChanged();
         }
     }
 }

@@ -1,0 +1,18 @@
+using System.Windows;
+
+/// <summary>
+/// Bootstrapper runs the start-up work of the library once per process when the first camera or visual is created (outside the designer): the license check.
+/// </summary>
+internal static class Bootstrapper
+{
+    private static bool _isInitialized;
+
+    public static void Initialize(DependencyObject firstObject)
+    {
+        if (_isInitialized)
+            return;
+
+        _isInitialized = true;
+        LicenseChecker.Instance.CheckLicense();
+    }
+}
