@@ -286,7 +286,7 @@ public static class Extensions
     ///  Convert from a Point to a SharpDX Vector2
     ///  </summary>
     ///  <returns>Vector2</returns>
-    public static Vector2 ToVector2(this Point point)
+    public static Vector2 ToVector2(this System.Windows.Point point)
     {
         return new Vector2((float)point.X, (float)point.Y);
     }
@@ -587,6 +587,14 @@ public static class Extensions
                                                      (float)wpfMatrix.M21, (float)wpfMatrix.M22, (float)wpfMatrix.M23, (float)wpfMatrix.M24,
                                                      (float)wpfMatrix.M31, (float)wpfMatrix.M32, (float)wpfMatrix.M33, (float)wpfMatrix.M34,
                                                      (float)wpfMatrix.OffsetX, (float)wpfMatrix.OffsetY, (float)wpfMatrix.OffsetZ, (float)wpfMatrix.M44);
+    }
+
+    /// <summary>
+    /// Returns true when the resource was initialized with the specified DXDevice.
+    /// </summary>
+    public static bool IsSameDXDevice(this DXDeviceResource dxDeviceResource, DXDevice dxDevice)
+    {
+        return ReferenceEquals(dxDeviceResource.ParentDXDevice, dxDevice);
     }
 
     public static DXMeshGeometry3D GetUsedDXMeshGeometry3D(this System.Windows.Media.Media3D.MeshGeometry3D meshGeometry, DXDevice parentDXDevice)

@@ -10,6 +10,7 @@ using System.Windows.Media.Media3D;
 using System.Windows.Shapes;
 using Direct3D11 = SharpDX.Direct3D11;
 using Elvozo.DirectX.Logs;
+using Elvozo.Utilities;
 
 namespace Elvozo.DirectX.Materials 
 {
@@ -783,7 +784,7 @@ namespace Elvozo.DirectX.Materials
 										transform = new MatrixTransform(matrix);
 									}
 
-									_sourceImageSource = CanvasToTextureConverter.RenderTransformedImageSource(_sourceImageSource, (int)width, (int)height, transform, true);
+									_sourceImageSource = WpfUtils.CreateRenderTargetBitmapFromImageSource(_sourceImageSource, (int)width, (int)height, transform, true);
 									// The rendered image is unique to this material, so it must
 									// not be looked up in the shared texture cache.
 									_renderedBrushConvertedToDXTexture = true;
@@ -993,7 +994,7 @@ namespace Elvozo.DirectX.Materials
 			int bitmapWidth = (int)rectangle.Width;
 			int bitmapHeight = (int)rectangle.Height;
 
-			var renderTargetBitmap = CanvasToTextureConverter.RenderElementToBitmap(rectangle, bitmapWidth, bitmapHeight, null, true);
+			var renderTargetBitmap = WpfUtils.CreateRenderTargetBitmapFromUIElement(rectangle, bitmapWidth, bitmapHeight, null, true);
 
 			_renderedBrushConvertedToDXTexture = true;
 			_sourceImageSource = renderTargetBitmap;
@@ -1154,7 +1155,7 @@ namespace Elvozo.DirectX.Materials
 					}
 					else
 					{
-						var imageSize = CanvasToTextureConverter.GetImageSourcePixelSize(imageSource);
+						var imageSize = WpfUtils.GetImageSourceSize(imageSource);
 
 						if (imageSize.Width == 0 || imageSize.Height == 0)
 						{
@@ -1178,7 +1179,7 @@ namespace Elvozo.DirectX.Materials
 						}
 					}
 
-					bitmapSource = CanvasToTextureConverter.RenderImageSourceToBitmap(imageSource, width, height, true);
+					bitmapSource = WpfUtils.CreateRenderTargetBitmapFromImageSource(imageSource, width, height, true);
 
 					IsRenderToBitmapRequired = true;
 					// A freshly rendered bitmap has no stable identity to cache by.
@@ -1533,7 +1534,7 @@ namespace Elvozo.DirectX.Materials
 		/// <returns>ShaderResourceView = texture</returns>
 		public static SharpDX.Direct3D11.ShaderResourceView LoadTexture2D(DXDevice dxDevice, string fileName, out TextureInfo textureInfo)
 		{
-			System.Windows.Media.Imaging.BitmapImage bitmap = CanvasToTextureConverter.LoadBitmapImage(fileName);
+			System.Windows.Media.Imaging.BitmapImage bitmap = WpfUtils.CreateBitmapImage(fileName);
 
 			// It is important to freeze bitmap so it can be sent to another thread
 			bitmap.Freeze();
@@ -1710,8 +1711,8 @@ namespace Elvozo.DirectX.Materials
 
 		private static Direct3D11.ShaderResourceView LoadTexture2DFromMemory(DXDevice dxDevice, byte[] pixels, int width, int height, int stride, SharpDX.DXGI.Format format, long debugObjectId, bool hasPreMultipliedAlpha, out bool hasTransparency)
 		{
-			// Mip maps are generated only when filtering is neither anisotropic nor linear.
-			bool generateMipMaps = dxDevice.CommonStates.TextureFiltering != TextureFilteringType.Anisotropic && dxDevice.CommonStates.TextureFiltering != TextureFilteringType.Linear;
+			// Mip maps are generated only for filtering that samples them (trilinear and anisotropic).
+			bool generateMipMaps = dxDevice.CommonStates.TextureFiltering != TextureFilteringTypes.Point && dxDevice.CommonStates.TextureFiltering != TextureFilteringTypes.Bilinear;
 
 			Direct3D11.ShaderResourceView textureShaderResourceView;
 			if (hasPreMultipliedAlpha)
@@ -1880,7 +1881,7 @@ namespace Elvozo.DirectX.Materials
 				if (dxDevice == null)
 				{
 					if (_staticDXDeviceResourcesCache == null)
-						_staticDXDeviceResourcesCache = Common.DXDeviceResourcesCache.CreateStaticCache();
+						_staticDXDeviceResourcesCache = Common.DXDeviceResourcesCache.GetTestCache();
 
 					dxDeviceResourcesCache = _staticDXDeviceResourcesCache;
 				}
@@ -1930,7 +1931,7 @@ namespace Elvozo.DirectX.Materials
 				if (parentDXDevice == null)
 				{
 					if (_staticDXDeviceResourcesCache == null)
-						_staticDXDeviceResourcesCache = Common.DXDeviceResourcesCache.CreateStaticCache();
+						_staticDXDeviceResourcesCache = Common.DXDeviceResourcesCache.GetTestCache();
 
 					dxDeviceResourcesCache = _staticDXDeviceResourcesCache;
 				}
@@ -1944,6 +1945,25 @@ namespace Elvozo.DirectX.Materials
 			}
 		}
 
+
+		/// <summary>
+		/// Returns true when the WPF material can be rendered (it is not null and is not an empty MaterialGroup).
+		/// </summary>
+		internal static bool IsUsableMaterial(System.Windows.Media.Media3D.Material wpfMaterial)
+		{
+			if (wpfMaterial is MaterialGroup materialGroup)
+			{
+				foreach (System.Windows.Media.Media3D.Material childMaterial in materialGroup.Children)
+				{
+					if (IsUsableMaterial(childMaterial))
+						return true;
+				}
+
+				return false;
+			}
+
+			return wpfMaterial != null;
+		}
 
 		internal static bool MaterialContainsBrush(System.Windows.Media.Media3D.Material wpfMaterial)
 		{

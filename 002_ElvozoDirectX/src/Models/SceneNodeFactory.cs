@@ -14,6 +14,7 @@ using System.Windows;
 using Elvozo.DirectX.Controls;
 using SharpDX.Direct3D11;
 using Elvozo.DirectX.Logs;
+using Elvozo.Common.Models;
 using Point = System.Windows.Point;
 
 namespace Elvozo.DirectX.Models
@@ -190,12 +191,12 @@ namespace Elvozo.DirectX.Models
                 }
             }
 
-            // AfterObjectCreated runs once, after construction and after MaterialEffect has been
+            // InitializeActionInDXAttributes runs once, after construction and after MaterialEffect has been
             // assigned. Nodes returned by registered creators also get this call.
             var baseWpfNodeObject = retObject as BaseWpfObjectNode;
 
             if (baseWpfNodeObject != null)
-                baseWpfNodeObject.AfterObjectCreated();
+                baseWpfNodeObject.InitializeActionInDXAttributes();
 
             return retObject;
         }
@@ -255,7 +256,7 @@ namespace Elvozo.DirectX.Models
                     {
                         retObject = creatorFunction(model3D, defaultMaterialEffect, parentDXScene, model3DName);
 
-                        // A node from a creator skips AfterObjectCreated, unlike the built-in
+                        // A node from a creator skips InitializeActionInDXAttributes, unlike the built-in
                         // paths below.
                         if (retObject != null)
                             return retObject;
@@ -390,7 +391,7 @@ namespace Elvozo.DirectX.Models
             var baseWpfNodeObject = retObject as BaseWpfObjectNode;
 
             if (baseWpfNodeObject != null)
-                baseWpfNodeObject.AfterObjectCreated();
+                baseWpfNodeObject.InitializeActionInDXAttributes();
 
             return retObject;
         }
@@ -400,11 +401,30 @@ namespace Elvozo.DirectX.Models
         /// when geometry providers are disabled, the tag is absent or not an isolines object, or
         /// line caps are unsupported.
         /// </summary>
+        // Creates the engine's ScreenSpaceLineNode for line data read from a Model3D's tag (see IsolinesInfo):
+        // connected lines are rendered as line strips; color, thickness and depth offset go to the line material.
+        private static ScreenSpaceLineNode CreateScreenSpaceLineNode(Vector3[] positions, bool isConnectedLines, bool renderAsLineStrip, bool shareOriginalDataArray,
+                                                                     Color4 lineColor, float lineThickness, float depthOffset, LineCap lineCapStart, LineCap lineCapEnd, string name)
+        {
+            return new ScreenSpaceLineNode(positions, renderAsLineStrip, false, lineCapStart, lineCapEnd, CreateIsolinesLineMaterial(lineColor, lineThickness, depthOffset), name);
+        }
+
+        private static ScreenSpaceLineNode CreateScreenSpaceLineNode(ICollection<Vector3[]> multiPositions, bool isConnectedLines, bool renderAsLineStrip, bool shareOriginalDataArray,
+                                                                     Color4 lineColor, float lineThickness, float depthOffset, LineCap lineCapStart, LineCap lineCapEnd, string name)
+        {
+            return new ScreenSpaceLineNode(multiPositions, renderAsLineStrip, false, lineCapStart, lineCapEnd, CreateIsolinesLineMaterial(lineColor, lineThickness, depthOffset), name);
+        }
+
+        private static LineMaterial CreateIsolinesLineMaterial(Color4 lineColor, float lineThickness, float depthOffset)
+        {
+            return new LineMaterial(lineColor, lineThickness) { DepthBias = depthOffset };
+        }
+
         internal static SceneNode CreateLineNodeFromModel3DOrNull(Model3D model3D, bool skipCreatorFunctions, bool renderConnectedLinesAsDisconnected, bool renderMultiPolyLinesWithOneDrawCall, bool hardwareAccelerate3DLineCaps, out bool lineGeometryMaterialChanged)
         {
             lineGeometryMaterialChanged = false;
 
-            if (!DXDiagnostics.Instance.IsGeometryProvidersEnabled)
+            if (!GeometryProvidersDiagnostics.Instance.IsGeometryProvidersEnabled)
                 return null;
 
 
@@ -413,8 +433,8 @@ namespace Elvozo.DirectX.Models
             object model3DTagObject;
             // A custom tag property from diagnostics takes precedence over
             // FrameworkElement.TagProperty.
-            if (DXDiagnostics.Instance.GeometryProvidersTagPropertyDependencyObject != null)
-                model3DTagObject = model3D.GetValue(DXDiagnostics.Instance.GeometryProvidersTagPropertyDependencyObject);
+            if (GeometryProvidersDiagnostics.Instance.GeometryProvidersTagPropertyDependencyObject != null)
+                model3DTagObject = model3D.GetValue(GeometryProvidersDiagnostics.Instance.GeometryProvidersTagPropertyDependencyObject);
             else
                 model3DTagObject = model3D.GetValue(FrameworkElement.TagProperty);
 
@@ -446,7 +466,7 @@ namespace Elvozo.DirectX.Models
                         {
                             if (renderMultiPolyLinesWithOneDrawCall)
                             {
-                                newDrawingContextLineNode = new ScreenSpaceLineNode(isolinesInfo.MultiPolyLinePositions,
+                                newDrawingContextLineNode = CreateScreenSpaceLineNode(isolinesInfo.MultiPolyLinePositions,
                                                                                    isolinesInfo.IsConnectedLines,
                                                                                    isConnectedLines,
                                                                                    isolinesInfo.ShareOriginalDataArray,
@@ -474,7 +494,7 @@ namespace Elvozo.DirectX.Models
 
                                 foreach (var linePositionArray in isolinesInfo.MultiPolyLinePositions)
                                 {
-                                    var newScreenSpaceLineNode = new ScreenSpaceLineNode(linePositionArray,
+                                    var newScreenSpaceLineNode = CreateScreenSpaceLineNode(linePositionArray,
                                                                                         isolinesInfo.IsConnectedLines,
                                                                                         isConnectedLines,
                                                                                         isolinesInfo.ShareOriginalDataArray,
@@ -493,7 +513,7 @@ namespace Elvozo.DirectX.Models
                         }
                         else if (isolinesInfo.LinePositions != null)
                         {
-                            newDrawingContextLineNode = new ScreenSpaceLineNode(isolinesInfo.LinePositions,
+                            newDrawingContextLineNode = CreateScreenSpaceLineNode(isolinesInfo.LinePositions,
                                                                                isolinesInfo.IsConnectedLines,
                                                                                isConnectedLines,
                                                                                isolinesInfo.ShareOriginalDataArray,
@@ -520,8 +540,8 @@ namespace Elvozo.DirectX.Models
                         // Unregistering drops the diagnostics entry for this model unless
                         // KeepProvidersTagObjects is set. It also runs when no line node was
                         // created.
-                        if (!DXDiagnostics.Instance.KeepProvidersTagObjects)
-                            DXDiagnostics.Instance.UnregisterLine(model3D);
+                        if (!GeometryProvidersDiagnostics.Instance.KeepProvidersTagObjects)
+                            GeometryProvidersDiagnostics.Instance.UnregisterLine(model3D);
 
 
                         // Custom attributes are applied only to a bare ScreenSpaceLineNode;
@@ -533,7 +553,7 @@ namespace Elvozo.DirectX.Models
                             if (dxAttributeCollection != null)
                             {
                                 var lineMaterial = drawingContextLineNode.LineMaterial as LineMaterial;
-                                BaseWpfObjectNode.ApplyCustomAttributesToLineMaterial(dxAttributeCollection, lineMaterial, -1);
+                                BaseWpfObjectNode.SetLineMaterialParametersBasedOnDXAttributes(dxAttributeCollection, lineMaterial, -1);
                             }
                         }
                             
@@ -545,7 +565,7 @@ namespace Elvozo.DirectX.Models
                     // An isolines object whose capped lines could not be drawn, and which has no
                     // geometry of its own, would render nothing, so the provider trace is printed.
                     if (meshGeometry3D != null && meshGeometry3D.Geometry == null)
-                        DXDiagnostics.Instance.PrintLastGeometryProviderObjectCreationTraceShort();
+                        GeometryProvidersDiagnostics.Instance.PrintLastGeometryProviderObjectCreationTraceShort();
                 }
             }
 

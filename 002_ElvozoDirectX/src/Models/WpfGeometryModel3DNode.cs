@@ -139,7 +139,7 @@ namespace Elvozo.DirectX.Models
             this.GeometryModel3D = geometryModel3D;
             _getOrCreateMeshGeometry3D = true;
             
-            CheckDXAttributeCollection(isCalledFromConstructor: true);
+            CheckDXAttributeCollection(true);
             if (this.dxAttributeCollection != null)
             {
                 _isCastingShadow = this.dxAttributeCollection.GetValueOrDefault<bool>(DXAttributeType.IsCastingShadow, true);
@@ -184,17 +184,17 @@ namespace Elvozo.DirectX.Models
             // Adding change listeners requires a lot of memory, so add them only when GeometryModel3D is not Frozen
             if (!GeometryModel3D.IsFrozen && !_areChangeListenersAdded)
             {
-                AddDependencyPropertyChangeListeners(new FieldChangedEventArgs[]
+                InitializeDependencyPropertyChangedManager(new WpfDependencyPropertyWithSceneNodeChange[]
                 {
-                    new FieldChangedEventArgs(GeometryModel3D.MaterialProperty, typeof(GeometryModel3D), SceneNodeDirtyFlags.MaterialChanged, GeometryModelMaterialChanged),
-                    new FieldChangedEventArgs(GeometryModel3D.BackMaterialProperty, typeof(GeometryModel3D), SceneNodeDirtyFlags.MaterialChanged, GeometryModelBackMaterialChanged),
+                    new WpfDependencyPropertyWithSceneNodeChange(GeometryModel3D.MaterialProperty, typeof(GeometryModel3D), SceneNodeDirtyFlags.MaterialChanged, GeometryModelMaterialChanged),
+                    new WpfDependencyPropertyWithSceneNodeChange(GeometryModel3D.BackMaterialProperty, typeof(GeometryModel3D), SceneNodeDirtyFlags.MaterialChanged, GeometryModelBackMaterialChanged),
 
                     // Need to call OnMeshGeometry3DChanged to generate DXMesh
-                    new FieldChangedEventArgs(GeometryModel3D.GeometryProperty, typeof(GeometryModel3D), SceneNodeDirtyFlags.None, OnMeshGeometry3DChanged),
-                    new FieldChangedEventArgs(Model3D.TransformProperty, typeof(Model3D), SceneNodeDirtyFlags.TransformChanged, null)
+                    new WpfDependencyPropertyWithSceneNodeChange(GeometryModel3D.GeometryProperty, typeof(GeometryModel3D), SceneNodeDirtyFlags.Unchanged, OnMeshGeometry3DChanged),
+                    new WpfDependencyPropertyWithSceneNodeChange(Model3D.TransformProperty, typeof(Model3D), SceneNodeDirtyFlags.TransformChanged, null)
                 });
 
-                base.InitializeSupportedDependencyPropertiesList();
+                base.HandleDXAttributeCollectionProperty();
 
                 _areChangeListenersAdded = true;
             }
@@ -245,9 +245,9 @@ namespace Elvozo.DirectX.Models
             _isBackMaterialAssigned = DirectX.Materials.WpfMaterial.IsUsableMaterial(GeometryModel3D.BackMaterial);
 
             if (_isMaterialAssigned)
-                _usedMaterialHasColors = DirectX.Materials.WpfMaterial.UsesColors(GeometryModel3D.Material);
+                _usedMaterialHasColors = DirectX.Materials.WpfMaterial.MaterialContainsBrush(GeometryModel3D.Material);
             else if (_isBackMaterialAssigned)
-                _usedMaterialHasColors = DirectX.Materials.WpfMaterial.UsesColors(GeometryModel3D.BackMaterial);
+                _usedMaterialHasColors = DirectX.Materials.WpfMaterial.MaterialContainsBrush(GeometryModel3D.BackMaterial);
             else
                 _usedMaterialHasColors = false;
 
@@ -255,9 +255,9 @@ namespace Elvozo.DirectX.Models
                 UpdateMaterialColorsInfo();
 
             if (_isMaterialAssigned)
-                _usedTextureCoordinatesBounds = DirectX.Materials.WpfMaterial.GetUsedTextureCoordinatesBounds(GeometryModel3D.Material, _geometryTextureCoordinatesBounds);
+                _usedTextureCoordinatesBounds = DirectX.Materials.WpfMaterial.GetAbsoluteMappingViewPort(GeometryModel3D.Material, _geometryTextureCoordinatesBounds);
             else if (_isBackMaterialAssigned)
-                _usedTextureCoordinatesBounds = DirectX.Materials.WpfMaterial.GetUsedTextureCoordinatesBounds(GeometryModel3D.BackMaterial, _geometryTextureCoordinatesBounds);
+                _usedTextureCoordinatesBounds = DirectX.Materials.WpfMaterial.GetAbsoluteMappingViewPort(GeometryModel3D.BackMaterial, _geometryTextureCoordinatesBounds);
             else
                 _usedTextureCoordinatesBounds = Rect.Empty;
 
@@ -337,7 +337,7 @@ namespace Elvozo.DirectX.Models
                 _isBackMaterialAssigned = DirectX.Materials.WpfMaterial.IsUsableMaterial(newBackMaterial);
 
                 if (_isBackMaterialAssigned)
-                    _usedMaterialHasColors = DirectX.Materials.WpfMaterial.UsesColors(newBackMaterial);
+                    _usedMaterialHasColors = DirectX.Materials.WpfMaterial.MaterialContainsBrush(newBackMaterial);
             }
 
             // Version checks catch edits made directly to the engine materials, which do not raise
@@ -360,7 +360,7 @@ namespace Elvozo.DirectX.Models
             {
                 _isMaterialAssigned = DirectX.Materials.WpfMaterial.IsUsableMaterial(newFrontMaterial);
                 if (_isMaterialAssigned)
-                    _usedMaterialHasColors = DirectX.Materials.WpfMaterial.UsesColors(newFrontMaterial);
+                    _usedMaterialHasColors = DirectX.Materials.WpfMaterial.MaterialContainsBrush(newFrontMaterial);
             }
 
 
@@ -373,18 +373,18 @@ namespace Elvozo.DirectX.Models
             // changed, the back material's bounds are used.
             if (_geometryModelBackMaterialChanged)
             {
-                newUsedTextureCoordinatesBounds = DirectX.Materials.WpfMaterial.GetUsedTextureCoordinatesBounds(newBackMaterial, _geometryTextureCoordinatesBounds);
+                newUsedTextureCoordinatesBounds = DirectX.Materials.WpfMaterial.GetAbsoluteMappingViewPort(newBackMaterial, _geometryTextureCoordinatesBounds);
             }
             else if (_geometryModelMaterialChanged)
             {
-                newUsedTextureCoordinatesBounds = DirectX.Materials.WpfMaterial.GetUsedTextureCoordinatesBounds(newFrontMaterial, _geometryTextureCoordinatesBounds);
+                newUsedTextureCoordinatesBounds = DirectX.Materials.WpfMaterial.GetAbsoluteMappingViewPort(newFrontMaterial, _geometryTextureCoordinatesBounds);
             }
             else if (_geometryTextureCoordinatesBoundsChanged)
             {
                 if (newFrontMaterial != null)
-                    newUsedTextureCoordinatesBounds = DirectX.Materials.WpfMaterial.GetUsedTextureCoordinatesBounds(newFrontMaterial, _geometryTextureCoordinatesBounds);
+                    newUsedTextureCoordinatesBounds = DirectX.Materials.WpfMaterial.GetAbsoluteMappingViewPort(newFrontMaterial, _geometryTextureCoordinatesBounds);
                 else
-                    newUsedTextureCoordinatesBounds = DirectX.Materials.WpfMaterial.GetUsedTextureCoordinatesBounds(newBackMaterial, _geometryTextureCoordinatesBounds);
+                    newUsedTextureCoordinatesBounds = DirectX.Materials.WpfMaterial.GetAbsoluteMappingViewPort(newBackMaterial, _geometryTextureCoordinatesBounds);
             }
             else
             {
@@ -405,12 +405,12 @@ namespace Elvozo.DirectX.Models
 
             // A bounds change alone updates the front material only when that material uses
             // colours, since the texture coordinates affect only those materials.
-            if (_geometryModelMaterialChanged || (_geometryTextureCoordinatesBoundsChanged && _frontMaterial != null && DirectX.Materials.WpfMaterial.UsesColors(newFrontMaterial)))
+            if (_geometryModelMaterialChanged || (_geometryTextureCoordinatesBoundsChanged && _frontMaterial != null && DirectX.Materials.WpfMaterial.MaterialContainsBrush(newFrontMaterial)))
             {
                 SetUsedDXMaterial(false); // check if DXMaterial is still valid and if not, set new DXMaterial
             }
 
-            if (this._geometryModelBackMaterialChanged || (this._geometryTextureCoordinatesBoundsChanged && this._backMaterial != null && DirectX.Materials.WpfMaterial.UsesColors(newBackMaterial)))
+            if (this._geometryModelBackMaterialChanged || (this._geometryTextureCoordinatesBoundsChanged && this._backMaterial != null && DirectX.Materials.WpfMaterial.MaterialContainsBrush(newBackMaterial)))
             {
                 SetUsedDXMaterial(true); // check if DXMaterial is still valid and if not, set new DXMaterial
             }
@@ -485,7 +485,7 @@ namespace Elvozo.DirectX.Models
                 materialToUse = GeometryModel3D.Material;
             }
 
-            var hasImageTransparency = DirectX.Materials.WpfMaterial.UsesAlphaTextureWithoutChecks(materialToUse);
+            var hasImageTransparency = DirectX.Materials.MaterialUtils.UsesAlphaChannel(materialToUse);
 
             // Now change the used material
             var dxMaterial = newDXMaterial as DirectX.Materials.WpfMaterial;
@@ -580,7 +580,7 @@ namespace Elvozo.DirectX.Models
             // Create new used DXMaterial
             if (materialToUse != null)
             {
-                newDXMaterial = DirectX.Materials.WpfMaterial.GetUsedDXMaterial(materialToUse, this.parentDXScene.DXDevice, checkMaterialAlphaChannel: true); // This method can return null if material is not supported
+                newDXMaterial = DirectX.Materials.WpfMaterial.GetUsedDXMaterial(materialToUse, this.parentDXScene.DXDevice); // This method can return null if material is not supported
                 if (newDXMaterial != null)
                 {
                     if (!newDXMaterial.IsInitialized)
@@ -780,7 +780,7 @@ namespace Elvozo.DirectX.Models
         {
             // Material-only changes never update the bounds; only a mesh, vertex buffer or
             // transform change, or forceUpdate, does.
-            if (!forceUpdate && (base.DirtyFlags & (SceneNodeDirtyFlags.MeshChanged | SceneNodeDirtyFlags.VertexBufferChanged | SceneNodeDirtyFlags.TransformChanged)) == 0)
+            if (!forceUpdate && (base.DirtyFlags & (SceneNodeDirtyFlags.MeshChanged | SceneNodeDirtyFlags.MeshVertexBufferDataChanged | SceneNodeDirtyFlags.TransformChanged)) == 0)
                 return false;
 
             bool useMeshBounds;
@@ -923,7 +923,7 @@ namespace Elvozo.DirectX.Models
 
             // The world matrix is updated first so sorting uses the current transform and not a
             // stale one.
-            if (this.DirtyFlags != SceneNodeDirtyFlags.None)
+            if (this.DirtyFlags != SceneNodeDirtyFlags.Unchanged)
                 base.UpdateWorldMatrix(false);
 
             bool meshIsSorted = this.DXMesh.SortTrianglesByCameraDistance(cameraPosition, this.WorldMatrix, transformCamera, executeManualSortingIfNeeded: false);
@@ -956,10 +956,10 @@ namespace Elvozo.DirectX.Models
             var customRenderingQueue = GetCustomRenderingQueue();
 
             // Check if we need to update renderable object
-            if (this.DirtyFlags != SceneNodeDirtyFlags.None ||
+            if (this.DirtyFlags != SceneNodeDirtyFlags.Unchanged ||
                 _renderableObjectVersion != DXMesh.Version ||
                 _usedRenderingQueue == null ||
-                this.renderingQueue != customRenderingQueue)
+                this._customRenderingQueue != customRenderingQueue)
             {
                 // If only transformation was changed, then we can update only WorldMatrix on existing renderable object
                 if (this.DirtyFlags == (SceneNodeDirtyFlags.TransformChanged | SceneNodeDirtyFlags.BoundsChanged))
@@ -1114,7 +1114,7 @@ namespace Elvozo.DirectX.Models
 
                 // The custom queue is stored, not the used one, so a change of the custom queue is
                 // caught by the check at the top of this method.
-                this.renderingQueue = customRenderingQueue;
+                this._customRenderingQueue = customRenderingQueue;
                 _usedRenderingQueue = usedRenderingQueue;
             }
         }
@@ -1156,7 +1156,7 @@ namespace Elvozo.DirectX.Models
                     if ((_renderablePrimitiveFront != null && _renderablePrimitiveFront.OriginalObject != DXMesh) ||
                         (_renderablePrimitiveBack != null && _renderablePrimitiveBack.OriginalObject != DXMesh))
                     {
-                        var changedFlags = SceneNodeDirtyFlags.None;
+                        var changedFlags = SceneNodeDirtyFlags.Unchanged;
 
                         if (isVertexBufferDirty && DXMesh.VertexBufferBindings != null)
                         {
@@ -1166,7 +1166,7 @@ namespace Elvozo.DirectX.Models
                             if (_renderablePrimitiveBack != null)
                                 _renderablePrimitiveBack.ChangeVertexBuffer(DXMesh.VertexBufferBindings[0], 0);
 
-                            changedFlags |= SceneNodeDirtyFlags.VertexBufferChanged;
+                            changedFlags |= SceneNodeDirtyFlags.MeshVertexBufferDataChanged;
                         }
 
                         if (isIndexBufferDirty)
@@ -1177,7 +1177,7 @@ namespace Elvozo.DirectX.Models
                             if (_renderablePrimitiveBack != null)
                                 _renderablePrimitiveBack.ChangeIndexBuffers(DXMesh.IndexBuffer, 0, DXMesh.TriangleIndicesCount);
 
-                            changedFlags |= SceneNodeDirtyFlags.IndexBufferChanged;
+                            changedFlags |= SceneNodeDirtyFlags.MeshIndexBufferDataChanged;
                         }
 
                         UpdateBounds(forceUpdate: true);
@@ -1292,6 +1292,26 @@ namespace Elvozo.DirectX.Models
             }
         }
         
+
+        /// <summary>
+        /// Applies the line settings from the DXAttributeCollection of the parent ModelVisual3D (or of the GeometryModel3D) to the used line materials.
+        /// </summary>
+        internal void UpdateLineMaterialSettings()
+        {
+            var parentModelVisual3DNode = ParentNode as WpfModelVisual3DNode;
+            var lineAttributes = parentModelVisual3DNode != null ? parentModelVisual3DNode.ModelVisual3D.GetValue(DXView.DXAttributeCollectionProperty) as DXAttributeCollection : null;
+
+            if (lineAttributes == null)
+            {
+                CheckDXAttributeCollection(true);
+                lineAttributes = dxAttributeCollection;
+            }
+
+            SetLineMaterialParametersBasedOnDXAttributes(lineAttributes, _frontMaterial as LineMaterial);
+            SetLineMaterialParametersBasedOnDXAttributes(lineAttributes, _backMaterial as LineMaterial);
+
+            NotifySceneNodeChange(SceneNodeDirtyFlags.MaterialPropertiesChanged);
+        }
 
         /// <summary>
         /// GenerateOctTreeForMeshIfNeeded generates new OctTree in DXMesh.OctTree when needed.

@@ -63,7 +63,7 @@ namespace Elvozo.DirectX.Models
             // null, every polygon query returns nothing.
             if (PolygonIndicesProperty == null)
             {
-                PolygonIndicesProperty = DXPropertyManager.Instance.PolygonIndicesProperty;
+                PolygonIndicesProperty = GetToolkitPolygonIndicesProperty();
 
                 if (PolygonIndicesProperty == null)
                 {
@@ -96,6 +96,16 @@ namespace Elvozo.DirectX.Models
         private bool _useModelColor;
 
         private static DependencyProperty PolygonIndicesProperty;
+
+        // The PolygonIndices attached property of MeshGeometry3D is defined by the toolkit (Elvozo.Utilities.MeshUtils.PolygonIndicesProperty);
+        // it is found by name, so this returns null when the toolkit does not define it.
+        private static DependencyProperty GetToolkitPolygonIndicesProperty()
+        {
+            var meshUtilsType = Type.GetType("Elvozo.Utilities.MeshUtils, Elvozo.PowerToys", throwOnError: false);
+            var fieldInfo = meshUtilsType != null ? meshUtilsType.GetField("PolygonIndicesProperty", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static) : null;
+
+            return fieldInfo != null ? fieldInfo.GetValue(null) as DependencyProperty : null;
+        }
 
         private struct PolygonLineData
         {
@@ -152,11 +162,11 @@ namespace Elvozo.DirectX.Models
             if (!_model3D.IsFrozen)
             {
                 // Track dependency properties on Model3D
-                AddTrackedProperties(new WpfObjectTracker[] { new WpfObjectTracker(Model3D.TransformProperty, typeof(Model3D), SceneNodeDirtyFlags.TransformationDirty, OnTransformPropertyChanged) });
+                InitializeDependencyPropertyChangedManager(new WpfDependencyPropertyWithSceneNodeChange[] { new WpfDependencyPropertyWithSceneNodeChange(Model3D.TransformProperty, typeof(Model3D), SceneNodeDirtyFlags.TransformChanged, OnTransformPropertyChanged) });
 
                 if (_geometryModel3D != null)
                 {
-                    AddTrackedProperty(new WpfObjectTracker(GeometryModel3D.GeometryProperty, typeof(GeometryModel3D), SceneNodeDirtyFlags.MeshDirty, OnGeometryPropertyChanged));
+                    AddDependencyPropertyChangedManagerProperty(new WpfDependencyPropertyWithSceneNodeChange(GeometryModel3D.GeometryProperty, typeof(GeometryModel3D), SceneNodeDirtyFlags.MeshChanged, OnGeometryPropertyChanged));
                 }
                 else
                 {
@@ -164,8 +174,6 @@ namespace Elvozo.DirectX.Models
                     // into this node's own line meshes by UpdatePolygonData.
                     CreateModel3DGroupChildrenNodes();
                 }
-
-                StartTracking();
             }
 
             base.OnInitializeResources(dxScene);
@@ -186,7 +194,7 @@ namespace Elvozo.DirectX.Models
 
                 // A transform change moves this node's bounds, so every ancestor must recompute
                 // its bounds.
-                NotifyAllParentSceneNodesChange(SceneNodeDirtyFlags.BoundsAreDirty, true);
+                NotifyAllParentSceneNodesChange(SceneNodeDirtyFlags.ChildBoundsChanged, true);
 
                 _isTransformationDirty = false;
             }
@@ -206,7 +214,7 @@ namespace Elvozo.DirectX.Models
                     UpdatePolygonData();
 
                 // If TransformationDirty or GeometryModelDirty is set - then call UpdateWorldMatrix
-                if ((DirtyFlags & (SceneNodeDirtyFlags.TransformationDirty | SceneNodeDirtyFlags.GeometryModelDirty)) != 0)
+                if ((DirtyFlags & (SceneNodeDirtyFlags.TransformChanged | SceneNodeDirtyFlags.MeshChanged)) != 0)
                 {
                     UpdateWorldMatrix(true);
                     UpdateBounds(true);
@@ -241,7 +249,7 @@ namespace Elvozo.DirectX.Models
 
             _listDiffHelper = new ListDiffHelper<Model3D, SceneNode>(childrenVisual3D, childNodes);
 
-            NotifySceneNodeChange(SceneNodeDirtyFlags.ChildSceneNodesCollectionDirty | SceneNodeDirtyFlags.ChildSceneNodeRemoved);
+            NotifySceneNodeChange(SceneNodeDirtyFlags.ChildAdded | SceneNodeDirtyFlags.ChildRemoved);
         }
 
         private void AddModel3DNode(Model3D model3D)
@@ -266,13 +274,13 @@ namespace Elvozo.DirectX.Models
             {
                 UpdateListItems();
 
-                if ((DirtyFlags & (SceneNodeDirtyFlags.TransformationDirty | SceneNodeDirtyFlags.BoundsAreDirty)) != 0)
+                if ((DirtyFlags & (SceneNodeDirtyFlags.TransformChanged | SceneNodeDirtyFlags.ChildBoundsChanged)) != 0)
                 {
                     UpdateWorldMatrix(true);
                     UpdateBounds(true);
 
                     // Children must combine their world matrices again with this group's new one.
-                    NotifyAllChildSceneNodesChange(SceneNodeDirtyFlags.TransformationDirty, true);
+                    NotifyAllChildSceneNodesChange(SceneNodeDirtyFlags.TransformChanged, true);
                 }
 
                 base.Update();
@@ -319,7 +327,7 @@ namespace Elvozo.DirectX.Models
                 }
 
                 // Notify only once for multiple added items
-                NotifySceneNodeChange(SceneNodeDirtyFlags.ChildSceneNodesCollectionDirty);
+                NotifySceneNodeChange(SceneNodeDirtyFlags.ChildAdded);
             }
             else if (overallListState == (ComparedObjectState.Equal | ComparedObjectState.Moved) ||
                      overallListState == (ComparedObjectState.Moved))
@@ -334,7 +342,7 @@ namespace Elvozo.DirectX.Models
                 }
 
                 // Notify only once for multiple moved items
-                NotifySceneNodeChange(SceneNodeDirtyFlags.ChildSceneNodesMoved);
+                NotifySceneNodeChange(SceneNodeDirtyFlags.ChildMoved);
             }
             else if (overallListState == (ComparedObjectState.Equal | ComparedObjectState.Deleted) ||
                      overallListState == (ComparedObjectState.Deleted))
@@ -347,7 +355,7 @@ namespace Elvozo.DirectX.Models
                 }
 
                 // Notify only once for multiple deleted items
-                NotifySceneNodeChange(SceneNodeDirtyFlags.ChildSceneNodeRemoved);
+                NotifySceneNodeChange(SceneNodeDirtyFlags.ChildRemoved);
             }
             else
             {
@@ -381,7 +389,7 @@ namespace Elvozo.DirectX.Models
                     }
                 }
 
-                NotifySceneNodeChange(SceneNodeDirtyFlags.ChildSceneNodesCollectionDirty | SceneNodeDirtyFlags.ChildSceneNodeRemoved | SceneNodeDirtyFlags.ChildSceneNodesMoved);
+                NotifySceneNodeChange(SceneNodeDirtyFlags.ChildAdded | SceneNodeDirtyFlags.ChildRemoved | SceneNodeDirtyFlags.ChildMoved);
             }
 
             // Moves the current state into the helper so the next diff starts from this frame.
@@ -490,7 +498,7 @@ namespace Elvozo.DirectX.Models
             _updatePolygonData = false;
 
             // Also sent for unfrozen groups, where the data was cleared rather than built.
-            NotifySceneNodeChange(SceneNodeDirtyFlags.MeshDirty);
+            NotifySceneNodeChange(SceneNodeDirtyFlags.MeshChanged);
         }
 
         // we return true if Bounds are changed
@@ -503,7 +511,7 @@ namespace Elvozo.DirectX.Models
         /// <returns>True if Bounds are changed or false if are not changed</returns>
         public override bool UpdateBounds(bool forceUpdate = false)
         {
-            if (forceUpdate || (DirtyFlags & SceneNodeDirtyFlags.AllAffectingBounds) != 0)
+            if (forceUpdate || (DirtyFlags & (SceneNodeDirtyFlags.BoundsChanged | SceneNodeDirtyFlags.ChildBoundsChanged | SceneNodeDirtyFlags.TransformChanged | SceneNodeDirtyFlags.MeshChanged)) != 0)
             {
                 bool areBoundsChanged = false;
 
@@ -513,7 +521,7 @@ namespace Elvozo.DirectX.Models
                     // the model's own Transform.
                     var rect3D = _model3D.Bounds;
                     // Empty WPF bounds leave the previous Bounds unchanged and report no change.
-                    if (!Rect3DHelper.IsEmpty(rect3D))
+                    if (!rect3D.IsEmpty)
                     {
                         if (Bounds == null)
                         {
@@ -530,7 +538,7 @@ namespace Elvozo.DirectX.Models
                 if (areBoundsChanged)
                 {
                     NotifySceneNodeChange(SceneNodeDirtyFlags.BoundsChanged);
-                    NotifyAllParentSceneNodesChange(SceneNodeDirtyFlags.BoundsAreDirty, true);
+                    NotifyAllParentSceneNodesChange(SceneNodeDirtyFlags.ChildBoundsChanged, true);
                 }
 
                 return areBoundsChanged;
@@ -658,7 +666,7 @@ namespace Elvozo.DirectX.Models
                             if (geometryModel3D == model3D)
                                 transformToApply = transform;
                             else
-                                transformToApply = VisualTreeHelperEx.CombineTransform(geometryModel3D.Transform, transform);
+                                transformToApply = Elvozo.Utilities.TransformationsHelper.CombineTransform3D(geometryModel3D.Transform, transform);
 
                             AddModelPolygonsPositions(meshGeometry3D.Positions, polygonIndicesNullable, transformToApply, oldPositions);
                         }
@@ -782,7 +790,7 @@ namespace Elvozo.DirectX.Models
                         Transform3D transformToApply = parentTransform;
 
                         if (geometryModel3D != model3D && geometryModel3D.Transform != null)
-                            transformToApply = VisualTreeHelperEx.CombineTransform(geometryModel3D.Transform, parentTransform);
+                            transformToApply = Elvozo.Utilities.TransformationsHelper.CombineTransform3D(geometryModel3D.Transform, parentTransform);
 
                         var positions = new List<Vector3>();
                         // A bad index in one mesh throws here; the catch drops that mesh's lines
@@ -799,7 +807,7 @@ namespace Elvozo.DirectX.Models
                         {
                             // The front material is preferred and the back material is used when
                             // it is missing; wpfColor is the fallback when no color can be found.
-                            var useWpfColor = VisualTreeHelperEx.GetWpfMaterialColor(geometryModel3D.Material ?? geometryModel3D.BackMaterial, wpfColor);
+                            var useWpfColor = WpfUtils.GetDiffuseColor(geometryModel3D.Material ?? geometryModel3D.BackMaterial, wpfColor);
                             lineDataList.Add(new PolygonLineData(useWpfColor.ToColor4(), positions.ToArray()));
                         }
                     }
@@ -810,7 +818,7 @@ namespace Elvozo.DirectX.Models
                 var model3DGroup = model3D as Model3DGroup;
                 if (model3DGroup != null)
                 {
-                    var combinedTransform = VisualTreeHelperEx.CombineTransform(model3DGroup.Transform, parentTransform);
+                    var combinedTransform = Elvozo.Utilities.TransformationsHelper.CombineTransform3D(model3DGroup.Transform, parentTransform);
 
                     foreach (var childVisual3D in model3DGroup.Children)
                     {

@@ -94,6 +94,11 @@ namespace Elvozo.DirectX.Models
         }
 
         /// <summary>
+        /// Set by a child WpfGeometryModel3DNode when its material is rendered from a WPF brush into a bitmap.
+        /// </summary>
+        internal bool IsRenderToBitmapNeeded { get; set; }
+
+        /// <summary>
         /// Gets or sets a value if the children should always be checked for additions and removals.
         /// </summary>
         public static bool IsCheckingChildrenForChangesDefaultValue { get; set; }
@@ -169,23 +174,23 @@ namespace Elvozo.DirectX.Models
 
             Transform = modelVisual3D.Transform.ToDXTransform();
 
-            AttachToWpfFrameworkProperties(new AttachFrameworkObjectInfo(Visual3D.TransformProperty, typeof(Visual3D),
-                                                                         desiredNotifyChangeFlags: SceneNodeDirtyFlags.TransformChanged,
-                                                                         changedPropertyCallback: OnTransformPropertyChanged),
-                                           new AttachFrameworkObjectInfo(ModelVisual3D.ContentProperty, typeof(Visual3D),
-                                                                         desiredNotifyChangeFlags: SceneNodeDirtyFlags.None,
-                                                                         changedPropertyCallback: OnContentPropertyChanged)
+            InitializeDependencyPropertyChangedManager(new WpfDependencyPropertyWithSceneNodeChange(Visual3D.TransformProperty, typeof(Visual3D),
+                                                                         SceneNodeDirtyFlags.TransformChanged,
+                                                                         OnTransformPropertyChanged),
+                                           new WpfDependencyPropertyWithSceneNodeChange(ModelVisual3D.ContentProperty, typeof(Visual3D),
+                                                                         SceneNodeDirtyFlags.Unchanged,
+                                                                         OnContentPropertyChanged)
                                           );
 
             // Changes to these line attributes only set a flag; line settings are applied again in
             // the next Update.
-            AttachToWpfFrameworkAttributes(new DXAttributeType[] { DXAttributeType.LineDepthBias, DXAttributeType.LineDynamicDepthBiasFactor, DXAttributeType.ReadZBuffer,
+            AddDXAttributeCollectionChanged(new DXAttributeType[] { DXAttributeType.LineDepthBias, DXAttributeType.LineDynamicDepthBiasFactor, DXAttributeType.ReadZBuffer,
                                                                       DXAttributeType.LinePattern, DXAttributeType.LinePatternScale, DXAttributeType.LinePatternOffset },
-                                           SceneNodeDirtyFlags.AttributesChanged,
-                                           DXScene.ChangeNotifications.LinesRenderingPropertyChange,
+                                           SceneNodeDirtyFlags.MaterialPropertiesChanged,
+                                           DXScene.ChangeNotifications.MaterialPropertiesChanged,
                                            OnLineRenderingPropertiesChanged);
 
-            UpdateUsedRenderingQueueFromAttachedProperties();
+            HandleDXAttributeCollectionProperty();
 
             _children = modelVisual3D.Children;
 
@@ -325,7 +330,7 @@ namespace Elvozo.DirectX.Models
         {
             // Handle content, attribute and transform changes
 
-            SceneNodeDirtyFlags dirtyFlags = SceneNodeDirtyFlags.None;
+            SceneNodeDirtyFlags dirtyFlags = SceneNodeDirtyFlags.Unchanged;
 
             if (_contentHasChanged)
             {
@@ -362,8 +367,8 @@ namespace Elvozo.DirectX.Models
                 else
                     Transform.Update(ModelVisual3D.Transform);
 
-                NotifyAllParentSceneNodesChange(SceneNodeDirtyFlags.ChildBoundsChanged, updateBoundingBoxes: true);
-                NotifyAllChildSceneNodesChange(SceneNodeDirtyFlags.WorldMatrixChanged, updateBoundingBoxes: true);
+                NotifyAllParentSceneNodesChange(SceneNodeDirtyFlags.ChildBoundsChanged);
+                NotifyAllChildSceneNodesChange(SceneNodeDirtyFlags.WorldMatrixChanged);
 
                 _transformHasChanged = false;
 
@@ -424,7 +429,7 @@ namespace Elvozo.DirectX.Models
 
             // Bounds are recomputed only when the child set, the order, the transform or the child
             // bounds changed.
-            if ((DirtyFlags & (SceneNodeDirtyFlags.ChildAdded | SceneNodeDirtyFlags.ChildRemoved | SceneNodeDirtyFlags.ChildrenSortingChanged |
+            if ((DirtyFlags & (SceneNodeDirtyFlags.ChildAdded | SceneNodeDirtyFlags.ChildRemoved | SceneNodeDirtyFlags.ChildMoved |
                                SceneNodeDirtyFlags.TransformChanged | SceneNodeDirtyFlags.ChildBoundsChanged)) != 0)
                 UpdateBounds(false);
 
@@ -444,7 +449,7 @@ namespace Elvozo.DirectX.Models
         protected SceneNodeDirtyFlags RecreateContentSceneNode()
         {
             SceneNode oldMeshObjectNode = _contentSceneNode;
-            var dirtyFlags = SceneNodeDirtyFlags.None;
+            var dirtyFlags = SceneNodeDirtyFlags.Unchanged;
 
             _contentSceneNodeIsCustomSceneNode = false;
 
@@ -481,7 +486,7 @@ namespace Elvozo.DirectX.Models
                 // The model's own name is used only when this node has a name.
                 if (!String.IsNullOrEmpty(name))
                 {
-                    var modelName = ModelNameHelper.GetModelName(newContentModel);
+                    var modelName = newContentModel.GetValue(FrameworkElement.NameProperty) as string;
 
                     if (!String.IsNullOrEmpty(modelName))
                         name = modelName;
@@ -489,7 +494,7 @@ namespace Elvozo.DirectX.Models
 
                 // Custom node creation is not attempted for deferred content.
                 bool attemptToCreateCustomSceneNode = !_hasDeferredContent;
-                _contentSceneNode = SceneNodeFactory.CreateFromModel3D(newContentModel, MaterialEffect, attemptToCreateCustomSceneNode, parentDXScene, _namedObjects, name);
+                _contentSceneNode = SceneNodeFactory.CreateFromModel3DInternal(newContentModel, MaterialEffect, !attemptToCreateCustomSceneNode, parentDXScene, _namedObjects, name);
 
                 CheckAttributeCollectionForCoordinateSystemPlacement();
 
@@ -593,18 +598,18 @@ namespace Elvozo.DirectX.Models
                 return;
 
             // Refreshes dxAttributeCollection, which may then be null.
-            CheckDXAttributeCollection(checkCoordinateSystemPlacement: true);
+            CheckDXAttributeCollection(true);
 
             if (dxAttributeCollection != null)
             {
-                var renderingQueue = WpfModelVisual3DNode.GetGeometryModelRenderingQueueFromDXAttributeCollection(dxAttributeCollection, parentDXScene);
+                var renderingQueue = BaseWpfObjectNode.GetCustomRenderingQueueFromDXAttribute(dxAttributeCollection, parentDXScene);
 
                 var screenSpaceLineNode = _contentSceneNode as ScreenSpaceLineNode;
                 if (screenSpaceLineNode != null)
                 {
                     var wireMaterial  = screenSpaceLineNode.LineMaterial as Elvozo.DirectX.Materials.LineMaterial;
                     // A depth bias of -1 is passed for these line nodes.
-                    WpfModelVisual3DNode.UpdateLinePropertiesFromDXAttributeCollection(dxAttributeCollection, wireMaterial, lineDepthBias: -1);
+                    BaseWpfObjectNode.SetLineMaterialParametersBasedOnDXAttributes(dxAttributeCollection, wireMaterial, -1);
 
                     if (renderingQueue != null)
                         screenSpaceLineNode.CustomRenderingQueue = renderingQueue;
@@ -620,7 +625,7 @@ namespace Elvozo.DirectX.Models
                         if (screenSpaceLineNodeForChild != null)
                         {
                             var wireMaterial = screenSpaceLineNodeForChild.LineMaterial as Elvozo.DirectX.Materials.LineMaterial;
-                            WpfModelVisual3DNode.UpdateLinePropertiesFromDXAttributeCollection(dxAttributeCollection, wireMaterial, lineDepthBias: -1);
+                            BaseWpfObjectNode.SetLineMaterialParametersBasedOnDXAttributes(dxAttributeCollection, wireMaterial, -1);
 
                             if (renderingQueue != null)
                                 screenSpaceLineNodeForChild.CustomRenderingQueue = renderingQueue;
@@ -635,7 +640,7 @@ namespace Elvozo.DirectX.Models
 
         private SceneNodeDirtyFlags UpdateChildNodesInternal()
         {
-            var dirtyFlags = SceneNodeDirtyFlags.None;
+            var dirtyFlags = SceneNodeDirtyFlags.Unchanged;
 
             UpdateOrCreateChildrenSceneNode(ref dirtyFlags);
 
@@ -723,7 +728,7 @@ namespace Elvozo.DirectX.Models
 
         public override void CollectRenderableObjects()
         {
-            customRenderingQueue = GetCustomRenderingQueue();
+            _customRenderingQueue = GetCustomRenderingQueue();
         }
 
         protected override void Dispose(bool disposing)

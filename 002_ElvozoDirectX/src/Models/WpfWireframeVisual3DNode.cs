@@ -7,7 +7,6 @@ using System.Windows.Media;
 using System.Windows.Media.Media3D;
 using Elvozo.DirectX.Effects;
 using Elvozo.DirectX.Materials;
-using Elvozo.DirectX.Models.Utilities;
 using SharpDX;
 using Transform3D = System.Windows.Media.Media3D.Transform3D;
 
@@ -67,6 +66,30 @@ namespace Elvozo.DirectX.Models
         }
 
         /// <summary>
+        /// Creates the node for the toolkit's WireframeVisual3D (its properties are read by reflection, see WpfNodePropertiesReader).
+        /// </summary>
+        /// <param name="wireframeVisual3D">WireframeVisual3D</param>
+        /// <param name="name">name of the node</param>
+        public WpfWireframeVisual3DNode(ModelVisual3D wireframeVisual3D, string name = null)
+            : base(wireframeVisual3D, name)
+        {
+            if (wireframeVisual3D == null)
+                throw new ArgumentNullException(nameof(wireframeVisual3D));
+
+            _wireframeVisual3D = wireframeVisual3D;
+            Transform = wireframeVisual3D.Transform.ToDXTransform();
+
+            _wpfReader = new WpfNodePropertiesReader(wireframeVisual3D);
+            _wpfReader.SetIsInsideDXEngine();
+
+            InitializeDependencyPropertyChangedManager(new WpfDependencyPropertyWithSceneNodeChange(Visual3D.TransformProperty, typeof(Visual3D), SceneNodeDirtyFlags.TransformChanged,
+                                                                                                    changedProperty => _needsModelUpdate = true));
+
+            var isVisibleChangedMethodInfo = typeof(WpfWireframeVisual3DNode).GetMethod(nameof(OnBaseVisual3DIsVisibleChanged), System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            WpfObjectsTypesHelper.Instance.ReplaceCoerceValueCallback(wireframeVisual3D, this, isVisibleChangedMethodInfo);
+        }
+
+        /// <summary>
         /// DepthBias
         /// </summary>
         public float DepthBias
@@ -81,7 +104,7 @@ namespace Elvozo.DirectX.Models
 
                 _hasChangedDepthBias = true;
 
-                NotifySceneNodeChange(SceneNodeDirtyFlags.NeedsValuesUpdate);
+                NotifySceneNodeChange(SceneNodeDirtyFlags.OtherChange);
             }
         }
 
@@ -100,7 +123,7 @@ namespace Elvozo.DirectX.Models
 
                 _hasChangedDepthBias = true;
 
-                NotifySceneNodeChange(SceneNodeDirtyFlags.NeedsValuesUpdate);
+                NotifySceneNodeChange(SceneNodeDirtyFlags.OtherChange);
             }
         }
 
@@ -119,12 +142,12 @@ namespace Elvozo.DirectX.Models
 
                 _hasChangedReadZBuffer = true;
 
-                NotifySceneNodeChange(SceneNodeDirtyFlags.NeedsValuesUpdate);
+                NotifySceneNodeChange(SceneNodeDirtyFlags.OtherChange);
 
                 // The scene must be rebuilt so effects read the new ReadZBuffer value when
                 // renderables are collected again.
                 if (parentDXScene != null)
-                    parentDXScene.NotifyChange(DXScene.ChangeNotifications.RebuildScene); // This is needed so we set some effect properties
+                    parentDXScene.NotifyChange(DXScene.ChangeNotifications.EffectsChanged); // This is needed so we set some effect properties
             }
         }
 
@@ -156,8 +179,8 @@ namespace Elvozo.DirectX.Models
                 else
                     Transform.Update(_wireframeVisual3D.Transform);
 
-                NotifyAllParentSceneNodesChange(SceneNodeDirtyFlags.BoundsBelowChanged, notifyOnlyVisibleNodes: true);
-                NotifyAllChildSceneNodesChange(SceneNodeDirtyFlags.BoundsTransformChanged, notifyOnlyVisibleNodes: true);
+                NotifyAllParentSceneNodesChange(SceneNodeDirtyFlags.ChildBoundsChanged);
+                NotifyAllChildSceneNodesChange(SceneNodeDirtyFlags.ParentTransformChanged);
             }
 
             if (_rootNode != null)
@@ -336,7 +359,7 @@ namespace Elvozo.DirectX.Models
                 // It is much easier to just call Dispose() and let the DXEngine recreate all the child nodes when needed.
                 FreeResourcesAndNodes();
 
-                NotifySceneNodeChange(SceneNodeDirtyFlags.SceneNodesChanged);
+                NotifySceneNodeChange(SceneNodeDirtyFlags.ChildChanged);
                 return;
             }
 
@@ -494,7 +517,7 @@ namespace Elvozo.DirectX.Models
 
                 _currentOriginalModel = null;
 
-                NotifySceneNodeChange(SceneNodeDirtyFlags.SceneNodesChanged);
+                NotifySceneNodeChange(SceneNodeDirtyFlags.ChildChanged);
             }
 
 
@@ -551,7 +574,7 @@ namespace Elvozo.DirectX.Models
             // model root node is built.
             if (_rootNode == null && !(wireframeType == WpfNodePropertiesReader.WireframeTypes.ObjectLines && showPolygonLines))
             {
-                _rootNode = SceneNodeFactory.CreateFromModel3D(originalModel, parentDXScene: parentDXScene);
+                _rootNode = SceneNodeFactory.CreateFromModel3D(originalModel, null, parentDXScene);
              
                 AddChild(_rootNode);
 
@@ -563,7 +586,7 @@ namespace Elvozo.DirectX.Models
             if (_rootNode != null && _rootNode.IsVisible != IsVisible)
             {
                 _rootNode.IsVisible = IsVisible;
-                _rootNode.NotifySceneNodeChange(SceneNodeDirtyFlags.VisibleFlagChanged);            
+                _rootNode.NotifySceneNodeChange(SceneNodeDirtyFlags.IsVisibleChanged);            
             }
 
             // Remove lines node
@@ -572,7 +595,7 @@ namespace Elvozo.DirectX.Models
                 RemoveChild(_polygonLinesNode);
                 _polygonLinesNode.Dispose();
                 _polygonLinesNode = null;
-                NotifySceneNodeChange(SceneNodeDirtyFlags.SceneNodesChanged);
+                NotifySceneNodeChange(SceneNodeDirtyFlags.ChildChanged);
             }
 
             // Create WpfModel3DPolygonLineNode
@@ -598,9 +621,9 @@ namespace Elvozo.DirectX.Models
             // Without the bool argument the call comes from Update, so only a values update is
             // requested rather than a scene rebuild.
             if (callNotifySceneNodeChange)
-                NotifySceneNodeChange(SceneNodeDirtyFlags.BoundsChanged | SceneNodeDirtyFlags.SceneNodesChanged);
+                NotifySceneNodeChange(SceneNodeDirtyFlags.BoundsChanged | SceneNodeDirtyFlags.ChildChanged);
             else
-                NotifySceneNodeChange(SceneNodeDirtyFlags.NeedsValuesUpdate);
+                NotifySceneNodeChange(SceneNodeDirtyFlags.OtherChange);
 
             // Stored after the rebuild so the next call can tell whether the wireframe type
             // changed.
@@ -805,7 +828,7 @@ namespace Elvozo.DirectX.Models
                 if (_polygonLinesNode == null)
                 {
                     // If material is not preset but complexLine effect is used then use _lineMaterial as a base material
-                    material_OnlyBackMaterial = _lineMaterial ?? _solidFillMaterial; 
+                    material_OnlyBackMaterial = (Material)_lineMaterial ?? _solidFillMaterial; 
                     backEffect = _complexLineEffect;
                 }
                 else
@@ -825,7 +848,7 @@ namespace Elvozo.DirectX.Models
                 else
                 {
                     effect_OnlyFront = null;
-                    material_OnlyFrontMaterial = _lineMaterial ?? _solidFillMaterial;
+                    material_OnlyFrontMaterial = (Material)_lineMaterial ?? _solidFillMaterial;
                 }
 
                 material_OnlyBackMaterial = null;                

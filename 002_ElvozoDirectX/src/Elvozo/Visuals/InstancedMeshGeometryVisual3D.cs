@@ -12,6 +12,7 @@ using SharpDX;
 using SharpDX.Direct3D11;
 using GraphicsProfile = Elvozo.DirectX.GraphicsProfile;
 using SceneNode = Elvozo.DirectX.SceneNode;
+using Material = System.Windows.Media.Media3D.Material;
 
 namespace Elvozo.Visuals
 {
@@ -220,7 +221,7 @@ namespace Elvozo.Visuals
 
                     // Because UseAlphaBlend is a core property and is used to set if the object should be rendered in the opaque stage or in the blending stage,
                     // a scene update is required after changing the value.
-                    InstancedMeshGeometry3DNode.NotifySceneNodeChange(SceneNode.SceneNodeDirtyFlags.StructureChanged);
+                    InstancedMeshGeometry3DNode.NotifySceneNodeChange(SceneNode.SceneNodeDirtyFlags.MeshChanged);
                 }
             }
         }
@@ -396,7 +397,7 @@ namespace Elvozo.Visuals
                 if (_wpfViewport3D == null) // the visual is not shown in the WPF 3D objects, it is shown only when this visual is added to the Viewport3D
                     return;
 
-                _dxView = p.Instance.i(_wpfViewport3D);
+                _dxView = DXViewportView.GetDXViewportView(_wpfViewport3D);
             }
 
             // Decides the rendering mode only once. After _isChecked_UseWpf3DRendering is true,
@@ -463,6 +464,16 @@ namespace Elvozo.Visuals
             _isWpfVisualInitialized = true;
         }
 
+
+        /// <summary>
+        /// Freezes the MeshGeometry3D (when it can be frozen) so that the mesh data can be read while DXEngine creates its buffers.
+        /// </summary>
+        internal void FreezeMesh()
+        {
+            var meshGeometry3D = MeshGeometry3D;
+            if (meshGeometry3D != null && !meshGeometry3D.IsFrozen && meshGeometry3D.CanFreeze)
+                meshGeometry3D.Freeze();
+        }
 
         /// <summary>
         /// UseSingleObjectColor sets all instances to use the specified objectColor as the single color and turns off the instance id color.
