@@ -14,6 +14,7 @@ using Media3D = System.Windows.Media.Media3D;
 using SharpDX.DXGI;
 using SharpDX.Direct3D11;
 using Elvozo.DirectX.Logs;
+using MeshUtils = Elvozo.DirectX.Utilities.MeshUtils;
 using SharpDX.Direct3D;
 
 namespace Elvozo.DirectX.Models
