@@ -478,7 +478,7 @@ namespace Elvozo.DirectX.Models
             {
                 try
                 {
-                    meshNormals = mesh.CalculateNormalsArray();
+                    meshNormals = Elvozo.Utilities.MeshUtils.CalculateNormals(mesh);
                 }
                 catch (Exception ex)
                 {

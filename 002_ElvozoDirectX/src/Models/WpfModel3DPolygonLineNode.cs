@@ -63,7 +63,7 @@ namespace Elvozo.DirectX.Models
             // null, every polygon query returns nothing.
             if (PolygonIndicesProperty == null)
             {
-                PolygonIndicesProperty = GetToolkitPolygonIndicesProperty();
+                PolygonIndicesProperty = Elvozo.Utilities.MeshUtils.PolygonIndicesProperty;
 
                 if (PolygonIndicesProperty == null)
                 {
@@ -96,16 +96,6 @@ namespace Elvozo.DirectX.Models
         private bool _useModelColor;
 
         private static DependencyProperty PolygonIndicesProperty;
-
-        // The PolygonIndices attached property of MeshGeometry3D is defined by the toolkit (Elvozo.Utilities.MeshUtils.PolygonIndicesProperty);
-        // it is found by name, so this returns null when the toolkit does not define it.
-        private static DependencyProperty GetToolkitPolygonIndicesProperty()
-        {
-            var meshUtilsType = Type.GetType("Elvozo.Utilities.MeshUtils, Elvozo.PowerToys", throwOnError: false);
-            var fieldInfo = meshUtilsType != null ? meshUtilsType.GetField("PolygonIndicesProperty", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static) : null;
-
-            return fieldInfo != null ? fieldInfo.GetValue(null) as DependencyProperty : null;
-        }
 
         private struct PolygonLineData
         {

@@ -174,49 +174,5 @@ namespace Elvozo.DirectX.Utilities
         {
             return collection;
         }
-
-        /// <summary>
-        /// Calculates the normals of the mesh from its triangles (sum of the normals of the triangles that use the position, normalized).
-        /// </summary>
-        public static Vector3DCollection CalculateNormalsArray(this MeshGeometry3D mesh)
-        {
-            var positions = mesh.Positions;
-            var triangleIndices = mesh.TriangleIndices;
-
-            if (positions == null)
-                return null;
-
-            int positionsCount = positions.Count;
-            var normals = new Vector3D[positionsCount];
-
-            if (triangleIndices != null && triangleIndices.Count >= 3)
-            {
-                int indicesCount = triangleIndices.Count - (triangleIndices.Count % 3);
-                for (int i = 0; i < indicesCount; i += 3)
-                {
-                    int i1 = triangleIndices[i];
-                    int i2 = triangleIndices[i + 1];
-                    int i3 = triangleIndices[i + 2];
-
-                    if (i1 < 0 || i2 < 0 || i3 < 0 || i1 >= positionsCount || i2 >= positionsCount || i3 >= positionsCount)
-                        continue;
-
-                    var p1 = positions[i1];
-                    var triangleNormal = Vector3D.CrossProduct(positions[i2] - p1, positions[i3] - p1);
-
-                    normals[i1] += triangleNormal;
-                    normals[i2] += triangleNormal;
-                    normals[i3] += triangleNormal;
-                }
-            }
-
-            for (int i = 0; i < positionsCount; i++)
-            {
-                if (normals[i].LengthSquared > 0)
-                    normals[i].Normalize();
-            }
-
-            return new Vector3DCollection(normals);
-        }
     }
 }

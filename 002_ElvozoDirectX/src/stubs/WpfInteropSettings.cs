@@ -1,6 +1,6 @@
 // Stand-in: WpfInteropSettings holds the settings of DXViewportView for sharing a WPF Viewport3D between views.
 // IsSharingEnabled works as its name says. UpdateLineThickness is called when the DXScene's hardware 3D line settings change;
-// updating the toolkit's WPF line meshes needs the toolkit's LinesUpdater, which no file of this program holds, so it changes nothing here.
+// updating the toolkit's WPF line meshes is done by the toolkit's LinesUpdater, which is internal to the toolkit, so it changes nothing here.
 using System.Windows.Controls;
 
 namespace Elvozo.DirectX.Controls
