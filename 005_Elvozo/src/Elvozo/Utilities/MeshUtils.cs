@@ -55,17 +55,7 @@ internal static class MeshUtils
         }
         else
         {
-            var triangleIndices = meshGeometry3D.TriangleIndices;
-            if (triangleIndices != null && triangleIndices.Count > 0)
-            {
-                for (int i = 0; i + 2 < triangleIndices.Count; i += 3)
-                    AddTriangleEdges(edgePositions, positions[triangleIndices[i]], positions[triangleIndices[i + 1]], positions[triangleIndices[i + 2]]);
-            }
-            else
-            {
-                for (int i = 0; i + 2 < positions.Count; i += 3)
-                    AddTriangleEdges(edgePositions, positions[i], positions[i + 1], positions[i + 2]);
-            }
+            AddTriangleEdgePositions(meshGeometry3D, null, edgePositions, null);
         }
 
         if (parentTransform != null && !parentTransform.Value.IsIdentity)
@@ -109,6 +99,94 @@ internal static class MeshUtils
         });
 
         return allPositions;
+    }
+
+    /// <summary>
+    /// Polygon edge positions (in pairs) of the meshes that have the same line color.
+    /// </summary>
+    public sealed class WireframeInfo
+    {
+        public Color Color;
+        public Point3DCollection Positions;
+    }
+
+    /// <summary>
+    /// Returns the polygon edge positions of the meshes in the model grouped by the diffuse color of their material (defaultColor when the color cannot be read).
+    /// </summary>
+    public static List<WireframeInfo> GetPolygonPositionsPerMaterial(Model3D model3D, Color defaultColor, Transform3D parentTransform)
+    {
+        if (model3D == null)
+            return null;
+
+        var wireframeInfos = new List<WireframeInfo>();
+
+        ModelIterator.IterateGeometryModel3DObjects(model3D, parentTransform, (geometryModel3D, transform) =>
+        {
+            var meshPositions = GetPolygonPositions(geometryModel3D.Geometry as MeshGeometry3D, ModelUtils.CombineTransform(transform, geometryModel3D.Transform));
+            if (meshPositions == null || meshPositions.Count == 0)
+                return;
+
+            var color = ModelUtils.GetMaterialDiffuseColor(geometryModel3D.Material, defaultColor);
+
+            var wireframeInfo = wireframeInfos.Find(info => info.Color == color);
+            if (wireframeInfo == null)
+            {
+                wireframeInfo = new WireframeInfo { Color = color, Positions = new Point3DCollection() };
+                wireframeInfos.Add(wireframeInfo);
+            }
+
+            foreach (var position in meshPositions)
+                wireframeInfo.Positions.Add(position);
+        });
+
+        return wireframeInfos;
+    }
+
+    /// <summary>
+    /// Adds the positions of the triangle edges (in pairs) of the mesh transformed by the transform; when addedEdges is set, edges that were already added are skipped.
+    /// </summary>
+    internal static void AddTriangleEdgePositions(MeshGeometry3D meshGeometry3D, Transform3D transform, Point3DCollection edgePositions, HashSet<(Point3D, Point3D)> addedEdges)
+    {
+        var trianglePositions = new Point3DCollection();
+
+        var positions = meshGeometry3D.Positions;
+        var triangleIndices = meshGeometry3D.TriangleIndices;
+        if (triangleIndices != null && triangleIndices.Count > 0)
+        {
+            for (int i = 0; i + 2 < triangleIndices.Count; i += 3)
+                AddTriangleEdges(trianglePositions, positions[triangleIndices[i]], positions[triangleIndices[i + 1]], positions[triangleIndices[i + 2]]);
+        }
+        else
+        {
+            for (int i = 0; i + 2 < positions.Count; i += 3)
+                AddTriangleEdges(trianglePositions, positions[i], positions[i + 1], positions[i + 2]);
+        }
+
+        var matrix = transform?.Value ?? Matrix3D.Identity;
+
+        for (int i = 0; i + 1 < trianglePositions.Count; i += 2)
+        {
+            var p1 = matrix.Transform(trianglePositions[i]);
+            var p2 = matrix.Transform(trianglePositions[i + 1]);
+
+            // the same edge is found from both of its triangles (in the opposite direction)
+            if (addedEdges != null && !addedEdges.Add(ComparePositions(p1, p2) <= 0 ? (p1, p2) : (p2, p1)))
+                continue;
+
+            edgePositions.Add(p1);
+            edgePositions.Add(p2);
+        }
+    }
+
+    private static int ComparePositions(Point3D p1, Point3D p2)
+    {
+        int result = p1.X.CompareTo(p2.X);
+        if (result == 0)
+            result = p1.Y.CompareTo(p2.Y);
+        if (result == 0)
+            result = p1.Z.CompareTo(p2.Z);
+
+        return result;
     }
 
     /// <summary>
