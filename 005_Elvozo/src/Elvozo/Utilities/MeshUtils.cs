@@ -7,7 +7,7 @@ namespace Elvozo.Utilities;
 /// MeshUtils holds the MeshGeometry3D helpers: polygon indices, normals, combining meshes and texture coordinates.
 /// Polygon indices list the position indices of each polygon and close it by repeating its first index (for example 0, 1, 2, 3, 0 for a quad).
 /// </summary>
-internal static class MeshUtils
+public static class MeshUtils
 {
     /// <summary>
     /// Gets or sets whether the meshes create polygon indices when their CreatePolygonIndices is not set.
