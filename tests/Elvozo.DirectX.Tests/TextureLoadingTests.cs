@@ -21,5 +21,26 @@ namespace Elvozo.DirectX.Tests
         {
             Assert.Equal(expectedFormat, WicPixelFormats.GetFormatFromGuid(new Guid(wicPixelFormat)));
         }
+
+        // A 3x3 BGRA image with 4 bytes of row padding (stride 16); the padding bytes are 0 and must be skipped.
+        [Theory]
+        [InlineData(-1, -1, false)]
+        [InlineData(0, 0, true)]
+        [InlineData(2, 0, true)]
+        [InlineData(1, 1, true)]
+        [InlineData(2, 2, true)]
+        public void HasTransparentPixels_FindsAnyPixelWithAlphaBelow255(int transparentX, int transparentY, bool expectedHasTransparency)
+        {
+            const int width = 3, height = 3, stride = 16;
+
+            var textureBytes = new byte[stride * height];
+            for (int y = 0; y < height; y++)
+            {
+                for (int x = 0; x < width; x++)
+                    textureBytes[y * stride + x * 4 + 3] = (byte)(x == transparentX && y == transparentY ? 254 : 255);
+            }
+
+            Assert.Equal(expectedHasTransparency, TextureLoader.HasTransparentPixels(textureBytes, width, height, stride));
+        }
     }
 }

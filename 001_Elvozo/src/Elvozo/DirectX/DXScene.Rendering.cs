@@ -639,6 +639,18 @@ namespace Elvozo.DirectX
                     FrameNumber++;
 
                 renderingContext.SetFrameInfo(FrameNumber, currentDirtyFlags);
+
+                // The sorted rendering queues (by material and by the distance from the camera) are sorted for this frame.
+                // A child DXScene sorts the camera distance queues with its own camera in RenderScene(childDXScene).
+                if (childDXScene == null)
+                {
+                    for (int i = 0; i < RenderingQueues.Count; i++)
+                    {
+                        var sortedRenderingQueue = RenderingQueues[i] as SortedRenderablePrimitiveRenderingQueue;
+                        if (sortedRenderingQueue != null)
+                            sortedRenderingQueue.Sort(renderingContext, Camera, false);
+                    }
+                }
                 
                 // Effects remember the last frame they were set up for. When another scene or a
                 // child renders with the same frame numbers, the cached state would be wrong, so
