@@ -8,7 +8,7 @@ namespace Elvozo.Common.EventManager3D;
 /// Manipulation3DEventArgs is used for the 3D manipulation events; it wraps the WPF manipulation event data.
 /// </summary>
 /// <typeparam name="T">WPF manipulation event args type</typeparam>
-public class Manipulation3DEventArgs<T> : EventArgs where T : InputEventArgs
+public class Manipulation3DEventArgs<T> : Base3DEventArgs where T : InputEventArgs
 {
     /// <summary>
     /// Gets the WPF manipulation event data.
@@ -21,23 +21,12 @@ public class Manipulation3DEventArgs<T> : EventArgs where T : InputEventArgs
     public Point CurrentPosition { get; private set; }
 
     /// <summary>
-    /// Gets the event source that was hit.
-    /// </summary>
-    public BaseEventSource3D HitEventSource3D { get; private set; }
-
-    /// <summary>
-    /// Gets the WPF ray hit test result (null when nothing was hit).
-    /// </summary>
-    public RayHitTestResult RayHitResult { get; private set; }
-
-    /// <summary>
     /// Initializes a new instance of the <see cref="Manipulation3DEventArgs{T}"/> class.
     /// </summary>
     public Manipulation3DEventArgs(T manipulationData, Point currentPosition, BaseEventSource3D hitEventSource3D, RayHitTestResult rayHitResult)
+        : base(hitEventSource3D, rayHitResult)
     {
         ManipulationData = manipulationData;
         CurrentPosition = currentPosition;
-        HitEventSource3D = hitEventSource3D;
-        RayHitResult = rayHitResult;
     }
 }
