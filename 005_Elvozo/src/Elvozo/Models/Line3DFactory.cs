@@ -200,15 +200,8 @@ public static class Line3DFactory
     public static GeometryModel3D CreateClosedBoxLines(Point3D topLeftPosition, Size size, Vector3D widthDirection, Vector3D heightDirection, double thickness, Color color,
                                                        int lineCountZ, bool isScreenSpaceLine, BaseVisual3D parentVisual3D, object baseLine3D)
     {
-        var rectanglePositions = CreateRectanglePositions(topLeftPosition, size, widthDirection, heightDirection);
-
         // lineCountZ sides of the rectangle are shown (4 for the whole rectangle)
-        var linePositions = new List<Point3D>(lineCountZ * 2);
-        for (int i = 0; i < lineCountZ && i < rectanglePositions.Count; i++)
-        {
-            linePositions.Add(rectanglePositions[i]);
-            linePositions.Add(rectanglePositions[(i + 1) % rectanglePositions.Count]);
-        }
+        var linePositions = GetEdgePositions(CreateRectanglePositions(topLeftPosition, size, widthDirection, heightDirection), lineCountZ);
 
         return CreateLineModel(linePositions, isPolyLine: false, isClosed: false, thickness, color, LineCap.Flat, LineCap.Flat, DefaultMiterLimit, parentVisual3D, null);
     }
@@ -370,6 +363,31 @@ public static class Line3DFactory
             var start = bottomLeft + heightVector * ((double)i / heightCellsCount);
             AddGridLine(start, start + widthVector, i, heightCellsCount, majorLinesFrequency, gridPoints, gridMajorPoints);
         }
+    }
+
+    /// <summary>
+    /// Returns the positions (in pairs) of the lines around the edges of a grid (the lines that a closed WireGridVisual3D adds).
+    /// </summary>
+    public static Point3DCollection CreateArrows(Point3D centerPosition, Size size, Vector3D widthDirection, Vector3D heightDirection)
+    {
+        widthDirection.Normalize();
+        heightDirection.Normalize();
+
+        var topLeftPosition = centerPosition - widthDirection * (size.Width / 2) + heightDirection * (size.Height / 2);
+        return GetEdgePositions(CreateRectanglePositions(topLeftPosition, size, widthDirection, heightDirection), 4);
+    }
+
+    // Returns the positions (in pairs) of the first edgesCount edges of the closed polygon.
+    private static Point3DCollection GetEdgePositions(Point3DCollection corners, int edgesCount)
+    {
+        var edgePositions = new Point3DCollection(edgesCount * 2);
+        for (int i = 0; i < edgesCount && i < corners.Count; i++)
+        {
+            edgePositions.Add(corners[i]);
+            edgePositions.Add(corners[(i + 1) % corners.Count]);
+        }
+
+        return edgePositions;
     }
 
     private static void AddGridLine(Point3D start, Point3D end, int lineIndex, int cellsCount, int majorLinesFrequency, Point3DCollection gridPoints, Point3DCollection gridMajorPoints)

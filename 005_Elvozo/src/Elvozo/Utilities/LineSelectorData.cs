@@ -412,7 +412,7 @@ namespace Elvozo.Utilities
                     var wireGridVisual3D = (WireGridVisual3D)LineVisual3D;
                     var positions        = new Point3DCollection((wireGridVisual3D.WidthCellsCount + wireGridVisual3D.HeightCellsCount) * 2);
 
-                    Line3DFactory.CreateWireFrame(wireGridVisual3D.CenterPosition, wireGridVisual3D.Size, wireGridVisual3D.WidthCellsCount, wireGridVisual3D.HeightCellsCount, wireGridVisual3D.WidthDirection, wireGridVisual3D.HeightDirection, positions);
+                    Line3DFactory.CreateWireGridPoints(wireGridVisual3D.CenterPosition, wireGridVisual3D.Size, wireGridVisual3D.WidthCellsCount, wireGridVisual3D.HeightCellsCount, wireGridVisual3D.WidthDirection, wireGridVisual3D.HeightDirection, positions);
 
                     if (_originalPositions == null)
                         _originalPositions = new List<Point3D>(positions);
