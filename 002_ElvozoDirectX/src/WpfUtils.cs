@@ -433,7 +433,7 @@ namespace Elvozo.DirectX
             if (geometryModel3D == null || geometryModel3D.Material == null)
                 return null;
 
-            return geometryModel3D.Material.GetValue(FrameworkElement.NameProperty) as string;
+            return Elvozo.Extensions.GetName(geometryModel3D.Material);
         }
 
         /// <summary>
@@ -479,37 +479,11 @@ namespace Elvozo.DirectX
         }
 
         /// <summary>
-        /// Returns the diffuse color of the material (the color of a SolidColorBrush of the DiffuseMaterial multiplied by the brush opacity, or DiffuseMaterial.Color when it has no brush), or defaultColor.
+        /// Returns the diffuse color of the material (the toolkit's ModelUtils.GetMaterialDiffuseColor: the color of the SolidColorBrush of the first DiffuseMaterial with the brush opacity), or defaultColor.
         /// </summary>
         public static Color GetDiffuseColor(this System.Windows.Media.Media3D.Material material, Color defaultColor)
         {
-            if (material is DiffuseMaterial diffuseMaterial)
-            {
-                if (diffuseMaterial.Brush is SolidColorBrush solidColorBrush)
-                {
-                    var color = solidColorBrush.Color;
-                    if (solidColorBrush.Opacity < 1)
-                        color.A = (byte)(color.A * solidColorBrush.Opacity);
-
-                    return color;
-                }
-
-                if (diffuseMaterial.Brush == null)
-                    return diffuseMaterial.Color;
-
-                return defaultColor;
-            }
-
-            if (material is MaterialGroup materialGroup)
-            {
-                foreach (var childMaterial in materialGroup.Children)
-                {
-                    if (childMaterial is DiffuseMaterial)
-                        return GetDiffuseColor(childMaterial, defaultColor);
-                }
-            }
-
-            return defaultColor;
+            return Elvozo.Utilities.ModelUtils.GetMaterialDiffuseColor(material, defaultColor);
         }
 
         /// <summary>

@@ -11,7 +11,7 @@ using Elvozo.Visuals;
 namespace Elvozo.Example
 {
     /// <summary>
-    /// A window that shows a few toolkit visuals (a box, a sphere and a wire box) in a WPF Viewport3D rendered by DirectX 11 through DXViewportView.
+    /// A window that shows a few toolkit visuals (two boxes and a sphere) in a WPF Viewport3D rendered by DirectX 11 through DXViewportView.
     /// The TargetPositionCamera is rotated with the left mouse button and moved with the right mouse button (MouseCameraController).
     /// </summary>
     public class MainWindow : Window

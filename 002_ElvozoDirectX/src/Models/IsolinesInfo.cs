@@ -9,8 +9,10 @@ namespace Elvozo.DirectX.Models
     /// <summary>
     /// IsolinesInfo reads the line data that an object stored in a Model3D's Tag gives for drawing the model as 3D lines (a geometry provider).
     /// The tag object is read by reflection (its type is not referenced here): it is an isolines object when it has
-    /// a LinePositions (IList of Vector3 or Point3D) or MultiPolyLinePositions (collection of such lists) property; the other properties
-    /// (IsConnectedLines, ShareOriginalDataArray, LineColor, LineThickness, DepthOffset, LineCapStart, LineCapEnd) are optional.
+    /// a LinePositions (IList of Vector3 or Point3D, or a collection of such lists) or MultiPolyLinePositions (collection of such lists) property or field;
+    /// the other values (IsConnectedLines, ShareOriginalDataArray, LineColor, LineThickness, DepthOffset, LineCapStart, LineCapEnd) are optional.
+    /// The toolkit's line tag (written by its Line3DFactory when WriteLineInfoTag is set) keeps them in its LineInfo
+    /// (Line3DInfo: LineColor packed as RGBA uint, LineThickness, IsLineStrip, StartLineCap, EndLineCap).
     /// </summary>
     internal class IsolinesInfo
     {
@@ -44,9 +46,10 @@ namespace Elvozo.DirectX.Models
 
             var type = tagObject.GetType();
 
-            LinePositions = ToVector3Array(GetValue(type, tagObject, "LinePositions"));
+            var linePositions = GetValue(type, tagObject, "LinePositions");
+            LinePositions = ToVector3Array(linePositions);
 
-            if (GetValue(type, tagObject, "MultiPolyLinePositions") is System.Collections.IEnumerable multiPositions)
+            if ((GetValue(type, tagObject, "MultiPolyLinePositions") ?? (LinePositions == null ? linePositions : null)) is System.Collections.IEnumerable multiPositions)
             {
                 MultiPolyLinePositions = new List<Vector3[]>();
                 foreach (var positions in multiPositions)
@@ -61,7 +64,15 @@ namespace Elvozo.DirectX.Models
             if (!IsIsolinesObject)
                 return;
 
-            IsConnectedLines = GetValue(type, tagObject, "IsConnectedLines") as bool? ?? false;
+            // The toolkit's line tag keeps the line settings in its LineInfo
+            var lineInfo = GetValue(type, tagObject, "LineInfo");
+            if (lineInfo != null)
+            {
+                tagObject = lineInfo;
+                type = lineInfo.GetType();
+            }
+
+            IsConnectedLines = GetValue(type, tagObject, "IsConnectedLines") as bool? ?? ToInt(GetValue(type, tagObject, "IsLineStrip")) != 0;
             ShareOriginalDataArray = GetValue(type, tagObject, "ShareOriginalDataArray") as bool? ?? false;
 
             var lineColor = GetValue(type, tagObject, "LineColor");
@@ -69,17 +80,23 @@ namespace Elvozo.DirectX.Models
                 LineColor = color4;
             else if (lineColor is System.Windows.Media.Color wpfColor)
                 LineColor = wpfColor.ToColor4();
+            else if (lineColor is uint rgbaColor)
+                LineColor = new Color(rgbaColor).ToColor4();
 
             LineThickness = ToDouble(GetValue(type, tagObject, "LineThickness"), 1);
             DepthOffset = ToDouble(GetValue(type, tagObject, "DepthOffset"), 0);
-            LineCapStart = ToInt(GetValue(type, tagObject, "LineCapStart"));
-            LineCapEnd = ToInt(GetValue(type, tagObject, "LineCapEnd"));
+            LineCapStart = ToInt(GetValue(type, tagObject, "LineCapStart") ?? GetValue(type, tagObject, "StartLineCap"));
+            LineCapEnd = ToInt(GetValue(type, tagObject, "LineCapEnd") ?? GetValue(type, tagObject, "EndLineCap"));
         }
 
         private static object GetValue(Type type, object tagObject, string propertyName)
         {
             var propertyInfo = type.GetProperty(propertyName, BindingFlags.Public | BindingFlags.Instance);
-            return propertyInfo != null ? propertyInfo.GetValue(tagObject) : null;
+            if (propertyInfo != null)
+                return propertyInfo.GetValue(tagObject);
+
+            var fieldInfo = type.GetField(propertyName, BindingFlags.Public | BindingFlags.Instance);
+            return fieldInfo != null ? fieldInfo.GetValue(tagObject) : null;
         }
 
         private static Vector3[] ToVector3Array(object positions)
