@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Elvozo.DirectX.Tests
 {
-    // LicenseHelper.SetLicense keeps the license that the application sets; the license can be set only once per process.
+    // LicenseHelper.SetLicense keeps the license that the application sets (it can be set only once per process); DXScene checks it.
     public class LicenseHelperTests
     {
         [Theory]
@@ -29,6 +29,10 @@ namespace Elvozo.DirectX.Tests
 
             Assert.Throws<InvalidOperationException>(() => LicenseHelper.SetLicense("Owner", "TeamDeveloperLicense", "key"));
             Assert.Throws<InvalidOperationException>(() => LicenseHelper.SetLicense("Other", "SiteDeveloperLicense", "other"));
+
+            // The key that was set is verified when a DXScene is initialized: a made-up key does not pass, so the engine runs as a trial.
+            LicenseValidator.ValidateDXEngine(new DXScene(new DXDevice(new DXDeviceConfiguration())));
+            Assert.True(LicenseStatus.Trial.IsActivated);
         }
     }
 }

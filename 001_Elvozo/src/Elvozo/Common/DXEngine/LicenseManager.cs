@@ -4,7 +4,7 @@ namespace Elvozo.Common.DXEngine
 {
     /// <summary>
     /// LicenseManager checks the license of a licensed component (see LicenseInstaller).
-    /// This build holds no license key verifier, so no license is accepted: the first check shows the
+    /// The license given to LicenseHelper.SetLicense is checked with LicenseChecker (LicenseVerifier); without a valid license the first check shows the
     /// not-licensed MessageDialog, and closing it reports a SecurityException (see MessageDialog and ExceptionReporter).
     /// </summary>
     internal static class LicenseManager
@@ -16,6 +16,9 @@ namespace Elvozo.Common.DXEngine
         {
             if (licensedObject == null)
                 throw new ArgumentNullException("licensedObject");
+
+            if (LicenseChecker.IsValidLicense(Elvozo.Licensing.DXEngine.LicenseHelper.GetLicenseData(), DateTime.Now))
+                return;
 
             lock (_syncRoot)
             {

@@ -52,6 +52,12 @@ namespace Elvozo.Licensing.DXEngine
 			}
 		}
 
+		internal static string[] GetLicenseData()
+		{
+			lock (_setLicenseLock)
+				return __licenseInfoFromCode;
+		}
+
 		private static int GetLicenseTypeIndex(string licenseType)
 		{
 			if (String.IsNullOrEmpty(licenseType))

@@ -4,8 +4,8 @@ using Elvozo.Common.DXEngine;
 namespace Elvozo.DirectX
 {
     /// <summary>
-    /// Validates the DXEngine license when a DXScene is initialized.
-    /// This build holds no license key verifier, so no license passes: the engine always runs as a trial
+    /// Validates the DXEngine license when a DXScene is initialized: the data given to LicenseHelper.SetLicense is checked
+    /// with the toolkit's LicenseChecker (LicenseVerifier). Without a valid license the engine runs as a trial
     /// (the trial info is shown over the rendered scene and the not-licensed dialog is shown when a scene is first shown).
     /// </summary>
     internal static class LicenseValidator
@@ -15,7 +15,8 @@ namespace Elvozo.DirectX
             if (dxScene == null)
                 throw new ArgumentNullException("dxScene");
 
-            LicenseStatus.Trial.Activate();
+            if (!LicenseChecker.IsValidLicense(Elvozo.Licensing.DXEngine.LicenseHelper.GetLicenseData(), DateTime.Now))
+                LicenseStatus.Trial.Activate();
         }
     }
 
