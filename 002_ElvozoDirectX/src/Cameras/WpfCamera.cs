@@ -181,23 +181,13 @@ namespace Elvozo.DirectX.Cameras
         {
             var camera = _camera;
 
-            if (camera is ProjectionCamera projectionCamera)
+            // View matrix of the WPF camera (with its Transform) and the projection of a MatrixCamera from the toolkit's camera matrices
+            Matrix3D viewMatrix3D, projectionMatrix3D;
+            if (Elvozo.Cameras.BaseCamera.GetCameraMatrices(camera, _aspectRatio > 0 ? _aspectRatio : 1.0, out viewMatrix3D, out projectionMatrix3D) &&
+                (camera is ProjectionCamera || camera is System.Windows.Media.Media3D.MatrixCamera))
             {
-                var position = projectionCamera.Position.ToVector3();
-                var lookDirection = projectionCamera.LookDirection.ToVector3();
-                var upDirection = projectionCamera.UpDirection.ToVector3();
-
-                _view = Matrix.LookAtRH(position, position + lookDirection, upDirection);
-
-                _nearPlaneDistance = (float)projectionCamera.NearPlaneDistance;
-                _farPlaneDistance = double.IsInfinity(projectionCamera.FarPlaneDistance) ? MaxFarPlaneDistance : (float)projectionCamera.FarPlaneDistance;
-                _projectionType = camera is OrthographicCamera ? ProjectionType.Orthographic : ProjectionType.Perspective;
-            }
-            else if (camera is System.Windows.Media.Media3D.MatrixCamera wpfMatrixCamera)
-            {
-                _view = wpfMatrixCamera.ViewMatrix.ToMatrix();
-                _projection = wpfMatrixCamera.ProjectionMatrix.ToMatrix();
-                _projectionType = _projection.M44 == 1 ? ProjectionType.Orthographic : ProjectionType.Perspective;
+                _view = viewMatrix3D.ToMatrix();
+                _projection = projectionMatrix3D.ToMatrix();
             }
             else
             {
@@ -205,12 +195,15 @@ namespace Elvozo.DirectX.Cameras
                 _projection = Matrix.Identity;
             }
 
-            // The camera transform moves the camera, so the view is its inverse applied before the camera's view
-            if (camera != null && camera.Transform != null && !camera.Transform.Value.IsIdentity)
+            if (camera is ProjectionCamera projectionCamera)
             {
-                var cameraTransform = camera.Transform.Value.ToMatrix();
-                cameraTransform.Invert();
-                _view = cameraTransform * _view;
+                _nearPlaneDistance = (float)projectionCamera.NearPlaneDistance;
+                _farPlaneDistance = double.IsInfinity(projectionCamera.FarPlaneDistance) ? MaxFarPlaneDistance : (float)projectionCamera.FarPlaneDistance;
+                _projectionType = camera is OrthographicCamera ? ProjectionType.Orthographic : ProjectionType.Perspective;
+            }
+            else if (camera is System.Windows.Media.Media3D.MatrixCamera)
+            {
+                _projectionType = _projection.M44 == 1 ? ProjectionType.Orthographic : ProjectionType.Perspective;
             }
 
             var inverseView = _view;

@@ -29,7 +29,7 @@ namespace Elvozo.DirectX.Utilities
                     return base.Name;
 
                 if (_targetVisual3D != null)
-                    return _targetVisual3D.GetValue(System.Windows.FrameworkElement.NameProperty) as string;
+                    return _targetVisual3D.GetName();
 
                 // Null when neither a name nor a target visual is set.
                 return null; 
