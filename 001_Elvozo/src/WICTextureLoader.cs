@@ -124,7 +124,7 @@ internal class WicTextureLoader
             bitmapSource.CopyPixels(IntPtr.Zero, rowBytes, (int)dataStream.Length, dataStream.DataPointer);
 
             if (checkTransparency)
-                hasTransparency = TextureLoader.HasTransparentPixelsInMemory(dataStream.DataPointer, textureWidth, textureHeight, rowBytes, 3, bytesPerPixel);
+                hasTransparency = TextureLoader.HasTransparentPixelsInMemory(dataStream.DataPointer, textureWidth, textureHeight, rowBytes, bytesPerPixel - 1, bytesPerPixel);
             else
                 hasTransparency = true;
 

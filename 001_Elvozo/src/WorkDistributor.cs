@@ -75,7 +75,7 @@ internal class WorkDistributor
         int threadsCount = Math.Min(threadsByItemsCount, maxThreads);
         _threadsUsed = threadsCount;
 
-        // With zero threads no ranges exist, and GetNextRange returns 0..0.
+        // With zero threads no ranges exist, and GetNextRange returns 0..-1.
         if (threadsCount == 0)
         {
             _workQueue = null;
@@ -165,11 +165,11 @@ internal class WorkDistributor
             // threadIndex passed in.
             threadIndex++;
 
-            // A range already taken is reported as 0..0, which is the same as an empty result.
+            // A range already taken is reported as 0..-1, the empty result (a range of one item has startIndex == endIndex).
             if (threadIndex < 0 || threadIndex >= _threadsUsed || (_isRangeTaken != null && threadIndex < _isRangeTaken.Length && _isRangeTaken[threadIndex]))
             {
                 startIndex = 0;
-                endIndex = 0;
+                endIndex = -1;
                 return;
             }
 
@@ -200,7 +200,7 @@ internal class WorkDistributor
         }
 
         startIndex = 0;
-        endIndex = 0;
+        endIndex = -1;
     }
 
     private struct WorkItemRange
@@ -216,9 +216,7 @@ internal class WorkDistributor
 
         public override string ToString()
         {
-            // End <= Start prints as empty, even though a single item range has Start equal to
-            // End.
-            if (End <= Start)
+            if (End < Start)
                 return "WorkItemIndexes: 0 -> 0";
 
             return string.Format("WorkItemIndexes: {0} -> {1} ({2} items)", Start, End, End - Start + 1);

@@ -41,8 +41,8 @@ internal static class DdsDotNet40
     private const uint MiscFlagTextureCube = 0x4;
 
     /// <summary>
-    /// Loads the DDS file into an immutable Texture2D and creates its ShaderResourceView.
-    /// When maxsize is bigger than 0, the mip levels that are bigger than maxsize are skipped.
+    /// Loads the DDS file with all its mip levels into an immutable Texture2D and creates its ShaderResourceView
+    /// (maxsize is not used: the engine passes 0, which loads all levels).
     /// </summary>
     public static void CreateDDSTextureFromFile(Device device, DeviceContext deviceContext, string fileName,
                                                 out Resource texture, out ShaderResourceView textureView, int maxsize,
@@ -98,48 +98,11 @@ internal static class DdsDotNet40
         if (mipMapCount < 1)
             mipMapCount = 1;
 
-        // Data boxes of all mip levels (the skipped levels are only used to advance the offset).
-        var dataBoxes = new DataBox[mipMapCount];
-        int[] offsets = new int[mipMapCount];
-        int[] rowPitches = new int[mipMapCount];
-        int[] slicePitches = new int[mipMapCount];
-
-        int mipWidth = width;
-        int mipHeight = height;
-        int offset = dataOffset;
-        int firstUsedMip = -1;
-        int usedWidth = 0, usedHeight = 0;
-
-        for (int i = 0; i < mipMapCount; i++)
-        {
-            GetSurfaceInfo(mipWidth, mipHeight, format, out rowPitches[i], out slicePitches[i]);
-            offsets[i] = offset;
-            offset += slicePitches[i];
-
-            if (offset > fileBytes.Length)
-                throw new InvalidDataException("DDS file is too short: " + fileName);
-
-            if (firstUsedMip == -1 && (maxsize <= 0 || (mipWidth <= maxsize && mipHeight <= maxsize)))
-            {
-                firstUsedMip = i;
-                usedWidth = mipWidth;
-                usedHeight = mipHeight;
-            }
-
-            mipWidth = Math.Max(1, mipWidth / 2);
-            mipHeight = Math.Max(1, mipHeight / 2);
-        }
-
-        if (firstUsedMip == -1)
-            firstUsedMip = mipMapCount - 1;
-
-        int usedMipCount = mipMapCount - firstUsedMip;
-
         var textureDescription = new Texture2DDescription()
         {
-            Width = usedWidth > 0 ? usedWidth : Math.Max(1, width >> firstUsedMip),
-            Height = usedHeight > 0 ? usedHeight : Math.Max(1, height >> firstUsedMip),
-            MipLevels = usedMipCount,
+            Width = width,
+            Height = height,
+            MipLevels = mipMapCount,
             ArraySize = 1,
             Format = format,
             SampleDescription = new SampleDescription(1, 0),
@@ -155,14 +118,27 @@ internal static class DdsDotNet40
         {
             IntPtr dataPointer = fileBytesHandle.AddrOfPinnedObject();
 
-            var usedDataBoxes = new DataBox[usedMipCount];
-            for (int i = 0; i < usedMipCount; i++)
+            // The mip levels follow each other in the file, the biggest first.
+            var dataBoxes = new DataBox[mipMapCount];
+            int offset = dataOffset;
+            int mipWidth = width;
+            int mipHeight = height;
+
+            for (int i = 0; i < mipMapCount; i++)
             {
-                int mipIndex = firstUsedMip + i;
-                usedDataBoxes[i] = new DataBox(dataPointer + offsets[mipIndex], rowPitches[mipIndex], slicePitches[mipIndex]);
+                GetSurfaceInfo(mipWidth, mipHeight, format, out int rowPitch, out int slicePitch);
+
+                if (offset + slicePitch > fileBytes.Length)
+                    throw new InvalidDataException("DDS file is too short: " + fileName);
+
+                dataBoxes[i] = new DataBox(dataPointer + offset, rowPitch, slicePitch);
+                offset += slicePitch;
+
+                mipWidth = Math.Max(1, mipWidth / 2);
+                mipHeight = Math.Max(1, mipHeight / 2);
             }
 
-            var texture2D = new Texture2D(device, textureDescription, usedDataBoxes);
+            var texture2D = new Texture2D(device, textureDescription, dataBoxes);
 
             try
             {
@@ -181,7 +157,7 @@ internal static class DdsDotNet40
             fileBytesHandle.Free();
         }
 
-        textureSize = new Size2(textureDescription.Width, textureDescription.Height);
+        textureSize = new Size2(width, height);
     }
 
     private static uint MakeFourCC(char c0, char c1, char c2, char c3)

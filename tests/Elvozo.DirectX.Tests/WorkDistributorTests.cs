@@ -14,10 +14,11 @@ namespace Elvozo.DirectX.Tests
         {
             var ranges = new List<(int start, int end)>();
 
-            while (true)
+            // As the rendering threads do: ranges are inclusive (one item has startIndex == endIndex), endIndex < startIndex ends the work.
+            while (ranges.Count < 100000)
             {
                 workDistributor.GetNextRange(threadIndex, out int startIndex, out int endIndex);
-                if (endIndex <= startIndex)
+                if (endIndex < startIndex)
                     break;
 
                 ranges.Add((startIndex, endIndex));
@@ -46,8 +47,8 @@ namespace Elvozo.DirectX.Tests
             // A range is given only once per Initialize; threads outside ThreadsUsed get nothing.
             workDistributor.GetNextRange(-1, out int start3, out int end3);
             workDistributor.GetNextRange(5, out int start4, out int end4);
-            Assert.Equal((0, 0), (start3, end3));
-            Assert.Equal((0, 0), (start4, end4));
+            Assert.Equal((0, -1), (start3, end3));
+            Assert.Equal((0, -1), (start4, end4));
 
             workDistributor.Initialize(250);
             Assert.Equal(2, workDistributor.RemainingWorkItems);
@@ -59,6 +60,7 @@ namespace Elvozo.DirectX.Tests
         [InlineData(250, 4, 100)]
         [InlineData(150, 4, 100)]
         [InlineData(5003, 3, 7)]
+        [InlineData(10, 4, 1)] // ranges of one item
         public void DynamicMode_RangesCoverAllItemsExactlyOnce(int itemsCount, int maxThreads, int minItemsPerThread)
         {
             var workDistributor = new WorkDistributor(maxThreads, minItemsPerThread) { Mode = WorkDistributor.PartitionMode.Dynamic };

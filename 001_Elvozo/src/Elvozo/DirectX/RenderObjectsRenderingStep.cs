@@ -622,7 +622,7 @@ namespace Elvozo.DirectX
                         // It draws directly on the immediate context, so nothing is recorded for
                         // it.
                         _workDistributor.GetNextRange(-1, out firstTaskIndex, out lastTaskIndex);
-                        if (lastTaskIndex <= firstTaskIndex)
+                        if (lastTaskIndex < firstTaskIndex)
                             break;
 
                         // Clears StandardEffect's cached material flags at the start of each
@@ -1059,7 +1059,7 @@ namespace Elvozo.DirectX
                 int firstRenderingTask, lastRenderingTask;
                 _workDistributor.GetNextRange(threadIndex, out firstRenderingTask, out lastRenderingTask);
 
-                if (lastRenderingTask <= firstRenderingTask)
+                if (lastRenderingTask < firstRenderingTask)
                     break;
 
 
