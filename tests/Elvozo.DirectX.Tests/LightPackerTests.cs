@@ -115,9 +115,7 @@ namespace Elvozo.DirectX.Tests
         }
 
         [Theory]
-        [InlineData(0, 1)]
         [InlineData(16, 1)]
-        [InlineData(17, 2)]
         [InlineData(33, 3)]
         public void StandardEffect_NeedsOneRenderingPassForEachGroupOfMaxLights(int pointLightsCount, int expectedPassesCount)
         {

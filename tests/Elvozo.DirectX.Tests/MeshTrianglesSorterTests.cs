@@ -22,26 +22,18 @@ namespace Elvozo.DirectX.Tests
             return vertices;
         }
 
-        [Theory]
-        [InlineData(-20f, new[] { 3, 4, 5, 6, 7, 8, 0, 1, 2 })] // camera below: z = 10 is the farthest
-        [InlineData(30f, new[] { 0, 1, 2, 6, 7, 8, 3, 4, 5 })]  // camera above: z = 0 is the farthest
-        public void SortByCameraDistance_OrdersTrianglesFromFarthestToNearest(float cameraZ, int[] expectedIndices)
-        {
-            var sorter = new MeshTrianglesSorter(Vertices, Indices);
-
-            sorter.SortByCameraDistance(new Vector3(0.3f, 0.3f, cameraZ));
-
-            Assert.Equal(expectedIndices, sorter.SortedIndicesArray);
-        }
-
         [Fact]
-        public void SortByCameraDistance_ReportsChangeOnlyWhenOrderChanges()
+        public void SortByCameraDistance_OrdersFarthestFirstAndReportsOnlyChanges()
         {
             var sorter = new MeshTrianglesSorter(Vertices, Indices);
 
-            Assert.True(sorter.SortByCameraDistance(new Vector3(0, 0, -20)));
-            Assert.False(sorter.SortByCameraDistance(new Vector3(0, 0, -25))); // same order
-            Assert.True(sorter.SortByCameraDistance(new Vector3(0, 0, 30)));
+            Assert.True(sorter.SortByCameraDistance(new Vector3(0.3f, 0.3f, -20))); // camera below: z = 10 is the farthest
+            Assert.Equal(new[] { 3, 4, 5, 6, 7, 8, 0, 1, 2 }, sorter.SortedIndicesArray);
+
+            Assert.False(sorter.SortByCameraDistance(new Vector3(0.3f, 0.3f, -25))); // same order
+
+            Assert.True(sorter.SortByCameraDistance(new Vector3(0.3f, 0.3f, 30)));  // camera above: z = 0 is the farthest
+            Assert.Equal(new[] { 0, 1, 2, 6, 7, 8, 3, 4, 5 }, sorter.SortedIndicesArray);
         }
     }
 }
