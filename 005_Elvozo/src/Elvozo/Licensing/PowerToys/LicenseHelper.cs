@@ -26,14 +26,14 @@ namespace Elvozo.Licensing.PowerToys {
                 licData = newLicData;
         }
 
-        /// <summary>
-        /// Returns the index of the first name from LicensedProduct_Licenses that is contained in the license string, or -1 when none is found.
-        /// </summary>
         internal static string[] GetLicenseData() {
             lock (licDataLockO)
                 return licData;
         }
 
+        /// <summary>
+        /// Returns the index of the first name from LicensedProduct_Licenses that is contained in the license string, or -1 when none is found.
+        /// </summary>
         private static int LicenseToNumber(string license) {
             if (string.IsNullOrEmpty(license)) return -1;
 
