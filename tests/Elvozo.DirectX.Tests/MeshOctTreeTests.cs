@@ -77,6 +77,22 @@ namespace Elvozo.DirectX.Tests
             Assert.True(hits[1].TriangleIndex < 200);
         }
 
+        [Fact]
+        public void OctTreeHitHelper_ReturnsTheNextHitAfterEachReturnedTriangle()
+        {
+            CreateTwoLayers(out var vertices, out var indices);
+            var hitHelper = new Common.OctTreeHitHelper(new MeshOctTree(vertices, indices));
+            var ray = new Ray(new Vector3(3.3f, 4.4f, 30f), new Vector3(0, 0, -1));
+            var hitTestContext = CreateHitTestContext();
+
+            var first = hitHelper.GetNextHitTestResult(ref ray, hitTestContext, 0);
+            var second = hitHelper.GetNextHitTestResult(ref ray, hitTestContext, first.TriangleIndex + 1);
+
+            Assert.Equal(25f, first.DistanceToRayOrigin, 4);
+            Assert.Equal(30f, second.DistanceToRayOrigin, 4);
+            Assert.Null(hitHelper.GetNextHitTestResult(ref ray, hitTestContext, second.TriangleIndex + 1));
+        }
+
         [Theory]
         [InlineData(11f, 5f, -10f, 0f, 0f, 1f)]  // passes beside the mesh
         [InlineData(5f, 5f, -10f, 0f, 0f, -1f)]  // points away from the mesh
