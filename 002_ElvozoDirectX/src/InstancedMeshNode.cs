@@ -591,7 +591,7 @@ namespace Elvozo.DirectX
             if (_instancesData == null ||
                 DXMesh == null ||
                 IsUpdatingBounds == false ||
-                !forceUpdate && ((DirtyFlags & (SceneNodeDirtyFlags.BoundsChanged | SceneNodeDirtyFlags.ChildBoundsChanged | SceneNodeDirtyFlags.MeshChanged)) == 0)) // return if we do not need to update the Bounds
+                !forceUpdate && ((DirtyFlags & (SceneNodeDirtyFlags.BoundsChanged | SceneNodeDirtyFlags.ChildBoundsChanged | SceneNodeDirtyFlags.TransformChanged | SceneNodeDirtyFlags.MeshChanged)) == 0)) // return if we do not need to update the Bounds
                 return false;
 
             // The cached mesh bounds are taken once from DXMesh. Changing the mesh bounds later
