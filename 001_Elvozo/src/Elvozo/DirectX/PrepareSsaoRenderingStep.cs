@@ -71,7 +71,7 @@ namespace Elvozo.DirectX
             if (_normalDepthTexture == null || textureSize != _usedTextureSize)
                 CreateResources(dxDevice, textureSize);
 
-            if (_ssaoProvider.SsaoTextureBlurCount != (_blurPostProcesses == null ? 0 : _blurPostProcesses.Count / 2))
+            if (_blurPostProcesses == null || _ssaoProvider.SsaoTextureBlurCount != _blurPostProcesses.Count / 2)
                 CreatePostProcesses(dxDevice);
 
 
