@@ -380,15 +380,12 @@ namespace Elvozo.DirectX.Shaders
         }
 
         /// <summary>
-        /// Prepares the pixel shader slots for an effect that uses the SuperShader's settings but its own pixel shader and resources
-        /// (for example EnvironmentalMapEffect): the textures that ApplyMaterial bound to slots 0 to 2 are unbound so that the effect can bind its own.
+        /// Called by an effect that uses the SuperShader's settings and then binds its own pixel shader and resources (for example EnvironmentalMapEffect).
+        /// The bindings of ApplyMaterial stay (the effect keeps the SuperShader's rendering when it binds nothing); ApplyMaterial binds the shaders
+        /// and resources again for each object, so nothing that the effect replaces needs to be forgotten here.
         /// </summary>
         public void ApplyMaterialOverrides()
         {
-            var contextStatesManager = _renderingContext.ContextStatesManager;
-
-            for (int i = 0; i < 3; i++)
-                contextStatesManager.SetPixelShaderResource(null, i);
         }
 
         private void PackLightsForRenderingPass(int renderingPassIndex)
