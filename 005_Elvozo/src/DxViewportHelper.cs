@@ -12,7 +12,7 @@ using Elvozo.Models;
 /// <summary>
 /// DxViewportHelper joins this library to the DirectX engine's WPF controls without referencing them (the engine references this assembly).
 /// The engine's DXView reports itself by setting Line3DFactory.WriteLineInfoTag; its DXViewportView is found by type name
-/// (or through the WeakReference that it stores in its Viewport3D's Tag) and its public members are called by name.
+/// (or through the WeakReference that it stores in its Viewport3D's Tag or DXViewportView property) and its public members are called by name.
 /// The line data for the engine (Line3DInfo with the line positions) is stored in the Tag of the line GeometryModel3D.
 /// </summary>
 internal static class DxViewportHelper
@@ -43,6 +43,15 @@ internal static class DxViewportHelper
 
         if (viewport3D.Tag is WeakReference weakReference && weakReference.Target is FrameworkElement taggedElement && IsDxViewport(taggedElement))
             return taggedElement;
+
+        // With sharing enabled (the default) the view stores its WeakReference in its own DXViewportView property instead of the Tag
+        var localValues = viewport3D.GetLocalValueEnumerator();
+        while (localValues.MoveNext())
+        {
+            if (localValues.Current.Property.Name == DxViewportViewTypeName && localValues.Current.Value is WeakReference propertyReference &&
+                propertyReference.Target is FrameworkElement propertyElement && IsDxViewport(propertyElement))
+                return propertyElement;
+        }
 
         DependencyObject parent = viewport3D;
         for (int i = 0; i < 3 && parent != null; i++)
