@@ -512,7 +512,7 @@ namespace Elvozo.DirectX.Controls
                 else
                     nameToSet = Name + ".Children";
 
-                _wpfVisual3DCollectionNode = new WpfVisual3DCollectionNode(viewport3D.Children, nameToSet);
+                _wpfVisual3DCollectionNode = new WpfVisual3DCollectionNode(viewport3D.Children, ObjectNames, nameToSet, null);
             }
 
             if (dxScene != null)
