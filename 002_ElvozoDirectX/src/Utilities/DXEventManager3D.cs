@@ -23,6 +23,10 @@ namespace Elvozo.DirectX.Utilities
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         bool _isDoubleClick;
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+        Point _pressedPosition;
+        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+        bool _isDragging;
+        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         bool _currentUsesPreview;
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         FrameworkElement _currentEventsElement;
@@ -438,6 +442,19 @@ namespace Elvozo.DirectX.Utilities
                 return;
 
             CheckLastHitObject(e, true); // force move notification even if the mouse is still over the same object
+
+            // The pressed source gets the drag events once the mouse moved DragMouseDistance from where it was pressed.
+            if (_pressedEventSource3D != null)
+            {
+                if (!_isDragging && (_lastPosition - _pressedPosition).Length >= DragMouseDistance)
+                {
+                    _isDragging = true;
+                    _pressedEventSource3D.RaiseBeginMouseDrag(new Common.EventManager3D.Mouse3DEventArgs(e, _pressedPosition, _pressedEventSource3D, this.lastRayHitResult));
+                }
+
+                if (_isDragging)
+                    _pressedEventSource3D.RaiseMouseDrag(new Common.EventManager3D.MouseDrag3DEventArgs(e, _pressedPosition, _lastPosition, _pressedEventSource3D, this.lastRayHitResult));
+            }
         }
 
         void fe_EventManager3D_PreviewMouseUp(object sender, System.Windows.Input.MouseButtonEventArgs e)
@@ -455,6 +472,12 @@ namespace Elvozo.DirectX.Utilities
                     RaisePreviewMouseDoubleClick3DEvent(lastHitEventSource3D, e);
                 else
                     RaisePreviewMouseClick3DEvent(lastHitEventSource3D, e);
+            }
+
+            if (_isDragging)
+            {
+                _isDragging = false;
+                _pressedEventSource3D.RaiseEndMouseDrag(new Common.EventManager3D.Mouse3DEventArgs(e, _lastPosition, _pressedEventSource3D, this.lastRayHitResult));
             }
 
             // This is cleared on every button up, so the next click must begin with a new button
@@ -478,6 +501,7 @@ namespace Elvozo.DirectX.Utilities
             // third press gives 3, which counts as a plain click.
             _isDoubleClick = (e.ClickCount == 2);
             _pressedEventSource3D = lastHitEventSource3D;
+            _pressedPosition = e.GetPosition(_currentEventsElement);
         }
        
 
