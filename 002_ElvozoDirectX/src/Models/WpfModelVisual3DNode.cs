@@ -357,6 +357,8 @@ namespace Elvozo.DirectX.Models
                 var geometryModel3DNode = _contentSceneNode as WpfGeometryModel3DNode;
                 if (geometryModel3DNode != null)
                     geometryModel3DNode.UpdateLineMaterialSettings();
+
+                lineRenderingHasChanged = false;
             }
             
             if (_transformHasChanged)
@@ -787,6 +789,7 @@ namespace Elvozo.DirectX.Models
 
         private void OnLineRenderingPropertiesChanged()
         {
+            lineRenderingHasChanged = true;
             _checkAttributesForCoordinateSystemPlacement = true;
         }
     }
