@@ -107,14 +107,6 @@ internal static class ViewportHelpers
     }
 
     /// <summary>
-    /// Returns the first Light in the Viewport3D (null when there is none).
-    /// </summary>
-    public static Light FindFirstLight(Viewport3D viewport3D)
-    {
-        return FindDescendant<Light>(viewport3D, dependencyObject => dependencyObject is Light);
-    }
-
-    /// <summary>
     /// Returns the first object under root (Viewport3D, Visual3D or Model3D; depth first) for which the predicate returns true.
     /// </summary>
     public static T FindDescendant<T>(DependencyObject root, Func<DependencyObject, bool> predicate) where T : DependencyObject

@@ -1155,7 +1155,7 @@ namespace Elvozo.Cameras
             }
             else if (showCameraLightType == ShowCameraLightType.Auto)
             {
-                showCameraLightVisual3D = ViewportHelpers.FindFirstLight(TargetViewport3D) == null;
+                showCameraLightVisual3D = ViewportHelpers.FindDescendant<Light>(TargetViewport3D, a => a is Light && a != CameraLight) == null; // the camera's own light does not count
             }
             else
             {

@@ -200,8 +200,13 @@ public static class Line3DFactory
     public static GeometryModel3D CreateClosedBoxLines(Point3D topLeftPosition, Size size, Vector3D widthDirection, Vector3D heightDirection, double thickness, Color color,
                                                        int lineCountZ, bool isScreenSpaceLine, BaseVisual3D parentVisual3D, object baseLine3D)
     {
+        widthDirection.Normalize();
+        heightDirection.Normalize();
+
+        var centerPosition = topLeftPosition + widthDirection * (size.Width / 2) - heightDirection * (size.Height / 2);
+
         // lineCountZ sides of the rectangle are shown (4 for the whole rectangle)
-        var linePositions = GetEdgePositions(CreateRectanglePositions(topLeftPosition, size, widthDirection, heightDirection), lineCountZ);
+        var linePositions = GetEdgePositions(CreateRectanglePositions(centerPosition, size, widthDirection, heightDirection), lineCountZ);
 
         return CreateLineModel(linePositions, isPolyLine: false, isClosed: false, thickness, color, LineCap.Flat, LineCap.Flat, DefaultMiterLimit, parentVisual3D, null);
     }
@@ -236,7 +241,7 @@ public static class Line3DFactory
     #region Positions
 
     /// <summary>
-    /// Returns the 4 corners of a rectangle (top left, top right, bottom right, bottom left) whose top left corner is at the position.
+    /// Returns the 4 corners of a rectangle (top left, top right, bottom right, bottom left) whose center is at the position.
     /// </summary>
     public static Point3DCollection CreateRectanglePositions(Point3D position, Size size, Vector3D widthDirection, Vector3D heightDirection)
     {
@@ -245,13 +250,14 @@ public static class Line3DFactory
 
         var widthVector = widthDirection * size.Width;
         var heightVector = heightDirection * size.Height;
+        var topLeftPosition = position - widthVector / 2 + heightVector / 2;
 
         return new Point3DCollection(4)
         {
-            position,
-            position + widthVector,
-            position + widthVector - heightVector,
-            position - heightVector
+            topLeftPosition,
+            topLeftPosition + widthVector,
+            topLeftPosition + widthVector - heightVector,
+            topLeftPosition - heightVector
         };
     }
 
@@ -370,11 +376,7 @@ public static class Line3DFactory
     /// </summary>
     public static Point3DCollection CreateArrows(Point3D centerPosition, Size size, Vector3D widthDirection, Vector3D heightDirection)
     {
-        widthDirection.Normalize();
-        heightDirection.Normalize();
-
-        var topLeftPosition = centerPosition - widthDirection * (size.Width / 2) + heightDirection * (size.Height / 2);
-        return GetEdgePositions(CreateRectanglePositions(topLeftPosition, size, widthDirection, heightDirection), 4);
+        return GetEdgePositions(CreateRectanglePositions(centerPosition, size, widthDirection, heightDirection), 4);
     }
 
     // Returns the positions (in pairs) of the first edgesCount edges of the closed polygon.
