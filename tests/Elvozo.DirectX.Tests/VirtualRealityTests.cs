@@ -19,6 +19,31 @@ namespace Elvozo.DirectX.Tests
             }
         }
 
+        // Records the eye of the camera each time the per frame settings are applied.
+        private class EyeRecordingEffect : Effect
+        {
+            public readonly List<Eye> AppliedEyes = new List<Eye>();
+
+            public EyeRecordingEffect() : base("EyeRecordingEffect")
+            {
+            }
+
+            public override InputLayoutType RequiredInputLayoutType { get { return InputLayoutType.Position; } }
+
+            protected override void OnApplyPerFrameSettings(ICamera camera, IList<Lights.ILight> lights, RenderingContext renderingContext)
+            {
+                AppliedEyes.Add(((StereoscopicCamera)camera).CurrentEye);
+            }
+
+            public override void ApplyMaterial(Material material, RenderablePrimitiveBase renderableGeometry)
+            {
+            }
+
+            public override void PreloadShaders()
+            {
+            }
+        }
+
         private static MatrixCamera CreateCamera()
         {
             return new MatrixCamera(Matrix.LookAtRH(new Vector3(0, 0, 10), Vector3.Zero, Vector3.UnitY),
@@ -30,6 +55,10 @@ namespace Elvozo.DirectX.Tests
         {
             var dxScene = new DXScene(new DXDevice(new DXDeviceConfiguration()));
             dxScene.Camera = CreateCamera();
+
+            var effect = new EyeRecordingEffect();
+            dxScene.DXDevice.EffectsManager = new EffectsManager();
+            dxScene.DXDevice.EffectsManager.RegisterEffect(effect);
 
             var virtualRealityProvider = new TestStereoscopicVirtualRealityProvider();
             dxScene.InitializeVirtualRealityRendering(virtualRealityProvider);
@@ -59,12 +88,17 @@ namespace Elvozo.DirectX.Tests
                     var stereoscopicCamera = Assert.IsType<StereoscopicCamera>(renderingContext.UsedCamera);
                     Assert.Equal(renderingContext.VirtualRealityContext.CurrentEye, stereoscopicCamera.CurrentEye);
 
+                    // As RenderObjectsRenderingStep: the per frame settings are applied once in each frame number (here once for each eye).
+                    if (effect.LastUsedFrameNumber != renderingContext.FrameNumber)
+                        effect.ApplyPerFrameSettings(renderingContext.UsedCamera, dxScene.Lights, renderingContext);
+
                     loop.Run(renderingContext);
                 }
                 while (loop.GetNextExecutedRenderingStep() == beginStep);
             }
 
             Assert.Equal(new[] { Eye.Left, Eye.Right, Eye.Left, Eye.Right }, renderedEyes);
+            Assert.Equal(renderedEyes, effect.AppliedEyes);
         }
     }
 }

@@ -30,6 +30,11 @@ namespace Elvozo.DirectX
             _lastRenderingContext = renderingContext;
 
             virtualRealityProvider.UpdateRenderingContext(renderingContext, isNewFrame);
+
+            // Each eye is rendered with its own camera in the same frame, so the effects apply their per frame settings (camera) again.
+            var effects = renderingContext.DXDevice.EffectsManager.Effects;
+            for (int i = 0; i < effects.Count; i++)
+                effects[i].ResetLastUsedFrameNumber();
         }
 
         protected override void Dispose(bool disposing)
