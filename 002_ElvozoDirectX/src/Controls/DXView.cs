@@ -2771,7 +2771,7 @@ namespace Elvozo.DirectX.Controls
                 }
                 else
                 {
-                    if (dxScene.IsSwapChainCreated)
+                    if (!dxScene.IsSwapChainCreated)
                     {
                         var ex2 = new Exception("SwapChain not created for D3DHost!");
                         Log.Write(LogCategory.Error, ex2.Message);
