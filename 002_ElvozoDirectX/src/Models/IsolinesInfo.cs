@@ -12,7 +12,7 @@ namespace Elvozo.DirectX.Models
     /// a LinePositions (IList of Vector3 or Point3D, or a collection of such lists) or MultiPolyLinePositions (collection of such lists) property or field;
     /// the other values (IsConnectedLines, ShareOriginalDataArray, LineColor, LineThickness, DepthOffset, LineCapStart, LineCapEnd) are optional.
     /// The toolkit's line tag (written by its Line3DFactory when WriteLineInfoTag is set) keeps them in its LineInfo
-    /// (Line3DInfo: LineColor packed as RGBA uint, LineThickness, IsLineStrip, StartLineCap, EndLineCap).
+    /// (Line3DInfo: LineColor packed as RGBA uint, LineThickness, IsLineStrip, IsLineClosed, StartLineCap, EndLineCap, MiterLimit).
     /// </summary>
     internal class IsolinesInfo
     {
@@ -73,7 +73,9 @@ namespace Elvozo.DirectX.Models
             }
 
             IsConnectedLines = GetValue(type, tagObject, "IsConnectedLines") as bool? ?? ToInt(GetValue(type, tagObject, "IsLineStrip")) != 0;
-            ShareOriginalDataArray = GetValue(type, tagObject, "ShareOriginalDataArray") as bool? ?? false;
+            // SceneNodeFactory passes ShareOriginalDataArray and DepthOffset to ScreenSpaceLineNode as isLineClosed and miterLimit;
+            // the toolkit's line tag holds them as IsLineClosed and MiterLimit.
+            ShareOriginalDataArray = GetValue(type, tagObject, "ShareOriginalDataArray") as bool? ?? ToInt(GetValue(type, tagObject, "IsLineClosed")) != 0;
 
             var lineColor = GetValue(type, tagObject, "LineColor");
             if (lineColor is Color4 color4)
@@ -84,7 +86,7 @@ namespace Elvozo.DirectX.Models
                 LineColor = new Color(rgbaColor).ToColor4();
 
             LineThickness = ToDouble(GetValue(type, tagObject, "LineThickness"), 1);
-            DepthOffset = ToDouble(GetValue(type, tagObject, "DepthOffset"), 0);
+            DepthOffset = ToDouble(GetValue(type, tagObject, "DepthOffset") ?? GetValue(type, tagObject, "MiterLimit"), Elvozo.DirectX.Materials.LineMaterial.DefaultMiterLimit);
             LineCapStart = ToInt(GetValue(type, tagObject, "LineCapStart") ?? GetValue(type, tagObject, "StartLineCap"));
             LineCapEnd = ToInt(GetValue(type, tagObject, "LineCapEnd") ?? GetValue(type, tagObject, "EndLineCap"));
         }

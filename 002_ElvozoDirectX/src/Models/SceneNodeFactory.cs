@@ -401,25 +401,6 @@ namespace Elvozo.DirectX.Models
         /// when geometry providers are disabled, the tag is absent or not an isolines object, or
         /// line caps are unsupported.
         /// </summary>
-        // Creates the engine's ScreenSpaceLineNode for line data read from a Model3D's tag (see IsolinesInfo):
-        // connected lines are rendered as line strips; color, thickness and depth offset go to the line material.
-        private static ScreenSpaceLineNode CreateScreenSpaceLineNode(Vector3[] positions, bool isConnectedLines, bool renderAsLineStrip, bool shareOriginalDataArray,
-                                                                     Color4 lineColor, float lineThickness, float depthOffset, LineCap lineCapStart, LineCap lineCapEnd, string name)
-        {
-            return new ScreenSpaceLineNode(positions, renderAsLineStrip, false, lineCapStart, lineCapEnd, CreateIsolinesLineMaterial(lineColor, lineThickness, depthOffset), name);
-        }
-
-        private static ScreenSpaceLineNode CreateScreenSpaceLineNode(ICollection<Vector3[]> multiPositions, bool isConnectedLines, bool renderAsLineStrip, bool shareOriginalDataArray,
-                                                                     Color4 lineColor, float lineThickness, float depthOffset, LineCap lineCapStart, LineCap lineCapEnd, string name)
-        {
-            return new ScreenSpaceLineNode(multiPositions, renderAsLineStrip, false, lineCapStart, lineCapEnd, CreateIsolinesLineMaterial(lineColor, lineThickness, depthOffset), name);
-        }
-
-        private static LineMaterial CreateIsolinesLineMaterial(Color4 lineColor, float lineThickness, float depthOffset)
-        {
-            return new LineMaterial(lineColor, lineThickness) { DepthBias = depthOffset };
-        }
-
         internal static SceneNode CreateLineNodeFromModel3DOrNull(Model3D model3D, bool skipCreatorFunctions, bool renderConnectedLinesAsDisconnected, bool renderMultiPolyLinesWithOneDrawCall, bool hardwareAccelerate3DLineCaps, out bool lineGeometryMaterialChanged)
         {
             lineGeometryMaterialChanged = false;
@@ -466,7 +447,7 @@ namespace Elvozo.DirectX.Models
                         {
                             if (renderMultiPolyLinesWithOneDrawCall)
                             {
-                                newDrawingContextLineNode = CreateScreenSpaceLineNode(isolinesInfo.MultiPolyLinePositions,
+                                newDrawingContextLineNode = new ScreenSpaceLineNode(isolinesInfo.MultiPolyLinePositions,
                                                                                    isolinesInfo.IsConnectedLines,
                                                                                    isConnectedLines,
                                                                                    isolinesInfo.ShareOriginalDataArray,
@@ -494,7 +475,7 @@ namespace Elvozo.DirectX.Models
 
                                 foreach (var linePositionArray in isolinesInfo.MultiPolyLinePositions)
                                 {
-                                    var newScreenSpaceLineNode = CreateScreenSpaceLineNode(linePositionArray,
+                                    var newScreenSpaceLineNode = new ScreenSpaceLineNode(linePositionArray,
                                                                                         isolinesInfo.IsConnectedLines,
                                                                                         isConnectedLines,
                                                                                         isolinesInfo.ShareOriginalDataArray,
@@ -513,7 +494,7 @@ namespace Elvozo.DirectX.Models
                         }
                         else if (isolinesInfo.LinePositions != null)
                         {
-                            newDrawingContextLineNode = CreateScreenSpaceLineNode(isolinesInfo.LinePositions,
+                            newDrawingContextLineNode = new ScreenSpaceLineNode(isolinesInfo.LinePositions,
                                                                                isolinesInfo.IsConnectedLines,
                                                                                isConnectedLines,
                                                                                isolinesInfo.ShareOriginalDataArray,
