@@ -294,6 +294,13 @@ namespace Elvozo.DirectX
 
                 DisposePostProcesses();
                 DisposeTextures();
+
+                // The scene stops using the disposed textures (the standard effects would still bind them).
+                if (parentDXScene != null)
+                {
+                    parentDXScene.SSAONormalDepthShaderResourceView = null;
+                    parentDXScene.SSAOShadowMapShaderResourceView = null;
+                }
             }
 
             base.Dispose(disposing);

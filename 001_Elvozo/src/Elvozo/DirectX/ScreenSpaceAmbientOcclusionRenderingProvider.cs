@@ -358,10 +358,13 @@ namespace Elvozo.DirectX
 
             this.SsaoRenderingStepsGroup.IsEnabled = newIsEnabledValue;
 
-            // When disabled, the scene's normal-depth view is cleared so later passes do not
+            // When disabled, the scene's normal-depth and ambient occlusion views are cleared so later passes do not
             // sample a texture that is no longer being updated.
             if(!newIsEnabledValue)
+            {
                 parentDXScene.SSAONormalDepthShaderResourceView = null;
+                parentDXScene.SSAOShadowMapShaderResourceView = null;
+            }
 
             base.OnIsEnabledChanged(newIsEnabledValue);
         }
