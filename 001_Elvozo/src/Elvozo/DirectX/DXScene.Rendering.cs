@@ -625,6 +625,11 @@ namespace Elvozo.DirectX
                 _dirtyFlags         = ChangeNotifications.None;
                 sceneNodeDirtyFlags = SceneNode.SceneNodeDirtyFlags.Unchanged;
 
+                // The scene nodes were updated and collected with their flags, so their flags are cleared with the scene's
+                // (the next change of a node is notified again). A child DXScene leaves the master's nodes to the master.
+                if (childDXScene == null && RootNode != null)
+                    RootNode.CleanAllDirtyFlags();
+
                 if (!isRenderingRequired)
                     return false;
 
