@@ -393,7 +393,7 @@ namespace Elvozo.DirectX.Models
                         if (_hasCustomRenderingObjectChanges)
                         {
                             // Pass the collected children changes to the children SceneNode
-                            _childrenSceneNode.NotifyChanges(_beforeChangesChildren, _afterChangesChildren);
+                            _childrenSceneNode.NotifyChanges(_afterChangesChildren, _beforeChangesChildren);
 
                             // Lists are cleared, not reset to null, so later reports reuse them.
                             if (_beforeChangesChildren != null)
