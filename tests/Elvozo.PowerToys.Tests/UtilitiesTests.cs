@@ -38,9 +38,9 @@ public class NumberValidatorTests
     [InlineData(1.0, true)]
     [InlineData(double.NaN, false)]
     [InlineData(double.PositiveInfinity, false)]
-    public void IsValidDouble_AcceptsOnlyFiniteNumbers(double value, bool expected)
+    public void IsFinite_AcceptsOnlyFiniteNumbers(double value, bool expected)
     {
-        Assert.Equal(expected, NumberValidator.IsValidDouble(value));
+        Assert.Equal(expected, NumberValidator.IsFinite(value));
     }
 }
 
