@@ -183,7 +183,7 @@ internal static class CameraMatrices
     }
 
     /// <summary>
-    /// Gets the rotation quaternion of a rotation matrix.
+    /// Gets the rotation quaternion of a rotation matrix read as column vectors: for a view matrix this is the camera's orientation (it rotates (0, 0, -1) into the look direction).
     /// </summary>
     public static void MatrixToQuaternion(ref Matrix3D matrix, out Quaternion quaternion)
     {
@@ -194,14 +194,14 @@ internal static class CameraMatrices
         {
             double s = Math.Sqrt(trace + 1.0) * 2;
             w = 0.25 * s;
-            x = (matrix.M23 - matrix.M32) / s;
-            y = (matrix.M31 - matrix.M13) / s;
-            z = (matrix.M12 - matrix.M21) / s;
+            x = (matrix.M32 - matrix.M23) / s;
+            y = (matrix.M13 - matrix.M31) / s;
+            z = (matrix.M21 - matrix.M12) / s;
         }
         else if (matrix.M11 > matrix.M22 && matrix.M11 > matrix.M33)
         {
             double s = Math.Sqrt(1.0 + matrix.M11 - matrix.M22 - matrix.M33) * 2;
-            w = (matrix.M23 - matrix.M32) / s;
+            w = (matrix.M32 - matrix.M23) / s;
             x = 0.25 * s;
             y = (matrix.M21 + matrix.M12) / s;
             z = (matrix.M31 + matrix.M13) / s;
@@ -209,7 +209,7 @@ internal static class CameraMatrices
         else if (matrix.M22 > matrix.M33)
         {
             double s = Math.Sqrt(1.0 + matrix.M22 - matrix.M11 - matrix.M33) * 2;
-            w = (matrix.M31 - matrix.M13) / s;
+            w = (matrix.M13 - matrix.M31) / s;
             x = (matrix.M21 + matrix.M12) / s;
             y = 0.25 * s;
             z = (matrix.M32 + matrix.M23) / s;
@@ -217,7 +217,7 @@ internal static class CameraMatrices
         else
         {
             double s = Math.Sqrt(1.0 + matrix.M33 - matrix.M11 - matrix.M22) * 2;
-            w = (matrix.M12 - matrix.M21) / s;
+            w = (matrix.M21 - matrix.M12) / s;
             x = (matrix.M31 + matrix.M13) / s;
             y = (matrix.M32 + matrix.M23) / s;
             z = 0.25 * s;
