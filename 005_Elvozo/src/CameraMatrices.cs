@@ -274,26 +274,26 @@ internal static class CameraMatrices
     }
 
     /// <summary>
-    /// Returns the top left position of a rectangle with the specified size (in the plane of textDirection and upDirection)
+    /// Returns the center of a rectangle with the specified size (in the plane of textDirection and upDirection)
     /// when position is at the rectangle point that positionType describes.
     /// </summary>
     public static Point3D ApplyPositionType(Point3D position, PositionTypes positionType, Vector3D textDirection, Vector3D upDirection, Size size)
     {
         double xOffset; // along textDirection
         if ((positionType & PositionTypes.Left) != 0)
-            xOffset = 0;
+            xOffset = size.Width / 2;
         else if ((positionType & PositionTypes.Right) != 0)
-            xOffset = -size.Width;
-        else
             xOffset = -size.Width / 2;
+        else
+            xOffset = 0;
 
         double yOffset; // along upDirection
         if ((positionType & PositionTypes.Top) != 0)
-            yOffset = 0;
+            yOffset = -size.Height / 2;
         else if ((positionType & PositionTypes.Bottom) != 0)
-            yOffset = size.Height;
-        else
             yOffset = size.Height / 2;
+        else
+            yOffset = 0;
 
         return position + textDirection * xOffset + upDirection * yOffset;
     }

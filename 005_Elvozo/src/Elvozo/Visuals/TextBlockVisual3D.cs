@@ -555,7 +555,7 @@ public class TextBlockVisual3D : BaseVisual3D, IDisposable
         var normal = Vector3D.CrossProduct(textDirection, upDirection);
 
         Point3D planePosition;
-        if (positionType == PositionTypes.TopLeft)
+        if (positionType == PositionTypes.Center)
             planePosition = Position;
         else
             planePosition = CameraMatrices.ApplyPositionType(Position, positionType, textDirection, upDirection, _currentSize);
