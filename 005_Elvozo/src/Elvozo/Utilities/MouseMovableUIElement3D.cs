@@ -120,9 +120,7 @@ namespace Elvozo.Utilities
 
         private void AddMouseOverMaterial(MouseEventArgs e)
         {
-            // Returns early only when the element is both disabled and not visible; if only one of
-            // these holds, the highlight is still applied.
-            if (!this.IsEnabled && this.Visibility != Visibility.Visible)
+            if (!this.IsEnabled || this.Visibility != Visibility.Visible)
                 return;
 
             if (_selectedCursor != null)
