@@ -401,10 +401,10 @@ namespace Elvozo.Utilities
             bool hasFrontAndBack = backMaterial != null && ReferenceEquals(material, backMaterial);
 
 
-            if (CompareMaterialsByHash)
-            {
-                long hash = MaterialKey.ComputeHash(material, hasFrontAndBack);
+            long hash = CompareMaterialsByHash ? MaterialKey.ComputeHash(material, hasFrontAndBack) : -1;
 
+            if (hash != -1) // -1: the material is unique (or hashing is off), so it is grouped by its instance
+            {
                 if (MaterialKey.IsTextured(hash))
                 {
                     if (_dictionaryForMaterialsWithTextures == null)
@@ -765,10 +765,7 @@ namespace Elvozo.Utilities
             public static bool IsTextured(long hash)
             {
                 // Bit 56 is set by ComputeHash only for a material with an ImageBrush that has a
-                // usable BitmapImage. A hash of -1 also has bit 56 set, so a material marked as
-                // unique is routed to the texture branch as well. GetTextureUri then returns null
-                // for most such materials, and they fall through to the hash dictionary under key
-                // -1.
+                // usable BitmapImage (a hash of -1, a unique material, is not looked up by hash).
                 return (hash & (1L << 56)) != 0;
             }
 
