@@ -1,4 +1,3 @@
-using System.Windows.Controls;
 using System.Windows.Media.Media3D;
 using Elvozo.Common;
 
@@ -103,9 +102,6 @@ internal sealed class LinesUpdater : ICompositionRenderingSubscriber
         var geometryModel3D = registeredLineMesh.GeometryModel3DReference.Target as GeometryModel3D;
         if (geometryModel3D == null)
             return;
-
-        if (lineMesh.TargetViewport == null && lineMesh.TargetVisual != null)
-            lineMesh.TargetViewport = ViewportHelpers.GetParentViewport(lineMesh.TargetVisual);
 
         var transformMatrix = lineMesh.GetTransformMatrix();
         if (transformMatrix == Constants.ZeroMatrix || Constants.HasNaNValues(transformMatrix))
