@@ -142,8 +142,6 @@ namespace Elvozo.Utilities
                     if (model3DGroup != null)
                     {
                         int childrenCount = model3DGroup.Children.Count;
-                        // Non-GeometryModel3D children add no entry, so the saved list is shorter
-                        // than the child count when such children exist.
                         _groupChildrenMaterials = new List<Material>(childrenCount);
 
                         for (int i = 0; i < childrenCount; i++)
@@ -159,6 +157,10 @@ namespace Elvozo.Utilities
                                 // material, so one-sided models stay one-sided.
                                 if (geometryModel.BackMaterial != null)
                                     geometryModel.BackMaterial = _selectedMaterial;
+                            }
+                            else
+                            {
+                                _groupChildrenMaterials.Add(null); // keeps the saved materials at their children's indexes
                             }
                         }
                     }
