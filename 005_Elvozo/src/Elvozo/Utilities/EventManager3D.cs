@@ -227,72 +227,7 @@ public class EventManager3D
         if (namedObject != null || _targetViewport3D == null || string.IsNullOrEmpty(name))
             return namedObject;
 
-        foreach (var visual3D in _targetViewport3D.Children)
-        {
-            namedObject = FindNamedObject(visual3D, name);
-            if (namedObject != null)
-                return namedObject;
-        }
-
-        return null;
-    }
-
-    private static object FindNamedObject(Visual3D visual3D, string name)
-    {
-        if (visual3D.GetName() == name)
-            return visual3D;
-
-        var modelVisual3D = visual3D as ModelVisual3D;
-        if (modelVisual3D != null)
-        {
-            var model3D = FindNamedModel(modelVisual3D.Content, name);
-            if (model3D != null)
-                return model3D;
-
-            foreach (var child in modelVisual3D.Children)
-            {
-                var namedObject = FindNamedObject(child, name);
-                if (namedObject != null)
-                    return namedObject;
-            }
-        }
-        else if (visual3D is ModelUIElement3D modelUIElement3D)
-        {
-            return FindNamedModel(modelUIElement3D.Model, name);
-        }
-        else if (visual3D is ContainerUIElement3D containerUIElement3D)
-        {
-            foreach (var child in containerUIElement3D.Children)
-            {
-                var namedObject = FindNamedObject(child, name);
-                if (namedObject != null)
-                    return namedObject;
-            }
-        }
-
-        return null;
-    }
-
-    private static Model3D FindNamedModel(Model3D model3D, string name)
-    {
-        if (model3D == null)
-            return null;
-
-        if (model3D.GetName() == name)
-            return model3D;
-
-        var model3DGroup = model3D as Model3DGroup;
-        if (model3DGroup != null)
-        {
-            foreach (var child in model3DGroup.Children)
-            {
-                var namedModel = FindNamedModel(child, name);
-                if (namedModel != null)
-                    return namedModel;
-            }
-        }
-
-        return null;
+        return ViewportHelpers.FindDescendant<DependencyObject>(_targetViewport3D, obj => obj.GetValue(FrameworkElement.NameProperty) as string == name);
     }
 
 
