@@ -72,7 +72,7 @@ internal static class ViewportHelpers
                 children = containerUIElement3D.Children;
             }
 
-            if (ContainsModel(model3D, geometryModel3D))
+            if (FindDescendant<Model3D>(model3D, model => ReferenceEquals(model, geometryModel3D)) != null)
                 return visual3D;
 
             if (searchChildVisuals && children != null)
@@ -84,26 +84,6 @@ internal static class ViewportHelpers
         }
 
         return null;
-    }
-
-    private static bool ContainsModel(Model3D model3D, Model3D modelToFind)
-    {
-        if (model3D == null)
-            return false;
-
-        if (ReferenceEquals(model3D, modelToFind))
-            return true;
-
-        if (model3D is Model3DGroup model3DGroup)
-        {
-            foreach (var child in model3DGroup.Children)
-            {
-                if (ContainsModel(child, modelToFind))
-                    return true;
-            }
-        }
-
-        return false;
     }
 
     /// <summary>
