@@ -93,12 +93,7 @@ public static class Line3DFactory
     {
         var polylinesList = polylines.Where(p => p != null && p.Count > 1).Select(p => new List<Point3D>(p)).ToList();
 
-        var lineMesh = new ArrowLineMesh(polylinesList, thickness, isLineClosed, startLineCap, endLineCap, parentVisual, parentViewport3D)
-        {
-            MiterLimit = miterLimit
-        };
-
-        return CreateLineGeometryModel(lineMesh, polylinesList, isPolyLine: true, isLineClosed, thickness, color, startLineCap, endLineCap, miterLimit, parentVisual);
+        return CreatePolyLinesModel(polylinesList, isLineClosed, thickness, color, startLineCap, endLineCap, miterLimit, parentVisual, parentViewport3D);
     }
 
     /// <summary>
@@ -411,21 +406,23 @@ public static class Line3DFactory
     {
         var positionsList = new List<Point3D>(positions ?? Array.Empty<Point3D>());
 
-        LineMeshBase lineMesh;
         if (isPolyLine)
-        {
-            var polylines = new List<List<Point3D>> { positionsList };
-            lineMesh = new ArrowLineMesh(polylines, thickness, isClosed, startLineCap, endLineCap, parentVisual, parentViewport3D)
-            {
-                MiterLimit = miterLimit
-            };
+            return CreatePolyLinesModel(new List<List<Point3D>> { positionsList }, isClosed, thickness, color, startLineCap, endLineCap, miterLimit, parentVisual, parentViewport3D);
 
-            return CreateLineGeometryModel(lineMesh, polylines, isPolyLine, isClosed, thickness, color, startLineCap, endLineCap, miterLimit, parentVisual);
-        }
-
-        lineMesh = new CappedLineMesh(positionsList, thickness, startLineCap, endLineCap, parentVisual, parentViewport3D);
+        var lineMesh = new CappedLineMesh(positionsList, thickness, startLineCap, endLineCap, parentVisual, parentViewport3D);
 
         return CreateLineGeometryModel(lineMesh, positionsList, isPolyLine, isClosed, thickness, color, startLineCap, endLineCap, miterLimit, parentVisual);
+    }
+
+    private static GeometryModel3D CreatePolyLinesModel(List<List<Point3D>> polylines, bool isClosed, double thickness, Color color,
+                                                        LineCap startLineCap, LineCap endLineCap, double miterLimit, Visual3D parentVisual, Viewport3D parentViewport3D)
+    {
+        var lineMesh = new ArrowLineMesh(polylines, thickness, isClosed, startLineCap, endLineCap, parentVisual, parentViewport3D)
+        {
+            MiterLimit = miterLimit
+        };
+
+        return CreateLineGeometryModel(lineMesh, polylines, isPolyLine: true, isClosed, thickness, color, startLineCap, endLineCap, miterLimit, parentVisual);
     }
 
     private static GeometryModel3D CreateLineGeometryModel(LineMeshBase lineMesh, object linePositions, bool isPolyLine, bool isClosed, double thickness, Color color,
