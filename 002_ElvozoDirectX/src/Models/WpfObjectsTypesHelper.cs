@@ -3,29 +3,24 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Media.Media3D;
+using Elvozo.Visuals;
 
 namespace Elvozo.DirectX.Models
 {
     /// <summary>
     /// WpfObjectsTypesHelper gives access to the toolkit's (Elvozo.PowerToys) visual types that get special handling when they are converted to SceneNodes:
     /// BaseVisual3D (content created on demand by CreateModel, own IsVisible property, hidden content kept by GetContent / SetContent)
-    /// and ContentVisual3D (reports changes of its children). The types are found by name, so the helper also works when the toolkit is not loaded (HasSpecialTypes is then false).
+    /// and ContentVisual3D (reports changes of its children). The protected CreateModel and ContentVisual3D's private children changed handler are reached by reflection.
     /// </summary>
     internal class WpfObjectsTypesHelper
     {
-        private const string BaseVisual3DTypeName = "Elvozo.Visuals.BaseVisual3D, Elvozo.PowerToys";
-        private const string ContentVisual3DTypeName = "Elvozo.Visuals.ContentVisual3D, Elvozo.PowerToys";
-
         private static WpfObjectsTypesHelper _instance;
 
         // Delegates set as the children changed handler of a ContentVisual3D (so they can be removed again)
         private readonly ConditionalWeakTable<ModelVisual3D, Delegate> _childrenChangedHandlers = new ConditionalWeakTable<ModelVisual3D, Delegate>();
 
-        private readonly FieldInfo _childrenChangedFieldInfo;
-        private readonly EventInfo _isVisibleChangedEventInfo;
-        private readonly MethodInfo _createModelMethodInfo;
-        private readonly MethodInfo _getContentMethodInfo;
-        private readonly MethodInfo _setContentMethodInfo;
+        private readonly FieldInfo _childrenChangedFieldInfo = typeof(ContentVisual3D).GetField("RenderChildrenChanged", BindingFlags.NonPublic | BindingFlags.Instance);
+        private readonly MethodInfo _createModelMethodInfo = typeof(BaseVisual3D).GetMethod("CreateModel", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
 
         public static WpfObjectsTypesHelper Instance
         {
@@ -40,42 +35,35 @@ namespace Elvozo.DirectX.Models
 
         public bool HasSpecialTypes
         {
-            get { return ElvozoVisualType != null; }
+            get { return true; }
         }
 
         /// <summary>Base type of the toolkit visuals (Elvozo.Visuals.BaseVisual3D).</summary>
-        public Type ElvozoVisualType { get; private set; }
+        public Type ElvozoVisualType
+        {
+            get { return typeof(BaseVisual3D); }
+        }
 
         /// <summary>Visuals whose Content is created only when needed (by the protected CreateModel method).</summary>
-        public Type DeferredContentVisual3DType { get; private set; }
+        public Type DeferredContentVisual3DType
+        {
+            get { return typeof(BaseVisual3D); }
+        }
 
         /// <summary>Visuals that report the changes of their children (Elvozo.Visuals.ContentVisual3D).</summary>
-        public Type ChildrenNotifyingVisual3DType { get; private set; }
+        public Type ChildrenNotifyingVisual3DType
+        {
+            get { return typeof(ContentVisual3D); }
+        }
 
         /// <summary>IsVisible DependencyProperty of the toolkit visuals.</summary>
-        public DependencyProperty IsVisibleProperty { get; private set; }
+        public DependencyProperty IsVisibleProperty
+        {
+            get { return BaseVisual3D.IsVisibleProperty; }
+        }
 
         private WpfObjectsTypesHelper()
         {
-            ElvozoVisualType = Type.GetType(BaseVisual3DTypeName, throwOnError: false);
-
-            if (ElvozoVisualType == null)
-                return;
-
-            DeferredContentVisual3DType = ElvozoVisualType;
-            ChildrenNotifyingVisual3DType = Type.GetType(ContentVisual3DTypeName, throwOnError: false);
-
-            var isVisiblePropertyFieldInfo = ElvozoVisualType.GetField("IsVisibleProperty", BindingFlags.Public | BindingFlags.Static);
-            if (isVisiblePropertyFieldInfo != null)
-                IsVisibleProperty = isVisiblePropertyFieldInfo.GetValue(null) as DependencyProperty;
-
-            _isVisibleChangedEventInfo = ElvozoVisualType.GetEvent("IsVisibleChanged");
-            _createModelMethodInfo = ElvozoVisualType.GetMethod("CreateModel", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
-            _getContentMethodInfo = ElvozoVisualType.GetMethod("GetContent", BindingFlags.Public | BindingFlags.Instance);
-            _setContentMethodInfo = ElvozoVisualType.GetMethod("SetContent", BindingFlags.Public | BindingFlags.Instance);
-
-            if (ChildrenNotifyingVisual3DType != null)
-                _childrenChangedFieldInfo = ChildrenNotifyingVisual3DType.GetField("RenderChildrenChanged", BindingFlags.NonPublic | BindingFlags.Instance);
         }
 
         /// <summary>
@@ -84,7 +72,7 @@ namespace Elvozo.DirectX.Models
         /// </summary>
         public bool RegisterChildrenChangedHandler(ModelVisual3D modelVisual3D, Action<Visual3D, Visual3D> childrenChangedHandler)
         {
-            if (_childrenChangedFieldInfo == null || !ChildrenNotifyingVisual3DType.IsInstanceOfType(modelVisual3D))
+            if (_childrenChangedFieldInfo == null || !(modelVisual3D is ContentVisual3D))
                 return false;
 
             // ContentVisual3D calls the handler with (added, removed)
@@ -116,11 +104,8 @@ namespace Elvozo.DirectX.Models
         /// </summary>
         public void ReplaceCoerceValueCallback(ModelVisual3D modelVisual3D, object target, MethodInfo isVisibleChangedMethodInfo)
         {
-            if (_isVisibleChangedEventInfo == null || !ElvozoVisualType.IsInstanceOfType(modelVisual3D))
-                return;
-
-            var handler = Delegate.CreateDelegate(_isVisibleChangedEventInfo.EventHandlerType, target, isVisibleChangedMethodInfo);
-            _isVisibleChangedEventInfo.AddEventHandler(modelVisual3D, handler);
+            if (modelVisual3D is BaseVisual3D baseVisual3D)
+                baseVisual3D.IsVisibleChanged += (Func<bool, bool>)Delegate.CreateDelegate(typeof(Func<bool, bool>), target, isVisibleChangedMethodInfo);
         }
 
         /// <summary>
@@ -128,7 +113,7 @@ namespace Elvozo.DirectX.Models
         /// </summary>
         public void CreateDeferredContent(ModelVisual3D modelVisual3D)
         {
-            if (_createModelMethodInfo != null && ElvozoVisualType.IsInstanceOfType(modelVisual3D))
+            if (_createModelMethodInfo != null && modelVisual3D is BaseVisual3D)
                 _createModelMethodInfo.Invoke(modelVisual3D, null);
         }
 
@@ -137,8 +122,8 @@ namespace Elvozo.DirectX.Models
         /// </summary>
         public Model3D GetModelFromModelVisual3D(ModelVisual3D modelVisual3D)
         {
-            if (_getContentMethodInfo != null && ElvozoVisualType.IsInstanceOfType(modelVisual3D))
-                return _getContentMethodInfo.Invoke(modelVisual3D, null) as Model3D;
+            if (modelVisual3D is BaseVisual3D baseVisual3D)
+                return baseVisual3D.GetContent();
 
             return modelVisual3D.Content;
         }
@@ -148,8 +133,8 @@ namespace Elvozo.DirectX.Models
         /// </summary>
         public void SetModelToModelVisual3D(ModelVisual3D modelVisual3D, Model3D model3D)
         {
-            if (_setContentMethodInfo != null && ElvozoVisualType.IsInstanceOfType(modelVisual3D))
-                _setContentMethodInfo.Invoke(modelVisual3D, new object[] { model3D });
+            if (modelVisual3D is BaseVisual3D baseVisual3D)
+                baseVisual3D.SetContent(model3D);
         }
     }
 }
