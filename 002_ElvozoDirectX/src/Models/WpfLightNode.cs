@@ -75,7 +75,7 @@ namespace Elvozo.DirectX.Models
             WpfLight = wpfWpfLight;
 
             if (string.IsNullOrEmpty(name))
-                name = wpfWpfLight.GetValue(FrameworkElement.NameProperty) as string;
+                name = wpfWpfLight.GetName();
 
             Name = name;
 

@@ -488,7 +488,7 @@ namespace Elvozo.DirectX.Models
                 // The model's own name is used only when this node has a name.
                 if (!String.IsNullOrEmpty(name))
                 {
-                    var modelName = newContentModel.GetValue(FrameworkElement.NameProperty) as string;
+                    var modelName = newContentModel.GetName();
 
                     if (!String.IsNullOrEmpty(modelName))
                         name = modelName;
