@@ -227,7 +227,7 @@ public class EventManager3D
         if (namedObject != null || _targetViewport3D == null || string.IsNullOrEmpty(name))
             return namedObject;
 
-        return ViewportHelpers.FindDescendant<DependencyObject>(_targetViewport3D, obj => obj.GetValue(FrameworkElement.NameProperty) as string == name);
+        return ViewportHelpers.FindDescendant<DependencyObject>(_targetViewport3D, obj => (obj is Visual3D visual3D ? visual3D.GetName() : (obj as Model3D)?.GetName()) == name);
     }
 
 
