@@ -5,14 +5,8 @@ using System.Windows;
 /// </summary>
 internal static class Bootstrapper
 {
-    private static bool _isInitialized;
-
     public static void Initialize(DependencyObject firstObject)
     {
-        if (_isInitialized)
-            return;
-
-        _isInitialized = true;
-        LicenseChecker.Instance.CheckLicense();
+        LicenseChecker.Instance.CheckLicense(); // checks only once
     }
 }
