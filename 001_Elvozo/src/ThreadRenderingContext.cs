@@ -79,18 +79,7 @@ internal class ThreadRenderingContext
         if (_dataBuffer == null)
             _dataBuffer = new byte[LightPacker.LightsConstantBuffer.SizeInBytes];
 
-        var dataBufferHandle = System.Runtime.InteropServices.GCHandle.Alloc(_dataBuffer, System.Runtime.InteropServices.GCHandleType.Pinned);
-        try
-        {
-            IntPtr dataPointer = dataBufferHandle.AddrOfPinnedObject();
-            System.Runtime.InteropServices.Marshal.StructureToPtr(lightsConstants, dataPointer, false);
-
-            deviceContext.UpdateSubresource(new DataBox(dataPointer), superShaderLightsConstantBuffer);
-        }
-        finally
-        {
-            dataBufferHandle.Free();
-        }
+        CommonUtils.UpdateConstantBuffer(deviceContext, lightsConstants, _dataBuffer, superShaderLightsConstantBuffer);
     }
 
 
