@@ -1,15 +1,13 @@
-using System.Diagnostics;
-
 namespace Elvozo.DirectX
 {
     /// <summary>
-    /// Writes diagnostic text to the debugger output (and the other trace listeners).
+    /// Writes diagnostic text to the debugger output (through DebugLog).
     /// </summary>
     internal static class DebugOutput
     {
         public static void WriteLine(string message)
         {
-            Trace.WriteLine(message);
+            DebugLog.LogLine(message);
         }
     }
 }
