@@ -39,6 +39,9 @@ namespace Elvozo.DirectX
         private RenderTargetView _ssaoRenderTargetView2;
         private ShaderResourceView _ssaoShaderResourceView2;
 
+        // The ambient occlusion texture (1 or 2) that the last post process writes to.
+        private ShaderResourceView _ssaoShaderResourceView;
+
         private RenderSsaoPostProcess _renderSsaoPostProcess;
         private List<SsaoBlurPostProcess> _blurPostProcesses;
 
@@ -68,11 +71,23 @@ namespace Elvozo.DirectX
 
             var textureSize = GetTextureSize(renderingContext);
 
+            bool areResourcesChanged = false;
+
             if (_normalDepthTexture == null || textureSize != _usedTextureSize)
+            {
                 CreateResources(dxDevice, textureSize);
+                areResourcesChanged = true;
+            }
 
             if (_blurPostProcesses == null || _ssaoProvider.SsaoTextureBlurCount != _blurPostProcesses.Count / 2)
+            {
                 CreatePostProcesses(dxDevice);
+                areResourcesChanged = true;
+            }
+
+            // The post processes use the textures until one of them is created again.
+            if (areResourcesChanged)
+                SetupPostProcessingRenderingStep();
 
 
             // Remember the current back buffer and viewport - they are set back by the ChangeRenderTargetFromSsaoRenderingStep.
@@ -106,16 +121,11 @@ namespace Elvozo.DirectX
 
 
             // The last post process writes to the ambient occlusion texture that is used by the standard effect.
-            int postProcessesCount = 1 + _blurPostProcesses.Count;
-            var ssaoShaderResourceView = (postProcessesCount % 2) == 0 ? _ssaoShaderResourceView1 : _ssaoShaderResourceView2;
-
             _ssaoProvider.NormalDepthShaderResourceView = _normalDepthShaderResourceView;
-            _ssaoProvider.SsaoShaderResourceView = ssaoShaderResourceView;
+            _ssaoProvider.SsaoShaderResourceView = _ssaoShaderResourceView;
 
             renderingContext.DXScene.SSAONormalDepthShaderResourceView = _normalDepthShaderResourceView;
-            renderingContext.DXScene.SSAOShadowMapShaderResourceView = ssaoShaderResourceView;
-
-            SetupPostProcessingRenderingStep();
+            renderingContext.DXScene.SSAOShadowMapShaderResourceView = _ssaoShaderResourceView;
         }
 
         private Size2 GetTextureSize(RenderingContext renderingContext)
@@ -138,6 +148,11 @@ namespace Elvozo.DirectX
 
         private void SetupPostProcessingRenderingStep()
         {
+            // The post processes (render SSAO and the blurs) swap between the two ambient occlusion textures:
+            // with an even count the last one writes to texture 1, with an odd count to texture 2.
+            bool isOutputInTexture1 = ((1 + _blurPostProcesses.Count) % 2) == 0;
+            _ssaoShaderResourceView = isOutputInTexture1 ? _ssaoShaderResourceView1 : _ssaoShaderResourceView2;
+
             var renderPostProcessingRenderingStep = _ssaoProvider.RenderSsaoPostProcessingRenderingStep;
             if (renderPostProcessingRenderingStep == null || _renderSsaoPostProcess == null)
                 return;
@@ -167,15 +182,13 @@ namespace Elvozo.DirectX
             }
             else
             {
-                // The post processes swap between the two ambient occlusion textures; the last one writes to the texture that is used in ssaoShaderResourceView.
-                Texture2D destinationTexture = (postProcesses.Count % 2) == 0 ? _ssaoTexture1 : _ssaoTexture2;
-                Texture2DDescription destinationTextureDescription = (postProcesses.Count % 2) == 0 ? _ssaoTexture1Description : _ssaoTexture2Description;
-                RenderTargetView destinationRenderTargetView = (postProcesses.Count % 2) == 0 ? _ssaoRenderTargetView1 : _ssaoRenderTargetView2;
-
+                // The last post process writes to the texture of _ssaoShaderResourceView.
                 renderPostProcessingRenderingStep.InitializeResourcesForMultiplePostProcesses(
                     _ssaoTexture1, _ssaoTexture1Description, _ssaoRenderTargetView1, _ssaoShaderResourceView1,
                     _ssaoTexture2, _ssaoTexture2Description, _ssaoRenderTargetView2, _ssaoShaderResourceView2,
-                    destinationTexture, destinationTextureDescription, destinationRenderTargetView);
+                    isOutputInTexture1 ? _ssaoTexture1 : _ssaoTexture2,
+                    isOutputInTexture1 ? _ssaoTexture1Description : _ssaoTexture2Description,
+                    isOutputInTexture1 ? _ssaoRenderTargetView1 : _ssaoRenderTargetView2);
             }
         }
 
@@ -260,6 +273,7 @@ namespace Elvozo.DirectX
             DisposeHelper.DisposeAndNullify(ref _ssaoRenderTargetView2);
             DisposeHelper.DisposeAndNullify(ref _ssaoTexture2);
 
+            _ssaoShaderResourceView = null;
             _usedTextureSize = new Size2(0, 0);
         }
 
