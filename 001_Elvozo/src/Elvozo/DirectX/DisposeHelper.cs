@@ -14,11 +14,7 @@ namespace Elvozo.DirectX
         public static void DisposeAndNullify<T>(ref T disposableObject)
             where T : class, IDisposable
         {
-            if (disposableObject == null)
-                return;
-
-            disposableObject.Dispose();
-            disposableObject = null;
+            SharpDX.Utilities.Dispose(ref disposableObject);
         }
     }
 }
