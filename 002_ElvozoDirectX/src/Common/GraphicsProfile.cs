@@ -65,13 +65,9 @@ namespace Elvozo.DirectX
             if (DriverType == DriverTypes.Wpf3D)
                 throw new InvalidOperationException("Wpf3D GraphicsProfile does not use a DXDevice");
 
-            var dxDeviceConfiguration = new DXDeviceConfiguration();
-            dxDeviceConfiguration.DriverType = DriverType == DriverTypes.DirectXSoftware ? SharpDX.Direct3D.DriverType.Warp : SharpDX.Direct3D.DriverType.Hardware;
-
-            if (SupportedFeatureLevels != null)
-                dxDeviceConfiguration.SupportedFeatureLevels = SupportedFeatureLevels;
-
-            return dxDeviceConfiguration;
+            // The configuration keeps its default feature levels when SupportedFeatureLevels is null
+            return new DXDeviceConfiguration(DriverType == DriverTypes.DirectXSoftware ? SharpDX.Direct3D.DriverType.Warp : SharpDX.Direct3D.DriverType.Hardware,
+                                             adapter: null, supportedFeatureLevels: SupportedFeatureLevels);
         }
 
         public override string ToString()
