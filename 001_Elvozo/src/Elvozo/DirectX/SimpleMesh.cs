@@ -15,7 +15,6 @@ namespace Elvozo.DirectX
     {
         private readonly T[] _vertices;
         private readonly int[] _indices;
-        private readonly bool _calculateBounds;
         private readonly bool _createDynamicVertexBuffer;
 
         private Buffer _vertexBuffer;
@@ -35,7 +34,6 @@ namespace Elvozo.DirectX
         {
             _vertices = vertices;
             _indices = indices;
-            _calculateBounds = calculateBounds;
             _createDynamicVertexBuffer = createDynamicVertexBuffer;
 
             InputLayoutType = inputLayoutType;
