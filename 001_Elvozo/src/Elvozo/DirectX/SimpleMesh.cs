@@ -53,10 +53,10 @@ namespace Elvozo.DirectX
 
             int vertexSize = SharpDX.Utilities.SizeOf<T>();
 
-            if (_createDynamicVertexBuffer)
-                _vertexBuffer = Buffer.Create(dxDevice.Device, BindFlags.VertexBuffer, _vertices, _vertices.Length * vertexSize, ResourceUsage.Dynamic, CpuAccessFlags.Write, ResourceOptionFlags.None, vertexSize);
-            else
-                _vertexBuffer = Buffer.Create(dxDevice.Device, BindFlags.VertexBuffer, _vertices, _vertices.Length * vertexSize, ResourceUsage.Immutable, CpuAccessFlags.None, ResourceOptionFlags.None, vertexSize);
+            _vertexBuffer = Buffer.Create(dxDevice.Device, BindFlags.VertexBuffer, _vertices, _vertices.Length * vertexSize,
+                _createDynamicVertexBuffer ? ResourceUsage.Dynamic : ResourceUsage.Immutable,
+                _createDynamicVertexBuffer ? CpuAccessFlags.Write : CpuAccessFlags.None,
+                ResourceOptionFlags.None, vertexSize);
 
             VertexBufferBindings = new[] { new VertexBufferBinding(_vertexBuffer, vertexSize, 0) };
 
