@@ -146,8 +146,7 @@ namespace Elvozo.DirectX.Effects
 
 
             // Shaders
-            if (_vertexShaders[vertexShaderIndex] == null)
-                _vertexShaders[vertexShaderIndex] = parentDXDevice.EffectsManager.GetVertexShader(ShaderPathPrefix + VertexShaderNames[vertexShaderIndex], GetInputElements(vertexShaderIndex), out _inputLayouts[vertexShaderIndex]);
+            EnsureVertexShader(vertexShaderIndex);
 
             contextStatesManager.InputLayout = _inputLayouts[vertexShaderIndex].Resource;
             contextStatesManager.SetVertexShader(_vertexShaders[vertexShaderIndex].Resource);
@@ -215,6 +214,12 @@ namespace Elvozo.DirectX.Effects
             return inputElements.ToArray();
         }
 
+        private void EnsureVertexShader(int vertexShaderIndex)
+        {
+            if (_vertexShaders[vertexShaderIndex] == null)
+                _vertexShaders[vertexShaderIndex] = parentDXDevice.EffectsManager.GetVertexShader(ShaderPathPrefix + VertexShaderNames[vertexShaderIndex], GetInputElements(vertexShaderIndex), out _inputLayouts[vertexShaderIndex]);
+        }
+
         private GeometryShader GetGeometryShader(ref SharedDXResourceWrapper<GeometryShader> geometryShader, string shaderName)
         {
             if (geometryShader == null)
@@ -235,10 +240,7 @@ namespace Elvozo.DirectX.Effects
         public override void PreloadShaders()
         {
             for (int i = 0; i < _vertexShaders.Length; i++)
-            {
-                if (_vertexShaders[i] == null)
-                    _vertexShaders[i] = parentDXDevice.EffectsManager.GetVertexShader(ShaderPathPrefix + VertexShaderNames[i], GetInputElements(i), out _inputLayouts[i]);
-            }
+                EnsureVertexShader(i);
 
             GetGeometryShader(ref _geometryShader, "PixelShader.gs");
             GetGeometryShader(ref _geometryShaderWorldSize, "PixelShader_WorldSize.gs");
