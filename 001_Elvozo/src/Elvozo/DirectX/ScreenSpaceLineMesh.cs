@@ -27,11 +27,6 @@ namespace Elvozo.DirectX
         public int[] LineIndices { get; set; }
 
         /// <summary>
-        /// Gets a boolean that specifies if the positions define a line strip (otherwise each two positions define one line).
-        /// </summary>
-        public bool IsLineStrip { get; private set; }
-
-        /// <summary>
         /// Initializes a new instance of the ScreenSpaceLineMesh class.
         /// </summary>
         /// <param name="positions">positions of the lines</param>
@@ -42,7 +37,6 @@ namespace Elvozo.DirectX
             : base(name)
         {
             Positions = positions;
-            IsLineStrip = isLineStrip;
 
             InputLayoutType = InputLayoutType.Position;
             PrimitiveTopology = isLineStrip ? PrimitiveTopology.LineStrip : PrimitiveTopology.LineList;
