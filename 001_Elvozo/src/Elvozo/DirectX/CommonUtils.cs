@@ -201,10 +201,13 @@ namespace Elvozo.DirectX
 
         /// <summary>
         /// Copies a class or a struct with explicit layout (arrays are marshaled by value) into the bytes array
-        /// and then into the constant buffer. The bytes array must be as big as the constant buffer.
+        /// and then into the constant buffer. When bytes is null, an array as big as the constant buffer is created (and kept by the caller).
         /// </summary>
-        internal static void UpdateConstantBuffer(DeviceContext deviceContext, object data, byte[] bytes, SharpDX.Direct3D11.Buffer constantBuffer)
+        internal static void UpdateConstantBuffer(DeviceContext deviceContext, object data, ref byte[] bytes, SharpDX.Direct3D11.Buffer constantBuffer)
         {
+            if (bytes == null)
+                bytes = new byte[constantBuffer.Description.SizeInBytes];
+
             var handle = GCHandle.Alloc(bytes, GCHandleType.Pinned);
             try
             {

@@ -720,19 +720,13 @@ namespace Elvozo.DirectX.Effects
                 Array.Clear(_perDirectionalLightsConstants.Lights, 0, _perDirectionalLightsConstants.Lights.Length);
                 LightPacker.PackDirectionalLights(lights, _perDirectionalLightsConstants.Lights, 0);
 
-                if (_perDirectionalLightsConstantsAsByteArray == null)
-                    _perDirectionalLightsConstantsAsByteArray = new byte[DirectionalLightsConstants.SizeInBytes];
-
-                CommonUtils.UpdateConstantBuffer(context, _perDirectionalLightsConstants, _perDirectionalLightsConstantsAsByteArray, _perDirectionalLightsConstantBuffer);
+                CommonUtils.UpdateConstantBuffer(context, _perDirectionalLightsConstants, ref _perDirectionalLightsConstantsAsByteArray, _perDirectionalLightsConstantBuffer);
             }
             else
             {
                 LightPacker.PackLightBuffer(lights, ref _perLightsConstants);
 
-                if (_perLightsConstantsAsByteArray == null)
-                    _perLightsConstantsAsByteArray = new byte[LightPacker.LightsConstantBuffer.SizeInBytes];
-
-                CommonUtils.UpdateConstantBuffer(context, _perLightsConstants, _perLightsConstantsAsByteArray, _perLightsConstantBuffer);
+                CommonUtils.UpdateConstantBuffer(context, _perLightsConstants, ref _perLightsConstantsAsByteArray, _perLightsConstantBuffer);
             }
 
             _lightsUpdated = true;
@@ -766,10 +760,7 @@ namespace Elvozo.DirectX.Effects
 
             LightPacker.PackShadowLight(shadowLightData, ShadowThreshold, ShadowDepthBias, ref _shadowLightsConstants);
 
-            if (_shadowLightsConstantsAsByteArray == null)
-                _shadowLightsConstantsAsByteArray = new byte[LightPacker.ShadowLightsBuffer.SizeInBytes];
-
-            CommonUtils.UpdateConstantBuffer(renderingContext.DeviceContext, _shadowLightsConstants, _shadowLightsConstantsAsByteArray, _shadowMatricesConstantBuffer);
+            CommonUtils.UpdateConstantBuffer(renderingContext.DeviceContext, _shadowLightsConstants, ref _shadowLightsConstantsAsByteArray, _shadowMatricesConstantBuffer);
 
             if (_shadowDepthTextures == null)
                 _shadowDepthTextures = new ShaderResourceView[1];

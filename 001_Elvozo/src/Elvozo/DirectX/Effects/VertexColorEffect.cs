@@ -256,10 +256,7 @@ namespace Elvozo.DirectX.Effects
             {
                 LightPacker.PackLightBuffer(lights, ref _perFrameLightsBuffer);
 
-                if (_perFrameLightsBufferBytes == null)
-                    _perFrameLightsBufferBytes = new byte[LightPacker.LightsConstantBuffer.SizeInBytes];
-
-                CommonUtils.UpdateConstantBuffer(d3dDeviceContext, _perFrameLightsBuffer, _perFrameLightsBufferBytes, _perFrameLightsConstantBuffer);
+                CommonUtils.UpdateConstantBuffer(d3dDeviceContext, _perFrameLightsBuffer, ref _perFrameLightsBufferBytes, _perFrameLightsConstantBuffer);
             }
             else
             {

@@ -325,10 +325,7 @@ namespace Elvozo.DirectX.Shaders
 
             LightPacker.PackLightBuffer(lights, ref _perFrameLightsConstanBuffer);
 
-            if (_perFrameLightsConstantBufferBytes == null)
-                _perFrameLightsConstantBufferBytes = new byte[LightPacker.LightsConstantBuffer.SizeInBytes];
-
-            CommonUtils.UpdateConstantBuffer(context, _perFrameLightsConstanBuffer, _perFrameLightsConstantBufferBytes, _perFrameLightsConstantBuffer);
+            CommonUtils.UpdateConstantBuffer(context, _perFrameLightsConstanBuffer, ref _perFrameLightsConstantBufferBytes, _perFrameLightsConstantBuffer);
 
             // The constant buffers must be bound again for the first object in this frame
             _firstIterationDone = true;

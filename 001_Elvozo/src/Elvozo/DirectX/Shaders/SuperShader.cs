@@ -99,7 +99,6 @@ namespace Elvozo.DirectX.Shaders
 
             _perFrameLightsData = new LightPacker.LightsConstantBuffer();
             _perFrameLightsData.Lights = new LightPacker.LightData[LightPacker.MaxLights];
-            _perFrameLightsDataBytes = new byte[LightPacker.LightsConstantBuffer.SizeInBytes];
         }
 
         /// <inheritdoc />
@@ -144,12 +143,11 @@ namespace Elvozo.DirectX.Shaders
                 _shadowLightsConstantsBuffer = renderingContext.DXDevice.CreateConstantBuffer(LightPacker.ShadowLightsBuffer.SizeInBytes, "SuperShader_shadowLightsConstantsBuffer");
                 _shadowLightsData.ShadowWVPs = new Matrix[1];
                 _shadowLightsData.ShadowLights = new LightPacker.LightData[1];
-                _shadowLightsDataBytes = new byte[LightPacker.ShadowLightsBuffer.SizeInBytes];
             }
 
             LightPacker.PackShadowLight(shadowLightData, ShadowThreshold, ShadowDepthBias, ref _shadowLightsData);
 
-            CommonUtils.UpdateConstantBuffer(renderingContext.DeviceContext, _shadowLightsData, _shadowLightsDataBytes, _shadowLightsConstantsBuffer);
+            CommonUtils.UpdateConstantBuffer(renderingContext.DeviceContext, _shadowLightsData, ref _shadowLightsDataBytes, _shadowLightsConstantsBuffer);
             _shadowDepthView = shadowLightData.ShadowDepthView;
         }
 
@@ -428,7 +426,7 @@ namespace Elvozo.DirectX.Shaders
 
             LightPacker.PackLightBuffer(passLights, ref _perFrameLightsData);
 
-            CommonUtils.UpdateConstantBuffer(_renderingContext.DeviceContext, _perFrameLightsData, _perFrameLightsDataBytes, _perFrameLightsConstantsBufferInternal);
+            CommonUtils.UpdateConstantBuffer(_renderingContext.DeviceContext, _perFrameLightsData, ref _perFrameLightsDataBytes, _perFrameLightsConstantsBufferInternal);
         }
 
         private static bool IsPackedLight(ILight light)
