@@ -79,7 +79,7 @@ internal class ThreadRenderingContext
         if (_dataBuffer == null)
             _dataBuffer = new byte[LightPacker.LightsConstantBuffer.SizeInBytes];
 
-        CommonUtils.UpdateConstantBuffer(deviceContext, lightsConstants, _dataBuffer, superShaderLightsConstantBuffer);
+        CommonUtils.UpdateConstantBuffer(deviceContext, lightsConstants, ref _dataBuffer, superShaderLightsConstantBuffer);
     }
 
 
