@@ -15,7 +15,6 @@ namespace Elvozo.DirectX
     {
         private readonly T[] _vertices;
         private readonly int[] _indices;
-        private readonly bool _calculateBounds;
         private readonly bool _createDynamicVertexBuffer;
 
         private Buffer _vertexBuffer;
@@ -35,7 +34,6 @@ namespace Elvozo.DirectX
         {
             _vertices = vertices;
             _indices = indices;
-            _calculateBounds = calculateBounds;
             _createDynamicVertexBuffer = createDynamicVertexBuffer;
 
             InputLayoutType = inputLayoutType;
@@ -55,10 +53,10 @@ namespace Elvozo.DirectX
 
             int vertexSize = SharpDX.Utilities.SizeOf<T>();
 
-            if (_createDynamicVertexBuffer)
-                _vertexBuffer = Buffer.Create(dxDevice.Device, BindFlags.VertexBuffer, _vertices, _vertices.Length * vertexSize, ResourceUsage.Dynamic, CpuAccessFlags.Write, ResourceOptionFlags.None, vertexSize);
-            else
-                _vertexBuffer = Buffer.Create(dxDevice.Device, BindFlags.VertexBuffer, _vertices, _vertices.Length * vertexSize, ResourceUsage.Immutable, CpuAccessFlags.None, ResourceOptionFlags.None, vertexSize);
+            _vertexBuffer = Buffer.Create(dxDevice.Device, BindFlags.VertexBuffer, _vertices, _vertices.Length * vertexSize,
+                _createDynamicVertexBuffer ? ResourceUsage.Dynamic : ResourceUsage.Immutable,
+                _createDynamicVertexBuffer ? CpuAccessFlags.Write : CpuAccessFlags.None,
+                ResourceOptionFlags.None, vertexSize);
 
             VertexBufferBindings = new[] { new VertexBufferBinding(_vertexBuffer, vertexSize, 0) };
 
