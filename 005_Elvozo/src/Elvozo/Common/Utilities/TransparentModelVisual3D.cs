@@ -36,9 +36,9 @@ public class TransparentModelVisual3D : TransparentVisual3DCollection
         if (CacheBounds && !cachedBounds.IsEmpty)
             return cachedBounds;
 
-        // the visual is moved as a whole, so its bounds are the bounds of its content and children (in the coordinates of its parent)
-        var bounds = VisualTreeHelper.GetContentBounds(ModelVisual3D);
-        bounds.Union(VisualTreeHelper.GetDescendantBounds(ModelVisual3D));
+        // the visual is moved as a whole, so its bounds are the bounds of its content and children (in the coordinates of its parent);
+        // GetDescendantBounds includes the visual's own content bounds
+        var bounds = VisualTreeHelper.GetDescendantBounds(ModelVisual3D);
 
         var transform = ModelVisual3D.Transform;
         if (transform != null && !bounds.IsEmpty && !transform.Value.IsIdentity)
