@@ -1020,7 +1020,7 @@ namespace Elvozo.DirectX.Effects
                 _deviceContext.UpdateSubresource(ref _thickLineCap4Shader_PerFrameConstantStruct, _thickLineCap4Shader_PerFrameConstantsBuffer);
                 _contextStatesManager.SetGeometryShaderConstantBuffer(_thickLineCap4Shader_PerFrameConstantsBuffer, 0);
 
-                return _thickLineCap4GeometryShaderWrapper != null ? _thickLineCap4GeometryShaderWrapper.Resource : null;
+                return _thickLineCap4GeometryShaderWrapper.Resource;
             }
 
             _thickLineCap16Shader_PerFrameConstantStruct.Thickness = lineThickness;
@@ -1049,7 +1049,7 @@ namespace Elvozo.DirectX.Effects
             _deviceContext.UpdateSubresource(ref _thickLineCap16Shader_PerFrameConstantStruct, _thickLineCap16Shader_PerFrameConstantsBuffer);
             _contextStatesManager.SetGeometryShaderConstantBuffer(_thickLineCap16Shader_PerFrameConstantsBuffer, 0);
 
-            return _thickLineCap16GeometryShaderWrapper != null ? _thickLineCap16GeometryShaderWrapper.Resource : null;
+            return _thickLineCap16GeometryShaderWrapper.Resource;
         }
         #endregion
 
