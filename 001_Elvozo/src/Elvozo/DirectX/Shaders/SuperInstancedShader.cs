@@ -326,9 +326,6 @@ namespace Elvozo.DirectX.Shaders
             LightPacker.PackLightBuffer(lights, ref _perFrameLightsConstanBuffer);
 
             CommonUtils.UpdateConstantBuffer(context, _perFrameLightsConstanBuffer, ref _perFrameLightsConstantBufferBytes, _perFrameLightsConstantBuffer);
-
-            // The constant buffers must be bound again for the first object in this frame
-            _firstIterationDone = true;
         }
 
         /// <summary>
