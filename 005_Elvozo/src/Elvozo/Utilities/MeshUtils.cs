@@ -68,16 +68,6 @@ public static class MeshUtils
         return edgePositions;
     }
 
-    private static void AddTriangleEdges(Point3DCollection edgePositions, Point3D p1, Point3D p2, Point3D p3)
-    {
-        edgePositions.Add(p1);
-        edgePositions.Add(p2);
-        edgePositions.Add(p2);
-        edgePositions.Add(p3);
-        edgePositions.Add(p3);
-        edgePositions.Add(p1);
-    }
-
     /// <summary>
     /// Returns the polygon edge positions of all the meshes in the model (with their transformations).
     /// </summary>
@@ -147,35 +137,33 @@ public static class MeshUtils
     /// </summary>
     internal static void AddTriangleEdgePositions(MeshGeometry3D meshGeometry3D, Transform3D transform, Point3DCollection edgePositions, HashSet<(Point3D, Point3D)> addedEdges)
     {
-        var trianglePositions = new Point3DCollection();
-
         var positions = meshGeometry3D.Positions;
         var triangleIndices = meshGeometry3D.TriangleIndices;
-        if (triangleIndices != null && triangleIndices.Count > 0)
-        {
-            for (int i = 0; i + 2 < triangleIndices.Count; i += 3)
-                AddTriangleEdges(trianglePositions, positions[triangleIndices[i]], positions[triangleIndices[i + 1]], positions[triangleIndices[i + 2]]);
-        }
-        else
-        {
-            for (int i = 0; i + 2 < positions.Count; i += 3)
-                AddTriangleEdges(trianglePositions, positions[i], positions[i + 1], positions[i + 2]);
-        }
+        bool hasTriangleIndices = triangleIndices != null && triangleIndices.Count > 0;
+        int trianglePointsCount = hasTriangleIndices ? triangleIndices.Count : positions.Count;
 
         var matrix = transform?.Value ?? Matrix3D.Identity;
 
-        for (int i = 0; i + 1 < trianglePositions.Count; i += 2)
+        for (int i = 0; i + 2 < trianglePointsCount; i += 3)
         {
-            var p1 = matrix.Transform(trianglePositions[i]);
-            var p2 = matrix.Transform(trianglePositions[i + 1]);
+            var p1 = matrix.Transform(positions[hasTriangleIndices ? triangleIndices[i] : i]);
+            var p2 = matrix.Transform(positions[hasTriangleIndices ? triangleIndices[i + 1] : i + 1]);
+            var p3 = matrix.Transform(positions[hasTriangleIndices ? triangleIndices[i + 2] : i + 2]);
 
-            // the same edge is found from both of its triangles (in the opposite direction)
-            if (addedEdges != null && !addedEdges.Add(ComparePositions(p1, p2) <= 0 ? (p1, p2) : (p2, p1)))
-                continue;
-
-            edgePositions.Add(p1);
-            edgePositions.Add(p2);
+            AddEdge(edgePositions, p1, p2, addedEdges);
+            AddEdge(edgePositions, p2, p3, addedEdges);
+            AddEdge(edgePositions, p3, p1, addedEdges);
         }
+    }
+
+    private static void AddEdge(Point3DCollection edgePositions, Point3D p1, Point3D p2, HashSet<(Point3D, Point3D)> addedEdges)
+    {
+        // the same edge is found from both of its triangles (in the opposite direction)
+        if (addedEdges != null && !addedEdges.Add(ComparePositions(p1, p2) <= 0 ? (p1, p2) : (p2, p1)))
+            return;
+
+        edgePositions.Add(p1);
+        edgePositions.Add(p2);
     }
 
     private static int ComparePositions(Point3D p1, Point3D p2)
