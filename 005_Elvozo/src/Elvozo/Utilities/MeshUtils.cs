@@ -187,12 +187,13 @@ public static class MeshUtils
 
         var normals = new Vector3D[positions.Count];
 
-        int trianglePointsCount = (triangleIndices != null && triangleIndices.Count > 0) ? triangleIndices.Count : positions.Count;
+        bool hasTriangleIndices = triangleIndices != null && triangleIndices.Count > 0;
+        int trianglePointsCount = hasTriangleIndices ? triangleIndices.Count : positions.Count;
         for (int i = 0; i + 2 < trianglePointsCount; i += 3)
         {
-            int index1 = triangleIndices != null && triangleIndices.Count > 0 ? triangleIndices[i] : i;
-            int index2 = triangleIndices != null && triangleIndices.Count > 0 ? triangleIndices[i + 1] : i + 1;
-            int index3 = triangleIndices != null && triangleIndices.Count > 0 ? triangleIndices[i + 2] : i + 2;
+            int index1 = hasTriangleIndices ? triangleIndices[i] : i;
+            int index2 = hasTriangleIndices ? triangleIndices[i + 1] : i + 1;
+            int index3 = hasTriangleIndices ? triangleIndices[i + 2] : i + 2;
 
             var triangleNormal = Vector3D.CrossProduct(positions[index2] - positions[index1], positions[index3] - positions[index1]);
 
