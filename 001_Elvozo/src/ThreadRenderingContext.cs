@@ -76,9 +76,6 @@ internal class ThreadRenderingContext
         if (superShaderLightsConstantBuffer == null || lightsConstants == null)
             return;
 
-        if (_dataBuffer == null)
-            _dataBuffer = new byte[LightPacker.LightsConstantBuffer.SizeInBytes];
-
         CommonUtils.UpdateConstantBuffer(deviceContext, lightsConstants, ref _dataBuffer, superShaderLightsConstantBuffer);
     }
 
