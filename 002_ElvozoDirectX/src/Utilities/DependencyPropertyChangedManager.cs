@@ -22,7 +22,7 @@ namespace Elvozo.DirectX.Utilities
         private List<DependencyPropertyDescriptor> _dpDescriptors;
         private List<EventHandler> _eventHandlers;
 
-        private List<ChangeMonitor> _changeMonitors;
+        private List<PropertyWatcher> _changeMonitors;
 
         private WeakReference _dependencyPropertyChangedHandler;
 
@@ -67,7 +67,7 @@ namespace Elvozo.DirectX.Utilities
             // their handlers otherwise. The other lists stay null.
             if (useDataBinding)
             {
-                _changeMonitors = new List<ChangeMonitor>();
+                _changeMonitors = new List<PropertyWatcher>();
             }
             else
             {
@@ -103,10 +103,10 @@ namespace Elvozo.DirectX.Utilities
                 // Null after Dispose.
                 if (_changeMonitors != null)
                 {
-                    var changeMonitor = new ChangeMonitor(((DependencyObject) this.TargetObject), propertyPath, _skipSubPropertyChanges);
+                    var changeMonitor = new PropertyWatcher(((DependencyObject) this.TargetObject), propertyPath, _skipSubPropertyChanges);
                     // The delegate captures dependencyProperty so the handler knows which property
                     // changed.
-                    changeMonitor.PropertyChanged += delegate(object sender, EventArgs e) { OnDependencyPropertyChanged(sender, dependencyProperty); };
+                    changeMonitor.Changed += delegate(object sender, EventArgs e) { OnDependencyPropertyChanged(sender, dependencyProperty); };
 
                     _changeMonitors.Add(changeMonitor);
                 }
