@@ -25,6 +25,8 @@ namespace Zenletix.Spikemark
         public static int Main(string[] args)
         {
             String settingsPath = args.Length > 0 ? args[0] : Path.Combine(AppContext.BaseDirectory, "settings.json");
+            if (OperatingSystem.IsWindows())
+                StartWpfApplication();
             Settings settings = Start(settingsPath);
             Console.WriteLine("Spikemark: ws://127.0.0.1:" + settings.Port + SpikeService.Path + " (Ctrl-C or end of input stops it)");
 
@@ -35,6 +37,25 @@ namespace Zenletix.Spikemark
 
             Stop();
             return 0;
+        }
+
+        /// <summary>
+        /// Windows only: creates WPF's Application on a background STA thread and runs its dispatcher
+        /// there (no window; it runs until the process ends), so that SpikeService.NewMovePlease,
+        /// which goes through Application.Current.Dispatcher, makes the pendant's moves on it.
+        /// </summary>
+        static void StartWpfApplication()
+        {
+            var created = new ManualResetEventSlim();
+            var thread = new Thread(() =>
+            {
+                var app = new System.Windows.Application { ShutdownMode = System.Windows.ShutdownMode.OnExplicitShutdown };
+                created.Set();
+                app.Run();
+            }) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            created.Wait();
         }
 
         /// <summary>
