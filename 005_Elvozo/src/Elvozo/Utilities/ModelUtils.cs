@@ -408,11 +408,10 @@ namespace Elvozo.Utilities
                 delegate(ModelVisual3D childModerlVisual3D, Transform3D childTransform)
                 {
                     var childBounds = GetVisualBounds(childModerlVisual3D, checkOnlyBounds);
-                    var visualTransform = CombineTransform(childTransform, childModerlVisual3D.Transform);
                     if (!childBounds.IsEmpty)
                     {
-                        if (visualTransform != null)
-                            childBounds = visualTransform.TransformBounds(childBounds);
+                        if (childTransform != null)
+                            childBounds = childTransform.TransformBounds(childBounds);
 
                         if (!double.IsNaN(childBounds.X) && !double.IsNaN(childBounds.Y) && !double.IsNaN(childBounds.Z) &&
                             !double.IsNaN(childBounds.SizeX) && !double.IsNaN(childBounds.SizeY) && !double.IsNaN(childBounds.SizeZ))
