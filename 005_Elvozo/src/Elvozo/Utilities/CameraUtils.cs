@@ -4,7 +4,7 @@ namespace Elvozo.Utilities;
 
 /// <summary>
 /// CameraUtils converts between camera angles (heading, attitude, bank in degrees) and camera directions and between screen and world sizes.
-/// With all angles 0 the camera looks along the -Z axis with up direction +Y; positive heading turns the look direction towards -X (the camera moves to the right side of its target),
+/// With all angles 0 the camera looks along the -Z axis with up direction +Y; positive heading turns the look direction towards +X (the camera moves to the left side of its target; the cameras rotate by the negated heading change around the up axis),
 /// positive attitude turns it up and bank rotates the up direction around the look direction.
 /// </summary>
 public static class CameraUtils
@@ -17,7 +17,7 @@ public static class CameraUtils
     /// </summary>
     public static void CalculateCameraDirections(double heading, double attitude, double bank, out Vector3D lookDirection, out Vector3D upDirection)
     {
-        var rotation = new Quaternion(new Vector3D(0, 1, 0), heading) * new Quaternion(new Vector3D(1, 0, 0), attitude);
+        var rotation = new Quaternion(new Vector3D(0, 1, 0), -heading) * new Quaternion(new Vector3D(1, 0, 0), attitude);
 
         var rotationMatrix = Matrix3D.Identity;
         rotationMatrix.Rotate(rotation);
@@ -47,13 +47,13 @@ public static class CameraUtils
         {
             // Looking straight down or up: the heading is given by the up direction and bank is 0
             heading = lookDirection.Y < 0
-                ? RadiansToDegrees(Math.Atan2(-upDirection.X, -upDirection.Z))
-                : RadiansToDegrees(Math.Atan2(upDirection.X, upDirection.Z));
+                ? RadiansToDegrees(Math.Atan2(upDirection.X, -upDirection.Z))
+                : RadiansToDegrees(Math.Atan2(-upDirection.X, upDirection.Z));
             bank = 0;
             return;
         }
 
-        heading = RadiansToDegrees(Math.Atan2(-lookDirection.X, -lookDirection.Z));
+        heading = RadiansToDegrees(Math.Atan2(lookDirection.X, -lookDirection.Z));
 
         // bank is the angle from the up direction without bank to the given up direction (around the look direction)
         CalculateCameraDirections(heading, attitude, 0, out _, out var unbankedUpDirection);
