@@ -440,9 +440,6 @@ public static class Line3DFactory
         // the mesh is created and kept facing the camera by LinesUpdater
         LinesUpdater.Instance.RegisterMeshForLineMeshUpdate(lineMesh, geometryModel3D);
 
-        if (parentVisual is BaseLineVisual3D baseLineVisual3D)
-            baseLineVisual3D.IsSoftwareGeneratedMesh = true;
-
         if (WriteLineInfoTag)
             DxViewportHelper.SetLineInfo(geometryModel3D, color, thickness, isPolyLine, isClosed, startLineCap, endLineCap, miterLimit, Rect3D.Empty, linePositions);
 

@@ -1,5 +1,6 @@
 using System.Windows.Media.Media3D;
 using Elvozo.Common;
+using Elvozo.Visuals;
 
 namespace Elvozo.Utilities;
 
@@ -51,6 +52,9 @@ internal sealed class LinesUpdater : ICompositionRenderingSubscriber
             GeometryModel3DReference = new WeakReference(geometryModel3D),
             LastTransformMatrix = Constants.ZeroMatrix
         });
+
+        if (lineMesh.TargetVisual is BaseLineVisual3D baseLineVisual3D)
+            baseLineVisual3D.IsSoftwareGeneratedMesh = true;
 
         UpdateLineMesh(_registeredLineMeshes[_registeredLineMeshes.Count - 1], forceUpdate: true);
 
