@@ -89,8 +89,8 @@ internal sealed class LinesUpdater : ICompositionRenderingSubscriber
         {
             var registeredLineMesh = _registeredLineMeshes[i];
 
-            // lines whose model or visual no longer exist are removed
-            if (!registeredLineMesh.GeometryModel3DReference.IsAlive || registeredLineMesh.LineMesh.TargetVisual == null)
+            // lines whose model or both visual and viewport no longer exist are removed
+            if (!registeredLineMesh.GeometryModel3DReference.IsAlive || (registeredLineMesh.LineMesh.TargetVisual == null && registeredLineMesh.LineMesh.TargetViewport == null))
             {
                 _registeredLineMeshes.RemoveAt(i);
                 continue;
