@@ -51,16 +51,11 @@ public abstract class BaseLineVisual3D : BaseVisual3D
         new PropertyMetadata(LineCap.Flat, BaseVisual3D.OnPropertyChanged));
 
     /// <summary>
-    /// Occurs when the software generated line mesh is created again.
-    /// </summary>
-    public event EventHandler? GeometryChanged;
-
-    /// <summary>
-    /// Raises the GeometryChanged event; called after the software generated line mesh is created.
+    /// Asks LinesUpdater to bring the line meshes up to date on the next rendering; called after the software generated line mesh is created.
     /// </summary>
     protected void OnGeometryChanged()
     {
-        GeometryChanged?.Invoke(this, EventArgs.Empty);
+        Elvozo.Utilities.LinesUpdater.Instance.Refresh(doUpdateNow: false);
     }
 
     /// <summary>
