@@ -1,5 +1,6 @@
 using System.Windows.Media.Media3D;
 using Elvozo.Common;
+using Elvozo.Visuals;
 
 namespace Elvozo.Utilities;
 
@@ -52,6 +53,9 @@ internal sealed class LinesUpdater : ICompositionRenderingSubscriber
             LastTransformMatrix = Constants.ZeroMatrix
         });
 
+        if (lineMesh.TargetVisual is BaseLineVisual3D baseLineVisual3D)
+            baseLineVisual3D.IsSoftwareGeneratedMesh = true;
+
         UpdateLineMesh(_registeredLineMeshes[_registeredLineMeshes.Count - 1], forceUpdate: true);
 
         CompositionRenderingHelper.Instance.Subscribe(this);
@@ -85,8 +89,8 @@ internal sealed class LinesUpdater : ICompositionRenderingSubscriber
         {
             var registeredLineMesh = _registeredLineMeshes[i];
 
-            // lines whose model or visual no longer exist are removed
-            if (!registeredLineMesh.GeometryModel3DReference.IsAlive || registeredLineMesh.LineMesh.TargetVisual == null)
+            // lines whose model or both visual and viewport no longer exist are removed
+            if (!registeredLineMesh.GeometryModel3DReference.IsAlive || (registeredLineMesh.LineMesh.TargetVisual == null && registeredLineMesh.LineMesh.TargetViewport == null))
             {
                 _registeredLineMeshes.RemoveAt(i);
                 continue;
