@@ -1,7 +1,5 @@
-// Stand-in: WpfInteropSettings holds the settings of DXViewportView for sharing a WPF Viewport3D between views.
-// IsSharingEnabled works as its name says. UpdateLineThickness is called when the DXScene's hardware 3D line settings change;
-// updating the toolkit's WPF line meshes is done by the toolkit's LinesUpdater, which is internal to the toolkit, so it changes nothing here.
 using System.Windows.Controls;
+using Elvozo.Utilities;
 
 namespace Elvozo.DirectX.Controls
 {
@@ -21,10 +19,12 @@ namespace Elvozo.DirectX.Controls
         }
 
         /// <summary>
-        /// Called when the line settings of the DXScene that shows the viewport change (see the note at the top of the file).
+        /// Called when the DXScene that shows the viewport creates its device and when its hardware 3D line settings change:
+        /// the toolkit's LinesUpdater brings its software line meshes up to date now.
         /// </summary>
         public void UpdateLineThickness(Viewport3D viewport3D)
         {
+            LinesUpdater.Instance.Refresh(doUpdateNow: true);
         }
     }
 }
