@@ -1697,8 +1697,7 @@ namespace Elvozo.DirectX.Controls
             }
             catch (SharpDXException dxEx)
             {
-                // On this path only SharpDX errors are handled. Any other exception propagates
-                // after the finally block.
+                // On this path only SharpDX errors are handled. Any other exception propagates.
                 if (DXScene != null && (dxEx.ResultCode == SharpDX.DXGI.ResultCode.DeviceRemoved || dxEx.ResultCode == SharpDX.DXGI.ResultCode.DeviceReset))
                     DXScene.HandleDeviceRemoved("Device removed in Update", dxEx);
                 else

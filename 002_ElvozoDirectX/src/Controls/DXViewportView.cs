@@ -517,39 +517,37 @@ namespace Elvozo.DirectX.Controls
 
             if (dxScene != null)
             {
+                if (dxScene.RootNode != null)
                 {
-                    if (dxScene.RootNode != null)
+                    // A root node that is itself a collection node is dropped whole; any other
+                    // root keeps its own children and loses only its collection nodes, so a
+                    // previous Viewport3D's children are never rendered twice.
+                    if (dxScene.RootNode is WpfVisual3DCollectionNode)
                     {
-                        // A root node that is itself a collection node is dropped whole; any other
-                        // root keeps its own children and loses only its collection nodes, so a
-                        // previous Viewport3D's children are never rendered twice.
-                        if (dxScene.RootNode is WpfVisual3DCollectionNode)
+                        dxScene.RootNode = null; // Just clean the root node
+                    }
+                    else
+                    {
+                        // Remove all WpfVisual3DCollectionNodes from existing root node
+                        var childNodes = dxScene.RootNode.ChildNodes;
+                        // The loop runs backwards so that RemoveChildAt does not shift the
+                        // indexes of children still to be checked.
+                        for (int i = childNodes.Count - 1; i >= 0; i--)
                         {
-                            dxScene.RootNode = null; // Just clean the root node
-                        }
-                        else
-                        {
-                            // Remove all WpfVisual3DCollectionNodes from existing root node
-                            var childNodes = dxScene.RootNode.ChildNodes;
-                            // The loop runs backwards so that RemoveChildAt does not shift the
-                            // indexes of children still to be checked.
-                            for (int i = childNodes.Count - 1; i >= 0; i--)
+                            if (childNodes[i] is WpfVisual3DCollectionNode)
                             {
-                                if (childNodes[i] is WpfVisual3DCollectionNode)
-                                {
-                                    dxScene.RootNode.RemoveChildAt(i);
-                                }
+                                dxScene.RootNode.RemoveChildAt(i);
                             }
                         }
                     }
-
-                    // This also covers the case where the old collection-node root was just
-                    // cleared above, giving a fresh named root node.
-                    if (dxScene.RootNode == null)
-                        dxScene.RootNode = new SceneNode(RootSceneNodeName);
-
-                    dxScene.RootNode.AddChild(_wpfVisual3DCollectionNode);
                 }
+
+                // This also covers the case where the old collection-node root was just
+                // cleared above, giving a fresh named root node.
+                if (dxScene.RootNode == null)
+                    dxScene.RootNode = new SceneNode(RootSceneNodeName);
+
+                dxScene.RootNode.AddChild(_wpfVisual3DCollectionNode);
 
                 // The camera is updated only after the root node exists, because UpdateWpfCamera
                 // needs dxScene and notifies a camera change on it.
