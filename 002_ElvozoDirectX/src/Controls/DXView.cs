@@ -76,11 +76,6 @@ namespace Elvozo.DirectX.Controls
         /// </summary>
         public event EventHandler<EventArgs> Disposing;
 
-        /// <summary>
-        /// Gets a value that is true while Dispose is releasing the resources of this instance.
-        /// </summary>
-        public bool IsDisposing { get; private set; }
-
         // This is a backing field for the Disposables property.
         private DisposeList _disposeList;
 
@@ -2316,8 +2311,6 @@ namespace Elvozo.DirectX.Controls
                     // resources.
                     UnsubscribeSceneRendering();
 
-                    IsDisposing = true;
-
                     var handler = Disposing;
                     if (handler != null)
                         handler(this, EventArgs.Empty);
@@ -2372,7 +2365,6 @@ namespace Elvozo.DirectX.Controls
             {
                 // IsDisposed is set even when an exception leaves the block above.
                 IsDisposed = true;
-                IsDisposing = false;
             }
         }
 

@@ -707,9 +707,7 @@ namespace Elvozo.DirectX
             }
 
 
-            // This uses Width and Height, which equal the back buffer size only when supersampling
-            // is 1.
-            StagingBackBufferDescription = this.DXDevice.CreateTexture2DDescription(Width, Height, DXDevice.NoMultisamplingSampleDescription, createRenderTarget: false, createAsShared: false, createAsCPUReadTexture: true);
+            StagingBackBufferDescription = this.DXDevice.CreateTexture2DDescription(BackBufferDescription.Width, BackBufferDescription.Height, DXDevice.NoMultisamplingSampleDescription, createRenderTarget: false, createAsShared: false, createAsCPUReadTexture: true);
 
             StagingBackBuffer = this.DXDevice.CreateTexture2D(StagingBackBufferDescription);
 

@@ -13,11 +13,6 @@ namespace Elvozo.DirectX
         bool IsDisposed { get; }
 
         /// <summary>
-        /// Gets a boolean value that specifies whether the current instance is disposing.
-        /// </summary>
-        bool IsDisposing { get; }
-
-        /// <summary>
         /// Occurs when the current instance is disposing.
         /// </summary>
         event EventHandler<EventArgs> Disposing;
