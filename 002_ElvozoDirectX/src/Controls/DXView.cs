@@ -76,11 +76,6 @@ namespace Elvozo.DirectX.Controls
         /// </summary>
         public event EventHandler<EventArgs> Disposing;
 
-        /// <summary>
-        /// Gets a value that is true while Dispose is releasing the resources of this instance.
-        /// </summary>
-        public bool IsDisposing { get; private set; }
-
         // This is a backing field for the Disposables property.
         private DisposeList _disposeList;
 
@@ -1697,8 +1692,7 @@ namespace Elvozo.DirectX.Controls
             }
             catch (SharpDXException dxEx)
             {
-                // On this path only SharpDX errors are handled. Any other exception propagates
-                // after the finally block.
+                // On this path only SharpDX errors are handled. Any other exception propagates.
                 if (DXScene != null && (dxEx.ResultCode == SharpDX.DXGI.ResultCode.DeviceRemoved || dxEx.ResultCode == SharpDX.DXGI.ResultCode.DeviceReset))
                     DXScene.HandleDeviceRemoved("Device removed in Update", dxEx);
                 else
@@ -2317,8 +2311,6 @@ namespace Elvozo.DirectX.Controls
                     // resources.
                     UnsubscribeSceneRendering();
 
-                    IsDisposing = true;
-
                     var handler = Disposing;
                     if (handler != null)
                         handler(this, EventArgs.Empty);
@@ -2373,7 +2365,6 @@ namespace Elvozo.DirectX.Controls
             {
                 // IsDisposed is set even when an exception leaves the block above.
                 IsDisposed = true;
-                IsDisposing = false;
             }
         }
 
