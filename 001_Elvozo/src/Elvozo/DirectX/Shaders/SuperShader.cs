@@ -52,6 +52,7 @@ namespace Elvozo.DirectX.Shaders
 
         private IList<ILight> _lights;
         private RenderingContext _renderingContext;
+        private Material _material;
         private ShaderQuality _currentShaderQuality;
         private int _renderingPassIndex;
 
@@ -201,6 +202,8 @@ namespace Elvozo.DirectX.Shaders
         {
             if (_renderingContext == null)
                 throw new DXEngineException("ApplyMaterial called without calling ApplyPerFrameSettings. This is usually caused by not registering the effect to EffectsManager.");
+
+            _material = material;
 
             var contextStatesManager = _renderingContext.ContextStatesManager;
             var commonStates = _renderingContext.CommonStates;
@@ -378,12 +381,22 @@ namespace Elvozo.DirectX.Shaders
         }
 
         /// <summary>
-        /// Called by an effect that uses the SuperShader's settings and then binds its own pixel shader and resources (for example EnvironmentalMapEffect).
-        /// The bindings of ApplyMaterial stay (the effect keeps the SuperShader's rendering when it binds nothing); ApplyMaterial binds the shaders
-        /// and resources again for each object, so nothing that the effect replaces needs to be forgotten here.
+        /// Called by an effect that uses the SuperShader's settings and then binds its own pixel shader and resources (for example EnvironmentalMapEffect):
+        /// applies the settings that the material of the last ApplyMaterial call sets for itself over the SuperShader's states
+        /// (the depth buffer use of an IZBufferStateMaterial instead of the default opaque or transparent depth stencil state).
         /// </summary>
         public void ApplyMaterialOverrides()
         {
+            var zBufferStateMaterial = _material as IZBufferStateMaterial;
+            if (zBufferStateMaterial == null)
+                return;
+
+            var commonStates = _renderingContext.CommonStates;
+
+            if (zBufferStateMaterial.ReadZBuffer)
+                _renderingContext.ContextStatesManager.DepthStencilState = zBufferStateMaterial.WriteZBuffer ? commonStates.DepthReadWrite : commonStates.DepthRead;
+            else
+                _renderingContext.ContextStatesManager.DepthStencilState = zBufferStateMaterial.WriteZBuffer ? commonStates.DepthWrite : commonStates.DepthNone;
         }
 
         private void PackLightsForRenderingPass(int renderingPassIndex)
@@ -494,6 +507,7 @@ namespace Elvozo.DirectX.Shaders
                 _perFrameLightsConstantsBuffer = null;
                 _shadowDepthView = null;
                 _renderingContext = null;
+                _material = null;
                 _lights = null;
             }
 
