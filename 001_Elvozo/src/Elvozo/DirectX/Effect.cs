@@ -64,7 +64,7 @@ namespace Elvozo.DirectX
         /// <summary>
         /// Resets LastUsedFrameNumber to -1 so that ApplyPerFrameSettings is called again in the next frame.
         /// </summary>
-        public void ResetLastUsedFrameNumber()
+        public virtual void ResetLastUsedFrameNumber()
         {
             LastUsedFrameNumber = -1;
         }

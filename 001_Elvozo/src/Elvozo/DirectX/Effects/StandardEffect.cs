@@ -343,6 +343,19 @@ namespace Elvozo.DirectX.Effects
         #endregion
 
 
+        /// <summary>
+        /// Also resets the SuperShader's LastUsedFrameNumber: a MultiMapMaterial in a frame that uses the DirectionalLightShader
+        /// then applies the SuperShader's per frame settings (camera) again (for example for the right eye of a VR frame).
+        /// </summary>
+        public override void ResetLastUsedFrameNumber()
+        {
+            base.ResetLastUsedFrameNumber();
+
+            if (mySuperShader != null)
+                mySuperShader.ResetLastUsedFrameNumber();
+        }
+
+
         #region ResetRenderableGeometryMaterialFlagsValue
         /// <summary>
         /// Every renderable geometry contains RenderableGeometryMaterialFlagsValue that is used by SuperShader to determine required treatment for the material.

@@ -102,6 +102,14 @@ namespace Elvozo.DirectX.Shaders
             _perFrameLightsData.Lights = new LightPacker.LightData[LightPacker.MaxLights];
         }
 
+        /// <summary>
+        /// Resets LastUsedFrameNumber to -1 so that ApplyPerFrameSettings is called again in the same frame number (see StandardEffect.ApplyMaterial).
+        /// </summary>
+        public void ResetLastUsedFrameNumber()
+        {
+            LastUsedFrameNumber = -1;
+        }
+
         /// <inheritdoc />
         public void PreloadShaders()
         {
