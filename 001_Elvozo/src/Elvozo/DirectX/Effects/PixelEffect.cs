@@ -132,10 +132,12 @@ namespace Elvozo.DirectX.Effects
 
                 textureBlendState = diffuseTextureMaterial.TextureBlendState;
                 _perObjectConstants.AlphaClipThreshold = diffuseTextureMaterial.AlphaClipThreshold;
+                _perObjectConstants.TextureSize = new Vector2(pixelMaterial.TextureSize.Width, pixelMaterial.TextureSize.Height);
             }
             else
             {
                 _perObjectConstants.AlphaClipThreshold = 0;
+                _perObjectConstants.TextureSize = Vector2.Zero;
             }
 
             _perObjectConstants.World = renderableGeometry.IsWorldMatrixIdentity ? Matrix.Identity : renderableGeometry.WorldMatrix;
@@ -295,6 +297,7 @@ namespace Elvozo.DirectX.Effects
             [FieldOffset(64)] public Color4 PixelColor;
             [FieldOffset(80)] public float PixelSize;
             [FieldOffset(84)] public float AlphaClipThreshold;
+            [FieldOffset(88)] public Vector2 TextureSize; // size of a textured pixel; (0, 0) when it is sized by PixelSize
         }
     }
 }

@@ -26,5 +26,10 @@ namespace Elvozo.DirectX.Materials
         /// Gets a boolean that specifies if the pixels are rendered as circles.
         /// </summary>
         bool IsCircularPixel { get; }
+
+        /// <summary>
+        /// Gets the size of a textured pixel (Size2.Empty when the pixel is sized by PixelSize).
+        /// </summary>
+        Size2 TextureSize { get; }
     }
 }
