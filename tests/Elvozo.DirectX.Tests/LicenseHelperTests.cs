@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Elvozo.Licensing.DXEngine;
 using Xunit;
 
@@ -33,6 +34,20 @@ namespace Elvozo.DirectX.Tests
             // The key that was set is verified when a DXScene is initialized: a made-up key does not pass, so the engine runs as a trial.
             LicenseValidator.ValidateDXEngine(new DXScene(new DXDevice(new DXDeviceConfiguration())));
             Assert.True(LicenseStatus.Trial.IsActivated);
+        }
+
+        [Fact]
+        public void TrialSprite_Has128x64PixelsOfWhichSomeCanBeSeen()
+        {
+            // DXScene draws this B8G8R8A8 sprite (128x64, 512 bytes a row) over the scene while the engine runs as a trial.
+            using (var stream = typeof(DXScene).Assembly.GetManifestResourceStream("Elvozo.DirectX.Resources.DXEngineTrial.dat"))
+            {
+                var bytes = new byte[stream.Length];
+                stream.ReadExactly(bytes);
+
+                Assert.Equal(128 * 64 * 4, bytes.Length);
+                Assert.True(Enumerable.Range(0, 128 * 64).Any(pixel => bytes[pixel * 4 + 3] != 0)); // alpha
+            }
         }
     }
 }
