@@ -33,7 +33,7 @@ namespace Elvozo.Common.DXEngine
             {
                 WindowTitle = ProductInfo.ProductName,
                 Heading = ProductInfo.ProductName + " is not licensed",
-                Message = string.Format("{0} ({1}) is used without a valid license.\r\nLicenses can be purchased on {2}", ProductInfo.ProductName, licensedObject.GetType().Name, ProductInfo.PurchaseLink),
+                Message = string.Format("{0} ({1}) is used without a valid license.\r\nLicenses can be purchased on {2}", ProductInfo.ProductName, (licensedObject as Type ?? licensedObject.GetType()).Name, ProductInfo.PurchaseLink),
                 ShowCancelButton = false,
                 ExitOnClose = true
             };
