@@ -394,6 +394,17 @@ namespace Elvozo.DirectX
         private BlendState nonPremultipliedAlphaBlend;
 
         /// <summary>
+        /// Gets the common depth stencil state that reads and writes the depth buffer as specified (the depth buffer use of an IZBufferStateMaterial).
+        /// </summary>
+        public DepthStencilState GetDepthStencilState(bool readZBuffer, bool writeZBuffer)
+        {
+            if (readZBuffer)
+                return writeZBuffer ? DepthReadWrite : DepthRead;
+
+            return writeZBuffer ? DepthWrite : DepthNone;
+        }
+
+        /// <summary>
         /// Gets a CommmonState.DepthReadWrite that has reading from and writing to depth buffer enabled.<para/>
         /// This state is used by default for DefaultOpaqueDepthStencilState and DefaultTransparentDepthStencilState.
         /// </summary>

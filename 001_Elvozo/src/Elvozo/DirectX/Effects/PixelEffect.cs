@@ -193,12 +193,7 @@ namespace Elvozo.DirectX.Effects
 
             var zBufferStateMaterial = material as IZBufferStateMaterial;
             if (zBufferStateMaterial != null)
-            {
-                if (zBufferStateMaterial.ReadZBuffer)
-                    contextStatesManager.DepthStencilState = zBufferStateMaterial.WriteZBuffer ? commonStates.DepthReadWrite : commonStates.DepthRead;
-                else
-                    contextStatesManager.DepthStencilState = zBufferStateMaterial.WriteZBuffer ? commonStates.DepthWrite : commonStates.DepthNone;
-            }
+                contextStatesManager.DepthStencilState = commonStates.GetDepthStencilState(zBufferStateMaterial.ReadZBuffer, zBufferStateMaterial.WriteZBuffer);
 
             contextStatesManager.SetRasterizerState(commonStates.CullNone, renderableGeometry.IsFrontCounterClockwise);
         }

@@ -399,12 +399,7 @@ namespace Elvozo.DirectX.Shaders
             if (zBufferStateMaterial == null)
                 return;
 
-            var commonStates = _renderingContext.CommonStates;
-
-            if (zBufferStateMaterial.ReadZBuffer)
-                _renderingContext.ContextStatesManager.DepthStencilState = zBufferStateMaterial.WriteZBuffer ? commonStates.DepthReadWrite : commonStates.DepthRead;
-            else
-                _renderingContext.ContextStatesManager.DepthStencilState = zBufferStateMaterial.WriteZBuffer ? commonStates.DepthWrite : commonStates.DepthNone;
+            _renderingContext.ContextStatesManager.DepthStencilState = _renderingContext.CommonStates.GetDepthStencilState(zBufferStateMaterial.ReadZBuffer, zBufferStateMaterial.WriteZBuffer);
         }
 
         private void PackLightsForRenderingPass(int renderingPassIndex)
