@@ -89,10 +89,10 @@ internal class BackgroundThread : IDisposable
 
                 // A null action, such as the wake-up signal sent by Stop after Dispose clears the
                 // delegates, ends the loop instead of invoking null.
-                if (actionToExec == null)
+                if (actionToExec == null || !IsRunning)
                     _isAborting = true;
 
-                if (!_isAborting)
+                if (!_isAborting && IsRunning)
                 {
                     Exception taskException = null;
 
