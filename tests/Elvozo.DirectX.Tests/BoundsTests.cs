@@ -46,6 +46,18 @@ namespace Elvozo.DirectX.Tests
             Assert.False(new Bounds(new BoundingBox(new Vector3(0, 0, 0), new Vector3(1, 1, 1))).IsEmpty);
         }
 
+        [Fact]
+        public void Clone_OfPointBounds_IsNotEmpty()
+        {
+            var bounds = new Bounds();
+            bounds.Add(new Vector3(1, 2, 3));
+
+            var clone = bounds.Clone();
+
+            Assert.False(clone.IsEmpty);
+            Assert.Equal(bounds, clone);
+        }
+
         public static TheoryData<Matrix, Vector3, Vector3> TransformCases()
         {
             return new TheoryData<Matrix, Vector3, Vector3>

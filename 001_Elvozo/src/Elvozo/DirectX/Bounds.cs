@@ -805,12 +805,11 @@ namespace Elvozo.DirectX
         /// <returns>cloned Bounds object</returns>
         public Bounds Clone()
         {
-            // This goes through the BoundingBox constructor, so a NaN or point-sized box may come
-            // back marked empty.
+            // The minimum and maximum constructor keeps the box as is and marks the copy non-empty.
             if (IsEmpty)
                 return new Bounds();
 
-            return new Bounds(_boundingBox);
+            return new Bounds(_boundingBox.Minimum, _boundingBox.Maximum);
         }
 
 
