@@ -793,10 +793,10 @@ namespace Elvozo.DirectX
             {
                 if (wireframeMultisampleCullClockwise == null)
                 {
-                    // This state culls with CullMode.Front, whereas CullClockwiseMultisample uses
-                    // CullMode.Back with the same last argument.
+                    // This state culls with CullMode.Back, as CullClockwiseMultisample does with
+                    // the same last argument.
                     wireframeMultisampleCullClockwise = parentDXDevice.CreateRasterizerState(
-                        CullMode.Front, // D3D11_CULL_FRONT
+                        CullMode.Back,  // D3D11_CULL_BACK
                         FillMode.Wireframe, // D3D11_FILL_WIREFRAME
                         true, // multisampleEnabled
                         FlagOnAlt
