@@ -243,13 +243,25 @@ namespace Elvozo.DirectX
         }
 
         /// <summary>
-        /// This returns the reference hash, so two instances that Equals reports as equal can have
-        /// different hash codes. Such instances do not find each other when used as keys in a
-        /// hash-based collection.
+        /// This combines the settings that Equals compares, so two instances that Equals reports as
+        /// equal have the same hash code and find each other when used as keys in a hash-based
+        /// collection.
         /// </summary>
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            unchecked
+            {
+                int hash = HitTestFilterCallback != null ? HitTestFilterCallback.GetHashCode() : 0;
+                hash = hash * 31 + UseMultiThreading.GetHashCode();
+                hash = hash * 31 + GetOnlyFrontFacingTriangles.GetHashCode();
+                hash = hash * 31 + GetOnlyOneHitPerSceneNode.GetHashCode();
+                hash = hash * 31 + ReportAllHitTrianglesWhenEdgeIsHit.GetHashCode();
+                hash = hash * 31 + MeshPositionsCountForOctTreeGeneration;
+                hash = hash * 31 + GenerateOctTreeOnMeshInitialization.GetHashCode();
+                hash = hash * 31 + OctTreeMaxNodeLevel;
+                hash = hash * 31 + (OctTreeExpandChildBoundingBoxes == 0f ? 0 : OctTreeExpandChildBoundingBoxes.GetHashCode());
+                return hash;
+            }
         }
     }
 }
