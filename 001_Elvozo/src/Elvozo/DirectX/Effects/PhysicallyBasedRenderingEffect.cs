@@ -468,7 +468,7 @@ namespace Elvozo.DirectX.Effects
 
 
             // If no ambient occlusion is defined, try to get it from the environment ssao shadow map
-            if (ambientOcclusionTexture == null)
+            if (_perObjectConstantsValue.HasAmbientOcclusionMap == 0)
             {
                 var ssaoShadowMapShaderResourceView = _renderingContext.DXScene.SSAOShadowMapShaderResourceView;
                 if (ssaoShadowMapShaderResourceView != null)
