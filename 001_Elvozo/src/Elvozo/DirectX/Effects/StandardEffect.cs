@@ -102,9 +102,18 @@ namespace Elvozo.DirectX.Effects
             if (this.IsInitialized)
                 return;
 
-            // Only the device is recorded here. The shaders are created on demand and are
-            // initialized with this device when it is not null.
+            // The device is recorded here, and shaders that already exist are initialized with it.
+            // Other shaders are created on demand and are initialized with this device when it is not null.
             this.parentDXDevice = dxDevice;
+
+            if (dxDevice != null)
+            {
+                if (this.myDirectionalLightShader != null)
+                    this.myDirectionalLightShader.InitializeResources(dxDevice);
+
+                if (this.mySuperShader != null)
+                    this.mySuperShader.InitializeResources(dxDevice);
+            }
 
             // Call base as last as possible (base.OnInitializeResources(dxDevice) will set the IsInitialized flag so that further calls will be skipped)
             base.OnInitializeResources(dxDevice);
