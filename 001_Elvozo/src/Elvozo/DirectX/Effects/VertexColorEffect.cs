@@ -121,7 +121,7 @@ namespace Elvozo.DirectX.Effects
         /// </summary>
         public override InputLayoutType RequiredInputLayoutType
         {
-            get { return InputLayoutType.Position; }
+            get { return InputLayoutType.Position | InputLayoutType.Normal; }
         }
 
         /// <summary>
