@@ -47,5 +47,18 @@ namespace Elvozo.DirectX.Tests
             Assert.True(effectsManager.IsEffectRegistered(StandardEffect.EffectName));
             Assert.False(effectsManager.IsCustomStandardEffect);
         }
+
+        [Fact]
+        public void GetStandardEffect_DoesNotReturnTheDisposedStandardEffect()
+        {
+            var effectsManager = new EffectsManager();
+            var first = effectsManager.GetStandardEffect();
+            first.DisposeAllReferences();
+
+            var second = effectsManager.GetStandardEffect();
+
+            Assert.NotSame(first, second);
+            Assert.False(second.IsDisposed);
+        }
     }
 }

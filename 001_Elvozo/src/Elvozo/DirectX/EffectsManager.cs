@@ -626,6 +626,8 @@ namespace Elvozo.DirectX
                 // standardEffect remembers the built-in or found StandardEffect. It is used when
                 // there is no live custom instance.
                 Effect effectInstance = standardEffect;
+                if ((effectInstance != null) && effectInstance.IsDisposed)
+                    effectInstance = null;
 
                 // Try to find standard effect instance
                 if (effectInstance == null)
