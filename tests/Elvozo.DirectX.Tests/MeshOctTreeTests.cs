@@ -93,6 +93,18 @@ namespace Elvozo.DirectX.Tests
             Assert.Null(hitHelper.GetNextHitTestResult(ref ray, hitTestContext, second.TriangleIndex + 1));
         }
 
+        [Fact]
+        public void HitTest_AcceptsADirectionWhoseComponentsSumToZero()
+        {
+            CreateTwoLayers(out var vertices, out var indices);
+            var ray = new Ray(new Vector3(2.3f, 2.6f, 10f), new Vector3(1, 1, -2));
+
+            var hit = HitTester.HitTest(ray, vertices, indices, false, 0, false);
+
+            Assert.NotNull(hit);
+            Assert.Equal(5f, hit.HitPosition.Z, 4);
+        }
+
         [Theory]
         [InlineData(11f, 5f, -10f, 0f, 0f, 1f)]  // passes beside the mesh
         [InlineData(5f, 5f, -10f, 0f, 0f, -1f)]  // points away from the mesh

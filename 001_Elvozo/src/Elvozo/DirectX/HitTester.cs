@@ -736,9 +736,8 @@ namespace Elvozo.DirectX
         }
 
         /// <summary>
-        /// Rejects a NaN or infinite origin or direction. The zero check is applied to the sum of
-        /// the components, so a direction such as (1, -1, 0) is also rejected, not only a zero
-        /// vector.
+        /// Rejects a NaN or infinite origin or direction. The zero check is applied to each
+        /// component, so only a zero direction vector is rejected.
         /// </summary>
         internal static bool IsValidRay(ref Ray ray)
         {
@@ -752,7 +751,7 @@ namespace Elvozo.DirectX
             x = ray.Direction.X;
             y = ray.Direction.Y;
             z = ray.Direction.Z;
-            if (float.IsNaN(x) || float.IsInfinity(x) || float.IsNaN(y) || float.IsInfinity(y) || float.IsNaN(z) || float.IsInfinity(z) || MathUtil.IsZero(x + y + z))
+            if (float.IsNaN(x) || float.IsInfinity(x) || float.IsNaN(y) || float.IsInfinity(y) || float.IsNaN(z) || float.IsInfinity(z) || (MathUtil.IsZero(x) && MathUtil.IsZero(y) && MathUtil.IsZero(z)))
             {
                 return false;
             }
