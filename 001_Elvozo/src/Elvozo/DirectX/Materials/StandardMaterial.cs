@@ -76,8 +76,7 @@ namespace Elvozo.DirectX.Materials
         /// </summary>
         public bool HasTransparency
         {
-            // The Color4 constructor derives this from alpha; the Color3/alpha constructor does
-            // not, so Alpha < 1 there leaves it false.
+            // The Color4 and Color3/alpha constructors derive this from alpha.
             get { return _hasTransparency; }
             set { _hasTransparency = value; }
         }
@@ -256,9 +255,10 @@ namespace Elvozo.DirectX.Materials
         {
             // Defaults first so the arguments override them.
             SetDefaultValues();
-            // HasTransparency stays false even when alpha is below 1.
+            // HasTransparency is true when alpha is below 1.
             this.DiffuseColor = diffuseColor;
             this.Alpha = alpha;
+            this.HasTransparency = this.Alpha < 1;
         }
 
 
@@ -274,7 +274,7 @@ namespace Elvozo.DirectX.Materials
             DiffuseColor = new Color3(diffuseColorWithAlpha.Red, diffuseColorWithAlpha.Green, diffuseColorWithAlpha.Blue);
             // For example, a color with alpha 0.5 gives Alpha 0.5 and HasTransparency true.
             this.Alpha = diffuseColorWithAlpha.Alpha;
-            // Only this constructor derives transparency from alpha.
+            // Transparency is derived from alpha.
             this.HasTransparency = this.Alpha < 1;
         }
 
