@@ -402,9 +402,8 @@ namespace Elvozo.DirectX
                         // if indices and vertices are the same - we can update the materials
                         if (material == null)
                         {
-                            // The primitive keeps its queue but has no material.
-                            renderableMeshPrimitive.Material = null;
-                            dirtyFlag |= SceneNodeDirtyFlags.MaterialPropertiesChanged;
+                            // Without a material the primitive cannot stay queued, so renderable objects are collected again.
+                            dirtyFlag |= SceneNodeDirtyFlags.MaterialChanged;
                         }
                         else if (renderableMeshPrimitive.Material != material)
                         {
@@ -490,6 +489,23 @@ namespace Elvozo.DirectX
                     // The inverse transpose, used for normals, must be recalculated after every
                     // change of WorldMatrix.
                     _renderableMeshPrimitive.CalculateWorldInverseTransposeMatrix();
+                }
+            }
+            else if (_renderableMeshPrimitives != null)
+            {
+                for (int i = 0; i < _renderableMeshPrimitives.Count; i++)
+                {
+                    RenderableMeshPrimitive renderableMeshPrimitive = _renderableMeshPrimitives[i].Item2;
+                    if (this.IsWorldMatrixIdentity)
+                    {
+                        renderableMeshPrimitive.IsWorldMatrixIdentity = true;
+                    }
+                    else
+                    {
+                        renderableMeshPrimitive.IsWorldMatrixIdentity = false;
+                        renderableMeshPrimitive.WorldMatrix = this.WorldMatrix;
+                        renderableMeshPrimitive.CalculateWorldInverseTransposeMatrix();
+                    }
                 }
             }
 
