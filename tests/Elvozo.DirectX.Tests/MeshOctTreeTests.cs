@@ -94,6 +94,24 @@ namespace Elvozo.DirectX.Tests
         }
 
         [Fact]
+        public void GetAllHitResults_ReturnsEveryHitTriangleOfAChildNode()
+        {
+            // Triangle 0 lies in one corner; triangles 1 and 2 lie above each other in the opposite corner's node.
+            var positions = new[]
+            {
+                new Vector3(0, 0, 0), new Vector3(1, 0, 0), new Vector3(0, 1, 0),
+                new Vector3(6, 6, 6), new Vector3(9, 6, 6), new Vector3(6, 9, 6),
+                new Vector3(6, 6, 9), new Vector3(9, 6, 9), new Vector3(6, 9, 9),
+            };
+            var octTree = new MeshOctTree(positions, null, maxNodeLevel: 2);
+            var ray = new Ray(new Vector3(6.5f, 6.5f, 20f), new Vector3(0, 0, -1));
+
+            var hits = octTree.GetAllHitResults(ref ray, CreateHitTestContext());
+
+            Assert.Equal(new[] { 2, 1 }, hits.Select(h => h.TriangleIndex));
+        }
+
+        [Fact]
         public void HitTest_AcceptsADirectionWhoseComponentsSumToZero()
         {
             CreateTwoLayers(out var vertices, out var indices);

@@ -97,12 +97,10 @@ namespace Elvozo.DirectX
                 if (lastHitResult != null)
                 {
                     // The start index is set past each hit, so the same triangle should not come
-                    // back twice. This check stops the loop if the last stored result has the same
-                    // node-local index again. It is only made after the first pass, and at that
-                    // point the stored result already holds the original index while the new one
-                    // holds a node-local index.
+                    // back twice. This check stops the loop if a pass returns a node-local index
+                    // before the current start index. It is only made after the first pass.
                     if (hitResults.Count > 0 && 
-                        (lastHitResult.TriangleIndex == hitResults[hitResults.Count - 1].TriangleIndex) &&
+                        (lastHitResult.TriangleIndex < startTriangleIndexInNode) &&
                         startTriangleIndexInNode > 0)
                     {
                         // Last searched triangle is same as previous - break
