@@ -115,7 +115,7 @@ namespace Elvozo.DirectX
                 ArraySize         = 1,
                 SampleDescription = new SharpDX.DXGI.SampleDescription(1, 0),
                 Usage             = ResourceUsage.Dynamic,
-                CpuAccessFlags    = CpuAccessFlags.Write,
+                CpuAccessFlags    = CpuAccessFlags.None,
                 Format            = _dxgiFormat
             };
 
