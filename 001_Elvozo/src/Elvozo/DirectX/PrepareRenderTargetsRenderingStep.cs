@@ -57,7 +57,7 @@ namespace Elvozo.DirectX
             d3dDeviceContext.ClearRenderTargetView(backBufferRenderTargetView, dxScene.BackgroundColor);
 
             if (depthStencilView != null)
-                d3dDeviceContext.ClearDepthStencilView(depthStencilView, DepthStencilClearFlags.Depth, 1.0f, (byte) 0);
+                d3dDeviceContext.ClearDepthStencilView(depthStencilView, DepthStencilClearFlags.Depth | DepthStencilClearFlags.Stencil, 1.0f, (byte) 0);
 
 
             // Setting default shader resources and rasterizer states
