@@ -239,9 +239,9 @@ namespace Elvozo.DirectX
                 _varianceShadowRenderingProvider.ChangeBackBufferRenderingStep.IsEnabled = true;
                 _varianceShadowRenderingProvider.RenderNonShadowObjectsRenderingStep.IsEnabled = true;
 
-                // A blur size of 0 or less skips the blur step; the filter width is reassigned so
+                // A blur size of 1 or less skips the blur step; the filter width is reassigned so
                 // a changed provider setting takes effect without reinitialization.
-                if (_varianceShadowRenderingProvider.ShadowDepthBluringSize > 0)
+                if (_varianceShadowRenderingProvider.ShadowDepthBluringSize > 1)
                 {
                     _depthBlurPostProcess1.FilterWidth = _varianceShadowRenderingProvider.ShadowDepthBluringSize;
                     _depthBlurPostProcess2.FilterWidth = _varianceShadowRenderingProvider.ShadowDepthBluringSize;
@@ -508,8 +508,20 @@ namespace Elvozo.DirectX
 
 
             // Create shadow map texture and other objects
-            if (_usedShadowMapSize != _varianceShadowRenderingProvider.ShadowMapSize)
+            if (_usedShadowMapSize != _varianceShadowRenderingProvider.ShadowMapSize ||
+                (_shadowMapTexture != null && (_varianceShadowRenderingProvider.ShadowDepthBluringSize > 1) != (_blured1Texture != null)))
+            {
                 CreateShadowMapManParResources(dxDevice, _varianceShadowRenderingProvider.ShadowMapSize);
+
+                if (_blured1Texture != null)
+                {
+                    _varianceShadowRenderingProvider.DepthBlurPostProcessingRenderingStep.InitializeResourcesForMultiplePostProcesses(
+                                  _shadowMapTexture, _shadowMapTextureDescription, _shadowMapRenderTargetView, _shadowMapShaderResourceView,
+                                  _blured2Texture,   _blured2TextureDescription,   _blured2RenderTargetView,   _blured2ShaderResourceView,
+                                  _blured1Texture,   _blured1TextureDescription,   _blured1RenderTargetView,
+                                  1);
+                }
+            }
 
 
             // Set rendering parameters for shadow map rendering - so that the rendering takes places into created _shadowMapTexture.
