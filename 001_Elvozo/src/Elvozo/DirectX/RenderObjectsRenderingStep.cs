@@ -1295,7 +1295,7 @@ namespace Elvozo.DirectX
                     continue;
 
 
-                Material material = renderableObject.Material;
+                Material material = renderableObject.OverrideMaterial ?? renderableObject.Material;
                 if (material == null)
                     continue;
 
