@@ -252,9 +252,9 @@ namespace Elvozo.DirectX
 
             this.ssao.IsOrthographic          = isOrtho;
             this.ssao.OcclusionRadius         = ssaoProvider.OcclusionRadius;
-            // Taking the larger value keeps the fade start from lying before the fade end when the
+            // Taking the smaller value keeps the fade start from lying beyond the fade end when the
             // two values are swapped.
-            this.ssao.OcclusionFadeStart      = Math.Max(ssaoProvider.OcclusionFadeStart, ssaoProvider.OcclusionFadeEnd);
+            this.ssao.OcclusionFadeStart      = Math.Min(ssaoProvider.OcclusionFadeStart, ssaoProvider.OcclusionFadeEnd);
             // The reciprocal lets the shader multiply instead of divide. If the fade end equals
             // the fade start, this is an infinite value.
             this.ssao.OcclusionFadeRange      = 1 / (ssaoProvider.OcclusionFadeEnd - ssaoProvider.OcclusionFadeStart);
