@@ -103,7 +103,7 @@ namespace Elvozo.DirectX
                    startIndexLocation,
                    meshBase.BaseVertexLocation,
                    ref worldMatrix,
-                   parentObjectNode.WorldBounds)
+                   meshBase.Bounds)
         {
             IsFrontCounterClockwise = meshBase.IsFrontCounterClockwise;
         }
@@ -126,7 +126,7 @@ namespace Elvozo.DirectX
                    subMesh.StartIndexLocation,
                    meshBase.BaseVertexLocation,
                    ref worldMatrix,
-                   parentObjectNode.WorldBounds)
+                   meshBase.Bounds)
         {
             IsFrontCounterClockwise = meshBase.IsFrontCounterClockwise;
         }
@@ -151,7 +151,7 @@ namespace Elvozo.DirectX
                    meshBase.StartIndexLocation,
                    meshBase.BaseVertexLocation,
                    ref worldMatrix,
-                   parentObjectNode.WorldBounds)
+                   meshBase.Bounds)
         {
             IsFrontCounterClockwise = meshBase.IsFrontCounterClockwise;
         }
