@@ -519,7 +519,10 @@ namespace Elvozo.DirectX
                     if (this.registeredStagingBackBufferDescription.Width != finalBackBufferDescription.Width ||
                         this.registeredStagingBackBufferDescription.Height != finalBackBufferDescription.Height)
                     {
+                        BackBufferReadyEventHandler savedCallback = this.stagingBackBufferMappedCallback;
                         CleanPreviousRegisterBackBufferMappingCall();
+                        this.stagingBackBufferMappedCallback = savedCallback;
+                        this.isCallingRegisterBackBufferMapping = true;
                     }
                 }
 
@@ -530,7 +533,7 @@ namespace Elvozo.DirectX
                     if (this.registeredStagingBackBuffer == null)
                         CreateRegisterBackBufferMappingResources();
 
-                    if (!wasAlreadyCreatedBefore)
+                    if (this.isCallingRegisterBackBufferMapping)
                         RegisterBackBufferMapping(this.registeredStagingBackBuffer, this.registeredStagingBackBufferDescription, OnRegisteredStagingTextureReady);
                 }
             }
@@ -620,7 +623,7 @@ namespace Elvozo.DirectX
             string currentBackgroungMessage;
             // The first change within a step starts a new entry 'old'. Later changes in the same
             // step extend it, giving 'a' => 'b' => 'c'.
-            if (CurrentRenderingStep != _lastCheckedRenderingStep)
+            if (CurrentRenderingStep != _lastCheckedRenderingStep || _usedBackBuffersTexts.Count == 0)
             {
                 // New RenderingStep
                 _usedBackBuffersRenderingSteps.Add(CurrentRenderingStep);
@@ -724,7 +727,7 @@ namespace Elvozo.DirectX
             // Unregistering can clear the shared StagingBackBuffer if this was its last callback.
             if (stagingBackBufferMappedCallback != null)
             {
-                UnregisterBackBufferMapping(stagingBackBufferMappedCallback);
+                UnregisterBackBufferMapping(OnRegisteredStagingTextureReady);
                 stagingBackBufferMappedCallback = null;
             }
 
