@@ -297,7 +297,7 @@ namespace Elvozo.DirectX
                 // Set viewport so that pixels are sampled to correct parts of finalRenderTargetView
                 var viewport = new ViewportF(0, 0, destinationBufferDescription.Width, destinationBufferDescription.Height);
 
-                renderingContext.DXDevice.ImmediateContext.Rasterizer.SetViewport(viewport);
+                renderingContext.DeviceContext.Rasterizer.SetViewport(viewport);
 
                 // The sample count passed here is 1 because the destination is no longer
                 // super-sampled.
