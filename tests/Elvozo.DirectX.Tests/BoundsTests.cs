@@ -81,6 +81,23 @@ namespace Elvozo.DirectX.Tests
             AssertNear(expectedMaximum, bounds.BoundingBox.Maximum);
         }
 
+        [Fact]
+        public void GetSceneNodesBounds_LeavesOutFilteredNodesInDeeperLevels()
+        {
+            var group = new SceneNode("group");
+            group.AddChild(new SceneNode("shown") { Bounds = new Bounds(new Vector3(0, 0, 0), new Vector3(1, 1, 1)) });
+            group.AddChild(new SceneNode("hidden") { Bounds = new Bounds(new Vector3(10, 10, 10), new Vector3(11, 11, 11)) });
+            group.UpdateBounds(forceUpdate: true);
+
+            var root = new SceneNode("root");
+            root.AddChild(group);
+
+            var bounds = SceneNode.GetSceneNodesBounds(root, sceneNode => sceneNode.Name != "hidden");
+
+            Assert.Equal(new Vector3(0, 0, 0), bounds.BoundingBox.Minimum);
+            Assert.Equal(new Vector3(1, 1, 1), bounds.BoundingBox.Maximum);
+        }
+
         private static void AssertNear(Vector3 expected, Vector3 actual)
         {
             Assert.Equal(expected.X, actual.X, 4);

@@ -884,7 +884,7 @@ namespace Elvozo.DirectX
                     var nodeBounds = GetSceneNodesBounds(sceneNode, sceneNodesFilter);
 
                     if (nodeBounds != null)
-                        resultBounds.Add(sceneNode.Bounds);
+                        resultBounds.Add(nodeBounds);
                 }
             }
 
