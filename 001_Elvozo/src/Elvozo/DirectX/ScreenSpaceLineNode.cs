@@ -498,13 +498,17 @@ namespace Elvozo.DirectX
                 SetNewPositions(updateExistingMesh: true);
             }
 
-            if (_screenSpaceLineMesh != null && _renderableObjectNodePrimitive != null)
+            if (_screenSpaceLineMesh != null && _renderableObjectNodePrimitive != null && _isMeshInitialized)
             {
                 _renderableObjectNodePrimitive.ChangeVertexBuffers(_screenSpaceLineMesh.VertexBufferBindings);
 
                 if (_screenSpaceLineMesh.IndexBuffer != null)
                     _renderableObjectNodePrimitive.ChangeIndexBuffers(_screenSpaceLineMesh.IndexBuffer, _screenSpaceLineMesh.StartIndexLocation, _screenSpaceLineMesh.IndexCount);
             }
+
+            // A new mesh and new line caps are only drawn after the rendering queues are collected again
+            if (!_isMeshInitialized || _startLineCapMaterials != null || (_multiLineCapsMaterials != null && _multiLineCapsMaterials.Count > 0))
+                NotifySceneNodeChange(SceneNodeDirtyFlags.RenderingPrimitiveDirty);
 
             NotifySceneNodeChange(SceneNodeDirtyFlags.MeshVertexBufferDataChanged);
         }
@@ -517,6 +521,8 @@ namespace Elvozo.DirectX
             // caller is left alone and then replaced.
             if (!updateExistingMesh)
                 DisposePositionsResources();
+
+            DisposeRemainingResources();
 
             if (_positions != null)
             {
@@ -639,6 +645,7 @@ namespace Elvozo.DirectX
             else  
             {
                 _screenSpaceLineMesh = new ScreenSpaceLineMesh(finalPositions, IsLineStrip, bounds, Name);
+                _isMeshInitialized = false;
 
                 _isMeshCreatedBySelf = true;
 
@@ -825,9 +832,13 @@ namespace Elvozo.DirectX
             if (lineCapMesh != null)
                 throw new InvalidOperationException();
 
-            // Only one non-separate cap material is kept. A later call overwrites it without
-            // disposing the earlier one.
+            // Only one non-separate cap material is kept. A later call disposes and replaces the
+            // earlier one.
+            if (_startLineCapMaterials != null)
+                _startLineCapMaterials.Dispose();
+
             _startLineCapMaterials = lineCapMaterial;
+            _isLineMaterialInitialized = false;
         }
 
 
@@ -898,6 +909,9 @@ namespace Elvozo.DirectX
                     // Closed lists skip cap processing, but open lists can be changed by
                     // ModifyPositionsForStartEndLineCaps, which adds cap entries each time.
                     Vector3[] finalPositions = RemoveDuplicateFollowingPositions(originalPositions, 1e-8f);
+
+                    if (finalPositions.Length < 2)
+                        continue;
 
                     if (!isLineClosed)
                     {
@@ -1004,6 +1018,7 @@ namespace Elvozo.DirectX
             else
             {
                 _screenSpaceLineMesh = new ScreenSpaceLineMesh(newPositions.ToArray(), IsLineStrip, bounds, Name);
+                _isMeshInitialized = false;
 
                 // LineIndices is set only for a newly built mesh. The in-place update path keeps
                 // the old indices, which are still valid because the vertex count is unchanged.
