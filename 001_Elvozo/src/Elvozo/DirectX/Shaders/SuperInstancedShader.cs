@@ -82,7 +82,7 @@ namespace Elvozo.DirectX.Shaders
 
             [FieldOffset(16)] public float AlphaClipThreshold; // float (4 bytes)
 
-            [FieldOffset(16)] public Vector4 SpecularColor; // Vector4 (specular color RGB (in XYZ) and specular power (in W) -> 16 bytes
+            [FieldOffset(32)] public Vector4 SpecularColor; // Vector4 (specular color RGB (in XYZ) and specular power (in W) -> 16 bytes
             [FieldOffset(48)] public Color4 DiffuseColor; // Color4 (RGBA, each 4 bytes) -> 16 bytes
 
             /// <summary>
