@@ -100,5 +100,19 @@ namespace Elvozo.DirectX.Tests
             Assert.Equal(new[] { Eye.Left, Eye.Right, Eye.Left, Eye.Right }, renderedEyes);
             Assert.Equal(renderedEyes, effect.AppliedEyes);
         }
+
+        [Fact]
+        public void SplitScreenProvider_RestoresTheFullViewportBeforeTheResolve()
+        {
+            var dxScene = new DXScene(new DXDevice(new DXDeviceConfiguration()));
+            dxScene.InitializeVirtualRealityRendering(new SplitScreenVirtualRealityProvider(0.1f, 10f, SplitScreenVirtualRealityProvider.SplitScreenType.SideBySide));
+
+            var loop = dxScene.RenderingSteps.FindLast<RenderingStepsLoop>();
+            var resetViewportStep = dxScene.RenderingSteps.FindLast<ChangeBackBufferRenderingStep>();
+
+            // Both eye halves are rendered in the loop; the full viewport is set once after it, and the resolve then covers the whole back buffer.
+            Assert.Same(resetViewportStep, loop.NextRenderingStep);
+            Assert.Same(dxScene.DefaultResolveBackBufferRenderingStep, resetViewportStep.NextRenderingStep);
+        }
     }
 }

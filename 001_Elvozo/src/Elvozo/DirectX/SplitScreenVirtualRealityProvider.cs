@@ -83,9 +83,9 @@ namespace Elvozo.DirectX
 
             _changeBackBufferRenderingStep = new ChangeBackBufferRenderingStep("ResetViewportRenderingStep",
                                                                                "Resets the Viewport from split screen viewport to the final full screen viewport");
-            // Added after the resolve step, so the full viewport is only restored after both eye
-            // halves are complete.
-            dxScene.RenderingSteps.AddAfter(dxScene.DefaultResolveBackBufferRenderingStep, _changeBackBufferRenderingStep);
+            // Added before the resolve step, so the full viewport is restored after both eye
+            // halves are complete and before the resolve runs.
+            dxScene.RenderingSteps.AddBefore(dxScene.DefaultResolveBackBufferRenderingStep, _changeBackBufferRenderingStep);
         }
 
         public override void UpdateRenderingContext(RenderingContext renderingContext, bool isNewFrame)
