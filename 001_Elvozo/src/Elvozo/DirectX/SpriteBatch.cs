@@ -76,7 +76,7 @@ namespace Elvozo.DirectX
         /// <summary>
         /// Gets the count of the sprites (the drawing actions from Draw method).
         /// </summary>
-        public int SpritesCount { get { return _drawCallsData.Count; } }
+        public int SpritesCount { get { return _quadsCount; } }
 
         /// <summary>
         /// When this property is set to true, then the width and height values for the Draw methods are converted to match the current DpiScaleX and DpiScaleY.
