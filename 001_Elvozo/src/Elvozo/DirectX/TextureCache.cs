@@ -235,6 +235,7 @@ namespace Elvozo.DirectX
                     DXEngineLogger.WarnWithId(LogFileCategoryName, Id, "CacheTexture was called twice for the same texture - call GetTextureFromObject before creating texture.");
 
                     // Return already cached texture
+                    textureCacheItem.Wrapper.AddRef();
                     return textureCacheItem.Wrapper;
                 }
             }
