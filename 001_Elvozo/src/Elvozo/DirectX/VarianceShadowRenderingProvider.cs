@@ -116,6 +116,10 @@ namespace Elvozo.DirectX
                 ShadowRenderingStepsGroup.Children.Clear();
                 dxScene.RenderingSteps.Remove(ShadowRenderingStepsGroup);
                 ShadowRenderingStepsGroup.Dispose();
+                PrepareShadowDepthRenderingStep?.Dispose();
+                RenderShadowDepthRenderingStep?.Dispose();
+                DepthBlurPostProcessingRenderingStep?.Dispose();
+                ChangeBackBufferRenderingStep?.Dispose();
             }
 
             PrepareShadowDepthRenderingStep = new PrepareVarianceShadowMappingRenderingStep(PrepareVarianceShadowMappingRenderingStepsName, this, "Prepares render targets for variance shadow depth rendering");
@@ -144,6 +148,12 @@ namespace Elvozo.DirectX
 
 
             //Create default scene-related shadow rendering steps
+
+            if (RenderNonShadowObjectsRenderingStep is not null)
+            {
+                RenderNonShadowObjectsRenderingStep.ParentStepsList?.Remove(RenderNonShadowObjectsRenderingStep);
+                RenderNonShadowObjectsRenderingStep.Dispose();
+            }
 
             var defaultShadowRenderingStep = dxScene.DefaultRenderObjectsRenderingStep;
 
