@@ -383,9 +383,8 @@ namespace Elvozo.Utilities
                             maxY = y;
 
                         // The unclipped current position is carried forward as the next start,
-                        // since lastScreenPosition is its untransformed clip value and p keeps its
-                        // original value unless clipped.
-                        p0 = p;
+                        // together with its unclipped clip value.
+                        p0 = _originalPositions[i];
                         lastScreenPosition = currentScreenPosition;
                     }
                 }
