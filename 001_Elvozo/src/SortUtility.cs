@@ -93,11 +93,11 @@ internal class SortUtility
         {
             bool isAlreadySorted = true;
 
-            var prevValue = (float)items[indices[0]].StateSortValue;
+            var prevValue = items[indices[0]].StateSortValue;
 
             for (int i = 1; i < count; i++)
             {
-                var value1 = (float)items[indices[i]].StateSortValue;
+                var value1 = items[indices[i]].StateSortValue;
 
                 if (value1 < prevValue)
                 {

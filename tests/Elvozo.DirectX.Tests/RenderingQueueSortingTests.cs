@@ -94,5 +94,19 @@ namespace Elvozo.DirectX.Tests
             Assert.False(queue.Sort(null, camera, false));
             Assert.Equal(new[] { "near", "far", "farthest" }, GetOrder(queue));
         }
+
+        [Fact]
+        public void SortByState_SortsLargeStateValuesThatDifferOnlyInTheLowBits()
+        {
+            // Queue indexes 1 and 0 with the two-sided and texture bits set: both values lie above 2^24.
+            var items = new List<RenderablePrimitive> { CreatePrimitiveAt(0, "queue 1"), CreatePrimitiveAt(0, "queue 0") };
+            items[0].StateSortValue = 0x2100001;
+            items[1].StateSortValue = 0x2100000;
+
+            var indices = new[] { 0, 1 };
+
+            Assert.True(SortUtility.SortByStateAscending(items, indices, 2, checkIsAlreadySorted: true));
+            Assert.Equal(new[] { 1, 0 }, indices);
+        }
     }
 }
