@@ -277,6 +277,10 @@ namespace Elvozo.DirectX
             var diffuseMaterial = material as DiffuseMaterial;
             if (diffuseMaterial == null)
             {
+                var standaloneEmissiveMaterial = material as EmissiveMaterial;
+                if (standaloneEmissiveMaterial != null)
+                    return standaloneEmissiveMaterial.Color.ToColor4();
+
                 var materialGroup = material as MaterialGroup;
                 if (materialGroup != null)
                 {
