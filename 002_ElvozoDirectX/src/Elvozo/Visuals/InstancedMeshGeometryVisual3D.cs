@@ -618,6 +618,9 @@ namespace Elvozo.Visuals
                 if (isOnlySolidColorUsed)
                 {
                     var diffuseMaterial = geometryModel3D.Material as DiffuseMaterial;
+                    var materialGroup = geometryModel3D.Material as MaterialGroup;
+                    if (diffuseMaterial == null && materialGroup != null && materialGroup.Children.Count > 0)
+                        diffuseMaterial = materialGroup.Children[0] as DiffuseMaterial;
                     if (diffuseMaterial != null)
                     {
                         var solidColorBrush = diffuseMaterial.Brush as SolidColorBrush;
