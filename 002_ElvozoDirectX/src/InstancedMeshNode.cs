@@ -468,10 +468,13 @@ namespace Elvozo.DirectX
             // instancesData is used only for bounds and hit testing. It is not checked against the
             // buffer's contents.
             _instancesData = instancesData;
+            _hasToUpdateSphericalBoundingBoxes = true;
 
             _instanceBuffer = instanceBuffer;
             _instancesCount = instancesCount;
             _startInstanceIndex = 0;
+
+            EnsureInstancedObjectsPrimitive();
             
             NotifySceneNodeChange(SceneNodeDirtyFlags.RenderingPrimitiveDirty | SceneNodeDirtyFlags.MeshVertexBufferDataChanged);
 
@@ -642,9 +645,8 @@ namespace Elvozo.DirectX
                     float maxDistanceSquared = float.MinValue;
 
                     // This loops over all _instancesCount entries from index 0, ignoring
-                    // StartInstanceIndex. It also assumes the count does not exceed the data
-                    // length.
-                    int instancesLength = _instancesCount;
+                    // StartInstanceIndex. The count is limited to the data length.
+                    int instancesLength = Math.Min(_instancesCount, _instancesData.Length);
                     for (int i = 0; i < instancesLength; i++)
                     {
                         // The translation is read from the fourth row (M41..M43), which is the
@@ -999,6 +1001,7 @@ namespace Elvozo.DirectX
             instancedObjectsPrimitive.IsCastingShadow = _isCastingShadow;
 
             instancedObjectsPrimitive.UseInstanceObjectColor = !_isMonochrome;
+            instancedObjectsPrimitive.UseInstanceIdColor = _useInstanceIdColor;
 
             instancedObjectsPrimitive.StartInstanceIndex = startInstanceIndex;
 

@@ -1,4 +1,5 @@
 using Elvozo.DirectX;
+using Elvozo.DirectX.Cameras;
 using Elvozo.DirectX.Models;
 using SharpDX;
 using Xunit;
@@ -48,6 +49,38 @@ namespace Elvozo.DirectX.Wpf.Tests
 
             AssertVectorsEqual(new Vector3(-11, -1, -2), boundingBox.Minimum);
             AssertVectorsEqual(new Vector3(2, 22, 2), boundingBox.Maximum);
+        }
+
+        // InstancedMeshNode in a DXScene whose Direct3D device is never created: the data is set before the scene,
+        // so no instance buffer is created.
+        private class InstancedMeshNodeInScene : InstancedMeshNode
+        {
+            public InstancedMeshNodeInScene(MeshBase dxMesh) : base(dxMesh)
+            {
+            }
+
+            public void SetParentDXScene(DXScene dxScene)
+            {
+                parentDXScene = dxScene;
+            }
+        }
+
+        [Fact]
+        public void ScreenSpaceScaledBoundsAllowInstancesCountLargerThanTheData()
+        {
+            var mesh = new SimpleMesh<Vector3>(new[] { new Vector3(-1, -1, -1), new Vector3(1, 1, 1) }, null, InputLayoutType.Position);
+            var node = new InstancedMeshNodeInScene(mesh);
+            node.SetInstanceData(new[] { new InstanceData(Matrix.Translation(0, 0, -10), Color4.White) });
+            node.InstancesCount = 2;
+            node.UseScreenSpaceScaling = true;
+
+            var dxScene = new DXScene(new DXDevice(new DXDeviceConfiguration()));
+            dxScene.Camera = new MatrixCamera(Matrix.Identity, Matrix.PerspectiveFovRH(MathUtil.PiOverFour, 1.0f, 0.1f, 100f));
+            node.SetParentDXScene(dxScene);
+
+            node.UpdateBounds(forceUpdate: true);
+
+            Assert.NotNull(node.Bounds);
         }
 
         private static void AssertVectorsEqual(Vector3 expected, Vector3 actual)
