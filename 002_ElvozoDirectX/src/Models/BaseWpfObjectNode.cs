@@ -185,6 +185,12 @@ namespace Elvozo.DirectX.Models
             // collection refreshes the rendering queue even when that property is not in the list.
             if (_isDxAttributeCollectionHandled && changedProperty == DXView.DXAttributeCollectionProperty)
             {
+                if (dxAttributeCollection != null)
+                {
+                    dxAttributeCollection.UnsubscribeAttributeChanged(this);
+                    dxAttributeCollection = null;
+                }
+
                 // ChildNodes is marked dirty because the queue change is also pushed to the child
                 // ObjectNodes by UpdateCustomRenderingQueueFromDXAttribute.
                 NotifySceneNodeChange(SceneNode.SceneNodeDirtyFlags.ChildChanged);
