@@ -171,8 +171,7 @@ namespace Elvozo.DirectX.Models
 
         public int AddSubMesh(Material material, IList<MeshGeometry3D> meshes, IList<Transform3D> transformations, IList<IList<System.Windows.Point>> customTextureCoordinates = null, string subMeshName = null)
         {
-            // The buffers are immutable, and RecreateMesh sets _subMeshes to null after building
-            // them, so submeshes can only be added before the first build.
+            // The buffers are immutable, so submeshes can only be added before the first build.
             if (_vertexBuffer != null)
                 throw new DXEngineException("Cannot add SubMesh to DXMultiMeshGeometry3D after the buffers have been created");
 
@@ -440,9 +439,8 @@ namespace Elvozo.DirectX.Models
                 _indexBuffer.DebugName = Name ?? "DXMeshGeometry3D-IndexBuffer";
 
 
-            // Submesh input is not needed after the buffers exist. Because the list is null
-            // afterwards, a later RecreateMesh call would fail on _subMeshes.Count.
-            _subMeshes = null; // clear to free memory
+            // Submesh input is kept after the buffers exist, so a later RecreateMesh call (for
+            // example when hit testing is turned on again) can rebuild from it.
 
             // Free some memory when not needed
             if (!_isHitTestVisible)
@@ -888,8 +886,9 @@ namespace Elvozo.DirectX.Models
         }
 
         /// <summary>
-        /// Materials are disposed both from the pending submesh list and from Materials, to match
-        /// the AddRef taken in AddSubMesh. The base Dispose always runs through the finally block.
+        /// Materials are disposed from the submesh list when Materials was not yet built, otherwise
+        /// from Materials, to match the AddRef taken in AddSubMesh. The base Dispose always runs
+        /// through the finally block.
         /// </summary>
         protected override void Dispose(bool disposing)
         {
@@ -908,7 +907,7 @@ namespace Elvozo.DirectX.Models
                         for (int i = 0; i < _subMeshes.Count; i++)
                         {
                             var material = _subMeshes[i].Material;
-                            if (material != null)
+                            if (material != null && Materials == null)
                                 material.Dispose();
                         }
 
