@@ -502,8 +502,8 @@ public class InstancedMeshGeometry3DNode : BaseWpfObjectNode, IRayHitTestedObjec
         else
         {
             // The binding is set before UpdateInstanceBufferBinding so an existing renderable
-            // object picks up the new buffer. The counts it reads are still the old ones until
-            // they are set below and the object is rebuilt.
+            // object picks up the new buffer. The counts are applied again after they are set
+            // below.
             _instanceBufferBinding = new VertexBufferBinding(instanceBuffer, instanceDataStride, 0);
                 
             UpdateInstanceBufferBinding();
@@ -514,6 +514,8 @@ public class InstancedMeshGeometry3DNode : BaseWpfObjectNode, IRayHitTestedObjec
 
         _instancesCount = instancesCount;
         _startInstanceIndex = 0;
+
+        UpdateInstanceBufferBinding();
         
 
         NotifySceneNodeChange(SceneNodeDirtyFlags.MaterialChanged | 
