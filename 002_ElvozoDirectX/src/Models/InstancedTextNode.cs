@@ -467,8 +467,8 @@ namespace Elvozo.DirectX.Models
                     instanceDataIndex = charInfo.FreeIndexesStack.Pop();
                     instanceDataList[instanceDataIndex] = instanceData;
 
-                    if (instancedText.HasBackSide)
-                        charInfo.BackIndexesList[instanceDataIndex] = instanceDataIndex;
+                    if (instancedText.HasBackSide && !charInfo.BackIndexesList.Contains(instanceDataIndex))
+                        charInfo.BackIndexesList.Add(instanceDataIndex);
                 }
                 else
                 {
