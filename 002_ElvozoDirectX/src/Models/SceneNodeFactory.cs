@@ -228,7 +228,7 @@ namespace Elvozo.DirectX.Models
 
             var registeredCreators = _model3DToSceneNodeCreators;
 
-            if (registeredCreators != null && registeredCreators.Count > 0)
+            if (!skipCreatorFunctions && registeredCreators != null && registeredCreators.Count > 0)
             {
                 // Call creator functions in reverse order so that latest registered is called first
                 int index = int.MaxValue;
