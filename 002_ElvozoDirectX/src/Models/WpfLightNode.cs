@@ -102,6 +102,7 @@ namespace Elvozo.DirectX.Models
         private void WpfLightOnChanged(object sender, EventArgs eventArgs)
         {
             UpdateLight();
+            UpdateLightTransformation();
         }
 
         #region IDXAttributeChangedHandler
