@@ -461,7 +461,8 @@ namespace Elvozo.DirectX.Models
 
                             // Each mesh disposes its material in DisposeLineMeshes, so the shared
                             // instance gets one extra reference per mesh to balance that.
-                            usedLineMaterial.AddRef();
+                            if (usedLineMaterial == this.LineMaterial)
+                                usedLineMaterial.AddRef();
                         }
                         else
                         {
@@ -812,7 +813,8 @@ namespace Elvozo.DirectX.Models
 
                     foreach (var childVisual3D in model3DGroup.Children)
                     {
-                        AddModelPolygonsPosition(lineDataList, childVisual3D, wpfColor, combinedTransform);
+                        var childTransform = childVisual3D is GeometryModel3D ? Elvozo.Utilities.TransformationsHelper.CombineTransform3D(childVisual3D.Transform, combinedTransform) : combinedTransform;
+                        AddModelPolygonsPosition(lineDataList, childVisual3D, wpfColor, childTransform);
                     }
                 }
             }
