@@ -409,7 +409,7 @@ namespace Elvozo.DirectX.Models
                     }
                     else if (_hasCustomRenderingObjectChanges)
                     {
-                        UpdateChildNodesInternal();
+                        dirtyFlags |= UpdateChildNodesInternal();
                     }
                 }
                 else
@@ -512,6 +512,8 @@ namespace Elvozo.DirectX.Models
                     {
                         RemoveChild(oldMeshObjectNode);
                     }
+
+                    oldMeshObjectNode.Dispose();
 
                     // ChildRemoved is reported whenever an old node existed, even when it was
                     // replaced.
