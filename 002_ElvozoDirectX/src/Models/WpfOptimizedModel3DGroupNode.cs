@@ -840,7 +840,7 @@ namespace Elvozo.DirectX.Models
                 {
                     var materials = _backMaterialsWithNewEffect ?? _originalNodeInstance.DXMultiMeshGeometry3DWithBackMaterials.Materials;
 
-                    _originalNodeInstance.FillRenderablePrimitivesList(_originalNodeInstance.DXMultiMeshGeometry3DWithBackMaterials, 
+                    this.FillRenderablePrimitivesList(_originalNodeInstance.DXMultiMeshGeometry3DWithBackMaterials, 
                                                                        isWorldMatrixIdentity: this.IsWorldMatrixIdentity, 
                                                                        worldMatrix: ref this.WorldMatrix, 
                                                                        materials: materials,
@@ -854,7 +854,7 @@ namespace Elvozo.DirectX.Models
                 {
                     var materials = _materialsWithNewEffect ?? _originalNodeInstance.DXMultiMeshGeometry3D.Materials;
 
-                    _originalNodeInstance.FillRenderablePrimitivesList(_originalNodeInstance.DXMultiMeshGeometry3D, 
+                    this.FillRenderablePrimitivesList(_originalNodeInstance.DXMultiMeshGeometry3D, 
                                                                        isWorldMatrixIdentity: this.IsWorldMatrixIdentity,
                                                                        worldMatrix: ref this.WorldMatrix, 
                                                                        materials: materials, 
