@@ -103,6 +103,7 @@ namespace Elvozo.DirectX.Models
                 var containerUiElement = UIElement3D as ContainerUIElement3D;
                 if (containerUiElement != null)
                 {
+                    ClearResources();
                     _contentVisualNode = new WpfVisual3DCollectionNode(containerUiElement.Children, _namedObjectsHintPaths);
                     AddChild(_contentVisualNode);
                 }
