@@ -517,6 +517,12 @@ namespace Elvozo.DirectX.Models
 
                 _currentOriginalModel = null;
 
+                if (_immutableMultiMesh != null)
+                {
+                    _immutableMultiMesh.Dispose();
+                    _immutableMultiMesh = null;
+                }
+
                 NotifySceneNodeChange(SceneNodeDirtyFlags.ChildChanged);
             }
 
