@@ -293,9 +293,9 @@ namespace Elvozo.DirectX.Utilities
         {
             // Handlers are detached from the previous element using _currentUsesPreview. That
             // records which set was attached, which may differ from the new _usePreviewEvents.
-            RemoveEventsFromElement();
-
             bool wasManipulationEnabled = _isManipulationEventsVisualAttached;
+
+            RemoveEventsFromElement();
             if (wasManipulationEnabled)
                 RemoveManipulationFromElement();
 
@@ -461,11 +461,11 @@ namespace Elvozo.DirectX.Utilities
         {
             // Button up goes to the source under the pointer now, which may differ from the
             // pressed source.
-            if (lastHitEventSource3D != null)
+            if (lastHitEventSource3D != null && this.IsEnabled)
                 RaisePreviewMouseButtonUp3DEvent(lastHitEventSource3D, e);
 
             // Detect Click or DoubleClick
-            if (lastHitEventSource3D != null && lastHitEventSource3D == _pressedEventSource3D)
+            if (lastHitEventSource3D != null && lastHitEventSource3D == _pressedEventSource3D && this.IsEnabled)
             {
                 // Sources that do not perform double clicks get a second Click instead.
                 if (_isDoubleClick && lastHitEventSource3D.WantMouseDoubleClickEvents)
@@ -512,8 +512,9 @@ namespace Elvozo.DirectX.Utilities
                 RaisePreviewMouseLeave3DEvent(lastHitEventSource3D, e);
 
                 // Clearing the source makes the next hit that finds a source raise events for it.
-                // lastRayHitResult is left as it was.
+                // lastRayHitResult is cleared as well.
                 lastHitEventSource3D = null;
+                lastRayHitResult = null;
             }
         }
 
