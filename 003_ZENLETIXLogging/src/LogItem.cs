@@ -52,19 +52,19 @@ namespace ZENLETIX.Logging
 		{
 			string [] f = logString.Split( new char[] { ';' } );
 
-			// The text must split into exactly four fields: subject; message; severity; time. A
-			// semicolon inside the message makes it fail.
-			if (f.Length != 4) throw new InvalidDataException( "Invalid log string" );
+			// The text must split into at least four fields: subject; message; severity; time. Any
+			// extra semicolons are taken as part of the message.
+			if (f.Length < 4) throw new InvalidDataException( "Invalid log string" );
 
 			Subject = string.Equals( f [ 0 ], string.Empty ) ? "Nothing" : f [ 0 ];
 
-			Message = f [ 1 ];
+			Message = string.Join( ";", f, 1, f.Length - 3 );
 
-			TimeStamp = DateTime.Parse( f [ 3 ] );
+			TimeStamp = DateTime.Parse( f [ f.Length - 1 ] );
 
 			// Both spellings are accepted, such as "WARN" or "Warning"; any other severity text,
 			// including "Debug" or "Verbose", becomes Debug.
-			switch (f [ 2 ].Trim())
+			switch (f [ f.Length - 2 ].Trim())
 			{
 				case "Information":
 				case "INFO":

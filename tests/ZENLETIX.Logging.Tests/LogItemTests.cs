@@ -37,10 +37,17 @@ namespace ZENLETIX.Logging.Tests
 
         [Theory]
         [InlineData("a;b;INFO")]
-        [InlineData("a;b;c;INFO;2026-01-02")]
         public void WrongFieldCountIsRejected(string text)
         {
             Assert.Throws<InvalidDataException>(() => new LogItem(text));
+        }
+
+        [Fact]
+        public void SemicolonInMessageIsKept()
+        {
+            var item = new LogItem("a;b;c;INFO;2026-01-02");
+
+            Assert.Equal(("a", "b;c", LogItem.TraceEventType.Information), (item.Subject, item.Message, item.Severity));
         }
     }
 }
