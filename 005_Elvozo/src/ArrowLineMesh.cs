@@ -210,7 +210,7 @@ internal class ArrowLineMesh : LineMeshBase
             var positions = localGeometry3D.Positions;
             bool pass = false;
 
-            if (positions.Count == count)
+            if (positions.Count == count && count > 0)
             {
                 // The backing array may be longer than Count, because it has spare capacity. Only
                 // the first count slots are overwritten.
@@ -604,7 +604,7 @@ internal class ArrowLineMesh : LineMeshBase
             if (capRatio > 0.5 && ArrowsPerLine > 1)
             {
                 coveredLength = directionLength;
-                var previousPoint = screenEndPoint;
+                var previousPoint = screenNextPoint;
                 removedPointsCount += 1;
                 var pointIndex = isStart ? 2 : polyline.Count - 3;
 
