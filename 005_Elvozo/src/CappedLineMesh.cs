@@ -351,6 +351,8 @@ internal class CappedLineMesh : LineMeshBase
                 {
                     if (index == 0)
                         actualStartLineCap = StartCap;
+                    else
+                        actualStartLineCap = LineCap.Flat;
                     // Last pair index: with 6 points the pairs start at 0, 2 and 4, so 4 = 6 - 2.
                     if (index == LinePoints.Count - 2)
                         actualEndLineCap = EndCap;
@@ -452,17 +454,20 @@ internal class CappedLineMesh : LineMeshBase
                 offsetDirection = new Vector(0, 0);
             }
 
-            if (_linePathStart != null || _linePathEnd != null)
+            var linePathStart = startLineCap == LineCap.Flat ? null : _linePathStart;
+            var linePathEnd = endLineCap == LineCap.Flat ? null : _linePathEnd;
+
+            if (linePathStart != null || linePathEnd != null)
             {
                 // Line cap specific
 
                 var lineDirection = new Vector(point1InScreenSpace.X - point0InScreenSpace.X, point1InScreenSpace.Y - point0InScreenSpace.Y);
                 var length = lineDirection.Length;
 
-                if (_linePathStart != null)
+                if (linePathStart != null)
                 {
-                    var capDirection = GetLineCapDirectionMultiplier(_linePathStart, lineDirection, length);
-                    MakeLineCapSegment(_linePathStart, v0, capDirection, offsetDirection, positions, triangleIndices, reverseOrder: false, ref curPos, out pos0, out pos1);
+                    var capDirection = GetLineCapDirectionMultiplier(linePathStart, lineDirection, length);
+                    MakeLineCapSegment(linePathStart, v0, capDirection, offsetDirection, positions, triangleIndices, reverseOrder: false, ref curPos, out pos0, out pos1);
                 }
                 else
                 {
@@ -470,10 +475,10 @@ internal class CappedLineMesh : LineMeshBase
                     ComputeScreenCoordinatesPositions(a, offsetDirection, out pos0, out pos1);
                 }
 
-                if (_linePathEnd != null)
+                if (linePathEnd != null)
                 {
-                    var capDirection = GetLineCapDirectionMultiplier(_linePathEnd, lineDirection, length);
-                    MakeLineCapSegment(_linePathEnd, v1, capDirection, offsetDirection, positions, triangleIndices, reverseOrder: true, ref curPos, out pos2, out pos3);
+                    var capDirection = GetLineCapDirectionMultiplier(linePathEnd, lineDirection, length);
+                    MakeLineCapSegment(linePathEnd, v1, capDirection, offsetDirection, positions, triangleIndices, reverseOrder: true, ref curPos, out pos2, out pos3);
                 }
                 else
                 {
