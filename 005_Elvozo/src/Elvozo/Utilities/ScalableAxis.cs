@@ -533,7 +533,11 @@ namespace Elvozo.Utilities
 
 
                 double hitDistance = hitToHitDirection.Length;
-                double dotProduct  = Vector3D.DotProduct(hitToHitDirection, AxisDirection);
+                Vector3D axisDirection = AxisDirection;
+                if (_rotateTransform3D != null)
+                    axisDirection = _rotateTransform3D.Transform(axisDirection);
+
+                double dotProduct  = Vector3D.DotProduct(hitToHitDirection, axisDirection);
 
                 if (dotProduct > 0)
                     scaleValue = 1 + hitDistance / Length;
