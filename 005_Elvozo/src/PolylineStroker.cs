@@ -64,11 +64,11 @@ internal static class PolylineStroker
         }
 
         bool isClosedLoop;
-        // Duplicates have been removed, so here points is a new collection owned by this method.
-        // When nothing was removed it is the caller's instance, and appending to it changes the
-        // caller's data.
+        // When nothing was removed points is still the caller's instance, so it is copied before
+        // anything is appended.
         if(allowClosed && points[0] == points[points.Count - 1])
         {
+            points = new PointCollection(points);
             // Repeating the second point adds a joint at the closing vertex, so the loop mitres
             // the seam like any other corner.
             points.Add(points[1]);
@@ -158,8 +158,8 @@ internal static class PolylineStroker
         }
         else
         {
-            prevIndexA = 3;
-            prevIndexB = 2;
+            prevIndexA = 2;
+            prevIndexB = 3;
             vertexIndex += 4;
         }
 
@@ -241,8 +241,8 @@ internal static class PolylineStroker
             }
             else
             {
-                prevIndexA = vertexIndex + 1;
-                prevIndexB = vertexIndex;
+                prevIndexA = vertexIndex;
+                prevIndexB = vertexIndex + 1;
                 vertexIndex += 2;
             }
         }
