@@ -121,7 +121,7 @@ namespace Elvozo.DirectX
             if (cnt > 1)
             {
                 int prevIndex = sortedIndexes[0];
-                float prevSortValue = ((RenderablePrimitive)this[0]).StateSortValue;
+                uint prevSortValue = ((RenderablePrimitive)this[0]).StateSortValue;
 
                 for (int i = 1; i < cnt; i++)
                 {
