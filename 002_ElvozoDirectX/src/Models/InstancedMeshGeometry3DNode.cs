@@ -510,6 +510,7 @@ public class InstancedMeshGeometry3DNode : BaseWpfObjectNode, IRayHitTestedObjec
         }
 
         _instancesData = instancesData;
+        _shouldUpdateBounds = true;
         _instanceBuffer = instanceBuffer;
 
         _instancesCount = instancesCount;
