@@ -671,7 +671,7 @@ public class InstancedMeshGeometry3DNode : BaseWpfObjectNode, IRayHitTestedObjec
                 // negative value gives NaN.
                 float maxDistanceSquared = float.MinValue;
 
-                int instanceDataCount = _instancesCount;
+                int instanceDataCount = Math.Min(_instancesCount, _instancesData.Length);
                 for (int i = 0; i < instanceDataCount; i++)
                 {
                     float instancePosX = _instancesData[i].World.M41;
