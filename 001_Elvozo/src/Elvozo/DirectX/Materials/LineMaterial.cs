@@ -349,6 +349,20 @@ namespace Elvozo.DirectX.Materials
         }
 
         /// <summary>
+        /// Returns a clone of the LineMaterial. The clone shares the ThickLineEffect and disposes it in its Dispose, so it takes its own reference.
+        /// </summary>
+        /// <returns>new LineMaterial instance with material's settings.</returns>
+        public override Material Clone()
+        {
+            var clone = (LineMaterial)base.Clone();
+
+            if (clone._thickLineEffect != null)
+                clone._thickLineEffect.AddRef();
+
+            return clone;
+        }
+
+        /// <summary>
         /// Releases unmanaged and - optionally - managed resources
         /// </summary>
         /// <param name="disposing">true to release both managed and unmanaged resources; false to release only unmanaged resources.</param>
