@@ -46,6 +46,18 @@ namespace Elvozo.DirectX.Tests
             Assert.False(new Bounds(new BoundingBox(new Vector3(0, 0, 0), new Vector3(1, 1, 1))).IsEmpty);
         }
 
+        [Fact]
+        public void Clone_OfPointBounds_IsNotEmpty()
+        {
+            var bounds = new Bounds();
+            bounds.Add(new Vector3(1, 2, 3));
+
+            var clone = bounds.Clone();
+
+            Assert.False(clone.IsEmpty);
+            Assert.Equal(bounds, clone);
+        }
+
         public static TheoryData<Matrix, Vector3, Vector3> TransformCases()
         {
             return new TheoryData<Matrix, Vector3, Vector3>
@@ -67,6 +79,23 @@ namespace Elvozo.DirectX.Tests
 
             AssertNear(expectedMinimum, bounds.BoundingBox.Minimum);
             AssertNear(expectedMaximum, bounds.BoundingBox.Maximum);
+        }
+
+        [Fact]
+        public void GetSceneNodesBounds_LeavesOutFilteredNodesInDeeperLevels()
+        {
+            var group = new SceneNode("group");
+            group.AddChild(new SceneNode("shown") { Bounds = new Bounds(new Vector3(0, 0, 0), new Vector3(1, 1, 1)) });
+            group.AddChild(new SceneNode("hidden") { Bounds = new Bounds(new Vector3(10, 10, 10), new Vector3(11, 11, 11)) });
+            group.UpdateBounds(forceUpdate: true);
+
+            var root = new SceneNode("root");
+            root.AddChild(group);
+
+            var bounds = SceneNode.GetSceneNodesBounds(root, sceneNode => sceneNode.Name != "hidden");
+
+            Assert.Equal(new Vector3(0, 0, 0), bounds.BoundingBox.Minimum);
+            Assert.Equal(new Vector3(1, 1, 1), bounds.BoundingBox.Maximum);
         }
 
         private static void AssertNear(Vector3 expected, Vector3 actual)

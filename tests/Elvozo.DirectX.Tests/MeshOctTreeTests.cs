@@ -93,6 +93,36 @@ namespace Elvozo.DirectX.Tests
             Assert.Null(hitHelper.GetNextHitTestResult(ref ray, hitTestContext, second.TriangleIndex + 1));
         }
 
+        [Fact]
+        public void GetAllHitResults_ReturnsEveryHitTriangleOfAChildNode()
+        {
+            // Triangle 0 lies in one corner; triangles 1 and 2 lie above each other in the opposite corner's node.
+            var positions = new[]
+            {
+                new Vector3(0, 0, 0), new Vector3(1, 0, 0), new Vector3(0, 1, 0),
+                new Vector3(6, 6, 6), new Vector3(9, 6, 6), new Vector3(6, 9, 6),
+                new Vector3(6, 6, 9), new Vector3(9, 6, 9), new Vector3(6, 9, 9),
+            };
+            var octTree = new MeshOctTree(positions, null, maxNodeLevel: 2);
+            var ray = new Ray(new Vector3(6.5f, 6.5f, 20f), new Vector3(0, 0, -1));
+
+            var hits = octTree.GetAllHitResults(ref ray, CreateHitTestContext());
+
+            Assert.Equal(new[] { 2, 1 }, hits.Select(h => h.TriangleIndex));
+        }
+
+        [Fact]
+        public void HitTest_AcceptsADirectionWhoseComponentsSumToZero()
+        {
+            CreateTwoLayers(out var vertices, out var indices);
+            var ray = new Ray(new Vector3(2.3f, 2.6f, 10f), new Vector3(1, 1, -2));
+
+            var hit = HitTester.HitTest(ray, vertices, indices, false, 0, false);
+
+            Assert.NotNull(hit);
+            Assert.Equal(5f, hit.HitPosition.Z, 4);
+        }
+
         [Theory]
         [InlineData(11f, 5f, -10f, 0f, 0f, 1f)]  // passes beside the mesh
         [InlineData(5f, 5f, -10f, 0f, 0f, -1f)]  // points away from the mesh

@@ -502,18 +502,21 @@ public class InstancedMeshGeometry3DNode : BaseWpfObjectNode, IRayHitTestedObjec
         else
         {
             // The binding is set before UpdateInstanceBufferBinding so an existing renderable
-            // object picks up the new buffer. The counts it reads are still the old ones until
-            // they are set below and the object is rebuilt.
+            // object picks up the new buffer. The counts are applied again after they are set
+            // below.
             _instanceBufferBinding = new VertexBufferBinding(instanceBuffer, instanceDataStride, 0);
                 
             UpdateInstanceBufferBinding();
         }
 
         _instancesData = instancesData;
+        _shouldUpdateBounds = true;
         _instanceBuffer = instanceBuffer;
 
         _instancesCount = instancesCount;
         _startInstanceIndex = 0;
+
+        UpdateInstanceBufferBinding();
         
 
         NotifySceneNodeChange(SceneNodeDirtyFlags.MaterialChanged | 
@@ -668,7 +671,7 @@ public class InstancedMeshGeometry3DNode : BaseWpfObjectNode, IRayHitTestedObjec
                 // negative value gives NaN.
                 float maxDistanceSquared = float.MinValue;
 
-                int instanceDataCount = _instancesCount;
+                int instanceDataCount = Math.Min(_instancesCount, _instancesData.Length);
                 for (int i = 0; i < instanceDataCount; i++)
                 {
                     float instancePosX = _instancesData[i].World.M41;
