@@ -169,7 +169,7 @@ namespace Zenletix.SpikemarkWeb
             {
                 Guid motorID = new Guid(WebServer.Instance.Pendant.SelectedStageHand);
                 Guid spikeID = new Guid(sid);
-                Motor selectedMotor = Show.Instance.Stagehands.GetById(motorID) as Motor;
+                Motor selectedMotor = Show.Instance.Stagehands.GetById(motorID);
                 if (selectedMotor != null)
                 {
                     selectedMotor.GetSpikeByID(spikeID).Value = selectedMotor.Position.Value;
