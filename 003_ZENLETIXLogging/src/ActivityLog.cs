@@ -28,11 +28,11 @@ namespace ZENLETIX.Logging
                 var filename = ((FileTarget)LogManager.Configuration.FindTargetByName<AsyncTargetWrapper>("spikemarkFileTarget").WrappedTarget).FileName;
                 // FileName is a layout, so it is rendered against an event stamped now to give the
                 // current path.
-                var simpleLayout = filename.Render(new LogEventInfo {TimeStamp = DateTime.Now});
+                var path = filename.Render(new LogEventInfo {TimeStamp = DateTime.Now});
                 // Every read of this property also writes an Info entry.
-                LogInfo(this, "Loading files at: " + simpleLayout);
+                LogInfo(this, "Loading files at: " + path);
 
-                return simpleLayout;
+                return path;
             }
           
         }
