@@ -50,21 +50,21 @@ namespace ZENLETIX.Logging
 		/// </summary>
 		public LogItem( string logString )
 		{
-			string [] f = logString.Split( new char[] { ';' } );
+			string [] fields = logString.Split( new char[] { ';' } );
 
 			// The text must split into at least four fields: subject; message; severity; time. Any
 			// extra semicolons are taken as part of the message.
-			if (f.Length < 4) throw new InvalidDataException( "Invalid log string" );
+			if (fields.Length < 4) throw new InvalidDataException( "Invalid log string" );
 
-			Subject = string.Equals( f [ 0 ], string.Empty ) ? "Nothing" : f [ 0 ];
+			Subject = string.Equals( fields [ 0 ], string.Empty ) ? "Nothing" : fields [ 0 ];
 
-			Message = string.Join( ";", f, 1, f.Length - 3 );
+			Message = string.Join( ";", fields, 1, fields.Length - 3 );
 
-			TimeStamp = DateTime.Parse( f [ f.Length - 1 ] );
+			TimeStamp = DateTime.Parse( fields [ fields.Length - 1 ] );
 
 			// Both spellings are accepted, such as "WARN" or "Warning"; any other severity text,
 			// including "Debug" or "Verbose", becomes Debug.
-			switch (f [ f.Length - 2 ].Trim())
+			switch (fields [ fields.Length - 2 ].Trim())
 			{
 				case "Information":
 				case "INFO":
