@@ -74,18 +74,18 @@ internal class WicTextureLoader
         textureInfo.Format = dxgiFormat;
         bitmapFrame.GetSize(out textureInfo.Width, out textureInfo.Height);
         bitmapFrame.GetResolution(out textureInfo.DpiX, out textureInfo.DpiY);
-        textureInfo.HasPremultipliedAlpha = pixelFormat == WicPixelFormats.Format87GuidB || pixelFormat == WicPixelFormats.Format28GuidB;
+        textureInfo.HasPremultipliedAlpha = pixelFormat == WicPixelFormats.Format32bppPBGRA || pixelFormat == WicPixelFormats.Format32bppPRGBA;
 
         // The frame is used as decoded only when its format maps to DXGI and either no conversion
         // was requested or it is already 32bppPRGBA. A 32bppPBGRA frame is still converted when
         // conversion is requested.
-        if (dxgiFormat != Format.Unknown && (!convertTo32bppPRGBA || pixelFormat == WicPixelFormats.Format28GuidB))
+        if (dxgiFormat != Format.Unknown && (!convertTo32bppPRGBA || pixelFormat == WicPixelFormats.Format32bppPRGBA))
             return bitmapFrame;
 
         // Convert to a premultiplied 32 bpp format
         IWicFormatConverter formatConverter = imagingFactory.CreateFormatConverter();
         // Despite the parameter name, the target is PBGRA, which matches B8G8R8A8_UNorm below.
-        formatConverter.Initialize(bitmapFrame, WicPixelFormats.Format87GuidB, WicPalette.None, null, 0d, WicDitherOptions.None);
+        formatConverter.Initialize(bitmapFrame, WicPixelFormats.Format32bppPBGRA, WicPalette.None, null, 0d, WicDitherOptions.None);
         // The converter holds its own reference to the frame, so the local reference is released
         // here.
         Marshal.ReleaseComObject(bitmapFrame);
