@@ -85,7 +85,7 @@ internal class WicTextureLoader
         // Convert to a premultiplied 32 bpp format
         IWicFormatConverter formatConverter = imagingFactory.CreateFormatConverter();
         // Despite the parameter name, the target is PBGRA, which matches B8G8R8A8_UNorm below.
-        formatConverter.Initialize(bitmapFrame, WicPixelFormats.Format32bppPBGRA, WicPalette.None, null, 0d, WicDitherOptions.None);
+        formatConverter.Initialize(bitmapFrame, WicPixelFormats.Format32bppPBGRA, WicDitherOptions.None, null, 0d, WicPalette.None);
         // The converter holds its own reference to the frame, so the local reference is released
         // here.
         Marshal.ReleaseComObject(bitmapFrame);

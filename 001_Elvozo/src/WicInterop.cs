@@ -102,8 +102,7 @@ internal interface IWicFormatConverter : IWicBitmapSource
     new void CopyPixels(IntPtr rect, int stride, int bufferSize, IntPtr buffer);
 
     // Native order: source, destination format, dither type, palette, alpha threshold, palette type.
-    // WicTextureLoader passes WicPalette.None and WicDitherOptions.None, which are both 0 in these two slots.
-    void Initialize(IWicBitmapSource source, in Guid destinationFormat, WicPalette dither, IWicPalette palette, double alphaThresholdPercent, WicDitherOptions paletteTranslate);
+    void Initialize(IWicBitmapSource source, in Guid destinationFormat, WicDitherOptions dither, IWicPalette palette, double alphaThresholdPercent, WicPalette paletteTranslate);
 }
 
 [ComImport]
