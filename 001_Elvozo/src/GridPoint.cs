@@ -14,7 +14,7 @@ internal struct GridPoint : IEquatable<GridPoint>
     /// 0x3F800005 compare equal, but the adjacent 0x3F80000F and 0x3F800010 do not. 0.0f and -0.0f
     /// also differ.
     /// </summary>
-    private const uint XorMask = 0xfffffff0U;
+    private const uint ClearLowBitsMask = 0xfffffff0U;
 
     private readonly uint _x;
     private readonly uint _y;
@@ -40,12 +40,12 @@ internal struct GridPoint : IEquatable<GridPoint>
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     unsafe public GridPoint(Vector3 v)
     {
-        var temp1 = v.X;
-        _x = *(uint*)&temp1 & XorMask;
-        var temp2 = v.Y;
-        _y = *(uint*)&temp2 & XorMask;
-        var temp3 = v.Z;
-        _z = *(uint*)&temp3 & XorMask;
+        var x = v.X;
+        _x = *(uint*)&x & ClearLowBitsMask;
+        var y = v.Y;
+        _y = *(uint*)&y & ClearLowBitsMask;
+        var z = v.Z;
+        _z = *(uint*)&z & ClearLowBitsMask;
 
         // With XOR, permuted points such as (1, 2, 3) and (3, 2, 1) share a hash; Equals still
         // compares each component.
