@@ -21,7 +21,7 @@ internal class BackgroundThread : IDisposable
     private Thread _backgroundServingThread;
     private volatile bool _isAborting;
 
-    private volatile BackgroundTaskStartDelegate _actionAction;
+    private volatile BackgroundTaskStartDelegate _taskAction;
     private volatile TaskCompletedCallback _threadFinishedDelegate;
 
     public volatile bool IsRunning;
@@ -58,7 +58,7 @@ internal class BackgroundThread : IDisposable
 
         // The delegates are stored before the event is set, so the woken thread reads the new task
         // instead of the previous one.
-        _actionAction = action;
+        _taskAction = action;
         _threadFinishedDelegate = threadFinishedHandler;
 
         LastException = null;
@@ -84,7 +84,7 @@ internal class BackgroundThread : IDisposable
                 if (startEvent != null)
                     startEvent.WaitOne();
 
-                var actionToExec     = _actionAction;
+                var actionToExec     = _taskAction;
                 var actionDoneDelegate = _threadFinishedDelegate;
 
                 // A null action, such as the wake-up signal sent by Stop after Dispose clears the
@@ -202,7 +202,7 @@ internal class BackgroundThread : IDisposable
             _startEvent = null;
         }
 
-        _actionAction = null;
+        _taskAction = null;
         _threadFinishedDelegate = null;
 
         // Clearing the abort flag leaves IsRunning false, so the manager still treats this
