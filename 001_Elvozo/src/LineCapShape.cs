@@ -12,20 +12,20 @@ internal class LineCapShape
     public readonly LineCap Cap;
 
     // Function that calculates the relative size of the line cap - depending on the line thickness.
-    public readonly Func<float, float> LengthFunc; // relative length or width
+    public readonly Func<float, float> RelativeSizeFunc; // relative length or width
 
     // Function that calculates the Length of the cap from the RelativeSize and the line thickness
-    public readonly Func<float, float, float> WidthFunc;
+    public readonly Func<float, float, float> CapLengthFunc;
 
     public readonly bool IsArrowStyle; // True for arrows; false for Box, Diamond and Circle.
     public readonly Vector2[] OutlinePoints; // array of Vector2 that represents the "shape" of the cap
 
-    public LineCapShape(LineCap lineCap, Func<float, float> relativeSizeFunc, Func<float, float, float> lengthFunction, bool isAnchored, Vector2[] unitVertices)
+    public LineCapShape(LineCap lineCap, Func<float, float> relativeSizeFunc, Func<float, float, float> lengthFunction, bool isArrowStyle, Vector2[] unitVertices)
     {
         Cap = lineCap;
-        LengthFunc = relativeSizeFunc;
-        WidthFunc = lengthFunction;
-        IsArrowStyle = isAnchored;
+        RelativeSizeFunc = relativeSizeFunc;
+        CapLengthFunc = lengthFunction;
+        IsArrowStyle = isArrowStyle;
         OutlinePoints = unitVertices;
     }
 
@@ -35,13 +35,13 @@ internal class LineCapShape
     /// </summary>
     public void ComputeSize(float lineThickness, out float relativeSize, out float capLength)
     {
-        if (LengthFunc != null)
-            relativeSize = LengthFunc(lineThickness);
+        if (RelativeSizeFunc != null)
+            relativeSize = RelativeSizeFunc(lineThickness);
         else
             relativeSize = lineThickness;
 
-        if (WidthFunc != null)
-            capLength = WidthFunc(lineThickness, relativeSize);
+        if (CapLengthFunc != null)
+            capLength = CapLengthFunc(lineThickness, relativeSize);
         else
             capLength = relativeSize * 2;
     }
@@ -70,7 +70,7 @@ internal class LineCapShape
     }
 
     /// <summary>
-    /// lineThickness is unused; the parameter only exists so the method matches the WidthFunc
+    /// lineThickness is unused; the parameter only exists so the method matches the CapLengthFunc
     /// signature.
     /// </summary>
     public static float ScaleByTwo(float lineThickness, float relativeSize)
@@ -82,7 +82,7 @@ internal class LineCapShape
     /// lineThickness is unused; the length depends only on relativeSize and
     /// LineMaterial.arrowCotangent.
     /// </summary>
-    public static float ScaleByLineThickness(float lineThickness, float relativeSize)
+    public static float ScaleByArrowCotangent(float lineThickness, float relativeSize)
     {
         return relativeSize * LineMaterial.arrowCotangent;
     }
@@ -101,11 +101,11 @@ internal class LineCapShape
     /// </summary>
     public static readonly LineCapShape[] Presets = new[]
        {
-           new LineCapShape(LineCap.ArrowAnchor,          ArrowLength,    ScaleByLineThickness, true,   new [] { new Vector2(1, 0),  new Vector2(0f, -1), new Vector2(0f, 1) }),
-           new LineCapShape(LineCap.WideArrowAnchor,      ArrowLength,    ScaleByLineThickness, true,   new [] { new Vector2(1, 0),  new Vector2(0f, -1.5f), new Vector2(0f, 1.5f) }),
-           new LineCapShape(LineCap.WiderArrowAnchor,     ArrowLength,    ScaleByLineThickness, true,   new [] { new Vector2(1, 0),  new Vector2(0f, -2f), new Vector2(0f, 2f) }),
-           new LineCapShape(LineCap.StealthArrowAnchor,   ArrowLength,    ScaleByLineThickness, true,   new [] { new Vector2(-0.3f, -1),  new Vector2(0f, 0), new Vector2(1, 0), new Vector2(-0.3f, 1) }),
-           new LineCapShape(LineCap.ReverseArrowAnchor,   ArrowLength,    ScaleByLineThickness, true,   new [] { new Vector2(1, -1.5f),  new Vector2(0f, -0.3333f), new Vector2(1, 1.5f), new Vector2(0f, 0.3333f) }),
+           new LineCapShape(LineCap.ArrowAnchor,          ArrowLength,    ScaleByArrowCotangent, true,  new [] { new Vector2(1, 0),  new Vector2(0f, -1), new Vector2(0f, 1) }),
+           new LineCapShape(LineCap.WideArrowAnchor,      ArrowLength,    ScaleByArrowCotangent, true,  new [] { new Vector2(1, 0),  new Vector2(0f, -1.5f), new Vector2(0f, 1.5f) }),
+           new LineCapShape(LineCap.WiderArrowAnchor,     ArrowLength,    ScaleByArrowCotangent, true,  new [] { new Vector2(1, 0),  new Vector2(0f, -2f), new Vector2(0f, 2f) }),
+           new LineCapShape(LineCap.StealthArrowAnchor,   ArrowLength,    ScaleByArrowCotangent, true,  new [] { new Vector2(-0.3f, -1),  new Vector2(0f, 0), new Vector2(1, 0), new Vector2(-0.3f, 1) }),
+           new LineCapShape(LineCap.ReverseArrowAnchor,   ArrowLength,    ScaleByArrowCotangent, true,  new [] { new Vector2(1, -1.5f),  new Vector2(0f, -0.3333f), new Vector2(1, 1.5f), new Vector2(0f, 0.3333f) }),
            new LineCapShape(LineCap.BoxAnchor,            ArrowLength,    ScaleByTwo,           false,  new [] { new Vector2(1, -1), new Vector2(0, -1), new Vector2(1, 1), new Vector2(0, 1) }),
            new LineCapShape(LineCap.DiamondAnchor,        DiagonalLength, DiamondWidth,         false,  new [] { new Vector2(0.4f, -1),  new Vector2(-0.2f, 0), new Vector2(1, 0),  new Vector2(0.4f, 1) }),
            new LineCapShape(LineCap.CircleAnchor,         ArrowLength,    ScaleByTwo,           false,  new [] { new Vector2(1, 6.123032e-17f), new Vector2(0.96041733f, -0.38268343f), new Vector2(0.8476955f, -0.70710677f), new Vector2(0.67899543f, -0.92387956f),
