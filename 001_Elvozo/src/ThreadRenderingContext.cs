@@ -218,7 +218,7 @@ internal class ThreadRenderingContext
     /// Release runs first while the effect is still there to unbind the buffers. After this call
     /// the context cannot be used again.
     /// </summary>
-    public void Dispose2()
+    public void Dispose()
     {
         Release(true);
 

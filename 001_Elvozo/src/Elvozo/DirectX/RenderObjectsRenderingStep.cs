@@ -866,7 +866,7 @@ namespace Elvozo.DirectX
                         {
                             if (_backgroundCommandListManagers[i].threadIndex >= maxBackgroundThreadsToUse && _backgroundCommandListManagers[i].renderingQueue == renderingQueue)
                             {
-                                _backgroundCommandListManagers[i].Dispose2();
+                                _backgroundCommandListManagers[i].Dispose();
                                 _backgroundCommandListManagers.RemoveAt(i);
                             }
                         }
@@ -932,7 +932,7 @@ namespace Elvozo.DirectX
                     _backgroundCommandListManagers.Remove(standardRenderingCommandListManager);
                 }
 
-                standardRenderingCommandListManager.Dispose2();
+                standardRenderingCommandListManager.Dispose();
                 standardRenderingCommandListManager = null;
             }
         }
@@ -1434,7 +1434,7 @@ namespace Elvozo.DirectX
                     {
                         if (renderingQueue == null || _backgroundCommandListManagers[i].renderingQueue == renderingQueue)
                         {
-                            _backgroundCommandListManagers[i].Dispose2();
+                            _backgroundCommandListManagers[i].Dispose();
                             _backgroundCommandListManagers.RemoveAt(i);
                         }
                     }
@@ -1457,7 +1457,7 @@ namespace Elvozo.DirectX
                 // Managers hold native device contexts and are disposed on both paths. The list
                 // and the references are cleared only when disposing.
                 for (int i = 0; i < _backgroundCommandListManagers.Count; i++)
-                    _backgroundCommandListManagers[i].Dispose2();
+                    _backgroundCommandListManagers[i].Dispose();
 
                 if (disposing)
                 {
