@@ -151,21 +151,21 @@ internal class ThreadRenderingContext
         // Buffers are created once and reused on later calls. The names carry a 1-based thread
         // number, so thread 0 gets "_1".
         if (perFrameCameraConstantBuffer == null)
-            perFrameCameraConstantBuffer = renderingContext.DXDevice.CreateConstantBuffer(80, "CommonShader_PerFrameCameraConstantsBuffer_" + (threadIndex + 1));
+            perFrameCameraConstantBuffer = renderingContext.DXDevice.CreateConstantBuffer(LightPacker.ShadowCameraData.SizeInBytes, "CommonShader_PerFrameCameraConstantsBuffer_" + (threadIndex + 1));
 
         SharpDX.Direct3D11.Buffer lightsConstantBuffer;
 
         if (useSuperShaderLights)
         {
             if (superShaderLightsConstantBuffer == null)
-                superShaderLightsConstantBuffer = renderingContext.DXDevice.CreateConstantBuffer(1328, "CommonShader_PerFrameSuperShaderLightsConstantBuffer_" + (threadIndex + 1));
+                superShaderLightsConstantBuffer = renderingContext.DXDevice.CreateConstantBuffer(LightPacker.LightsConstantBuffer.SizeInBytes, "CommonShader_PerFrameSuperShaderLightsConstantBuffer_" + (threadIndex + 1));
 
             lightsConstantBuffer = superShaderLightsConstantBuffer;
         }
         else
         {
             if (directionalLightsConstantBuffer == null)
-                directionalLightsConstantBuffer = renderingContext.DXDevice.CreateConstantBuffer(160, "CommonShader_PerFrameDirectionalLightsConstantBuffer_" + (threadIndex + 1));
+                directionalLightsConstantBuffer = renderingContext.DXDevice.CreateConstantBuffer(LightPacker.SceneLightingData.SizeInBytes, "CommonShader_PerFrameDirectionalLightsConstantBuffer_" + (threadIndex + 1));
 
             lightsConstantBuffer = directionalLightsConstantBuffer;
         }

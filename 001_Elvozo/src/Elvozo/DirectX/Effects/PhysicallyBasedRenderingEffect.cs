@@ -224,7 +224,7 @@ namespace Elvozo.DirectX.Effects
             _perLightsConstants = new LightPacker.LightsConstantBuffer();
             _perLightsConstants.Lights = new LightPacker.LightData[PositionalLightsCount];
 
-            _perLightsConstantBuffer = parentDXDevice.CreateConstantBuffer(1328, "PBR_PerFrameLightsConstantBuffer");
+            _perLightsConstantBuffer = parentDXDevice.CreateConstantBuffer(LightPacker.LightsConstantBuffer.SizeInBytes, "PBR_PerFrameLightsConstantBuffer");
 
             _perDirectionalLightsConstants = new DirectionalLightsConstants();
             _perDirectionalLightsConstants.Lights = new LightPacker.LightData[DirectionalLightsCount];
@@ -787,7 +787,7 @@ namespace Elvozo.DirectX.Effects
             _shadowLightsConstants.ShadowWVPs = new Matrix[1];
             _shadowLightsConstants.ShadowLights = new LightPacker.LightData[1];
 
-            _shadowMatricesConstantBuffer = parentDXDevice.CreateConstantBuffer(160, "PBR_ShadowLightsConstantBuffer");
+            _shadowMatricesConstantBuffer = parentDXDevice.CreateConstantBuffer(LightPacker.ShadowLightsBuffer.SizeInBytes, "PBR_ShadowLightsConstantBuffer");
             
             var samplerStateDescription = new SamplerStateDescription()
             {

@@ -224,7 +224,7 @@ namespace Elvozo.DirectX.Effects
             {
                 _constantIdentityViewProjectionMatrixBufferData = new LightPacker.ShadowCameraData();
                 // 80 bytes is the size of the ShadowCameraData that is uploaded to slot b0.
-                _constantIdentityViewProjectionMatrixBuffer = parentDXDevice.CreateConstantBuffer(80, "SolidColorEffect_perFrameCameraConstantsBuffer");
+                _constantIdentityViewProjectionMatrixBuffer = parentDXDevice.CreateConstantBuffer(LightPacker.ShadowCameraData.SizeInBytes, "SolidColorEffect_perFrameCameraConstantsBuffer");
             }
 
             if (_perObjectConstantsBuffer == null)

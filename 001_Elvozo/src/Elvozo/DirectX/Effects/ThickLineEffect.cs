@@ -490,8 +490,8 @@ namespace Elvozo.DirectX.Effects
             {
                 _thickLinePerFrameCameraConstantsStruct = new LightPacker.ShadowCameraData();
                 // This uses the inherited parentDXDevice, not the _parentDXDevice assigned just
-                // before the call; the size 80 is written as a literal.
-                _thickLinePerFrameCameraConstantsBuffer = parentDXDevice.CreateConstantBuffer(80, "SolidColorEffect_perFrameCameraConstantsBuffer");
+                // before the call.
+                _thickLinePerFrameCameraConstantsBuffer = parentDXDevice.CreateConstantBuffer(LightPacker.ShadowCameraData.SizeInBytes, "SolidColorEffect_perFrameCameraConstantsBuffer");
             }
 
             // Each buffer is created only when it is null, so a repeated call does not leak

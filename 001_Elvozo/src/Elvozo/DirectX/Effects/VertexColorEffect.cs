@@ -217,16 +217,16 @@ namespace Elvozo.DirectX.Effects
             // Direct3D 11 requires constant buffer sizes to be multiples of 16 bytes; 80, 160,
             // 1328 and VertexColorConstants.StructSize (160) all are.
             _perFrameBuffer = new LightPacker.ShadowCameraData();
-            _perFrameConstantsBuffer = parentDXDevice.CreateConstantBuffer(80, "VertexColor_perFrameCameraConstantsBuffer");
+            _perFrameConstantsBuffer = parentDXDevice.CreateConstantBuffer(LightPacker.ShadowCameraData.SizeInBytes, "VertexColor_perFrameCameraConstantsBuffer");
 
             _parallelDirectionalLightsBuffer = new LightPacker.SceneLightingData();
-            _parallelDirectionalLightsConstantsBuffer = parentDXDevice.CreateConstantBuffer(160, "VertexColor_perFrameDirectionalLightsConstantsBuffer");
+            _parallelDirectionalLightsConstantsBuffer = parentDXDevice.CreateConstantBuffer(LightPacker.SceneLightingData.SizeInBytes, "VertexColor_perFrameDirectionalLightsConstantsBuffer");
 
             _perFrameLightsBuffer = new LightPacker.LightsConstantBuffer();
             // Room for 16 lights is allocated up front.
-            _perFrameLightsBuffer.Lights = new LightPacker.LightData[16];
+            _perFrameLightsBuffer.Lights = new LightPacker.LightData[LightPacker.MaxLights];
 
-            _perFrameLightsConstantBuffer = parentDXDevice.CreateConstantBuffer(1328, "VertexColor_PerFrameLightsConstantBuffer");
+            _perFrameLightsConstantBuffer = parentDXDevice.CreateConstantBuffer(LightPacker.LightsConstantBuffer.SizeInBytes, "VertexColor_PerFrameLightsConstantBuffer");
 
             _perObjectBuffer = new VertexColorConstants();
             _perObjectConstantsBuffer = parentDXDevice.CreateConstantBuffer(VertexColorConstants.StructSize, "VertexColor_perObjectConstantsBuffer");

@@ -186,13 +186,13 @@ public class DirectionalLightShader : SharedDXDeviceResource, IStandardShader
     {
         // 80 bytes holds the 64-byte view-projection matrix plus 16 bytes for the position and the
         // depth value, which is a multiple of 16 as constant buffers require.
-        _perFrameCameraConstantsBufferInternal = parentDXDevice.CreateConstantBuffer(80, "DirectionalLightShader_perFrameCameraConstantsBuffer");
+        _perFrameCameraConstantsBufferInternal = parentDXDevice.CreateConstantBuffer(LightPacker.ShadowCameraData.SizeInBytes, "DirectionalLightShader_perFrameCameraConstantsBuffer");
         _perFrameCameraConstantsBuffer = _perFrameCameraConstantsBufferInternal;
     }
 
     private void InitializePerFrameDirectionalLightsConstantBuffers()
     {
-        _perFrameDirectionalLightsConstantsBufferInternal = parentDXDevice.CreateConstantBuffer(160, "DirectionalLightShader_perFrameDirectionalLightsConstantsBuffer");
+        _perFrameDirectionalLightsConstantsBufferInternal = parentDXDevice.CreateConstantBuffer(LightPacker.SceneLightingData.SizeInBytes, "DirectionalLightShader_perFrameDirectionalLightsConstantsBuffer");
         _perFrameDirectionalLightsConstantsBuffer = _perFrameDirectionalLightsConstantsBufferInternal;
     }
 

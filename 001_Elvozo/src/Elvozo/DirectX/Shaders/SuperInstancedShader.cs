@@ -274,11 +274,11 @@ namespace Elvozo.DirectX.Shaders
             _perFrameLightsConstanBuffer.Lights = new LightPacker.LightData[MaxNumberOfLightsInConstantBuffer];
 
             // The buffer size must match the layout of the light data the shaders expect.
-            _perFrameLightsConstantBuffer = parentDXDevice.CreateConstantBuffer(1328, "SuperInstancedShader_PerFrameLightsConstantBuffer");
+            _perFrameLightsConstantBuffer = parentDXDevice.CreateConstantBuffer(LightPacker.LightsConstantBuffer.SizeInBytes, "SuperInstancedShader_PerFrameLightsConstantBuffer");
 
 
             _perFrameCameraConstantBufferData = new LightPacker.ShadowCameraData();
-            _perFrameCameraConstantBuffer = parentDXDevice.CreateConstantBuffer(80, "SuperInstancedShader_PerFrameCameraConstantBuffer");
+            _perFrameCameraConstantBuffer = parentDXDevice.CreateConstantBuffer(LightPacker.ShadowCameraData.SizeInBytes, "SuperInstancedShader_PerFrameCameraConstantBuffer");
 
 
             _perObjectConstantBufferData = new ObjectConstants();
