@@ -144,7 +144,7 @@ internal class LightPacker
     // Directional lights get a large range so any range test in the shader does not cut them off.
     dynamicLight.Range = 10000;
 
-    dynamicLight.SpecularColor = (Vector3)light.SpecularColor;
+    dynamicLight.SpecularColor = light.SpecularColor;
     dynamicLight.OuterConeCosine = 0;
     dynamicLight.InnerConeCosine = 0;
     dynamicLight.FallOff = 0;
@@ -187,7 +187,7 @@ internal class LightPacker
     dynamicLight.Attenuation = light.Attenuation;
     dynamicLight.Range = light.Range;
 
-    dynamicLight.SpecularColor = (Vector3)light.SpecularColor;
+    dynamicLight.SpecularColor = light.SpecularColor;
 
     // set other value to zero
     dynamicLight.OuterConeCosine = 0;
@@ -245,7 +245,7 @@ internal class LightPacker
     dynamicLight.Attenuation = light.Attenuation;
     dynamicLight.Range = light.Range;
 
-    dynamicLight.SpecularColor = (Vector3)light.SpecularColor;
+    dynamicLight.SpecularColor = light.SpecularColor;
 
     var fallOff = light.FallOff;
     // A falloff of zero or less is replaced by the default, so the value sent to the shader is

@@ -291,7 +291,7 @@ namespace Elvozo.DirectX.Effects
             {
                 var specularMaterial = (Elvozo.DirectX.Materials.ISpecularMaterial)material;
 
-                byte specularUsage = (byte)1;
+                byte specularUsage = 1;
                 // Specular power is clamped to at least 1; for example, 0.3 becomes 1.
                 float specularPower = specularMaterial.SpecularPower < 1 ? 1 : specularMaterial.SpecularPower;
                 // The power is stored in W: a red, green, blue of (1, 0.5, 0) with power 64 gives
@@ -312,7 +312,7 @@ namespace Elvozo.DirectX.Effects
             {
                 // Without specular, the stored values are set to flag 0 and _noSpecularColor, so
                 // the comparisons for the next object stay consistent.
-                if (_perObjectBuffer.SpecularFlag != (byte)0 || _perObjectBuffer.SpecularColor != _noSpecularColor)
+                if (_perObjectBuffer.SpecularFlag != 0 || _perObjectBuffer.SpecularColor != _noSpecularColor)
                 {
                     _perObjectBuffer.SpecularFlag = 0;
                     _perObjectBuffer.SpecularColor = _noSpecularColor;

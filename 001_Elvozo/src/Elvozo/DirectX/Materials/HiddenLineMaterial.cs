@@ -225,7 +225,7 @@ namespace Elvozo.DirectX.Materials
             {
                 _effect = new ThickLineEffect();
                 _effect.InitializeResources(dxDevice);
-                dxDevice.EffectsManager.RegisterEffect((ThickLineEffect)_effect);
+                dxDevice.EffectsManager.RegisterEffect(_effect);
             }
 
             Effect = _effect;

@@ -219,7 +219,7 @@ namespace Elvozo.DirectX.Materials
 			{
 				_effect = new PhysicallyBasedRenderingEffect();
 				_effect.InitializeResources(dxDevice);
-				dxDevice.EffectsManager.RegisterEffect((PhysicallyBasedRenderingEffect)_effect);
+				dxDevice.EffectsManager.RegisterEffect(_effect);
 			}
 
 			// Assigning Effect goes through OnEffectChanged, which accepts

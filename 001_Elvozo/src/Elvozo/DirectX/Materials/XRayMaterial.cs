@@ -185,7 +185,7 @@ namespace Elvozo.DirectX.Materials
             {
                 _effect = new XRayEffect();
                 _effect.InitializeResources(dxDevice);
-                dxDevice.EffectsManager.RegisterEffect((XRayEffect)_effect);
+                dxDevice.EffectsManager.RegisterEffect(_effect);
             }
 
             Effect = _effect;

@@ -296,7 +296,7 @@ public class DirectionalLightShader : SharedDXDeviceResource, IStandardShader
             }
             else
             {
-                color = (Color4)Color.Black;
+                color = Color.Black;
             }
 
             if (_perObjectConstantBufferData.diffuseColor != color)
