@@ -519,8 +519,7 @@ namespace Elvozo.DirectX.Effects
                     // sqrt(2/2) = 1, power 2 gives sqrt(0.5) ≈ 0.707, and power 98 gives
                     // sqrt(0.02) ≈ 0.141. Higher powers give lower roughness, and the result
                     // always stays in (0, 1].
-                    float smoothness = (float) Math.Sqrt(2.0/(2.0 + specularPower));
-                    _perObjectConstantsValue.Roughness = smoothness;
+                    _perObjectConstantsValue.Roughness = (float) Math.Sqrt(2.0/(2.0 + specularPower));
                 }
                 else
                 {

@@ -247,8 +247,7 @@ namespace Elvozo.DirectX.Threading
             if (_countdownEvent == null)
                 return true;
 
-            bool areTasksCompleted = _countdownEvent.Wait(millisecondsTimeout);
-            return areTasksCompleted;
+            return _countdownEvent.Wait(millisecondsTimeout);
         }
 
         /// <summary>
