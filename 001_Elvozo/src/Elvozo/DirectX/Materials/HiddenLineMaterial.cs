@@ -187,7 +187,7 @@ namespace Elvozo.DirectX.Materials
             DepthBias = 0.00f;
 
             // 0xFFFF sets all 16 pattern bits, which gives a solid line.
-            LinePattern = 0xFFFF;
+            LinePattern = ThickLineEffect.NoPatternLinePattern;
             LinePatternScale = 1.0f;
             LinePatternOffset = 0;
 

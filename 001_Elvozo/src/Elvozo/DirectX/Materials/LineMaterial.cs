@@ -278,7 +278,7 @@ namespace Elvozo.DirectX.Materials
             DepthBias = 0f;
 
             // A continuous line.
-            LinePattern = 0xFFFF;
+            LinePattern = ThickLineEffect.NoPatternLinePattern;
             LinePatternScale  = 1.0f;
             LinePatternOffset = 0f;
 
