@@ -31,11 +31,11 @@ namespace Elvozo.DirectX.Effects
         private DXDevice _dxDevice;
 
 
-        private Matrix _worldViewProjectionMatrix;
+        private Matrix _viewProjectionMatrix;
 
 
-        private Buffer _constantIdentityViewProjectionMatrixBuffer;
-        private LightPacker.ShadowCameraData _constantIdentityViewProjectionMatrixBufferData;
+        private Buffer _perFrameCameraConstantsBuffer;
+        private LightPacker.ShadowCameraData _perFrameCameraConstantsBufferData;
 
         #region PerObjectConstantsBuffer
 
@@ -220,11 +220,11 @@ namespace Elvozo.DirectX.Effects
 
         private void SetupConstantResources()
         {
-            if (_constantIdentityViewProjectionMatrixBuffer == null)
+            if (_perFrameCameraConstantsBuffer == null)
             {
-                _constantIdentityViewProjectionMatrixBufferData = new LightPacker.ShadowCameraData();
+                _perFrameCameraConstantsBufferData = new LightPacker.ShadowCameraData();
                 // 80 bytes is the size of the ShadowCameraData that is uploaded to slot b0.
-                _constantIdentityViewProjectionMatrixBuffer = parentDXDevice.CreateConstantBuffer(LightPacker.ShadowCameraData.SizeInBytes, "SolidColorEffect_perFrameCameraConstantsBuffer");
+                _perFrameCameraConstantsBuffer = parentDXDevice.CreateConstantBuffer(LightPacker.ShadowCameraData.SizeInBytes, "SolidColorEffect_perFrameCameraConstantsBuffer");
             }
 
             if (_perObjectConstantsBuffer == null)
@@ -367,15 +367,15 @@ namespace Elvozo.DirectX.Effects
             // changed.
             DisposeShaders();
 
-            _worldViewProjectionMatrix = camera.GetViewProjection(); // View & Projection
+            _viewProjectionMatrix = camera.GetViewProjection(); // View & Projection
 
-            _constantIdentityViewProjectionMatrixBufferData.ViewProjection = _worldViewProjectionMatrix;
-            _constantIdentityViewProjectionMatrixBufferData.LightPosition = camera.GetCameraPosition();
+            _perFrameCameraConstantsBufferData.ViewProjection = _viewProjectionMatrix;
+            _perFrameCameraConstantsBufferData.LightPosition = camera.GetCameraPosition();
             // The far plane distance goes into the DepthBias field of the shared struct. The
             // layout is reused, so the shader reads this slot as the far plane.
-            _constantIdentityViewProjectionMatrixBufferData.DepthBias = camera.FarPlaneDistance;
+            _perFrameCameraConstantsBufferData.DepthBias = camera.FarPlaneDistance;
 
-            renderingContext.DeviceContext.UpdateSubresource(ref _constantIdentityViewProjectionMatrixBufferData, _constantIdentityViewProjectionMatrixBuffer);
+            renderingContext.DeviceContext.UpdateSubresource(ref _perFrameCameraConstantsBufferData, _perFrameCameraConstantsBuffer);
 
 
             // Set ScaleToPixel
@@ -717,7 +717,7 @@ namespace Elvozo.DirectX.Effects
 
             // Slot b0 holds the view-projection matrix, camera position and far plane, all set
             // once per frame.
-            _contextStatesManager.SetVertexShaderConstantBuffer(_constantIdentityViewProjectionMatrixBuffer, 0);
+            _contextStatesManager.SetVertexShaderConstantBuffer(_perFrameCameraConstantsBuffer, 0);
 
             if (useAlpha)
             {
@@ -834,7 +834,7 @@ namespace Elvozo.DirectX.Effects
                 {
                     DisposeShaders();
 
-                    DisposeHelper.DisposeAndNullify(ref _constantIdentityViewProjectionMatrixBuffer);
+                    DisposeHelper.DisposeAndNullify(ref _perFrameCameraConstantsBuffer);
                     DisposeHelper.DisposeAndNullify(ref _perObjectConstantsBuffer);
 
                     DisposeHelper.DisposeAndNullify(ref _alphaClipBuffer);
