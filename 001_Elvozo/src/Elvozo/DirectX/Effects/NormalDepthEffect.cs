@@ -209,11 +209,11 @@ namespace Elvozo.DirectX.Effects
             bool isTwoSided = twoSidedMaterial != null && twoSidedMaterial.IsTwoSided;
 
             // PerObject settings
-            float isFrontCounterClockwise = renderableGeometry.IsBackFaceMaterial && !isTwoSided ? -1.0f : 1.0f;
+            float backFaceSign = renderableGeometry.IsBackFaceMaterial && !isTwoSided ? -1.0f : 1.0f;
 
-            if (_perObjectConstantsBuffer.BackFaceSign != isFrontCounterClockwise)
+            if (_perObjectConstantsBuffer.BackFaceSign != backFaceSign)
             {
-                _perObjectConstantsBuffer.BackFaceSign = isFrontCounterClockwise;
+                _perObjectConstantsBuffer.BackFaceSign = backFaceSign;
                 cbNeedsUpdate = true;
             }
 

@@ -323,19 +323,19 @@ namespace Elvozo.DirectX.Effects
             var twoSidedMaterial = material as Elvozo.DirectX.Materials.ITwoSidedMaterial;
             bool isMaterialTwoSided = twoSidedMaterial != null && twoSidedMaterial.IsTwoSided;
             
-            byte oldIsMaterialTwoSided = isMaterialTwoSided ? (byte)1 : (byte)0;
-            if (_perObjectBuffer.TwoSidedFlag != oldIsMaterialTwoSided)
+            byte twoSidedFlag = isMaterialTwoSided ? (byte)1 : (byte)0;
+            if (_perObjectBuffer.TwoSidedFlag != twoSidedFlag)
             {
-                _perObjectBuffer.TwoSidedFlag = oldIsMaterialTwoSided;
+                _perObjectBuffer.TwoSidedFlag = twoSidedFlag;
                 _shouldUpdateBuffers = true;
             }
             
             // BackFaceSign is -1 only for a back-face material that is not two-sided; a two-sided
             // material always gets 1.
-            float oldIsBackFaceMaterial = renderableGeometry.IsBackFaceMaterial && !isMaterialTwoSided ? -1 : 1;
-            if (_perObjectBuffer.BackFaceSign != oldIsBackFaceMaterial)
+            float backFaceSign = renderableGeometry.IsBackFaceMaterial && !isMaterialTwoSided ? -1 : 1;
+            if (_perObjectBuffer.BackFaceSign != backFaceSign)
             {
-                _perObjectBuffer.BackFaceSign = oldIsBackFaceMaterial;
+                _perObjectBuffer.BackFaceSign = backFaceSign;
                 _shouldUpdateBuffers = true;
             }
 

@@ -424,11 +424,11 @@ namespace Elvozo.DirectX.Shaders
 
 
 
-            float isFrontFaceMuliplier = renderablePrimitive.IsBackFaceMaterial ? -1 : 1; // When IsBackFaceMaterial is set the normals are multiplied by -1.
+            float backFaceSign = renderablePrimitive.IsBackFaceMaterial ? -1 : 1; // When IsBackFaceMaterial is set the normals are multiplied by -1.
 
-            if (_perObjectConstantBufferData.BackFaceSign != isFrontFaceMuliplier)
+            if (_perObjectConstantBufferData.BackFaceSign != backFaceSign)
             {
-                _perObjectConstantBufferData.BackFaceSign = isFrontFaceMuliplier;
+                _perObjectConstantBufferData.BackFaceSign = backFaceSign;
                 _firstIterationDone = true;
             }
 
