@@ -103,7 +103,7 @@ namespace Elvozo.DirectX.Effects
         private SharedDXResourceWrapper<PixelShader> _pixelShader_Actual;
 
         //files
-        private const string perspectivePrefix = "NormalDepth.";
+        private const string ShaderPathPrefix = "NormalDepth.";
 
         public bool? NormalizeValues { get; set; }
         bool _isNormalizedValues;
@@ -359,14 +359,14 @@ namespace Elvozo.DirectX.Effects
             if (normalize)
             {
                 if (_pixelShader_Normalized == null)
-                    _pixelShader_Normalized = parentDXDevice.EffectsManager.GetPixelShader(perspectivePrefix + "NormalDepth_Normalized.ps", true);
+                    _pixelShader_Normalized = parentDXDevice.EffectsManager.GetPixelShader(ShaderPathPrefix + "NormalDepth_Normalized.ps", true);
 
                 pixelShaderResource = _pixelShader_Normalized;
             }
             else
             {
                 if (_pixelShader_Actual == null)
-                    _pixelShader_Actual = parentDXDevice.EffectsManager.GetPixelShader(perspectivePrefix + "NormalDepth_Actual.ps", true);
+                    _pixelShader_Actual = parentDXDevice.EffectsManager.GetPixelShader(ShaderPathPrefix + "NormalDepth_Actual.ps", true);
 
                 pixelShaderResource = _pixelShader_Actual;
             }
@@ -385,7 +385,7 @@ namespace Elvozo.DirectX.Effects
                 var inputElements = useInstancedInputLayout ? InputElementFactory.GetStandardInstancedInputElements(false)
                                                             : InputElementFactory.GetInputElementsArray(InputLayoutType.Position | InputLayoutType.Normal);
 
-                vertexShader = parentDXDevice.EffectsManager.GetVertexShader(perspectivePrefix + shaderFileName, inputElements, out inputLayout, true);
+                vertexShader = parentDXDevice.EffectsManager.GetVertexShader(ShaderPathPrefix + shaderFileName, inputElements, out inputLayout, true);
             }
 
             shaderResource = vertexShader;
