@@ -24,11 +24,11 @@ namespace Elvozo.DirectX.Shaders
         private RenderingContext _renderingContext;
         private ContextStatesManager _contextStatesManager;
 
-        private bool _firstIterationDone;
+        private bool _isPerObjectDataChanged;
         private ObjectConstants _perObjectConstantBufferData;
         private Buffer _perObjectConstantBuffer;
 
-        private LightPacker.LightsConstantBuffer _perFrameLightsConstanBuffer;
+        private LightPacker.LightsConstantBuffer _perFrameLightsConstantBufferData;
         private Buffer _perFrameLightsConstantBuffer;
         private byte[] _perFrameLightsConstantBufferBytes;
 
@@ -270,8 +270,8 @@ namespace Elvozo.DirectX.Shaders
 
         private void CreateConstantBuffers()
         {
-            _perFrameLightsConstanBuffer = new LightPacker.LightsConstantBuffer();
-            _perFrameLightsConstanBuffer.Lights = new LightPacker.LightData[MaxNumberOfLightsInConstantBuffer];
+            _perFrameLightsConstantBufferData = new LightPacker.LightsConstantBuffer();
+            _perFrameLightsConstantBufferData.Lights = new LightPacker.LightData[MaxNumberOfLightsInConstantBuffer];
 
             // The buffer size must match the layout of the light data the shaders expect.
             _perFrameLightsConstantBuffer = parentDXDevice.CreateConstantBuffer(LightPacker.LightsConstantBuffer.SizeInBytes, "SuperInstancedShader_PerFrameLightsConstantBuffer");
@@ -323,9 +323,9 @@ namespace Elvozo.DirectX.Shaders
 
             context.UpdateSubresource(ref _perFrameCameraConstantBufferData, _perFrameCameraConstantBuffer);
 
-            LightPacker.PackLightBuffer(lights, ref _perFrameLightsConstanBuffer);
+            LightPacker.PackLightBuffer(lights, ref _perFrameLightsConstantBufferData);
 
-            CommonUtils.UpdateConstantBuffer(context, _perFrameLightsConstanBuffer, ref _perFrameLightsConstantBufferBytes, _perFrameLightsConstantBuffer);
+            CommonUtils.UpdateConstantBuffer(context, _perFrameLightsConstantBufferData, ref _perFrameLightsConstantBufferBytes, _perFrameLightsConstantBuffer);
         }
 
         /// <summary>
@@ -337,10 +337,10 @@ namespace Elvozo.DirectX.Shaders
         /// <param name="hasAlphaBlend">hasAlpahBlend.</param>
         public void SetMaterialConstantBuffer(Material material, RenderablePrimitiveBase renderablePrimitive, bool useInstanceObjectColor, bool hasAlphaBlend)
         {
-            // _firstIterationDone works as a dirty flag for this call. Every field that changes
+            // _isPerObjectDataChanged works as a dirty flag for this call. Every field that changes
             // sets it, and the per-object buffer is uploaded only when it is set. ApplyShaders
             // also reads it to decide whether the constant buffers must be bound again.
-            _firstIterationDone = false;
+            _isPerObjectDataChanged = false;
 
             // _renderingContext is set by ApplyPerFrameSettings, which must be called before materials can be applied.
             if (_renderingContext == null)
@@ -363,7 +363,7 @@ namespace Elvozo.DirectX.Shaders
                 if (_perObjectConstantBufferData.IsPreMultiplied != isPreMultipliedColorValue)
                 {
                     _perObjectConstantBufferData.IsPreMultiplied = isPreMultipliedColorValue;
-                    _firstIterationDone = true;
+                    _isPerObjectDataChanged = true;
                 }
 
                 // When instance colors are used, the diffuse color stays white so the per-instance
@@ -405,13 +405,13 @@ namespace Elvozo.DirectX.Shaders
             if (_perObjectConstantBufferData.HasSpecular != hasSpecularColor)
             {
                 _perObjectConstantBufferData.HasSpecular = hasSpecularColor;
-                _firstIterationDone = true;
+                _isPerObjectDataChanged = true;
             }
 
             if (_perObjectConstantBufferData.SpecularColor != specularColorPowerVector)
             {
                 _perObjectConstantBufferData.SpecularColor = specularColorPowerVector;
-                _firstIterationDone = true;
+                _isPerObjectDataChanged = true;
             }
 
 
@@ -419,7 +419,7 @@ namespace Elvozo.DirectX.Shaders
             if (_perObjectConstantBufferData.UseInstanceColor != useInstanceObjectColorByte)
             {
                 _perObjectConstantBufferData.UseInstanceColor = useInstanceObjectColorByte;
-                _firstIterationDone = true;
+                _isPerObjectDataChanged = true;
             }
 
 
@@ -429,7 +429,7 @@ namespace Elvozo.DirectX.Shaders
             if (_perObjectConstantBufferData.BackFaceSign != backFaceSign)
             {
                 _perObjectConstantBufferData.BackFaceSign = backFaceSign;
-                _firstIterationDone = true;
+                _isPerObjectDataChanged = true;
             }
 
 
@@ -441,14 +441,14 @@ namespace Elvozo.DirectX.Shaders
                 {
                     _perObjectConstantBufferData.WorldMatrix = Matrix.Identity;
                     _isIdentityMatrix = true;
-                    _firstIterationDone = true;
+                    _isPerObjectDataChanged = true;
                 }
             }
             else
             {
                 _perObjectConstantBufferData.WorldMatrix = renderablePrimitive.WorldMatrix;
                 _isIdentityMatrix = false;
-                _firstIterationDone = true;
+                _isPerObjectDataChanged = true;
             }
 
 
@@ -496,7 +496,7 @@ namespace Elvozo.DirectX.Shaders
 
 
                 // A textured material always forces an upload, even if nothing else changed.
-                _firstIterationDone = true;
+                _isPerObjectDataChanged = true;
             }
             else
             {
@@ -509,7 +509,7 @@ namespace Elvozo.DirectX.Shaders
             if (_perObjectConstantBufferData.DiffuseColor != diffuseColor)
             {
                 _perObjectConstantBufferData.DiffuseColor = diffuseColor;
-                _firstIterationDone = true;
+                _isPerObjectDataChanged = true;
             }
 
 
@@ -517,7 +517,7 @@ namespace Elvozo.DirectX.Shaders
             // per-object buffer changed.
             _contextStatesManager.BlendState = blendState;
 
-            if (_firstIterationDone)
+            if (_isPerObjectDataChanged)
                 context.UpdateSubresource(ref _perObjectConstantBufferData, _perObjectConstantBuffer);
         }
 
@@ -543,7 +543,7 @@ namespace Elvozo.DirectX.Shaders
 
             // Buffers are bound again when the vertex shader changes or when the per-object data
             // changed in SetMaterialConstantBuffer.
-            if (_contextStatesManager.SetVertexShader(vertexShader) || _firstIterationDone)
+            if (_contextStatesManager.SetVertexShader(vertexShader) || _isPerObjectDataChanged)
             {
                 _contextStatesManager.InputLayout = inputLayout;
 
@@ -575,7 +575,7 @@ namespace Elvozo.DirectX.Shaders
 
             // The pixel stage gets the same slot layout as the vertex stage, but only for
             // per-pixel shading.
-            if (isPerPixelShader && (_firstIterationDone || isPixelShaderChanged))
+            if (isPerPixelShader && (_isPerObjectDataChanged || isPixelShaderChanged))
             {
                 _contextStatesManager.SetPixelShaderConstantBuffer(_perFrameCameraConstantBuffer, 0);
                 _contextStatesManager.SetPixelShaderConstantBuffer(_perFrameLightsConstantBuffer, 1);
