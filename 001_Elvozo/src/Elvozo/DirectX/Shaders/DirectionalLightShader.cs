@@ -33,7 +33,7 @@ public class DirectionalLightShader : SharedDXDeviceResource, IStandardShader
 
     private bool _hasTextureInMaterial;
     private bool _isTwoSided;
-    private bool _hasWorldMatrix;
+    private bool _isIdentityMatrixUploaded;
     private bool _materialDataChanged;
 
     private Matrix _currentViewProjectionMatrix;
@@ -243,7 +243,7 @@ public class DirectionalLightShader : SharedDXDeviceResource, IStandardShader
         // Reset the world matrix in _perObjectConstantBufferData so that the next ApplyMaterial call writes the object's matrix again
         _perObjectConstantBufferData.worldMatrix = Matrix.Zero;
 
-        _hasWorldMatrix = false;
+        _isIdentityMatrixUploaded = false;
         // This forces the first object's buffers to be bound. _materialDataChanged is reset to
         // false at the start of ApplyMaterial, though.
         _materialDataChanged = true;
@@ -491,17 +491,17 @@ public class DirectionalLightShader : SharedDXDeviceResource, IStandardShader
         // World Matrix
         if ((renderableGeometry.MaterialFlags & DXFlag_MaterialMatricesChanged) == 0)
         {
-            // _hasWorldMatrix records whether identity is already in the buffer.
+            // _isIdentityMatrixUploaded records whether identity is already in the buffer.
             // ApplyPerFrameSettings clears it and zeroes the matrix, so the first identity object
             // of a frame always writes.
             if (renderableGeometry.IsWorldMatrixIdentity)
             {
-                if (!_hasWorldMatrix)
+                if (!_isIdentityMatrixUploaded)
                 {
                     // identity matrix is not yet set to the shader
                     _perObjectConstantBufferData.worldMatrix = Matrix.Identity;
                     _perObjectConstantBufferData.worldInverseTransposeMatrix = Matrix.Identity;
-                    _hasWorldMatrix = true;
+                    _isIdentityMatrixUploaded = true;
                     _materialDataChanged = true;
                 }
                 else
@@ -512,10 +512,10 @@ public class DirectionalLightShader : SharedDXDeviceResource, IStandardShader
             }
             else
             {
-                // Once _hasWorldMatrix is true, the buffer holds identity, so the write is forced
+                // Once _isIdentityMatrixUploaded is true, the buffer holds identity, so the write is forced
                 // even if the comparison would pass. After writing a non-identity matrix, the
                 // field is cleared.
-                if (!CommonUtils.CompareMatricesFast(ref _perObjectConstantBufferData.worldMatrix, ref renderableGeometry.WorldMatrix) || _hasWorldMatrix)
+                if (!CommonUtils.CompareMatricesFast(ref _perObjectConstantBufferData.worldMatrix, ref renderableGeometry.WorldMatrix) || _isIdentityMatrixUploaded)
                 {
                     _perObjectConstantBufferData.worldMatrix = renderableGeometry.WorldMatrix;
                     _perObjectConstantBufferData.worldInverseTransposeMatrix = renderableGeometry.WorldInverseTransposeMatrix;
@@ -527,7 +527,7 @@ public class DirectionalLightShader : SharedDXDeviceResource, IStandardShader
                     renderableGeometry.MaterialFlags |= DXFlag_MaterialMatricesChanged;
                 }
 
-                _hasWorldMatrix = false;
+                _isIdentityMatrixUploaded = false;
             }
         }
         
