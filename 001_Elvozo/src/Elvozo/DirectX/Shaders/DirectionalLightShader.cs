@@ -275,7 +275,7 @@ public class DirectionalLightShader : SharedDXDeviceResource, IStandardShader
 
 
         // Handle DiffuseColor
-        if ((renderableGeometry.MaterialFlags & DXFlag_MaterialDiffuseChanged) == 0)
+        if ((renderableGeometry.MaterialFlags & DXFlag_MaterialDiffuseUnchanged) == 0)
         {
             var diffuseMaterial = material as IDiffuseMaterial;
 
@@ -306,7 +306,7 @@ public class DirectionalLightShader : SharedDXDeviceResource, IStandardShader
             }
             else
             {
-                renderableGeometry.MaterialFlags |= DXFlag_MaterialDiffuseChanged;
+                renderableGeometry.MaterialFlags |= DXFlag_MaterialDiffuseUnchanged;
 
                 if (hasTransparency)
                     renderableGeometry.MaterialFlags |= DXFlag_MaterialHasTransparency;
@@ -322,7 +322,7 @@ public class DirectionalLightShader : SharedDXDeviceResource, IStandardShader
 
 
         // Handle SpecularColor and SpecularPower
-        if ((renderableGeometry.MaterialFlags & DXFlag_MaterialSpecularChanged) == 0)
+        if ((renderableGeometry.MaterialFlags & DXFlag_MaterialSpecularUnchanged) == 0)
         {
             var specularMaterial = material as ISpecularMaterial;
 
@@ -355,7 +355,7 @@ public class DirectionalLightShader : SharedDXDeviceResource, IStandardShader
             if (_perObjectConstantBufferData.specularEnabled == hasSpecularColorValue &&
                 _perObjectConstantBufferData.specularColor == finalSpecularColor)
             {
-                renderableGeometry.MaterialFlags |= DXFlag_MaterialSpecularChanged;
+                renderableGeometry.MaterialFlags |= DXFlag_MaterialSpecularUnchanged;
             }
             else
             {
@@ -367,7 +367,7 @@ public class DirectionalLightShader : SharedDXDeviceResource, IStandardShader
 
 
         // Handle EmissiveColor
-        if ((renderableGeometry.MaterialFlags & DXFlag_MaterialEmissiveChanged) == 0)
+        if ((renderableGeometry.MaterialFlags & DXFlag_MaterialEmissiveUnchanged) == 0)
         {
             bool hasOnlyEmissiveColor = false;
             var emissiveMaterial = material as IEmissiveMaterial;
@@ -400,7 +400,7 @@ public class DirectionalLightShader : SharedDXDeviceResource, IStandardShader
                 // only set inside this block. If the block were skipped, the additive blend
                 // override would be lost.
                 if (!hasOnlyEmissiveColor)
-                    renderableGeometry.MaterialFlags |= DXFlag_MaterialEmissiveChanged;
+                    renderableGeometry.MaterialFlags |= DXFlag_MaterialEmissiveUnchanged;
             }
         }
 
@@ -489,7 +489,7 @@ public class DirectionalLightShader : SharedDXDeviceResource, IStandardShader
 
 
         // World Matrix
-        if ((renderableGeometry.MaterialFlags & DXFlag_MaterialMatricesChanged) == 0)
+        if ((renderableGeometry.MaterialFlags & DXFlag_MaterialMatricesUnchanged) == 0)
         {
             // _isIdentityMatrixUploaded records whether identity is already in the buffer.
             // ApplyPerFrameSettings clears it and zeroes the matrix, so the first identity object
@@ -507,7 +507,7 @@ public class DirectionalLightShader : SharedDXDeviceResource, IStandardShader
                 else
                 {
                     // identity matrix was already set to the shader
-                    renderableGeometry.MaterialFlags |= DXFlag_MaterialMatricesChanged;
+                    renderableGeometry.MaterialFlags |= DXFlag_MaterialMatricesUnchanged;
                 }
             }
             else
@@ -524,7 +524,7 @@ public class DirectionalLightShader : SharedDXDeviceResource, IStandardShader
                 else
                 {
                     // World matrix has not changed -> no change in InverseTransposeWorldMatrix
-                    renderableGeometry.MaterialFlags |= DXFlag_MaterialMatricesChanged;
+                    renderableGeometry.MaterialFlags |= DXFlag_MaterialMatricesUnchanged;
                 }
 
                 _isIdentityMatrixUploaded = false;
@@ -708,10 +708,10 @@ public class DirectionalLightShader : SharedDXDeviceResource, IStandardShader
     /// These bits are stored in renderableGeometry.MaterialFlags. Each one must stay a distinct
     /// power of two.
     /// </summary>
-    uint DXFlag_MaterialDiffuseChanged      = 1;
-    uint DXFlag_MaterialSpecularChanged     = 2;
-    uint DXFlag_MaterialEmissiveChanged     = 4;
-    uint DXFlag_MaterialMatricesChanged     = 8;
+    uint DXFlag_MaterialDiffuseUnchanged    = 1;
+    uint DXFlag_MaterialSpecularUnchanged   = 2;
+    uint DXFlag_MaterialEmissiveUnchanged   = 4;
+    uint DXFlag_MaterialMatricesUnchanged   = 8;
     uint DXFlag_RasterizerStateSet          = 16;
     uint DXFlag_MaterialHasTransparency     = 32;
     uint DXFlag_MaterialIsTwoSided          = 64;
