@@ -210,7 +210,7 @@ namespace Elvozo.DirectX.Effects
             public float CapScale;
 
             [FieldOffset(32)]
-            public int CapFlags;
+            public int OutlinePointsCount;
 
             [FieldOffset(36)]
             public Vector2 Vertex0;
@@ -242,8 +242,8 @@ namespace Elvozo.DirectX.Effects
 
 
         /// <summary>
-        /// PatternValue ends at 36 and Padding starts at 48. Padding is 64 floats, or 256 bytes, so
-        /// it ends at 48 + 256 = 304, which is a multiple of 16.
+        /// OutlinePointsCount ends at 36 and OutlinePoints starts at 48. OutlinePoints is 64 floats,
+        /// or 256 bytes, so it ends at 48 + 256 = 304, which is a multiple of 16.
         /// </summary>
         [StructLayout(LayoutKind.Explicit, Size = 304)]
         private unsafe struct LineCapConstants
@@ -273,10 +273,10 @@ namespace Elvozo.DirectX.Effects
             public float CapScale;
 
             [FieldOffset(32)]
-            public int PatternValue;
+            public int OutlinePointsCount;
 
             [FieldOffset(48)]
-            public fixed float Padding[64];
+            public fixed float OutlinePoints[64];
 
             public const int Size = 304;
         }
@@ -1011,7 +1011,7 @@ namespace Elvozo.DirectX.Effects
                 _thickLineCap4Shader_PerFrameConstantStruct.StartCapLength = startCapLength;
                 _thickLineCap4Shader_PerFrameConstantStruct.EndCapLength = endCapLength;
                 _thickLineCap4Shader_PerFrameConstantStruct.CapScale = relativeSize;
-                _thickLineCap4Shader_PerFrameConstantStruct.CapFlags = outlinePoints.Length;
+                _thickLineCap4Shader_PerFrameConstantStruct.OutlinePointsCount = outlinePoints.Length;
                 _thickLineCap4Shader_PerFrameConstantStruct.Vertex0 = outlinePoints.Length > 0 ? outlinePoints[0] : Vector2.Zero;
                 _thickLineCap4Shader_PerFrameConstantStruct.Vertex1 = outlinePoints.Length > 1 ? outlinePoints[1] : Vector2.Zero;
                 _thickLineCap4Shader_PerFrameConstantStruct.Vertex2 = outlinePoints.Length > 2 ? outlinePoints[2] : Vector2.Zero;
@@ -1031,18 +1031,18 @@ namespace Elvozo.DirectX.Effects
             _thickLineCap16Shader_PerFrameConstantStruct.StartCapLength = startCapLength;
             _thickLineCap16Shader_PerFrameConstantStruct.EndCapLength = endCapLength;
             _thickLineCap16Shader_PerFrameConstantStruct.CapScale = relativeSize;
-            _thickLineCap16Shader_PerFrameConstantStruct.PatternValue = outlinePoints.Length;
+            _thickLineCap16Shader_PerFrameConstantStruct.OutlinePointsCount = outlinePoints.Length;
 
             // Outline points (up to 16) are stored as float4 registers (x, y, 0, 0) after the settings
-            fixed (float* padding = _thickLineCap16Shader_PerFrameConstantStruct.Padding)
+            fixed (float* outlinePointsData = _thickLineCap16Shader_PerFrameConstantStruct.OutlinePoints)
             {
                 for (int i = 0; i < 16; i++)
                 {
                     var point = i < outlinePoints.Length ? outlinePoints[i] : Vector2.Zero;
-                    padding[i * 4] = point.X;
-                    padding[i * 4 + 1] = point.Y;
-                    padding[i * 4 + 2] = 0;
-                    padding[i * 4 + 3] = 0;
+                    outlinePointsData[i * 4] = point.X;
+                    outlinePointsData[i * 4 + 1] = point.Y;
+                    outlinePointsData[i * 4 + 2] = 0;
+                    outlinePointsData[i * 4 + 3] = 0;
                 }
             }
 
