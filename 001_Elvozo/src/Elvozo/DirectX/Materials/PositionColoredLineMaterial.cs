@@ -109,35 +109,35 @@ namespace Elvozo.DirectX.Materials
 					break;
 				}
 			}
-			Color4[] tempColors;
-			int tempColorsCount;
+			Color4[] bufferColors;
+			int bufferColorsCount;
 
 			// Poly lines get the first and last colors duplicated at both ends. Example: 3 colors
 			// [a,b,c] become 5 colors [a,a,b,c,c].
 			if (IsPolyLine)
 			{
-				tempColors = _positionColors;
-				tempColorsCount = tempColors.Length;
+				bufferColors = _positionColors;
+				bufferColorsCount = bufferColors.Length;
 
-				var newColors = new Color4[tempColorsCount + 2];
-				Array.Copy(tempColors, 0, newColors, 1, tempColorsCount);
+				var newColors = new Color4[bufferColorsCount + 2];
+				Array.Copy(bufferColors, 0, newColors, 1, bufferColorsCount);
 
-				newColors[0] = tempColors[0];
-				newColors[tempColorsCount + 1] = tempColors[tempColorsCount - 1];
+				newColors[0] = bufferColors[0];
+				newColors[bufferColorsCount + 1] = bufferColors[bufferColorsCount - 1];
 
-				tempColors = newColors;
-				tempColorsCount = newColors.Length;
+				bufferColors = newColors;
+				bufferColorsCount = newColors.Length;
 			}
 			else
 			{
-				tempColors = _positionColors;
-				tempColorsCount = _positionColors.Length;
+				bufferColors = _positionColors;
+				bufferColorsCount = _positionColors.Length;
 			}
 
 
 			// In-place rewrite only when a dynamic buffer of exactly the same element count
 			// exists; any other case recreates the buffer.
-			if (CreateDynamicBuffer && _isVertexColorsBufferDynamic && _colorsVertexBuffer != null && _colorsVertexBufferCount == tempColorsCount)
+			if (CreateDynamicBuffer && _isVertexColorsBufferDynamic && _colorsVertexBuffer != null && _colorsVertexBufferCount == bufferColorsCount)
 			{
 				// Update existing buffer
 
@@ -148,7 +148,7 @@ namespace Elvozo.DirectX.Materials
 				// WriteDiscard replaces the whole buffer contents, so all colors are written
 				// again.
 				immediateContext.MapSubresource(_colorsVertexBuffer, MapMode.WriteDiscard, MapFlags.None, out dataStream);
-				dataStream.WriteRange(tempColors);
+				dataStream.WriteRange(bufferColors);
 				immediateContext.UnmapSubresource(_colorsVertexBuffer, 0);
 			}
 			else
@@ -159,14 +159,14 @@ namespace Elvozo.DirectX.Materials
 				// Each Color4 is 16 bytes (four floats), so 5 colors use 80 bytes with a stride of
 				// 16. Without CreateDynamicBuffer the buffer is immutable and later changes
 				// require a new buffer.
-				_colorsVertexBuffer = Buffer.Create(parentDXDevice.Device, BindFlags.VertexBuffer, tempColors,
-													16 * tempColorsCount,
+				_colorsVertexBuffer = Buffer.Create(parentDXDevice.Device, BindFlags.VertexBuffer, bufferColors,
+													16 * bufferColorsCount,
 													CreateDynamicBuffer ? ResourceUsage.Dynamic : ResourceUsage.Immutable,
 													CreateDynamicBuffer ? CpuAccessFlags.Write : CpuAccessFlags.None,
 													ResourceOptionFlags.None,
 													16);
 
-				_colorsVertexBufferCount = tempColorsCount;
+				_colorsVertexBufferCount = bufferColorsCount;
 				_isVertexColorsBufferDynamic = CreateDynamicBuffer;
 
 				// Stride 16 and offset 0 match the Color4 layout written above.
