@@ -30,7 +30,7 @@ namespace Elvozo.DirectX.Effects
         private SamplerState _samplerState;
 
         private SharpDX.Color3 _reflectionColor;
-        private ShaderResourceView _noDiffuseShaderResourceView;
+        private ShaderResourceView _reflectionColorMap;
 
         public override InputLayoutType RequiredInputLayoutType
         {
@@ -139,19 +139,19 @@ namespace Elvozo.DirectX.Effects
         /// </summary>
         private SharpDX.Direct3D11.ShaderResourceView CreateReflectionMap(SharpDX.Color3 reflectionColor)
         {
-            if (_noDiffuseShaderResourceView != null && _reflectionColor == reflectionColor)
-                return _noDiffuseShaderResourceView;
+            if (_reflectionColorMap != null && _reflectionColor == reflectionColor)
+                return _reflectionColorMap;
 
             // Free previous resource
-            if (_noDiffuseShaderResourceView != null)
-                _noDiffuseShaderResourceView.Dispose();
+            if (_reflectionColorMap != null)
+                _reflectionColorMap.Dispose();
             
             // Create shader view with reflection color
-            _noDiffuseShaderResourceView = OnePixelTexture.CreateOnePixelTexture(parentDXDevice.Device, new SharpDX.Color4(reflectionColor, 1));
+            _reflectionColorMap = OnePixelTexture.CreateOnePixelTexture(parentDXDevice.Device, new SharpDX.Color4(reflectionColor, 1));
 
             _reflectionColor = reflectionColor;
 
-            return _noDiffuseShaderResourceView;
+            return _reflectionColorMap;
         }
 
 
@@ -184,10 +184,10 @@ namespace Elvozo.DirectX.Effects
                         _superShader = null;
                     }
 
-                    if (_noDiffuseShaderResourceView != null)
+                    if (_reflectionColorMap != null)
                     {
-                        _noDiffuseShaderResourceView.Dispose();
-                        _noDiffuseShaderResourceView = null;
+                        _reflectionColorMap.Dispose();
+                        _reflectionColorMap = null;
 
                         // The color is reset together with the view so the cache state stays
                         // consistent. The null view alone already forces a rebuild on the next
