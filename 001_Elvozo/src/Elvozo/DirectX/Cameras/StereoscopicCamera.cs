@@ -299,7 +299,7 @@ namespace Elvozo.DirectX.Cameras
 
 
 
-			// Clear isDirty flag and set _matricesAreValid to false so the _worldViewProjectionMatrix will be recalculated
+			// Clear isDirty flag and set _matricesAreValid to false so the _viewProjectionMatrix will be recalculated
 			// in next call to GetWorldViewProjection
 			isDirty = false;
 			// The product is rebuilt from the new eye matrices on the next Get call.

@@ -64,7 +64,7 @@ namespace Elvozo.DirectX.Materials
         private float[] _pixelSizes;
 
         // When CreateDynamicBuffer is false, then we create the buffers directly from arrays of PixelColors and PixelSizes.
-        // In this case we store them in _pixelColorsVertexBuffer and _pixelSizeVertexBuffer so we can check then that we need to update them when PixelColors or PixelSizes arrays change
+        // In this case we store them in _pixelColorsVertexStaticBuffer and _pixelSizesVertexStaticBuffer so we can check then that we need to update them when PixelColors or PixelSizes arrays change
         private Buffer _pixelColorsVertexStaticBuffer;
         /// <summary>
         /// Stays 0 whenever no buffer exists, so a later array of the same length still has to pass
