@@ -43,14 +43,14 @@ internal static class SolidColorTextureFactory
 
         var dstTexture = new Texture2D(dxDevice.Device, textureDescription, new[] { dataBox });
 
-        var resourceView = new ShaderResourceViewDescription
+        var shaderResourceViewDescription = new ShaderResourceViewDescription
         {
             Format = textureDescription.Format,
             Dimension = SharpDX.Direct3D.ShaderResourceViewDimension.Texture2D,
             Texture2D = { MipLevels = 1, MostDetailedMip = 0 }
         };
 
-        var returnShaderResourceView = new ShaderResourceView(dxDevice.Device, dstTexture, resourceView);
+        var returnShaderResourceView = new ShaderResourceView(dxDevice.Device, dstTexture, shaderResourceViewDescription);
         // The view holds its own reference to the texture, so releasing this reference does not
         // destroy the resource.
         dstTexture.Dispose();
