@@ -224,7 +224,7 @@ namespace Elvozo.DirectX.Effects
             _perLightsConstants = new LightPacker.LightsConstantBuffer();
             _perLightsConstants.Lights = new LightPacker.LightData[PositionalLightsCount];
 
-            _perLightsConstantBuffer = parentDXDevice.CreateConstantBuffer(1328, "PBR_PerFrameLightsConstantBuffer");
+            _perLightsConstantBuffer = parentDXDevice.CreateConstantBuffer(LightPacker.LightsConstantBuffer.SizeInBytes, "PBR_PerFrameLightsConstantBuffer");
 
             _perDirectionalLightsConstants = new DirectionalLightsConstants();
             _perDirectionalLightsConstants.Lights = new LightPacker.LightData[DirectionalLightsCount];
@@ -519,8 +519,7 @@ namespace Elvozo.DirectX.Effects
                     // sqrt(2/2) = 1, power 2 gives sqrt(0.5) ≈ 0.707, and power 98 gives
                     // sqrt(0.02) ≈ 0.141. Higher powers give lower roughness, and the result
                     // always stays in (0, 1].
-                    float smoothness = (float) Math.Sqrt(2.0/(2.0 + specularPower));
-                    _perObjectConstantsValue.Roughness = smoothness;
+                    _perObjectConstantsValue.Roughness = (float) Math.Sqrt(2.0/(2.0 + specularPower));
                 }
                 else
                 {
@@ -787,7 +786,7 @@ namespace Elvozo.DirectX.Effects
             _shadowLightsConstants.ShadowWVPs = new Matrix[1];
             _shadowLightsConstants.ShadowLights = new LightPacker.LightData[1];
 
-            _shadowMatricesConstantBuffer = parentDXDevice.CreateConstantBuffer(160, "PBR_ShadowLightsConstantBuffer");
+            _shadowMatricesConstantBuffer = parentDXDevice.CreateConstantBuffer(LightPacker.ShadowLightsBuffer.SizeInBytes, "PBR_ShadowLightsConstantBuffer");
             
             var samplerStateDescription = new SamplerStateDescription()
             {

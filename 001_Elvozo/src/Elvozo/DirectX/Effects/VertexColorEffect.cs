@@ -217,16 +217,16 @@ namespace Elvozo.DirectX.Effects
             // Direct3D 11 requires constant buffer sizes to be multiples of 16 bytes; 80, 160,
             // 1328 and VertexColorConstants.StructSize (160) all are.
             _perFrameBuffer = new LightPacker.ShadowCameraData();
-            _perFrameConstantsBuffer = parentDXDevice.CreateConstantBuffer(80, "VertexColor_perFrameCameraConstantsBuffer");
+            _perFrameConstantsBuffer = parentDXDevice.CreateConstantBuffer(LightPacker.ShadowCameraData.SizeInBytes, "VertexColor_perFrameCameraConstantsBuffer");
 
             _parallelDirectionalLightsBuffer = new LightPacker.SceneLightingData();
-            _parallelDirectionalLightsConstantsBuffer = parentDXDevice.CreateConstantBuffer(160, "VertexColor_perFrameDirectionalLightsConstantsBuffer");
+            _parallelDirectionalLightsConstantsBuffer = parentDXDevice.CreateConstantBuffer(LightPacker.SceneLightingData.SizeInBytes, "VertexColor_perFrameDirectionalLightsConstantsBuffer");
 
             _perFrameLightsBuffer = new LightPacker.LightsConstantBuffer();
             // Room for 16 lights is allocated up front.
-            _perFrameLightsBuffer.Lights = new LightPacker.LightData[16];
+            _perFrameLightsBuffer.Lights = new LightPacker.LightData[LightPacker.MaxLights];
 
-            _perFrameLightsConstantBuffer = parentDXDevice.CreateConstantBuffer(1328, "VertexColor_PerFrameLightsConstantBuffer");
+            _perFrameLightsConstantBuffer = parentDXDevice.CreateConstantBuffer(LightPacker.LightsConstantBuffer.SizeInBytes, "VertexColor_PerFrameLightsConstantBuffer");
 
             _perObjectBuffer = new VertexColorConstants();
             _perObjectConstantsBuffer = parentDXDevice.CreateConstantBuffer(VertexColorConstants.StructSize, "VertexColor_perObjectConstantsBuffer");
@@ -291,7 +291,7 @@ namespace Elvozo.DirectX.Effects
             {
                 var specularMaterial = (Elvozo.DirectX.Materials.ISpecularMaterial)material;
 
-                byte specularUsage = (byte)1;
+                byte specularUsage = 1;
                 // Specular power is clamped to at least 1; for example, 0.3 becomes 1.
                 float specularPower = specularMaterial.SpecularPower < 1 ? 1 : specularMaterial.SpecularPower;
                 // The power is stored in W: a red, green, blue of (1, 0.5, 0) with power 64 gives
@@ -312,7 +312,7 @@ namespace Elvozo.DirectX.Effects
             {
                 // Without specular, the stored values are set to flag 0 and _noSpecularColor, so
                 // the comparisons for the next object stay consistent.
-                if (_perObjectBuffer.SpecularFlag != (byte)0 || _perObjectBuffer.SpecularColor != _noSpecularColor)
+                if (_perObjectBuffer.SpecularFlag != 0 || _perObjectBuffer.SpecularColor != _noSpecularColor)
                 {
                     _perObjectBuffer.SpecularFlag = 0;
                     _perObjectBuffer.SpecularColor = _noSpecularColor;
@@ -323,19 +323,19 @@ namespace Elvozo.DirectX.Effects
             var twoSidedMaterial = material as Elvozo.DirectX.Materials.ITwoSidedMaterial;
             bool isMaterialTwoSided = twoSidedMaterial != null && twoSidedMaterial.IsTwoSided;
             
-            byte oldIsMaterialTwoSided = isMaterialTwoSided ? (byte)1 : (byte)0;
-            if (_perObjectBuffer.TwoSidedFlag != oldIsMaterialTwoSided)
+            byte twoSidedFlag = isMaterialTwoSided ? (byte)1 : (byte)0;
+            if (_perObjectBuffer.TwoSidedFlag != twoSidedFlag)
             {
-                _perObjectBuffer.TwoSidedFlag = oldIsMaterialTwoSided;
+                _perObjectBuffer.TwoSidedFlag = twoSidedFlag;
                 _shouldUpdateBuffers = true;
             }
             
             // BackFaceSign is -1 only for a back-face material that is not two-sided; a two-sided
             // material always gets 1.
-            float oldIsBackFaceMaterial = renderableGeometry.IsBackFaceMaterial && !isMaterialTwoSided ? -1 : 1;
-            if (_perObjectBuffer.BackFaceSign != oldIsBackFaceMaterial)
+            float backFaceSign = renderableGeometry.IsBackFaceMaterial && !isMaterialTwoSided ? -1 : 1;
+            if (_perObjectBuffer.BackFaceSign != backFaceSign)
             {
-                _perObjectBuffer.BackFaceSign = oldIsBackFaceMaterial;
+                _perObjectBuffer.BackFaceSign = backFaceSign;
                 _shouldUpdateBuffers = true;
             }
 

@@ -33,7 +33,7 @@ public class DirectionalLightShader : SharedDXDeviceResource, IStandardShader
 
     private bool _hasTextureInMaterial;
     private bool _isTwoSided;
-    private bool _hasWorldMatrix;
+    private bool _isIdentityMatrixUploaded;
     private bool _materialDataChanged;
 
     private Matrix _currentViewProjectionMatrix;
@@ -186,13 +186,13 @@ public class DirectionalLightShader : SharedDXDeviceResource, IStandardShader
     {
         // 80 bytes holds the 64-byte view-projection matrix plus 16 bytes for the position and the
         // depth value, which is a multiple of 16 as constant buffers require.
-        _perFrameCameraConstantsBufferInternal = parentDXDevice.CreateConstantBuffer(80, "DirectionalLightShader_perFrameCameraConstantsBuffer");
+        _perFrameCameraConstantsBufferInternal = parentDXDevice.CreateConstantBuffer(LightPacker.ShadowCameraData.SizeInBytes, "DirectionalLightShader_perFrameCameraConstantsBuffer");
         _perFrameCameraConstantsBuffer = _perFrameCameraConstantsBufferInternal;
     }
 
     private void InitializePerFrameDirectionalLightsConstantBuffers()
     {
-        _perFrameDirectionalLightsConstantsBufferInternal = parentDXDevice.CreateConstantBuffer(160, "DirectionalLightShader_perFrameDirectionalLightsConstantsBuffer");
+        _perFrameDirectionalLightsConstantsBufferInternal = parentDXDevice.CreateConstantBuffer(LightPacker.SceneLightingData.SizeInBytes, "DirectionalLightShader_perFrameDirectionalLightsConstantsBuffer");
         _perFrameDirectionalLightsConstantsBuffer = _perFrameDirectionalLightsConstantsBufferInternal;
     }
 
@@ -243,7 +243,7 @@ public class DirectionalLightShader : SharedDXDeviceResource, IStandardShader
         // Reset the world matrix in _perObjectConstantBufferData so that the next ApplyMaterial call writes the object's matrix again
         _perObjectConstantBufferData.worldMatrix = Matrix.Zero;
 
-        _hasWorldMatrix = false;
+        _isIdentityMatrixUploaded = false;
         // This forces the first object's buffers to be bound. _materialDataChanged is reset to
         // false at the start of ApplyMaterial, though.
         _materialDataChanged = true;
@@ -275,7 +275,7 @@ public class DirectionalLightShader : SharedDXDeviceResource, IStandardShader
 
 
         // Handle DiffuseColor
-        if ((renderableGeometry.MaterialFlags & DXFlag_MaterialDiffuseChanged) == 0)
+        if ((renderableGeometry.MaterialFlags & DXFlag_MaterialDiffuseUnchanged) == 0)
         {
             var diffuseMaterial = material as IDiffuseMaterial;
 
@@ -296,7 +296,7 @@ public class DirectionalLightShader : SharedDXDeviceResource, IStandardShader
             }
             else
             {
-                color = (Color4)Color.Black;
+                color = Color.Black;
             }
 
             if (_perObjectConstantBufferData.diffuseColor != color)
@@ -306,7 +306,7 @@ public class DirectionalLightShader : SharedDXDeviceResource, IStandardShader
             }
             else
             {
-                renderableGeometry.MaterialFlags |= DXFlag_MaterialDiffuseChanged;
+                renderableGeometry.MaterialFlags |= DXFlag_MaterialDiffuseUnchanged;
 
                 if (hasTransparency)
                     renderableGeometry.MaterialFlags |= DXFlag_MaterialHasTransparency;
@@ -322,7 +322,7 @@ public class DirectionalLightShader : SharedDXDeviceResource, IStandardShader
 
 
         // Handle SpecularColor and SpecularPower
-        if ((renderableGeometry.MaterialFlags & DXFlag_MaterialSpecularChanged) == 0)
+        if ((renderableGeometry.MaterialFlags & DXFlag_MaterialSpecularUnchanged) == 0)
         {
             var specularMaterial = material as ISpecularMaterial;
 
@@ -355,7 +355,7 @@ public class DirectionalLightShader : SharedDXDeviceResource, IStandardShader
             if (_perObjectConstantBufferData.specularEnabled == hasSpecularColorValue &&
                 _perObjectConstantBufferData.specularColor == finalSpecularColor)
             {
-                renderableGeometry.MaterialFlags |= DXFlag_MaterialSpecularChanged;
+                renderableGeometry.MaterialFlags |= DXFlag_MaterialSpecularUnchanged;
             }
             else
             {
@@ -367,7 +367,7 @@ public class DirectionalLightShader : SharedDXDeviceResource, IStandardShader
 
 
         // Handle EmissiveColor
-        if ((renderableGeometry.MaterialFlags & DXFlag_MaterialEmissiveChanged) == 0)
+        if ((renderableGeometry.MaterialFlags & DXFlag_MaterialEmissiveUnchanged) == 0)
         {
             bool hasOnlyEmissiveColor = false;
             var emissiveMaterial = material as IEmissiveMaterial;
@@ -400,7 +400,7 @@ public class DirectionalLightShader : SharedDXDeviceResource, IStandardShader
                 // only set inside this block. If the block were skipped, the additive blend
                 // override would be lost.
                 if (!hasOnlyEmissiveColor)
-                    renderableGeometry.MaterialFlags |= DXFlag_MaterialEmissiveChanged;
+                    renderableGeometry.MaterialFlags |= DXFlag_MaterialEmissiveUnchanged;
             }
         }
 
@@ -489,33 +489,33 @@ public class DirectionalLightShader : SharedDXDeviceResource, IStandardShader
 
 
         // World Matrix
-        if ((renderableGeometry.MaterialFlags & DXFlag_MaterialMatricesChanged) == 0)
+        if ((renderableGeometry.MaterialFlags & DXFlag_MaterialMatricesUnchanged) == 0)
         {
-            // _hasWorldMatrix records whether identity is already in the buffer.
+            // _isIdentityMatrixUploaded records whether identity is already in the buffer.
             // ApplyPerFrameSettings clears it and zeroes the matrix, so the first identity object
             // of a frame always writes.
             if (renderableGeometry.IsWorldMatrixIdentity)
             {
-                if (!_hasWorldMatrix)
+                if (!_isIdentityMatrixUploaded)
                 {
                     // identity matrix is not yet set to the shader
                     _perObjectConstantBufferData.worldMatrix = Matrix.Identity;
                     _perObjectConstantBufferData.worldInverseTransposeMatrix = Matrix.Identity;
-                    _hasWorldMatrix = true;
+                    _isIdentityMatrixUploaded = true;
                     _materialDataChanged = true;
                 }
                 else
                 {
                     // identity matrix was already set to the shader
-                    renderableGeometry.MaterialFlags |= DXFlag_MaterialMatricesChanged;
+                    renderableGeometry.MaterialFlags |= DXFlag_MaterialMatricesUnchanged;
                 }
             }
             else
             {
-                // Once _hasWorldMatrix is true, the buffer holds identity, so the write is forced
+                // Once _isIdentityMatrixUploaded is true, the buffer holds identity, so the write is forced
                 // even if the comparison would pass. After writing a non-identity matrix, the
                 // field is cleared.
-                if (!CommonUtils.CompareMatricesFast(ref _perObjectConstantBufferData.worldMatrix, ref renderableGeometry.WorldMatrix) || _hasWorldMatrix)
+                if (!CommonUtils.CompareMatricesFast(ref _perObjectConstantBufferData.worldMatrix, ref renderableGeometry.WorldMatrix) || _isIdentityMatrixUploaded)
                 {
                     _perObjectConstantBufferData.worldMatrix = renderableGeometry.WorldMatrix;
                     _perObjectConstantBufferData.worldInverseTransposeMatrix = renderableGeometry.WorldInverseTransposeMatrix;
@@ -524,10 +524,10 @@ public class DirectionalLightShader : SharedDXDeviceResource, IStandardShader
                 else
                 {
                     // World matrix has not changed -> no change in InverseTransposeWorldMatrix
-                    renderableGeometry.MaterialFlags |= DXFlag_MaterialMatricesChanged;
+                    renderableGeometry.MaterialFlags |= DXFlag_MaterialMatricesUnchanged;
                 }
 
-                _hasWorldMatrix = false;
+                _isIdentityMatrixUploaded = false;
             }
         }
         
@@ -708,10 +708,10 @@ public class DirectionalLightShader : SharedDXDeviceResource, IStandardShader
     /// These bits are stored in renderableGeometry.MaterialFlags. Each one must stay a distinct
     /// power of two.
     /// </summary>
-    uint DXFlag_MaterialDiffuseChanged      = 1;
-    uint DXFlag_MaterialSpecularChanged     = 2;
-    uint DXFlag_MaterialEmissiveChanged     = 4;
-    uint DXFlag_MaterialMatricesChanged     = 8;
+    uint DXFlag_MaterialDiffuseUnchanged    = 1;
+    uint DXFlag_MaterialSpecularUnchanged   = 2;
+    uint DXFlag_MaterialEmissiveUnchanged   = 4;
+    uint DXFlag_MaterialMatricesUnchanged   = 8;
     uint DXFlag_RasterizerStateSet          = 16;
     uint DXFlag_MaterialHasTransparency     = 32;
     uint DXFlag_MaterialIsTwoSided          = 64;
