@@ -178,17 +178,17 @@ class CsgSolid
                 plane.sideBuffer = new byte[pointCount];
 
             var planeNormal = plane.planeNormal;
-            var num1 = planeNormal.X;
-            var num2 = planeNormal.Y;
-            var num3 = planeNormal.Z;
+            var normalX = planeNormal.X;
+            var normalY = planeNormal.Y;
+            var normalZ = planeNormal.Z;
             var planeDist = plane.planeOffset;
 
 
             for (int i = 0; i < pointCount; i++)
             {
                 var point = points[i];
-                var num4 = (num1 * point.X + num2 * point.Y + num3 * point.Z) + planeDist;
-                var state = num4 < -EPSILON ? (byte)2 : (num4 > (double)EPSILON ? (byte)1 : (byte)0);
+                var distance = (normalX * point.X + normalY * point.Y + normalZ * point.Z) + planeDist;
+                var state = distance < -EPSILON ? (byte)2 : (distance > (double)EPSILON ? (byte)1 : (byte)0);
                 polygonType |= state;
                 plane.sideBuffer[i] = state;
             }
@@ -255,7 +255,7 @@ class CsgSolid
 
                             if (Elvozo.Utilities.MathUtils.IsZero(denom) == false)
                             {
-                                double k = (-planeDist - (v1.X * num1 + v1.Y * num2 + v1.Z * num3)) / denom;
+                                double k = (-planeDist - (v1.X * normalX + v1.Y * normalY + v1.Z * normalZ)) / denom;
 
                                 var p0 = v1 + v2 * k;
                                 frontPoints.Add(p0);
@@ -289,16 +289,16 @@ class CsgSolid
                 plane.sideBuffer = new byte[pointCount];
 
             var planeNormal = plane.planeNormal;
-            var num1 = planeNormal.X;
-            var num2 = planeNormal.Y;
-            var num3 = planeNormal.Z;
+            var normalX = planeNormal.X;
+            var normalY = planeNormal.Y;
+            var normalZ = planeNormal.Z;
             var planeDist = plane.planeOffset;
 
             for (int i = 0; i < pointCount; i++)
             {
                 var point = points[i];
-                var num4 = (num1 * point.X + num2 * point.Y + num3 * point.Z) + planeDist;
-                var state = num4 < -EPSILON ? (byte)2 : (num4 > (double)EPSILON ? (byte)1 : (byte)0);
+                var distance = (normalX * point.X + normalY * point.Y + normalZ * point.Z) + planeDist;
+                var state = distance < -EPSILON ? (byte)2 : (distance > (double)EPSILON ? (byte)1 : (byte)0);
                 polygonType |= state;
                 plane.sideBuffer[i] = state;
             }
@@ -367,7 +367,7 @@ class CsgSolid
 
                             if (Elvozo.Utilities.MathUtils.IsZero(denom) == false)
                             {
-                                double k = (-planeDist - (v1.X * num1 + v1.Y * num2 + v1.Z * num3)) / denom;
+                                double k = (-planeDist - (v1.X * normalX + v1.Y * normalY + v1.Z * normalZ)) / denom;
 
                                 var p0 = v1 + v2 * k;
                                 frontPoints.Add(p0);
