@@ -49,19 +49,19 @@ internal sealed class PropertyWatcher : DependencyObject, IDisposable
 
     private static void OnSourceValuePropertyChanged(DependencyObject sender, DependencyPropertyChangedEventArgs e)
     {
-        var inheritedValueHelper = (PropertyWatcher)sender;
+        var watcher = (PropertyWatcher)sender;
 
-        if (inheritedValueHelper._checkIfValueChanged)
+        if (watcher._checkIfValueChanged)
         {
             if (e.OldValue == e.NewValue)
                 return;
         }
 
-        if (inheritedValueHelper._sourceDependencyObjectWeakReference == null)
+        if (watcher._sourceDependencyObjectWeakReference == null)
             return;
 
-        if (inheritedValueHelper.Changed != null)
-            inheritedValueHelper.Changed(inheritedValueHelper, EventArgs.Empty);
+        if (watcher.Changed != null)
+            watcher.Changed(watcher, EventArgs.Empty);
     }
 
     public PropertyWatcher(DependencyObject sourceDependanceObject, PropertyPath propertyPath, bool checkIfValueChanged)
