@@ -498,9 +498,9 @@ namespace Elvozo
                     var p1 = objPositions[objPolygonIndexes[i]];
                     var p2 = objPositions[objPolygonIndexes[i + 1]];
 
-                    var modelVisual3D = Models.Line3DFactory.CreateLine3D(p1, p2, 1, lineColor, LineCap.Flat, LineCap.Flat, ParentModelVisual3D);
+                    var lineModel3D = Models.Line3DFactory.CreateLine3D(p1, p2, 1, lineColor, LineCap.Flat, LineCap.Flat, ParentModelVisual3D);
 
-                    meshModel3D.Children.Add(modelVisual3D);
+                    meshModel3D.Children.Add(lineModel3D);
 
                     i += 3;
                     continue;
@@ -519,8 +519,8 @@ namespace Elvozo
 
                 if (tempPointCollection.Count > 1)
                 {
-                    var modelVisual3D = Models.Line3DFactory.CreatePolyLine3D(tempPointCollection, 1, lineColor, false, LineCap.Flat, LineCap.Flat, ParentModelVisual3D);
-                    meshModel3D.Children.Add(modelVisual3D);
+                    var lineModel3D = Models.Line3DFactory.CreatePolyLine3D(tempPointCollection, 1, lineColor, false, LineCap.Flat, LineCap.Flat, ParentModelVisual3D);
+                    meshModel3D.Children.Add(lineModel3D);
                 }
 
                 tempPointCollection.Clear();
