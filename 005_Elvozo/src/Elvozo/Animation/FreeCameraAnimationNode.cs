@@ -21,16 +21,16 @@ namespace Elvozo.Animation
         {
             public double Frame;
             public Quaternion Orientation;
-            public Point3D Location;
-            public double Span;
+            public Point3D TargetPosition;
+            public double CameraDistance;
             public Func<double, double> Easing;
 
             public FrameState(double frameNumber, Quaternion rotation, Point3D targetPosition, double cameraDistance, Func<double, double> easingFunction)
             {
                 Frame = frameNumber;
                 Orientation = rotation;
-                Location = targetPosition;
-                Span = cameraDistance;
+                TargetPosition = targetPosition;
+                CameraDistance = cameraDistance;
                 Easing = easingFunction;
             }
         }
@@ -180,16 +180,16 @@ namespace Elvozo.Animation
             upVector = matrix.Transform(upVector);
 
             // Target position - lerp between info0 and info1
-            var point0 = info0.Location;
-            var point1 = info1.Location;
+            var point0 = info0.TargetPosition;
+            var point1 = info1.TargetPosition;
 
             var targetPos = new Point3D(point0.X + ((point1.X - point0.X) * fractionWithStep),
                                         point0.Y + ((point1.Y - point0.Y) * fractionWithStep),
                                         point0.Z + ((point1.Z - point0.Z) * fractionWithStep));
 
             // Camera distance - lerp between info0 and info1
-            var distance0 = info0.Span;
-            var distance1 = info1.Span;
+            var distance0 = info0.CameraDistance;
+            var distance1 = info1.CameraDistance;
 
             double currentCameraDistance = distance0 + (distance1 - distance0) * fractionWithStep;
 
