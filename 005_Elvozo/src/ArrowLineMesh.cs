@@ -55,14 +55,14 @@ internal class ArrowLineMesh : LineMeshBase
     public ArrowLineMesh(List<Point3DCollection> polylines, double lineThickness, bool isClosed, LineCap startCap, LineCap endCap, Visual3D targetVisual, Viewport3D targetViewport)
         : this((List<List<Point3D>>?)null, lineThickness, isClosed, startCap, endCap, targetVisual, targetViewport)
     {
-        var list3 = new List<List<Point3D>>(polylines.Count);
+        var sourcePolylines = new List<List<Point3D>>(polylines.Count);
 
         foreach (var pointList in polylines)
         {
-            list3.Add(new List<Point3D>(pointList));
+            sourcePolylines.Add(new List<Point3D>(pointList));
         }
 
-        SourcePolylines = list3;
+        SourcePolylines = sourcePolylines;
     }
 
     /// <summary>
@@ -151,8 +151,8 @@ internal class ArrowLineMesh : LineMeshBase
         // It stays true when LineThickness is zero or negative, because no mesh is built then.
         NeedsRebuild = true;
 
-        var pointsInner = 0;
-        var inner2 = 0;
+        var positionsCount = 0;
+        var indicesCount = 0;
 
         if (LineThickness > 0.0)
         {
@@ -164,15 +164,15 @@ internal class ArrowLineMesh : LineMeshBase
             if (PreparedPolylines != null)
             {
                 foreach (var polyline in PreparedPolylines)
-                    CountRequiredSizes(polyline, ref pointsInner, ref inner2);
+                    CountRequiredSizes(polyline, ref positionsCount, ref indicesCount);
 
                 if (meshPositions == null)
-                    meshPositions = new List<Point3D>(pointsInner);
+                    meshPositions = new List<Point3D>(positionsCount);
                 else
                     meshPositions.Clear();
 
                 if (meshTriangleIndices == null)
-                    meshTriangleIndices = new List<int>(inner2);
+                    meshTriangleIndices = new List<int>(indicesCount);
                 else
                     meshTriangleIndices.Clear();
 
@@ -233,20 +233,20 @@ internal class ArrowLineMesh : LineMeshBase
         if (meshTriangleIndices != null)
         {
             var list = meshTriangleIndices;
-            var rows = meshTriangleIndices.Count;
+            var count = meshTriangleIndices.Count;
             var pass = false;
 
             var indices = localGeometry3D.TriangleIndices;
 
-            if (indices.Count == rows)
+            if (indices.Count == count)
             {
                 var indicesArray = CollectionArrayReader.GetInternalArray<int>(indices);
-                if (indicesArray != null && indicesArray.Length >= rows)
+                if (indicesArray != null && indicesArray.Length >= count)
                 {
                     // If the indices are unchanged, the copy and its change notification are
                     // skipped, so only the positions are reported as changed.
                     var isSame = true;
-                    for (var i = 0; i < rows; i++)
+                    for (var i = 0; i < count; i++)
                     {
                         if (indicesArray[i] != list[i])
                         {
@@ -533,16 +533,16 @@ internal class ArrowLineMesh : LineMeshBase
 
         if (startCapShape != null)
         {
-            var item = list[0];
-            var item2 = list[1];
-            AddLineCap(startCapShape, item, item2, list, positions, triangleIndices, true);
+            var endPoint = list[0];
+            var nextPoint = list[1];
+            AddLineCap(startCapShape, endPoint, nextPoint, list, positions, triangleIndices, true);
         }
 
         if (endCapShape != null)
         {
-            var item = list[list.Count - 1];
-            var item2 = list[list.Count - 2];
-            AddLineCap(endCapShape, item, item2, list, positions, triangleIndices, false);
+            var endPoint = list[list.Count - 1];
+            var nextPoint = list[list.Count - 2];
+            AddLineCap(endCapShape, endPoint, nextPoint, list, positions, triangleIndices, false);
         }
 
         return list;
