@@ -61,23 +61,23 @@ internal class CapGeometry
 
     public static CapGeometry WithScale(CapGeometry baseInfo, double lineThickness)
     {
-        double referencePoint;
-        double endOffset;
+        double size;
+        double width;
 
         if (baseInfo.SizeFunc != null)
-            referencePoint = baseInfo.SizeFunc(lineThickness);
+            size = baseInfo.SizeFunc(lineThickness);
         else
-            referencePoint = lineThickness;
+            size = lineThickness;
 
         if (baseInfo.WidthFunc != null)
-            endOffset = baseInfo.WidthFunc(lineThickness, referencePoint);
+            width = baseInfo.WidthFunc(lineThickness, size);
         else
-            endOffset = referencePoint * 2;
+            width = size * 2;
 
         return new CapGeometry(baseInfo.CapType, baseInfo.SizeFunc, baseInfo.WidthFunc, baseInfo.IsReferencePointOnlyOffset, baseInfo.Outline, baseInfo.Triangles)
         {
-            Size = referencePoint,
-            Width = endOffset
+            Size = size,
+            Width = width
         };
     }
 
