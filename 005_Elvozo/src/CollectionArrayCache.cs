@@ -51,14 +51,14 @@ internal class CollectionArrayCache
 
 	public static int[] GetTriangleIndices(System.Windows.Media.Int32Collection indices)
 	{
-		bool flag = default(bool);
-		int[] array = CollectionArrayCache.CopyToArray(indices, out flag);
+		bool copied = default(bool);
+		int[] array = CollectionArrayCache.CopyToArray(indices, out copied);
 		if (array.Length % 3 != 0)
 		{
-			int num = array.Length - array.Length % 3;
-			int[] array2 = new int[num];
-			System.Array.Copy(array, array2, num);
-			array = array2;
+			int wholeTrianglesLength = array.Length - array.Length % 3;
+			int[] trimmedArray = new int[wholeTrianglesLength];
+			System.Array.Copy(array, trimmedArray, wholeTrianglesLength);
+			array = trimmedArray;
 		}
 		return array;
 	}
@@ -102,21 +102,21 @@ internal class CollectionArrayCache
 			}
 			else if (list is System.Windows.Media.Media3D.Vector3DCollection)
 			{
-				System.Windows.Media.Media3D.Vector3D[] array2 = new System.Windows.Media.Media3D.Vector3D[count];
-				(list as System.Windows.Media.Media3D.Vector3DCollection).CopyTo(array2, 0);
-				result = (array2 as T[]);
+				System.Windows.Media.Media3D.Vector3D[] array = new System.Windows.Media.Media3D.Vector3D[count];
+				(list as System.Windows.Media.Media3D.Vector3DCollection).CopyTo(array, 0);
+				result = (array as T[]);
 			}
 			else if (list is System.Windows.Media.PointCollection)
 			{
-				System.Windows.Point[] array3 = new System.Windows.Point[count];
-				(list as System.Windows.Media.PointCollection).CopyTo(array3, 0);
-				result = (array3 as T[]);
+				System.Windows.Point[] array = new System.Windows.Point[count];
+				(list as System.Windows.Media.PointCollection).CopyTo(array, 0);
+				result = (array as T[]);
 			}
 			else if (list is System.Windows.Media.Int32Collection)
 			{
-				int[] array4 = new int[count];
-				(list as System.Windows.Media.Int32Collection).CopyTo(array4, 0);
-				result = (array4 as T[]);
+				int[] array = new int[count];
+				(list as System.Windows.Media.Int32Collection).CopyTo(array, 0);
+				result = (array as T[]);
 			}
 			else
 			{
@@ -143,13 +143,13 @@ internal class CollectionArrayCache
 		{
 			return null;
 		}
-		object value = fieldMap.ItemsHolderField.GetValue(list);
-		if (value != null)
+		object itemsHolder = fieldMap.ItemsHolderField.GetValue(list);
+		if (itemsHolder != null)
 		{
-			object value2 = fieldMap.ListField.GetValue(value);
-			if (value2 != null)
+			object itemsList = fieldMap.ListField.GetValue(itemsHolder);
+			if (itemsList != null)
 			{
-				result = (fieldMap.ArrayField.GetValue(value2) as T[]);
+				result = (fieldMap.ArrayField.GetValue(itemsList) as T[]);
 			}
 		}
 		return result;
@@ -195,34 +195,34 @@ internal class CollectionArrayCache
 
 	private static void CreateFieldMap(object collection, out CollectionArrayCache.ArrayFieldMap fieldMap)
 	{
-		System.Reflection.FieldInfo fieldInfo = null;
-		System.Reflection.FieldInfo fieldInfo2 = null;
+		System.Reflection.FieldInfo listField = null;
+		System.Reflection.FieldInfo arrayField = null;
 		try
 		{
-			System.Reflection.FieldInfo field = collection.GetType().GetField(StringResources.Lookup("", 59545), System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
-			if (field != null)
+			System.Reflection.FieldInfo itemsHolderField = collection.GetType().GetField(StringResources.Lookup("", 59545), System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+			if (itemsHolderField != null)
 			{
-				fieldInfo = field.FieldType.GetField(StringResources.Lookup("", 57581), System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
-				if (fieldInfo != null)
+				listField = itemsHolderField.FieldType.GetField(StringResources.Lookup("", 57581), System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+				if (listField != null)
 				{
-					object value = field.GetValue(collection);
-					if (value != null)
+					object itemsHolder = itemsHolderField.GetValue(collection);
+					if (itemsHolder != null)
 					{
-						object value2 = fieldInfo.GetValue(value);
-						if (value2 != null)
+						object itemsList = listField.GetValue(itemsHolder);
+						if (itemsList != null)
 						{
-							fieldInfo2 = value2.GetType().GetField(StringResources.Lookup("", 57553), System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+							arrayField = itemsList.GetType().GetField(StringResources.Lookup("", 57553), System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
 						}
 					}
 				}
 			}
-			if (field != null && fieldInfo != null && fieldInfo2 != null)
+			if (itemsHolderField != null && listField != null && arrayField != null)
 			{
 				fieldMap = new ArrayFieldMap
 				{
-					ItemsHolderField = field,
-					ListField = fieldInfo,
-					ArrayField = fieldInfo2
+					ItemsHolderField = itemsHolderField,
+					ListField = listField,
+					ArrayField = arrayField
 				};
 			}
 			else
