@@ -164,13 +164,13 @@ internal class ExtrudeGeometryBuilder
 
             if (normalVec.LengthSquared < 0.00001)
             {
-                Vector3D normalizedNormalVector = extrudeVector;
-                Vector3D normalizedNormalVector2 = _normalVector;
+                Vector3D extrudeDirection = extrudeVector;
+                Vector3D normalDirection = _normalVector;
 
-                normalizedNormalVector.Normalize();
-                normalizedNormalVector2.Normalize();
+                extrudeDirection.Normalize();
+                normalDirection.Normalize();
 
-                if (Vector3D.CrossProduct(normalizedNormalVector, normalizedNormalVector2).LengthSquared < 0.00001)
+                if (Vector3D.CrossProduct(extrudeDirection, normalDirection).LengthSquared < 0.00001)
                     throw new Exception("OutlinedExtrudeMesh: offset vector is parallel to NormalVector, please provide a different NormalVector that is not parallel to the offset vector");
             }
         }
@@ -638,10 +638,10 @@ internal class ExtrudeGeometryBuilder
         Vector3D prevSegment = pointA - point1;
         prevSegment.Normalize();
 
-        Vector3D vec = point2 - pointA;
-        vec.Normalize();
+        Vector3D nextSegment = point2 - pointA;
+        nextSegment.Normalize();
 
-        direction = (prevSegment + vec) * 0.5;
+        direction = (prevSegment + nextSegment) * 0.5;
         direction.Normalize();
 
         Vector3D xAxis;
@@ -653,31 +653,31 @@ internal class ExtrudeGeometryBuilder
         {
             yAxis = _normalVector;
 
-            double dotNormal = Vector3D.DotProduct(vec, yAxis);
+            double dotNormal = Vector3D.DotProduct(nextSegment, yAxis);
             if (dotNormal > 0.95 || dotNormal < -0.95)
             {
                 xAxis = _xAxis;
             }
             else
             {
-                xAxis = Vector3D.CrossProduct(vec, yAxis);
+                xAxis = Vector3D.CrossProduct(nextSegment, yAxis);
                 xAxis.Normalize();
             }
         }
         else
         {
-            var dotX = Vector3D.DotProduct(vec, _xAxis);
-            var dotY = Vector3D.DotProduct(vec, _yAxis);
+            var dotX = Vector3D.DotProduct(nextSegment, _xAxis);
+            var dotY = Vector3D.DotProduct(nextSegment, _yAxis);
 
             if (Math.Abs(dotX) < Math.Abs(dotY))
             {
-                yAxis = Vector3D.CrossProduct(_xAxis, vec);
-                xAxis = Vector3D.CrossProduct(vec, yAxis);
+                yAxis = Vector3D.CrossProduct(_xAxis, nextSegment);
+                xAxis = Vector3D.CrossProduct(nextSegment, yAxis);
             }
             else
             {
-                xAxis = Vector3D.CrossProduct(vec, _yAxis);
-                yAxis = Vector3D.CrossProduct(xAxis, vec);
+                xAxis = Vector3D.CrossProduct(nextSegment, _yAxis);
+                yAxis = Vector3D.CrossProduct(xAxis, nextSegment);
             }
 
             xAxis.Normalize();
