@@ -5,7 +5,7 @@ using System.Windows.Documents;
 using System.Windows.Media;
 
 /// <summary>
-/// TextBlock that shows the web addresses (http:// and https://) in its Text as links; clicking a link raises the a event with the address.
+/// TextBlock that shows the web addresses (http:// and https://) in its Text as links; clicking a link raises the LinkClicked event with the address.
 /// </summary>
 internal class LinkTextBlock : TextBlock
 {
@@ -21,11 +21,11 @@ internal class LinkTextBlock : TextBlock
         /// <summary>
         /// Address of the clicked link.
         /// </summary>
-        public string cg { get; private set; }
+        public string Url { get; private set; }
 
         public LinkClickEventArgs(string url)
         {
-            cg = url;
+            Url = url;
         }
     }
 
@@ -34,12 +34,12 @@ internal class LinkTextBlock : TextBlock
     /// <summary>
     /// Raised when a link is clicked.
     /// </summary>
-    public event LinkClickEventHandler a;
+    public event LinkClickEventHandler LinkClicked;
 
     /// <summary>
     /// Brush of the links.
     /// </summary>
-    public Brush bz { get; set; }
+    public Brush LinkBrush { get; set; }
 
     /// <summary>
     /// Gets or sets the text; web addresses in it are shown as links.
@@ -69,10 +69,10 @@ internal class LinkTextBlock : TextBlock
 
             string url = match.Value;
             var hyperlink = new Hyperlink(new Run(url));
-            if (bz != null)
-                hyperlink.Foreground = bz;
+            if (LinkBrush != null)
+                hyperlink.Foreground = LinkBrush;
 
-            hyperlink.Click += (sender, args) => a?.Invoke(this, new LinkClickEventArgs(url));
+            hyperlink.Click += (sender, args) => LinkClicked?.Invoke(this, new LinkClickEventArgs(url));
             Inlines.Add(hyperlink);
 
             position = match.Index + match.Length;

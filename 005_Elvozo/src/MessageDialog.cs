@@ -277,9 +277,9 @@ internal class MessageDialog : Window
             Foreground = DarkBrush,
             FontSize = BaseFontSize,
             LineHeight = BaseFontSize + 2,
-            bz = Brushes.Blue
+            LinkBrush = Brushes.Blue
         };
-        MessageLink.a += MessageTextBlock_UrlClicked;
+        MessageLink.LinkClicked += MessageTextBlock_UrlClicked;
         BodyPanel.Children.Add(MessageLink);
 
 
@@ -326,7 +326,7 @@ internal class MessageDialog : Window
     {
         try
         {
-            Process.Start(new ProcessStartInfo { FileName = hyperlink.cg, UseShellExecute = true });
+            Process.Start(new ProcessStartInfo { FileName = hyperlink.Url, UseShellExecute = true });
         }
         catch (Exception)
         { }
