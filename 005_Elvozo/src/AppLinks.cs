@@ -19,7 +19,7 @@ internal static class AppLinks
     /// <summary>
     /// Gets the product identifier of this assembly.
     /// </summary>
-    internal static readonly string ProductId = ProductInfo.cj(typeof(AppLinks).Assembly);
+    internal static readonly string ProductId = ProductInfo.GetProductId(typeof(AppLinks).Assembly);
 
     /// <summary>Returns the edition name for the current license key. <br/>Returns empty string for an unknown key.</summary>
     internal static string GetEditionName()

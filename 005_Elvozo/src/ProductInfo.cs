@@ -8,7 +8,7 @@ internal static class ProductInfo
     /// <summary>
     /// Returns the product id of the assembly: its product name (AssemblyProductAttribute) or, when not set, its name.
     /// </summary>
-    internal static string cj(Assembly assembly)
+    internal static string GetProductId(Assembly assembly)
     {
         var productAttribute = assembly.GetCustomAttribute<AssemblyProductAttribute>();
         if (productAttribute != null && !string.IsNullOrEmpty(productAttribute.Product))
