@@ -2628,18 +2628,18 @@ namespace Elvozo.Cameras
                 Point3D cameraPosition = GetCameraPosition();
 
                 Vector3D lookDirection;
-                var cameraLookCamera = this as BaseTargetPositionCamera;
-                if (cameraLookCamera != null)
+                var targetPositionCamera = this as BaseTargetPositionCamera;
+                if (targetPositionCamera != null)
                 {
-                    // We can get cameraLookCamera.TargetPosition + this.Offset - cameraPosition
+                    // We can get targetPositionCamera.TargetPosition + this.Offset - cameraPosition
                     // But this would support only TargetPositionCamera and FreeCamera - this is why we have the below code.
-                    lookDirection = (Point3D)cameraLookCamera.GetValue(BaseTargetPositionCamera.TargetPositionProperty) + Offset - cameraPosition;
+                    lookDirection = (Point3D)targetPositionCamera.GetValue(BaseTargetPositionCamera.TargetPositionProperty) + Offset - cameraPosition;
                 }
                 else
                 {
-                    var afterTransformationAlignedCamera = this as FreeCamera;
-                    if (afterTransformationAlignedCamera != null)
-                        lookDirection = afterTransformationAlignedCamera.TargetPosition + Offset - cameraPosition;
+                    var freeCamera = this as FreeCamera;
+                    if (freeCamera != null)
+                        lookDirection = freeCamera.TargetPosition + Offset - cameraPosition;
                     else if (TargetViewport3D != null)
                     {
                         // Last chance - use TargetViewport3D.Camera's LookDirection
