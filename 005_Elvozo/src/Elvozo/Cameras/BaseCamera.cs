@@ -1702,13 +1702,13 @@ namespace Elvozo.Cameras
 
                     try
                     {
-                        var bitmapImage = new Uri(path);
+                        var imageUri = new Uri(path);
 
                         var image = new System.Windows.Controls.Image();
-                        image.Width = DefaultFieldOfView;
+                        image.Width = 45;
                         image.Height = 40;
                         image.SnapsToDevicePixels = true;
-                        image.Source = new BitmapImage(bitmapImage);
+                        image.Source = new BitmapImage(imageUri);
                         infoElement = image;
                     }
                     catch
