@@ -143,20 +143,20 @@ public class SphericalCamera : BaseCamera
 
     private static void HeadingAttitudeBankPropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
     {
-        var cameraPreview = (SphericalCamera)d;
-        if (!cameraPreview._isPreviewCameraChange)
+        var camera = (SphericalCamera)d;
+        if (!camera._isPreviewCameraChange)
         {
-            var callOnCameraChanged = cameraPreview.OnPreviewCameraChanged(e);
-            if (callOnCameraChanged)
+            var isHandled = camera.OnPreviewCameraChanged(e);
+            if (isHandled)
             {
-                cameraPreview._isPreviewCameraChange = true;
-                cameraPreview.SetValue(e.Property, e.OldValue);
-                cameraPreview._isPreviewCameraChange = false;
+                camera._isPreviewCameraChange = true;
+                camera.SetValue(e.Property, e.OldValue);
+                camera._isPreviewCameraChange = false;
             }
             else
             {
-                cameraPreview._hasChanged = true;
-                cameraPreview.TryToUpdate();
+                camera._hasChanged = true;
+                camera.TryToUpdate();
             }
         }
     }
