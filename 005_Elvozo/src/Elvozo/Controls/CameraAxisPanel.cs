@@ -287,12 +287,12 @@ namespace Elvozo.Controls
         {
             var axisLength = IsAxisNameShown ? NAMES_AXIS_LENGTH : NO_NAMES_AXIS_LENGTH;
 
-            const bool doRebuild = true;
+            const bool showLabel = true;
             _axes3D = new AnchoredLabel[]
             {
-                new AnchoredLabel(xAxisVector, xAxisName, xAxisColor, axisLength, doRebuild),
-                new AnchoredLabel(yAxisVector, yAxisName, yAxisColor, axisLength, doRebuild),
-                new AnchoredLabel(zAxisVector, zAxisName, zAxisColor, axisLength, doRebuild)
+                new AnchoredLabel(xAxisVector, xAxisName, xAxisColor, axisLength, showLabel),
+                new AnchoredLabel(yAxisVector, yAxisName, yAxisColor, axisLength, showLabel),
+                new AnchoredLabel(zAxisVector, zAxisName, zAxisColor, axisLength, showLabel)
             };
 
             CreateAxesNameTextBlocks();
