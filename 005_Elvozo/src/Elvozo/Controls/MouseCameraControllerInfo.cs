@@ -242,12 +242,12 @@ namespace Elvozo.Controls
             }
 
             textBlock.Measure(new System.Windows.Size(double.PositiveInfinity, double.PositiveInfinity));
-            double textWidth = textBlock.DesiredSize.Height;
+            double textHeight = textBlock.DesiredSize.Height;
 
             if (orgText != null)
                 textBlock.Text = orgText;
 
-            return textWidth;
+            return textHeight;
         }
 
         public void AddCustomInfoLine(int insertRowIndex, MouseCameraController.MouseAndKeyboardConditions mouseAndKeyboardIcons, string message)
@@ -329,7 +329,7 @@ namespace Elvozo.Controls
             return true;
         }
 
-        private MouseWithButtons CreateMouseWithButtons(double height, int row, int column)
+        private MouseWithButtons CreateMouseWithButtons(double height, int column, int row)
         {
             MouseWithButtons mouseWithButtons = null;
             try
@@ -340,8 +340,8 @@ namespace Elvozo.Controls
                     LayoutTransform = new RotateTransform(45)
                 };
 
-                Grid.SetColumn(mouseWithButtons, row);
-                Grid.SetRow(mouseWithButtons, column);
+                Grid.SetColumn(mouseWithButtons, column);
+                Grid.SetRow(mouseWithButtons, row);
 
                 Children.Add(mouseWithButtons);
             }
@@ -352,7 +352,7 @@ namespace Elvozo.Controls
             return mouseWithButtons;
         }
 
-        private void CreateKey(string text, double height, int row, int column)
+        private void CreateKey(string text, double height, int column, int row)
         {
             try
             {
@@ -363,8 +363,8 @@ namespace Elvozo.Controls
                     Height = height
                 };
 
-                Grid.SetColumn(keyControl, row);
-                Grid.SetRow(keyControl, column);
+                Grid.SetColumn(keyControl, column);
+                Grid.SetRow(keyControl, row);
 
                 Children.Add(keyControl);
             }
