@@ -163,7 +163,7 @@ namespace Elvozo.Controls
         private Cursor _rotateCursorRight;
 
         private Cursor _rotationCursor;
-        private Cursor _rotationAdornerCursor;
+        private Cursor _movementCursor;
         private bool _isMovementCursorSet;
         private Cursor _quickZoomCursor;
 
@@ -250,9 +250,9 @@ namespace Elvozo.Controls
 
                     UpdateEventsSourceElementCursor();
 
-                    // Update _rotationAdornerCursor if we did not manually set it
+                    // Update _movementCursor if we did not manually set it
                     if (!_isMovementCursorSet)
-                        _rotationAdornerCursor = value;
+                        _movementCursor = value;
                 }
             }
         }
@@ -266,14 +266,14 @@ namespace Elvozo.Controls
             get
             {
                 if (_isMovementCursorSet)
-                    return _rotationAdornerCursor;
+                    return _movementCursor;
 
-                // Do not return _rotationAdornerCursor, but _rotationCursor - because this might have changed after the last time _rotationAdornerCursor was calculated
+                // Do not return _movementCursor, but _rotationCursor - because this might have changed after the last time _movementCursor was calculated
                 return _rotationCursor;
             }
             set
             {
-                _rotationAdornerCursor = value;
+                _movementCursor = value;
                 _isMovementCursorSet = true;
             }
         }
