@@ -188,7 +188,7 @@ class CsgSolid
             {
                 var point = points[i];
                 var distance = (normalX * point.X + normalY * point.Y + normalZ * point.Z) + planeDist;
-                var state = distance < -EPSILON ? (byte)2 : (distance > (double)EPSILON ? (byte)1 : (byte)0);
+                var state = distance < -EPSILON ? (byte)2 : (distance > EPSILON ? (byte)1 : (byte)0);
                 polygonType |= state;
                 plane.sideBuffer[i] = state;
             }
@@ -298,7 +298,7 @@ class CsgSolid
             {
                 var point = points[i];
                 var distance = (normalX * point.X + normalY * point.Y + normalZ * point.Z) + planeDist;
-                var state = distance < -EPSILON ? (byte)2 : (distance > (double)EPSILON ? (byte)1 : (byte)0);
+                var state = distance < -EPSILON ? (byte)2 : (distance > EPSILON ? (byte)1 : (byte)0);
                 polygonType |= state;
                 plane.sideBuffer[i] = state;
             }

@@ -14,7 +14,7 @@ internal class DuplicatePointFilter
     /// </summary>
     public static Point3DCollection RemoveConsecutiveDuplicates(Point3DCollection points, out bool hasDuplicates)
     {
-        if(((object?)points == null) || points.Count == 0)
+        if((points == null) || points.Count == 0)
         {
             hasDuplicates = false;
             return (points);

@@ -12,7 +12,7 @@ internal static class PolylineStroker
     /// </summary>
     public static void TriangulateStroke(PointCollection points, double thickness, bool allowClosed, out PointCollection positions, out Int32Collection triangleIndices)
     {
-        if(((object?)points == null) || points.Count < 2)
+        if((points == null) || points.Count < 2)
         {
             positions = new PointCollection();
             triangleIndices = new Int32Collection();
