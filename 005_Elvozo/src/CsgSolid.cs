@@ -440,8 +440,7 @@ class CsgSolid
 
         public BspNode Clone()
         {
-            var plane = new BspNode(polygons) {planeNormal = planeNormal, planeOffset = planeOffset, hasPlane = hasPlane, front = front, back = back};
-            return plane;
+            return new BspNode(polygons) {planeNormal = planeNormal, planeOffset = planeOffset, hasPlane = hasPlane, front = front, back = back};
         }
 
         /// <summary>

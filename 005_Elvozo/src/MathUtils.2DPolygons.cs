@@ -176,8 +176,7 @@ internal class PointGeometry
 
     public static double GetOrientation(Point p, Point a, Point b)
     {
-        double result = Vector.CrossProduct(b - a, p - a);
-        return result;
+        return Vector.CrossProduct(b - a, p - a);
     }
 
     public static bool IsInBoundingBox(Point p, Point a, Point b)

@@ -77,8 +77,7 @@ internal class ObjectPool<T> where T : class, new()
     {
         for (var i = 0; i < count; i++)
         {
-            var result = new T();
-            _pool.Push(result);
+            _pool.Push(new T());
         }
     }
 }

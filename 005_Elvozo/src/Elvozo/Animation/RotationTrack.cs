@@ -59,9 +59,7 @@ namespace Elvozo.Animation
             var keyQuaternion  = key1.GetRotationQuaternion();
             var otherQuaternion = key2.GetRotationQuaternion();
 
-            Quaternion q = Quaternion.Slerp(keyQuaternion, otherQuaternion, normalizedValue);
-
-            return q;
+            return Quaternion.Slerp(keyQuaternion, otherQuaternion, normalizedValue);
         }
     }
 }

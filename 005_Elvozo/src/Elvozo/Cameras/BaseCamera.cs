@@ -2924,8 +2924,7 @@ namespace Elvozo.Cameras
 
 
             // If no OffscreenViewport3D is found, use slower (but most reliable method) to render the image.
-            var renderedBitmap = BitmapRendering.RenderToBitmap(TargetViewport3D, customWidth, customHeight, scaleToFill: true, antialiasingLevel, backgroundBrush, dpi);
-            return renderedBitmap;
+            return BitmapRendering.RenderToBitmap(TargetViewport3D, customWidth, customHeight, scaleToFill: true, antialiasingLevel, backgroundBrush, dpi);
         }
 
 

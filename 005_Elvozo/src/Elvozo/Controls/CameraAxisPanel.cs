@@ -589,8 +589,7 @@ namespace Elvozo.Controls
                 model3DGroup.Children.Add(arrowModel3D);
             }
 
-            var modelVisual3D = new ModelVisual3D() { Content = model3DGroup };
-            return modelVisual3D;
+            return new ModelVisual3D() { Content = model3DGroup };
         }
 
         private AnchoredLabel[] _axes3D;
@@ -608,8 +607,7 @@ namespace Elvozo.Controls
 
             var material = new DiffuseMaterial(new SolidColorBrush(arrowColor));
 
-            var arrowModel3D = new GeometryModel3D(arrowMesh3D.Geometry, material);
-            return arrowModel3D;
+            return new GeometryModel3D(arrowMesh3D.Geometry, material);
         }
 
         protected void OnAfterUpdated()
