@@ -19,7 +19,7 @@ internal class AnchoredLabel
     public int Rank;
 
     private Polygon _lastPolygon;
-    private bool _isPolygonPointsSet;
+    private bool _isPolygonPointsDirty;
 
     public Point TargetPoint;
     public double OriginW;
@@ -68,7 +68,7 @@ internal class AnchoredLabel
         set
         {
             _scale = value;
-            _isPolygonPointsSet = true;
+            _isPolygonPointsDirty = true;
         }
     }
 
@@ -110,7 +110,7 @@ internal class AnchoredLabel
             IsHitTestVisible = false
         };
 
-        _isPolygonPointsSet = true;
+        _isPolygonPointsDirty = true;
     }
 
     public bool UpdatePosition(ref Matrix3D transformationMatrix, bool forceTargetUpdate)
@@ -142,7 +142,7 @@ internal class AnchoredLabel
             ScreenPoint = new Point(endPos.X / endPos.W, endPos.Y / endPos.W);
             ProjectionW = endPos.W;
 
-            _isPolygonPointsSet = true;
+            _isPolygonPointsDirty = true;
 
             IsVisible = NumberValidator.IsValidNumber(ScreenPoint.X) && NumberValidator.IsValidNumber(ScreenPoint.Y);
 
@@ -214,10 +214,10 @@ internal class AnchoredLabel
                 if (lineDist > 0)
                     dir /= lineDist;
 
-                var col = (ShapeElement.Width + ShapeElement.Height) / 4;
-                if (lineDist > col)
+                var shapeRadius = (ShapeElement.Width + ShapeElement.Height) / 4;
+                if (lineDist > shapeRadius)
                 {
-                    lineDist -= col;
+                    lineDist -= shapeRadius;
                 }
                 else //do not show the line
                     lineDist = 0d;
@@ -235,14 +235,14 @@ internal class AnchoredLabel
         if (!IsVisible)
         {
             _lastPolygon.Points = null;
-            _isPolygonPointsSet = true;
+            _isPolygonPointsDirty = true;
         }
         else
         {
-            if (_isPolygonPointsSet)
+            if (_isPolygonPointsDirty)
             {
                 _lastPolygon.Points = GetArrowHeadPoints(TargetPoint, ScreenPoint, 2);
-                _isPolygonPointsSet = false;
+                _isPolygonPointsDirty = false;
             }
         }
 
@@ -251,8 +251,8 @@ internal class AnchoredLabel
 
     private static PointCollection GetArrowHeadPoints(Point startPos, Point endPos, double arrowRadius)
     {
-        Vector normPos    = endPos - startPos;
-        Vector normDir    = normPos;
+        Vector startToEnd = endPos - startPos;
+        Vector normDir    = startToEnd;
         normDir.Normalize();
 
 
@@ -260,7 +260,7 @@ internal class AnchoredLabel
         Vector r          = perpDir * arrowRadius * 0.5;
 
 
-        double length     = normPos.Length;
+        double length     = startToEnd.Length;
         double maxHeadLen = arrowRadius * ArrowHeadLengthFactor;
 
 
