@@ -17,9 +17,9 @@ internal class FileOpener
     /// <returns>A stream on the file</returns>
     public static Stream OpenStream(object fileNameOrUri, DependencyObject dependencyObject, bool throwIfNotFound, out string pathToFile)
     {
-        Stream rV = null;
+        Stream stream = null;
         Uri uri;
-        Uri actuallyUri = null;
+        Uri baseUri = null;
 
         pathToFile = null;
 
@@ -49,14 +49,14 @@ internal class FileOpener
 
         if (!uri.IsAbsoluteUri && (dependencyObject != null))
         {
-            actuallyUri = BaseUriHelper.GetBaseUri(dependencyObject);
+            baseUri = BaseUriHelper.GetBaseUri(dependencyObject);
         }
 
         Uri uriTry;
 
-        // Make the correct uri from a relative path and the actuallyUri
-        if (actuallyUri != null)
-            uriTry = new Uri(actuallyUri, uri);
+        // Make the correct uri from a relative path and the baseUri
+        if (baseUri != null)
+            uriTry = new Uri(baseUri, uri);
         else
             uriTry = uri;
 
@@ -64,11 +64,11 @@ internal class FileOpener
         // Try to get the file from a absolute path
         if (!uriTry.IsAbsoluteUri)
         {
-            string someString = uri.ToString();
-            if (File.Exists(someString))
+            string filePath = uri.ToString();
+            if (File.Exists(filePath))
             {
-                someString = Path.GetFullPath(someString);
-                uriTry = new Uri(someString, UriKind.Absolute);
+                filePath = Path.GetFullPath(filePath);
+                uriTry = new Uri(filePath, UriKind.Absolute);
             }
             else
             {
@@ -83,7 +83,7 @@ internal class FileOpener
         if (uriTry.IsFile || uriTry.IsUnc)
         {
             pathToFile = Path.GetDirectoryName(uriTry.LocalPath);
-            rV = new FileStream(uriTry.LocalPath, FileMode.Open, FileAccess.Read, FileShare.Read);
+            stream = new FileStream(uriTry.LocalPath, FileMode.Open, FileAccess.Read, FileShare.Read);
         }
         else
         {
@@ -125,13 +125,13 @@ internal class FileOpener
             }
 
             if (sri != null)
-                rV = sri.Stream;
+                stream = sri.Stream;
 
-            if ((rV == null) && (throwIfNotFound))
+            if ((stream == null) && (throwIfNotFound))
                 throw new Exception(StringResources.Lookup("", 57847));
         }
 
-        return rV;
+        return stream;
     }
 
 
@@ -144,15 +144,15 @@ internal class FileOpener
 
         int lastIndex = localPath.LastIndexOf('/');
 
-        string rV;
+        string directoryPath;
 
         if (lastIndex == -1)
-            rV = "";
+            directoryPath = "";
         else
         {
-            rV = localPath.Substring(firstIndex, lastIndex - firstIndex + 1);
+            directoryPath = localPath.Substring(firstIndex, lastIndex - firstIndex + 1);
         }
 
-        return rV;
+        return directoryPath;
     }
 }
