@@ -485,7 +485,7 @@ namespace Elvozo.Controls
 
             foreach (var ad in _axes3D)
             {
-                var axisTube = ad.GetArrowHead();
+                var arrowHead = ad.GetArrowHead();
                 TextBlock textBlock;
 
                 if (showNames)
@@ -495,7 +495,7 @@ namespace Elvozo.Controls
 
                 if (doRedraw)
                 {
-                    backCanvas.Children.Add(axisTube);
+                    backCanvas.Children.Add(arrowHead);
                     if (textBlock != null)
                         backCanvas.Children.Add(textBlock);
                 }
