@@ -8,12 +8,12 @@ using System.Windows.Media.Media3D;
 // See http://en.wikipedia.org/wiki/Wavefront_.obj_file
 internal class ObjLineParser
 {
-    private List<TokenSpan> _tupleList;
+    private List<TokenSpan> _tokenSpans;
 
-    // _start, _wordCount and _singleChar describe the first token in a line.
-    private int _start;                       // Start index of the first token in a line.
-    private int _wordCount;                   // Length of the first token in a line.
-    private char _singleChar;                 // The first character of the first token in a line
+    // _firstTokenStart, _firstTokenLength and _firstTokenChar describe the first token in a line.
+    private int _firstTokenStart;             // Start index of the first token in a line.
+    private int _firstTokenLength;            // Length of the first token in a line.
+    private char _firstTokenChar;             // The first character of the first token in a line
     private char[] _charLine;                 // The content of the line converted to char[]
     private string _line;                     // The line content
 
@@ -44,10 +44,10 @@ internal class ObjLineParser
             if (!HasTokens || IsComment)
                 return 0;
 
-            if (_tupleList.Count == 0)
-                CreateTupleList();
+            if (_tokenSpans.Count == 0)
+                CreateTokenSpans();
 
-            return _tupleList.Count;
+            return _tokenSpans.Count;
         }
     }
 
@@ -87,7 +87,7 @@ internal class ObjLineParser
 
     public ObjLineParser()
     {
-        _tupleList = new List<TokenSpan>(6);
+        _tokenSpans = new List<TokenSpan>(6);
     }
 
     /// <summary>
@@ -114,7 +114,7 @@ internal class ObjLineParser
     {
         IsComment = false;
 
-        _tupleList.Clear();
+        _tokenSpans.Clear();
 
         _line = streamReader.ReadLine();
 
@@ -153,7 +153,7 @@ internal class ObjLineParser
         _charLine = _line.ToCharArray();
         HasTokens = true;
 
-        _wordCount = 0;
+        _firstTokenLength = 0;
 
         for (var i = 0; i < lineLength; ++i)
         {
@@ -161,25 +161,25 @@ internal class ObjLineParser
 
             if (currentChar == ' ' || currentChar == '\t')
             {
-                if (_wordCount <= 0)
+                if (_firstTokenLength <= 0)
                     continue;
 
                 break;
             }
 
-            if (_wordCount == 0)
+            if (_firstTokenLength == 0)
             {
-                _start = i;
-                _wordCount = 1;
-                _singleChar = currentChar;
+                _firstTokenStart = i;
+                _firstTokenLength = 1;
+                _firstTokenChar = currentChar;
             }
             else
             {
-                _wordCount++;
+                _firstTokenLength++;
             }
         }
 
-        if (_singleChar == '#')
+        if (_firstTokenChar == '#')
         {
             IsComment = true;
         }
@@ -193,18 +193,18 @@ internal class ObjLineParser
 
         Kind = LineKind.Unknown;
 
-        switch (_singleChar)
+        switch (_firstTokenChar)
         {
             case 'v':
-                if (_wordCount == 1)
+                if (_firstTokenLength == 1)
                 {
                     Kind = LineKind.Vertex;
                     break;
                 }
 
-                if (_wordCount == 2)
+                if (_firstTokenLength == 2)
                 {
-                    var vt2 = _charLine[_start + 1];
+                    var vt2 = _charLine[_firstTokenStart + 1];
 
                     if (vt2 == 'n')
                     {
@@ -218,49 +218,49 @@ internal class ObjLineParser
                 break;
 
             case 'f':
-                if (_wordCount == 1)
+                if (_firstTokenLength == 1)
                 {
                     Kind = LineKind.Face;
                 }
                 break;
 
             case 'l':
-                if (_wordCount == 1)
+                if (_firstTokenLength == 1)
                 {
                     Kind = LineKind.Line;
                 }
                 break;
 
             case 'o':
-                if (_wordCount == 1)
+                if (_firstTokenLength == 1)
                 {
                     Kind = LineKind.Object;
                 }
                 break;
 
             case 'g':
-                if (_wordCount == 1)
+                if (_firstTokenLength == 1)
                 {
                     Kind = LineKind.Group;
                 }
                 break;
 
             case 's':
-                if (_wordCount == 1)
+                if (_firstTokenLength == 1)
                 {
                     Kind = LineKind.SmoothingGroup;
                 }
                 break;
 
             case 'm':
-                if (_wordCount == 6 && (_charLine[_start + 1] == 't' || _charLine[_start + 2] == 'l' || _charLine[_start + 3] == 'l' || _charLine[_start + 4] == 'i' || _charLine[_start + 5] == 'b'))
+                if (_firstTokenLength == 6 && (_charLine[_firstTokenStart + 1] == 't' || _charLine[_firstTokenStart + 2] == 'l' || _charLine[_firstTokenStart + 3] == 'l' || _charLine[_firstTokenStart + 4] == 'i' || _charLine[_firstTokenStart + 5] == 'b'))
                 {
                     Kind = LineKind.MaterialLibrary;
                 }
                 break;
 
             case 'u':
-                if (_wordCount == 6 && (_charLine[_start + 1] == 's' || _charLine[_start + 2] == 'e' || _charLine[_start + 3] == 'm' || _charLine[_start + 4] == 't' || _charLine[_start + 5] == 'l'))
+                if (_firstTokenLength == 6 && (_charLine[_firstTokenStart + 1] == 's' || _charLine[_firstTokenStart + 2] == 'e' || _charLine[_firstTokenStart + 3] == 'm' || _charLine[_firstTokenStart + 4] == 't' || _charLine[_firstTokenStart + 5] == 'l'))
                 {
                     Kind = LineKind.UseMaterial;
                 }
@@ -273,7 +273,7 @@ internal class ObjLineParser
         if (!HasTokens || IsComment)
             return;
 
-        var keyword = _line.Substring(_start, _wordCount).ToLower();
+        var keyword = _line.Substring(_firstTokenStart, _firstTokenLength).ToLower();
 
         if (keyword == StringResources.Lookup("", 62355))
             Kind = LineKind.NewMaterial;
@@ -324,7 +324,7 @@ internal class ObjLineParser
 
     public string GetRestOfLine()
     {
-        return _line.Substring(_start + _wordCount).Trim();
+        return _line.Substring(_firstTokenStart + _firstTokenLength).Trim();
     }
 
     public float GetFloat()
@@ -334,29 +334,29 @@ internal class ObjLineParser
 
     public float GetFloat(int tokenIndex)
     {
-        if (_tupleList.Count == 0)
-            CreateTupleList();
+        if (_tokenSpans.Count == 0)
+            CreateTokenSpans();
 
-        return NumberParser.ParseFloat(_charLine, _tupleList[tokenIndex].Start, _tupleList[tokenIndex].Length);
+        return NumberParser.ParseFloat(_charLine, _tokenSpans[tokenIndex].Start, _tokenSpans[tokenIndex].Length);
     }
 
     public float GetFloatOrDefault(int tokenIndex, float missingFloatValue)
     {
-        if (_tupleList.Count == 0)
-            CreateTupleList();
+        if (_tokenSpans.Count == 0)
+            CreateTokenSpans();
 
-        if (tokenIndex >= _tupleList.Count)
+        if (tokenIndex >= _tokenSpans.Count)
             return missingFloatValue;
 
-        return NumberParser.ParseFloat(_charLine, _tupleList[tokenIndex].Start, _tupleList[tokenIndex].Length);
+        return NumberParser.ParseFloat(_charLine, _tokenSpans[tokenIndex].Start, _tokenSpans[tokenIndex].Length);
     }
 
     public int GetInt(int tokenIndex)
     {
-        if (_tupleList.Count == 0)
-            CreateTupleList();
+        if (_tokenSpans.Count == 0)
+            CreateTokenSpans();
 
-        return NumberParser.ParseInt(_charLine, _tupleList[tokenIndex].Start, _tupleList[tokenIndex].Length);
+        return NumberParser.ParseInt(_charLine, _tokenSpans[tokenIndex].Start, _tokenSpans[tokenIndex].Length);
     }
 
     public Point3D GetPoint3D()
@@ -386,10 +386,10 @@ internal class ObjLineParser
 
     public string GetString(int tokenIndex)
     {
-        if (_tupleList.Count == 0)
-            CreateTupleList();
+        if (_tokenSpans.Count == 0)
+            CreateTokenSpans();
 
-        return _line.Substring(_tupleList[tokenIndex].Start, _tupleList[tokenIndex].Length);
+        return _line.Substring(_tokenSpans[tokenIndex].Start, _tokenSpans[tokenIndex].Length);
     }
 
     /// <summary>
@@ -405,10 +405,10 @@ internal class ObjLineParser
         var j = 0;
 
         // Get the words delimited by the first word
-        var ptr = _tupleList[wordNum].Start;
-        var curLine = ptr + _tupleList[wordNum].Length;
+        var ptr = _tokenSpans[wordNum].Start;
+        var tokenEnd = ptr + _tokenSpans[wordNum].Length;
         var length = 0;
-        for (var i = ptr; i < curLine; i++)
+        for (var i = ptr; i < tokenEnd; i++)
         {
             var achar = _charLine[i];
 
@@ -449,15 +449,15 @@ internal class ObjLineParser
         return j;
     }
 
-    private void CreateTupleList()
+    private void CreateTokenSpans()
     {
         var start = -1;
         var length = 0;
 
         // Get the words delimited by the first Word
         var end = _charLine.Length;
-        var curLine = _start + _wordCount;
-        for (var i = curLine; i < end; i++)
+        var firstTokenEnd = _firstTokenStart + _firstTokenLength;
+        for (var i = firstTokenEnd; i < end; i++)
         {
             var achar = _charLine[i];
 
@@ -465,7 +465,7 @@ internal class ObjLineParser
             {
                 if (length > 0)
                 {
-                    _tupleList.Add(new TokenSpan(start, length));
+                    _tokenSpans.Add(new TokenSpan(start, length));
                     length = 0;
                 }
             }
@@ -482,7 +482,7 @@ internal class ObjLineParser
 
         //Last Word
         if (length > 0)
-            _tupleList.Add(new TokenSpan(start, length));
+            _tokenSpans.Add(new TokenSpan(start, length));
     }
 
     public override string ToString()
