@@ -86,7 +86,7 @@ namespace Elvozo
         public BitmapCacheOption BitmapCacheOption { get; set; }
 
         
-        private readonly int[] _pvi;
+        private readonly int[] _faceIndices;
 
         /// <summary>
         /// Constructor that creates new ReaderObj.
@@ -96,7 +96,7 @@ namespace Elvozo
             IgnoreErrors = true;
             DetectEncodingFromByteOrderMarks = true;
             BitmapCacheOption = BitmapCacheOption.OnLoad;
-            _pvi = new int[3];
+            _faceIndices = new int[3];
         }
 
         /// <summary>
@@ -435,8 +435,8 @@ namespace Elvozo
 
                 for (int f = 0; f < count; f++)
                 {
-                    parser.GetFaceIndices(f, _pvi);
-                    int posIndex = _pvi[0];
+                    parser.GetFaceIndices(f, _faceIndices);
+                    int posIndex = _faceIndices[0];
 
                     if (posIndex <= 0)
                         posIndex = posCount + posIndex;
@@ -460,11 +460,11 @@ namespace Elvozo
 
         void ProcessFacePosition(int index, ObjLineParser parser)
         {
-            var n = parser.GetFaceIndices(index, _pvi);
+            var n = parser.GetFaceIndices(index, _faceIndices);
             if (n == 0) // unparsed
                 return;
 
-            var p = _pvi[0];
+            var p = _faceIndices[0];
             if (p <= 0)
                 p = _objFileData.Positions.Count + p;
             else
@@ -479,7 +479,7 @@ namespace Elvozo
                 return;
             }
 
-            int t = _pvi[1];
+            int t = _faceIndices[1];
             if (t != int.MinValue)
             {
                 if (t < 0)
@@ -494,7 +494,7 @@ namespace Elvozo
             int normalIndex;
             if (n > 2)
             {
-                normalIndex = _pvi[2];
+                normalIndex = _faceIndices[2];
                 if (normalIndex != int.MinValue)
                 {
                     if (normalIndex < 0)
@@ -531,11 +531,11 @@ namespace Elvozo
 
         void ProcessLineFacePosition(int index, ObjLineParser parser)
         {
-            var n = parser.GetFaceIndices(index, _pvi);
+            var n = parser.GetFaceIndices(index, _faceIndices);
             if (n == 0) // unparsed
                 return;
 
-            var p = _pvi[0];
+            var p = _faceIndices[0];
             if (p <= 0)
                 p = _objFileData.Positions.Count + p;
             else
