@@ -1702,13 +1702,13 @@ namespace Elvozo.Cameras
 
                     try
                     {
-                        var bitmapImage = new Uri(path);
+                        var imageUri = new Uri(path);
 
                         var image = new System.Windows.Controls.Image();
-                        image.Width = DefaultFieldOfView;
+                        image.Width = 45;
                         image.Height = 40;
                         image.SnapsToDevicePixels = true;
-                        image.Source = new BitmapImage(bitmapImage);
+                        image.Source = new BitmapImage(imageUri);
                         infoElement = image;
                     }
                     catch
@@ -2628,18 +2628,18 @@ namespace Elvozo.Cameras
                 Point3D cameraPosition = GetCameraPosition();
 
                 Vector3D lookDirection;
-                var cameraLookCamera = this as BaseTargetPositionCamera;
-                if (cameraLookCamera != null)
+                var targetPositionCamera = this as BaseTargetPositionCamera;
+                if (targetPositionCamera != null)
                 {
-                    // We can get cameraLookCamera.TargetPosition + this.Offset - cameraPosition
+                    // We can get targetPositionCamera.TargetPosition + this.Offset - cameraPosition
                     // But this would support only TargetPositionCamera and FreeCamera - this is why we have the below code.
-                    lookDirection = (Point3D)cameraLookCamera.GetValue(BaseTargetPositionCamera.TargetPositionProperty) + Offset - cameraPosition;
+                    lookDirection = (Point3D)targetPositionCamera.GetValue(BaseTargetPositionCamera.TargetPositionProperty) + Offset - cameraPosition;
                 }
                 else
                 {
-                    var afterTransformationAlignedCamera = this as FreeCamera;
-                    if (afterTransformationAlignedCamera != null)
-                        lookDirection = afterTransformationAlignedCamera.TargetPosition + Offset - cameraPosition;
+                    var freeCamera = this as FreeCamera;
+                    if (freeCamera != null)
+                        lookDirection = freeCamera.TargetPosition + Offset - cameraPosition;
                     else if (TargetViewport3D != null)
                     {
                         // Last chance - use TargetViewport3D.Camera's LookDirection
@@ -2924,8 +2924,7 @@ namespace Elvozo.Cameras
 
 
             // If no OffscreenViewport3D is found, use slower (but most reliable method) to render the image.
-            var renderedBitmap = BitmapRendering.RenderToBitmap(TargetViewport3D, customWidth, customHeight, scaleToFill: true, antialiasingLevel, backgroundBrush, dpi);
-            return renderedBitmap;
+            return BitmapRendering.RenderToBitmap(TargetViewport3D, customWidth, customHeight, scaleToFill: true, antialiasingLevel, backgroundBrush, dpi);
         }
 
 

@@ -287,12 +287,12 @@ namespace Elvozo.Controls
         {
             var axisLength = IsAxisNameShown ? NAMES_AXIS_LENGTH : NO_NAMES_AXIS_LENGTH;
 
-            const bool doRebuild = true;
+            const bool showLabel = true;
             _axes3D = new AnchoredLabel[]
             {
-                new AnchoredLabel(xAxisVector, xAxisName, xAxisColor, axisLength, doRebuild),
-                new AnchoredLabel(yAxisVector, yAxisName, yAxisColor, axisLength, doRebuild),
-                new AnchoredLabel(zAxisVector, zAxisName, zAxisColor, axisLength, doRebuild)
+                new AnchoredLabel(xAxisVector, xAxisName, xAxisColor, axisLength, showLabel),
+                new AnchoredLabel(yAxisVector, yAxisName, yAxisColor, axisLength, showLabel),
+                new AnchoredLabel(zAxisVector, zAxisName, zAxisColor, axisLength, showLabel)
             };
 
             CreateAxesNameTextBlocks();
@@ -485,7 +485,7 @@ namespace Elvozo.Controls
 
             foreach (var ad in _axes3D)
             {
-                var axisTube = ad.GetArrowHead();
+                var arrowHead = ad.GetArrowHead();
                 TextBlock textBlock;
 
                 if (showNames)
@@ -495,7 +495,7 @@ namespace Elvozo.Controls
 
                 if (doRedraw)
                 {
-                    backCanvas.Children.Add(axisTube);
+                    backCanvas.Children.Add(arrowHead);
                     if (textBlock != null)
                         backCanvas.Children.Add(textBlock);
                 }
@@ -589,8 +589,7 @@ namespace Elvozo.Controls
                 model3DGroup.Children.Add(arrowModel3D);
             }
 
-            var modelVisual3D = new ModelVisual3D() { Content = model3DGroup };
-            return modelVisual3D;
+            return new ModelVisual3D() { Content = model3DGroup };
         }
 
         private AnchoredLabel[] _axes3D;
@@ -608,8 +607,7 @@ namespace Elvozo.Controls
 
             var material = new DiffuseMaterial(new SolidColorBrush(arrowColor));
 
-            var arrowModel3D = new GeometryModel3D(arrowMesh3D.Geometry, material);
-            return arrowModel3D;
+            return new GeometryModel3D(arrowMesh3D.Geometry, material);
         }
 
         protected void OnAfterUpdated()
