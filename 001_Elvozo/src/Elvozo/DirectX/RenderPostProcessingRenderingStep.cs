@@ -505,7 +505,7 @@ namespace Elvozo.DirectX
 
 
                 // When the post process changed additional states, restore the default states
-                if ((int)contextStatesManager.pendingStateChanges > 4)
+                if (contextStatesManager.pendingStateChanges > ContextStatesManager.DefaultStateChange)
                     contextStatesManager.RestoreDefaultStates(renderingContext.CommonStates, true);
             }
 
