@@ -98,7 +98,6 @@ namespace Elvozo.DirectX
             set { defaultRasterizerState = value;}
         }
 
-        internal const bool FlagOn = true;
         /// <summary>
         /// These three fields must agree. textureFiltering is what callers see, and samplerFilter
         /// and maximumAnisotropy are what the sampler getters actually use. Only the
@@ -577,9 +576,6 @@ namespace Elvozo.DirectX
         }
         private DepthStencilState renderOnlyHiddenObjects;
 
-        internal const bool FlagOnAlt = true;
-        internal const bool FlagOff = false;
-
         /// <summary>
         /// Gets a CommmonState.CullNone.
         /// </summary>
@@ -594,8 +590,8 @@ namespace Elvozo.DirectX
                     cullNone = parentDXDevice.CreateRasterizerState(
                         CullMode.None,  // D3D11_CULL_NONE
                         FillMode.Solid, // D3D11_FILL_SOLID
-                        FlagOff, // multisampleEnabled
-                        FlagOnAlt
+                        false, // multisampleEnabled
+                        true
                     );
 
                     if (parentDXDevice.IsDebugDevice)
@@ -622,8 +618,8 @@ namespace Elvozo.DirectX
                     cullClockwise = parentDXDevice.CreateRasterizerState(
                         CullMode.Back,  // D3D11_CULL_BACK
                         FillMode.Solid, // D3D11_FILL_SOLID
-                        FlagOff, // multisampleEnabled
-                        FlagOnAlt
+                        false, // multisampleEnabled
+                        true
                     );
 
                     if (parentDXDevice.IsDebugDevice)
@@ -648,13 +644,13 @@ namespace Elvozo.DirectX
                 if (cullCounterClockwise == null)
                 {
                     // This differs from CullClockwise only in the last argument, false instead of
-                    // FlagOnAlt. The cull mode stays Back, so that flag alone decides which
+                    // true. The cull mode stays Back, so that flag alone decides which
                     // winding order counts as the front.
                     cullCounterClockwise = parentDXDevice.CreateRasterizerState(
                         CullMode.Back,  // D3D11_CULL_BACK
                         FillMode.Solid, // D3D11_FILL_SOLID
 
-                        FlagOff, // multisampleEnabled
+                        false, // multisampleEnabled
                         false
                     );
 
@@ -681,8 +677,8 @@ namespace Elvozo.DirectX
                     wireframeCullClockwise = parentDXDevice.CreateRasterizerState(
                         CullMode.Back,  // D3D11_CULL_BACK
                         FillMode.Wireframe, // D3D11_FILL_WIREFRAME
-                        FlagOff, // multisampleEnabled
-                        FlagOnAlt
+                        false, // multisampleEnabled
+                        true
                     );
 
                     if (parentDXDevice.IsDebugDevice)
@@ -710,7 +706,7 @@ namespace Elvozo.DirectX
                     wireframeCullCounterClockwise = parentDXDevice.CreateRasterizerState(
                         CullMode.Back,  // D3D11_CULL_BACK
                         FillMode.Wireframe, // D3D11_FILL_WIREFRAME
-                        FlagOff, // multisampleEnabled
+                        false, // multisampleEnabled
                         false
                     );
 
@@ -737,8 +733,8 @@ namespace Elvozo.DirectX
                     wireframeCullNone = parentDXDevice.CreateRasterizerState(
                         CullMode.None,  // D3D11_CULL_NONE
                         FillMode.Wireframe, // D3D11_FILL_WIREFRAME
-                        FlagOff, // multisampleEnabled
-                        FlagOnAlt
+                        false, // multisampleEnabled
+                        true
                     );
 
                     if (parentDXDevice.IsDebugDevice)
@@ -764,12 +760,12 @@ namespace Elvozo.DirectX
                 {
                     // Multisample rasterization is turned on (true) for this state and the five
                     // that follow. They pair with the non-multisampled states above, which pass
-                    // FlagOff.
+                    // false.
                     wireframeMultisampleCullNone = parentDXDevice.CreateRasterizerState(
                         CullMode.None,  // D3D11_CULL_NONE
                         FillMode.Wireframe, // D3D11_FILL_WIREFRAME
                         true, // multisampleEnabled
-                        FlagOnAlt
+                        true
                     );
 
                     if (parentDXDevice.IsDebugDevice)
@@ -799,7 +795,7 @@ namespace Elvozo.DirectX
                         CullMode.Back,  // D3D11_CULL_BACK
                         FillMode.Wireframe, // D3D11_FILL_WIREFRAME
                         true, // multisampleEnabled
-                        FlagOnAlt
+                        true
                     );
 
                     if (parentDXDevice.IsDebugDevice)
@@ -858,7 +854,7 @@ namespace Elvozo.DirectX
                         CullMode.None,  // D3D11_CULL_NONE
                         FillMode.Solid, // D3D11_FILL_SOLID
                         true, // multisampleEnabled
-                        FlagOnAlt
+                        true
                     );
 
                     if (parentDXDevice.IsDebugDevice)
@@ -886,7 +882,7 @@ namespace Elvozo.DirectX
                         CullMode.Back,  // D3D11_CULL_BACK
                         FillMode.Solid, // D3D11_FILL_SOLID
                         true, // multisampleEnabled
-                        FlagOnAlt
+                        true
                     );
 
                     if (parentDXDevice.IsDebugDevice)
