@@ -236,10 +236,10 @@ namespace Elvozo.DirectX
                 for (int i = 0; i < verticesCount; i++)
                 {
                     var position = Positions[i];
-                    vertexArray[i].Position = new Vector3((float)position.X, (float)position.Y, (float)position.Z);
+                    vertexArray[i].Position = new Vector3(position.X, position.Y, position.Z);
 
                     var normal = Normals[i];
-                    vertexArray[i].Normal = new Vector3((float)normal.X, (float)normal.Y, (float)normal.Z);
+                    vertexArray[i].Normal = new Vector3(normal.X, normal.Y, normal.Z);
 
                     vertexArray[i].TextureCoordinate = Vector2.Zero;
                 }
@@ -249,13 +249,13 @@ namespace Elvozo.DirectX
                 for (int i = 0; i < verticesCount; i++)
                 {
                     var position = Positions[i];
-                    vertexArray[i].Position = new Vector3((float)position.X, (float)position.Y, (float)position.Z);
+                    vertexArray[i].Position = new Vector3(position.X, position.Y, position.Z);
 
                     var normal = Normals[i];
-                    vertexArray[i].Normal = new Vector3((float)normal.X, (float)normal.Y, (float)normal.Z);
+                    vertexArray[i].Normal = new Vector3(normal.X, normal.Y, normal.Z);
 
                     var textureCoordinate = TextureCoordinates[i];
-                    vertexArray[i].TextureCoordinate = new Vector2((float)textureCoordinate.X, (float)textureCoordinate.Y);
+                    vertexArray[i].TextureCoordinate = new Vector2(textureCoordinate.X, textureCoordinate.Y);
                 }
             }
 

@@ -428,7 +428,7 @@ namespace Elvozo.DirectX
 
             // Cached command lists can be reused only when only camera or light properties were changed and when rendering to the same render target
             bool canCacheStandardCommandListInSwapChainForCurrentRendering = useCachedCommandLists && canCacheStandardCommandListInSwapChain && 
-                                                                             (int)mainRenderingContext.RenderReason <= (int)SceneRegisteredNotificationsMask && 
+                                                                             mainRenderingContext.RenderReason <= SceneRegisteredNotificationsMask && 
                                                                              _lastUsedRenderTargetView == mainRenderingContext.FinalRenderTargetView;
 
             int maxBackgroundThreadsToUse;

@@ -1,6 +1,5 @@
 using System;
 using SharpDX;
-using SharpDX.Mathematics.Interop;
 
 namespace Elvozo.DirectX
 {
@@ -94,18 +93,18 @@ namespace Elvozo.DirectX
 
             var currentEye = renderingContext.VirtualRealityContext.CurrentEye;
 
-            var width = (int)(renderingContext.CurrentBackBufferDescription.Width);
-            var height = (int)(renderingContext.CurrentBackBufferDescription.Height);
+            var width = renderingContext.CurrentBackBufferDescription.Width;
+            var height = renderingContext.CurrentBackBufferDescription.Height;
 
             // Floor and Ceiling keep odd sizes from overlapping: for a width of 1001, the left eye
             // uses 0 to 500 and the right eye starts at 501 with a width of 500.
-            var halfWidth = (float)(width * 0.5f);
-            var halfHeight = (float)(height * 0.5f);
+            var halfWidth = width * 0.5f;
+            var halfHeight = height * 0.5f;
 
 
             // Half the gap goes on each side. With a gap of 20, the left image moves 10 pixels
             // left or up, and the right image starts 10 pixels after the midpoint.
-            var separationDistance = (float)(_imagesSeparationDistance * 0.5f);
+            var separationDistance = _imagesSeparationDistance * 0.5f;
 
             ViewportF viewport;
 
@@ -149,7 +148,7 @@ namespace Elvozo.DirectX
             // Stored in the context as well as set on the device, so later steps read the same
             // viewport that is actually used.
             renderingContext.CurrentViewport = viewport;
-            renderingContext.DeviceContext.Rasterizer.SetViewport((RawViewportF)viewport);
+            renderingContext.DeviceContext.Rasterizer.SetViewport(viewport);
 
 
             // Set the viewport for the single full screen resolve step
