@@ -156,8 +156,7 @@ namespace Elvozo.DirectX
                     // its numeric value. For a member valued 8, the samplers get MaximumAnisotropy
                     // = 8. Adding a member whose number is not a valid level would pass that
                     // number straight to the device.
-                    int filteringValue = (int)textureFiltering;
-                    maximumAnisotropy = filteringValue;
+                    maximumAnisotropy = (int)textureFiltering;
                 }
             }
         }

@@ -85,9 +85,7 @@ namespace Elvozo.DirectX
 
             // The input layout has only position and texture coordinate, which matches the
             // PositionTexture vertex struct.
-            var simpleMesh = new SimpleMesh<PositionTexture>(vertices, indices, InputLayoutType.Position | InputLayoutType.TextureCoordinate, name, false, false);
-
-            return simpleMesh;
+            return new SimpleMesh<PositionTexture>(vertices, indices, InputLayoutType.Position | InputLayoutType.TextureCoordinate, name, false, false);
         }
     }
 }

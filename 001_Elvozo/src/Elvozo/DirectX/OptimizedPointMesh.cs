@@ -308,8 +308,7 @@ namespace Elvozo.DirectX
             for (int i = 0; i < _pointSegments.Length; i++)
             {
                 // Intersecting segments count as visible. Only fully outside segments are skipped.
-                var result = viewFrustum.Contains(_pointSegments[i].bounds) != ContainmentType.Disjoint;
-                _pointSegments[i].isVisible = result;
+                _pointSegments[i].isVisible = viewFrustum.Contains(_pointSegments[i].bounds) != ContainmentType.Disjoint;
             }
         }
 

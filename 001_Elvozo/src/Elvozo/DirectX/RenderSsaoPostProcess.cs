@@ -185,9 +185,7 @@ namespace Elvozo.DirectX
                 0, 3, 2
             };
 
-            var result = new SimpleMesh<PositionNormalTexture>(vertices, indices, InputLayoutType.Position | InputLayoutType.Normal | InputLayoutType.TextureCoordinate, "SSAOQuad");
-
-            return result;
+            return new SimpleMesh<PositionNormalTexture>(vertices, indices, InputLayoutType.Position | InputLayoutType.Normal | InputLayoutType.TextureCoordinate, "SSAOQuad");
         }
 
         /// <summary>

@@ -58,8 +58,7 @@ namespace Elvozo.DirectX
 
             Matrix inverseMatrix;
             Matrix.Invert(ref WorldMatrix, out inverseMatrix);
-            var transposedMatrix = Matrix.Transpose(inverseMatrix);
-            WorldInverseTransposeMatrix = transposedMatrix;
+            WorldInverseTransposeMatrix = Matrix.Transpose(inverseMatrix);
         }
 
     }

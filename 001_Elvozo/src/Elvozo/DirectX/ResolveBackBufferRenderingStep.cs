@@ -212,8 +212,7 @@ namespace Elvozo.DirectX
 
                 StandardPostProcess downSamplePostProcess;
 
-                var resolveFilter = ResolveFilter;
-                if (resolveFilter == SupersamplingResolveFilterType.None)
+                if (ResolveFilter == SupersamplingResolveFilterType.None)
                 {
                     if (_downSampleWithFilerPostProcess != null)
                     {

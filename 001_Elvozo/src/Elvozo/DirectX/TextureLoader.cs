@@ -222,9 +222,7 @@ namespace Elvozo.DirectX
             TextureInfo textureInfo;
             // checkTransparency is false here because no TextureInfo is returned to the caller,
             // which skips the per-pixel scan.
-            var shaderResourceView = LoadShaderResourceView(device, fileName, loadDdsIfPresent, convertTo32bppPRGBA, generateMipMaps, checkTransparency: false, textureInfo: out textureInfo);
-
-            return shaderResourceView;
+            return LoadShaderResourceView(device, fileName, loadDdsIfPresent, convertTo32bppPRGBA, generateMipMaps, checkTransparency: false, textureInfo: out textureInfo);
         }
 
 
@@ -460,9 +458,7 @@ namespace Elvozo.DirectX
             pixelData[2] = (byte)(color.Red * 255);
             pixelData[3] = (byte)(color.Alpha * 255);
 
-            var shaderResourceView = CreateShaderResourceView(device, pixelData, 1, 1, 4, dxgiFormat, generateMipMaps: false);
-
-            return shaderResourceView;
+            return CreateShaderResourceView(device, pixelData, 1, 1, 4, dxgiFormat, generateMipMaps: false);
         }
 
 
