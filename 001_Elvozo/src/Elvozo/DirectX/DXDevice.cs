@@ -344,9 +344,9 @@ namespace Elvozo.DirectX
                 // The debug layer is missing when the SDK or Graphics Tools are not installed. The
                 // retry keeps every other flag, including BgraSupport.
                 if (createDebugDevice &&
-                    (ex.ResultCode.Code == -2147467259 || ex.ResultCode == SharpDX.DXGI.ResultCode.SdkComponentMissing.Result))
+                    (ex.ResultCode == Result.Fail.Result || ex.ResultCode == SharpDX.DXGI.ResultCode.SdkComponentMissing.Result))
                 {
-                    // -2147467259 = 0x80004005
+                    // Result.Fail = 0x80004005
                     // (int)SharpDX.DXGI.ResultCode.SdkComponentMissing = 0x887A002D
 
                     // Try again without DeviceCreationFlags.Debug
@@ -1157,7 +1157,7 @@ namespace Elvozo.DirectX
             }
             else
             {
-                usedMultisamplingDescription = new SampleDescription(1, 0);
+                usedMultisamplingDescription = NoMultisamplingSampleDescription;
             }
 
             return usedMultisamplingDescription;

@@ -585,7 +585,7 @@ namespace Elvozo.DirectX
             superSamplingBufferHeight = (int)(superSamplingFactor * originalHeight);
 
 
-            int maxTextureDimensionValue = dxDevice.DeviceCapabilities.FeatureLevel >= FeatureLevel.Level_11_0 ? 16384 : 8192; // 16384 for FL11 and 8192 for FL10
+            int maxTextureDimensionValue = dxDevice.DeviceCapabilities.FeatureLevel >= FeatureLevel.Level_11_0 ? DXDevice.MaxTextureDimension : 8192; // 16384 for FL11 and 8192 for FL10
             // Each halving of the factor quarters the count. Example: 64 on a 3000 pixel wide
             // image at feature level 11 gives 24000, then 12000, so the count becomes 16.
             while (superSamplingFactor > 1 && (superSamplingBufferWidth > maxTextureDimensionValue || superSamplingBufferHeight > maxTextureDimensionValue))

@@ -263,9 +263,9 @@ namespace Elvozo.DirectX
             // The stride is 32 bytes: 12 for position, 12 for normal, 8 for texture coordinate.
             // For example, 100 vertices take 3200 bytes. This must agree with InputLayoutType set
             // in the constructor.
-            _vertexBuffer = Buffer.Create(parentDXDevice.Device, BindFlags.VertexBuffer, vertexArray, verticesCount * 32, ResourceUsage.Immutable, CpuAccessFlags.None, ResourceOptionFlags.None, 32);
+            _vertexBuffer = Buffer.Create(parentDXDevice.Device, BindFlags.VertexBuffer, vertexArray, verticesCount * PositionNormalTexture.SizeInBytes, ResourceUsage.Immutable, CpuAccessFlags.None, ResourceOptionFlags.None, PositionNormalTexture.SizeInBytes);
 
-            VertexBufferBindings = new[] { new VertexBufferBinding(_vertexBuffer, 32, 0) };
+            VertexBufferBindings = new[] { new VertexBufferBinding(_vertexBuffer, PositionNormalTexture.SizeInBytes, 0) };
             VertexCount          = vertexArray.Length;
 
 

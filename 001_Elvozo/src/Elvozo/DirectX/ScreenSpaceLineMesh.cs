@@ -89,8 +89,8 @@ namespace Elvozo.DirectX
             if (Positions.Length == 0)
                 return;
 
-            _vertexBuffer = Buffer.Create(parentDXDevice.Device, BindFlags.VertexBuffer, Positions, Positions.Length * 12, ResourceUsage.Immutable, CpuAccessFlags.None, ResourceOptionFlags.None, 12);
-            VertexBufferBindings = new[] { new VertexBufferBinding(_vertexBuffer, 12, 0) };
+            _vertexBuffer = Buffer.Create(parentDXDevice.Device, BindFlags.VertexBuffer, Positions, Positions.Length * Vector3.SizeInBytes, ResourceUsage.Immutable, CpuAccessFlags.None, ResourceOptionFlags.None, Vector3.SizeInBytes);
+            VertexBufferBindings = new[] { new VertexBufferBinding(_vertexBuffer, Vector3.SizeInBytes, 0) };
         }
 
         private void CreateIndexBuffer()
