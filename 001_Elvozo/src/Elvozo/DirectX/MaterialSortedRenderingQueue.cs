@@ -76,7 +76,7 @@ namespace Elvozo.DirectX
 
             if (!areSortedIndexesValid)
             {
-                // Fills the identity order 0..cnt-1; SortByMaterial then starts from scratch
+                // Fills the identity order 0..cnt-1; SortByStateAscending then starts from scratch
                 // instead of refining a previous order.
                 for (int i = 0; i < cnt; i++)
                     sortedIndexes[i] = i;
@@ -86,7 +86,7 @@ namespace Elvozo.DirectX
             areSortedIndexesValid = true;
 
 
-            // When SortByMaterial reports true, the cached material flags are cleared so they are
+            // When SortByStateAscending reports true, the cached material flags are cleared so they are
             // computed again for the new order. That same value is returned.
             if (resetMaterialFlags)
             {
