@@ -55,7 +55,7 @@ namespace Elvozo.DirectX
         private static readonly object _staticLockObject = new();
 
         private SharpDX.Direct3D11.InputElement[] _vertexShaderInputElements;
-        private SharpDX.Direct3D11.InputElement[] _vertexShaderInputLayermInstancedShadowElements;
+        private SharpDX.Direct3D11.InputElement[] _instancedVertexShaderInputElements;
 
 
         private PerObjectConstants _perObjectConstants;
@@ -100,7 +100,7 @@ namespace Elvozo.DirectX
             // Per-vertex data comes from slot 0 and per-instance data from slot 1. The four WORLD
             // rows at offsets 0, 16, 32 and 48 form one 64-byte matrix per instance, and COLOR
             // follows at 64.
-            _vertexShaderInputLayermInstancedShadowElements = new[]
+            _instancedVertexShaderInputElements = new[]
             {
                 InputElementFactory.CreateInputElement("POSITION", 0, Format.R32G32B32_Float, 0, 0, InputClassification.PerVertexData, 0),
                 InputElementFactory.CreateInputElement("NORMAL", 12, Format.R32G32B32_Float, 0, 0, InputClassification.PerVertexData, 0),
@@ -140,7 +140,7 @@ namespace Elvozo.DirectX
             {
                 if (_instancedVertexShaderWrapper is null)
                 {
-                    _instancedVertexShaderWrapper = parentDXDevice.EffectsManager.GetVertexShader(_defaultShaderFolder + "VarianceShadowDepth_InstancedEffect.vs", _vertexShaderInputLayermInstancedShadowElements, out _instancedInputLayoutWrapper, true);
+                    _instancedVertexShaderWrapper = parentDXDevice.EffectsManager.GetVertexShader(_defaultShaderFolder + "VarianceShadowDepth_InstancedEffect.vs", _instancedVertexShaderInputElements, out _instancedInputLayoutWrapper, true);
                 }
             }
             else
@@ -249,22 +249,22 @@ namespace Elvozo.DirectX
             // still null when it is dereferenced below.
             LoadShaders(useInstancedShader);
 
-            var isFrontFaceClockwise = renderableGeometry.IsFrontCounterClockwise;
+            var isFrontCounterClockwise = renderableGeometry.IsFrontCounterClockwise;
 
             // Back-face materials flip the winding so the culled side is swapped.
             if (renderableGeometry.IsBackFaceMaterial)
             {
-                isFrontFaceClockwise = !isFrontFaceClockwise;
+                isFrontCounterClockwise = !isFrontCounterClockwise;
             }
 
-            var rasterizerState = isFrontFaceClockwise
+            var rasterizerState = isFrontCounterClockwise
                 ? parentDXDevice.CommonStates.CullClockwise
                 : parentDXDevice.CommonStates.CullCounterClockwise;
 
             var contextStates = _renderingContext.ContextStatesManager;
 
             contextStates.BlendState = _renderingContext.CommonStates.Opaque;
-            contextStates.SetRasterizerState(rasterizerState, isFrontFaceClockwise);
+            contextStates.SetRasterizerState(rasterizerState, isFrontCounterClockwise);
             contextStates.SetSamplerState(_renderingContext.CommonStates.ClampSampler, 0);
             contextStates.DepthStencilState = _renderingContext.CommonStates.DepthReadWrite;
 
