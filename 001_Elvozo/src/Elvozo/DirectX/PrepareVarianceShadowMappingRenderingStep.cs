@@ -58,7 +58,7 @@ namespace Elvozo.DirectX
         /// Reused buffer for the eight scene bounding box corners, so no array is allocated each
         /// frame.
         /// </summary>
-        private Vector3[] _sceneBounds100;
+        private Vector3[] _sceneBoundsCorners;
         private List<PostProcessBase> _postProcessesList;
         private VarianceShadowDepthEffect _shadowDepthEffect;
         private SuperShadowShaderEffect _superShadowShaderEffect;
@@ -146,7 +146,7 @@ namespace Elvozo.DirectX
 
             // Creates the size-dependent textures now, so that the blur step below can be given
             // valid textures and views.
-            CreateShadowMapManParResources(dxDevice, _varianceShadowRenderingProvider.ShadowMapSize);
+            CreateShadowMapResources(dxDevice, _varianceShadowRenderingProvider.ShadowMapSize);
 
             _depthBlurPostProcess1 = new VarianceDepthBlurPostProcess(false, _varianceShadowRenderingProvider.ShadowDepthBluringSize);
             _depthBlurPostProcess1.InitializeResources(dxDevice);
@@ -325,7 +325,7 @@ namespace Elvozo.DirectX
 
             var leftRightHandedCoordinateSystem = renderingContext.UsedCamera as ILeftRightHandedCoordinateSystem;
             // A camera that does not report handedness is treated as right-handed.
-            bool isRightHandedCoordinateSystemn = leftRightHandedCoordinateSystem == null || leftRightHandedCoordinateSystem.IsRightHandedCoordinateSystem; // if the used camera does not support ILeftRightHandedCoordinateSystem then we use IsRightHandedCoordinateSystem == true
+            bool isRightHandedCoordinateSystem = leftRightHandedCoordinateSystem == null || leftRightHandedCoordinateSystem.IsRightHandedCoordinateSystem; // if the used camera does not support ILeftRightHandedCoordinateSystem then we use IsRightHandedCoordinateSystem == true
 
             var light = VarianceShadowRenderingProvider.FindShadowCastingLight(dxScene);
 
@@ -393,7 +393,7 @@ namespace Elvozo.DirectX
             Vector3 lightTargetPosition = lightPosition + lightDirection;
 
             Matrix viewMatrix;
-            if (isRightHandedCoordinateSystemn)
+            if (isRightHandedCoordinateSystem)
                 viewMatrix = Matrix.LookAtRH(lightPosition, lightTargetPosition, lightUp);
             else
                 viewMatrix = Matrix.LookAtLH(lightPosition, lightTargetPosition, lightUp);
@@ -402,19 +402,19 @@ namespace Elvozo.DirectX
             // Calculate ZNear to ZFar
             bool isOrthographic = (directionalLight != null);
 
-            if (_sceneBounds100 == null)
-                _sceneBounds100 = new Vector3[8];
+            if (_sceneBoundsCorners == null)
+                _sceneBoundsCorners = new Vector3[8];
 
-            BoundingBox sceneBoundingBox100 = _sceneBounds.BoundingBox;
+            BoundingBox sceneBoundingBox = _sceneBounds.BoundingBox;
 
-            sceneBoundingBox100.GetCorners(_sceneBounds100);
+            sceneBoundingBox.GetCorners(_sceneBoundsCorners);
 
             float lightZNear;
             float lightZFar;
 
             // Fits the light's near and far planes around the eight scene corners, so depth
             // precision covers only the scene.
-            bool isOk = DXScene.CalculateCameraPlanes(ref viewMatrix, isOrthographic, isRightHandedCoordinateSystemn, _sceneBounds100, true, out lightZNear, out lightZFar);
+            bool isOk = DXScene.CalculateCameraPlanes(ref viewMatrix, isOrthographic, isRightHandedCoordinateSystem, _sceneBoundsCorners, true, out lightZNear, out lightZFar);
 
             if (!isOk)
             {
@@ -443,14 +443,14 @@ namespace Elvozo.DirectX
 
             if (spotLight != null)
             {
-                if (isRightHandedCoordinateSystemn)
+                if (isRightHandedCoordinateSystem)
                     projectionMatrix = Matrix.PerspectiveFovRH(MathUtil.DegreesToRadians(spotLight.OuterConeAngle), aspectRatio, lightZNear, lightZFar);
                 else
                     projectionMatrix = Matrix.PerspectiveFovLH(MathUtil.DegreesToRadians(spotLight.OuterConeAngle), aspectRatio, lightZNear, lightZFar);
             }
             else
             {
-                // Calculate light boundaries by projecting all sceneBoundingBox100 positions to lightViewMatrix system
+                // Calculate light boundaries by projecting all sceneBoundingBox positions to lightViewMatrix system
                 // and then find min and max values for X and Y
                 float lightMinX = float.MaxValue;
                 float lightMaxX = float.MinValue;
@@ -458,12 +458,12 @@ namespace Elvozo.DirectX
                 float lightMinY = float.MaxValue;
                 float lightMaxY = float.MinValue;
 
-                int bboxPointsCount = _sceneBounds100.Length;
+                int bboxPointsCount = _sceneBoundsCorners.Length;
                 for (int i = 0; i < bboxPointsCount; i++)
                 {
                     Vector3 transformedPoint;
 
-                    Vector3.TransformCoordinate(ref _sceneBounds100[i], ref viewMatrix, out transformedPoint);
+                    Vector3.TransformCoordinate(ref _sceneBoundsCorners[i], ref viewMatrix, out transformedPoint);
 
                     lightMinX = Math.Min(lightMinX, transformedPoint.X);
                     lightMaxX = Math.Max(lightMaxX, transformedPoint.X);
@@ -497,7 +497,7 @@ namespace Elvozo.DirectX
                 }
 
 
-                if (isRightHandedCoordinateSystemn)
+                if (isRightHandedCoordinateSystem)
                     projectionMatrix = Matrix.OrthoRH(horizontalImageExpand, verticalImageExpand, lightZNear, lightZFar);
                 else
                     projectionMatrix = Matrix.OrthoLH(horizontalImageExpand, verticalImageExpand, lightZNear, lightZFar);
@@ -511,7 +511,7 @@ namespace Elvozo.DirectX
             if (_usedShadowMapSize != _varianceShadowRenderingProvider.ShadowMapSize ||
                 (_shadowMapTexture != null && (_varianceShadowRenderingProvider.ShadowDepthBluringSize > 1) != (_blured1Texture != null)))
             {
-                CreateShadowMapManParResources(dxDevice, _varianceShadowRenderingProvider.ShadowMapSize);
+                CreateShadowMapResources(dxDevice, _varianceShadowRenderingProvider.ShadowMapSize);
 
                 if (_blured1Texture != null)
                 {
@@ -594,9 +594,9 @@ namespace Elvozo.DirectX
             _postProcessingRenderTime = statistics.PostProcessingRenderTimeMs;
         }
 
-        private void CreateShadowMapManParResources(DXDevice dxDevice, int shadowMapSize)
+        private void CreateShadowMapResources(DXDevice dxDevice, int shadowMapSize)
         {
-            DisposeShadowMapManParResources();
+            DisposeShadowMapResources();
 
             // A size of 0 leaves all shadow textures null.
             if (shadowMapSize == 0) // Shadow mapping disabled
@@ -724,7 +724,7 @@ namespace Elvozo.DirectX
 
                 RemoveAssignedRenderingSettings();
 
-                DisposeShadowMapManParResources();
+                DisposeShadowMapResources();
 
 
                 if (_shadowDepthEffect != null)
@@ -772,7 +772,7 @@ namespace Elvozo.DirectX
         /// <summary>
         /// The views are disposed before the textures they reference.
         /// </summary>
-        private void DisposeShadowMapManParResources()
+        private void DisposeShadowMapResources()
         {
             // Dispose all resources that depend on shadow map size
             DisposeHelper.DisposeAndNullify(ref _blured1RenderTargetView);
