@@ -301,25 +301,25 @@ namespace Elvozo.DirectX
             float y = _boundingBox.Minimum.Y;
             float z = _boundingBox.Minimum.Z;
 
-            var min1x = x * matrix.M11 + y * matrix.M21 + z * matrix.M31 + matrix.M41;
-            var min1y = x * matrix.M12 + y * matrix.M22 + z * matrix.M32 + matrix.M42;
-            var min1z = x * matrix.M13 + y * matrix.M23 + z * matrix.M33 + matrix.M43;
+            var transformedMinX = x * matrix.M11 + y * matrix.M21 + z * matrix.M31 + matrix.M41;
+            var transformedMinY = x * matrix.M12 + y * matrix.M22 + z * matrix.M32 + matrix.M42;
+            var transformedMinZ = x * matrix.M13 + y * matrix.M23 + z * matrix.M33 + matrix.M43;
 
             x = _boundingBox.Maximum.X;
             y = _boundingBox.Maximum.Y;
             z = _boundingBox.Maximum.Z;
 
-            var min2x = x * matrix.M11 + y * matrix.M21 + z * matrix.M31 + matrix.M41;
-            var min2y = x * matrix.M12 + y * matrix.M22 + z * matrix.M32 + matrix.M42;
-            var min2z = x * matrix.M13 + y * matrix.M23 + z * matrix.M33 + matrix.M43;
+            var transformedMaxX = x * matrix.M11 + y * matrix.M21 + z * matrix.M31 + matrix.M41;
+            var transformedMaxY = x * matrix.M12 + y * matrix.M22 + z * matrix.M32 + matrix.M42;
+            var transformedMaxZ = x * matrix.M13 + y * matrix.M23 + z * matrix.M33 + matrix.M43;
 
-            minimum = new Vector3(min1x < min2x ? min1x : min2x,
-                                  min1y < min2y ? min1y : min2y,
-                                  min1z < min2z ? min1z : min2z);
+            minimum = new Vector3(transformedMinX < transformedMaxX ? transformedMinX : transformedMaxX,
+                                  transformedMinY < transformedMaxY ? transformedMinY : transformedMaxY,
+                                  transformedMinZ < transformedMaxZ ? transformedMinZ : transformedMaxZ);
 
-            maximum = new Vector3(min1x > min2x ? min1x : min2x,
-                                  min1y > min2y ? min1y : min2y,
-                                  min1z > min2z ? min1z : min2z);
+            maximum = new Vector3(transformedMinX > transformedMaxX ? transformedMinX : transformedMaxX,
+                                  transformedMinY > transformedMaxY ? transformedMinY : transformedMaxY,
+                                  transformedMinZ > transformedMaxZ ? transformedMinZ : transformedMaxZ);
         }
 
 
@@ -340,23 +340,23 @@ namespace Elvozo.DirectX
             FillCorners();
 
             // Corner 0 seeds both the running minimum and maximum, so the loop starts at index 1.
-            float min1x = _cornersArray[0].X;
-            float min1y = _cornersArray[0].Y;
-            float min1z = _cornersArray[0].Z;
+            float corner0X = _cornersArray[0].X;
+            float corner0Y = _cornersArray[0].Y;
+            float corner0Z = _cornersArray[0].Z;
 
-            var m0x = min1x * matrix.M11 + min1y * matrix.M21 + min1z * matrix.M31 + matrix.M41;
-            var m0y = min1x * matrix.M12 + min1y * matrix.M22 + min1z * matrix.M32 + matrix.M42;
-            var m0z = min1x * matrix.M13 + min1y * matrix.M23 + min1z * matrix.M33 + matrix.M43;
+            var m0x = corner0X * matrix.M11 + corner0Y * matrix.M21 + corner0Z * matrix.M31 + matrix.M41;
+            var m0y = corner0X * matrix.M12 + corner0Y * matrix.M22 + corner0Z * matrix.M32 + matrix.M42;
+            var m0z = corner0X * matrix.M13 + corner0Y * matrix.M23 + corner0Z * matrix.M33 + matrix.M43;
 
-            float min2x = m0x;
-            float min2y = m0y;
-            float min2z = m0z;
+            float minX = m0x;
+            float minY = m0y;
+            float minZ = m0z;
 
-            float max2x = m0x;
-            float max2y = m0y;
-            float max2z = m0z;
+            float maxX = m0x;
+            float maxY = m0y;
+            float maxZ = m0z;
 
-            float minTmpX, minTmpY, minTmpZ;
+            float transformedX, transformedY, transformedZ;
 
             for (int i = 1; i < _cornersArray.Length; i++)
             {
@@ -364,19 +364,19 @@ namespace Elvozo.DirectX
                 float y = _cornersArray[i].Y;
                 float z = _cornersArray[i].Z;
 
-                minTmpX = x * matrix.M11 + y * matrix.M21 + z * matrix.M31 + matrix.M41;
-                minTmpY = x * matrix.M12 + y * matrix.M22 + z * matrix.M32 + matrix.M42;
-                minTmpZ = x * matrix.M13 + y * matrix.M23 + z * matrix.M33 + matrix.M43;
+                transformedX = x * matrix.M11 + y * matrix.M21 + z * matrix.M31 + matrix.M41;
+                transformedY = x * matrix.M12 + y * matrix.M22 + z * matrix.M32 + matrix.M42;
+                transformedZ = x * matrix.M13 + y * matrix.M23 + z * matrix.M33 + matrix.M43;
 
-                min2x = min2x < minTmpX ? min2x : minTmpX;
-                min2y = min2y < minTmpY ? min2y : minTmpY;
-                min2z = min2z < minTmpZ ? min2z : minTmpZ;
-                max2x = max2x > minTmpX ? max2x : minTmpX;
-                max2y = max2y > minTmpY ? max2y : minTmpY;
-                max2z = max2z > minTmpZ ? max2z : minTmpZ;
+                minX = minX < transformedX ? minX : transformedX;
+                minY = minY < transformedY ? minY : transformedY;
+                minZ = minZ < transformedZ ? minZ : transformedZ;
+                maxX = maxX > transformedX ? maxX : transformedX;
+                maxY = maxY > transformedY ? maxY : transformedY;
+                maxZ = maxZ > transformedZ ? maxZ : transformedZ;
             }
-            minimum = new Vector3(min2x, min2y, min2z);
-            maximum = new Vector3(max2x, max2y, max2z);
+            minimum = new Vector3(minX, minY, minZ);
+            maximum = new Vector3(maxX, maxY, maxZ);
         }
 
 
@@ -427,25 +427,25 @@ namespace Elvozo.DirectX
                 float y = _boundingBox.Minimum.Y;
                 float z = _boundingBox.Minimum.Z;
 
-                var min1X = x * matrix.M11 + matrix.M41;
-                var min1Y = y * matrix.M22 + matrix.M42;
-                var min1Z = z * matrix.M33 + matrix.M43;
+                var transformedMinX = x * matrix.M11 + matrix.M41;
+                var transformedMinY = y * matrix.M22 + matrix.M42;
+                var transformedMinZ = z * matrix.M33 + matrix.M43;
 
                 x = _boundingBox.Maximum.X;
                 y = _boundingBox.Maximum.Y;
                 z = _boundingBox.Maximum.Z;
 
-                var min2X = x * matrix.M11 + matrix.M41;
-                var min2Y = y * matrix.M22 + matrix.M42;
-                var min2Z = z * matrix.M33 + matrix.M43;
+                var transformedMaxX = x * matrix.M11 + matrix.M41;
+                var transformedMaxY = y * matrix.M22 + matrix.M42;
+                var transformedMaxZ = z * matrix.M33 + matrix.M43;
 
-                transformedMin = new Vector3(min1X < min2X ? min1X : min2X,
-                                             min1Y < min2Y ? min1Y : min2Y,
-                                             min1Z < min2Z ? min1Z : min2Z);
+                transformedMin = new Vector3(transformedMinX < transformedMaxX ? transformedMinX : transformedMaxX,
+                                             transformedMinY < transformedMaxY ? transformedMinY : transformedMaxY,
+                                             transformedMinZ < transformedMaxZ ? transformedMinZ : transformedMaxZ);
 
-                transformedMax = new Vector3(min1X > min2X ? min1X : min2X,
-                                             min1Y > min2Y ? min1Y : min2Y,
-                                             min1Z > min2Z ? min1Z : min2Z);
+                transformedMax = new Vector3(transformedMinX > transformedMaxX ? transformedMinX : transformedMaxX,
+                                             transformedMinY > transformedMaxY ? transformedMinY : transformedMaxY,
+                                             transformedMinZ > transformedMaxZ ? transformedMinZ : transformedMaxZ);
             }
             else
             {
@@ -660,45 +660,45 @@ namespace Elvozo.DirectX
             if (vertexBufferArray == null || vertexBufferArray.Length == 0)
                 return new BoundingBox();
 
-            // The first vertex seeds both the minimum (min1*) and the maximum (min2*), so the loop
+            // The first vertex seeds both the minimum (min*) and the maximum (max*), so the loop
             // starts at 1. NaN positions fail every comparison and are skipped unless they are the
             // first vertex.
-            float min1X = vertexBufferArray[0].Position.X;
-            float min1Y = vertexBufferArray[0].Position.Y;
-            float min1Z = vertexBufferArray[0].Position.Z;
+            float minX = vertexBufferArray[0].Position.X;
+            float minY = vertexBufferArray[0].Position.Y;
+            float minZ = vertexBufferArray[0].Position.Z;
 
-            float min2X = min1X;
-            float min2Y = min1Y;
-            float min2Z = min1Z;
+            float maxX = minX;
+            float maxY = minY;
+            float maxZ = minZ;
 
 
             for (int i = 1, n = vertexBufferArray.Length; i < n; i++)
             {
-                var tmpX = vertexBufferArray[i].Position.X;
-                var tmpY = vertexBufferArray[i].Position.Y;
-                var tmpZ = vertexBufferArray[i].Position.Z;
+                var x = vertexBufferArray[i].Position.X;
+                var y = vertexBufferArray[i].Position.Y;
+                var z = vertexBufferArray[i].Position.Z;
 
-                if (tmpX < min1X)
-                    min1X = tmpX;
+                if (x < minX)
+                    minX = x;
 
-                if (tmpY < min1Y)
-                    min1Y = tmpY;
+                if (y < minY)
+                    minY = y;
 
-                if (tmpZ < min1Z)
-                    min1Z = tmpZ;
+                if (z < minZ)
+                    minZ = z;
 
 
-                if (tmpX > min2X)
-                    min2X = tmpX;
+                if (x > maxX)
+                    maxX = x;
 
-                if (tmpY > min2Y)
-                    min2Y = tmpY;
+                if (y > maxY)
+                    maxY = y;
 
-                if (tmpZ > min2Z)
-                    min2Z = tmpZ;
+                if (z > maxZ)
+                    maxZ = z;
             }
 
-            return new BoundingBox(new Vector3(min1X, min1Y, min1Z), new Vector3(min2X, min2Y, min2Z));
+            return new BoundingBox(new Vector3(minX, minY, minZ), new Vector3(maxX, maxY, maxZ));
         }
 
 
@@ -711,42 +711,42 @@ namespace Elvozo.DirectX
                 return new BoundingBox();
 
             // Same algorithm as the PositionNormalTexture overload.
-            float min1X = vertexBufferArray[0].Position.X;
-            float min1Y = vertexBufferArray[0].Position.Y;
-            float min1Z = vertexBufferArray[0].Position.Z;
+            float minX = vertexBufferArray[0].Position.X;
+            float minY = vertexBufferArray[0].Position.Y;
+            float minZ = vertexBufferArray[0].Position.Z;
 
-            float min2X = min1X;
-            float min2Y = min1Y;
-            float min2Z = min1Z;
+            float maxX = minX;
+            float maxY = minY;
+            float maxZ = minZ;
 
 
             for (int i = 1, n = vertexBufferArray.Length; i < n; i++)
             {
-                var tmpX = vertexBufferArray[i].Position.X;
-                var tmpY = vertexBufferArray[i].Position.Y;
-                var tmpZ = vertexBufferArray[i].Position.Z;
+                var x = vertexBufferArray[i].Position.X;
+                var y = vertexBufferArray[i].Position.Y;
+                var z = vertexBufferArray[i].Position.Z;
 
-                if (tmpX < min1X)
-                    min1X = tmpX;
+                if (x < minX)
+                    minX = x;
 
-                if (tmpY < min1Y)
-                    min1Y = tmpY;
+                if (y < minY)
+                    minY = y;
 
-                if (tmpZ < min1Z)
-                    min1Z = tmpZ;
+                if (z < minZ)
+                    minZ = z;
 
 
-                if (tmpX > min2X)
-                    min2X = tmpX;
+                if (x > maxX)
+                    maxX = x;
 
-                if (tmpY > min2Y)
-                    min2Y = tmpY;
+                if (y > maxY)
+                    maxY = y;
 
-                if (tmpZ > min2Z)
-                    min2Z = tmpZ;
+                if (z > maxZ)
+                    maxZ = z;
             }
 
-            return new BoundingBox(new Vector3(min1X, min1Y, min1Z), new Vector3(min2X, min2Y, min2Z));
+            return new BoundingBox(new Vector3(minX, minY, minZ), new Vector3(maxX, maxY, maxZ));
         }
 
 
@@ -759,42 +759,42 @@ namespace Elvozo.DirectX
                 return new BoundingBox();
 
             // Same algorithm as the PositionNormalTexture overload, reading the vectors directly.
-            float min1X = positionsArray[0].X;
-            float min1Y = positionsArray[0].Y;
-            float min1Z = positionsArray[0].Z;
+            float minX = positionsArray[0].X;
+            float minY = positionsArray[0].Y;
+            float minZ = positionsArray[0].Z;
 
-            float min2X = min1X;
-            float min2Y = min1Y;
-            float min2Z = min1Z;
+            float maxX = minX;
+            float maxY = minY;
+            float maxZ = minZ;
 
 
             for (int i = 1, n = positionsArray.Length; i < n; i++)
             {
-                var tmpX = positionsArray[i].X;
-                var tmpY = positionsArray[i].Y;
-                var tmpZ = positionsArray[i].Z;
+                var x = positionsArray[i].X;
+                var y = positionsArray[i].Y;
+                var z = positionsArray[i].Z;
 
-                if (tmpX < min1X)
-                    min1X = tmpX;
+                if (x < minX)
+                    minX = x;
 
-                if (tmpY < min1Y)
-                    min1Y = tmpY;
+                if (y < minY)
+                    minY = y;
 
-                if (tmpZ < min1Z)
-                    min1Z = tmpZ;
+                if (z < minZ)
+                    minZ = z;
 
 
-                if (tmpX > min2X)
-                    min2X = tmpX;
+                if (x > maxX)
+                    maxX = x;
 
-                if (tmpY > min2Y)
-                    min2Y = tmpY;
+                if (y > maxY)
+                    maxY = y;
 
-                if (tmpZ > min2Z)
-                    min2Z = tmpZ;
+                if (z > maxZ)
+                    maxZ = z;
             }
 
-            return new BoundingBox(new Vector3(min1X, min1Y, min1Z), new Vector3(min2X, min2Y, min2Z));
+            return new BoundingBox(new Vector3(minX, minY, minZ), new Vector3(maxX, maxY, maxZ));
         }
 
 
