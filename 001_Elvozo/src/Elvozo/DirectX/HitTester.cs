@@ -91,14 +91,14 @@ namespace Elvozo.DirectX
                 float v0v2z = v2PositionZ - v0PositionZ;
                 
                 // cross product
-                float v0v1_cross_v0v2_0 = rayDirectionY * v0v2z - rayDirectionZ * v0v2y;
-                float v0v1_cross_v0v2_1 = rayDirectionZ * v0v2x - rayDirectionX * v0v2z;
-                float v0v1_cross_v0v2_2 = rayDirectionX * v0v2y - rayDirectionY * v0v2x;
+                float rayDirection_cross_v0v2_0 = rayDirectionY * v0v2z - rayDirectionZ * v0v2y;
+                float rayDirection_cross_v0v2_1 = rayDirectionZ * v0v2x - rayDirectionX * v0v2z;
+                float rayDirection_cross_v0v2_2 = rayDirectionX * v0v2y - rayDirectionY * v0v2x;
 
                 // This is the determinant of the system [-dir, e1, e2]; its sign tells which side
                 // of the triangle the ray enters, and both signs are kept so that back faces can
                 // still be reported.
-                float dot = v0v1x * v0v1_cross_v0v2_0 + v0v1y * v0v1_cross_v0v2_1 + v0v1z * v0v1_cross_v0v2_2;
+                float dot = v0v1x * rayDirection_cross_v0v2_0 + v0v1y * rayDirection_cross_v0v2_1 + v0v1z * rayDirection_cross_v0v2_2;
                                 
                 // If the desired determinant is near zero then don't continue (no "hit").
                 if ((dot < 1e-6f) && (dot > -1e-6f))
@@ -116,7 +116,7 @@ namespace Elvozo.DirectX
 
                 // Barycentric weight of v1; the hit point is (1 - alpha - beta) * v0 + alpha * v1
                 // + beta * v2.
-                float alpha = (rayv0x * v0v1_cross_v0v2_0 + rayv0y * v0v1_cross_v0v2_1 + rayv0z * v0v1_cross_v0v2_2) * idet;
+                float alpha = (rayv0x * rayDirection_cross_v0v2_0 + rayv0y * rayDirection_cross_v0v2_1 + rayv0z * rayDirection_cross_v0v2_2) * idet;
 
                 // Testing alpha before computing the second cross product skips the remaining work
                 // for most misses.
@@ -293,14 +293,14 @@ namespace Elvozo.DirectX
                 float v0v2z = v2PositionZ - v0PositionZ;
 
                 // cross product
-                float v0v1_cross_v0v2_0 = rayDirectionY * v0v2z - rayDirectionZ * v0v2y;
-                float v0v1_cross_v0v2_1 = rayDirectionZ * v0v2x - rayDirectionX * v0v2z;
-                float v0v1_cross_v0v2_2 = rayDirectionX * v0v2y - rayDirectionY * v0v2x;
+                float rayDirection_cross_v0v2_0 = rayDirectionY * v0v2z - rayDirectionZ * v0v2y;
+                float rayDirection_cross_v0v2_1 = rayDirectionZ * v0v2x - rayDirectionX * v0v2z;
+                float rayDirection_cross_v0v2_2 = rayDirectionX * v0v2y - rayDirectionY * v0v2x;
                 
 
                 // Determinant of [-dir, e1, e2]; magnitudes below 1e-6 mean the ray is parallel to
                 // the plane or the triangle is degenerate.
-                float dot = v0v1x * v0v1_cross_v0v2_0 + v0v1y * v0v1_cross_v0v2_1 + v0v1z * v0v1_cross_v0v2_2;
+                float dot = v0v1x * rayDirection_cross_v0v2_0 + v0v1y * rayDirection_cross_v0v2_1 + v0v1z * rayDirection_cross_v0v2_2;
 
 
                 // If the desired determinant is near zero then don't continue (no "hit").
@@ -320,7 +320,7 @@ namespace Elvozo.DirectX
                 // The alpha parameterized coordinate from the ray origin
                 // The parameterized equation for alpha + beta <= 1 is (1 - alpha - beta) * v0 + alpha * v1 + beta * v2
                 // Expand to: localRay.Position + sample_distance * localRay.Direction = (1 - alpha - beta) * v0 + alpha * v1 + beta * v2
-                float alpha = (rayv0x * v0v1_cross_v0v2_0 + rayv0y * v0v1_cross_v0v2_1 + rayv0z * v0v1_cross_v0v2_2) * idet;
+                float alpha = (rayv0x * rayDirection_cross_v0v2_0 + rayv0y * rayDirection_cross_v0v2_1 + rayv0z * rayDirection_cross_v0v2_2) * idet;
 
                 if (alpha < 0.0f || alpha > 1.0f) // if alpha is outside 0..1 then there is no need to continue (No Hit).
                     continue;
@@ -472,12 +472,12 @@ namespace Elvozo.DirectX
                 float v0v2z = v2PositionZ - v0PositionZ;
 
                 // cross product
-                float v0v1_cross_v0v2_0 = rayDirectionY * v0v2z - rayDirectionZ * v0v2y;
-                float v0v1_cross_v0v2_1 = rayDirectionZ * v0v2x - rayDirectionX * v0v2z;
-                float v0v1_cross_v0v2_2 = rayDirectionX * v0v2y - rayDirectionY * v0v2x;
+                float rayDirection_cross_v0v2_0 = rayDirectionY * v0v2z - rayDirectionZ * v0v2y;
+                float rayDirection_cross_v0v2_1 = rayDirectionZ * v0v2x - rayDirectionX * v0v2z;
+                float rayDirection_cross_v0v2_2 = rayDirectionX * v0v2y - rayDirectionY * v0v2x;
                 
 
-                float dot = v0v1x * v0v1_cross_v0v2_0 + v0v1y * v0v1_cross_v0v2_1 + v0v1z * v0v1_cross_v0v2_2;
+                float dot = v0v1x * rayDirection_cross_v0v2_0 + v0v1y * rayDirection_cross_v0v2_1 + v0v1z * rayDirection_cross_v0v2_2;
 
 
                 // If the desired determinant is near zero then don't continue (no "hit").
@@ -497,7 +497,7 @@ namespace Elvozo.DirectX
                 // The alpha parameterized coordinate from the ray origin
                 // The parameterized equation for alpha + beta <= 1 is (1 - alpha - beta) * v0 + alpha * v1 + beta * v2
                 // Expand to: localRay.Position + sample_distance * localRay.Direction = (1 - alpha - beta) * v0 + alpha * v1 + beta * v2
-                float alpha = (rayv0x * v0v1_cross_v0v2_0 + rayv0y * v0v1_cross_v0v2_1 + rayv0z * v0v1_cross_v0v2_2) * idet;
+                float alpha = (rayv0x * rayDirection_cross_v0v2_0 + rayv0y * rayDirection_cross_v0v2_1 + rayv0z * rayDirection_cross_v0v2_2) * idet;
 
                 if (alpha < 0.0f || alpha > 1.0f) // if alpha is outside 0..1 then there is no need to continue (No Hit).
                     continue;
@@ -644,12 +644,12 @@ namespace Elvozo.DirectX
                 float v0v2z = v2PositionZ - v0PositionZ;
 
                 // cross product
-                float v0v1_cross_v0v2_0 = rayDirectionY * v0v2z - rayDirectionZ * v0v2y;
-                float v0v1_cross_v0v2_1 = rayDirectionZ * v0v2x - rayDirectionX * v0v2z;
-                float v0v1_cross_v0v2_2 = rayDirectionX * v0v2y - rayDirectionY * v0v2x;
+                float rayDirection_cross_v0v2_0 = rayDirectionY * v0v2z - rayDirectionZ * v0v2y;
+                float rayDirection_cross_v0v2_1 = rayDirectionZ * v0v2x - rayDirectionX * v0v2z;
+                float rayDirection_cross_v0v2_2 = rayDirectionX * v0v2y - rayDirectionY * v0v2x;
                 
 
-                float dot = v0v1x * v0v1_cross_v0v2_0 + v0v1y * v0v1_cross_v0v2_1 + v0v1z * v0v1_cross_v0v2_2;
+                float dot = v0v1x * rayDirection_cross_v0v2_0 + v0v1y * rayDirection_cross_v0v2_1 + v0v1z * rayDirection_cross_v0v2_2;
 
 
                 // If the desired determinant is near zero then don't continue (no "hit").
@@ -669,7 +669,7 @@ namespace Elvozo.DirectX
                 // The alpha parameterized coordinate from the ray origin
                 // The parameterized equation for alpha + beta <= 1 is (1 - alpha - beta) * v0 + alpha * v1 + beta * v2
                 // Expand to: localRay.Position + sample_distance * localRay.Direction = (1 - alpha - beta) * v0 + alpha * v1 + beta * v2
-                float alpha = (rayv0x * v0v1_cross_v0v2_0 + rayv0y * v0v1_cross_v0v2_1 + rayv0z * v0v1_cross_v0v2_2) * idet;
+                float alpha = (rayv0x * rayDirection_cross_v0v2_0 + rayv0y * rayDirection_cross_v0v2_1 + rayv0z * rayDirection_cross_v0v2_2) * idet;
 
                 if (alpha < 0.0f || alpha > 1.0f) // if alpha is outside 0..1 then there is no need to continue (No Hit).
                     continue;
