@@ -211,13 +211,13 @@ namespace Elvozo.DirectX
 
 
                 // Calculate ray cross edge 2
-                float temp0 = rayDirectionY * edge2Z - rayDirectionZ * edge2Y;
-                float temp1 = rayDirectionZ* edge2X - rayDirectionX * edge2Z;
-                float temp2 = rayDirectionX * edge2Y - rayDirectionY * edge2X;
+                float rayCrossEdge2X = rayDirectionY * edge2Z - rayDirectionZ * edge2Y;
+                float rayCrossEdge2Y = rayDirectionZ* edge2X - rayDirectionX * edge2Z;
+                float rayCrossEdge2Z = rayDirectionX * edge2Y - rayDirectionY * edge2X;
 
 
                 // Get determient (also U1)
-                float determinant = edge1X * temp0 + edge1Y * temp1 + edge1Z * temp2;
+                float determinant = edge1X * rayCrossEdge2X + edge1Y * rayCrossEdge2Y + edge1Z * rayCrossEdge2Z;
 
                 // Triangles whose determinant lies within ±1e-6 are skipped before it is inverted,
                 // so a ray nearly in the triangle plane or a degenerate, zero-area triangle never
@@ -238,7 +238,7 @@ namespace Elvozo.DirectX
 
 
                 // Calculate value v
-                float v = (rayOriginToVectorX * temp0 + rayOriginToVectorY * temp1 + rayOriginToVectorZ * temp2) * inverseDeterminant;
+                float v = (rayOriginToVectorX * rayCrossEdge2X + rayOriginToVectorY * rayCrossEdge2Y + rayOriginToVectorZ * rayCrossEdge2Z) * inverseDeterminant;
                 
                 // Does it hit inside the edges?
                 if (v < 0.0f || v > 1.0f)
@@ -246,12 +246,12 @@ namespace Elvozo.DirectX
 
 
                 // Get first cross product
-                float temp3 = rayOriginToVectorY * edge1Z - rayOriginToVectorZ * edge1Y;
-                float temp4 = rayOriginToVectorZ * edge1X - rayOriginToVectorX * edge1Z;
-                float temp5 = rayOriginToVectorX * edge1Y - rayOriginToVectorY * edge1X;
+                float rayOriginToVectorCrossEdge1X = rayOriginToVectorY * edge1Z - rayOriginToVectorZ * edge1Y;
+                float rayOriginToVectorCrossEdge1Y = rayOriginToVectorZ * edge1X - rayOriginToVectorX * edge1Z;
+                float rayOriginToVectorCrossEdge1Z = rayOriginToVectorX * edge1Y - rayOriginToVectorY * edge1X;
 
 
-                float u2 = (rayDirectionX * temp3 + rayDirectionY * temp4 + rayDirectionZ * temp5) * inverseDeterminant;
+                float u2 = (rayDirectionX * rayOriginToVectorCrossEdge1X + rayDirectionY * rayOriginToVectorCrossEdge1Y + rayDirectionZ * rayOriginToVectorCrossEdge1Z) * inverseDeterminant;
                 // Again; does it hit inside
                 if (u2 < 0.0f || v + u2 > 1.0f)
                     continue;
@@ -259,7 +259,7 @@ namespace Elvozo.DirectX
                 
 
                 // Calculate distance
-                float distance = (edge2X * temp3 + edge2Y * temp4 + edge2Z * temp5) * inverseDeterminant;
+                float distance = (edge2X * rayOriginToVectorCrossEdge1X + edge2Y * rayOriginToVectorCrossEdge1Y + edge2Z * rayOriginToVectorCrossEdge1Z) * inverseDeterminant;
                 
 
                 // Update if last hit distance is lower then maxDistance
@@ -388,13 +388,13 @@ namespace Elvozo.DirectX
 
 
                 // Calculate ray cross edge 2
-                float temp0 = rayDirectionY * edge2Z - rayDirectionZ * edge2Y;
-                float temp1 = rayDirectionZ * edge2X - rayDirectionX * edge2Z;
-                float temp2 = rayDirectionX * edge2Y - rayDirectionY * edge2X;
+                float rayCrossEdge2X = rayDirectionY * edge2Z - rayDirectionZ * edge2Y;
+                float rayCrossEdge2Y = rayDirectionZ * edge2X - rayDirectionX * edge2Z;
+                float rayCrossEdge2Z = rayDirectionX * edge2Y - rayDirectionY * edge2X;
 
 
                 // Get determient (also U1)
-                float determinant = edge1X * temp0 + edge1Y * temp1 + edge1Z * temp2;
+                float determinant = edge1X * rayCrossEdge2X + edge1Y * rayCrossEdge2Y + edge1Z * rayCrossEdge2Z;
 
                 if (determinant < 1e-6f && determinant > -1e-6f)
                 {
@@ -412,7 +412,7 @@ namespace Elvozo.DirectX
 
 
                 // Calculate value v
-                float v = (rayOriginToVectorX * temp0 + rayOriginToVectorY * temp1 + rayOriginToVectorZ * temp2) * inverseDeterminant;
+                float v = (rayOriginToVectorX * rayCrossEdge2X + rayOriginToVectorY * rayCrossEdge2Y + rayOriginToVectorZ * rayCrossEdge2Z) * inverseDeterminant;
                 
                 // Does it hit inside the edges?
                 if (v < 0.0f || v > 1.0f)
@@ -420,12 +420,12 @@ namespace Elvozo.DirectX
 
 
                 // Get first cross product
-                float temp3 = rayOriginToVectorY * edge1Z - rayOriginToVectorZ * edge1Y;
-                float temp4 = rayOriginToVectorZ * edge1X - rayOriginToVectorX * edge1Z;
-                float temp5 = rayOriginToVectorX * edge1Y - rayOriginToVectorY * edge1X;
+                float rayOriginToVectorCrossEdge1X = rayOriginToVectorY * edge1Z - rayOriginToVectorZ * edge1Y;
+                float rayOriginToVectorCrossEdge1Y = rayOriginToVectorZ * edge1X - rayOriginToVectorX * edge1Z;
+                float rayOriginToVectorCrossEdge1Z = rayOriginToVectorX * edge1Y - rayOriginToVectorY * edge1X;
 
 
-                float u2 = (rayDirectionX * temp3 + rayDirectionY * temp4 + rayDirectionZ * temp5) * inverseDeterminant;
+                float u2 = (rayDirectionX * rayOriginToVectorCrossEdge1X + rayDirectionY * rayOriginToVectorCrossEdge1Y + rayDirectionZ * rayOriginToVectorCrossEdge1Z) * inverseDeterminant;
                 // Again; does it hit inside
                 if (u2 < 0.0f || v + u2 > 1.0f)
                     continue;
@@ -433,7 +433,7 @@ namespace Elvozo.DirectX
                 
 
                 // Calculate distance
-                float distance = (edge2X * temp3 + edge2Y * temp4 + edge2Z * temp5) * inverseDeterminant;
+                float distance = (edge2X * rayOriginToVectorCrossEdge1X + edge2Y * rayOriginToVectorCrossEdge1Y + edge2Z * rayOriginToVectorCrossEdge1Z) * inverseDeterminant;
                 
 
                 // Update if last hit distance is lower then maxDistance
