@@ -62,7 +62,7 @@ namespace Elvozo.DirectX
         /// <summary>
         /// Set by Draw when any sprite in the batch uses pixel positions.
         /// </summary>
-        private bool _hasDestinationRelativeTextures;
+        private bool _hasNonRelativeDestinationTextures;
 
         /// <summary>
         /// Viewport size used in the last vertex fill; Render compares it to detect a resize.
@@ -189,7 +189,7 @@ namespace Elvozo.DirectX
                     _spriteEffect = parentDXScene.DXDevice.EffectsManager.GetStandardSpriteEffect();
             }
 
-            _hasDestinationRelativeTextures = false;
+            _hasNonRelativeDestinationTextures = false;
 
             // This Begin replaces the sprite list, so vertices are always rebuilt on the next
             // render.
@@ -267,7 +267,7 @@ namespace Elvozo.DirectX
 
             _quadsCount++;
 
-            _hasDestinationRelativeTextures |= !isDestinationRelative;
+            _hasNonRelativeDestinationTextures |= !isDestinationRelative;
         }
 
         /// <summary>
@@ -292,7 +292,7 @@ namespace Elvozo.DirectX
 
             _quadsCount++;
 
-            _hasDestinationRelativeTextures |= !isDestinationRelative;
+            _hasNonRelativeDestinationTextures |= !isDestinationRelative;
         }
 
         /// <summary>
@@ -400,7 +400,7 @@ namespace Elvozo.DirectX
 
             // Only sprites in pixel positions depend on the viewport size, so a resize forces a
             // vertex rebuild only when one of them exists.
-            if (_hasDestinationRelativeTextures)
+            if (_hasNonRelativeDestinationTextures)
             {
                 if (_prevViewportWidth != parentDXScene.Width || _prevViewportHeight != parentDXScene.Height)
                     _shouldRecreateVertices = true; // when viewport size has changed - we need to recreate vertices
