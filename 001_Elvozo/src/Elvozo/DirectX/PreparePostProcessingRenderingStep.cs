@@ -61,7 +61,7 @@ namespace Elvozo.DirectX
 
         private ShaderResourceView _postProcessingShaderResourceView1;
 
-        private bool _isPostProcessingBuffer2Disposed;
+        private bool _isPostProcessingBuffer2Owned;
 
         #endregion
 
@@ -315,7 +315,7 @@ namespace Elvozo.DirectX
 
                             // False marks buffer 2 as borrowed, so the free method will not
                             // dispose the texture or its render target view.
-                            _isPostProcessingBuffer2Disposed  = false; // We do not own this resource
+                            _isPostProcessingBuffer2Owned     = false; // We do not own this resource
 
                             if (renderingContext.DXDevice.IsDebugDevice)
                             {
@@ -334,7 +334,7 @@ namespace Elvozo.DirectX
                             // True marks buffer 2 as owned by this step. It also tells the
                             // even-count branch below that the rendered image must be copied into
                             // buffer 2.
-                            _isPostProcessingBuffer2Disposed = true; // We need to dispose this texture when we clear it
+                            _isPostProcessingBuffer2Owned = true; // We need to dispose this texture when we clear it
 
                             if (renderingContext.DXDevice.IsDebugDevice)
                             {
@@ -351,7 +351,7 @@ namespace Elvozo.DirectX
                     FreeResourcesForSecondPostProcessingBuffer();
                 }
             }
-            else if (postProcessesCount < 2 && _isPostProcessingBuffer2Disposed)
+            else if (postProcessesCount < 2 && _isPostProcessingBuffer2Owned)
             {
                 // This means that PostProcessingBuffer1 is still valid but PostProcessingBuffer2 was created and we need it anymore.
                 FreeResourcesForSecondPostProcessingBuffer();
@@ -413,7 +413,7 @@ namespace Elvozo.DirectX
                     // Even number of post processes - end with buffer 1:
                     if (backBufferMultisampling)
                         deviceContext.ResolveSubresource(renderingContext.CurrentBackBuffer, 0, PostProcessingBuffer2, 0, DXDevice.StandardBufferFormat);
-                    else if (_isPostProcessingBuffer2Disposed) // if this is true then buffer2 was executed by us and it is not just the currentBackBuffer
+                    else if (_isPostProcessingBuffer2Owned) // if this is true then buffer2 was executed by us and it is not just the currentBackBuffer
                         deviceContext.CopyResource(renderingContext.CurrentBackBuffer, PostProcessingBuffer2);
 
 
@@ -548,7 +548,7 @@ namespace Elvozo.DirectX
             {
                 // A borrowed render target view belongs to the rendering context. It is only
                 // dereferenced here, not disposed.
-                if (_isPostProcessingBuffer2Disposed)
+                if (_isPostProcessingBuffer2Owned)
                     PostProcessingRenderTargetView2.Dispose();
 
                 PostProcessingRenderTargetView2 = null;
@@ -556,7 +556,7 @@ namespace Elvozo.DirectX
 
             if (PostProcessingBuffer2 != null)
             {
-                if (_isPostProcessingBuffer2Disposed)
+                if (_isPostProcessingBuffer2Owned)
                     PostProcessingBuffer2.Dispose();
 
                 PostProcessingBuffer2 = null;
@@ -565,7 +565,7 @@ namespace Elvozo.DirectX
             // Clear descriptions
             PostProcessingBufferDescription2  = new Texture2DDescription();
             // Reset to not-owned, so a later borrowed buffer 2 is never disposed by mistake.
-            _isPostProcessingBuffer2Disposed  = false;
+            _isPostProcessingBuffer2Owned     = false;
         }
     }
 }
