@@ -31,7 +31,7 @@ namespace Elvozo.DirectX
         private bool _isMeshInitialized;
 
         private bool _isMeshCreatedBySelf;
-        private bool _isLineColorOrThicknessChanged;
+        private bool _isLineMaterialCreatedBySelf;
         private bool _isPolyLineMesh;
         private bool _isLinesShadowCastingOn = false;
 
@@ -48,7 +48,7 @@ namespace Elvozo.DirectX
         private LineCap _startLineCap;
         private LineCap _endLineCap;
 
-        private LineCapMaterial _startLineCapMaterials;
+        private LineCapMaterial _lineCapMaterial;
         private List<LineCapEntry> _multiLineCapsMaterials;
 
         /// <summary>
@@ -92,7 +92,7 @@ namespace Elvozo.DirectX
 
                 // The old material is disposed only when this node created it from a color and
                 // thickness. A material supplied by the caller is left to its owner.
-                if (_isLineColorOrThicknessChanged)
+                if (_isLineMaterialCreatedBySelf)
                     DisposeMaterialResourcesAndLineMaterial();
 
                 _lineMaterial = value;
@@ -348,19 +348,19 @@ namespace Elvozo.DirectX
             : this(multiPositions, isLineStrip, isLineClosed, new LineMaterial(lineColor, lineThickness) { IsPolyLine = isPolyLine, MiterLimit = miterLimit }, name)
         {
             // The node owns this material, so it is disposed when replaced or on Dispose.
-            _isLineColorOrThicknessChanged = true; // this will recreate the LineMaterial when LinePropeties are changed
+            _isLineMaterialCreatedBySelf = true; // this will recreate the LineMaterial when LinePropeties are changed
         }
 
         public ScreenSpaceLineNode(ICollection<Vector3[]> multiPositions, bool isLineStrip, bool isPolyLine, bool isLineClosed, Color4 lineColor, float lineThickness, float miterLimit, LineCap startLineCap, LineCap endLineCap, string name = null)
             : this(multiPositions, isLineStrip, isLineClosed, startLineCap, endLineCap, new LineMaterial(lineColor, lineThickness) { IsPolyLine = isPolyLine, MiterLimit = miterLimit }, name)
         {
-            _isLineColorOrThicknessChanged = true; // this will recreate the LineMaterial when LinePropeties are changed
+            _isLineMaterialCreatedBySelf = true; // this will recreate the LineMaterial when LinePropeties are changed
         }
 
         public ScreenSpaceLineNode(Vector3[] positions, bool isLineStrip, bool isLineClosed, Color4 lineColor, float lineThickness, string name = null)
             : this(positions, isLineStrip, isLineClosed, new LineMaterial(lineColor, lineThickness), name)
         {
-            _isLineColorOrThicknessChanged = true; // this will recreate the LineMaterial when LinePropeties are changed
+            _isLineMaterialCreatedBySelf = true; // this will recreate the LineMaterial when LinePropeties are changed
         }
 
         public ScreenSpaceLineNode(Vector3[] positions, bool isLineStrip, bool isPolyLine, bool isLineClosed, Color4 lineColor, float lineThickness, string name = null)
@@ -371,13 +371,13 @@ namespace Elvozo.DirectX
         public ScreenSpaceLineNode(Vector3[] positions, bool isLineStrip, bool isPolyLine, bool isLineClosed, Color4 lineColor, float lineThickness, float miterLimit, string name = null)
             : this(positions, isLineStrip, isLineClosed, new LineMaterial(lineColor, lineThickness) { IsPolyLine = isPolyLine, MiterLimit = miterLimit }, name)
         {
-            _isLineColorOrThicknessChanged = true; // this will recreate the LineMaterial when LinePropeties are changed
+            _isLineMaterialCreatedBySelf = true; // this will recreate the LineMaterial when LinePropeties are changed
         }
 
         public ScreenSpaceLineNode(Vector3[] positions, bool isLineStrip, bool isPolyLine, bool isLineClosed, Color4 lineColor, float lineThickness, float miterLimit, LineCap startLineCap, LineCap endLineCap, string name = null)
             : this(positions, isLineStrip, isLineClosed, startLineCap, endLineCap, new LineMaterial(lineColor, lineThickness) { IsPolyLine = isPolyLine, MiterLimit = miterLimit }, name)
         {
-            _isLineColorOrThicknessChanged = true; // this will recreate the LineMaterial when LinePropeties are changed
+            _isLineMaterialCreatedBySelf = true; // this will recreate the LineMaterial when LinePropeties are changed
         }
 
         #endregion
@@ -507,7 +507,7 @@ namespace Elvozo.DirectX
             }
 
             // A new mesh and new line caps are only drawn after the rendering queues are collected again
-            if (!_isMeshInitialized || _startLineCapMaterials != null || (_multiLineCapsMaterials != null && _multiLineCapsMaterials.Count > 0))
+            if (!_isMeshInitialized || _lineCapMaterial != null || (_multiLineCapsMaterials != null && _multiLineCapsMaterials.Count > 0))
                 NotifySceneNodeChange(SceneNodeDirtyFlags.RenderingPrimitiveDirty);
 
             NotifySceneNodeChange(SceneNodeDirtyFlags.MeshVertexBufferDataChanged);
@@ -834,10 +834,10 @@ namespace Elvozo.DirectX
 
             // Only one non-separate cap material is kept. A later call disposes and replaces the
             // earlier one.
-            if (_startLineCapMaterials != null)
-                _startLineCapMaterials.Dispose();
+            if (_lineCapMaterial != null)
+                _lineCapMaterial.Dispose();
 
-            _startLineCapMaterials = lineCapMaterial;
+            _lineCapMaterial = lineCapMaterial;
             _isLineMaterialInitialized = false;
         }
 
@@ -1053,8 +1053,8 @@ namespace Elvozo.DirectX
             if (parentDXScene == null || _lineMaterial == null || _screenSpaceLineMesh == null)
                 return;
 
-            // Prefer _startLineCapMaterials (if exist) over _lineMaterial
-            Material material = _startLineCapMaterials ?? (Material)_lineMaterial;
+            // Prefer _lineCapMaterial (if exist) over _lineMaterial
+            Material material = _lineCapMaterial ?? (Material)_lineMaterial;
 
             if (!_isLineMaterialInitialized)
             {
@@ -1218,7 +1218,7 @@ namespace Elvozo.DirectX
                 material.Dispose();
 
             _lineMaterial = null;
-            _isLineColorOrThicknessChanged = false;
+            _isLineMaterialCreatedBySelf = false;
 
             _isLineMaterialInitialized = false;
         }
@@ -1403,10 +1403,10 @@ namespace Elvozo.DirectX
 
         private void DisposeRemainingResources()
         {
-            if (_startLineCapMaterials != null)
+            if (_lineCapMaterial != null)
             {
-                _startLineCapMaterials.Dispose();
-                _startLineCapMaterials = null;
+                _lineCapMaterial.Dispose();
+                _lineCapMaterial = null;
             }
 
             if (_multiLineCapsMaterials != null)
@@ -1440,7 +1440,7 @@ namespace Elvozo.DirectX
                 DisposePositionsResources();
 
                 // The line material is disposed only if the node created it.
-                if (_lineMaterial != null && _isLineColorOrThicknessChanged)
+                if (_lineMaterial != null && _isLineMaterialCreatedBySelf)
                     DisposeMaterialResourcesAndLineMaterial();
             }
         }
