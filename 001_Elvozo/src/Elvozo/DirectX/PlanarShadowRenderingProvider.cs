@@ -16,7 +16,7 @@ namespace Elvozo.DirectX
     /// </summary>
     public class PlanarShadowRenderingProvider : ShadowRenderingProviderBase
     {
-        private static object _logo;
+        private static object _logCategory;
 
         private SolidColorEffect _shadowEffect;
         private DepthStencilState _setStencilToOneIfDepthPassed;
@@ -377,7 +377,7 @@ namespace Elvozo.DirectX
                 return retMatrix;
             }
 
-            DXEngineLogger.WarnWithId(_logo, this.Id, "No shadow light for PlanarShadowRenderingProvider");
+            DXEngineLogger.WarnWithId(_logCategory, this.Id, "No shadow light for PlanarShadowRenderingProvider");
 
             return Matrix.Zero;
         }
@@ -484,7 +484,7 @@ namespace Elvozo.DirectX
             // Shadow pixels are drawn only where the stencil equals the reference. The Zero pass
             // operation then clears that pixel, so overlapping flattened casters blend into it
             // only once and the transparent shadow does not darken where casters overlap.
-            var renderTranparentWhereStencilIsZeroDesc = new DepthStencilStateDescription()
+            var renderWhenStencilIsOneDesc = new DepthStencilStateDescription()
             {
                 IsDepthEnabled   = true,
                 DepthWriteMask   = SharpDX.Direct3D11.DepthWriteMask.All,
@@ -512,7 +512,7 @@ namespace Elvozo.DirectX
                 }
             };
 
-            _renderWhenStencilIsOne = new DepthStencilState(dxScene.Device, renderTranparentWhereStencilIsZeroDesc);
+            _renderWhenStencilIsOne = new DepthStencilState(dxScene.Device, renderWhenStencilIsOneDesc);
             if (dxScene.DXDevice.IsDebugDevice)
                 _renderWhenStencilIsOne.DebugName = "RenderWhenStencilIsOneDepthStencilState";
 
@@ -541,19 +541,19 @@ namespace Elvozo.DirectX
             };
             _renderShadowPlaneRenderingStep.BeforeRunningStep += delegate(object sender, RenderingEventArgs args)
             {
-                byte stencilReference = 0; // black
+                byte stencilClearValue = 0; // black
 
                 // Without a plane mesh, or with cutting turned off, the stencil is cleared to 1.
                 // The shadow step then passes everywhere and the shadow is not clipped. Otherwise
                 // the stencil is cleared to 0, and only pixels covered by the plane are marked by
                 // its Replace pass.
                 if (this._shadowPlaneMesh == null || !this.CutShadowToPlaneBounds)
-                    stencilReference = 1; // clear with white
+                    stencilClearValue = 1; // clear with white
 
 
                 // Only the stencil is cleared here. The depth buffer keeps the values from the
                 // background queue, which has already been drawn.
-                dxScene.DXDevice.ImmediateContext.ClearDepthStencilView(dxScene.DepthStencilView, SharpDX.Direct3D11.DepthStencilClearFlags.Stencil, 1.0f, stencilReference);
+                dxScene.DXDevice.ImmediateContext.ClearDepthStencilView(dxScene.DepthStencilView, SharpDX.Direct3D11.DepthStencilClearFlags.Stencil, 1.0f, stencilClearValue);
             };
 
 
