@@ -155,7 +155,7 @@ namespace Elvozo.DirectX
         private bool? isFrontCounterClockwise;
 
         private Buffer indexBuffer;
-        private int indexBufferSlot;
+        private int indexBufferOffset;
 
         private VertexShader vertexShader;
         private PixelShader pixelShader;
@@ -407,7 +407,7 @@ namespace Elvozo.DirectX
                     deviceContext.InputAssembler.SetIndexBuffer(null, SharpDX.DXGI.Format.Unknown, 0);
                 
                 this.indexBuffer      = null;
-                this.indexBufferSlot  = 0;
+                this.indexBufferOffset = 0;
             }
 
             // Blend, depth-stencil and rasterizer states are only forgotten in the cache, not
@@ -862,12 +862,12 @@ namespace Elvozo.DirectX
         {
             // The format is not compared, so changing only the format with the same buffer and
             // offset is skipped.
-            if (this.indexBuffer == indexBuffer && this.indexBufferSlot == indexOffset)
+            if (this.indexBuffer == indexBuffer && this.indexBufferOffset == indexOffset)
                 return;
 
             orig_inputAssemblerStage.SetIndexBuffer(indexBuffer, format, indexOffset);
             this.indexBuffer = indexBuffer;
-            this.indexBufferSlot = indexOffset;
+            this.indexBufferOffset = indexOffset;
 
             this.indexBuffersChangesCount++;
         }
