@@ -334,7 +334,7 @@ namespace Elvozo.DirectX
             pixelSize *= (float) System.Math.Sqrt(_standardPointSize);
 
             int drawCallsCount = 0;
-            int drawnTrianglesCount = 0;
+            int drawnIndicesCount = 0;
             for (int i = 0; i < _pointSegments.Length; i++)
             {
                 if (!_pointSegments[i].isVisible)
@@ -349,13 +349,13 @@ namespace Elvozo.DirectX
                 else
                     RenderSequencePrimitives(dxDeviceContext, ref _pointSegments[i], out indicesCount);
 
-                drawnTrianglesCount += indicesCount;
+                drawnIndicesCount += indicesCount;
                 drawCallsCount++;
             }
 
             var renderingStatistics = renderingContext.DXScene.Statistics;
             if (renderingStatistics != null)
-                renderingStatistics.ReportDrawCalls(drawCallsCount, drawnTrianglesCount);
+                renderingStatistics.ReportDrawCalls(drawCallsCount, drawnIndicesCount);
         }
 
         private void RenderIndexedPrimitives(RenderingContext renderingContext, DeviceContext dxDeviceContext, ContextStatesManager contextStatesManager, ref PointCloudSegment pointSegment, float pixelSize, out int indicesCount)
@@ -399,11 +399,11 @@ namespace Elvozo.DirectX
         /// For a perspective camera the smallest pixel size over the 8 bound corners is used. The
         /// closest corner decides the detail level, so near points are not over-thinned.
         /// </summary>
-        private float GetMinimalPixelSize(RenderingContext dxScene)
+        private float GetMinimalPixelSize(RenderingContext renderingContext)
         {
-            ICamera dxCamera = dxScene.UsedCamera;
+            ICamera dxCamera = renderingContext.UsedCamera;
 
-            var viewportWidth = dxScene.CurrentViewport.Width;
+            var viewportWidth = renderingContext.CurrentViewport.Width;
 
 
             float pixelSize3D;
