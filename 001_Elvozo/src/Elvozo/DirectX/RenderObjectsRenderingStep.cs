@@ -38,7 +38,7 @@ namespace Elvozo.DirectX
 
         private static readonly object Log = null;
 
-        private List<ILight> s_EmptyLightsList;
+        private List<ILight> _emptyLightsList;
         private volatile WorkDistributor _workDistributor;
         
         private volatile RenderingQueue _cachedRenderingQueue;
@@ -209,10 +209,10 @@ namespace Elvozo.DirectX
 
             if (usedLightsList == null)
             {
-                if (s_EmptyLightsList == null)
-                    s_EmptyLightsList = new List<ILight>(1); // Just in case OverrideEffect needs ILight list, pass an empty list.
+                if (_emptyLightsList == null)
+                    _emptyLightsList = new List<ILight>(1); // Just in case OverrideEffect needs ILight list, pass an empty list.
 
-                usedLightsList = s_EmptyLightsList;
+                usedLightsList = _emptyLightsList;
             }
 
             if (OverrideEffect != null)
@@ -361,7 +361,7 @@ namespace Elvozo.DirectX
                         if (curRenderingPass == 0)
                             RenderObjects(mainRenderingContext, renderingQueue, usedCamera, usedLightsList, defaultEffect, renderingPassesCount > 1);
                         else
-                            DEBUG_RenderObjectsSequencial(mainRenderingContext, renderingQueue, usedCamera, usedLightsList, defaultEffect);
+                            RenderObjectsForAdditionalPass(mainRenderingContext, renderingQueue, usedCamera, usedLightsList, defaultEffect);
                     }
                 }
             }
@@ -1282,7 +1282,7 @@ namespace Elvozo.DirectX
         /// Used for the additional passes of multipass rendering. It always draws on the main
         /// context, without threads or caching.
         /// </summary>
-        private void DEBUG_RenderObjectsSequencial(RenderingContext contextToRenderWith, RenderingQueue renderingQueue, ICamera usedCamera, List<ILight> usedLightsList, Effect defaultEffect)
+        private void RenderObjectsForAdditionalPass(RenderingContext contextToRenderWith, RenderingQueue renderingQueue, ICamera usedCamera, List<ILight> usedLightsList, Effect defaultEffect)
         {
             var state = contextToRenderWith.ContextStatesManager;
             CommonStates commonStates = contextToRenderWith.CommonStates;
