@@ -1235,11 +1235,11 @@ namespace Elvozo.DirectX
         public static Adapter1[] GetAllSystemAdapters()
         {
             Adapter1[] adapters;
-            Factory1 dxgiFactory2 = null;
+            Factory1 dxgiFactory = null;
 
             try
             {
-                dxgiFactory2 = new Factory1();
+                dxgiFactory = new Factory1();
             }
             catch (Exception ex)
             {
@@ -1251,7 +1251,7 @@ namespace Elvozo.DirectX
 
             try
             {
-                adapters = dxgiFactory2.Adapters1;
+                adapters = dxgiFactory.Adapters1;
             }
             catch (Exception ex)
             {
@@ -1261,8 +1261,8 @@ namespace Elvozo.DirectX
             }
             finally
             {
-                if (dxgiFactory2 != null)
-                    dxgiFactory2.Dispose();
+                if (dxgiFactory != null)
+                    dxgiFactory.Dispose();
             }
 
             

@@ -785,11 +785,11 @@ namespace Elvozo.DirectX
                 // if hit was found, then transform it back to world space
                 if (hitResult != null)
                 {
-                    var transformation1 = new Transformation(ref sceneNode.WorldMatrix);
+                    var worldTransformation = new Transformation(ref sceneNode.WorldMatrix);
 
                     // Only the hit position is transformed back. The hit normal is not transformed
                     // here.
-                    transformation1.Transform(ref hitResult.HitPosition, out hitResult.HitPosition);
+                    worldTransformation.Transform(ref hitResult.HitPosition, out hitResult.HitPosition);
 
                     // The distance is recomputed in world space. The object-space distance is
                     // wrong whenever the world matrix contains scaling.

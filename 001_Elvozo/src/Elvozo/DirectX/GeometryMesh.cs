@@ -170,7 +170,7 @@ namespace Elvozo.DirectX
             else
                 Bounds.Clear();
 
-            int expandSize;
+            int maxNodeLevel;
             float expandChildBoundingBoxes;
 
             // The tree settings are read before CreateBuffers because DisposeBuffers sets
@@ -178,12 +178,12 @@ namespace Elvozo.DirectX
             // not be rebuilt.
             if (_meshOctTree != null)
             {
-                expandSize              = _meshOctTree.MaxNodeLevel;
+                maxNodeLevel            = _meshOctTree.MaxNodeLevel;
                 expandChildBoundingBoxes = _meshOctTree.ExpandChildBoundingBoxes;
             }
             else
             {
-                expandSize              = 0;
+                maxNodeLevel            = 0;
                 expandChildBoundingBoxes = 0;
             }
 
@@ -191,8 +191,8 @@ namespace Elvozo.DirectX
 
             // The tree is rebuilt only if one existed before and had a positive MaxNodeLevel. A
             // mesh without a tree keeps hit testing by linear scan.
-            if (expandSize > 0)
-                OctTree = CreateOctTree(expandSize, expandChildBoundingBoxes);
+            if (maxNodeLevel > 0)
+                OctTree = CreateOctTree(maxNodeLevel, expandChildBoundingBoxes);
         }
 
 

@@ -35,8 +35,8 @@ namespace Elvozo.DirectX
             // When EnsureDepthStencilView returns true, the scene's depth-stencil view is used,
             // and it is registered with the context together with the unchanged back buffer and
             // supersampling count.
-            bool checkForSupersampling = renderingContext.DXScene.EnsureDepthStencilView();
-            if (checkForSupersampling)
+            bool isDepthStencilViewCreated = renderingContext.DXScene.EnsureDepthStencilView();
+            if (isDepthStencilViewCreated)
             {
                 depthStencilView = renderingContext.DXScene.DepthStencilView;
                 renderingContext.SetBackBuffer(renderingContext.CurrentBackBuffer,

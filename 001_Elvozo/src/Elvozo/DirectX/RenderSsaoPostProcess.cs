@@ -261,8 +261,8 @@ namespace Elvozo.DirectX
 
             // Clamped to at least 64, so the scale is never below 1. For example, an SSAO width of
             // 1024 gives 1024 / 64 = 16 noise tiles across the screen.
-            int ssaoTextureSize = Math.Max(ssaoProvider.CurrentShadowTextureSize.Width, TextureSize);
-            float textureScaleX = ssaoTextureSize / (float)TextureSize;
+            int ssaoTextureWidth = Math.Max(ssaoProvider.CurrentShadowTextureSize.Width, TextureSize);
+            float textureScaleX = ssaoTextureWidth / (float)TextureSize;
 
             int ssaoTextureHeight = Math.Max(ssaoProvider.CurrentShadowTextureSize.Height, TextureSize);
             float textureScaleY = ssaoTextureHeight / (float)TextureSize;

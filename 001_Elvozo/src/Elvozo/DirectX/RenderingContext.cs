@@ -620,15 +620,15 @@ namespace Elvozo.DirectX
             // left from an earlier frame.
             ResetBackBufferCounters();
 
-            string currentBackgroungMessage;
+            string currentBackBufferMessage;
             // The first change within a step starts a new entry 'old'. Later changes in the same
             // step extend it, giving 'a' => 'b' => 'c'.
             if (CurrentRenderingStep != _lastCheckedRenderingStep || _usedBackBuffersTexts.Count == 0)
             {
                 // New RenderingStep
                 _usedBackBuffersRenderingSteps.Add(CurrentRenderingStep);
-                currentBackgroungMessage = "'" + GetTextureName(previousBackBuffer) + "'";
-                _usedBackBuffersTexts.Add(currentBackgroungMessage);
+                currentBackBufferMessage = "'" + GetTextureName(previousBackBuffer) + "'";
+                _usedBackBuffersTexts.Add(currentBackBufferMessage);
 
                 _lastCheckedRenderingStep = CurrentRenderingStep;
             }
@@ -636,12 +636,12 @@ namespace Elvozo.DirectX
             {
                 // The last entry is extended, on the assumption that it belongs to this step,
                 // because _lastCheckedRenderingStep was set when that entry was added.
-                currentBackgroungMessage = _usedBackBuffersTexts[_usedBackBuffersTexts.Count - 1];
+                currentBackBufferMessage = _usedBackBuffersTexts[_usedBackBuffersTexts.Count - 1];
             }
 
-            currentBackgroungMessage += " => '" + GetTextureName(currentBackBuffer) + "'";
+            currentBackBufferMessage += " => '" + GetTextureName(currentBackBuffer) + "'";
 
-            _usedBackBuffersTexts[_usedBackBuffersTexts.Count - 1] = currentBackgroungMessage;
+            _usedBackBuffersTexts[_usedBackBuffersTexts.Count - 1] = currentBackBufferMessage;
         }
 
         /// <summary>

@@ -258,11 +258,11 @@ namespace Elvozo.DirectX
             var renderingStep = FirstRenderingStep;
             while (renderingStep != null)
             {
-                var temp = renderingStep;
+                var detachedRenderingStep = renderingStep;
                 renderingStep         = renderingStep.NextRenderingStep;
-                temp.NextRenderingStep     = null;
-                temp.PreviousRenderingStep = null;
-                temp.ParentStepsList       = null;
+                detachedRenderingStep.NextRenderingStep     = null;
+                detachedRenderingStep.PreviousRenderingStep = null;
+                detachedRenderingStep.ParentStepsList       = null;
             }
 
             FirstRenderingStep = null;

@@ -217,15 +217,15 @@ namespace Elvozo.DirectX
             _renderingContext.ContextStatesManager.SetRasterizerState(rasterizerState, isFrontCounterClockwise);
 
 
-            ShaderQuality effectiveShaderEffect;
+            ShaderQuality effectiveShaderQuality;
 
             // Use shader quality from material if set
             if (material.PreferedShaderQuality != ShaderQuality.Default)
-                effectiveShaderEffect = material.PreferedShaderQuality;
+                effectiveShaderQuality = material.PreferedShaderQuality;
             else
-                effectiveShaderEffect = _renderingContext.DXScene.ShaderQuality; // if the material does not define preferred shader quality, then use the global quality
+                effectiveShaderQuality = _renderingContext.DXScene.ShaderQuality; // if the material does not define preferred shader quality, then use the global quality
 
-            bool usePerPixelLighting = InstancedObjectsEffect.IsUsingPerPixelShader(effectiveShaderEffect);
+            bool usePerPixelLighting = InstancedObjectsEffect.IsUsingPerPixelShader(effectiveShaderQuality);
 
             _superInstancedShader.ApplyShaders(usePerPixelLighting);
         }

@@ -76,11 +76,11 @@ namespace Elvozo.DirectX
                 return;
             }
 
-            Vector4 temp;
-            Vector3.Transform(ref source, ref matrix, out temp);
+            Vector4 transformedVector;
+            Vector3.Transform(ref source, ref matrix, out transformedVector);
             // W is dropped without a perspective divide, so the result is only right for affine
             // matrices.
-            destination = new Vector3(temp.X, temp.Y, temp.Z);
+            destination = new Vector3(transformedVector.X, transformedVector.Y, transformedVector.Z);
         }
 
         public void TransformWithoutTranslation(ref Vector3 source, out Vector3 destination)

@@ -155,16 +155,16 @@ namespace Elvozo.DirectX
                 RenderNonShadowObjectsRenderingStep.Dispose();
             }
 
-            var defaultShadowRenderingStep = dxScene.DefaultRenderObjectsRenderingStep;
+            var renderObjectsRenderingStep = dxScene.DefaultRenderObjectsRenderingStep;
 
             // When the default render step has been removed, the last RenderObjectsRenderingStep
             // in the list is used as the anchor instead.
-            if (!dxScene.RenderingSteps.Contains(defaultShadowRenderingStep))
+            if (!dxScene.RenderingSteps.Contains(renderObjectsRenderingStep))
             {
-                defaultShadowRenderingStep = dxScene.RenderingSteps.FindLast<RenderObjectsRenderingStep>(false);
+                renderObjectsRenderingStep = dxScene.RenderingSteps.FindLast<RenderObjectsRenderingStep>(false);
             }
 
-            if (defaultShadowRenderingStep == null)
+            if (renderObjectsRenderingStep == null)
             {
                 throw new Exception("Cannot find RenderObjectsRenderingStep");
             }
@@ -176,15 +176,15 @@ namespace Elvozo.DirectX
             RenderNonShadowObjectsRenderingStep.BeforeRunningStep += (_, _) =>
             {
                 //Prevent effect disposal
-                var effect = dxScene.DXDevice.EffectsManager.Effects;
+                var effects = dxScene.DXDevice.EffectsManager.Effects;
 
-                for (int i = 0,count = effect.Count; i < count; i++)
+                for (int i = 0,count = effects.Count; i < count; i++)
                 {
-                    effect[i].ResetLastUsedFrameNumber();
+                    effects[i].ResetLastUsedFrameNumber();
                 }
             };
             // Non-receiving objects are drawn before the main object step.
-            dxScene.RenderingSteps.AddBefore(defaultShadowRenderingStep, RenderNonShadowObjectsRenderingStep);
+            dxScene.RenderingSteps.AddBefore(renderObjectsRenderingStep, RenderNonShadowObjectsRenderingStep);
 
             // Shadow overrides are attached only when an enabled shadow-casting directional or
             // spot light exists at this moment.
