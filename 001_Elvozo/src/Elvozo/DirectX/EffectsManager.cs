@@ -726,7 +726,7 @@ namespace Elvozo.DirectX
         {
             SpriteEffect effect;
 
-            // Create g_spriteEffect
+            // Create standardSpriteEffect
             lock(effects)
             {
                 // The sprite effect is created lazily once and initialized on this manager's

@@ -600,7 +600,7 @@ namespace Elvozo.DirectX
                     _originalCamera = null;
                 }
 
-                // return to default depth stencil state (it could be changed by some other render step that is run after the _shadowObjectsRenderingStep)
+                // return to default depth stencil state (it could be changed by some other render step that is run after the _renderPlanarShadowsRenderingStep)
                 args.RenderingContext.DXScene.DXDevice.ImmediateContextStatesManager.DepthStencilState = dxScene.DXDevice.CommonStates.DefaultOpaqueDepthStencilState;
             };
 

@@ -864,7 +864,7 @@ namespace Elvozo.DirectX
         // (transformed by the rootSceneNode's Transform); when rootSceneNode has no child nodes, its Bounds are returned.
         public static Bounds GetSceneNodesBounds(SceneNode rootSceneNode, Func<SceneNode, bool> sceneNodesFilter = null)
         {
-            // to speed up method for getting Bounds of childNodes, we directly access the _childNodes;
+            // to speed up method for getting Bounds of childNodes, we directly access the childNodes;
             var childNodes = rootSceneNode.childNodes;
 
             var sceneNodesCount = childNodes.Count;
