@@ -170,7 +170,7 @@ namespace Elvozo.DirectX
             else
                 Bounds.Clear();
 
-            int expandSize;
+            int maxNodeLevel;
             float expandChildBoundingBoxes;
 
             // The tree settings are read before CreateBuffers because DisposeBuffers sets
@@ -178,12 +178,12 @@ namespace Elvozo.DirectX
             // not be rebuilt.
             if (_meshOctTree != null)
             {
-                expandSize              = _meshOctTree.MaxNodeLevel;
+                maxNodeLevel            = _meshOctTree.MaxNodeLevel;
                 expandChildBoundingBoxes = _meshOctTree.ExpandChildBoundingBoxes;
             }
             else
             {
-                expandSize              = 0;
+                maxNodeLevel            = 0;
                 expandChildBoundingBoxes = 0;
             }
 
@@ -191,8 +191,8 @@ namespace Elvozo.DirectX
 
             // The tree is rebuilt only if one existed before and had a positive MaxNodeLevel. A
             // mesh without a tree keeps hit testing by linear scan.
-            if (expandSize > 0)
-                OctTree = CreateOctTree(expandSize, expandChildBoundingBoxes);
+            if (maxNodeLevel > 0)
+                OctTree = CreateOctTree(maxNodeLevel, expandChildBoundingBoxes);
         }
 
 
@@ -236,10 +236,10 @@ namespace Elvozo.DirectX
                 for (int i = 0; i < verticesCount; i++)
                 {
                     var position = Positions[i];
-                    vertexArray[i].Position = new Vector3((float)position.X, (float)position.Y, (float)position.Z);
+                    vertexArray[i].Position = new Vector3(position.X, position.Y, position.Z);
 
                     var normal = Normals[i];
-                    vertexArray[i].Normal = new Vector3((float)normal.X, (float)normal.Y, (float)normal.Z);
+                    vertexArray[i].Normal = new Vector3(normal.X, normal.Y, normal.Z);
 
                     vertexArray[i].TextureCoordinate = Vector2.Zero;
                 }
@@ -249,13 +249,13 @@ namespace Elvozo.DirectX
                 for (int i = 0; i < verticesCount; i++)
                 {
                     var position = Positions[i];
-                    vertexArray[i].Position = new Vector3((float)position.X, (float)position.Y, (float)position.Z);
+                    vertexArray[i].Position = new Vector3(position.X, position.Y, position.Z);
 
                     var normal = Normals[i];
-                    vertexArray[i].Normal = new Vector3((float)normal.X, (float)normal.Y, (float)normal.Z);
+                    vertexArray[i].Normal = new Vector3(normal.X, normal.Y, normal.Z);
 
                     var textureCoordinate = TextureCoordinates[i];
-                    vertexArray[i].TextureCoordinate = new Vector2((float)textureCoordinate.X, (float)textureCoordinate.Y);
+                    vertexArray[i].TextureCoordinate = new Vector2(textureCoordinate.X, textureCoordinate.Y);
                 }
             }
 
@@ -263,9 +263,9 @@ namespace Elvozo.DirectX
             // The stride is 32 bytes: 12 for position, 12 for normal, 8 for texture coordinate.
             // For example, 100 vertices take 3200 bytes. This must agree with InputLayoutType set
             // in the constructor.
-            _vertexBuffer = Buffer.Create(parentDXDevice.Device, BindFlags.VertexBuffer, vertexArray, verticesCount * 32, ResourceUsage.Immutable, CpuAccessFlags.None, ResourceOptionFlags.None, 32);
+            _vertexBuffer = Buffer.Create(parentDXDevice.Device, BindFlags.VertexBuffer, vertexArray, verticesCount * PositionNormalTexture.SizeInBytes, ResourceUsage.Immutable, CpuAccessFlags.None, ResourceOptionFlags.None, PositionNormalTexture.SizeInBytes);
 
-            VertexBufferBindings = new[] { new VertexBufferBinding(_vertexBuffer, 32, 0) };
+            VertexBufferBindings = new[] { new VertexBufferBinding(_vertexBuffer, PositionNormalTexture.SizeInBytes, 0) };
             VertexCount          = vertexArray.Length;
 
 
