@@ -703,7 +703,7 @@ namespace Elvozo.DirectX
                         {
                             _lightsConstantBuffer = new LightPacker.LightsConstantBuffer();
                             // Fixed at 16 light slots. PackLightBuffer fills this array.
-                            _lightsConstantBuffer.Lights = new LightPacker.LightData[16];
+                            _lightsConstantBuffer.Lights = new LightPacker.LightData[LightPacker.MaxLights];
                         }
 
                         LightPacker.PackLightBuffer(usedLightsList, ref _lightsConstantBuffer);

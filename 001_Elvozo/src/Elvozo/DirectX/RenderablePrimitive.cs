@@ -289,7 +289,7 @@ namespace Elvozo.DirectX
 
                     // Any other pattern has gaps in the line and needs different state, so it is
                     // sorted separately.
-                    if (lineMaterial.LinePattern != 65535) // 65535 (2^16 - 1) enables drawing of whole line
+                    if (lineMaterial.LinePattern != Effects.ThickLineEffect.NoPatternLinePattern) // NoPatternLinePattern (2^16 - 1) enables drawing of whole line
                         hash |= 16777216u;
                 }
 
