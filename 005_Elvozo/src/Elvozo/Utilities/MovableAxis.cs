@@ -39,15 +39,15 @@ namespace Elvozo.Utilities
         private Point3D _startMovingPoint3D;
 
         /// <summary>
-        /// Projected axis start, in normalized device space from -1 to 1, recorded when the drag
+        /// Projected axis start, in screen (viewport pixel) coordinates, recorded when the drag
         /// starts.
         /// </summary>
-        private Point _normalAxisPointOnMouseDown2D;  // normal axis point on mouse _down
+        private Point _screenAxisPointOnMouseDown2D;  // screen axis point on mouse _down
         /// <summary>
         /// Unit direction of the axis on screen; mouse positions are snapped onto this line before
         /// the 3D intersection.
         /// </summary>
-        private Vector _normalAxisVector;             // normalized axis vector after projecting it to Mouse _down point
+        private Vector _screenAxisVector;             // normalized axis vector after projecting it to Mouse _down point
 
         bool _isMoving;
         private Viewport3D _viewport;
@@ -304,12 +304,12 @@ namespace Elvozo.Utilities
             }
         }
 
-        private bool PrepareNormalAxisPointsFor2DMovement()
+        private bool PrepareScreenAxisPointsFor2DMovement()
         {
-            // from world to normalized screen space
-            var m2 = CameraMatrices.GetWorldToScreenMatrix(_viewport);
+            // from world to screen (viewport pixel) space
+            var worldToScreenMatrix = CameraMatrices.GetWorldToScreenMatrix(_viewport);
             // A zero matrix means the viewport has no usable camera.
-            if (m2 == Constants.ZeroMatrix)
+            if (worldToScreenMatrix == Constants.ZeroMatrix)
                 return false; // No camera
 
             Point3D p1 = _startMovingPoint3D;
@@ -318,24 +318,24 @@ namespace Elvozo.Utilities
                 v1 = _rotateTransform.Transform(v1);
 
             // The axis end point. With Length 0 both projected points are the same, and the
-            // normalized screen vector cannot have a direction.
+            // screen vector cannot be normalized.
             Point3D p2 = p1 + v1 * Length; // end point of axis
 
-            var projectedPoint1 = (Point4D)p1 * m2;
-            var projectedPoint2 = (Point4D)p2 * m2;
+            var projectedPoint1 = (Point4D)p1 * worldToScreenMatrix;
+            var projectedPoint2 = (Point4D)p2 * worldToScreenMatrix;
 
             // W equal to zero would divide by zero in the perspective division below.
             if (MathUtils.IsZero(projectedPoint1.W) || MathUtils.IsZero(projectedPoint2.W))
                 return false;
 
-            // Projected points are in normalized space - from -1 to 1 in x and y
-            _normalAxisPointOnMouseDown2D = new Point(projectedPoint1.X / projectedPoint1.W, projectedPoint1.Y / projectedPoint1.W);
-            var normalPoint2 = new Point(projectedPoint2.X / projectedPoint2.W, projectedPoint2.Y / projectedPoint2.W);
+            // Projected points are in screen space - pixels of the viewport
+            _screenAxisPointOnMouseDown2D = new Point(projectedPoint1.X / projectedPoint1.W, projectedPoint1.Y / projectedPoint1.W);
+            var screenPoint2 = new Point(projectedPoint2.X / projectedPoint2.W, projectedPoint2.Y / projectedPoint2.W);
 
-            _normalAxisVector = normalPoint2 - _normalAxisPointOnMouseDown2D;
+            _screenAxisVector = screenPoint2 - _screenAxisPointOnMouseDown2D;
             // Example: projected points (0,0) and (0.3,0.4) give a difference of (0.3,0.4), which
             // normalizes to (0.6,0.8).
-            _normalAxisVector.Normalize();
+            _screenAxisVector.Normalize();
 
             return true;
         }
@@ -415,7 +415,7 @@ namespace Elvozo.Utilities
             }
 
 
-            if (!PrepareNormalAxisPointsFor2DMovement())
+            if (!PrepareScreenAxisPointsFor2DMovement())
                 return;
 
             // The position is taken relative to the element that sends the moves, so drag-start
@@ -458,7 +458,7 @@ namespace Elvozo.Utilities
             Point mouseMovePoint;
             // Snapping the mouse onto the projected axis line first keeps the ray close to the
             // axis, so sideways mouse motion does not change the result.
-            mouseMovePoint = CameraMatrices.ProjectPointOntoLine(_normalAxisPointOnMouseDown2D, _normalAxisVector, mouseMovePoint0);
+            mouseMovePoint = CameraMatrices.ProjectPointOntoLine(_screenAxisPointOnMouseDown2D, _screenAxisVector, mouseMovePoint0);
 
             Point3D mouse3DPoint;
             // Moves whose ray cannot meet the axis are dropped; the next valid move still reports
