@@ -56,8 +56,8 @@ namespace Elvozo.Utilities
 
         private FrameworkElement _viewportElement;
 
-        private Matrix3D _worldMatrix;
         private Matrix3D _viewMatrix;
+        private Matrix3D _projectionMatrix;
 
         private Size _surfaceRenderSize;
 
@@ -260,9 +260,9 @@ namespace Elvozo.Utilities
             }
             else
             {
-                // Uses the world and view matrices cached at drag start, so camera changes during
+                // Uses the view and projection matrices cached at drag start, so camera changes during
                 // a drag are not picked up.
-                bool res = BaseCamera.CreatePerspectiveMouseRay3D(mousePoint, _surfaceRenderSize, ref _worldMatrix, ref _viewMatrix, out rayPosition, out rayDirection);
+                bool res = BaseCamera.CreatePerspectiveMouseRay3D(mousePoint, _surfaceRenderSize, ref _viewMatrix, ref _projectionMatrix, out rayPosition, out rayDirection);
                 if (!res)
                 {
                     resultMouse3DPoint = new Point3D(0, 0, 0);
@@ -385,8 +385,8 @@ namespace Elvozo.Utilities
             _isOrthographicCamera = (_viewport != null && _viewport.Camera is OrthographicCamera);
             if (!_isOrthographicCamera)
             {
-                // Get viewport camera world and view matrix
-                var isCameraMatrixOk = BaseCamera.GetCameraMatrixes(_viewport, out _worldMatrix, out _viewMatrix);
+                // Get viewport camera view and projection matrix
+                var isCameraMatrixOk = BaseCamera.GetCameraMatrixes(_viewport, out _viewMatrix, out _projectionMatrix);
                 if (!isCameraMatrixOk)
                     return;
             }

@@ -217,8 +217,8 @@ namespace Elvozo.Utilities
         private Vector     _planeMoveCenterHitPointLineDirection;                    // Axis line direction (in screen coords) normalized vector
         private double     _planeMoveCenterHitPointLineLength;                       // Axis length in screen coords
         private FrameworkElement _mouseMoveFrameworkElement;
-        private Matrix3D         _cameraViewportToProjectionMatrix;
-        private Matrix3D         _cameraViewportToCameraMatrix;
+        private Matrix3D         _viewMatrix;
+        private Matrix3D         _projectionMatrix;
         private Size             _frameworkElementViewportSize;
 
         private RotateTransform3D _rotateTransform3D;                            // RotateTransform3D object that is set to the RotateTransformation in the ModelRotatorVisual3D.
@@ -336,8 +336,8 @@ namespace Elvozo.Utilities
             {
                 castSuccess = BaseCamera.CreatePerspectiveMouseRay3D(mousePosition,
                                                                                      _frameworkElementViewportSize,
-                                                                                     ref _cameraViewportToProjectionMatrix,
-                                                                                     ref _cameraViewportToCameraMatrix,
+                                                                                     ref _viewMatrix,
+                                                                                     ref _projectionMatrix,
                                                                                      out rayOrigin,
                                                                                      out rayDirection);
             }
@@ -443,7 +443,7 @@ namespace Elvozo.Utilities
             if (!_usingOrtographicCamera) // perspective camera
             {
                 // When the camera matrices cannot be get, the mouse move will not work
-                if (!BaseCamera.GetCameraMatrixes(_mouseMoveViewport3D, out _cameraViewportToProjectionMatrix, out _cameraViewportToCameraMatrix))
+                if (!BaseCamera.GetCameraMatrixes(_mouseMoveViewport3D, out _viewMatrix, out _projectionMatrix))
                     return;
             }
 
