@@ -213,9 +213,9 @@ namespace Elvozo.Utilities
 
         private bool       _usingOrtographicCamera;                                    // will be true if _mouseMoveViewport3D.Camera is OrthographicCamera
         private Point3D    _axisMoveCenterHitPoint;                                // Hit on the axis when mouse down occurred (in world coords)
-        private Point      _planeMoveCenterHitPointLine2D;                           // Axis line center on mouse down (or mouse position on mouse down when IsShowingOnlyBox) in screen coords
-        private Vector     _planeMoveCenterHitPointLineDirection;                    // Axis line direction (in screen coords) normalized vector
-        private double     _planeMoveCenterHitPointLineLength;                       // Axis length in screen coords
+        private Point      _axisMoveCenterHitPointLine2D;                           // Axis line center on mouse down (or mouse position on mouse down when IsShowingOnlyBox) in screen coords
+        private Vector     _axisMoveCenterHitPointLineDirection;                    // Axis line direction (in screen coords) normalized vector
+        private double     _axisMoveCenterHitPointLineLength;                       // Axis length in screen coords
         private FrameworkElement _mouseMoveFrameworkElement;
         private Matrix3D         _viewMatrix;
         private Matrix3D         _projectionMatrix;
@@ -224,36 +224,36 @@ namespace Elvozo.Utilities
         private RotateTransform3D _rotateTransform3D;                            // RotateTransform3D object that is set to the RotateTransformation in the ModelRotatorVisual3D.
         
 
-        // Updates _planeMoveCenterHitPointLine2D, _planeMoveCenterHitPointLineDirection and _planeMoveCenterHitPointLineLength
+        // Updates _axisMoveCenterHitPointLine2D, _axisMoveCenterHitPointLineDirection and _axisMoveCenterHitPointLineLength
         // returns false when the transform matrix is zero or when the projected points cannot be calculated, otherwise returns true
-        private bool UpdatePlaneMoveVector()
+        private bool UpdateAxisMoveVector()
         {
             Matrix3D transformMatrix = CameraMatrices.GetWorldToScreenMatrix(_mouseMoveViewport3D);
 
             if (transformMatrix == Constants.ZeroMatrix)
                 return false;
 
-            Point3D planeCenter = _axisMoveCenterHitPoint;
+            Point3D axisCenter = _axisMoveCenterHitPoint;
             Vector3D axisDirection = AxisDirection;
             if (_rotateTransform3D != null)
                 axisDirection = _rotateTransform3D.Transform(axisDirection);
 
 
-            Point3D planeCenterPoint = planeCenter + axisDirection * Length;
+            Point3D axisEndPoint = axisCenter + axisDirection * Length;
 
-            Point4D centerPoint2D4D = (Point4D)planeCenter * transformMatrix;
-            Point4D planeCenterPoint3D4D = (Point4D)planeCenterPoint * transformMatrix;
+            Point4D centerPoint2D4D = (Point4D)axisCenter * transformMatrix;
+            Point4D axisEndPoint4D = (Point4D)axisEndPoint * transformMatrix;
 
-            if (MathUtils.IsZero(centerPoint2D4D.W) || MathUtils.IsZero(planeCenterPoint3D4D.W))
+            if (MathUtils.IsZero(centerPoint2D4D.W) || MathUtils.IsZero(axisEndPoint4D.W))
                 return false;
 
-            _planeMoveCenterHitPointLine2D = new Point(centerPoint2D4D.X / centerPoint2D4D.W, centerPoint2D4D.Y / centerPoint2D4D.W);
+            _axisMoveCenterHitPointLine2D = new Point(centerPoint2D4D.X / centerPoint2D4D.W, centerPoint2D4D.Y / centerPoint2D4D.W);
 
-            Point axisPosition = new Point(planeCenterPoint3D4D.X / planeCenterPoint3D4D.W, planeCenterPoint3D4D.Y / planeCenterPoint3D4D.W);
+            Point axisPosition = new Point(axisEndPoint4D.X / axisEndPoint4D.W, axisEndPoint4D.Y / axisEndPoint4D.W);
 
-            _planeMoveCenterHitPointLineDirection = axisPosition - _planeMoveCenterHitPointLine2D;
-            _planeMoveCenterHitPointLineLength = _planeMoveCenterHitPointLineDirection.Length;
-            _planeMoveCenterHitPointLineDirection = _planeMoveCenterHitPointLineDirection / _planeMoveCenterHitPointLineLength;
+            _axisMoveCenterHitPointLineDirection = axisPosition - _axisMoveCenterHitPointLine2D;
+            _axisMoveCenterHitPointLineLength = _axisMoveCenterHitPointLineDirection.Length;
+            _axisMoveCenterHitPointLineDirection = _axisMoveCenterHitPointLineDirection / _axisMoveCenterHitPointLineLength;
 
             return true;
         }
@@ -284,23 +284,23 @@ namespace Elvozo.Utilities
             if (transformMatrix == Constants.ZeroMatrix)
                 return 0;
 
-            Point3D planeCenterPoint = moveCenterHitPoint + this.AxisDirection*Length;
+            Point3D axisEndPoint = moveCenterHitPoint + this.AxisDirection*Length;
 
             Point4D centerPoint2D4D = (Point4D) moveCenterHitPoint * transformMatrix;
-            Point4D planeCenterPoint3D4D = (Point4D) planeCenterPoint * transformMatrix;
+            Point4D axisEndPoint4D = (Point4D) axisEndPoint * transformMatrix;
 
-            if (MathUtils.IsZero(centerPoint2D4D.W) || MathUtils.IsZero(planeCenterPoint3D4D.W))
+            if (MathUtils.IsZero(centerPoint2D4D.W) || MathUtils.IsZero(axisEndPoint4D.W))
                 return 0;
 
             var centerPos = new Point(centerPoint2D4D.X / centerPoint2D4D.W, centerPoint2D4D.Y / centerPoint2D4D.W);
-            var endPos = new Point(planeCenterPoint3D4D.X / planeCenterPoint3D4D.W, planeCenterPoint3D4D.Y / planeCenterPoint3D4D.W);
+            var endPos = new Point(axisEndPoint4D.X / axisEndPoint4D.W, axisEndPoint4D.Y / axisEndPoint4D.W);
 
             return (endPos - centerPos).Length;
         }
 
         // Returns false when the mouse ray cannot be created or when the ray and the axis line do not intersect
-        // The function assigns the intersection of the mouse ray and the axis line to the out rayHitPointToPlane parameter
-        private bool MouseCameraRayPlaneIntersection(Point mousePosition, out Point3D rayHitPointToPlane)
+        // The function assigns the intersection of the mouse ray and the axis line to the out rayHitPointOnAxis parameter
+        private bool MouseCameraRayAxisIntersection(Point mousePosition, out Point3D rayHitPointOnAxis)
         {
             Point3D rayOrigin;
             Vector3D rayDirection;
@@ -345,7 +345,7 @@ namespace Elvozo.Utilities
 
             if (!castSuccess)
             {
-                rayHitPointToPlane = new Point3D();
+                rayHitPointOnAxis = new Point3D();
                 return false;
             }
 
@@ -356,7 +356,7 @@ namespace Elvozo.Utilities
 
             return CameraMatrices.LineLineIntersection(_axisMoveCenterHitPoint, axisDirection, 
                                                        rayOrigin, rayDirection,
-                                                       out rayHitPointToPlane);
+                                                       out rayHitPointOnAxis);
         }
 
         private static GeometryModel3D CreateAxisModel3D(Vector3D axisVector, double length, double startBoxSize, double endBoxSize, Color color)
@@ -414,7 +414,7 @@ namespace Elvozo.Utilities
                 // When showing only box, we do not need to do anything else
                 // Just remember the mouse position
                 _isMouseMoving = true;
-                _planeMoveCenterHitPointLine2D = e.GetPosition(_mouseMoveFrameworkElement);
+                _axisMoveCenterHitPointLine2D = e.GetPosition(_mouseMoveFrameworkElement);
 
                 if (OnScaleStartedCallback != null) 
                     OnScaleStartedCallback();
@@ -468,14 +468,14 @@ namespace Elvozo.Utilities
                     _axisMoveCenterHitPoint = AxisModel3D.Transform.Transform(_axisMoveCenterHitPoint);
             }
 
-            // Update _planeMoveCenterHitPointLine2D, _planeMoveCenterHitPointLineDirection and _planeMoveCenterHitPointLineLength
-            if (!UpdatePlaneMoveVector())
+            // Update _axisMoveCenterHitPointLine2D, _axisMoveCenterHitPointLineDirection and _axisMoveCenterHitPointLineLength
+            if (!UpdateAxisMoveVector())
                 return;
 
 
             // Cast a ray from the camera through the mouse position and intersect it with the axis line
             Point mousePosition = e.GetPosition(_mouseMoveFrameworkElement);
-            if (!MouseCameraRayPlaneIntersection(mousePosition, out _axisMoveCenterHitPoint))
+            if (!MouseCameraRayAxisIntersection(mousePosition, out _axisMoveCenterHitPoint))
                 return;
 
             _isMouseMoving = true;
@@ -509,8 +509,8 @@ namespace Elvozo.Utilities
 
             if (IsShowingOnlyBox && UsedScreenMouseDistance > 0)
             {
-                Vector fromMouseDown = new Vector(mousePosition.X - _planeMoveCenterHitPointLine2D.X,
-                                                  mousePosition.Y - _planeMoveCenterHitPointLine2D.Y);
+                Vector fromMouseDown = new Vector(mousePosition.X - _axisMoveCenterHitPointLine2D.X,
+                                                  mousePosition.Y - _axisMoveCenterHitPointLine2D.Y);
 
                 var dot = Vector.Multiply(fromMouseDown, CenterBoxScaleScreenDirection);
 
@@ -523,10 +523,10 @@ namespace Elvozo.Utilities
             }
             else
             {
-                Point rayPlaneHitPoint = CameraMatrices.ProjectPointOntoLine(_planeMoveCenterHitPointLine2D, _planeMoveCenterHitPointLineDirection, mousePosition);
+                Point mousePositionOnAxisLine = CameraMatrices.ProjectPointOntoLine(_axisMoveCenterHitPointLine2D, _axisMoveCenterHitPointLineDirection, mousePosition);
 
                 Point3D rayHitPoint;
-                if (!MouseCameraRayPlaneIntersection(rayPlaneHitPoint, out rayHitPoint))
+                if (!MouseCameraRayAxisIntersection(mousePositionOnAxisLine, out rayHitPoint))
                     return;
 
                 Vector3D hitToHitDirection = rayHitPoint - _axisMoveCenterHitPoint;
