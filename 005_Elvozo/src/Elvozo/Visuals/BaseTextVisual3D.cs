@@ -217,13 +217,13 @@ public abstract class BaseTextVisual3D : BaseVisual3D
     /// <param name="camera">Camera</param>
     public void AlignWithCamera(BaseCamera camera)
     {
-        Vector3D cameraUpDirection, cameraLookDirection, cameraRightDirection;
-        camera.GetCameraPlaneOrientation(out cameraUpDirection, out cameraLookDirection, out cameraRightDirection);
+        Vector3D cameraPlaneNormal, cameraWidthDirection, cameraHeightDirection;
+        camera.GetCameraPlaneOrientation(out cameraPlaneNormal, out cameraWidthDirection, out cameraHeightDirection);
 
         BeginInit();
 
-        TextDirection = cameraLookDirection;
-        UpDirection = cameraRightDirection;
+        TextDirection = cameraWidthDirection;
+        UpDirection = cameraHeightDirection;
 
         EndInit();
     }
@@ -234,13 +234,13 @@ public abstract class BaseTextVisual3D : BaseVisual3D
     /// <param name="wpfCamera">WPF ProjectionCamera</param>
     public void AlignWithCamera(ProjectionCamera wpfCamera)
     {
-        Vector3D cameraUpDirection, cameraLookDirection, cameraRightDirection;
-        BaseCamera.GetCameraPlaneOrientation(wpfCamera, out cameraUpDirection, out cameraLookDirection, out cameraRightDirection);
+        Vector3D cameraPlaneNormal, cameraWidthDirection, cameraHeightDirection;
+        BaseCamera.GetCameraPlaneOrientation(wpfCamera, out cameraPlaneNormal, out cameraWidthDirection, out cameraHeightDirection);
 
         BeginInit();
 
-        TextDirection = cameraLookDirection;
-        UpDirection = cameraRightDirection;
+        TextDirection = cameraWidthDirection;
+        UpDirection = cameraHeightDirection;
 
         EndInit();
     }
