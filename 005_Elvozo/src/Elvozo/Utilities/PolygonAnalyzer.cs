@@ -36,7 +36,7 @@ namespace Elvozo.Utilities
         private Rect _boundingBox;
         private bool _isBoundingBoxDirty;
 
-        private LinkedList<PolygonVertex> _reflexVertices;
+        private LinkedList<PolygonVertex> _earVertices;
 
 
         /// <summary>
@@ -197,7 +197,7 @@ namespace Elvozo.Utilities
 
             GeneratePolygon(points);
 
-            _reflexVertices = new LinkedList<PolygonVertex>();
+            _earVertices = new LinkedList<PolygonVertex>();
 
             if (optimizePositions)
                 OptimizeVertices();
@@ -252,7 +252,7 @@ namespace Elvozo.Utilities
 
             GeneratePolygon(points, polygonIndices);
 
-            _reflexVertices = new LinkedList<PolygonVertex>();
+            _earVertices = new LinkedList<PolygonVertex>();
 
             Analyze();
         }
@@ -456,25 +456,25 @@ namespace Elvozo.Utilities
 
         internal PolygonVertex DequeueEar()
         {
-            if (_reflexVertices.Count == 0)
+            if (_earVertices.Count == 0)
                 return null;
 
-            var vertex = _reflexVertices.First.Value;
+            var vertex = _earVertices.First.Value;
             vertex.IsEar = false;
-            _reflexVertices.RemoveFirst();
+            _earVertices.RemoveFirst();
             return vertex;
         }
 
         internal void PushEar(PolygonVertex vertex)
         {
             vertex.IsEar = true;
-            _reflexVertices.AddFirst(vertex);
+            _earVertices.AddFirst(vertex);
         }
 
         internal void RemoveEar(PolygonVertex vertex)
         {
             vertex.IsEar = false;
-            _reflexVertices.Remove(vertex);
+            _earVertices.Remove(vertex);
         }
 
         /// <summary>
@@ -541,7 +541,7 @@ namespace Elvozo.Utilities
                 }
             }
 
-            _reflexVertices.Clear();
+            _earVertices.Clear();
             startVertex = FirstVertex;
 
             do
@@ -550,7 +550,7 @@ namespace Elvozo.Utilities
                 startVertex.IsEar = isEar;
 
                 if (isEar)
-                    _reflexVertices.AddLast(startVertex);
+                    _earVertices.AddLast(startVertex);
 
                 startVertex = startVertex.Next;
             } while (startVertex != FirstVertex);
