@@ -765,12 +765,12 @@ namespace Elvozo.Utilities
              * 
              */
 
-            Vector ba = c - a;
-            Vector bc = b - a;
+            Vector ac = c - a;
+            Vector ab = b - a;
 
-            double dot00 = ba * ba;
-            double dot01 = ba * bc;
-            double dot11 = bc * bc;
+            double dot00 = ac * ac;
+            double dot01 = ac * ab;
+            double dot11 = ab * ab;
             double invDenominator = 1d / (dot00 * dot11 - dot01 * dot01);
 
             PolygonVertex currentVertex = vertex.Next.Next; //we skip the next vertex; it can't be a reflex vertex
@@ -788,8 +788,8 @@ namespace Elvozo.Utilities
                     var p = currentVertex.Point;
 
                     Vector ap = p - a;
-                    double dot02 = ba * ap;
-                    double dot12 = bc * ap;
+                    double dot02 = ac * ap;
+                    double dot12 = ab * ap;
 
                     double u = (dot11 * dot02 - dot01 * dot12) * invDenominator;
                     double v = (dot00 * dot12 - dot01 * dot02) * invDenominator;
