@@ -366,8 +366,8 @@ namespace Elvozo.Utilities
                 vertexCountToAdd++;
             }
 
-            PolygonVertex prev = upperVertex.Next;
-            PolygonVertex nex = lowerVertex.Previous;
+            PolygonVertex upperNextVertex = upperVertex.Next;
+            PolygonVertex lowerPreviousVertex = lowerVertex.Previous;
 
             upperVertex.Next = lowerVertex;
             lowerVertex.Previous = upperVertex;
@@ -375,13 +375,13 @@ namespace Elvozo.Utilities
             var vert = new PolygonVertex(lowerVertex.Point, -1);
             vert.IsSteiner = true;
 
-            if (PointGeometry.IsPointOnSegment(lowerVertex.Point, upperVertex.Point, prev.Point))
+            if (PointGeometry.IsPointOnSegment(lowerVertex.Point, upperVertex.Point, upperNextVertex.Point))
             {
                 PointsCount += vertexCountToAdd + 1;
 
-                vert.Previous = nex;
+                vert.Previous = lowerPreviousVertex;
                 vert.Previous.Next = vert;
-                vert.Next = prev;
+                vert.Next = upperNextVertex;
                 vert.Next.Previous = vert;
             }
             else
@@ -392,12 +392,12 @@ namespace Elvozo.Utilities
                 var extra = new PolygonVertex(upperVertex.Point, -1);
                 extra.IsSteiner = true;
 
-                vert.Previous = nex;
+                vert.Previous = lowerPreviousVertex;
                 vert.Previous.Next = vert;
                 vert.Next = extra;
                 extra.Previous = vert;
-                extra.Next = prev;
-                prev.Previous = extra;
+                extra.Next = upperNextVertex;
+                upperNextVertex.Previous = extra;
             }
 
             int index = 0;
