@@ -97,12 +97,12 @@ namespace Elvozo.Utilities
                 // loop through the edges of the triangle
                 for (int current = 0; current < 3; current++)
                 {
-                    var next = current;
-                    var prev = (current + 1) % 3;
+                    var lowerIndex = current;
+                    var greaterIndex = (current + 1) % 3;
 
                     // lower / upper values for the edge
-                    var lowerValue = triangleValueBuffer[next];
-                    var greaterValue = triangleValueBuffer[prev];
+                    var lowerValue = triangleValueBuffer[lowerIndex];
+                    var greaterValue = triangleValueBuffer[greaterIndex];
 
                     if (greaterValue < lowerValue)
                     {
@@ -111,9 +111,9 @@ namespace Elvozo.Utilities
                         lowerValue = greaterValue;
                         greaterValue = t;
 
-                        var x = next;
-                        next = prev;
-                        prev = x;
+                        var x = lowerIndex;
+                        lowerIndex = greaterIndex;
+                        greaterIndex = x;
                     }
 
                     for (int lineIndex = 0; lineIndex < numberOfContourLines; lineIndex++)
@@ -137,8 +137,8 @@ namespace Elvozo.Utilities
                             }
 
                             // calculate intersection point from the edge and the γ-contour line
-                            var p1 = positions[triangleBuffer[next]];
-                            var p2 = positions[triangleBuffer[prev]];
+                            var p1 = positions[triangleBuffer[lowerIndex]];
+                            var p2 = positions[triangleBuffer[greaterIndex]];
 
                             var p3 = p1 + relativeLength * (p2 - p1);
 
@@ -237,12 +237,12 @@ namespace Elvozo.Utilities
                 // loop through the edges of the triangle
                 for (int current = 0; current < 3; current++)
                 {
-                    var next = current;
-                    var prev = (current + 1) % 3;
+                    var lowerIndex = current;
+                    var greaterIndex = (current + 1) % 3;
 
                     // lower / upper values for the edge
-                    var lowerValue = triangleValueBuffer[next];
-                    var greaterValue = triangleValueBuffer[prev];
+                    var lowerValue = triangleValueBuffer[lowerIndex];
+                    var greaterValue = triangleValueBuffer[greaterIndex];
 
                     if (greaterValue < lowerValue)
                     {
@@ -251,9 +251,9 @@ namespace Elvozo.Utilities
                         lowerValue = greaterValue;
                         greaterValue = t;
 
-                        var x = next;
-                        next = prev;
-                        prev = x;
+                        var x = lowerIndex;
+                        lowerIndex = greaterIndex;
+                        greaterIndex = x;
                     }
 
                     for (int lineIndex = 0; lineIndex < numberOfContourLines; lineIndex++)
@@ -277,8 +277,8 @@ namespace Elvozo.Utilities
                             }
 
                             // calculate intersection point from the edge and the γ-contour line
-                            var p1 = positions[triangleBuffer[next]];
-                            var p2 = positions[triangleBuffer[prev]];
+                            var p1 = positions[triangleBuffer[lowerIndex]];
+                            var p2 = positions[triangleBuffer[greaterIndex]];
 
                             var p3 = p1 + relativeLength * (p2 - p1);
 
