@@ -47,7 +47,7 @@ public class TextBlockVisual3D : BaseVisual3D, IDisposable
     private Rectangle? textRectangle;
 
     [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-    private bool _isWpfMultiScreenGraphicsAdapter;
+    private bool _isInsideDxViewport;
 
     [DebuggerBrowsable(DebuggerBrowsableState.Never)]
     private bool _isRenderBitmapSizeUpdated;
@@ -997,9 +997,9 @@ public class TextBlockVisual3D : BaseVisual3D, IDisposable
 
         if (viewport3D != null)
         {
-            _isWpfMultiScreenGraphicsAdapter = DxViewportHelper.HasDxViewport(viewport3D);
+            _isInsideDxViewport = DxViewportHelper.HasDxViewport(viewport3D);
 
-            if (_isWpfMultiScreenGraphicsAdapter)
+            if (_isInsideDxViewport)
             {
                 if (RenderBitmapSize.IsEmpty)
                 {
