@@ -38,7 +38,7 @@ public class TextBlockVisual3D : BaseVisual3D, IDisposable
     private RenderTargetBitmap? textBitmap;
 
     [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-    private RenderTargetBitmap? textBackTimelineBitmap;
+    private RenderTargetBitmap? textBackBitmap;
 
     private ImageBrush? imageBrush;
     private ImageBrush? backImageBrush;
@@ -740,9 +740,9 @@ public class TextBlockVisual3D : BaseVisual3D, IDisposable
             frontMaterial = new DiffuseMaterial(imageBrush);
         }
 
-        if (textBackTimelineBitmap != null)
+        if (textBackBitmap != null)
         {
-            backImageBrush = new ImageBrush(textBackTimelineBitmap);
+            backImageBrush = new ImageBrush(textBackBitmap);
 
             diffuseMaterial = backMaterial as DiffuseMaterial;
             if (backMaterial != frontMaterial && diffuseMaterial != null)
@@ -823,28 +823,28 @@ public class TextBlockVisual3D : BaseVisual3D, IDisposable
             textRectangle.Fill = backTextVisualBrush;
             textRectangle.Arrange(new Rect(0, 0, width, height));
 
-            if (textBackTimelineBitmap == null || !MathUtils.IsSame(textBackTimelineBitmap.Width, width) || !MathUtils.IsSame(textBackTimelineBitmap.Height, height))
+            if (textBackBitmap == null || !MathUtils.IsSame(textBackBitmap.Width, width) || !MathUtils.IsSame(textBackBitmap.Height, height))
             {
                 // Create a new RenderTargetBitmap
-                textBackTimelineBitmap = new RenderTargetBitmap((int)width, (int)height, 96, 96, PixelFormats.Pbgra32);
+                textBackBitmap = new RenderTargetBitmap((int)width, (int)height, 96, 96, PixelFormats.Pbgra32);
                 
                 needsUpdate = true;
             }
             else
             {
                 // Clear old image
-                textBackTimelineBitmap.Clear();
+                textBackBitmap.Clear();
             }
 
             // Render borderInfo to back bitmap
-            textBackTimelineBitmap.Render(textRectangle);
+            textBackBitmap.Render(textRectangle);
 
 
             textRectangle.Fill = null; 
         }
         else
         {
-            textBackTimelineBitmap = null;
+            textBackBitmap = null;
         }
 
         return needsUpdate;
@@ -1104,10 +1104,10 @@ public class TextBlockVisual3D : BaseVisual3D, IDisposable
                 textBitmap = null;
             }
 
-            if (textBackTimelineBitmap != null)
+            if (textBackBitmap != null)
             {
-                textBackTimelineBitmap.Clear();
-                textBackTimelineBitmap = null;
+                textBackBitmap.Clear();
+                textBackBitmap = null;
             }
         }
         catch
