@@ -512,7 +512,7 @@ public class TextBlockVisual3D : BaseVisual3D, IDisposable
             
         // When BorderSize is specified and there is not Background or border, then we must set color to transparent!
         // Otherwise the RenderTargetBitmap that renders textBorder will not size to the set size if Background is not specified.
-        if (!IsNaNUnzeroOrEmpty(BorderSize))
+        if (!IsNaNZeroOrEmpty(BorderSize))
         {
             if (borderBackground == null)
             {
@@ -856,7 +856,7 @@ public class TextBlockVisual3D : BaseVisual3D, IDisposable
     {
         Size userSize = Size;
 
-        if (IsNaNUnzeroOrEmpty(userSize))
+        if (IsNaNZeroOrEmpty(userSize))
         {
             // Empty size
             Size calculatedSize = UpdateBorderSize(updateBorder: false);
@@ -896,7 +896,7 @@ public class TextBlockVisual3D : BaseVisual3D, IDisposable
         }
     }
 
-    private bool IsNaNUnzeroOrEmpty(Size size)
+    private bool IsNaNZeroOrEmpty(Size size)
     {
         if (!size.IsEmpty && !MathUtils.IsZero(size.Width) && !double.IsNaN(size.Width) && !MathUtils.IsZero(size.Height) && !double.IsNaN(size.Height))
             return false;
@@ -921,7 +921,7 @@ public class TextBlockVisual3D : BaseVisual3D, IDisposable
         var width  = size.Width;
         var height = size.Height;
 
-        if (IsNaNUnzeroOrEmpty(size))
+        if (IsNaNZeroOrEmpty(size))
         {
             // BorderSize is empty, calculate new size from measured text size
             if (textBorder != null && textBlock != null)
