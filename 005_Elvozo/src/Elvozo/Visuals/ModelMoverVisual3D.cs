@@ -442,9 +442,9 @@ namespace Elvozo.Visuals
         /// Identifies the ModelMoverVisual3D.AxisLength dependency property.
         /// </summary>
         public static readonly DependencyProperty AxisLengthProperty =
-            DependencyProperty.Register("AxisLength", typeof(double), typeof(ModelMoverVisual3D), new PropertyMetadata(100.0, AxiWidthPropertyChangedCallback));
+            DependencyProperty.Register("AxisLength", typeof(double), typeof(ModelMoverVisual3D), new PropertyMetadata(100.0, AxisLengthPropertyChangedCallback));
 
-        private static void AxiWidthPropertyChangedCallback(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        private static void AxisLengthPropertyChangedCallback(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             var modelMoverVisual3D = (ModelMoverVisual3D)d;
             var axisLength = (double)e.NewValue;
@@ -485,9 +485,9 @@ namespace Elvozo.Visuals
         /// Identifies the ModelMoverVisual3D.AxisRadius dependency property.
         /// </summary>
         public static readonly DependencyProperty AxisRadiusProperty =
-            DependencyProperty.Register("AxisRadius", typeof(double), typeof(ModelMoverVisual3D), new PropertyMetadata(2.0, AxiHeightPropertyChangedCallback));
+            DependencyProperty.Register("AxisRadius", typeof(double), typeof(ModelMoverVisual3D), new PropertyMetadata(2.0, AxisRadiusPropertyChangedCallback));
 
-        private static void AxiHeightPropertyChangedCallback(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        private static void AxisRadiusPropertyChangedCallback(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             var modelMoverVisual3D = (ModelMoverVisual3D)d;
             var axisRadius = (double)e.NewValue;
@@ -527,9 +527,9 @@ namespace Elvozo.Visuals
         /// Identifies the ModelMoverVisual3D.AxisArrowRadius dependency property.
         /// </summary>
         public static readonly DependencyProperty AxisArrowRadiusProperty =
-            DependencyProperty.Register("AxisArrowRadius", typeof(double), typeof(ModelMoverVisual3D), new PropertyMetadata(6.0, ArrowHeadHeightPropertyChangedCallback));
+            DependencyProperty.Register("AxisArrowRadius", typeof(double), typeof(ModelMoverVisual3D), new PropertyMetadata(6.0, AxisArrowRadiusPropertyChangedCallback));
 
-        private static void ArrowHeadHeightPropertyChangedCallback(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        private static void AxisArrowRadiusPropertyChangedCallback(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             var modelMoverVisual3D = (ModelMoverVisual3D)d;
             var axisArrowRadius = (double)e.NewValue;
