@@ -68,10 +68,10 @@ namespace Elvozo.Visuals
 
         private static void PositionChangedCallback(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            var scalableAxis    = (ModelScalarVisual3D)d;
+            var modelScalarVisual3D = (ModelScalarVisual3D)d;
             var newPositionValue = (Point3D)e.NewValue;
 
-            scalableAxis.UpdatePosition(newPositionValue);
+            modelScalarVisual3D.UpdatePosition(newPositionValue);
         }
 
 
@@ -88,11 +88,11 @@ namespace Elvozo.Visuals
 
         private static void XAxisColorChangedCallback(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            var scalableAxis = (ModelScalarVisual3D)d;
+            var modelScalarVisual3D = (ModelScalarVisual3D)d;
             var newColor     = (Color)e.NewValue;
 
-            if (scalableAxis._xScalableAxis != null)
-                scalableAxis._xScalableAxis.Color = newColor;
+            if (modelScalarVisual3D._xScalableAxis != null)
+                modelScalarVisual3D._xScalableAxis.Color = newColor;
         }
 
         // Dependency Property
@@ -108,11 +108,11 @@ namespace Elvozo.Visuals
 
         private static void YAxisColorChangedCallback(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            var scalableAxis = (ModelScalarVisual3D)d;
+            var modelScalarVisual3D = (ModelScalarVisual3D)d;
             var newColor     = (Color)e.NewValue;
 
-            if (scalableAxis._yScalableAxis != null)
-                scalableAxis._yScalableAxis.Color = newColor;
+            if (modelScalarVisual3D._yScalableAxis != null)
+                modelScalarVisual3D._yScalableAxis.Color = newColor;
         }
 
         // Dependency Property
@@ -128,11 +128,11 @@ namespace Elvozo.Visuals
 
         private static void ZAxisColorChangedCallback(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            var scalableAxis = (ModelScalarVisual3D)d;
+            var modelScalarVisual3D = (ModelScalarVisual3D)d;
             var newColor     = (Color)e.NewValue;
 
-            if (scalableAxis._zScalableAxis != null)
-                scalableAxis._zScalableAxis.Color = newColor;
+            if (modelScalarVisual3D._zScalableAxis != null)
+                modelScalarVisual3D._zScalableAxis.Color = newColor;
         }
 
         // Dependency Property
@@ -148,11 +148,11 @@ namespace Elvozo.Visuals
 
         private static void CenterBoxColorChangedCallback(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            var scalableAxis = (ModelScalarVisual3D)d;
+            var modelScalarVisual3D = (ModelScalarVisual3D)d;
             var newColor     = (Color)e.NewValue;
 
-            if (scalableAxis._centerBoxScalableAxis != null)
-                scalableAxis._centerBoxScalableAxis.Color = newColor;
+            if (modelScalarVisual3D._centerBoxScalableAxis != null)
+                modelScalarVisual3D._centerBoxScalableAxis.Color = newColor;
         }
 
         // Dependency Property
@@ -168,10 +168,10 @@ namespace Elvozo.Visuals
 
         private static void IsCenterBoxShownChangedCallback(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            var scalableAxis = (ModelScalarVisual3D)d;
+            var modelScalarVisual3D = (ModelScalarVisual3D)d;
             var newBoxCenterVisibility = (bool)e.NewValue;
 
-            var centerBoxScalableAxis = scalableAxis._centerBoxScalableAxis;
+            var centerBoxScalableAxis = modelScalarVisual3D._centerBoxScalableAxis;
             if (centerBoxScalableAxis == null)
                 return;
 
@@ -180,9 +180,9 @@ namespace Elvozo.Visuals
             if (newBoxCenterVisibility)
             {
                 // Show box center
-                if (!scalableAxis.Children.Contains(centerBoxAxisElement))
+                if (!modelScalarVisual3D.Children.Contains(centerBoxAxisElement))
                 {
-                    scalableAxis.Children.Insert(0, centerBoxAxisElement);
+                    modelScalarVisual3D.Children.Insert(0, centerBoxAxisElement);
 
                     // on first call the GeometryModel3D has no MaterialBrush set so we need to recalculate the Visual
                     centerBoxAxisElement.Visibility = Visibility.Hidden; // Set to Hidden to not be visible while MaterialBrush is still not defined
@@ -216,21 +216,21 @@ namespace Elvozo.Visuals
 
         private static void IsXAxisShownChangedCallback(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            var scalableAxis = (ModelScalarVisual3D)d;
-            var newRotationAxisVisibility = (bool)e.NewValue;
+            var modelScalarVisual3D = (ModelScalarVisual3D)d;
+            var newAxisVisibility = (bool)e.NewValue;
 
-            var xScalableAxis = scalableAxis._xScalableAxis;
+            var xScalableAxis = modelScalarVisual3D._xScalableAxis;
             if (xScalableAxis == null)
                 return;
 
             var xAxisAxisElement = xScalableAxis.AxisElement3D;
 
-            if (newRotationAxisVisibility)
+            if (newAxisVisibility)
             {
                 // Show X Axis
-                if (!scalableAxis.Children.Contains(xAxisAxisElement))
+                if (!modelScalarVisual3D.Children.Contains(xAxisAxisElement))
                 {
-                    scalableAxis.Children.Insert(0, xAxisAxisElement);
+                    modelScalarVisual3D.Children.Insert(0, xAxisAxisElement);
 
                     // on first call the GeometryModel3D has no MaterialBrush set so we need to recalculate the Visual
                     xAxisAxisElement.Visibility = Visibility.Hidden; // Set to Hidden to not be visible while MaterialBrush is still not defined
@@ -264,21 +264,21 @@ namespace Elvozo.Visuals
 
         private static void IsYAxisShownChangedCallback(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            var scalableAxis = (ModelScalarVisual3D)d;
-            var newRotationAxisVisibility = (bool)e.NewValue;
+            var modelScalarVisual3D = (ModelScalarVisual3D)d;
+            var newAxisVisibility = (bool)e.NewValue;
 
-            var yScalableAxis = scalableAxis._yScalableAxis;
+            var yScalableAxis = modelScalarVisual3D._yScalableAxis;
             if (yScalableAxis == null)
                 return;
 
             var yAxisAxisElement = yScalableAxis.AxisElement3D;
 
-            if (newRotationAxisVisibility)
+            if (newAxisVisibility)
             {
                 // Show Y Axis
-                if (!scalableAxis.Children.Contains(yAxisAxisElement))
+                if (!modelScalarVisual3D.Children.Contains(yAxisAxisElement))
                 {
-                    scalableAxis.Children.Insert(0, yAxisAxisElement);
+                    modelScalarVisual3D.Children.Insert(0, yAxisAxisElement);
 
                     // on first call the GeometryModel3D has no MaterialBrush set so we need to recalculate the Visual
                     yAxisAxisElement.Visibility = Visibility.Hidden; // Set to Hidden to not be visible while MaterialBrush is still not defined
@@ -312,21 +312,21 @@ namespace Elvozo.Visuals
 
         private static void IsZAxisShownChangedCallback(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            var scalableAxis = (ModelScalarVisual3D)d;
-            var newRotationAxisVisibility = (bool)e.NewValue;
+            var modelScalarVisual3D = (ModelScalarVisual3D)d;
+            var newAxisVisibility = (bool)e.NewValue;
 
-            var zScalableAxis = scalableAxis._zScalableAxis;
+            var zScalableAxis = modelScalarVisual3D._zScalableAxis;
             if (zScalableAxis == null)
                 return;
 
             var zAxisAxisElement = zScalableAxis.AxisElement3D;
 
-            if (newRotationAxisVisibility)
+            if (newAxisVisibility)
             {
                 // Show Z Axis
-                if (!scalableAxis.Children.Contains(zAxisAxisElement))
+                if (!modelScalarVisual3D.Children.Contains(zAxisAxisElement))
                 {
-                    scalableAxis.Children.Insert(0, zAxisAxisElement);
+                    modelScalarVisual3D.Children.Insert(0, zAxisAxisElement);
 
                     // on first call the GeometryModel3D has no MaterialBrush set so we need to recalculate the Visual
                     zAxisAxisElement.Visibility = Visibility.Hidden; // Set to Hidden to not be visible while MaterialBrush is still not defined
@@ -361,17 +361,17 @@ namespace Elvozo.Visuals
 
         private static void AxisLengthChangedCallback(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            var scalableAxis = (ModelScalarVisual3D)d;
+            var modelScalarVisual3D = (ModelScalarVisual3D)d;
             var newAxisLength       = (double)e.NewValue;
 
-            if (scalableAxis._xScalableAxis != null)
-                scalableAxis._xScalableAxis.Length = newAxisLength;
+            if (modelScalarVisual3D._xScalableAxis != null)
+                modelScalarVisual3D._xScalableAxis.Length = newAxisLength;
 
-            if (scalableAxis._yScalableAxis != null)
-                scalableAxis._yScalableAxis.Length = newAxisLength;
+            if (modelScalarVisual3D._yScalableAxis != null)
+                modelScalarVisual3D._yScalableAxis.Length = newAxisLength;
 
-            if (scalableAxis._zScalableAxis != null)
-                scalableAxis._zScalableAxis.Length = newAxisLength;
+            if (modelScalarVisual3D._zScalableAxis != null)
+                modelScalarVisual3D._zScalableAxis.Length = newAxisLength;
         }
 
         // Dependency Property
@@ -387,17 +387,17 @@ namespace Elvozo.Visuals
 
         private static void InnerBoxWidthChangedCallback(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            var scalableAxis = (ModelScalarVisual3D)d;
+            var modelScalarVisual3D = (ModelScalarVisual3D)d;
             var newInnerBoxWidth       = (double)e.NewValue;
 
-            if (scalableAxis._xScalableAxis != null)
-                scalableAxis._xScalableAxis.StartBoxWidth = newInnerBoxWidth;
+            if (modelScalarVisual3D._xScalableAxis != null)
+                modelScalarVisual3D._xScalableAxis.StartBoxWidth = newInnerBoxWidth;
 
-            if (scalableAxis._yScalableAxis != null)
-                scalableAxis._yScalableAxis.StartBoxWidth = newInnerBoxWidth;
+            if (modelScalarVisual3D._yScalableAxis != null)
+                modelScalarVisual3D._yScalableAxis.StartBoxWidth = newInnerBoxWidth;
 
-            if (scalableAxis._zScalableAxis != null)
-                scalableAxis._zScalableAxis.StartBoxWidth = newInnerBoxWidth;
+            if (modelScalarVisual3D._zScalableAxis != null)
+                modelScalarVisual3D._zScalableAxis.StartBoxWidth = newInnerBoxWidth;
         }
 
         // Dependency Property
@@ -413,17 +413,17 @@ namespace Elvozo.Visuals
 
         private static void OuterBoxWidthChangedCallback(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            var scalableAxis = (ModelScalarVisual3D)d;
+            var modelScalarVisual3D = (ModelScalarVisual3D)d;
             var newOuterBoxWidth       = (double)e.NewValue;
 
-            if (scalableAxis._xScalableAxis != null)
-                scalableAxis._xScalableAxis.EndBoxWidth = newOuterBoxWidth;
+            if (modelScalarVisual3D._xScalableAxis != null)
+                modelScalarVisual3D._xScalableAxis.EndBoxWidth = newOuterBoxWidth;
 
-            if (scalableAxis._yScalableAxis != null)
-                scalableAxis._yScalableAxis.EndBoxWidth = newOuterBoxWidth;
+            if (modelScalarVisual3D._yScalableAxis != null)
+                modelScalarVisual3D._yScalableAxis.EndBoxWidth = newOuterBoxWidth;
 
-            if (scalableAxis._zScalableAxis != null)
-                scalableAxis._zScalableAxis.EndBoxWidth = newOuterBoxWidth;
+            if (modelScalarVisual3D._zScalableAxis != null)
+                modelScalarVisual3D._zScalableAxis.EndBoxWidth = newOuterBoxWidth;
         }
 
         // Dependency Property
@@ -439,11 +439,11 @@ namespace Elvozo.Visuals
 
         private static void CenterBoxWidthChangedCallback(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            var scalableAxis = (ModelScalarVisual3D)d;
+            var modelScalarVisual3D = (ModelScalarVisual3D)d;
             var newAxisEndBoxWidth       = (double)e.NewValue;
 
-            if (scalableAxis._centerBoxScalableAxis != null)
-                scalableAxis._centerBoxScalableAxis.EndBoxWidth = newAxisEndBoxWidth;
+            if (modelScalarVisual3D._centerBoxScalableAxis != null)
+                modelScalarVisual3D._centerBoxScalableAxis.EndBoxWidth = newAxisEndBoxWidth;
         }
 
         // Dependency Property
@@ -459,11 +459,11 @@ namespace Elvozo.Visuals
 
         private static void CenterBoxScaleScreenDirectionChangedCallback(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            var scalableAxis = (ModelScalarVisual3D)d;
+            var modelScalarVisual3D = (ModelScalarVisual3D)d;
             var newScreenDirection = (Vector)e.NewValue;
 
-            if (scalableAxis._centerBoxScalableAxis != null)
-                scalableAxis._centerBoxScalableAxis.CenterBoxScaleScreenDirection = newScreenDirection;
+            if (modelScalarVisual3D._centerBoxScalableAxis != null)
+                modelScalarVisual3D._centerBoxScalableAxis.CenterBoxScaleScreenDirection = newScreenDirection;
         }
 
 
