@@ -129,7 +129,7 @@ public class AxesBoxVisual3D : ContentVisual3D, IDisposable
 
     private Viewport3D _usedViewport3D;
 
-    private bool _isUsedViewport3DSubscribed;
+    private bool _subscribeViewport3DIfCameraIsNull;
 
     private BaseAxisWithLabelsVisual3D[] _allAxes;
 
@@ -1443,7 +1443,7 @@ public class AxesBoxVisual3D : ContentVisual3D, IDisposable
 
         _usedCamera.CameraChanged -= new BaseCamera.CameraChangedRoutedEventHandler(OnCameraChanged);
         _usedCamera = null;
-        _isUsedViewport3DSubscribed = false;
+        _subscribeViewport3DIfCameraIsNull = false;
     }
 
     private void SubscribeToViewport3DSizeChanged()
@@ -1452,7 +1452,7 @@ public class AxesBoxVisual3D : ContentVisual3D, IDisposable
         if (_usedViewport3D != null)
             UnSubscribeToViewport3DSizeChanged();
 
-        _isUsedViewport3DSubscribed = true;
+        _subscribeViewport3DIfCameraIsNull = true;
 
         BaseCamera camera = Camera;
         if (camera != null)
@@ -1463,7 +1463,7 @@ public class AxesBoxVisual3D : ContentVisual3D, IDisposable
                 viewport3D.SizeChanged += Viewport3D_SizeChanged;
                 _usedViewport3D = viewport3D;
 
-                _isUsedViewport3DSubscribed = false;
+                _subscribeViewport3DIfCameraIsNull = false;
             }
         }
     }
@@ -1484,7 +1484,7 @@ public class AxesBoxVisual3D : ContentVisual3D, IDisposable
 
     private void OnCameraChanged(object sender, CameraChangedRoutedEventArgs e)
     {
-        if (_isUsedViewport3DSubscribed)
+        if (_subscribeViewport3DIfCameraIsNull)
             // try to subscribe again
             SubscribeToViewport3DSizeChanged();
 
