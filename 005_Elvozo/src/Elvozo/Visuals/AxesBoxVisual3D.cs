@@ -957,10 +957,10 @@ public class AxesBoxVisual3D : ContentVisual3D, IDisposable
             for (var i = 0; i < 4; i++)
             {
                 AxisEdge wallInfo = _boxWallsInfos[i];
-                Point3D wallCenterPoint = _boxCorners[wallInfo.startCornerIndex];
-                Point3D boxCornerPosition = _boxCorners[wallInfo.endCornerIndex];
-                Point3D wallLastPoint = new Point3D((wallCenterPoint.X + boxCornerPosition.X) * 0.5, (wallCenterPoint.Y + boxCornerPosition.Y) * 0.5, (wallCenterPoint.Z + boxCornerPosition.Z) * 0.5); // middle point             
-                wallInfo.distanceSquared = (cameraPosition - wallLastPoint).LengthSquared;
+                Point3D wallStartPoint = _boxCorners[wallInfo.startCornerIndex];
+                Point3D wallEndPoint = _boxCorners[wallInfo.endCornerIndex];
+                Point3D wallCenterPoint = new Point3D((wallStartPoint.X + wallEndPoint.X) * 0.5, (wallStartPoint.Y + wallEndPoint.Y) * 0.5, (wallStartPoint.Z + wallEndPoint.Z) * 0.5); // middle point             
+                wallInfo.distanceSquared = (cameraPosition - wallCenterPoint).LengthSquared;
             }
 
             Array.Sort(_boxWallsInfos, AxisEdge.CompareByDistance);
