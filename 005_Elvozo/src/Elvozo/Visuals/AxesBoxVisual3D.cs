@@ -1078,7 +1078,7 @@ public class AxesBoxVisual3D : ContentVisual3D, IDisposable
             ZAxis2.AxisStartPosition = _boxCorners[_cameraFarestCornerIndex];
             ZAxis2.AxisEndPosition = _boxBackCorners[_cameraFarestCornerIndex];
 
-            int nextCornerIndex, otherEndCorner;
+            int firstWallIndex, secondWallIndex;
             if (usedStrategy == AxisShowingStrategies.LeftmostAxis)
             {
                 if (forceUpdate)
@@ -1087,15 +1087,15 @@ public class AxesBoxVisual3D : ContentVisual3D, IDisposable
                     ZAxis2.IsVisible = false;
                 }
 
-                int wallIndex1 = minimumCornerIndex;
-                int wallIndex2 = (minimumCornerIndex + 1) % 4;
+                int cornerIndex1 = minimumCornerIndex;
+                int cornerIndex2 = (minimumCornerIndex + 1) % 4;
 
-                nextCornerIndex = AxisEdge.FindEdgeIndex(_boxWallsInfos, wallIndex1, wallIndex2);
+                firstWallIndex = AxisEdge.FindEdgeIndex(_boxWallsInfos, cornerIndex1, cornerIndex2);
 
-                wallIndex1 = wallIndex2;
-                wallIndex2 = (wallIndex1 + 1) % 4;
+                cornerIndex1 = cornerIndex2;
+                cornerIndex2 = (cornerIndex1 + 1) % 4;
 
-                otherEndCorner = AxisEdge.FindEdgeIndex(_boxWallsInfos, wallIndex1, wallIndex2);
+                secondWallIndex = AxisEdge.FindEdgeIndex(_boxWallsInfos, cornerIndex1, cornerIndex2);
             }
             else
             {
@@ -1105,28 +1105,28 @@ public class AxesBoxVisual3D : ContentVisual3D, IDisposable
                     ZAxis2.IsVisible = true;
                 }
 
-                int wallIndex1 = maximumCornerIndex;
-                int wallIndex2 = (maximumCornerIndex + 3) % 4;
+                int cornerIndex1 = maximumCornerIndex;
+                int cornerIndex2 = (maximumCornerIndex + 3) % 4;
 
-                nextCornerIndex = AxisEdge.FindEdgeIndex(_boxWallsInfos, wallIndex1, wallIndex2);
+                firstWallIndex = AxisEdge.FindEdgeIndex(_boxWallsInfos, cornerIndex1, cornerIndex2);
 
-                wallIndex1 = wallIndex2;
-                wallIndex2 = (wallIndex1 + 3) % 4;
+                cornerIndex1 = cornerIndex2;
+                cornerIndex2 = (cornerIndex1 + 3) % 4;
 
-                otherEndCorner = AxisEdge.FindEdgeIndex(_boxWallsInfos, wallIndex1, wallIndex2);
+                secondWallIndex = AxisEdge.FindEdgeIndex(_boxWallsInfos, cornerIndex1, cornerIndex2);
             }
 
             // Set XAxis
             int xWallIndex, yWallIndex;
-            if (_boxWallsInfos[nextCornerIndex].isAlongX)
+            if (_boxWallsInfos[firstWallIndex].isAlongX)
             {
-                xWallIndex = nextCornerIndex;
-                yWallIndex = otherEndCorner;
+                xWallIndex = firstWallIndex;
+                yWallIndex = secondWallIndex;
             }
             else
             {
-                xWallIndex = otherEndCorner;
-                yWallIndex = nextCornerIndex;
+                xWallIndex = secondWallIndex;
+                yWallIndex = firstWallIndex;
             }
 
             XAxis1.AxisStartPosition = _boxCorners[_boxWallsInfos[xWallIndex].startCornerIndex];
