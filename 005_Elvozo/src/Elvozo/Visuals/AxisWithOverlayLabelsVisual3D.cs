@@ -378,21 +378,21 @@ public class AxisWithOverlayLabelsVisual3D : BaseAxisWithLabelsVisual3D
                     continue;
                 }
 
-                double textBlockYValue = projectedMajorTickPosition.X;
+                double textBlockXValue = projectedMajorTickPosition.X;
                 if (isOnOverlay)
                 {
                     if (renderRight)
                     {
-                        textBlockYValue += majorTickLength;
+                        textBlockXValue += majorTickLength;
                     }
                     else
                     {
-                        textBlockYValue -= majorTickLength;
+                        textBlockXValue -= majorTickLength;
                     }
 
                     if (majorTickLine != null)
                     {
-                        majorTickLine.X1 = textBlockYValue;
+                        majorTickLine.X1 = textBlockXValue;
                         majorTickLine.X2 = projectedMajorTickPosition.X;
                         majorTickLine.Y1 = projectedMajorTickPosition.Y;
                         majorTickLine.Y2 = projectedMajorTickPosition.Y;
@@ -404,13 +404,13 @@ public class AxisWithOverlayLabelsVisual3D : BaseAxisWithLabelsVisual3D
                     double labelStartXValue;
                     if (renderRight)
                     {
-                        labelStartXValue = textBlockYValue;
+                        labelStartXValue = textBlockXValue;
                         if (isOnOverlay)
                             labelStartXValue += labelsPadding;
                     }
                     else
                     {
-                        labelStartXValue = textBlockYValue - labelTextBlock.DesiredSize.Width;
+                        labelStartXValue = textBlockXValue - labelTextBlock.DesiredSize.Width;
                         if (isOnOverlay)
                             labelStartXValue -= labelsPadding;
                     }
@@ -448,9 +448,9 @@ public class AxisWithOverlayLabelsVisual3D : BaseAxisWithLabelsVisual3D
         if (!isOverlayElementsCreated)
             OnTicksPositionsChanged();
 
-        var axisStartWorldPosition = camera.Point3DTo2D(AxisStartPosition);
-        var axisEndWorldPosition   = camera.Point3DTo2D(AxisEndPosition);
-        var axisVector             = axisEndWorldPosition - axisStartWorldPosition;
+        var axisStartScreenPosition = camera.Point3DTo2D(AxisStartPosition);
+        var axisEndScreenPosition   = camera.Point3DTo2D(AxisEndPosition);
+        var axisVector             = axisEndScreenPosition - axisStartScreenPosition;
         axisVector.Normalize();
 
         var projectedAxisStartValueCenterPointOrigin  = camera.Point3DTo2D(axisStartValuesCenterPoint);
