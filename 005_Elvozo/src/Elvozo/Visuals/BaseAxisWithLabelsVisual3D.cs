@@ -1067,14 +1067,14 @@ public abstract class BaseAxisWithLabelsVisual3D : ContentVisual3D
         
         for (int i = 0; i < majorTickValues.Count; i++)
         {
-            double specialTickValue = majorTickValues[i];
+            double majorTickValue = majorTickValues[i];
 
-            double relativeValue = (specialTickValue - minimumValue) / valuesRange;
-            var specialTickStartPosition = _startPosition + (lineVector * relativeValue);
-            var specialTickEndPosition = specialTickStartPosition + (rightDirectionVector3D * majorTicksLength * (1 + labelPadding));
+            double relativeValue = (majorTickValue - minimumValue) / valuesRange;
+            var majorTickStartPosition = _startPosition + (lineVector * relativeValue);
+            var valueLabelPosition = majorTickStartPosition + (rightDirectionVector3D * majorTicksLength * (1 + labelPadding));
 
-            majorTickPositions.Add(specialTickStartPosition);
-            valueLabelPositions.Add(specialTickEndPosition);
+            majorTickPositions.Add(majorTickStartPosition);
+            valueLabelPositions.Add(valueLabelPosition);
             
             if (relativeValue < 0 || relativeValue > 1)
                 continue;
@@ -1082,8 +1082,8 @@ public abstract class BaseAxisWithLabelsVisual3D : ContentVisual3D
             if (MathUtils.IsZero(majorTicksLength))
                 continue;
             
-            var endPosition = specialTickStartPosition + (rightDirectionVector3D * majorTicksLength);
-            ticksMultiLineVisual3DPositions.Add(specialTickStartPosition);
+            var endPosition = majorTickStartPosition + (rightDirectionVector3D * majorTicksLength);
+            ticksMultiLineVisual3DPositions.Add(majorTickStartPosition);
             ticksMultiLineVisual3DPositions.Add(endPosition);
         }
 
