@@ -181,14 +181,14 @@ public class PlaneMesh3D : IMesh3D
             localY += heightStep;
         }
 
-        for (int xi = 0; xi < _heightSegments - 1; xi++)
+        for (int yi = 0; yi < _heightSegments - 1; yi++)
         {
-            var rowOffset = _widthSegments * xi;
-            var nextRowOffset = _widthSegments * (xi + 1);
+            var rowOffset = _widthSegments * yi;
+            var nextRowOffset = _widthSegments * (yi + 1);
 
-            for (int yi = 0; yi < _widthSegments - 1; yi++)
+            for (int xi = 0; xi < _widthSegments - 1; xi++)
             {
-                var calculatedIndex = posIndex + yi;
+                var calculatedIndex = posIndex + xi;
 
                 triangleIndices.Add(calculatedIndex + rowOffset);
                 triangleIndices.Add(calculatedIndex + 1 + rowOffset);

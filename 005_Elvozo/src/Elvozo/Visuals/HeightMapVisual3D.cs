@@ -699,11 +699,11 @@ namespace Elvozo.Visuals
         
             var positions = new List<double>(heightValuesWidth * heightValuesHeight);
         
-            for (int z = 0; z < heightValuesWidth; z++)
+            for (int x = 0; x < heightValuesWidth; x++)
             {
-                for (int x = 0; x < heightValuesHeight; x++)
+                for (int z = 0; z < heightValuesHeight; z++)
                 {
-                    positions.Add(localHeightValues[z, x] * scale + offset);
+                    positions.Add(localHeightValues[x, z] * scale + offset);
                 }
             }
 
