@@ -74,13 +74,13 @@ namespace Elvozo.Meshes
 
         private void CreateTrapezoidGeometry()
         {
-            var tempPosition  = _topCenterPosition;
-            var tempPosition2 = _bottomCenterPosition;
+            var topCenterPosition  = _topCenterPosition;
+            var bottomCenterPosition = _bottomCenterPosition;
 
             var width  = _bottomSize.Width;
             var depth  = _bottomSize.Height;
-            var width1 = _topSize.Width;
-            var width2 = _topSize.Height;
+            var topWidth = _topSize.Width;
+            var topDepth = _topSize.Height;
 
             // we add incremental vertices, 3 of each.
             var meshGeometry = new MeshGeometry3D();
@@ -100,7 +100,7 @@ namespace Elvozo.Meshes
 
             // 1st trapezium vertex #1 - lower SW
 
-            position = tempPosition2 - (halfWidth * _sizeWidthVector3D) - (halfDepth * _sizeHeightVector3D); // position - (0.5 width x vector width) - (0.5 depth x vector height)
+            position = bottomCenterPosition - (halfWidth * _sizeWidthVector3D) - (halfDepth * _sizeHeightVector3D); // position - (0.5 width x vector width) - (0.5 depth x vector height)
             
             point3DCollection.Add(position);
             point3DCollection.Add(position);   // each corner is added 3 times - once for each side that uses it
@@ -111,7 +111,7 @@ namespace Elvozo.Meshes
             textureCoordinates.Add(vertexD);
 
             // 1nd trapezium vertex #2 - lower SE
-            position = tempPosition2 + (halfWidth * _sizeWidthVector3D) - (halfDepth * _sizeHeightVector3D); 
+            position = bottomCenterPosition + (halfWidth * _sizeWidthVector3D) - (halfDepth * _sizeHeightVector3D); 
             point3DCollection.Add(position);
             point3DCollection.Add(position);
             point3DCollection.Add(position);
@@ -121,7 +121,7 @@ namespace Elvozo.Meshes
             textureCoordinates.Add(vertexB);
 
             // 1st trapezium vertex #3 - upper SE
-            position = tempPosition2 + (halfWidth * _sizeWidthVector3D) + (halfDepth * _sizeHeightVector3D); 
+            position = bottomCenterPosition + (halfWidth * _sizeWidthVector3D) + (halfDepth * _sizeHeightVector3D); 
             point3DCollection.Add(position);
             point3DCollection.Add(position);
             point3DCollection.Add(position);
@@ -131,7 +131,7 @@ namespace Elvozo.Meshes
             textureCoordinates.Add(vertexB);
 
             // 1st trapezium vertex #4 - upper SW
-            position = tempPosition2 - (halfWidth * _sizeWidthVector3D) + (halfDepth * _sizeHeightVector3D); 
+            position = bottomCenterPosition - (halfWidth * _sizeWidthVector3D) + (halfDepth * _sizeHeightVector3D); 
             point3DCollection.Add(position);
             point3DCollection.Add(position);
             point3DCollection.Add(position);
@@ -142,9 +142,9 @@ namespace Elvozo.Meshes
 
 
             // 2st trapezium vertex #1 - lower SW
-            halfWidth = width1 * 0.5;
-            halfDepth = width2 * 0.5;
-            position = tempPosition - (halfWidth * _sizeWidthVector3D) - (halfDepth * _sizeHeightVector3D);
+            halfWidth = topWidth * 0.5;
+            halfDepth = topDepth * 0.5;
+            position = topCenterPosition - (halfWidth * _sizeWidthVector3D) - (halfDepth * _sizeHeightVector3D);
             point3DCollection.Add(position);
             point3DCollection.Add(position);
             point3DCollection.Add(position);
@@ -154,7 +154,7 @@ namespace Elvozo.Meshes
             textureCoordinates.Add(vertexC);
 
             // 2nd trapezium vertex #2 - lower SE
-            position = tempPosition + (halfWidth * _sizeWidthVector3D) - (halfDepth * _sizeHeightVector3D);
+            position = topCenterPosition + (halfWidth * _sizeWidthVector3D) - (halfDepth * _sizeHeightVector3D);
 
             point3DCollection.Add(position);
             point3DCollection.Add(position);
@@ -165,7 +165,7 @@ namespace Elvozo.Meshes
             textureCoordinates.Add(vertexA);
 
             // 2nd trapezium vertex #3 - upper SE
-            position = tempPosition + (halfWidth * _sizeWidthVector3D) + (halfDepth * _sizeHeightVector3D); 
+            position = topCenterPosition + (halfWidth * _sizeWidthVector3D) + (halfDepth * _sizeHeightVector3D); 
             point3DCollection.Add(position);
             point3DCollection.Add(position);
             point3DCollection.Add(position);
@@ -175,7 +175,7 @@ namespace Elvozo.Meshes
             textureCoordinates.Add(vertexA);
 
             // 2nd trapezium vertex #4 - upper SW
-            position = tempPosition - (halfWidth * _sizeWidthVector3D) + (halfDepth * _sizeHeightVector3D); 
+            position = topCenterPosition - (halfWidth * _sizeWidthVector3D) + (halfDepth * _sizeHeightVector3D); 
             point3DCollection.Add(position);
             point3DCollection.Add(position);
             point3DCollection.Add(position);
