@@ -151,14 +151,14 @@ namespace Elvozo.Utilities
                 if ((scaleToFill && (originalRatio < customRatio)) || (!scaleToFill && (originalRatio > customRatio)))
                 {
                     // stetch image horizontally
-                    var stretchedWidth = customRatio / originalRatio * customHeight;
-                    originalRect = new Rect(0, (customHeight - stretchedWidth) / 2, customWidth, stretchedWidth);
+                    var stretchedHeight = customRatio / originalRatio * customHeight;
+                    originalRect = new Rect(0, (customHeight - stretchedHeight) / 2, customWidth, stretchedHeight);
                 }
                 else
                 {
                     // stetch image vertically
-                    var stretchedHeight = (originalRatio / customRatio) * customWidth;
-                    originalRect = new Rect((customWidth - stretchedHeight) / 2, 0, stretchedHeight, customHeight);
+                    var stretchedWidth = (originalRatio / customRatio) * customWidth;
+                    originalRect = new Rect((customWidth - stretchedWidth) / 2, 0, stretchedWidth, customHeight);
                 }
 
                 customRect = new Rect(0, 0, customWidth, customHeight);
