@@ -1402,7 +1402,7 @@ public class Plane
         triangleIndicesCount -= triangleIndicesCount % 3; // If triangleIndicesCount is not multiple of 3, then
 
 
-        var epsilon = -this.CoplanarEpsilon;
+        var minusEpsilon = -this.CoplanarEpsilon;
 
 
         Plane plane;
@@ -1433,7 +1433,7 @@ public class Plane
 
             int indexInLists;
 
-            if (distance < epsilon)
+            if (distance < minusEpsilon)
             {
                 planeNegativePositionsCount++;
                 indexInLists = -planeNegativePositionsCount;
