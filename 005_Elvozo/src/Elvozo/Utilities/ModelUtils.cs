@@ -1243,8 +1243,8 @@ namespace Elvozo.Utilities
 
                 if (checkExclusionForGeometryModel != null)
                 {
-                    var excludeModel = checkExclusionForGeometryModel(originalGeometryModel);
-                    if (!excludeModel)
+                    var includeModel = checkExclusionForGeometryModel(originalGeometryModel);
+                    if (!includeModel)
                         return null;
                 }
 
