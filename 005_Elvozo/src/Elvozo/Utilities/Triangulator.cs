@@ -202,14 +202,14 @@ public class Triangulator
 
             if (polygonAnalyzer.IsClockwise)
             {
-                var rectPolygonAnaliyzerPair = new PolygonGroup()
+                var polygonGroup = new PolygonGroup()
                 {
                     bounds = polygonAnalyzer.BoundingBox,
                     outline = polygonAnalyzer,
                     holes = new List<PolygonAnalyzer>()
                 };
 
-                _renderPolygons.Add(rectPolygonAnaliyzerPair);
+                _renderPolygons.Add(polygonGroup);
             }
         }
 
@@ -266,14 +266,14 @@ public class Triangulator
                     // Add it as external polygon - and add all possible polygon holes to it
                     PolygonAnalyzer reversedPolygonAnalyzer = polygonAnalyzer.CreateReversedPolygonAnalyzer();
 
-                    var rectPolygonAnaliyzerPair = new PolygonGroup()
+                    var polygonGroup = new PolygonGroup()
                     {
                         bounds = reversedPolygonAnalyzer.BoundingBox,
                         outline = reversedPolygonAnalyzer,
                         holes = new List<PolygonAnalyzer>()
                     };
 
-                    _renderPolygons.Add(rectPolygonAnaliyzerPair);
+                    _renderPolygons.Add(polygonGroup);
                 }
 
                 containingPolygonIndices.Clear();
@@ -403,7 +403,7 @@ public class Triangulator
             {
                 foreach (PolygonAnalyzer unprocessedPolygonAnalyzer in unprocessedPolygonAnalyzers)
                 {
-                    var rectPolygonAnaliyzerPair = new PolygonGroup()
+                    var polygonGroup = new PolygonGroup()
                     {
                         bounds = unprocessedPolygonAnalyzer.BoundingBox,
                         outline = unprocessedPolygonAnalyzer,
@@ -411,7 +411,7 @@ public class Triangulator
                     };
 
                     // Add the new polygon to the list of pending polygons
-                    _renderPolygons.Add(rectPolygonAnaliyzerPair);
+                    _renderPolygons.Add(polygonGroup);
                 }
 
                 unprocessedPolygonAnalyzers.Clear();
@@ -447,14 +447,14 @@ public class Triangulator
             // Add the original polygon
             _renderPolygons = new List<PolygonGroup>();
 
-            var rectPolygonAnaliyzerPair = new PolygonGroup()
+            var polygonGroup = new PolygonGroup()
             {
                 bounds = _polygonAnalyzer.BoundingBox,
                 outline = _polygonAnalyzer,
                 holes = new List<PolygonAnalyzer>()
             };
 
-            _renderPolygons.Add(rectPolygonAnaliyzerPair);
+            _renderPolygons.Add(polygonGroup);
         }
 
         // Add the polygon hole
