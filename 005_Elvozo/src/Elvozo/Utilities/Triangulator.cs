@@ -148,7 +148,7 @@ public class Triangulator
 
         var polygonAnalyzers = new List<PolygonAnalyzer>(polygons.Length);
 
-        var maxClockwiseArea = double.MinValue;
+        var maxPolygonArea = double.MinValue;
 
         bool isMaxAreaPolygonClockwise = false;
         var clockwisePolygonsCount = 0;
@@ -164,9 +164,9 @@ public class Triangulator
             polygonAnalyzers.Add(polygonAnalyzer);
 
             var currentPolygonArea = Math.Abs(polygonAnalyzer.PolygonArea);
-            if (currentPolygonArea > maxClockwiseArea)
+            if (currentPolygonArea > maxPolygonArea)
             {
-                maxClockwiseArea = currentPolygonArea;
+                maxPolygonArea = currentPolygonArea;
                 isMaxAreaPolygonClockwise = polygonAnalyzer.IsClockwise;
             }
             
@@ -176,8 +176,8 @@ public class Triangulator
                 ccwisePolygonsCount++;
         }
 
-        // If isMaxPolygonClockwise is true, the polygon indices are already wound correctly
-        // If isMaxPolygonClockwise is false, then we need to wind polygons indices clockwise
+        // If isMaxAreaPolygonClockwise is true, the polygon indices are already wound correctly
+        // If isMaxAreaPolygonClockwise is false, then we need to wind polygons indices clockwise
         if (!isMaxAreaPolygonClockwise)
         {
             // The polygon indices are defined counter-clockwise
