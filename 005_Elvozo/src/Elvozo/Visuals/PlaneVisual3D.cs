@@ -234,7 +234,7 @@ public class PlaneVisual3D : BaseModelVisual3D
 
         if (UseMatrixTransform3D)
         {
-            GetOrientationVectors(ref planeLookDir, ref u, ref v);
+            SetTransformFromOrientationVectors(ref planeLookDir, ref u, ref v);
 
             _updatePropertiesInProgress = true;
         }
@@ -385,7 +385,7 @@ public class PlaneVisual3D : BaseModelVisual3D
         transformationMatrix3D.M44 = 1;
     }
 
-    private void GetOrientationVectors(ref Vector3D normalVector, ref Vector3D u, ref Vector3D v)
+    private void SetTransformFromOrientationVectors(ref Vector3D normalVector, ref Vector3D u, ref Vector3D v)
     {
         if (_standardPlaneMatrixTransform3D == null)
             return;
