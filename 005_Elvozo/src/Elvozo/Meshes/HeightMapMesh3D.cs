@@ -114,8 +114,8 @@ public class HeightMapMesh3D : IMesh3D
             var gridCellSizeX  = _size.X / (dataWidth - 1);
             var gridCellSizeZ  = _size.Z / (dataDepth - 1);
             var minX           = _centerPosition.X - _size.X / 2;
-            var useDepth       = _size.Y;
-            var useCenterDepth = _centerPosition.Y;
+            var sizeY          = _size.Y;
+            var centerY        = _centerPosition.Y;
 
             var x = minX;
 
@@ -125,7 +125,7 @@ public class HeightMapMesh3D : IMesh3D
 
                 for (var j = 0; j < dataDepth; j++)
                 {
-                    positions.Add(new Point3D(x, (newHeightData[i, j] * useDepth) + useCenterDepth, z));
+                    positions.Add(new Point3D(x, (newHeightData[i, j] * sizeY) + centerY, z));
                     z += gridCellSizeZ;
                 }
 
@@ -229,8 +229,8 @@ public class HeightMapMesh3D : IMesh3D
         var triangleIndices = new Int32Collection((dataWidth - 1) * (dataDepth - 1) * 2 * 3); // 2*3 for two triangles for each quad
 
         var minX = _centerPosition.X - _size.X / 2;
-        var useDepth = _size.Y;
-        var useCenterDepth = _centerPosition.Y;
+        var sizeY = _size.Y;
+        var centerY = _centerPosition.Y;
 
         var x = minX;
 
@@ -242,7 +242,7 @@ public class HeightMapMesh3D : IMesh3D
             {
                 var height = _heightData[i, j];
 
-                positions.Add(new Point3D(x, (height * useDepth) + useCenterDepth, z));
+                positions.Add(new Point3D(x, (height * sizeY) + centerY, z));
 
                 z += gridCellSizeZ;
             }
