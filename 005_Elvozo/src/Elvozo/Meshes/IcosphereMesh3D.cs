@@ -168,7 +168,7 @@ public class IcosphereMesh3D : IMesh3D
                     var ipp1 = tris[i + jp1];
                     var tci = texureCoordinates[ip];
                     var tcip1 = texureCoordinates[ipp1];
-                    if (System.Math.Abs(Convert.ToDouble(tci.X) - Convert.ToDouble(tcip1.X)) > 0.5)
+                    if (System.Math.Abs(tci.X - tcip1.X) > 0.5)
                     {
                         int sharedIndex;
                         Point duplicatedCoord;

@@ -937,11 +937,8 @@ namespace Elvozo.Utilities
                 return parent;
 
 
-            var parentTr = (Transform3D)parent;
-            var childTr = (Transform3D)child;
-
-            var childMatrix = childTr.Value;
-            var matrix = parentTr.Value;
+            var childMatrix = child.Value;
+            var matrix = parent.Value;
 
             childMatrix.Append(matrix);
 

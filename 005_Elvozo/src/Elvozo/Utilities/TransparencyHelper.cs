@@ -75,7 +75,7 @@ public static class TransparencyHelper
                     if (solidColorBrush.Opacity < 1.0)
                         opacity = solidColorBrush.Opacity;
                     else if (solidColorBrush.Color.A < 255)
-                        opacity = (double)(solidColorBrush.Color.A / 255.0);
+                        opacity = solidColorBrush.Color.A / 255.0;
                 }
             }
         }

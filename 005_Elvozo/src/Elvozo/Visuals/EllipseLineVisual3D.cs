@@ -98,7 +98,7 @@ namespace Elvozo.Visuals
 
             ArcPointGenerator.AppendArcPoints(CenterPosition, normalVector, WidthDirection, Width * 0.5, Height * 0.5, 0, 360, segments, _positions);
 
-            base.Content = (Model3D)Line3DFactory.CreateLines(_positions, LineThickness, LineColor, true, false, LineCap.Flat, LineCap.Flat, 0, 2.0, false, this, null);
+            base.Content = Line3DFactory.CreateLines(_positions, LineThickness, LineColor, true, false, LineCap.Flat, LineCap.Flat, 0, 2.0, false, this, null);
 
             if (IsSoftwareGeneratedMesh)
                 this.OnGeometryChanged();

@@ -453,7 +453,7 @@ namespace Elvozo.Visuals
                 lineMesh = Line3DFactory.CreateClosedBoxLines(centerPosition - widthDir * size.Width / 2 + heightDir * size.Height / 2, size, widthDir, heightDir, lineThickness, lineColor,
                                                               lineCountZ: 4,
                                                               isScreenSpaceLine: false,
-                                                              parentVisual3D: (BaseVisual3D)this, baseLine3D: null);
+                                                              parentVisual3D: this, baseLine3D: null);
 
                 if (IsSoftwareGeneratedMesh)
                     lineMesh.Material = GetMeshMaterial(isMajor);
