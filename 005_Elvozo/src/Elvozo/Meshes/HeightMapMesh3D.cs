@@ -205,9 +205,7 @@ public class HeightMapMesh3D : IMesh3D
         {
             if (!_isDefaultGeometry)
             {
-                var v = new PlaneMesh3D(_centerPosition, Elvozo.Common.Constants.UpVector, new Vector3D(0, 0, -1), new Size(_size.X, _size.Z), 1, 1);
-
-                _geometry = v.Geometry;
+                _geometry = new PlaneMesh3D(_centerPosition, Elvozo.Common.Constants.UpVector, new Vector3D(0, 0, -1), new Size(_size.X, _size.Z), 1, 1).Geometry;
                 _isDefaultGeometry = true;
             }
 

@@ -56,8 +56,7 @@ namespace Elvozo.Utilities
                 newZ -= halfSizeZ;
 
 
-            var translateVector = new Vector3D(newX, newY, newZ);
-            return translateVector;
+            return new Vector3D(newX, newY, newZ);
         }
 
         /// <summary>
@@ -942,9 +941,7 @@ namespace Elvozo.Utilities
 
             childMatrix.Append(matrix);
 
-            var newTransform = new MatrixTransform3D(childMatrix);
-
-            return newTransform;
+            return new MatrixTransform3D(childMatrix);
         }
 
         /// <summary>

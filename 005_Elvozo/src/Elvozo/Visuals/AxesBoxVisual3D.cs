@@ -806,8 +806,7 @@ public class AxesBoxVisual3D : ContentVisual3D, IDisposable
         {
             var newAxis = new AxisWithOverlayLabelsVisual3D();
 
-            var axisWithOverlayLabelsVisual3D = newAxis;
-            axisWithOverlayLabelsVisual3D.OverlayCanvas = overlayCanvas;
+            newAxis.OverlayCanvas = overlayCanvas;
 
             _allAxes[i].CloneInt(newAxis);
 

@@ -324,8 +324,6 @@ public class BoxVisual3D : BaseModelVisual3D
 		if (_innerMatrixTransform == null)
 			return;
 
-		var size = Size;
-
 		// we update only offset part - scale is kept
 		_innerMatrix.OffsetX = value.X; // m41 - offsetX
 		_innerMatrix.OffsetY = value.Y; // m42 - offsetY

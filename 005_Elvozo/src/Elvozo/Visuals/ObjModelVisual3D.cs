@@ -421,10 +421,8 @@ public class ObjModelVisual3D : BaseVisual3D, IUriContext
             RefreshTransforms();
 
             // Put the loaded model into a new Model3DGroup that holds the model transformations
-            Model3D tmpModel3D = _loadedModel3D;
-
             var newModel3DGroup = new Model3DGroup();
-            newModel3DGroup.Children.Add(tmpModel3D);
+            newModel3DGroup.Children.Add(_loadedModel3D);
             newModel3DGroup.Transform = modelTransformGroup;
 
             SetModel(newModel3DGroup);
