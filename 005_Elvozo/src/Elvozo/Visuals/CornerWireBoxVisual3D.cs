@@ -162,36 +162,36 @@ public class CornerWireBoxVisual3D : WireBoxVisual3D
         }
         
         
-        Point3DCollection topCorners = Line3DFactory.CreateBoxCorners(CenterPosition, size);
+        Point3DCollection boxEdgePositions = Line3DFactory.CreateBoxCorners(CenterPosition, size);
 
         // Create lines from the corners
-        var coordinates = new Point3DCollection(topCorners.Count * 2);
+        var coordinates = new Point3DCollection(boxEdgePositions.Count * 2);
         
-        for (var i = 0; i < topCorners.Count; i += 2)
+        for (var i = 0; i < boxEdgePositions.Count; i += 2)
         {
-            Point3D p1 = topCorners[i];
-            Point3D p2 = topCorners[i + 1];
+            Point3D p1 = boxEdgePositions[i];
+            Point3D p2 = boxEdgePositions[i + 1];
 
             var lineDirection = p2 - p1;
             var length = lineDirection.Length;
             lineDirection = lineDirection / length;
 
-            Point3D lines1, lines2;
+            Point3D lineEnd1, lineEnd2;
             if (isLineLengthPercent)
             {
-                lines1 = p1 + ((length * lineLength) * lineDirection);
-                lines2 = p2 - ((length * lineLength) * lineDirection);
+                lineEnd1 = p1 + ((length * lineLength) * lineDirection);
+                lineEnd2 = p2 - ((length * lineLength) * lineDirection);
             }
             else
             {
-                lines1 = p1 + (lineLength * lineDirection);
-                lines2 = p2 - (lineLength * lineDirection);
+                lineEnd1 = p1 + (lineLength * lineDirection);
+                lineEnd2 = p2 - (lineLength * lineDirection);
             }
 
             coordinates.Add(p1);
-            coordinates.Add(lines1);
+            coordinates.Add(lineEnd1);
 
-            coordinates.Add(lines2);
+            coordinates.Add(lineEnd2);
             coordinates.Add(p2);
         }
 
