@@ -387,11 +387,11 @@ public class MovablePlane
         // Use event position from _usedEventSource so that we avoid problems when viewport3D is child of scrollviewer (or similar)
         Point mousePosition = e.GetPosition(_usedEventSource);
 
-        var ok = CreatePlaneHit(mousePosition, out Point3D startPlanePosition);
+        var ok = CreatePlaneHit(mousePosition, out Point3D planeHitPosition);
         if (!ok)
             return;
 
-        var relativeMove3D = startPlanePosition - _firstHitPoint3D;
+        var relativeMove3D = planeHitPosition - _firstHitPoint3D;
 
         OnMovingCallback?.Invoke(relativeMove3D);
     }
