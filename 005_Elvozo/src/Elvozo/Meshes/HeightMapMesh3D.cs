@@ -114,8 +114,8 @@ public class HeightMapMesh3D : IMesh3D
             var gridCellSizeX  = _size.X / (dataWidth - 1);
             var gridCellSizeZ  = _size.Z / (dataDepth - 1);
             var minX           = _centerPosition.X - _size.X / 2;
-            var useDepth       = _size.Y;
-            var useCenterDepth = _centerPosition.Y;
+            var sizeY          = _size.Y;
+            var centerY        = _centerPosition.Y;
 
             var x = minX;
 
@@ -125,7 +125,7 @@ public class HeightMapMesh3D : IMesh3D
 
                 for (var j = 0; j < dataDepth; j++)
                 {
-                    positions.Add(new Point3D(x, (newHeightData[i, j] * useDepth) + useCenterDepth, z));
+                    positions.Add(new Point3D(x, (newHeightData[i, j] * sizeY) + centerY, z));
                     z += gridCellSizeZ;
                 }
 
@@ -205,9 +205,7 @@ public class HeightMapMesh3D : IMesh3D
         {
             if (!_isDefaultGeometry)
             {
-                var v = new PlaneMesh3D(_centerPosition, Elvozo.Common.Constants.UpVector, new Vector3D(0, 0, -1), new Size(_size.X, _size.Z), 1, 1);
-
-                _geometry = v.Geometry;
+                _geometry = new PlaneMesh3D(_centerPosition, Elvozo.Common.Constants.UpVector, new Vector3D(0, 0, -1), new Size(_size.X, _size.Z), 1, 1).Geometry;
                 _isDefaultGeometry = true;
             }
 
@@ -229,8 +227,8 @@ public class HeightMapMesh3D : IMesh3D
         var triangleIndices = new Int32Collection((dataWidth - 1) * (dataDepth - 1) * 2 * 3); // 2*3 for two triangles for each quad
 
         var minX = _centerPosition.X - _size.X / 2;
-        var useDepth = _size.Y;
-        var useCenterDepth = _centerPosition.Y;
+        var sizeY = _size.Y;
+        var centerY = _centerPosition.Y;
 
         var x = minX;
 
@@ -242,7 +240,7 @@ public class HeightMapMesh3D : IMesh3D
             {
                 var height = _heightData[i, j];
 
-                positions.Add(new Point3D(x, (height * useDepth) + useCenterDepth, z));
+                positions.Add(new Point3D(x, (height * sizeY) + centerY, z));
 
                 z += gridCellSizeZ;
             }

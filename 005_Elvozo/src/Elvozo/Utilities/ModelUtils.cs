@@ -56,8 +56,7 @@ namespace Elvozo.Utilities
                 newZ -= halfSizeZ;
 
 
-            var translateVector = new Vector3D(newX, newY, newZ);
-            return translateVector;
+            return new Vector3D(newX, newY, newZ);
         }
 
         /// <summary>
@@ -937,17 +936,12 @@ namespace Elvozo.Utilities
                 return parent;
 
 
-            var parentTr = (Transform3D)parent;
-            var childTr = (Transform3D)child;
-
-            var childMatrix = childTr.Value;
-            var matrix = parentTr.Value;
+            var childMatrix = child.Value;
+            var matrix = parent.Value;
 
             childMatrix.Append(matrix);
 
-            var newTransform = new MatrixTransform3D(childMatrix);
-
-            return newTransform;
+            return new MatrixTransform3D(childMatrix);
         }
 
         /// <summary>
@@ -1243,8 +1237,8 @@ namespace Elvozo.Utilities
 
                 if (checkExclusionForGeometryModel != null)
                 {
-                    var excludeModel = checkExclusionForGeometryModel(originalGeometryModel);
-                    if (!excludeModel)
+                    var includeModel = checkExclusionForGeometryModel(originalGeometryModel);
+                    if (!includeModel)
                         return null;
                 }
 

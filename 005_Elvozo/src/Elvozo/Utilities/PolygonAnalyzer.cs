@@ -36,7 +36,7 @@ namespace Elvozo.Utilities
         private Rect _boundingBox;
         private bool _isBoundingBoxDirty;
 
-        private LinkedList<PolygonVertex> _reflexVertices;
+        private LinkedList<PolygonVertex> _earVertices;
 
 
         /// <summary>
@@ -197,7 +197,7 @@ namespace Elvozo.Utilities
 
             GeneratePolygon(points);
 
-            _reflexVertices = new LinkedList<PolygonVertex>();
+            _earVertices = new LinkedList<PolygonVertex>();
 
             if (optimizePositions)
                 OptimizeVertices();
@@ -252,7 +252,7 @@ namespace Elvozo.Utilities
 
             GeneratePolygon(points, polygonIndices);
 
-            _reflexVertices = new LinkedList<PolygonVertex>();
+            _earVertices = new LinkedList<PolygonVertex>();
 
             Analyze();
         }
@@ -366,8 +366,8 @@ namespace Elvozo.Utilities
                 vertexCountToAdd++;
             }
 
-            PolygonVertex prev = upperVertex.Next;
-            PolygonVertex nex = lowerVertex.Previous;
+            PolygonVertex upperNextVertex = upperVertex.Next;
+            PolygonVertex lowerPreviousVertex = lowerVertex.Previous;
 
             upperVertex.Next = lowerVertex;
             lowerVertex.Previous = upperVertex;
@@ -375,13 +375,13 @@ namespace Elvozo.Utilities
             var vert = new PolygonVertex(lowerVertex.Point, -1);
             vert.IsSteiner = true;
 
-            if (PointGeometry.IsPointOnSegment(lowerVertex.Point, upperVertex.Point, prev.Point))
+            if (PointGeometry.IsPointOnSegment(lowerVertex.Point, upperVertex.Point, upperNextVertex.Point))
             {
                 PointsCount += vertexCountToAdd + 1;
 
-                vert.Previous = nex;
+                vert.Previous = lowerPreviousVertex;
                 vert.Previous.Next = vert;
-                vert.Next = prev;
+                vert.Next = upperNextVertex;
                 vert.Next.Previous = vert;
             }
             else
@@ -392,12 +392,12 @@ namespace Elvozo.Utilities
                 var extra = new PolygonVertex(upperVertex.Point, -1);
                 extra.IsSteiner = true;
 
-                vert.Previous = nex;
+                vert.Previous = lowerPreviousVertex;
                 vert.Previous.Next = vert;
                 vert.Next = extra;
                 extra.Previous = vert;
-                extra.Next = prev;
-                prev.Previous = extra;
+                extra.Next = upperNextVertex;
+                upperNextVertex.Previous = extra;
             }
 
             int index = 0;
@@ -456,25 +456,25 @@ namespace Elvozo.Utilities
 
         internal PolygonVertex DequeueEar()
         {
-            if (_reflexVertices.Count == 0)
+            if (_earVertices.Count == 0)
                 return null;
 
-            var vertex = _reflexVertices.First.Value;
+            var vertex = _earVertices.First.Value;
             vertex.IsEar = false;
-            _reflexVertices.RemoveFirst();
+            _earVertices.RemoveFirst();
             return vertex;
         }
 
         internal void PushEar(PolygonVertex vertex)
         {
             vertex.IsEar = true;
-            _reflexVertices.AddFirst(vertex);
+            _earVertices.AddFirst(vertex);
         }
 
         internal void RemoveEar(PolygonVertex vertex)
         {
             vertex.IsEar = false;
-            _reflexVertices.Remove(vertex);
+            _earVertices.Remove(vertex);
         }
 
         /// <summary>
@@ -541,7 +541,7 @@ namespace Elvozo.Utilities
                 }
             }
 
-            _reflexVertices.Clear();
+            _earVertices.Clear();
             startVertex = FirstVertex;
 
             do
@@ -550,7 +550,7 @@ namespace Elvozo.Utilities
                 startVertex.IsEar = isEar;
 
                 if (isEar)
-                    _reflexVertices.AddLast(startVertex);
+                    _earVertices.AddLast(startVertex);
 
                 startVertex = startVertex.Next;
             } while (startVertex != FirstVertex);
@@ -765,12 +765,12 @@ namespace Elvozo.Utilities
              * 
              */
 
-            Vector ba = c - a;
-            Vector bc = b - a;
+            Vector ac = c - a;
+            Vector ab = b - a;
 
-            double dot00 = ba * ba;
-            double dot01 = ba * bc;
-            double dot11 = bc * bc;
+            double dot00 = ac * ac;
+            double dot01 = ac * ab;
+            double dot11 = ab * ab;
             double invDenominator = 1d / (dot00 * dot11 - dot01 * dot01);
 
             PolygonVertex currentVertex = vertex.Next.Next; //we skip the next vertex; it can't be a reflex vertex
@@ -788,8 +788,8 @@ namespace Elvozo.Utilities
                     var p = currentVertex.Point;
 
                     Vector ap = p - a;
-                    double dot02 = ba * ap;
-                    double dot12 = bc * ap;
+                    double dot02 = ac * ap;
+                    double dot12 = ab * ap;
 
                     double u = (dot11 * dot02 - dot01 * dot12) * invDenominator;
                     double v = (dot00 * dot12 - dot01 * dot02) * invDenominator;

@@ -148,7 +148,7 @@ public class Triangulator
 
         var polygonAnalyzers = new List<PolygonAnalyzer>(polygons.Length);
 
-        var maxClockwiseArea = double.MinValue;
+        var maxPolygonArea = double.MinValue;
 
         bool isMaxAreaPolygonClockwise = false;
         var clockwisePolygonsCount = 0;
@@ -164,9 +164,9 @@ public class Triangulator
             polygonAnalyzers.Add(polygonAnalyzer);
 
             var currentPolygonArea = Math.Abs(polygonAnalyzer.PolygonArea);
-            if (currentPolygonArea > maxClockwiseArea)
+            if (currentPolygonArea > maxPolygonArea)
             {
-                maxClockwiseArea = currentPolygonArea;
+                maxPolygonArea = currentPolygonArea;
                 isMaxAreaPolygonClockwise = polygonAnalyzer.IsClockwise;
             }
             
@@ -176,8 +176,8 @@ public class Triangulator
                 ccwisePolygonsCount++;
         }
 
-        // If isMaxPolygonClockwise is true, the polygon indices are already wound correctly
-        // If isMaxPolygonClockwise is false, then we need to wind polygons indices clockwise
+        // If isMaxAreaPolygonClockwise is true, the polygon indices are already wound correctly
+        // If isMaxAreaPolygonClockwise is false, then we need to wind polygons indices clockwise
         if (!isMaxAreaPolygonClockwise)
         {
             // The polygon indices are defined counter-clockwise
@@ -202,14 +202,14 @@ public class Triangulator
 
             if (polygonAnalyzer.IsClockwise)
             {
-                var rectPolygonAnaliyzerPair = new PolygonGroup()
+                var polygonGroup = new PolygonGroup()
                 {
                     bounds = polygonAnalyzer.BoundingBox,
                     outline = polygonAnalyzer,
                     holes = new List<PolygonAnalyzer>()
                 };
 
-                _renderPolygons.Add(rectPolygonAnaliyzerPair);
+                _renderPolygons.Add(polygonGroup);
             }
         }
 
@@ -266,14 +266,14 @@ public class Triangulator
                     // Add it as external polygon - and add all possible polygon holes to it
                     PolygonAnalyzer reversedPolygonAnalyzer = polygonAnalyzer.CreateReversedPolygonAnalyzer();
 
-                    var rectPolygonAnaliyzerPair = new PolygonGroup()
+                    var polygonGroup = new PolygonGroup()
                     {
                         bounds = reversedPolygonAnalyzer.BoundingBox,
                         outline = reversedPolygonAnalyzer,
                         holes = new List<PolygonAnalyzer>()
                     };
 
-                    _renderPolygons.Add(rectPolygonAnaliyzerPair);
+                    _renderPolygons.Add(polygonGroup);
                 }
 
                 containingPolygonIndices.Clear();
@@ -403,7 +403,7 @@ public class Triangulator
             {
                 foreach (PolygonAnalyzer unprocessedPolygonAnalyzer in unprocessedPolygonAnalyzers)
                 {
-                    var rectPolygonAnaliyzerPair = new PolygonGroup()
+                    var polygonGroup = new PolygonGroup()
                     {
                         bounds = unprocessedPolygonAnalyzer.BoundingBox,
                         outline = unprocessedPolygonAnalyzer,
@@ -411,7 +411,7 @@ public class Triangulator
                     };
 
                     // Add the new polygon to the list of pending polygons
-                    _renderPolygons.Add(rectPolygonAnaliyzerPair);
+                    _renderPolygons.Add(polygonGroup);
                 }
 
                 unprocessedPolygonAnalyzers.Clear();
@@ -447,14 +447,14 @@ public class Triangulator
             // Add the original polygon
             _renderPolygons = new List<PolygonGroup>();
 
-            var rectPolygonAnaliyzerPair = new PolygonGroup()
+            var polygonGroup = new PolygonGroup()
             {
                 bounds = _polygonAnalyzer.BoundingBox,
                 outline = _polygonAnalyzer,
                 holes = new List<PolygonAnalyzer>()
             };
 
-            _renderPolygons.Add(rectPolygonAnaliyzerPair);
+            _renderPolygons.Add(polygonGroup);
         }
 
         // Add the polygon hole

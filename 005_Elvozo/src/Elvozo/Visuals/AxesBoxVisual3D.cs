@@ -129,7 +129,7 @@ public class AxesBoxVisual3D : ContentVisual3D, IDisposable
 
     private Viewport3D _usedViewport3D;
 
-    private bool _isUsedViewport3DSubscribed;
+    private bool _subscribeViewport3DIfCameraIsNull;
 
     private BaseAxisWithLabelsVisual3D[] _allAxes;
 
@@ -806,8 +806,7 @@ public class AxesBoxVisual3D : ContentVisual3D, IDisposable
         {
             var newAxis = new AxisWithOverlayLabelsVisual3D();
 
-            var axisWithOverlayLabelsVisual3D = newAxis;
-            axisWithOverlayLabelsVisual3D.OverlayCanvas = overlayCanvas;
+            newAxis.OverlayCanvas = overlayCanvas;
 
             _allAxes[i].CloneInt(newAxis);
 
@@ -957,10 +956,10 @@ public class AxesBoxVisual3D : ContentVisual3D, IDisposable
             for (var i = 0; i < 4; i++)
             {
                 AxisEdge wallInfo = _boxWallsInfos[i];
-                Point3D wallCenterPoint = _boxCorners[wallInfo.startCornerIndex];
-                Point3D boxCornerPosition = _boxCorners[wallInfo.endCornerIndex];
-                Point3D wallLastPoint = new Point3D((wallCenterPoint.X + boxCornerPosition.X) * 0.5, (wallCenterPoint.Y + boxCornerPosition.Y) * 0.5, (wallCenterPoint.Z + boxCornerPosition.Z) * 0.5); // middle point             
-                wallInfo.distanceSquared = (cameraPosition - wallLastPoint).LengthSquared;
+                Point3D wallStartPoint = _boxCorners[wallInfo.startCornerIndex];
+                Point3D wallEndPoint = _boxCorners[wallInfo.endCornerIndex];
+                Point3D wallCenterPoint = new Point3D((wallStartPoint.X + wallEndPoint.X) * 0.5, (wallStartPoint.Y + wallEndPoint.Y) * 0.5, (wallStartPoint.Z + wallEndPoint.Z) * 0.5); // middle point             
+                wallInfo.distanceSquared = (cameraPosition - wallCenterPoint).LengthSquared;
             }
 
             Array.Sort(_boxWallsInfos, AxisEdge.CompareByDistance);
@@ -1078,7 +1077,7 @@ public class AxesBoxVisual3D : ContentVisual3D, IDisposable
             ZAxis2.AxisStartPosition = _boxCorners[_cameraFarestCornerIndex];
             ZAxis2.AxisEndPosition = _boxBackCorners[_cameraFarestCornerIndex];
 
-            int nextCornerIndex, otherEndCorner;
+            int firstWallIndex, secondWallIndex;
             if (usedStrategy == AxisShowingStrategies.LeftmostAxis)
             {
                 if (forceUpdate)
@@ -1087,15 +1086,15 @@ public class AxesBoxVisual3D : ContentVisual3D, IDisposable
                     ZAxis2.IsVisible = false;
                 }
 
-                int wallIndex1 = minimumCornerIndex;
-                int wallIndex2 = (minimumCornerIndex + 1) % 4;
+                int cornerIndex1 = minimumCornerIndex;
+                int cornerIndex2 = (minimumCornerIndex + 1) % 4;
 
-                nextCornerIndex = AxisEdge.FindEdgeIndex(_boxWallsInfos, wallIndex1, wallIndex2);
+                firstWallIndex = AxisEdge.FindEdgeIndex(_boxWallsInfos, cornerIndex1, cornerIndex2);
 
-                wallIndex1 = wallIndex2;
-                wallIndex2 = (wallIndex1 + 1) % 4;
+                cornerIndex1 = cornerIndex2;
+                cornerIndex2 = (cornerIndex1 + 1) % 4;
 
-                otherEndCorner = AxisEdge.FindEdgeIndex(_boxWallsInfos, wallIndex1, wallIndex2);
+                secondWallIndex = AxisEdge.FindEdgeIndex(_boxWallsInfos, cornerIndex1, cornerIndex2);
             }
             else
             {
@@ -1105,28 +1104,28 @@ public class AxesBoxVisual3D : ContentVisual3D, IDisposable
                     ZAxis2.IsVisible = true;
                 }
 
-                int wallIndex1 = maximumCornerIndex;
-                int wallIndex2 = (maximumCornerIndex + 3) % 4;
+                int cornerIndex1 = maximumCornerIndex;
+                int cornerIndex2 = (maximumCornerIndex + 3) % 4;
 
-                nextCornerIndex = AxisEdge.FindEdgeIndex(_boxWallsInfos, wallIndex1, wallIndex2);
+                firstWallIndex = AxisEdge.FindEdgeIndex(_boxWallsInfos, cornerIndex1, cornerIndex2);
 
-                wallIndex1 = wallIndex2;
-                wallIndex2 = (wallIndex1 + 3) % 4;
+                cornerIndex1 = cornerIndex2;
+                cornerIndex2 = (cornerIndex1 + 3) % 4;
 
-                otherEndCorner = AxisEdge.FindEdgeIndex(_boxWallsInfos, wallIndex1, wallIndex2);
+                secondWallIndex = AxisEdge.FindEdgeIndex(_boxWallsInfos, cornerIndex1, cornerIndex2);
             }
 
             // Set XAxis
             int xWallIndex, yWallIndex;
-            if (_boxWallsInfos[nextCornerIndex].isAlongX)
+            if (_boxWallsInfos[firstWallIndex].isAlongX)
             {
-                xWallIndex = nextCornerIndex;
-                yWallIndex = otherEndCorner;
+                xWallIndex = firstWallIndex;
+                yWallIndex = secondWallIndex;
             }
             else
             {
-                xWallIndex = otherEndCorner;
-                yWallIndex = nextCornerIndex;
+                xWallIndex = secondWallIndex;
+                yWallIndex = firstWallIndex;
             }
 
             XAxis1.AxisStartPosition = _boxCorners[_boxWallsInfos[xWallIndex].startCornerIndex];
@@ -1443,7 +1442,7 @@ public class AxesBoxVisual3D : ContentVisual3D, IDisposable
 
         _usedCamera.CameraChanged -= new BaseCamera.CameraChangedRoutedEventHandler(OnCameraChanged);
         _usedCamera = null;
-        _isUsedViewport3DSubscribed = false;
+        _subscribeViewport3DIfCameraIsNull = false;
     }
 
     private void SubscribeToViewport3DSizeChanged()
@@ -1452,7 +1451,7 @@ public class AxesBoxVisual3D : ContentVisual3D, IDisposable
         if (_usedViewport3D != null)
             UnSubscribeToViewport3DSizeChanged();
 
-        _isUsedViewport3DSubscribed = true;
+        _subscribeViewport3DIfCameraIsNull = true;
 
         BaseCamera camera = Camera;
         if (camera != null)
@@ -1463,7 +1462,7 @@ public class AxesBoxVisual3D : ContentVisual3D, IDisposable
                 viewport3D.SizeChanged += Viewport3D_SizeChanged;
                 _usedViewport3D = viewport3D;
 
-                _isUsedViewport3DSubscribed = false;
+                _subscribeViewport3DIfCameraIsNull = false;
             }
         }
     }
@@ -1484,7 +1483,7 @@ public class AxesBoxVisual3D : ContentVisual3D, IDisposable
 
     private void OnCameraChanged(object sender, CameraChangedRoutedEventArgs e)
     {
-        if (_isUsedViewport3DSubscribed)
+        if (_subscribeViewport3DIfCameraIsNull)
             // try to subscribe again
             SubscribeToViewport3DSizeChanged();
 

@@ -38,7 +38,7 @@ public class TextBlockVisual3D : BaseVisual3D, IDisposable
     private RenderTargetBitmap? textBitmap;
 
     [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-    private RenderTargetBitmap? textBackTimelineBitmap;
+    private RenderTargetBitmap? textBackBitmap;
 
     private ImageBrush? imageBrush;
     private ImageBrush? backImageBrush;
@@ -47,7 +47,7 @@ public class TextBlockVisual3D : BaseVisual3D, IDisposable
     private Rectangle? textRectangle;
 
     [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-    private bool _isWpfMultiScreenGraphicsAdapter;
+    private bool _isInsideDxViewport;
 
     [DebuggerBrowsable(DebuggerBrowsableState.Never)]
     private bool _isRenderBitmapSizeUpdated;
@@ -512,7 +512,7 @@ public class TextBlockVisual3D : BaseVisual3D, IDisposable
             
         // When BorderSize is specified and there is not Background or border, then we must set color to transparent!
         // Otherwise the RenderTargetBitmap that renders textBorder will not size to the set size if Background is not specified.
-        if (!IsNaNUnzeroOrEmpty(BorderSize))
+        if (!IsNaNZeroOrEmpty(BorderSize))
         {
             if (borderBackground == null)
             {
@@ -740,9 +740,9 @@ public class TextBlockVisual3D : BaseVisual3D, IDisposable
             frontMaterial = new DiffuseMaterial(imageBrush);
         }
 
-        if (textBackTimelineBitmap != null)
+        if (textBackBitmap != null)
         {
-            backImageBrush = new ImageBrush(textBackTimelineBitmap);
+            backImageBrush = new ImageBrush(textBackBitmap);
 
             diffuseMaterial = backMaterial as DiffuseMaterial;
             if (backMaterial != frontMaterial && diffuseMaterial != null)
@@ -823,28 +823,28 @@ public class TextBlockVisual3D : BaseVisual3D, IDisposable
             textRectangle.Fill = backTextVisualBrush;
             textRectangle.Arrange(new Rect(0, 0, width, height));
 
-            if (textBackTimelineBitmap == null || !MathUtils.IsSame(textBackTimelineBitmap.Width, width) || !MathUtils.IsSame(textBackTimelineBitmap.Height, height))
+            if (textBackBitmap == null || !MathUtils.IsSame(textBackBitmap.Width, width) || !MathUtils.IsSame(textBackBitmap.Height, height))
             {
                 // Create a new RenderTargetBitmap
-                textBackTimelineBitmap = new RenderTargetBitmap((int)width, (int)height, 96, 96, PixelFormats.Pbgra32);
+                textBackBitmap = new RenderTargetBitmap((int)width, (int)height, 96, 96, PixelFormats.Pbgra32);
                 
                 needsUpdate = true;
             }
             else
             {
                 // Clear old image
-                textBackTimelineBitmap.Clear();
+                textBackBitmap.Clear();
             }
 
             // Render borderInfo to back bitmap
-            textBackTimelineBitmap.Render(textRectangle);
+            textBackBitmap.Render(textRectangle);
 
 
             textRectangle.Fill = null; 
         }
         else
         {
-            textBackTimelineBitmap = null;
+            textBackBitmap = null;
         }
 
         return needsUpdate;
@@ -856,7 +856,7 @@ public class TextBlockVisual3D : BaseVisual3D, IDisposable
     {
         Size userSize = Size;
 
-        if (IsNaNUnzeroOrEmpty(userSize))
+        if (IsNaNZeroOrEmpty(userSize))
         {
             // Empty size
             Size calculatedSize = UpdateBorderSize(updateBorder: false);
@@ -896,7 +896,7 @@ public class TextBlockVisual3D : BaseVisual3D, IDisposable
         }
     }
 
-    private bool IsNaNUnzeroOrEmpty(Size size)
+    private bool IsNaNZeroOrEmpty(Size size)
     {
         if (!size.IsEmpty && !MathUtils.IsZero(size.Width) && !double.IsNaN(size.Width) && !MathUtils.IsZero(size.Height) && !double.IsNaN(size.Height))
             return false;
@@ -921,7 +921,7 @@ public class TextBlockVisual3D : BaseVisual3D, IDisposable
         var width  = size.Width;
         var height = size.Height;
 
-        if (IsNaNUnzeroOrEmpty(size))
+        if (IsNaNZeroOrEmpty(size))
         {
             // BorderSize is empty, calculate new size from measured text size
             if (textBorder != null && textBlock != null)
@@ -997,9 +997,9 @@ public class TextBlockVisual3D : BaseVisual3D, IDisposable
 
         if (viewport3D != null)
         {
-            _isWpfMultiScreenGraphicsAdapter = DxViewportHelper.HasDxViewport(viewport3D);
+            _isInsideDxViewport = DxViewportHelper.HasDxViewport(viewport3D);
 
-            if (_isWpfMultiScreenGraphicsAdapter)
+            if (_isInsideDxViewport)
             {
                 if (RenderBitmapSize.IsEmpty)
                 {
@@ -1104,10 +1104,10 @@ public class TextBlockVisual3D : BaseVisual3D, IDisposable
                 textBitmap = null;
             }
 
-            if (textBackTimelineBitmap != null)
+            if (textBackBitmap != null)
             {
-                textBackTimelineBitmap.Clear();
-                textBackTimelineBitmap = null;
+                textBackBitmap.Clear();
+                textBackBitmap = null;
             }
         }
         catch
