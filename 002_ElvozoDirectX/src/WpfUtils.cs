@@ -60,9 +60,9 @@ namespace Elvozo.DirectX
         public static RenderTargetBitmap CreateRenderTargetBitmapFromImageSource(ImageSource imageSource, bool reuseBitmapDuringApplicationRun)
         {
             var imageSourceSize = GetImageSourceSize(imageSource);
-            // Fractional sizes are truncated, and sizes that cannot be determined come back as 0,
+            // Fractional sizes are rounded, and sizes that cannot be determined come back as 0,
             // which makes the overload return null.
-            return CreateRenderTargetBitmapFromImageSource(imageSource, (int)imageSourceSize.Width, (int)imageSourceSize.Height, reuseBitmapDuringApplicationRun);
+            return CreateRenderTargetBitmapFromImageSource(imageSource, imageSourceSize.Width, imageSourceSize.Height, reuseBitmapDuringApplicationRun);
         }
 
         /// <summary>

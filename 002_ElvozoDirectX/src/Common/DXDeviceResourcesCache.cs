@@ -96,7 +96,7 @@ namespace Elvozo.DirectX.Common
         public void AddDXMaterial(Material material, Elvozo.DirectX.Material dxMaterial)
         {
             // Objects from different DXDevices cannot be used
-            if (((SharedDXDeviceResource)dxMaterial).ParentDXDevice != null && ((SharedDXDeviceResource)dxMaterial).ParentDXDevice != _dxDevice)
+            if (dxMaterial.ParentDXDevice != null && dxMaterial.ParentDXDevice != _dxDevice)
                 return;
 
             // Resources from another device are ignored without an error. ConditionalWeakTable.Add
@@ -137,7 +137,7 @@ namespace Elvozo.DirectX.Common
         public void AddDXMeshGeometry3D(MeshGeometry3D meshGeometry3D, DXMeshGeometry3D dxMeshGeometry3D)
         {
             // Objects from different DXDevices cannot be used
-            if (((SharedDXDeviceResource)dxMeshGeometry3D).ParentDXDevice != null && ((SharedDXDeviceResource)dxMeshGeometry3D).ParentDXDevice != _dxDevice)
+            if (dxMeshGeometry3D.ParentDXDevice != null && dxMeshGeometry3D.ParentDXDevice != _dxDevice)
                 return;
 
             // Throws for a mesh that is already cached; remove the old entry before adding again.

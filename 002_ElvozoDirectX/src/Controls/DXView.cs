@@ -2859,7 +2859,7 @@ namespace Elvozo.DirectX.Controls
             try
             {
                 // The client size is passed as the pixel size with no DPI scaling.
-                dxScene.Resize((int)clientWindowWidth, (int)clientWindowHeight);
+                dxScene.Resize(clientWindowWidth, clientWindowHeight);
             }
             catch(Exception ex)
             {

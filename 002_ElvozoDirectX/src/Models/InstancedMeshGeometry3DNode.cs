@@ -1248,7 +1248,7 @@ public class InstancedMeshGeometry3DNode : BaseWpfObjectNode, IRayHitTestedObjec
 
             // This is the same pixel-to-unit factor as in UpdateBounds. It is stored in fields
             // that FillBoundingBoxHitList and the loop below read.
-            _screenSpaceScale = (2 * (float)hitTestContext.DXScene.DpiScaleX) / (_screenSpaceScale * hitTestContext.DXScene.Width); // parentDXScene.Width = swapChain.RenderSize.Width
+            _screenSpaceScale = (2 * hitTestContext.DXScene.DpiScaleX) / (_screenSpaceScale * hitTestContext.DXScene.Width); // parentDXScene.Width = swapChain.RenderSize.Width
 
             _isPerspectiveCamera = dxCamera.ProjectionType == ProjectionType.Perspective;
 

@@ -298,7 +298,7 @@ namespace Elvozo.DirectX.Models
                     retObject = CreateLineNodeFromModel3DOrNull(model3D, skipCreatorFunctions, renderConnectedLinesAsDisconnected, renderMultiPolyLinesWithOneDrawCall, hardwareAccelerate3DLineCaps, out lineGeometryMaterialChanged);
                     if (retObject != null)
                     {
-                        ((DXResourceBase)retObject).Name = model3DName;
+                        retObject.Name = model3DName;
                         return retObject;
                     }
                 }

@@ -978,7 +978,7 @@ namespace Elvozo.DirectX.Models
             {
                 var sourceMaterial = sourceMaterials[i];
 
-                var clonedMaterial = (Material)sourceMaterial.Clone();
+                var clonedMaterial = sourceMaterial.Clone();
                 clonedMaterial.Effect = effect;
 
                 clonedMaterials[i] = clonedMaterial;

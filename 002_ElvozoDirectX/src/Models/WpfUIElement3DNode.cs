@@ -243,7 +243,7 @@ namespace Elvozo.DirectX.Models
             // path below.
             if (_contentVisualNode != null)
             {
-                ((SharedDXSceneResource)_contentVisualNode).InitializeResources(dxScene);
+                _contentVisualNode.InitializeResources(dxScene);
                 return;
             }
 
@@ -259,7 +259,7 @@ namespace Elvozo.DirectX.Models
 
             if (_wrappedModelSceneNode != null && !_wrappedModelSceneNode.IsInitialized)
             {
-                ((SharedDXSceneResource)_wrappedModelSceneNode).InitializeResources(dxScene);
+                _wrappedModelSceneNode.InitializeResources(dxScene);
             }
             
             UpdateBounds(false);
