@@ -1493,7 +1493,7 @@ namespace Elvozo.DirectX.Controls
             // bit outside it triggers a render with forceRender true and forceUpdate false. A
             // value of 0 always returns here. This method is how a master pushes its frames into
             // child views.
-            if (((int)dxSceneChange & ~0x2020001) == 0)
+            if (((int)dxSceneChange & ~(int)(DXScene.ChangeNotifications.CameraChanged | DXScene.ChangeNotifications.SizeChanged | DXScene.ChangeNotifications.RenderToBitmap)) == 0)
                 return;
 
             RenderScene(true, false);

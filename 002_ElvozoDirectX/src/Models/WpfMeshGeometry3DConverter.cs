@@ -81,7 +81,7 @@ namespace Elvozo.DirectX.Models
 
             // PositionNormalTexture is 3 + 3 + 2 floats, which is 32 bytes. This must match the
             // struct layout and InputLayoutType.
-            var vertexBufferSize = 32; // size of PositionNormalTexture in bytes
+            var vertexBufferSize = PositionNormalTexture.SizeInBytes; // size of PositionNormalTexture in bytes
             // Buffer.Create will fail when pointsCount is 0, because the size would be zero.
             var vertexBuffer = SharpDX.Direct3D11.Buffer.Create(dxDevice.Device, BindFlags.VertexBuffer, vertexBufferArray, vertexBufferSize * pointsCount, ResourceUsage.Immutable, CpuAccessFlags.None, ResourceOptionFlags.None, vertexBufferSize);
             newMesh.VertexBufferBindings = new VertexBufferBinding[] { new VertexBufferBinding(vertexBuffer, vertexBufferSize, 0) };
