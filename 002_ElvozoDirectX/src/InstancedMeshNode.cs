@@ -660,10 +660,10 @@ namespace Elvozo.DirectX
                         float distanceZ = posZ - maxDistanceZ;
 
                         // squared distance should be enough
-                        var squaredGemeticDistance = distanceX * distanceX + distanceY * distanceY + distanceZ * distanceZ;
+                        var squaredDistance = distanceX * distanceX + distanceY * distanceY + distanceZ * distanceZ;
 
-                        if (squaredGemeticDistance > maxDistanceSquared)
-                            maxDistanceSquared = squaredGemeticDistance;
+                        if (squaredDistance > maxDistanceSquared)
+                            maxDistanceSquared = squaredDistance;
                     }
 
                     float maxDistance = (float)Math.Sqrt(maxDistanceSquared);

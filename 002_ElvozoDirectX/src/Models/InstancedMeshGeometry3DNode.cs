@@ -180,7 +180,7 @@ public class InstancedMeshGeometry3DNode : BaseWpfObjectNode, IRayHitTestedObjec
 
     private Vector3[] _instanceBoundsCorners;
 
-    private Effect _instancedOjbectsEffect;
+    private Effect _instancedObjectsEffect;
 
     private List<BoundingBoxHitInfo> _boundingBoxHitList;
     private BoundingBox[] _instanceBoundingBoxes;
@@ -1187,18 +1187,18 @@ public class InstancedMeshGeometry3DNode : BaseWpfObjectNode, IRayHitTestedObjec
 
         // The effect is looked up by name, so all nodes on one device share the registered
         // InstancedObjectsEffect. It is created and registered only when missing.
-        if (_instancedOjbectsEffect == null && base.ParentDXScene != null)
+        if (_instancedObjectsEffect == null && base.ParentDXScene != null)
         {
-            _instancedOjbectsEffect = base.ParentDXScene.DXDevice.EffectsManager.GetEffect("InstancedObjectsEffect");
+            _instancedObjectsEffect = base.ParentDXScene.DXDevice.EffectsManager.GetEffect("InstancedObjectsEffect");
 
-            if (_instancedOjbectsEffect == null)
+            if (_instancedObjectsEffect == null)
             {
-                _instancedOjbectsEffect = new InstancedObjectsEffect();
-                base.ParentDXScene.DXDevice.EffectsManager.RegisterEffect(_instancedOjbectsEffect);
+                _instancedObjectsEffect = new InstancedObjectsEffect();
+                base.ParentDXScene.DXDevice.EffectsManager.RegisterEffect(_instancedObjectsEffect);
             }
         }
 
-        return _instancedOjbectsEffect;
+        return _instancedObjectsEffect;
     }
 
     public MeshBase GetMesh()
@@ -1639,10 +1639,10 @@ public class InstancedMeshGeometry3DNode : BaseWpfObjectNode, IRayHitTestedObjec
                     _standardMaterial = null;
                 }
 
-                if (_instancedOjbectsEffect != null)
+                if (_instancedObjectsEffect != null)
                 {
-                    _instancedOjbectsEffect.Dispose();
-                    _instancedOjbectsEffect = null;
+                    _instancedObjectsEffect.Dispose();
+                    _instancedObjectsEffect = null;
                 }
 
 

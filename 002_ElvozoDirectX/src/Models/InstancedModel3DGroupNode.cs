@@ -27,7 +27,7 @@ public class InstancedModel3DGroupNode : BaseWpfObjectNode, IShadowCastingNode
     /// The first mesh node created is the only one given the instance data and the buffer-changed
     /// callback; every other child gets its instance buffer from this node.
     /// </summary>
-    private InstancedMeshGeometry3DNode _firstIsntancedMeshGeometry3DNode;
+    private InstancedMeshGeometry3DNode _firstInstancedMeshGeometry3DNode;
     private InstancedModelGroupVisual3D _instancedModelGroupVisual3D;
     private InstanceData[] _instancesData;
     /// <summary>
@@ -64,8 +64,8 @@ public class InstancedModel3DGroupNode : BaseWpfObjectNode, IShadowCastingNode
 
             _useDynamicInstanceBuffer = value;
 
-            if (_firstIsntancedMeshGeometry3DNode != null)
-                _firstIsntancedMeshGeometry3DNode.UseDynamicInstanceBuffer = value;
+            if (_firstInstancedMeshGeometry3DNode != null)
+                _firstInstancedMeshGeometry3DNode.UseDynamicInstanceBuffer = value;
         }
     }
 
@@ -146,11 +146,11 @@ public class InstancedModel3DGroupNode : BaseWpfObjectNode, IShadowCastingNode
         // seen when the buffer is refreshed.
         _instancesData = instancesData;
 
-        if (_firstIsntancedMeshGeometry3DNode != null)
+        if (_firstInstancedMeshGeometry3DNode != null)
         {
             // Only the first child gets the data; it passes the buffer to the other children
             // through OnInstanceBufferChanged.
-            _firstIsntancedMeshGeometry3DNode.SetInstanceData(instancesData, updateBounds);
+            _firstInstancedMeshGeometry3DNode.SetInstanceData(instancesData, updateBounds);
         }
 
         UpdateTransformForInstanceData();
@@ -175,7 +175,7 @@ public class InstancedModel3DGroupNode : BaseWpfObjectNode, IShadowCastingNode
         // well, or it would keep pointing at a removed child.
         ClearChildNodes();
 
-        _firstIsntancedMeshGeometry3DNode = null;
+        _firstInstancedMeshGeometry3DNode = null;
 
         LoadModel3DGroup(Model3DGroup.Children);
 
@@ -184,8 +184,8 @@ public class InstancedModel3DGroupNode : BaseWpfObjectNode, IShadowCastingNode
     private void UpdateTransformForInstanceData()
     {
         // Skipped until the node is initialized; the buffer cannot be refreshed before then.
-        if (_firstIsntancedMeshGeometry3DNode != null && _instancesData != null && IsInitialized)
-            _firstIsntancedMeshGeometry3DNode.UpdateInstanceBuffer();
+        if (_firstInstancedMeshGeometry3DNode != null && _instancesData != null && IsInitialized)
+            _firstInstancedMeshGeometry3DNode.UpdateInstanceBuffer();
     }
 
     /// <summary>
@@ -305,14 +305,14 @@ public class InstancedModel3DGroupNode : BaseWpfObjectNode, IShadowCastingNode
         instancedMeshGeometry3DNode.Bounds = Bounds;
         instancedMeshGeometry3DNode.IsUpdatingBounds = false;
                     
-        if (_firstIsntancedMeshGeometry3DNode == null)
+        if (_firstInstancedMeshGeometry3DNode == null)
         {
             if (_instancesData != null)
                 instancedMeshGeometry3DNode.SetInstanceData(_instancesData); // set instance data on first instanced node
             
             instancedMeshGeometry3DNode.InstanceBufferChangedCallback = OnInstanceBufferChanged;
 
-            _firstIsntancedMeshGeometry3DNode = instancedMeshGeometry3DNode;
+            _firstInstancedMeshGeometry3DNode = instancedMeshGeometry3DNode;
         }
 
         AddChild(instancedMeshGeometry3DNode);
@@ -333,7 +333,7 @@ public class InstancedModel3DGroupNode : BaseWpfObjectNode, IShadowCastingNode
 
         foreach (var instancedMeshGeometry3DNode in ChildNodes.OfType<InstancedMeshGeometry3DNode>())
         {
-            if (instancedMeshGeometry3DNode != _firstIsntancedMeshGeometry3DNode)
+            if (instancedMeshGeometry3DNode != _firstInstancedMeshGeometry3DNode)
                 instancedMeshGeometry3DNode.SetInstanceBuffer(newInstanceBuffer, sizeof(float) * 20, instancesLength, _instancesData);
         }
     }

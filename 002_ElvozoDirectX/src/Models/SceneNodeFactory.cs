@@ -70,7 +70,7 @@ namespace Elvozo.DirectX.Models
 
             SceneNode retObject = null;
 
-            Type visustalType = visual3D.GetType();
+            Type visualType = visual3D.GetType();
 
             // The reference is copied once; UnregisterAll only clears this list and never replaces
             // it, so the copy stays the live list.
@@ -101,7 +101,7 @@ namespace Elvozo.DirectX.Models
                             var creatorInfoVisual3DType = creatorInfo.VisualType;
                             // IsSubclassOf does not report a type as its own subclass, so exact
                             // equality is checked separately.
-                            if (visustalType == creatorInfoVisual3DType || visustalType.IsSubclassOf(creatorInfoVisual3DType))
+                            if (visualType == creatorInfoVisual3DType || visualType.IsSubclassOf(creatorInfoVisual3DType))
                             {
                                 // Reads the entry at the saved position while still under the
                                 // lock, so it is the same entry whose type was just matched.
@@ -125,15 +125,15 @@ namespace Elvozo.DirectX.Models
             {
                 // Only exact types are checked here. Subclasses of these instanced visuals go on
                 // to the ModelVisual3D or UIElement3D handling below.
-                if (visustalType == typeof(InstancedMeshGeometryVisual3D))
+                if (visualType == typeof(InstancedMeshGeometryVisual3D))
                 { 
                     retObject = new InstancedMeshGeometry3DNode((InstancedMeshGeometryVisual3D)visual3D, (string)null);
                 }
-                else if (visustalType == typeof(InstancedModelGroupVisual3D))
+                else if (visualType == typeof(InstancedModelGroupVisual3D))
                 {
                     retObject = new InstancedModel3DGroupNode((InstancedModelGroupVisual3D)visual3D, null);
                 }
-                else if (visustalType.FullName == "Elvozo.Visuals.WireframeVisual3D") // Do not include Elvozo.PowerToys.dll reference only for WireframeVisual3D
+                else if (visualType.FullName == "Elvozo.Visuals.WireframeVisual3D") // Do not include Elvozo.PowerToys.dll reference only for WireframeVisual3D
                 {
                     if (parentDXScene == null || parentDXScene.HardwareAccelerate3DLines)
                         retObject = new WpfWireframeVisual3DNode((ModelVisual3D)visual3D, visualObjectName);

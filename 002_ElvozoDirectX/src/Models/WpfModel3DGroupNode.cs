@@ -288,7 +288,7 @@ namespace Elvozo.DirectX.Models
             if (compareResult == ComparedObjectState.Equal || compareResult == 0)
                 return;
 
-            int newChidlrenCount = _childrenComparer.NewItemsCount;
+            int newChildrenCount = _childrenComparer.NewItemsCount;
 
             // Only additions: existing nodes stay, and new ones from newIndex on are appended in
             // order.
@@ -296,7 +296,7 @@ namespace Elvozo.DirectX.Models
             {
                 // newIndex is the first index reported as changed by the comparer; items before it
                 // are unchanged.
-                for (int i = newIndex; i < newChidlrenCount; i++)
+                for (int i = newIndex; i < newChildrenCount; i++)
                 {
                     if (_childrenComparer.NewItemStates[i] == ComparedObjectState.Added)
                     {
@@ -310,7 +310,7 @@ namespace Elvozo.DirectX.Models
             else if (compareResult == (ComparedObjectState.Equal | ComparedObjectState.Moved) || compareResult == ComparedObjectState.Moved)
             {
                 // No need to do anything with SceneNodes - just order is changed
-                for (int i = newIndex; i < newChidlrenCount; i++)
+                for (int i = newIndex; i < newChildrenCount; i++)
                 {
                     // Only the order changed: existing nodes are written back in their new order,
                     // so none are created or removed.
@@ -344,7 +344,7 @@ namespace Elvozo.DirectX.Models
                 // Clear only empties the list; nodes kept by the comparer are added back below.
                 childNodes.Clear();
 
-                for (int i = 0; i < newChidlrenCount; i++)
+                for (int i = 0; i < newChildrenCount; i++)
                 {
                     var cState = _childrenComparer.NewItemStates[i];
 

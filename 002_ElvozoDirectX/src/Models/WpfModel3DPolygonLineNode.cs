@@ -690,8 +690,8 @@ namespace Elvozo.DirectX.Models
             var position = points[startIndex];
 
             // An identity transform is skipped to avoid transforming every point for nothing.
-            bool applyTransation = transform != null && !transform.Value.IsIdentity;
-            if (applyTransation)
+            bool applyTransform = transform != null && !transform.Value.IsIdentity;
+            if (applyTransform)
                 position = transform.Transform(position);
 
             var currentSharpDxPosition = position.ToVector3();
@@ -715,7 +715,7 @@ namespace Elvozo.DirectX.Models
                     startIndex = indices[i];
 
                     position = points[startIndex];
-                    if (applyTransation)
+                    if (applyTransform)
                         position = transform.Transform(position);
 
                     currentSharpDxPosition = position.ToVector3();
@@ -724,7 +724,7 @@ namespace Elvozo.DirectX.Models
                 else
                 {
                     var endPosition = points[endIndex];
-                    if (applyTransation)
+                    if (applyTransform)
                         endPosition = transform.Transform(endPosition);
 
                     var sharpDxEndPosition = endPosition.ToVector3();
@@ -746,7 +746,7 @@ namespace Elvozo.DirectX.Models
                         startIndex = indices[i];
 
                         position = points[startIndex];
-                        if (applyTransation)
+                        if (applyTransform)
                             position = transform.Transform(position);
 
                         currentSharpDxPosition = position.ToVector3();

@@ -458,10 +458,10 @@ namespace Elvozo.DirectX.Models
             var newContentModel = ModelVisual3D.Content;
 
 
-            bool isActualllyVisible = this.IsActuallyVisible;
+            bool isActuallyVisible = this.IsActuallyVisible;
             // Deferred content is created only for a visual that is actually visible; hidden ones
             // stay empty until shown.
-            if (newContentModel == null && _hasDeferredContent && isActualllyVisible)
+            if (newContentModel == null && _hasDeferredContent && isActuallyVisible)
             {
                 WpfObjectsTypesHelper.Instance.CreateDeferredContent(ModelVisual3D);
                 newContentModel = ModelVisual3D.Content;
@@ -469,7 +469,7 @@ namespace Elvozo.DirectX.Models
                
             // Hidden special visuals may have no Content: the model kept earlier is restored; when
             // Content is present, it is saved as the kept model.
-            if (!isActualllyVisible && _isPartOfElvozoVisuals && IsPreservingHiddenObjectsInMemory)
+            if (!isActuallyVisible && _isPartOfElvozoVisuals && IsPreservingHiddenObjectsInMemory)
             {
                 if (newContentModel == null)
                 {

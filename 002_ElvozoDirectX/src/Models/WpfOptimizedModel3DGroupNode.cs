@@ -1046,12 +1046,12 @@ namespace Elvozo.DirectX.Models
                 // next search starts one past it.
                 fromTriangleIndex = previousHitResult.TriangleIndex + 1;
 
-                var previousWmpHitTestResult = previousHitResult as DXRayHitTestWpfModel3DResult;
-                if (previousWmpHitTestResult != null)
+                var previousWpfHitTestResult = previousHitResult as DXRayHitTestWpfModel3DResult;
+                if (previousWpfHitTestResult != null)
                 {
                     // Search order is front merged, front unmerged, back merged, back unmerged;
                     // the first match wins.
-                    var meshIndex = GetMeshGeometry3DStartTriangleIndex(previousWmpHitTestResult.HitGeometryModel3D);
+                    var meshIndex = GetMeshGeometry3DStartTriangleIndex(previousWpfHitTestResult.HitGeometryModel3D);
                     if (meshIndex >= 0)
                         fromTriangleIndex += meshIndex / 3;
                 }
