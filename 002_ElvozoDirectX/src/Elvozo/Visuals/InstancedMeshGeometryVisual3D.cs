@@ -38,7 +38,7 @@ namespace Elvozo.Visuals
         /// True once it is known that DXEngine (not the Wpf3D driver) renders the scene. In that
         /// case instance data goes to the scene node and WPF Content is kept only for hit testing.
         /// </summary>
-        private bool _isChecked_UseWpf3DRendering;
+        private bool _isDXEngineRenderingUsed;
         /// <summary>
         /// Set after the first Update that reached a Viewport3D. OnIsVisibleChanged uses it to
         /// ignore visibility changes that come before any content exists.
@@ -400,30 +400,30 @@ namespace Elvozo.Visuals
                 _dxView = DXViewportView.GetDXViewportView(_wpfViewport3D);
             }
 
-            // Decides the rendering mode only once. After _isChecked_UseWpf3DRendering is true,
+            // Decides the rendering mode only once. After _isDXEngineRenderingUsed is true,
             // this block is skipped on later updates.
-            if (_dxView != null && !_isChecked_UseWpf3DRendering)
+            if (_dxView != null && !_isDXEngineRenderingUsed)
             {
                 if (_dxView.IsSceneInitialized)
                 {
                     // After scene initialization the actual profile decides. A null profile is
                     // treated as WPF 3D rendering.
-                    _isChecked_UseWpf3DRendering = _dxView.UsedGraphicsProfile != null && _dxView.UsedGraphicsProfile.DriverType != GraphicsProfile.DriverTypes.Wpf3D;
+                    _isDXEngineRenderingUsed = _dxView.UsedGraphicsProfile != null && _dxView.UsedGraphicsProfile.DriverType != GraphicsProfile.DriverTypes.Wpf3D;
                 }
                 else if (_dxView.GraphicsProfiles != null && _dxView.GraphicsProfiles.Length > 0 && _dxView.GraphicsProfiles[0].DriverType == GraphicsProfile.DriverTypes.Wpf3D) // use first profile which is usually the one that will be used when initializing
                 {
-                    _isChecked_UseWpf3DRendering = false;
+                    _isDXEngineRenderingUsed = false;
                 }
                 else // Scene is still not rendered/initialized - hook DXSceneInitialized so we can properly check if we use WPF3D rendering
                 {
                     // Otherwise DXEngine is assumed for now. The handler switches back to WPF
                     // models if the scene ends up on Wpf3D.
-                    _isChecked_UseWpf3DRendering = true;
+                    _isDXEngineRenderingUsed = true;
                     _dxView.DXSceneInitialized += WpfViewport3DOnDXSceneInitialized;
                 }
             }
 
-            if (_isChecked_UseWpf3DRendering)
+            if (_isDXEngineRenderingUsed)
             {
                 // The whole InstancesData array is sent to the node; startIndex and count limit
                 // only the WPF update below.
@@ -439,11 +439,11 @@ namespace Elvozo.Visuals
 
             // When IsWpfHitTestVisible is true than we need to make sure we correctly update WPF visual.
             // When DXEngine is not used, then WPF visuals are always created.
-            if (!_isChecked_UseWpf3DRendering || IsWpfHitTestVisible)
+            if (!_isDXEngineRenderingUsed || IsWpfHitTestVisible)
             {
                 // Hit-test-only models use the shared black material instead of a per-instance
                 // color brush.
-                if (_isChecked_UseWpf3DRendering && _defaultWpfDiffuseMaterial == null)
+                if (_isDXEngineRenderingUsed && _defaultWpfDiffuseMaterial == null)
                 {
                     _defaultWpfDiffuseMaterial = new DiffuseMaterial(Brushes.Black);
                     _defaultWpfDiffuseMaterial.Freeze();
@@ -548,9 +548,9 @@ namespace Elvozo.Visuals
             _dxView.DXSceneInitialized -= WpfViewport3DOnDXSceneInitialized;
 
             // UsedGraphicsProfile is dereferenced without a null check here.
-            if (_isChecked_UseWpf3DRendering && _dxView.UsedGraphicsProfile.DriverType == GraphicsProfile.DriverTypes.Wpf3D)
+            if (_isDXEngineRenderingUsed && _dxView.UsedGraphicsProfile.DriverType == GraphicsProfile.DriverTypes.Wpf3D)
             {
-                _isChecked_UseWpf3DRendering = false;
+                _isDXEngineRenderingUsed = false;
                 Update(); // We need to update the visuals
             }
         }
@@ -585,7 +585,7 @@ namespace Elvozo.Visuals
             var childrenCount        = children.Count;
             // Colors are written only when WPF draws the scene. Hit-test models keep the shared
             // frozen black material, which cannot be changed.
-            var isOnlySolidColorUsed = !_isChecked_UseWpf3DRendering; // When WPF 3D rendering is used, the colors of the WPF objects are updated
+            var isOnlySolidColorUsed = !_isDXEngineRenderingUsed; // When WPF 3D rendering is used, the colors of the WPF objects are updated
 
             // A start index at or past the last child, or a count of zero, leaves everything
             // unchanged.
@@ -647,7 +647,7 @@ namespace Elvozo.Visuals
             
             // Reads the mode decided in Update. When called directly before that, it is false and
             // colored materials are built.
-            bool useDefaultWpfMaterial = _isChecked_UseWpf3DRendering; // When DXEngine renders the scene, the WPF objects are used only for hit testing and get the default material
+            bool useDefaultWpfMaterial = _isDXEngineRenderingUsed; // When DXEngine renders the scene, the WPF objects are used only for hit testing and get the default material
 
             int arrayLength = instancesData.Length;
             for (int i = 0; i < arrayLength; i++)

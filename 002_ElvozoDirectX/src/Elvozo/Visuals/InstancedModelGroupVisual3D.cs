@@ -27,7 +27,7 @@ namespace Elvozo.Visuals
         /// True once DXEngine, not the Wpf3D driver, is known to render the scene. WPF Content is
         /// then kept only for hit testing.
         /// </summary>
-        private bool _isChecked_UseWpf3DRendering;
+        private bool _isDXEngineRenderingUsed;
         private bool _isWpfVisualInitialized;
 
         /// <summary>
@@ -155,26 +155,26 @@ namespace Elvozo.Visuals
             }
 
             // The rendering mode is decided once, as in InstancedMeshGeometryVisual3D.
-            if (_dxView != null && !_isChecked_UseWpf3DRendering)
+            if (_dxView != null && !_isDXEngineRenderingUsed)
             {
                 if (_dxView.IsSceneInitialized)
                 {
-                    _isChecked_UseWpf3DRendering = _dxView.UsedGraphicsProfile != null && _dxView.UsedGraphicsProfile.DriverType != GraphicsProfile.DriverTypes.Wpf3D;
+                    _isDXEngineRenderingUsed = _dxView.UsedGraphicsProfile != null && _dxView.UsedGraphicsProfile.DriverType != GraphicsProfile.DriverTypes.Wpf3D;
                 }
                 else if (_dxView.GraphicsProfiles != null && _dxView.GraphicsProfiles.Length > 0 && _dxView.GraphicsProfiles[0].DriverType == GraphicsProfile.DriverTypes.Wpf3D) // use first profile which is usually the one that will be used when initializing
                 {
-                    _isChecked_UseWpf3DRendering = false;
+                    _isDXEngineRenderingUsed = false;
                 }
                 else // Scene is still not rendered/initialized - hook DXSceneInitialized so we can properly check if we use WPF3D rendering
                 {
-                    _isChecked_UseWpf3DRendering = true;
+                    _isDXEngineRenderingUsed = true;
                     // Assumes DXEngine until the scene initializes; the handler corrects this if
                     // Wpf3D is used.
                     _dxView.DXSceneInitialized += DXViewOnDXSceneInitialized;
                 }
             }
 
-            if (_isChecked_UseWpf3DRendering)
+            if (_isDXEngineRenderingUsed)
             {
                 if (InstancedModel3DGroupNode != null)
                     InstancedModel3DGroupNode.SetInstanceData(InstancesData, updateBounds);
@@ -185,7 +185,7 @@ namespace Elvozo.Visuals
 
             // When IsWpfHitTestVisible is true than we need to make sure we correctly update WPF visual.
             // When DXEngine is not used, then WPF visuals are always created.
-            if (!_isChecked_UseWpf3DRendering || IsWpfHitTestVisible)
+            if (!_isDXEngineRenderingUsed || IsWpfHitTestVisible)
             {
                 var model3DGroup = Content as Model3DGroup;
                 // A changed instance count rebuilds the group; otherwise only transforms in the
@@ -210,9 +210,9 @@ namespace Elvozo.Visuals
 
             _dxView.DXSceneInitialized -= DXViewOnDXSceneInitialized;
 
-            if (_isChecked_UseWpf3DRendering && _dxView.UsedGraphicsProfile.DriverType == GraphicsProfile.DriverTypes.Wpf3D)
+            if (_isDXEngineRenderingUsed && _dxView.UsedGraphicsProfile.DriverType == GraphicsProfile.DriverTypes.Wpf3D)
             {
-                _isChecked_UseWpf3DRendering = false;
+                _isDXEngineRenderingUsed = false;
                 Update(); // We need to update the visuals
             }
         }
