@@ -321,7 +321,7 @@ namespace Elvozo.Visuals
         /// Walks up the visual tree and returns the first Viewport3D ancestor. It returns null
         /// while the visual is not attached under one, and it starts no rendering itself.
         /// </summary>
-        internal static Viewport3D GetViewport3DAndStartRenderingIfNeeded(Visual3D child)
+        internal static Viewport3D GetParentViewport3D(Visual3D child)
         {
             DependencyObject parent;
             for (parent = child; parent != null; parent = VisualTreeHelper.GetParent(parent))
@@ -393,7 +393,7 @@ namespace Elvozo.Visuals
             // Viewport3D, Update does nothing and InstancesData is not pushed anywhere.
             if (_wpfViewport3D == null)
             {
-                _wpfViewport3D = GetViewport3DAndStartRenderingIfNeeded(this);
+                _wpfViewport3D = GetParentViewport3D(this);
                 if (_wpfViewport3D == null) // the visual is not shown in the WPF 3D objects, it is shown only when this visual is added to the Viewport3D
                     return;
 

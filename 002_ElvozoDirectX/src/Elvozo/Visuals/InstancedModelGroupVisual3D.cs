@@ -147,7 +147,7 @@ namespace Elvozo.Visuals
             // visual is attached under a Viewport3D, Update does nothing.
             if (_wpfViewport3D == null)
             {
-                _wpfViewport3D = InstancedMeshGeometryVisual3D.GetViewport3DAndStartRenderingIfNeeded(this);
+                _wpfViewport3D = InstancedMeshGeometryVisual3D.GetParentViewport3D(this);
                 if (_wpfViewport3D == null) // the visual is not shown in the WPF 3D objects, it is shown only when this visual is added to the Viewport3D
                     return;
 
