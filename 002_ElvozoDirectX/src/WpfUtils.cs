@@ -329,7 +329,7 @@ namespace Elvozo.DirectX
         /// height * 4. Rows come out in reverse order and pixels within each row reversed, which
         /// turns the image by 180 degrees.
         /// </summary>
-        public static byte[] FlipImageHorizontaly(byte[] bytes, int width, int height)
+        public static byte[] FlipImageHorizontalAndVerticaly(byte[] bytes, int width, int height)
         {
             var newBytes = new byte[bytes.Length];
             
@@ -384,7 +384,7 @@ namespace Elvozo.DirectX
         /// Keeps the row order and reverses the pixels within each row, so the image is mirrored
         /// left to right.
         /// </summary>
-        public static byte[] FlipImageHorizontalAndVerticaly(byte[] bytes, int width, int height)
+        public static byte[] FlipImageHorizontaly(byte[] bytes, int width, int height)
         {
             var newBytes = new byte[bytes.Length];
 
