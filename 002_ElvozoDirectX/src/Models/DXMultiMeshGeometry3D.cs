@@ -20,7 +20,7 @@ namespace Elvozo.DirectX.Models
     /// </summary>
     public class DXMultiMeshGeometry3D : MeshBase, IRayHitTestedObject, ITriangularMesh
     {
-        private static readonly object BindingHelperKey = new object();
+        private static readonly object LogSource = new object();
 
         #region struct TriangleIndicesRecord
 
@@ -480,14 +480,14 @@ namespace Elvozo.DirectX.Models
                 }
                 catch (Exception ex)
                 {
-                    Log.Error(BindingHelperKey, Id, "Error calculating normals", ex);
+                    Log.Error(LogSource, Id, "Error calculating normals", ex);
                     meshNormals = null;
                 }
             }
 
             if (meshNormals == null)
             {
-                Log.Warn(BindingHelperKey, Id, "Cannot create wpf normals array");
+                Log.Warn(LogSource, Id, "Cannot create wpf normals array");
                 return 0;
             }
 

@@ -27,7 +27,7 @@ namespace Elvozo.DirectX.Models
         /// <summary>
         /// Only passed to Log.Error as the logging context object; nothing locks on it.
         /// </summary>
-        private static readonly object _lockObj = new object();
+        private static readonly object _logSource = new object();
 
         /// <summary>
         /// Builds immutable GPU buffers, so the mesh cannot be updated in place later. With no
@@ -159,13 +159,13 @@ namespace Elvozo.DirectX.Models
 
             if (wpfNormals != null && wpfNormals.Count != 0 && wpfNormals.Count != pointsCount)
             {
-                Log.Error(_lockObj, "wpfNormals.Count != positionsCount");
+                Log.Error(_logSource, "wpfNormals.Count != positionsCount");
                 return;
             }
 
             if (wpfTextureCoordinates != null && wpfTextureCoordinates.Count != 0 && wpfTextureCoordinates.Count != pointsCount)
             {
-                Log.Error(_lockObj, "wpfTextureCoordinates.Count != positionsCount");
+                Log.Error(_logSource, "wpfTextureCoordinates.Count != positionsCount");
                 return;
             }
 

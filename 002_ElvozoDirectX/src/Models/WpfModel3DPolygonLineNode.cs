@@ -21,7 +21,7 @@ namespace Elvozo.DirectX.Models
         /// <summary>
         /// Used only as the sender object passed to Log.Warn.
         /// </summary>
-        private static readonly object _dummyLockObject = new object(); // used only as an object for message lock;
+        private static readonly object _logSource = new object(); // used only as an object for log messages;
 
         private readonly Model3D _model3D;
         private readonly GeometryModel3D _geometryModel3D;
@@ -67,7 +67,7 @@ namespace Elvozo.DirectX.Models
 
                 if (PolygonIndicesProperty == null)
                 {
-                    Log.Warn(_dummyLockObject, Id, "PolygonIndicesProperty cannot be created in WpfMeshPolygonLineNode");
+                    Log.Warn(_logSource, Id, "PolygonIndicesProperty cannot be created in WpfMeshPolygonLineNode");
                 }
             }
         }
