@@ -40,7 +40,7 @@ namespace Elvozo.DirectX.Models
         /// Set only when the WPF light is not frozen, so Dispose uses it to know that the Changed
         /// handler was attached and must be detached.
         /// </summary>
-        private bool isWorldMatrixChanged;
+        private bool isChangedHandlerAttached;
 
         /// <summary>
         /// Makes sure this node subscribes to the attribute collection only once, however often
@@ -64,28 +64,28 @@ namespace Elvozo.DirectX.Models
         /// <summary>
         /// WpfLightNode constructor.
         /// </summary>
-        /// <param name="wpfWpfLight">WPF light to attach to DXScene</param>
+        /// <param name="wpfLight">WPF light to attach to DXScene</param>
         /// <param name="name">Name of WpfLightNode to use (this name is then used in SceneNodes object tree)</param>
-        public WpfLightNode(System.Windows.Media.Media3D.Light wpfWpfLight, string name = null)
+        public WpfLightNode(System.Windows.Media.Media3D.Light wpfLight, string name = null)
         {
             // A frozen light can still be wrapped; it only skips change tracking below.
-            if (wpfWpfLight == null)
-                throw new ArgumentNullException("wpfWpfLight", "wpfLight is null.");
+            if (wpfLight == null)
+                throw new ArgumentNullException("wpfLight", "wpfLight is null.");
 
-            WpfLight = wpfWpfLight;
+            WpfLight = wpfLight;
 
             if (string.IsNullOrEmpty(name))
-                name = wpfWpfLight.GetName();
+                name = wpfLight.GetName();
 
             Name = name;
 
 
             // Frozen Freezable objects cannot change and do not accept Changed handlers, so
             // tracking is set up only for unfrozen lights.
-            if (!wpfWpfLight.IsFrozen)
+            if (!wpfLight.IsFrozen)
             {
                 WpfLight.Changed += WpfLightOnChanged;
-                isWorldMatrixChanged = true;
+                isChangedHandlerAttached = true;
 
                 _propertyTracker = new DependencyPropertyChangedManager(this, WpfLight, false, false);
                 // Color, position and the other light values arrive through the Changed event;
@@ -360,11 +360,11 @@ namespace Elvozo.DirectX.Models
 
 
             // If possible and requested - apply shadows
-            var wpfShadowLight = light as IShadowCastingLight;
+            var shadowCastingLight = light as IShadowCastingLight;
             // Shadow settings come from the DXAttributeCollection attached property on the WPF
             // light, not from the WPF light's own properties.
-            if (wpfShadowLight != null)
-                ApplyAttributes(wpfShadowLight, WpfLight);
+            if (shadowCastingLight != null)
+                ApplyAttributes(shadowCastingLight, WpfLight);
 
 
             // notify scene to begin new render loop
@@ -457,7 +457,7 @@ namespace Elvozo.DirectX.Models
                 if (disposing)
                 {
                     // This flag is true exactly when the constructor attached the Changed handler.
-                    if (isWorldMatrixChanged)
+                    if (isChangedHandlerAttached)
                     {
                         try
                         {
