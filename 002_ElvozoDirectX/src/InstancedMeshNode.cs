@@ -635,11 +635,11 @@ namespace Elvozo.DirectX
 
                     var cameraPosition = camera.GetCameraPosition();
 
-                    // Despite the names, these hold the camera position that each instance
+                    // These hold the camera position that each instance
                     // translation is measured against.
-                    float maxDistanceX = cameraPosition.X;
-                    float maxDistanceY = cameraPosition.Y;
-                    float maxDistanceZ = cameraPosition.Z;
+                    float cameraX = cameraPosition.X;
+                    float cameraY = cameraPosition.Y;
+                    float cameraZ = cameraPosition.Z;
                     // With zero instances this stays at float.MinValue, and the square root gives
                     // NaN. That NaN then spreads into instanceScale.
                     float maxDistanceSquared = float.MinValue;
@@ -655,9 +655,9 @@ namespace Elvozo.DirectX
                         float posY = _instancesData[i].World.M42;
                         float posZ = _instancesData[i].World.M43;
 
-                        float distanceX = posX - maxDistanceX;
-                        float distanceY = posY - maxDistanceY;
-                        float distanceZ = posZ - maxDistanceZ;
+                        float distanceX = posX - cameraX;
+                        float distanceY = posY - cameraY;
+                        float distanceZ = posZ - cameraZ;
 
                         // squared distance should be enough
                         var squaredDistance = distanceX * distanceX + distanceY * distanceY + distanceZ * distanceZ;
