@@ -32,7 +32,7 @@ namespace Elvozo.DirectX.Models
         /// Set once the reflection lookup of the collection version field has been attempted, so a
         /// failed lookup is not repeated for every node.
         /// </summary>
-        private static bool _hasWpfModel3DChildrenField;
+        private static bool _wpfModel3DChildrenVersionFieldSearched;
         private static FieldInfo _wpfModel3DChildrenVersionField;
         /// <summary>
         /// Version of the Model3DCollection seen when the child nodes were last synchronized; 0
@@ -239,14 +239,14 @@ namespace Elvozo.DirectX.Models
         {
             if (_wpfModel3DChildrenVersionField == null)
             {
-                if (_hasWpfModel3DChildrenField)
+                if (_wpfModel3DChildrenVersionFieldSearched)
                     return 0;
 
                 try
                 {
                     // Set before the lookup so an exception in GetField still prevents later
                     // retries.
-                    _hasWpfModel3DChildrenField = true;
+                    _wpfModel3DChildrenVersionFieldSearched = true;
 
                     // Note: _version field is only in .NET Framework 3 and 4 and not in .NET Framework 3.5 or below
                     _wpfModel3DChildrenVersionField = typeof(Model3DCollection).GetField("_version",
