@@ -417,10 +417,10 @@ namespace Elvozo.DirectX.Models
                     // The width is measured with side bearings at FontSize 1 and is later used as
                     // the advance to the next glyph.
                     m_invisibleTextBlock.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
-                    var myXSize = m_invisibleTextBlock.DesiredSize.Width;
+                    var charWidth = m_invisibleTextBlock.DesiredSize.Width;
 
                     charIndex = m_charInfosList.Count;
-                    charInfo = new CharInfo(charIndex, characterToInsert, myXSize);
+                    charInfo = new CharInfo(charIndex, characterToInsert, charWidth);
 
                     // Without a scene there is no device yet, so the texture is created later in
                     // Update.
@@ -567,8 +567,8 @@ namespace Elvozo.DirectX.Models
             {
                 // The height scales down by the same ratio as the width grows. In the example
                 // above it is 128 * 1.2 / 1.5 = 102.4 pixels.
-                var myXSize = FontBitmapSize * m_charHeight / textBlockWithOneChar.DesiredSize.Width;
-                m_invisibleRectangle.Arrange(new Rect(0, 0, renderTargetBitmap.Width, myXSize));
+                var height = FontBitmapSize * m_charHeight / textBlockWithOneChar.DesiredSize.Width;
+                m_invisibleRectangle.Arrange(new Rect(0, 0, renderTargetBitmap.Width, height));
             }
             else
             {
@@ -618,7 +618,7 @@ namespace Elvozo.DirectX.Models
                     //  - instance buffer for back face instances of the character (if there is at least one character with the same character that has the HasBackSide flag set)
 
                     // Update/create buffer for front face instance data
-                    charInfo.UpdateInstanceBufferData(base.ParentDXScene.DXDevice, m_instanceDataArray, charInfo.InstanceDataList.Count, m_useDynamicInstanceBuffer, useCreateFunction: false);
+                    charInfo.UpdateInstanceBufferData(base.ParentDXScene.DXDevice, m_instanceDataArray, charInfo.InstanceDataList.Count, m_useDynamicInstanceBuffer, isBackFaceBuffer: false);
 
                     // Update/create buffer for back face instance data
                     int instanceCount = charInfo.BackIndexesList.Count;
@@ -635,11 +635,11 @@ namespace Elvozo.DirectX.Models
                         // Sort back face instances 
                         for (int i = 0; i < instanceCount; i++)
                         {
-                            int charIndex = charInfo.BackIndexesList[i];
-                            m_instanceDataArray[i] = charInfo.InstanceDataList[charIndex];
+                            int instanceDataIndex = charInfo.BackIndexesList[i];
+                            m_instanceDataArray[i] = charInfo.InstanceDataList[instanceDataIndex];
                         }
                         
-                        charInfo.UpdateInstanceBufferData(base.ParentDXScene.DXDevice, m_instanceDataArray, instanceCount, m_useDynamicInstanceBuffer, useCreateFunction: true);
+                        charInfo.UpdateInstanceBufferData(base.ParentDXScene.DXDevice, m_instanceDataArray, instanceCount, m_useDynamicInstanceBuffer, isBackFaceBuffer: true);
                     }
                     else // none of the text has BackSide
                     {
@@ -1023,11 +1023,11 @@ namespace Elvozo.DirectX.Models
             /// <param name="instanceDataArray">Array with instance data</param>
             /// <param name="dataSize">Size of array.</param>
             /// <param name="useDynamicBuffers">Specifies whether buffer containing per instance data will be dynamic or immutable</param>
-            /// <param name="useCreateFunction">true to update the back face buffer, false to update the buffer with all instances</param>
-            public void UpdateInstanceBufferData(DXDevice dxDevice, InstanceData[] instanceDataArray, int dataSize, bool useDynamicBuffers, bool useCreateFunction)
+            /// <param name="isBackFaceBuffer">true to update the back face buffer, false to update the buffer with all instances</param>
+            public void UpdateInstanceBufferData(DXDevice dxDevice, InstanceData[] instanceDataArray, int dataSize, bool useDynamicBuffers, bool isBackFaceBuffer)
             {
-                var existingBuffer = useCreateFunction ? m_backFaceInstanceBuffer : m_backAndFrontInstanceBuffer;
-                int existingBufferSize = useCreateFunction ? m_instanceArrayBackBufferSize : m_instanceArrayBufferSize;
+                var existingBuffer = isBackFaceBuffer ? m_backFaceInstanceBuffer : m_backAndFrontInstanceBuffer;
+                int existingBufferSize = isBackFaceBuffer ? m_instanceArrayBackBufferSize : m_instanceArrayBufferSize;
                 
                 // Mapping is allowed only into an existing dynamic buffer that is big enough.
                 // Immutable buffers cannot be written, so any other case recreates the buffer.
@@ -1082,7 +1082,7 @@ namespace Elvozo.DirectX.Models
                 }
 
 
-                if (useCreateFunction)
+                if (isBackFaceBuffer)
                 {
                     m_backFaceInstanceBuffer = existingBuffer;
                     m_instanceArrayBackBufferSize = dataSize;
