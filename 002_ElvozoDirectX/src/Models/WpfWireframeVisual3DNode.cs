@@ -37,7 +37,7 @@ namespace Elvozo.DirectX.Models
 
         private Model3D _currentOriginalModel;
         private WpfWireframeVisual3DNode.WpfNodePropertiesReader.WireframeTypes _currentlyCreatedWireframeType;
-        private int[] _renderingQueues;
+        private int[] _renderingQueueCounts;
 
         private bool _needsModelUpdate;
 
@@ -799,15 +799,15 @@ namespace Elvozo.DirectX.Models
             ReadOnlyCollection<RenderingQueue> renderingQueues = parentDXScene.RenderingQueues;
             int allQueuesCount = renderingQueues.Count;
 
-            if (_renderingQueues == null || _renderingQueues.Length != allQueuesCount)
-                _renderingQueues = new int[allQueuesCount];
+            if (_renderingQueueCounts == null || _renderingQueueCounts.Length != allQueuesCount)
+                _renderingQueueCounts = new int[allQueuesCount];
 
             for (int i = 0; i < allQueuesCount; i++)
             {
                 // Record how many items each queue holds before the child nodes are collected; the
                 // loop below then treats only items past these counts as added by this node's
                 // children.
-                _renderingQueues[i] = renderingQueues[i].Count;
+                _renderingQueueCounts[i] = renderingQueues[i].Count;
             }
 
 
@@ -870,17 +870,17 @@ namespace Elvozo.DirectX.Models
 
             for (int renderingQueueIndex = 0; renderingQueueIndex < allQueuesCount; renderingQueueIndex++)
             {
-                RenderingQueue tmpRenderingQueue = renderingQueues[renderingQueueIndex];
+                RenderingQueue renderingQueue = renderingQueues[renderingQueueIndex];
 
-                int previousQueueCount = _renderingQueues[renderingQueueIndex];
-                int currentQueueCount = tmpRenderingQueue.Count;
+                int previousQueueCount = _renderingQueueCounts[renderingQueueIndex];
+                int currentQueueCount = renderingQueue.Count;
 
                 if (currentQueueCount <= previousQueueCount) // no new items
                     continue;
 
                 for (int i = previousQueueCount; i < currentQueueCount; i++)
                 {
-                    var renderablePrimitive = tmpRenderingQueue[i] as RenderablePrimitive;
+                    var renderablePrimitive = renderingQueue[i] as RenderablePrimitive;
 
                     // Skip primitives this node created itself (they are in
                     // _renderableObjectsList) so a clone is never cloned again.
@@ -922,9 +922,9 @@ namespace Elvozo.DirectX.Models
                     if (renderablePrimitive.OverrideMaterial != null && CustomRenderingQueue == null)
                     {
                         RenderingQueue newRenderingQueue = renderablePrimitive.OverrideMaterial.GetDefaultRenderingQueue(parentDXScene);
-                        if (newRenderingQueue != tmpRenderingQueue)
+                        if (newRenderingQueue != renderingQueue)
                         {
-                            tmpRenderingQueue.Remove(renderablePrimitive);
+                            renderingQueue.Remove(renderablePrimitive);
                             // Step the index and the count back together after the removal, so the
                             // item that slides into slot i is not skipped and the loop bound stays
                             // within the shrunken queue.
@@ -945,7 +945,7 @@ namespace Elvozo.DirectX.Models
                     // if so then do not add those renderableObjects to queue.
                     if (renderablePrimitive.IsBackFaceMaterial && (wireframeType == WpfNodePropertiesReader.WireframeTypes.ObjectLines || removeBackFaceMaterial) && i + 1 < currentQueueCount)
                     {
-                        var nextRenderableObject = tmpRenderingQueue[i + 1] as RenderablePrimitive;
+                        var nextRenderableObject = renderingQueue[i + 1] as RenderablePrimitive;
                         if (nextRenderableObject != null && ReferenceEquals(renderablePrimitive.OriginalObject, nextRenderableObject.OriginalObject))
                         {
                             if (wireframeType == WpfNodePropertiesReader.WireframeTypes.ObjectLines)
@@ -987,7 +987,7 @@ namespace Elvozo.DirectX.Models
                             customRenderingQueue = material_OnlyBackMaterial.GetDefaultRenderingQueue(parentDXScene);
 
                         if (customRenderingQueue == null)
-                            customRenderingQueue = tmpRenderingQueue;
+                            customRenderingQueue = renderingQueue;
 
                         customRenderingQueue.Add(clonedRenderablePrimitive);
                     }
@@ -998,7 +998,7 @@ namespace Elvozo.DirectX.Models
                 {
                     for (int i = 0; i < _removeBackFaceMaterialsList.Count; i++)
                     {
-                        tmpRenderingQueue.Remove(_removeBackFaceMaterialsList[i]);
+                        renderingQueue.Remove(_removeBackFaceMaterialsList[i]);
                     }
 
                     _removeBackFaceMaterialsList.Clear();
@@ -1014,16 +1014,16 @@ namespace Elvozo.DirectX.Models
         /// Walks the node and all its descendants depth-first and lets every ObjectNode add its
         /// renderables.
         /// </summary>
-        private static void ProcessAllChildNodes(SceneNode executionStats)
+        private static void ProcessAllChildNodes(SceneNode sceneNode)
         {
-            if (executionStats == null)
+            if (sceneNode == null)
                 return;
 
-            var objectNode = executionStats as ObjectNode;
+            var objectNode = sceneNode as ObjectNode;
             if (objectNode != null)
                 objectNode.CollectRenderableObjects();
 
-            var childNodes = executionStats.ChildNodes;
+            var childNodes = sceneNode.ChildNodes;
             if (childNodes != null)
             {
                 int childCount = childNodes.Count;
