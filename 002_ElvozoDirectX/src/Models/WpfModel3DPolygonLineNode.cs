@@ -221,11 +221,11 @@ namespace Elvozo.DirectX.Models
             if (_model3DGroup == null)
                 return;
 
-            var childrenVisual3D = _model3DGroup.Children;
+            var childModels = _model3DGroup.Children;
 
-            _lastModel3DChildren = childrenVisual3D;
+            _lastModel3DChildren = childModels;
 
-            int childrenCount = childrenVisual3D.Count;
+            int childrenCount = childModels.Count;
 
             // Child nodes are rebuilt from scratch; the diff helper below then takes the new list
             // as its baseline.
@@ -233,11 +233,11 @@ namespace Elvozo.DirectX.Models
 
             for (int i = 0; i < childrenCount; i++)
             {
-                var model3D = childrenVisual3D[i];
+                var model3D = childModels[i];
                 AddModel3DNode(model3D);
             }
 
-            _listDiffHelper = new ListDiffHelper<Model3D, SceneNode>(childrenVisual3D, childNodes);
+            _listDiffHelper = new ListDiffHelper<Model3D, SceneNode>(childModels, childNodes);
 
             NotifySceneNodeChange(SceneNodeDirtyFlags.ChildAdded | SceneNodeDirtyFlags.ChildRemoved);
         }
@@ -311,8 +311,8 @@ namespace Elvozo.DirectX.Models
                 {
                     if (_listDiffHelper.States[i] == ComparedObjectState.Added)
                     {
-                        var modelNode = _listDiffHelper.Items2[i];
-                        AddModel3DNode(modelNode);
+                        var model3D = _listDiffHelper.Items2[i];
+                        AddModel3DNode(model3D);
                     }
                 }
 
@@ -369,13 +369,13 @@ namespace Elvozo.DirectX.Models
 
                     if (state == ComparedObjectState.Equal || state == ComparedObjectState.Moved)
                     {
-                        var existingModel = _listDiffHelper.ItemsHelper[i];
-                        childNodes.Add(existingModel);
+                        var existingNode = _listDiffHelper.ItemsHelper[i];
+                        childNodes.Add(existingNode);
                     }
                     else if (state == ComparedObjectState.Added)
                     {
-                        var modelNode = _listDiffHelper.Items2[i];
-                        AddModel3DNode(modelNode);
+                        var model3D = _listDiffHelper.Items2[i];
+                        AddModel3DNode(model3D);
                     }
                 }
 
@@ -639,7 +639,7 @@ namespace Elvozo.DirectX.Models
             if (PolygonIndicesProperty == null)
                 return null;
 
-            var oldPositions = new List<Vector3>();
+            var linePositions = new List<Vector3>();
 
             VisualTreeHelperEx.TraverseModels(model3D, parentTransform,
                 (geometryModel3D, transform) =>
@@ -659,15 +659,15 @@ namespace Elvozo.DirectX.Models
                             else
                                 transformToApply = Elvozo.Utilities.TransformationsHelper.CombineTransform3D(geometryModel3D.Transform, transform);
 
-                            AddModelPolygonsPositions(meshGeometry3D.Positions, polygonIndicesNullable, transformToApply, oldPositions);
+                            AddModelPolygonsPositions(meshGeometry3D.Positions, polygonIndicesNullable, transformToApply, linePositions);
                         }
                     }
                 });
 
-            if (oldPositions.Count == 0) // empty list
+            if (linePositions.Count == 0) // empty list
                 return null;
 
-            return oldPositions;
+            return linePositions;
         }
 
 
@@ -811,10 +811,10 @@ namespace Elvozo.DirectX.Models
                 {
                     var combinedTransform = Elvozo.Utilities.TransformationsHelper.CombineTransform3D(model3DGroup.Transform, parentTransform);
 
-                    foreach (var childVisual3D in model3DGroup.Children)
+                    foreach (var childModel3D in model3DGroup.Children)
                     {
-                        var childTransform = childVisual3D is GeometryModel3D ? Elvozo.Utilities.TransformationsHelper.CombineTransform3D(childVisual3D.Transform, combinedTransform) : combinedTransform;
-                        AddModelPolygonsPosition(lineDataList, childVisual3D, wpfColor, childTransform);
+                        var childTransform = childModel3D is GeometryModel3D ? Elvozo.Utilities.TransformationsHelper.CombineTransform3D(childModel3D.Transform, combinedTransform) : combinedTransform;
+                        AddModelPolygonsPosition(lineDataList, childModel3D, wpfColor, childTransform);
                     }
                 }
             }
