@@ -2012,26 +2012,26 @@ namespace Elvozo.DirectX.Materials
 			var diffuseMaterial = wpfMaterial as DiffuseMaterial;
 			if (diffuseMaterial != null)
 			{
-				var tileBrush = diffuseMaterial.Brush;
-				if (tileBrush is SolidColorBrush)
+				var brush = diffuseMaterial.Brush;
+				if (brush is SolidColorBrush)
 					return Rect.Empty;
 
-				var tBrush = tileBrush as TileBrush;
-				if (tBrush != null)
+				var tileBrush = brush as TileBrush;
+				if (tileBrush != null)
 				{
-					if (tBrush.ViewportUnits == BrushMappingMode.RelativeToBoundingBox)
+					if (tileBrush.ViewportUnits == BrushMappingMode.RelativeToBoundingBox)
 					{
 						useTileRelativeOffset = true;
-						viewPort = tBrush.Viewport;
+						viewPort = tileBrush.Viewport;
 					}
 					else
 					{
-						viewPort = tBrush.Viewport;
+						viewPort = tileBrush.Viewport;
 						if (ViewPortIsWholeTexture(ref viewPort))
 							viewPort = Rect.Empty;
 					}
 				}
-				else if (tileBrush is GradientBrush)
+				else if (brush is GradientBrush)
 				{
 					viewPort = OneViewport;
 					useTileRelativeOffset = true;

@@ -487,8 +487,8 @@ namespace Elvozo.DirectX.Models
                 {
                     // Children receive the same value, including null, which clears a queue they
                     // inherited earlier.
-                    if (ChildNodes[i] is ObjectNode parentObjectNode)
-                        parentObjectNode.CustomRenderingQueue = customRenderingQueue;
+                    if (ChildNodes[i] is ObjectNode childObjectNode)
+                        childObjectNode.CustomRenderingQueue = customRenderingQueue;
                 }
             }
         }

@@ -542,10 +542,10 @@ namespace Elvozo.DirectX.Models
                         return newDrawingContextLineNode;
                     }
 
-                    var meshGeometry3D = model3D as GeometryModel3D;
+                    var geometryModel3D = model3D as GeometryModel3D;
                     // An isolines object whose capped lines could not be drawn, and which has no
                     // geometry of its own, would render nothing, so the provider trace is printed.
-                    if (meshGeometry3D != null && meshGeometry3D.Geometry == null)
+                    if (geometryModel3D != null && geometryModel3D.Geometry == null)
                         GeometryProvidersDiagnostics.Instance.PrintLastGeometryProviderObjectCreationTraceShort();
                 }
             }

@@ -1051,9 +1051,9 @@ namespace Elvozo.DirectX.Models
                 {
                     // Search order is front merged, front unmerged, back merged, back unmerged;
                     // the first match wins.
-                    var meshIndex = GetMeshGeometry3DStartTriangleIndex(previousWpfHitTestResult.HitGeometryModel3D);
-                    if (meshIndex >= 0)
-                        fromTriangleIndex += meshIndex / 3;
+                    var meshStartIndex = GetMeshGeometry3DStartTriangleIndex(previousWpfHitTestResult.HitGeometryModel3D);
+                    if (meshStartIndex >= 0)
+                        fromTriangleIndex += meshStartIndex / 3;
                 }
             }
             else
