@@ -1124,7 +1124,7 @@ namespace Elvozo.DirectX.Controls
             var actualWidth = (int)(width * dpiScaleX);
             var actualHeight = (int)(height * dpiScaleY);
 
-            WriteableBitmap bitmapSourceToDispose;
+            WriteableBitmap renderedBitmap;
 
             System.Windows.Media.PixelFormat? sourcePixelFormat;
 
@@ -1143,7 +1143,7 @@ namespace Elvozo.DirectX.Controls
                 isNonPreMultipledAlphaPostProcessAdded = false;
             }
 
-            bitmapSourceToDispose = new WriteableBitmap(actualWidth, actualHeight, dpiX, dpiY, sourcePixelFormat.Value, null);
+            renderedBitmap = new WriteableBitmap(actualWidth, actualHeight, dpiX, dpiY, sourcePixelFormat.Value, null);
 
             localDXScene.RenderToBitmap(actualWidth, actualHeight, preferedMultisampling, supersamplingCount,
                 delegate(object o, BackBufferReadyEventArgs args)
@@ -1164,15 +1164,15 @@ namespace Elvozo.DirectX.Controls
 
                     // WritePixels on a WriteableBitmap works between Lock and Unlock. AddDirtyRect
                     // marks the area that WPF must refresh.
-                    bitmapSourceToDispose.Lock();
+                    renderedBitmap.Lock();
 
                     var rect = new System.Windows.Int32Rect(0, 0, args.Width, args.Height);
 
-                    bitmapSourceToDispose.WritePixels(rect, args.Data.DataPointer, args.Data.SlicePitch, args.Data.RowPitch);
-                    bitmapSourceToDispose.AddDirtyRect(rect);
+                    renderedBitmap.WritePixels(rect, args.Data.DataPointer, args.Data.SlicePitch, args.Data.RowPitch);
+                    renderedBitmap.AddDirtyRect(rect);
 
                     // Unlocking of the source will cause updating of the WPF image
-                    bitmapSourceToDispose.Unlock();
+                    renderedBitmap.Unlock();
                 });
 
 
@@ -1186,7 +1186,7 @@ namespace Elvozo.DirectX.Controls
             localDXScene.DpiScaleX = prevDpiScaleX;
             localDXScene.DpiScaleY = prevDpiScaleY;
 
-            return bitmapSourceToDispose;
+            return renderedBitmap;
         }
 
 
@@ -2446,9 +2446,9 @@ namespace Elvozo.DirectX.Controls
             // rejected.
             if (dxScene.IsSwapChainCreated)
             {
-                var ex2 = new Exception("SwapChain should not be created for D3DImage!");
-                Log.Write(LogCategory.Error, ex2.Message);
-                throw ex2;
+                var exception = new Exception("SwapChain should not be created for D3DImage!");
+                Log.Write(LogCategory.Error, exception.Message);
+                throw exception;
             }
 
             SetupDirectX();
@@ -2764,9 +2764,9 @@ namespace Elvozo.DirectX.Controls
                 {
                     if (!dxScene.IsSwapChainCreated)
                     {
-                        var ex2 = new Exception("SwapChain not created for D3DHost!");
-                        Log.Write(LogCategory.Error, ex2.Message);
-                        throw ex2;
+                        var exception = new Exception("SwapChain not created for D3DHost!");
+                        Log.Write(LogCategory.Error, exception.Message);
+                        throw exception;
                     }
                 }
             }
@@ -2780,9 +2780,9 @@ namespace Elvozo.DirectX.Controls
 
                 if (graphicsProfile == null)
                 {
-                    var ex2 = new Exception("UsedGraphicsProfile and _initializingGraphicsProfile are null in _d3dHost_HandleCreated");
-                    Log.Write(LogCategory.Error, ex2.Message);
-                    throw ex2;
+                    var exception = new Exception("UsedGraphicsProfile and _initializingGraphicsProfile are null in _d3dHost_HandleCreated");
+                    Log.Write(LogCategory.Error, exception.Message);
+                    throw exception;
                 }
 
                 double actualDpiScaleX, actualDpiScaleY;
@@ -2975,14 +2975,14 @@ namespace Elvozo.DirectX.Controls
         #endregion
 
 
-        private void UpdateD3DHostPositionAndSize(double aWidth, double aHeight)
+        private void UpdateD3DHostPositionAndSize(double width, double height)
         {
             // && binds tighter than ||, so a null dxScene always returns. Otherwise this returns
             // only when both stored and new sizes are defined and equal and no forced update is
             // pending.
-            if (Elvozo.Utilities.MathUtils.IsSame(_d3DHostWidth, aWidth) && Elvozo.Utilities.MathUtils.IsSame(_d3DHostHeight, aHeight) &&
+            if (Elvozo.Utilities.MathUtils.IsSame(_d3DHostWidth, width) && Elvozo.Utilities.MathUtils.IsSame(_d3DHostHeight, height) &&
                 _d3DHostWidth > 0 && _d3DHostHeight > 0 &&
-                aWidth > 0 && aHeight > 0 &&
+                width > 0 && height > 0 &&
                 !_forceD3DHostPositionAndSize || dxScene == null)
                 return;
 
@@ -2994,22 +2994,22 @@ namespace Elvozo.DirectX.Controls
             {
                 // In overlay mode only the host size is changed here. The swap chain is resized
                 // through the host's SizeChanging event.
-                d3dHost.Width = aWidth;
-                d3dHost.Height = aHeight;
+                d3dHost.Width = width;
+                d3dHost.Height = height;
             }
             else if (PresentationType == PresentationTypes.DirectXImage && dxImage != null)
             {
                 if (!dxImage.IsDXSceneInitialized)
                     dxImage.InitializeDXScene(dxScene);
 
-                dxImage.InitializeImageSize(aWidth, aHeight, actualDpiScaleX, actualDpiScaleY);
+                dxImage.InitializeImageSize(width, height, actualDpiScaleX, actualDpiScaleY);
                 // After the DXImage size changes, SceneRendered is raised so listeners see the new
                 // size.
                 OnSceneRendered();
             }
 
-            _d3DHostWidth = aWidth;
-            _d3DHostHeight = aHeight;
+            _d3DHostWidth = width;
+            _d3DHostHeight = height;
 
             _forceD3DHostPositionAndSize = false;
         }
