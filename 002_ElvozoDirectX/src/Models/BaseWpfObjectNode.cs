@@ -382,8 +382,7 @@ namespace Elvozo.DirectX.Models
             var changesInfo = new DXAttributeChangeInfo[attributeTypes.Length];
             for (int i = 0; i < attributeTypes.Length; i++)
             {
-                var changeInfo = new DXAttributeChangeInfo(attributeTypes[i], dirtyFlags, changeNotifications, action);
-                changesInfo[i] = changeInfo;
+                changesInfo[i] = new DXAttributeChangeInfo(attributeTypes[i], dirtyFlags, changeNotifications, action);
             }
 
             AddDXAttributeCollectionChanged(changesInfo);

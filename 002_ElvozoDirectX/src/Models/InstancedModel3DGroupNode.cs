@@ -363,9 +363,7 @@ public class InstancedModel3DGroupNode : BaseWpfObjectNode, IShadowCastingNode
             return SharpDX.Color4.Black;
 
         // Black is the fallback when the material has no diffuse color.
-        SharpDX.Color4 wpfColor = material.GetDiffuseColor(Colors.Black).ToColor4();
-
-        return wpfColor;
+        return material.GetDiffuseColor(Colors.Black).ToColor4();
     }
 
 

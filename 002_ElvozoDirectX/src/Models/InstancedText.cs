@@ -343,8 +343,7 @@ public class InstancedText
 	/// <returns>textSize</returns>
 	public double GetTextSize()
 	{
-		var textSize = new Vector3D(WorldMatrix.M11, WorldMatrix.M12, WorldMatrix.M13).Length;
-		return textSize;
+		return new Vector3D(WorldMatrix.M11, WorldMatrix.M12, WorldMatrix.M13).Length;
 	}
 
 	/// <summary>

@@ -807,9 +807,7 @@ namespace Elvozo.DirectX.Models
             // There are two triangles with the same winding, so both face along +Z.
             var inds = new int[6] { 0, 1, 2, 0, 2, 3 };
 
-            var simpleMesh = new SimpleMesh<PositionNormalTexture>(verts, inds, InputLayoutType.PositionNormalTexture, "Quad1x1Mesh");
-
-            return simpleMesh;
+            return new SimpleMesh<PositionNormalTexture>(verts, inds, InputLayoutType.PositionNormalTexture, "Quad1x1Mesh");
         }
 
         /// <summary>

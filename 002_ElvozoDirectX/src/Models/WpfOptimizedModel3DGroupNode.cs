@@ -1016,9 +1016,7 @@ namespace Elvozo.DirectX.Models
                 // HitTest call just above, so nothing may run another hit test in between.
                 var wpfHitModel3D = GetHitGeometryModel3D();
 
-                var wpfHitResult = new DXRayHitTestWpfModel3DResult(dxHitResult, wpfHitModel3D);
-
-                return wpfHitResult;
+                return new DXRayHitTestWpfModel3DResult(dxHitResult, wpfHitModel3D);
             }
 
             return null;
@@ -1073,9 +1071,7 @@ namespace Elvozo.DirectX.Models
 
                 var wpfHitModel3D = GetHitGeometryModel3D();
 
-                var wpfHitResult = new DXRayHitTestWpfModel3DResult(dxHitResult, wpfHitModel3D);
-
-                return wpfHitResult;
+                return new DXRayHitTestWpfModel3DResult(dxHitResult, wpfHitModel3D);
             }
 
             return null;
@@ -1108,8 +1104,7 @@ namespace Elvozo.DirectX.Models
 
             if (subMeshIndex != -1 && meshIndex != -1)
             {
-                var startTriangleIndex = this.DXMultiMeshGeometry3D.GetMeshTriangleStartIndex(subMeshIndex, meshIndex);
-                return startTriangleIndex;
+                return this.DXMultiMeshGeometry3D.GetMeshTriangleStartIndex(subMeshIndex, meshIndex);
             }
 
             return -1;
