@@ -122,7 +122,7 @@ public class InstancedMeshGeometry3DNode : BaseWpfObjectNode, IRayHitTestedObjec
         set { _isPreMultipliedAlphaColor = value; }
     }
 
-    private bool _shouldUpdateBounds = true;
+    private bool _hasToUpdateInstanceBoundingBoxes = true;
 
 
     /// <summary>
@@ -510,7 +510,7 @@ public class InstancedMeshGeometry3DNode : BaseWpfObjectNode, IRayHitTestedObjec
         }
 
         _instancesData = instancesData;
-        _shouldUpdateBounds = true;
+        _hasToUpdateInstanceBoundingBoxes = true;
         _instanceBuffer = instanceBuffer;
 
         _instancesCount = instancesCount;
@@ -933,7 +933,7 @@ public class InstancedMeshGeometry3DNode : BaseWpfObjectNode, IRayHitTestedObjec
     /// </summary>
     public void UpdateInstanceBuffer()
     {
-        _shouldUpdateBounds = true;
+        _hasToUpdateInstanceBoundingBoxes = true;
 
         if (_instancesData == null)
         {
@@ -1393,15 +1393,15 @@ public class InstancedMeshGeometry3DNode : BaseWpfObjectNode, IRayHitTestedObjec
 
                         var posMC = MeshGeometry3D.Positions;
 
-                        var worldPosition1 = posMC[point1Index].ToVector3();
-                        var worldPosition2 = posMC[point2Index].ToVector3();
-                        var worldPosition3 = posMC[point3Index].ToVector3();
+                        var position1 = posMC[point1Index].ToVector3();
+                        var position2 = posMC[point2Index].ToVector3();
+                        var position3 = posMC[point3Index].ToVector3();
 
 
                         // Loop until a hit triangle has the accepted orientation or no hit is
                         // left. Each pass moves startTriangleIndex past the rejected triangle, so
                         // the loop always ends.
-                        if (HitTester.HasTriangleSameOrientation(worldPosition1, worldPosition2, worldPosition3, transformedRay.Direction))
+                        if (HitTester.HasTriangleSameOrientation(position1, position2, position3, transformedRay.Direction))
                             break; // We do not need to check for ghost hit point
 
                         // Repeat search and start from next triangleIndex
@@ -1457,7 +1457,7 @@ public class InstancedMeshGeometry3DNode : BaseWpfObjectNode, IRayHitTestedObjec
         // Cached per-instance boxes are rebuilt when the instance data changed, when the count
         // changed, or always when screen-space scaling is used, because those boxes depend on the
         // camera.
-        if ((_shouldUpdateBounds || _instanceBoundingBoxes == null || _instanceBoundingBoxes.Length != _instancesCount) ||
+        if ((_hasToUpdateInstanceBoundingBoxes || _instanceBoundingBoxes == null || _instanceBoundingBoxes.Length != _instancesCount) ||
             useScreenSpaceScaling // cannot use stored bounding boxes if we use useScreenSpaceScaling
            )
         {
@@ -1533,7 +1533,7 @@ public class InstancedMeshGeometry3DNode : BaseWpfObjectNode, IRayHitTestedObjec
                     _boundingBoxHitList.Add(new BoundingBoxHitInfo(currentInstanceIndex, distance));
             }
 
-            _shouldUpdateBounds = false;
+            _hasToUpdateInstanceBoundingBoxes = false;
         }
         else
         {
@@ -1649,7 +1649,7 @@ public class InstancedMeshGeometry3DNode : BaseWpfObjectNode, IRayHitTestedObjec
                 _instanceBoundingBoxes = null;
                 // Resetting the flag makes the next hit test rebuild the per-instance boxes if the
                 // node is reused.
-                _shouldUpdateBounds = true;
+                _hasToUpdateInstanceBoundingBoxes = true;
             }
         }
         finally
