@@ -382,8 +382,7 @@ namespace Elvozo.DirectX.Models
             var changesInfo = new DXAttributeChangeInfo[attributeTypes.Length];
             for (int i = 0; i < attributeTypes.Length; i++)
             {
-                var changeInfo = new DXAttributeChangeInfo(attributeTypes[i], dirtyFlags, changeNotifications, action);
-                changesInfo[i] = changeInfo;
+                changesInfo[i] = new DXAttributeChangeInfo(attributeTypes[i], dirtyFlags, changeNotifications, action);
             }
 
             AddDXAttributeCollectionChanged(changesInfo);
@@ -487,8 +486,8 @@ namespace Elvozo.DirectX.Models
                 {
                     // Children receive the same value, including null, which clears a queue they
                     // inherited earlier.
-                    if (ChildNodes[i] is ObjectNode parentObjectNode)
-                        parentObjectNode.CustomRenderingQueue = customRenderingQueue;
+                    if (ChildNodes[i] is ObjectNode childObjectNode)
+                        childObjectNode.CustomRenderingQueue = customRenderingQueue;
                 }
             }
         }

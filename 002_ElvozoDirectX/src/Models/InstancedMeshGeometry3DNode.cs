@@ -122,7 +122,7 @@ public class InstancedMeshGeometry3DNode : BaseWpfObjectNode, IRayHitTestedObjec
         set { _isPreMultipliedAlphaColor = value; }
     }
 
-    private bool _shouldUpdateBounds = true;
+    private bool _hasToUpdateInstanceBoundingBoxes = true;
 
 
     /// <summary>
@@ -180,7 +180,7 @@ public class InstancedMeshGeometry3DNode : BaseWpfObjectNode, IRayHitTestedObjec
 
     private Vector3[] _instanceBoundsCorners;
 
-    private Effect _instancedOjbectsEffect;
+    private Effect _instancedObjectsEffect;
 
     private List<BoundingBoxHitInfo> _boundingBoxHitList;
     private BoundingBox[] _instanceBoundingBoxes;
@@ -510,7 +510,7 @@ public class InstancedMeshGeometry3DNode : BaseWpfObjectNode, IRayHitTestedObjec
         }
 
         _instancesData = instancesData;
-        _shouldUpdateBounds = true;
+        _hasToUpdateInstanceBoundingBoxes = true;
         _instanceBuffer = instanceBuffer;
 
         _instancesCount = instancesCount;
@@ -933,7 +933,7 @@ public class InstancedMeshGeometry3DNode : BaseWpfObjectNode, IRayHitTestedObjec
     /// </summary>
     public void UpdateInstanceBuffer()
     {
-        _shouldUpdateBounds = true;
+        _hasToUpdateInstanceBoundingBoxes = true;
 
         if (_instancesData == null)
         {
@@ -1187,18 +1187,18 @@ public class InstancedMeshGeometry3DNode : BaseWpfObjectNode, IRayHitTestedObjec
 
         // The effect is looked up by name, so all nodes on one device share the registered
         // InstancedObjectsEffect. It is created and registered only when missing.
-        if (_instancedOjbectsEffect == null && base.ParentDXScene != null)
+        if (_instancedObjectsEffect == null && base.ParentDXScene != null)
         {
-            _instancedOjbectsEffect = base.ParentDXScene.DXDevice.EffectsManager.GetEffect("InstancedObjectsEffect");
+            _instancedObjectsEffect = base.ParentDXScene.DXDevice.EffectsManager.GetEffect("InstancedObjectsEffect");
 
-            if (_instancedOjbectsEffect == null)
+            if (_instancedObjectsEffect == null)
             {
-                _instancedOjbectsEffect = new InstancedObjectsEffect();
-                base.ParentDXScene.DXDevice.EffectsManager.RegisterEffect(_instancedOjbectsEffect);
+                _instancedObjectsEffect = new InstancedObjectsEffect();
+                base.ParentDXScene.DXDevice.EffectsManager.RegisterEffect(_instancedObjectsEffect);
             }
         }
 
-        return _instancedOjbectsEffect;
+        return _instancedObjectsEffect;
     }
 
     public MeshBase GetMesh()
@@ -1248,7 +1248,7 @@ public class InstancedMeshGeometry3DNode : BaseWpfObjectNode, IRayHitTestedObjec
 
             // This is the same pixel-to-unit factor as in UpdateBounds. It is stored in fields
             // that FillBoundingBoxHitList and the loop below read.
-            _screenSpaceScale = (2 * (float)hitTestContext.DXScene.DpiScaleX) / (_screenSpaceScale * hitTestContext.DXScene.Width); // parentDXScene.Width = swapChain.RenderSize.Width
+            _screenSpaceScale = (2 * hitTestContext.DXScene.DpiScaleX) / (_screenSpaceScale * hitTestContext.DXScene.Width); // parentDXScene.Width = swapChain.RenderSize.Width
 
             _isPerspectiveCamera = dxCamera.ProjectionType == ProjectionType.Perspective;
 
@@ -1393,15 +1393,15 @@ public class InstancedMeshGeometry3DNode : BaseWpfObjectNode, IRayHitTestedObjec
 
                         var posMC = MeshGeometry3D.Positions;
 
-                        var worldPosition1 = posMC[point1Index].ToVector3();
-                        var worldPosition2 = posMC[point2Index].ToVector3();
-                        var worldPosition3 = posMC[point3Index].ToVector3();
+                        var position1 = posMC[point1Index].ToVector3();
+                        var position2 = posMC[point2Index].ToVector3();
+                        var position3 = posMC[point3Index].ToVector3();
 
 
                         // Loop until a hit triangle has the accepted orientation or no hit is
                         // left. Each pass moves startTriangleIndex past the rejected triangle, so
                         // the loop always ends.
-                        if (HitTester.HasTriangleSameOrientation(worldPosition1, worldPosition2, worldPosition3, transformedRay.Direction))
+                        if (HitTester.HasTriangleSameOrientation(position1, position2, position3, transformedRay.Direction))
                             break; // We do not need to check for ghost hit point
 
                         // Repeat search and start from next triangleIndex
@@ -1457,7 +1457,7 @@ public class InstancedMeshGeometry3DNode : BaseWpfObjectNode, IRayHitTestedObjec
         // Cached per-instance boxes are rebuilt when the instance data changed, when the count
         // changed, or always when screen-space scaling is used, because those boxes depend on the
         // camera.
-        if ((_shouldUpdateBounds || _instanceBoundingBoxes == null || _instanceBoundingBoxes.Length != _instancesCount) ||
+        if ((_hasToUpdateInstanceBoundingBoxes || _instanceBoundingBoxes == null || _instanceBoundingBoxes.Length != _instancesCount) ||
             useScreenSpaceScaling // cannot use stored bounding boxes if we use useScreenSpaceScaling
            )
         {
@@ -1533,7 +1533,7 @@ public class InstancedMeshGeometry3DNode : BaseWpfObjectNode, IRayHitTestedObjec
                     _boundingBoxHitList.Add(new BoundingBoxHitInfo(currentInstanceIndex, distance));
             }
 
-            _shouldUpdateBounds = false;
+            _hasToUpdateInstanceBoundingBoxes = false;
         }
         else
         {
@@ -1639,17 +1639,17 @@ public class InstancedMeshGeometry3DNode : BaseWpfObjectNode, IRayHitTestedObjec
                     _standardMaterial = null;
                 }
 
-                if (_instancedOjbectsEffect != null)
+                if (_instancedObjectsEffect != null)
                 {
-                    _instancedOjbectsEffect.Dispose();
-                    _instancedOjbectsEffect = null;
+                    _instancedObjectsEffect.Dispose();
+                    _instancedObjectsEffect = null;
                 }
 
 
                 _instanceBoundingBoxes = null;
                 // Resetting the flag makes the next hit test rebuild the per-instance boxes if the
                 // node is reused.
-                _shouldUpdateBounds = true;
+                _hasToUpdateInstanceBoundingBoxes = true;
             }
         }
         finally

@@ -27,7 +27,7 @@ namespace Elvozo.DirectX.Models
         /// <summary>
         /// Only passed to Log.Error as the logging context object; nothing locks on it.
         /// </summary>
-        private static readonly object _lockObj = new object();
+        private static readonly object _logSource = new object();
 
         /// <summary>
         /// Builds immutable GPU buffers, so the mesh cannot be updated in place later. With no
@@ -81,7 +81,7 @@ namespace Elvozo.DirectX.Models
 
             // PositionNormalTexture is 3 + 3 + 2 floats, which is 32 bytes. This must match the
             // struct layout and InputLayoutType.
-            var vertexBufferSize = 32; // size of PositionNormalTexture in bytes
+            var vertexBufferSize = PositionNormalTexture.SizeInBytes; // size of PositionNormalTexture in bytes
             // Buffer.Create will fail when pointsCount is 0, because the size would be zero.
             var vertexBuffer = SharpDX.Direct3D11.Buffer.Create(dxDevice.Device, BindFlags.VertexBuffer, vertexBufferArray, vertexBufferSize * pointsCount, ResourceUsage.Immutable, CpuAccessFlags.None, ResourceOptionFlags.None, vertexBufferSize);
             newMesh.VertexBufferBindings = new VertexBufferBinding[] { new VertexBufferBinding(vertexBuffer, vertexBufferSize, 0) };
@@ -159,13 +159,13 @@ namespace Elvozo.DirectX.Models
 
             if (wpfNormals != null && wpfNormals.Count != 0 && wpfNormals.Count != pointsCount)
             {
-                Log.Error(_lockObj, "wpfNormals.Count != positionsCount");
+                Log.Error(_logSource, "wpfNormals.Count != positionsCount");
                 return;
             }
 
             if (wpfTextureCoordinates != null && wpfTextureCoordinates.Count != 0 && wpfTextureCoordinates.Count != pointsCount)
             {
-                Log.Error(_lockObj, "wpfTextureCoordinates.Count != positionsCount");
+                Log.Error(_logSource, "wpfTextureCoordinates.Count != positionsCount");
                 return;
             }
 

@@ -32,7 +32,7 @@ namespace Elvozo.DirectX.Models
         /// Set once the reflection lookup of the collection version field has been attempted, so a
         /// failed lookup is not repeated for every node.
         /// </summary>
-        private static bool _hasWpfModel3DChildrenField;
+        private static bool _wpfModel3DChildrenVersionFieldSearched;
         private static FieldInfo _wpfModel3DChildrenVersionField;
         /// <summary>
         /// Version of the Model3DCollection seen when the child nodes were last synchronized; 0
@@ -239,14 +239,14 @@ namespace Elvozo.DirectX.Models
         {
             if (_wpfModel3DChildrenVersionField == null)
             {
-                if (_hasWpfModel3DChildrenField)
+                if (_wpfModel3DChildrenVersionFieldSearched)
                     return 0;
 
                 try
                 {
                     // Set before the lookup so an exception in GetField still prevents later
                     // retries.
-                    _hasWpfModel3DChildrenField = true;
+                    _wpfModel3DChildrenVersionFieldSearched = true;
 
                     // Note: _version field is only in .NET Framework 3 and 4 and not in .NET Framework 3.5 or below
                     _wpfModel3DChildrenVersionField = typeof(Model3DCollection).GetField("_version",
@@ -288,7 +288,7 @@ namespace Elvozo.DirectX.Models
             if (compareResult == ComparedObjectState.Equal || compareResult == 0)
                 return;
 
-            int newChidlrenCount = _childrenComparer.NewItemsCount;
+            int newChildrenCount = _childrenComparer.NewItemsCount;
 
             // Only additions: existing nodes stay, and new ones from newIndex on are appended in
             // order.
@@ -296,7 +296,7 @@ namespace Elvozo.DirectX.Models
             {
                 // newIndex is the first index reported as changed by the comparer; items before it
                 // are unchanged.
-                for (int i = newIndex; i < newChidlrenCount; i++)
+                for (int i = newIndex; i < newChildrenCount; i++)
                 {
                     if (_childrenComparer.NewItemStates[i] == ComparedObjectState.Added)
                     {
@@ -310,7 +310,7 @@ namespace Elvozo.DirectX.Models
             else if (compareResult == (ComparedObjectState.Equal | ComparedObjectState.Moved) || compareResult == ComparedObjectState.Moved)
             {
                 // No need to do anything with SceneNodes - just order is changed
-                for (int i = newIndex; i < newChidlrenCount; i++)
+                for (int i = newIndex; i < newChildrenCount; i++)
                 {
                     // Only the order changed: existing nodes are written back in their new order,
                     // so none are created or removed.
@@ -344,7 +344,7 @@ namespace Elvozo.DirectX.Models
                 // Clear only empties the list; nodes kept by the comparer are added back below.
                 childNodes.Clear();
 
-                for (int i = 0; i < newChidlrenCount; i++)
+                for (int i = 0; i < newChildrenCount; i++)
                 {
                     var cState = _childrenComparer.NewItemStates[i];
 

@@ -21,7 +21,7 @@ namespace Elvozo.DirectX.Models
         /// <summary>
         /// Used only as the sender object passed to Log.Warn.
         /// </summary>
-        private static readonly object _dummyLockObject = new object(); // used only as an object for message lock;
+        private static readonly object _logSource = new object(); // used only as an object for log messages;
 
         private readonly Model3D _model3D;
         private readonly GeometryModel3D _geometryModel3D;
@@ -67,7 +67,7 @@ namespace Elvozo.DirectX.Models
 
                 if (PolygonIndicesProperty == null)
                 {
-                    Log.Warn(_dummyLockObject, Id, "PolygonIndicesProperty cannot be created in WpfMeshPolygonLineNode");
+                    Log.Warn(_logSource, Id, "PolygonIndicesProperty cannot be created in WpfMeshPolygonLineNode");
                 }
             }
         }
@@ -221,11 +221,11 @@ namespace Elvozo.DirectX.Models
             if (_model3DGroup == null)
                 return;
 
-            var childrenVisual3D = _model3DGroup.Children;
+            var childModels = _model3DGroup.Children;
 
-            _lastModel3DChildren = childrenVisual3D;
+            _lastModel3DChildren = childModels;
 
-            int childrenCount = childrenVisual3D.Count;
+            int childrenCount = childModels.Count;
 
             // Child nodes are rebuilt from scratch; the diff helper below then takes the new list
             // as its baseline.
@@ -233,11 +233,11 @@ namespace Elvozo.DirectX.Models
 
             for (int i = 0; i < childrenCount; i++)
             {
-                var model3D = childrenVisual3D[i];
+                var model3D = childModels[i];
                 AddModel3DNode(model3D);
             }
 
-            _listDiffHelper = new ListDiffHelper<Model3D, SceneNode>(childrenVisual3D, childNodes);
+            _listDiffHelper = new ListDiffHelper<Model3D, SceneNode>(childModels, childNodes);
 
             NotifySceneNodeChange(SceneNodeDirtyFlags.ChildAdded | SceneNodeDirtyFlags.ChildRemoved);
         }
@@ -311,8 +311,8 @@ namespace Elvozo.DirectX.Models
                 {
                     if (_listDiffHelper.States[i] == ComparedObjectState.Added)
                     {
-                        var modelNode = _listDiffHelper.Items2[i];
-                        AddModel3DNode(modelNode);
+                        var model3D = _listDiffHelper.Items2[i];
+                        AddModel3DNode(model3D);
                     }
                 }
 
@@ -369,13 +369,13 @@ namespace Elvozo.DirectX.Models
 
                     if (state == ComparedObjectState.Equal || state == ComparedObjectState.Moved)
                     {
-                        var existingModel = _listDiffHelper.ItemsHelper[i];
-                        childNodes.Add(existingModel);
+                        var existingNode = _listDiffHelper.ItemsHelper[i];
+                        childNodes.Add(existingNode);
                     }
                     else if (state == ComparedObjectState.Added)
                     {
-                        var modelNode = _listDiffHelper.Items2[i];
-                        AddModel3DNode(modelNode);
+                        var model3D = _listDiffHelper.Items2[i];
+                        AddModel3DNode(model3D);
                     }
                 }
 
@@ -639,7 +639,7 @@ namespace Elvozo.DirectX.Models
             if (PolygonIndicesProperty == null)
                 return null;
 
-            var oldPositions = new List<Vector3>();
+            var linePositions = new List<Vector3>();
 
             VisualTreeHelperEx.TraverseModels(model3D, parentTransform,
                 (geometryModel3D, transform) =>
@@ -659,15 +659,15 @@ namespace Elvozo.DirectX.Models
                             else
                                 transformToApply = Elvozo.Utilities.TransformationsHelper.CombineTransform3D(geometryModel3D.Transform, transform);
 
-                            AddModelPolygonsPositions(meshGeometry3D.Positions, polygonIndicesNullable, transformToApply, oldPositions);
+                            AddModelPolygonsPositions(meshGeometry3D.Positions, polygonIndicesNullable, transformToApply, linePositions);
                         }
                     }
                 });
 
-            if (oldPositions.Count == 0) // empty list
+            if (linePositions.Count == 0) // empty list
                 return null;
 
-            return oldPositions;
+            return linePositions;
         }
 
 
@@ -690,8 +690,8 @@ namespace Elvozo.DirectX.Models
             var position = points[startIndex];
 
             // An identity transform is skipped to avoid transforming every point for nothing.
-            bool applyTransation = transform != null && !transform.Value.IsIdentity;
-            if (applyTransation)
+            bool applyTransform = transform != null && !transform.Value.IsIdentity;
+            if (applyTransform)
                 position = transform.Transform(position);
 
             var currentSharpDxPosition = position.ToVector3();
@@ -715,7 +715,7 @@ namespace Elvozo.DirectX.Models
                     startIndex = indices[i];
 
                     position = points[startIndex];
-                    if (applyTransation)
+                    if (applyTransform)
                         position = transform.Transform(position);
 
                     currentSharpDxPosition = position.ToVector3();
@@ -724,7 +724,7 @@ namespace Elvozo.DirectX.Models
                 else
                 {
                     var endPosition = points[endIndex];
-                    if (applyTransation)
+                    if (applyTransform)
                         endPosition = transform.Transform(endPosition);
 
                     var sharpDxEndPosition = endPosition.ToVector3();
@@ -746,7 +746,7 @@ namespace Elvozo.DirectX.Models
                         startIndex = indices[i];
 
                         position = points[startIndex];
-                        if (applyTransation)
+                        if (applyTransform)
                             position = transform.Transform(position);
 
                         currentSharpDxPosition = position.ToVector3();
@@ -811,10 +811,10 @@ namespace Elvozo.DirectX.Models
                 {
                     var combinedTransform = Elvozo.Utilities.TransformationsHelper.CombineTransform3D(model3DGroup.Transform, parentTransform);
 
-                    foreach (var childVisual3D in model3DGroup.Children)
+                    foreach (var childModel3D in model3DGroup.Children)
                     {
-                        var childTransform = childVisual3D is GeometryModel3D ? Elvozo.Utilities.TransformationsHelper.CombineTransform3D(childVisual3D.Transform, combinedTransform) : combinedTransform;
-                        AddModelPolygonsPosition(lineDataList, childVisual3D, wpfColor, childTransform);
+                        var childTransform = childModel3D is GeometryModel3D ? Elvozo.Utilities.TransformationsHelper.CombineTransform3D(childModel3D.Transform, combinedTransform) : combinedTransform;
+                        AddModelPolygonsPosition(lineDataList, childModel3D, wpfColor, childTransform);
                     }
                 }
             }

@@ -978,7 +978,7 @@ namespace Elvozo.DirectX.Models
             {
                 var sourceMaterial = sourceMaterials[i];
 
-                var clonedMaterial = (Material)sourceMaterial.Clone();
+                var clonedMaterial = sourceMaterial.Clone();
                 clonedMaterial.Effect = effect;
 
                 clonedMaterials[i] = clonedMaterial;
@@ -1016,9 +1016,7 @@ namespace Elvozo.DirectX.Models
                 // HitTest call just above, so nothing may run another hit test in between.
                 var wpfHitModel3D = GetHitGeometryModel3D();
 
-                var wpfHitResult = new DXRayHitTestWpfModel3DResult(dxHitResult, wpfHitModel3D);
-
-                return wpfHitResult;
+                return new DXRayHitTestWpfModel3DResult(dxHitResult, wpfHitModel3D);
             }
 
             return null;
@@ -1046,14 +1044,14 @@ namespace Elvozo.DirectX.Models
                 // next search starts one past it.
                 fromTriangleIndex = previousHitResult.TriangleIndex + 1;
 
-                var previousWmpHitTestResult = previousHitResult as DXRayHitTestWpfModel3DResult;
-                if (previousWmpHitTestResult != null)
+                var previousWpfHitTestResult = previousHitResult as DXRayHitTestWpfModel3DResult;
+                if (previousWpfHitTestResult != null)
                 {
                     // Search order is front merged, front unmerged, back merged, back unmerged;
                     // the first match wins.
-                    var meshIndex = GetMeshGeometry3DStartTriangleIndex(previousWmpHitTestResult.HitGeometryModel3D);
-                    if (meshIndex >= 0)
-                        fromTriangleIndex += meshIndex / 3;
+                    var meshStartIndex = GetMeshGeometry3DStartTriangleIndex(previousWpfHitTestResult.HitGeometryModel3D);
+                    if (meshStartIndex >= 0)
+                        fromTriangleIndex += meshStartIndex / 3;
                 }
             }
             else
@@ -1073,9 +1071,7 @@ namespace Elvozo.DirectX.Models
 
                 var wpfHitModel3D = GetHitGeometryModel3D();
 
-                var wpfHitResult = new DXRayHitTestWpfModel3DResult(dxHitResult, wpfHitModel3D);
-
-                return wpfHitResult;
+                return new DXRayHitTestWpfModel3DResult(dxHitResult, wpfHitModel3D);
             }
 
             return null;
@@ -1108,8 +1104,7 @@ namespace Elvozo.DirectX.Models
 
             if (subMeshIndex != -1 && meshIndex != -1)
             {
-                var startTriangleIndex = this.DXMultiMeshGeometry3D.GetMeshTriangleStartIndex(subMeshIndex, meshIndex);
-                return startTriangleIndex;
+                return this.DXMultiMeshGeometry3D.GetMeshTriangleStartIndex(subMeshIndex, meshIndex);
             }
 
             return -1;
