@@ -476,40 +476,33 @@ namespace Elvozo.DirectX
         {
             if (_renderableMeshPrimitive != null)
             {
-                // With an identity world matrix the primitive does not need the world matrix or
-                // its inverse transpose set.
-                if (this.IsWorldMatrixIdentity)
-                {
-                    _renderableMeshPrimitive.IsWorldMatrixIdentity = true;
-                }
-                else
-                {
-                    _renderableMeshPrimitive.IsWorldMatrixIdentity = false;
-                    _renderableMeshPrimitive.WorldMatrix = this.WorldMatrix;
-                    // The inverse transpose, used for normals, must be recalculated after every
-                    // change of WorldMatrix.
-                    _renderableMeshPrimitive.CalculateWorldInverseTransposeMatrix();
-                }
+                ApplyWorldMatrix(_renderableMeshPrimitive);
             }
             else if (_renderableMeshPrimitives != null)
             {
                 for (int i = 0; i < _renderableMeshPrimitives.Count; i++)
-                {
-                    RenderableMeshPrimitive renderableMeshPrimitive = _renderableMeshPrimitives[i].Item2;
-                    if (this.IsWorldMatrixIdentity)
-                    {
-                        renderableMeshPrimitive.IsWorldMatrixIdentity = true;
-                    }
-                    else
-                    {
-                        renderableMeshPrimitive.IsWorldMatrixIdentity = false;
-                        renderableMeshPrimitive.WorldMatrix = this.WorldMatrix;
-                        renderableMeshPrimitive.CalculateWorldInverseTransposeMatrix();
-                    }
-                }
+                    ApplyWorldMatrix(_renderableMeshPrimitives[i].Item2);
             }
 
             NotifySceneNodeChange(SceneNodeDirtyFlags.WorldMatrixChanged);
+        }
+
+        private void ApplyWorldMatrix(RenderableMeshPrimitive renderableMeshPrimitive)
+        {
+            // With an identity world matrix the primitive does not need the world matrix or
+            // its inverse transpose set.
+            if (this.IsWorldMatrixIdentity)
+            {
+                renderableMeshPrimitive.IsWorldMatrixIdentity = true;
+            }
+            else
+            {
+                renderableMeshPrimitive.IsWorldMatrixIdentity = false;
+                renderableMeshPrimitive.WorldMatrix = this.WorldMatrix;
+                // The inverse transpose, used for normals, must be recalculated after every
+                // change of WorldMatrix.
+                renderableMeshPrimitive.CalculateWorldInverseTransposeMatrix();
+            }
         }
 
 
