@@ -173,11 +173,7 @@ namespace Elvozo.DirectX
                 // Ping-pongs the two blur passes: the shadow map is blurred into blured1, and
                 // blured1 is blurred into blured2. OnRun uses blured1 as the map the lighting
                 // shaders sample.
-                _varianceShadowRenderingProvider.DepthBlurPostProcessingRenderingStep.InitializeResourcesForMultiplePostProcesses(
-                              _shadowMapTexture, _shadowMapTextureDescription, _shadowMapRenderTargetView, _shadowMapShaderResourceView,
-                              _blured2Texture,   _blured2TextureDescription,   _blured2RenderTargetView,   _blured2ShaderResourceView,
-                              _blured1Texture,   _blured1TextureDescription,   _blured1RenderTargetView,
-                              1);
+                InitializeDepthBlurResources();
             }
 
             // The depth pass renders only shadow-casting lights and draws every object with the
@@ -514,13 +510,7 @@ namespace Elvozo.DirectX
                 CreateShadowMapResources(dxDevice, _varianceShadowRenderingProvider.ShadowMapSize);
 
                 if (_blured1Texture != null)
-                {
-                    _varianceShadowRenderingProvider.DepthBlurPostProcessingRenderingStep.InitializeResourcesForMultiplePostProcesses(
-                                  _shadowMapTexture, _shadowMapTextureDescription, _shadowMapRenderTargetView, _shadowMapShaderResourceView,
-                                  _blured2Texture,   _blured2TextureDescription,   _blured2RenderTargetView,   _blured2ShaderResourceView,
-                                  _blured1Texture,   _blured1TextureDescription,   _blured1RenderTargetView,
-                                  1);
-                }
+                    InitializeDepthBlurResources();
             }
 
 
@@ -592,6 +582,15 @@ namespace Elvozo.DirectX
             _prepareRenderTime = statistics.PrepareRenderTimeMs;
             _drawRenderTime = statistics.DrawRenderTimeMs;
             _postProcessingRenderTime = statistics.PostProcessingRenderTimeMs;
+        }
+
+        private void InitializeDepthBlurResources()
+        {
+            _varianceShadowRenderingProvider.DepthBlurPostProcessingRenderingStep.InitializeResourcesForMultiplePostProcesses(
+                          _shadowMapTexture, _shadowMapTextureDescription, _shadowMapRenderTargetView, _shadowMapShaderResourceView,
+                          _blured2Texture,   _blured2TextureDescription,   _blured2RenderTargetView,   _blured2ShaderResourceView,
+                          _blured1Texture,   _blured1TextureDescription,   _blured1RenderTargetView,
+                          1);
         }
 
         private void CreateShadowMapResources(DXDevice dxDevice, int shadowMapSize)
