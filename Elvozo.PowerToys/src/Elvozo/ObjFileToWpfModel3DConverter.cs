@@ -244,7 +244,7 @@ namespace Elvozo
                     imgBrush.ViewportUnits = BrushMappingMode.Absolute;
 
                     if (objMaterial.Alpha < 1)
-                        imgBrush.Opacity = 1 - objMaterial.Alpha;
+                        imgBrush.Opacity = objMaterial.Alpha;
 
                     diffuseMaterial = new DiffuseMaterial(imgBrush);
                     materialGroup.Children.Add(diffuseMaterial);
@@ -256,7 +256,7 @@ namespace Elvozo
                 var brush = new SolidColorBrush(objMaterial.DiffuseColor);
 
                 if (objMaterial.Alpha < 1)
-                    brush.Opacity = 1 - objMaterial.Alpha;
+                    brush.Opacity = objMaterial.Alpha;
 
                 diffuseMaterial = new DiffuseMaterial(brush);
                 materialGroup.Children.Add(diffuseMaterial);
