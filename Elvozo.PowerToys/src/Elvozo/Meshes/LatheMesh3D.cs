@@ -70,7 +70,7 @@ namespace Elvozo.Meshes
       /// <summary>
       /// Gets or sets a vector in local coordinate system that defines the position of startAngle.
       /// </summary>
-      public Vector3D? StartAngleVector3D { get => _startAngleVector3D; set => _startAngleVector3D = value; }
+      public Vector3D? StartAngleVector3D { get => _startAngleVector3D; set { _startAngleVector3D = value; _meshGeometry = null; } }
 
       /// <summary>
       /// Gets the geometry that is created by the current definition.
