@@ -251,10 +251,10 @@ namespace Elvozo.Meshes
 
                     if (textureCoordinates != null)
                     {
-                        // try to copy the pathPositionTextureCoordinates to textureCoordinates
+                        // try to copy the pathPositionTextureCoordinates to textureCoordinates (the ring that closes the path is at the first position)
                         if (_pathPositionTextureCoordinates != null)
                         {
-                            textureCoordinates.Add(_pathPositionTextureCoordinates[pathIndex]);
+                            textureCoordinates.Add(_pathPositionTextureCoordinates[pathIndex % _pathPositions.Count]);
                         }
                         else
                         {
@@ -271,7 +271,7 @@ namespace Elvozo.Meshes
                     normals.Add(normals[allPositions.Count - _segments - 1]);
 
                     if (_pathPositionTextureCoordinates != null)
-                        textureCoordinates.Add(_pathPositionTextureCoordinates[pathIndex]);
+                        textureCoordinates.Add(_pathPositionTextureCoordinates[pathIndex % _pathPositions.Count]);
                     else
                         textureCoordinates.Add(new System.Windows.Point(1, ((double)pathIndex / (pathCount - 1))));
                 }
