@@ -133,6 +133,14 @@ public class HeightMapMesh3D : IMesh3D
             }
 
             _geometry.Positions = positions;
+
+            if (_useHeightValuesAsTextureCoordinates) // texture coordinates are normalized heights: take them from a mesh of the new data, keep this MeshGeometry3D
+            {
+                var geometry = _geometry;
+                CreateHeightMap();
+                geometry.TextureCoordinates = _geometry.TextureCoordinates;
+                _geometry = geometry;
+            }
         }
     }
 
