@@ -1802,16 +1802,16 @@ namespace Elvozo.Controls
             {
                 if (EventsSourceElement != null)
                 {
-                    _rememberedRotationCenterPosition = GetRotationCenterPositionFromMousePosition(mousePosition, true);
+                    _rememberedRotationCenterPosition = GetRotationCenterPosition();
 
                     if (!UpdateRotationCenterFromMousePosition(mousePosition, true))
                         throw new NotSupportedException(StringResources.Lookup("", 62190));
 
                     _isRotationCenterRemembered = true;
 
-                    if (_rememberedRotationCenterPosition.HasValue)
+                    if (_lastRotationCenterPosition.HasValue)
                     {
-                        _quickZoomStartDistance = (targetCamera.GetCameraPosition() - _rememberedRotationCenterPosition.Value).Length;
+                        _quickZoomStartDistance = (targetCamera.GetCameraPosition() - _lastRotationCenterPosition.Value).Length;
                         isDistanceSet = true;
                     }
                 }
