@@ -242,16 +242,17 @@ namespace Elvozo.Controls
             backCanvas = this.GetTemplateChild("PART_BackCanvas") as Canvas;
             rootGrid = this.GetTemplateChild("PART_RootCameraAxisPanelGrid") as Grid;
 
+            // The axis camera is attached also when 3D axes are off, so that they are shown correctly when they are turned on later
+            targetPositionCamera.ShowCameraLight = ShowCameraLightType.Always;
+
+            if (axisViewport3D != null)
+                targetPositionCamera.TargetViewport3D = axisViewport3D;
+
+            if (rootGrid != null)
+                rootGrid.Children.Add(targetPositionCamera);
+
             if (Is3DAxesShown)
             {
-                targetPositionCamera.ShowCameraLight = ShowCameraLightType.Always;
-
-                if (axisViewport3D != null)
-                    targetPositionCamera.TargetViewport3D = axisViewport3D;
-
-                if (rootGrid != null)
-                    rootGrid.Children.Add(targetPositionCamera);
-
                 Show3DAxes();
 
                 if (axisViewport3D != null)
