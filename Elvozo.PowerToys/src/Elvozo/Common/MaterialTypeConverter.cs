@@ -110,18 +110,11 @@ namespace Elvozo.Common
                 }
 
 
-                // Get specularity (when specified)
-                if (valueAsStringLower.StartsWith("e:") || valueAsStringLower.StartsWith("emissive:"))
-                {
-                    int firstIndex = valueAsStringLower.IndexOf(':'); // get first ':'
-                    int indexOfNextSemicolon = valueAsStringLower.IndexOf(';', firstIndex + 1);
+                // Get specularity (when specified) - a texture resource name like "/MyAssembly;component/..." is not a number and stays as it is
+                int indexOfNextSemicolon = valueAsString.IndexOf(';');
 
-                    if (indexOfNextSemicolon > 0)
-                    {
-                        double.TryParse(valueAsStringLower.Substring(firstIndex + 1, indexOfNextSemicolon - firstIndex - 1).Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out specularity);
-                        valueAsString = valueAsString.Substring(indexOfNextSemicolon + 1);
-                    }
-                }
+                if (indexOfNextSemicolon > 0 && double.TryParse(valueAsString.Substring(0, indexOfNextSemicolon).Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out specularity))
+                    valueAsString = valueAsString.Substring(indexOfNextSemicolon + 1);
 
 
                 // Check if this is a texture file name
