@@ -1,5 +1,8 @@
+using System.Linq;
+using System.Reflection;
 using Elvozo.DirectX;
 using Elvozo.DirectX.Cameras;
+using Elvozo.DirectX.Materials;
 using Elvozo.DirectX.Models;
 using SharpDX;
 using Xunit;
@@ -81,6 +84,21 @@ namespace Elvozo.DirectX.Wpf.Tests
             node.UpdateBounds(forceUpdate: true);
 
             Assert.NotNull(node.Bounds);
+        }
+
+        // DXCubeMap flips a face's packed 4-byte pixels by its FlipBitmapType: FlipX mirrors left to right
+        // and FlipXY also top to bottom. A 2 x 2 image with one byte value per pixel: 1 2 / 3 4.
+        [Theory]
+        [InlineData(DXCubeMap.FlipBitmapType.FlipX, new byte[] { 2, 1, 4, 3 })]
+        [InlineData(DXCubeMap.FlipBitmapType.FlipXY, new byte[] { 4, 3, 2, 1 })]
+        public void CubeMapFlipsMoveThePixelsOfAFace(DXCubeMap.FlipBitmapType flipType, byte[] expectedPixels)
+        {
+            var image = new byte[] { 1, 1, 1, 1, 2, 2, 2, 2, 3, 3, 3, 3, 4, 4, 4, 4 };
+            var processImageContent = typeof(DXCubeMap).GetMethod("ProcessImageContent", BindingFlags.NonPublic | BindingFlags.Static);
+
+            var flipped = (byte[])processImageContent.Invoke(null, new object[] { image, 2, flipType });
+
+            Assert.Equal(expectedPixels, flipped.Where((value, index) => index % 4 == 0).ToArray());
         }
 
         private static void AssertVectorsEqual(Vector3 expected, Vector3 actual)

@@ -271,11 +271,11 @@ namespace Elvozo.DirectX.Materials
         private static byte[] ProcessImageContent(byte[] imageContent, int imageSize, FlipBitmapType flipBitmapType)
         {
             if (flipBitmapType == FlipBitmapType.FlipX)
-                return WpfUtils.FlipImageHorizontalAndVerticaly(imageContent, imageSize, imageSize);
+                return WpfUtils.FlipImageHorizontaly(imageContent, imageSize, imageSize);
             if (flipBitmapType == FlipBitmapType.FlipY)
                 return WpfUtils.FlipImageVerticaly(imageContent, imageSize, imageSize);
             if (flipBitmapType == FlipBitmapType.FlipXY)
-                return WpfUtils.FlipImageHorizontaly(imageContent, imageSize, imageSize);
+                return WpfUtils.FlipImageHorizontalAndVerticaly(imageContent, imageSize, imageSize);
 
             return imageContent;
         }
