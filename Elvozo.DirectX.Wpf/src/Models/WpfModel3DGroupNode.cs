@@ -217,10 +217,10 @@ namespace Elvozo.DirectX.Models
                     UpdateBounds(true);
                     _childrenModel3DVersion = GetChildrenModel3DCollectionVersion();
                 }
-
-                // base.Update runs only while checking children for changes.
-                base.Update();
             }
+
+            // The child nodes are updated also when the children collection is not checked for changes.
+            base.Update();
         }
 
         /// <summary>
