@@ -395,6 +395,12 @@ namespace Elvozo.DirectX.Materials
 
 			UpdateEnvironmentalMap(dxDevice);
 
+			if (_useSolidColorEffect && _solidColorEffect == null)
+			{
+				_solidColorEffect = dxDevice.EffectsManager.GetEffect<Effects.SolidColorEffect>(true, true);
+				Effect = _solidColorEffect;
+			}
+
 			// Only materials without texture coordinate bounds are registered for sharing. With
 			// bounds, a gradient rendered into a texture is specific to that one geometry.
 			if (TextureCoordinatesBounds.IsEmpty)
@@ -552,10 +558,11 @@ namespace Elvozo.DirectX.Materials
 			ReadDXAttributeValues(material);
 
 			// The solid color effect takes precedence over the environmental map. With neither,
-			// Effect stays null and the standard effect is used.
+			// Effect stays null and the standard effect is used. Without a device the solid color
+			// effect is got in OnInitializeResources.
 			if (_useSolidColorEffect)
 			{
-				if (_solidColorEffect == null)
+				if (_solidColorEffect == null && parentDXDevice != null)
 					_solidColorEffect = parentDXDevice.EffectsManager.GetEffect<Effects.SolidColorEffect>(true, true);
 
 				Effect = _solidColorEffect;
