@@ -21,8 +21,8 @@ internal class CappedLineMesh : LineMeshBase
     protected bool IsFlatLine;
 
     /// <summary>
-    /// Snapshot of LinePoints taken on the first fast-path update only; later changes to LinePoints
-    /// are not seen by ConvertLinesToTubes while this array is set.
+    /// Copy of LinePoints, refreshed on each fast-path update (reallocated only when the count
+    /// changes).
     /// </summary>
     Point3D[] _oldPoints;
     /// <summary>
@@ -118,11 +118,11 @@ internal class CappedLineMesh : LineMeshBase
 
     private void ConvertLinesToTubes()
     {
-        if (_oldPoints == null)
+        if (_oldPoints == null || _oldPoints.Length != this.LinePoints.Count)
         {
             _oldPoints = new Point3D[this.LinePoints.Count];
-            this.LinePoints.CopyTo(_oldPoints, 0);
         }
+        this.LinePoints.CopyTo(_oldPoints, 0);
 
         if (_meshPoints == null)
             _meshPoints = new List<Point3D>(LinePoints.Count * 2);
