@@ -92,7 +92,7 @@ internal class CollectionArrayCache
 		}
 		int count = list.Count;
 		T[] result = CollectionArrayCache.GetBackingArray(list);
-		if (result == null || result.Length < count)
+		if (result == null || result.Length != count)
 		{
 			if (list is System.Windows.Media.Media3D.Point3DCollection)
 			{
