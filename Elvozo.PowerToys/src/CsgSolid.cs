@@ -475,7 +475,7 @@ class CsgSolid
         public List<Polygon> ClipPolygons(List<Polygon> polygons)
         {
             if (hasPlane == false)
-                return new List<Polygon>(this.polygons);
+                return new List<Polygon>(polygons);
 
             List<Polygon> intersectedFrontPolygons = null;
             List<Polygon> intersectedBackPolygons = null;
