@@ -13,7 +13,7 @@ namespace Elvozo.Animation
             double lastFrame = Keys[Keys.Count - 1].FrameNumber;
 
             // Set to before first frame
-            if (frameNumber <= 0 || Keys.Count == 1)
+            if (frameNumber <= Keys[0].FrameNumber || Keys.Count == 1)
             {
                 heading = Keys[0].Heading;
                 attitude = Keys[0].Attitude;

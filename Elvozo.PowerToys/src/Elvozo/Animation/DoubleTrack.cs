@@ -15,7 +15,7 @@ namespace Elvozo.Animation
             double double_value;
 
             // Set to before first frame
-            if (frameNumber <= 0 || Keys.Count == 1)
+            if (frameNumber <= Keys[0].FrameNumber || Keys.Count == 1)
             {
                 double_value = Keys[0].DoubleValue;
             }

@@ -118,7 +118,7 @@ namespace Elvozo.Animation
             double fractionWithStep;
 
             // Set to before first frame
-            if (frameNumber <= 0 || _sphereAnimationInfos.Count == 1)
+            if (frameNumber <= _sphereAnimationInfos[0].Frame || _sphereAnimationInfos.Count == 1)
             {
                 info0 = _sphereAnimationInfos[0];
                 info1 = _sphereAnimationInfos[0];

@@ -25,7 +25,7 @@ namespace Elvozo.Animation
             if (this.Keys == null || this.Keys.Count == 0)
                 throw new AnimationException("Vector3DTrack.GetVectorForFrame can be only called if Vector3DTrack contains keys");
 
-            if (frameNumber <= 0 || this.Keys.Count == 1)
+            if (frameNumber <= this.Keys[0].FrameNumber || this.Keys.Count == 1)
                 return this.Keys[0].Vector;
 
             double lastFrameValue = this.Keys[this.Keys.Count - 1].FrameNumber;
