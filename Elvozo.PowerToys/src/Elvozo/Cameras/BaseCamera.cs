@@ -1411,10 +1411,10 @@ namespace Elvozo.Cameras
         /// <param name="cameraToUpdate">WPF camera that will be updated with the properties from BaseCamera class.</param>
         protected virtual void UpdateCamera(ProjectionCamera cameraToUpdate)
         {
-            BeginCameraUpdate();
-
             if (cameraToUpdate == null || cameraToUpdate.IsFrozen || !IsEnabled)
                 return;
+
+            BeginCameraUpdate();
 
             cameraToUpdate.NearPlaneDistance = NearPlaneDistance;
             cameraToUpdate.FarPlaneDistance = FarPlaneDistance;
