@@ -528,7 +528,7 @@ class CsgSolid
         {
             int childrenCount = GetChildrenPolyCount();
             if (childrenCount == 0)
-                return null;
+                return new List<Polygon>();
 
             var polygonList = new List<Polygon>(childrenCount);
             CollectPolygons(polygonList);
