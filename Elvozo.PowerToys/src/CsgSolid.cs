@@ -475,7 +475,7 @@ class CsgSolid
         public List<Polygon> ClipPolygons(List<Polygon> polygons)
         {
             if (hasPlane == false)
-                return new List<Polygon>(this.polygons);
+                return new List<Polygon>(polygons);
 
             List<Polygon> intersectedFrontPolygons = null;
             List<Polygon> intersectedBackPolygons = null;
@@ -528,7 +528,7 @@ class CsgSolid
         {
             int childrenCount = GetChildrenPolyCount();
             if (childrenCount == 0)
-                return null;
+                return new List<Polygon>();
 
             var polygonList = new List<Polygon>(childrenCount);
             CollectPolygons(polygonList);
