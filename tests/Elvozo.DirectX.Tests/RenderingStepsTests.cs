@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using Xunit;
 
 namespace Elvozo.DirectX.Tests
@@ -99,6 +100,29 @@ namespace Elvozo.DirectX.Tests
             dxScene.RenderingSteps.Remove(beginStep);
             Assert.Same(dxScene.DefaultPrepareRenderTargetsRenderingStep, dxScene.DefaultInitializeRenderingStep.NextRenderingStep);
             Assert.Null(beginStep.ParentStepsList);
+        }
+
+        [Fact]
+        public void RenderingStepsGroup_FirstChildIsSkippedWhenDisabled_AndEnteredWhenAGroup()
+        {
+            var dxScene = CreateScene();
+            var log = new List<string>();
+
+            var outerGroup = new RenderingStepsGroup("outer", dxScene.RenderingSteps);
+            var innerGroup = new RenderingStepsGroup("inner", dxScene.RenderingSteps);
+            innerGroup.Children.Add(new RecordingStep("disabled", log) { IsEnabled = false });
+            innerGroup.Children.Add(new RecordingStep("innerStep", log));
+            outerGroup.Children.Add(innerGroup);
+            outerGroup.Children.Add(new RecordingStep("outerStep", log));
+
+            dxScene.RenderingSteps.Clear();
+            dxScene.RenderingSteps.Add(outerGroup);
+
+            // The frame's step runner (RenderScene needs a created device before it gets there).
+            typeof(DXScene).GetMethod("RenderScenePrivate", BindingFlags.NonPublic | BindingFlags.Instance)
+                           .Invoke(dxScene, new object[] { new RenderingContext(dxScene, null, null) });
+
+            Assert.Equal(new[] { "innerStep", "outerStep" }, log);
         }
 
         [Fact]

@@ -804,10 +804,10 @@ namespace Elvozo.DirectX
                         // And start executing group's steps
                         currentRenderingStep = renderingStepGroup.Children.FirstRenderingStep;
 
-                        // An empty group has nothing to run. With a null current step, the next
-                        // iteration pops the group and continues after it.
-                        if (currentRenderingStep == null)
-                            continue;
+                        // The next iteration takes the first child as any other step (a disabled
+                        // one is skipped, a nested group is entered). An empty group leaves a null
+                        // current step, so the next iteration pops the group and continues after it.
+                        continue;
                     }
 
 
