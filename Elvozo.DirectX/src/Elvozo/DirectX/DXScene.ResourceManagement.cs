@@ -498,8 +498,9 @@ namespace Elvozo.DirectX
                     // report. Example: 400x300 with count 4 gives 800x600.
                     Viewport = new ViewportF(0, 0, superSamplingBufferWidth, superSamplingBufferHeight);
 
-                    // DPI values are stored only after the buffers succeed, so a failed resize
-                    // keeps the old values.
+                    // The used (possibly reduced) supersampling count and the DPI values are stored
+                    // only after the buffers succeed, so a failed resize keeps the old values.
+                    SupersamplingCount = superSamplingCount;
                     DpiScaleX = dpiScaleX;
                     DpiScaleY = dpiScaleY;
 
