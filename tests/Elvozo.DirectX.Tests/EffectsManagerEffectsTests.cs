@@ -1,12 +1,50 @@
 using System.Collections.Generic;
 using System.Linq;
 using Elvozo.DirectX.Effects;
+using SharpDX.Direct3D11;
 using Xunit;
 
 namespace Elvozo.DirectX.Tests
 {
     public class EffectsManagerEffectsTests
     {
+        // Records the requested vertex shaders and gives empty wrappers (no device is created).
+        private class RecordingEffectsManager : EffectsManager
+        {
+            public readonly List<string> VertexShaderNames = new List<string>();
+
+            public override SharedDXResourceWrapper<VertexShader> GetVertexShader(string vertexShaderResourceName, InputElement[] vertexLayoutDesc, out SharedDXResourceWrapper<InputLayout> inputLayoutSharedResource, bool throwExceptionIfNotFound = true)
+            {
+                VertexShaderNames.Add(vertexShaderResourceName);
+                inputLayoutSharedResource = new SharedDXResourceWrapper<InputLayout>(null, vertexShaderResourceName);
+                return new SharedDXResourceWrapper<VertexShader>(null, vertexShaderResourceName);
+            }
+
+            public override SharedDXResourceWrapper<PixelShader> GetPixelShader(string pixelShaderResourceName, bool throwExceptionIfNotFound = true)
+            {
+                return new SharedDXResourceWrapper<PixelShader>(null, pixelShaderResourceName);
+            }
+        }
+
+        private class SolidColorEffectOnDevice : SolidColorEffect
+        {
+            public SolidColorEffectOnDevice(DXDevice dxDevice)
+            {
+                parentDXDevice = dxDevice;
+            }
+        }
+
+        [Fact]
+        public void SolidColorEffect_LoadsTheOutlineShader_AfterTheShadersWithoutOutline()
+        {
+            var effectsManager = new RecordingEffectsManager();
+            var dxDevice = new DXDevice(new DXDeviceConfiguration()) { EffectsManager = effectsManager };
+
+            new SolidColorEffectOnDevice(dxDevice).PreloadShaders(); // asks for the shaders without outline first, then with outline
+
+            Assert.Contains("NoLightShader.NoLightShader_Outline_NoTexture.vs", effectsManager.VertexShaderNames);
+        }
+
         [Fact]
         public void RegisterEffect_KeepsOneEffectOfEachTypeAndReleasesTheReplacedOne()
         {

@@ -171,20 +171,21 @@ namespace Elvozo.DirectX.Effects
         #region Setup Shaders
 
         /// <summary>
-        /// Loads the no-texture shaders once. The check uses only _vertexShader, so if the first
-        /// call passed a thickness of 0, a later call with outline &gt; 0 returns early and leaves
-        /// _vertexShaderOutline null. PreloadShaders calls with 0 first.
+        /// Loads the no-texture shaders once, and the outline vertex shader once on the first call
+        /// with an outline thickness &gt; 0 (also when an earlier call passed 0).
         /// </summary>
         private void EnsureShadersSource(float outlineThickness)
         {
-            if (_vertexShader != null)
-                return;
+            InputElement[] inputElements;
 
-            InputElement[] inputElements = InputElementFactory.GetInputElementsArray(InputLayoutType.Position);
+            if (_vertexShader == null)
+            {
+                inputElements = InputElementFactory.GetInputElementsArray(InputLayoutType.Position);
 
-            parentDXDevice.EffectsManager.GetShaders(NoLightShaderName + "NoLightShader_NoTexture.vs", NoLightShaderName + "NoLightShader_NoTexture.ps", inputElements, out _vertexShader, out _pixelShader, out _inputLayout, true);
+                parentDXDevice.EffectsManager.GetShaders(NoLightShaderName + "NoLightShader_NoTexture.vs", NoLightShaderName + "NoLightShader_NoTexture.ps", inputElements, out _vertexShader, out _pixelShader, out _inputLayout, true);
+            }
 
-            if (outlineThickness > 0)
+            if (outlineThickness > 0 && _vertexShaderOutline == null)
             {
                 inputElements = InputElementFactory.GetInputElementsArray(InputLayoutType.Position | InputLayoutType.Normal);
 
