@@ -152,13 +152,11 @@ namespace Elvozo.DirectX.Effects
             }
 
             if (doUpdates)
-            {
                 _deviceContext.UpdateSubresource(ref _perObjectConstantsBufferData, _perObjectConstantsBuffer);
 
-                // The buffer is bound with force because another effect may have replaced slot b0
-                // since the last batch.
-                _contextStatesManager.SetVertexShaderConstantBuffer(_perObjectConstantsBuffer, slot: 0, forceOverrideExistingBuffer: true);
-            }
+            // The buffer is bound with force, also when its data is unchanged, because another
+            // effect may have replaced slot b0 since the last batch.
+            _contextStatesManager.SetVertexShaderConstantBuffer(_perObjectConstantsBuffer, slot: 0, forceOverrideExistingBuffer: true);
         }
 
         /// <summary>
