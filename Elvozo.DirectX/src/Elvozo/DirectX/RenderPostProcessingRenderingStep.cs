@@ -387,7 +387,7 @@ namespace Elvozo.DirectX
 
                     // First set it to the resource that is needed in the original back buffer (without a depth stencil view)
                     renderingContext.SetBackBuffer(currentBackBuffer, currentBackBufferDescription, currentRenderTargetView, depthStencilView: null, currentSupersamplingCount: currentSupersamplingCount,
-                        bindNewRenderTargetsToDeviceContext: false);
+                        bindNewRenderTargetsToDeviceContext: true);
 
 
                     var resourceViewDescription = new ShaderResourceViewDescription();
@@ -443,7 +443,7 @@ namespace Elvozo.DirectX
                     // Rebinding with the saved depth-stencil view returns the context to its state
                     // at the start of the step.
                     renderingContext.SetBackBuffer(currentBackBuffer, currentBackBufferDescription, currentRenderTargetView, currentDepthStencilView, currentSupersamplingCount: currentSupersamplingCount,
-                        bindNewRenderTargetsToDeviceContext: false);
+                        bindNewRenderTargetsToDeviceContext: true);
                 }
             }
         }
