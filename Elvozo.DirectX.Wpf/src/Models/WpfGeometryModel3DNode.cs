@@ -369,9 +369,9 @@ namespace Elvozo.DirectX.Models
                 UpdateMaterialColorsInfo();
 
             Rect newUsedTextureCoordinatesBounds;
-            // The back material takes priority when its bounds are computed, so if both materials
-            // changed, the back material's bounds are used.
-            if (_geometryModelBackMaterialChanged)
+            // As in the setup, the front material takes priority, so if both materials changed,
+            // the front material's bounds are used.
+            if (_geometryModelBackMaterialChanged && !_geometryModelMaterialChanged)
             {
                 newUsedTextureCoordinatesBounds = DirectX.Materials.WpfMaterial.GetAbsoluteMappingViewPort(newBackMaterial, _geometryTextureCoordinatesBounds);
             }
