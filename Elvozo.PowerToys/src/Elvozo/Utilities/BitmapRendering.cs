@@ -220,7 +220,7 @@ namespace Elvozo.Utilities
 
             RenderTargetBitmap renderTargetBitmap;
 
-            if (renderTargetBitmapToReuse == null || (int)renderTargetBitmapToReuse.Width != renderWidth || (int)renderTargetBitmapToReuse.Height != renderHeight)
+            if (renderTargetBitmapToReuse == null || renderTargetBitmapToReuse.PixelWidth != renderWidth || renderTargetBitmapToReuse.PixelHeight != renderHeight)
             {
                 renderTargetBitmap = new RenderTargetBitmap(renderWidth, renderHeight, dpi, dpi, PixelFormats.Pbgra32);
             }
