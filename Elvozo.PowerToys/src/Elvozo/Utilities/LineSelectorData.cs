@@ -910,9 +910,9 @@ namespace Elvozo.Utilities
             }
             else
             {
-                if (_isLineListFromMultiPolyLineVisual || _isLineStrip)
+                if (_isLineStrip)
                 {
-                    // Because we have connected all positions to a single list, we need to correct the returned linePositionIndex 
+                    // Because the 2D points of a line strip hold the start and end of each line, we need to correct the returned linePositionIndex 
                     // - dividing the returned index in the 2D points (that are twice as big as positions) converts the returned index to the correct index in original position
                     linePositionIndex = linePositionIndex / 2;
                 }
