@@ -526,7 +526,8 @@ namespace Elvozo.Utilities
 
         private void GetModels(Visual3D visual3D, Transform3D transform)
         {
-            Transform3D currentTransform = ApplyTransformsAndConvertToNullIfIdentityMatrix(transform, visual3D.Transform);
+            // transform already holds the Transform of a child visual; the Transform of the optimized visual is not baked in, as the visual still applies it to its new Content
+            Transform3D currentTransform = transform;
 
             var modelVisual3D = visual3D as ModelVisual3D;
 
@@ -538,7 +539,7 @@ namespace Elvozo.Utilities
                 if (modelVisual3D.Children != null)
                 {
                     foreach (var visual3DChild in modelVisual3D.Children)
-                        GetModels(visual3DChild, currentTransform);
+                        GetModels(visual3DChild, ApplyTransformsAndConvertToNullIfIdentityMatrix(currentTransform, visual3DChild.Transform));
                 }
             }
         }
