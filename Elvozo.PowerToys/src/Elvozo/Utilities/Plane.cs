@@ -143,7 +143,7 @@ public class Plane
     /// <returns>Point3D</returns>
     public Point3D GetPointOnPlane()
     {
-        double x = -_d;
+        double x = -_d / (_a * _a + _b * _b + _c * _c);
         return new Point3D(_a * x, _b * x, _c * x);
     }
 
@@ -277,7 +277,7 @@ public class Plane
     public Point3D GetClosestPointOnPlane(Point3D position)
     {
         var distaceToPlane = GetDistance(position);
-        return position - distaceToPlane * this.Normal;
+        return position - distaceToPlane / this.Normal.LengthSquared * this.Normal;
     }
 
     /// <summary>
