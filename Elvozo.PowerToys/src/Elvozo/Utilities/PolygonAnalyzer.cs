@@ -437,7 +437,7 @@ namespace Elvozo.Utilities
 
         private void GeneratePolygon(IList<Point> points, IList<int> polygonIndices)
         {
-            int polygonPointsCount = polygonIndices.Count;
+            int polygonPointsCount = PointsCount; // without the last index of a closed polygon, that repeats the first point
 
             FirstVertex = new PolygonVertex(points[polygonIndices[0]], 0);
             PolygonVertex prev = FirstVertex;
