@@ -321,13 +321,10 @@ namespace Elvozo.Utilities
                     continue;
                 }
 
-                double lowerXValue = Math.Min(pointA.X, pointB.X);
-                double higherXValue = Math.Max(pointA.X, pointB.X);
+                double deltaY = pointB.Y - pointA.Y;
+                double xi = (pointY - pointA.Y) / deltaY;
 
-                double deltaY = higherYValue - lowerYValue;
-                double xi = (pointY - lowerYValue) / deltaY;
-
-                if (!(lowerXValue + xi * (higherXValue - lowerXValue) - pointX < 0))
+                if (!(pointA.X + xi * (pointB.X - pointA.X) - pointX < 0))
                     intersections++;
 
                 currentVertex = currentVertex.Next;

@@ -639,8 +639,8 @@ public class Triangulator
                 
                 // Find intersection of the horizontal line with the current edge
                 // 1) Get the range from 0 to 1 that defines how the startPoint.Y lies between ab and c points
-                double deltaHorY = maxY - minY;
-                double t = (startPointY - minY) / deltaHorY;  // this is 0 for ab point and 1 for bc point
+                double deltaHorY = bc.Y - ab.Y;
+                double t = (startPointY - ab.Y) / deltaHorY;  // this is 0 for ab point and 1 for bc point
 
                 double intersectionPointX = ab.X + t * (bc.X - ab.X);
 
