@@ -632,8 +632,8 @@ public class Triangulator
                 double minY = Math.Min(ab.Y, bc.Y);
                 double maxY = Math.Max(ab.Y, bc.Y);
 
-                // If segment is below or above startPoint, then continue
-                if (startPointY < minY || startPointY > maxY)
+                // If segment is below or above startPoint, or is horizontal (its end points are found on the adjacent segments), then continue
+                if (startPointY < minY || startPointY > maxY || minY == maxY)
                     continue;
 
                 
