@@ -321,13 +321,10 @@ namespace Elvozo.Utilities
                     continue;
                 }
 
-                double lowerXValue = Math.Min(pointA.X, pointB.X);
-                double higherXValue = Math.Max(pointA.X, pointB.X);
+                double deltaY = pointB.Y - pointA.Y;
+                double xi = (pointY - pointA.Y) / deltaY;
 
-                double deltaY = higherYValue - lowerYValue;
-                double xi = (pointY - lowerYValue) / deltaY;
-
-                if (!(lowerXValue + xi * (higherXValue - lowerXValue) - pointX < 0))
+                if (!(pointA.X + xi * (pointB.X - pointA.X) - pointX < 0))
                     intersections++;
 
                 currentVertex = currentVertex.Next;
@@ -437,7 +434,7 @@ namespace Elvozo.Utilities
 
         private void GeneratePolygon(IList<Point> points, IList<int> polygonIndices)
         {
-            int polygonPointsCount = polygonIndices.Count;
+            int polygonPointsCount = PointsCount; // without the last index of a closed polygon, that repeats the first point
 
             FirstVertex = new PolygonVertex(points[polygonIndices[0]], 0);
             PolygonVertex prev = FirstVertex;

@@ -632,15 +632,15 @@ public class Triangulator
                 double minY = Math.Min(ab.Y, bc.Y);
                 double maxY = Math.Max(ab.Y, bc.Y);
 
-                // If segment is below or above startPoint, then continue
-                if (startPointY < minY || startPointY > maxY)
+                // If segment is below or above startPoint, or is horizontal (its end points are found on the adjacent segments), then continue
+                if (startPointY < minY || startPointY > maxY || minY == maxY)
                     continue;
 
                 
                 // Find intersection of the horizontal line with the current edge
                 // 1) Get the range from 0 to 1 that defines how the startPoint.Y lies between ab and c points
-                double deltaHorY = maxY - minY;
-                double t = (startPointY - minY) / deltaHorY;  // this is 0 for ab point and 1 for bc point
+                double deltaHorY = bc.Y - ab.Y;
+                double t = (startPointY - ab.Y) / deltaHorY;  // this is 0 for ab point and 1 for bc point
 
                 double intersectionPointX = ab.X + t * (bc.X - ab.X);
 
