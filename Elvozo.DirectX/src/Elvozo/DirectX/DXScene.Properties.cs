@@ -656,9 +656,10 @@ namespace Elvozo.DirectX
                 }
                 else if (this.DXDevice != null && this.DXDevice.BackgroundThreadsManager != null)
                 {
-                    // If the scene has no manager but the device has one, the device manager's
-                    // threads are set up with 0, whatever value was assigned.
-                    this.DXDevice.BackgroundThreadsManager.SetupThreads(0);
+                    // If the scene has no manager but the device has one, the device manager is
+                    // shrunk the same way.
+                    if (value >= 0 && value < this.DXDevice.BackgroundThreadsManager.ThreadsCount)
+                        this.DXDevice.BackgroundThreadsManager.SetupThreads(value);
                 }
             }
         }
