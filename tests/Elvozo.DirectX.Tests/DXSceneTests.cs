@@ -1,3 +1,4 @@
+using Elvozo.DirectX.Threading;
 using Xunit;
 
 namespace Elvozo.DirectX.Tests
@@ -20,6 +21,23 @@ namespace Elvozo.DirectX.Tests
                 Assert.Equal(3, backgroundThreadsManager.ThreadsCount);
 
                 dxScene.MaxBackgroundThreadsCount = 2;
+                Assert.Equal(2, backgroundThreadsManager.ThreadsCount);
+            }
+        }
+
+        [Fact]
+        public void MaxBackgroundThreadsCount_NegativeCountLeavesTheSceneManagerRunning()
+        {
+            var dxScene = new DXScene(new DXDevice(new DXDeviceConfiguration()));
+
+            using (var backgroundThreadsManager = new BackgroundThreadsManager())
+            {
+                backgroundThreadsManager.SetupThreads(2);
+                dxScene.BackgroundThreadsManager = backgroundThreadsManager;
+
+                // A negative count means "use all cores but one" and must not reach SetupThreads.
+                dxScene.MaxBackgroundThreadsCount = -1;
+                Assert.Equal(-1, dxScene.MaxBackgroundThreadsCount);
                 Assert.Equal(2, backgroundThreadsManager.ThreadsCount);
             }
         }

@@ -645,11 +645,11 @@ namespace Elvozo.DirectX
             set
             {
                 // The value is always stored, but a running manager is only asked to shrink, never
-                // to grow.
+                // to grow. A negative (automatic) count shrinks nothing.
                 _maxBackgroundThreadsCount = value;
                 if (this.BackgroundThreadsManager != null)
                 {
-                    if (value < BackgroundThreadsManager.ThreadsCount)
+                    if (value >= 0 && value < BackgroundThreadsManager.ThreadsCount)
                     {
                         BackgroundThreadsManager.SetupThreads(value);
                     }
