@@ -138,10 +138,11 @@ namespace Elvozo.DirectX.Effects
 
         /// <summary>
         /// Caches whether the last uploaded world matrix was identity, so an identity matrix is
-        /// written only once in a run of identity objects. The value is shared by the outline path
-        /// and the normal path.
+        /// written only once in a run of identity objects. The normal path uses this value and the
+        /// outline path, which has its own buffer, uses _isPreviousOutlineWorldIdentity.
         /// </summary>
         private bool _isPreviousWorldIdentity;
+        private bool _isPreviousOutlineWorldIdentity;
 
         private RenderingContext _renderingContext;
 
@@ -404,6 +405,7 @@ namespace Elvozo.DirectX.Effects
             _perObjectOutlineConstantsBufferData.WorldMatrix = Matrix.Zero; // force the next code to update world matrix
 
             _isPreviousWorldIdentity = false;
+            _isPreviousOutlineWorldIdentity = false;
         }
 
         public override void ApplyMaterial(Material material, RenderablePrimitiveBase renderableGeometry)
@@ -649,10 +651,10 @@ namespace Elvozo.DirectX.Effects
                 // Set WorldMatrix constant buffer
                 if (renderableGeometry.IsWorldMatrixIdentity)
                 {
-                    if (!_isPreviousWorldIdentity)
+                    if (!_isPreviousOutlineWorldIdentity)
                     {
                         _perObjectOutlineConstantsBufferData.WorldMatrix = Matrix.Identity;
-                        _isPreviousWorldIdentity = true;
+                        _isPreviousOutlineWorldIdentity = true;
                         setOutlineConstantsBuffer = true;
                     }
                 }
@@ -661,13 +663,13 @@ namespace Elvozo.DirectX.Effects
                     // A different matrix is uploaded only if it differs from the cached one. The
                     // check also runs after an identity object, because the cached matrix then
                     // holds identity.
-                    if (!CommonUtils.CompareMatricesFast(ref _perObjectOutlineConstantsBufferData.WorldMatrix, ref renderableGeometry.WorldMatrix) || _isPreviousWorldIdentity)
+                    if (!CommonUtils.CompareMatricesFast(ref _perObjectOutlineConstantsBufferData.WorldMatrix, ref renderableGeometry.WorldMatrix) || _isPreviousOutlineWorldIdentity)
                     {
                         _perObjectOutlineConstantsBufferData.WorldMatrix = renderableGeometry.WorldMatrix;
                         setOutlineConstantsBuffer = true;
                     }
 
-                    _isPreviousWorldIdentity = false;
+                    _isPreviousOutlineWorldIdentity = false;
                 }
 
                 if (setOutlineConstantsBuffer)
