@@ -376,10 +376,9 @@ namespace Elvozo.DirectX
                         renderingContext.DeviceContext.CopyResource(renderingContext.CurrentBackBuffer, currentBackBuffer);
                     }
 
-                    // bindNewRenderTargetsToDeviceContext is false, so only the rendering context's bookkeeping
-                    // is restored and the device context is not rebound here.
+                    // The original render targets are bound again, so later rendering goes to the original back buffer.
                     renderingContext.SetBackBuffer(currentBackBuffer, currentBackBufferDescription, currentRenderTargetView, currentDepthStencilView,
-                        currentSupersamplingCount: currentSupersamplingCount, bindNewRenderTargetsToDeviceContext: false);
+                        currentSupersamplingCount: currentSupersamplingCount, bindNewRenderTargetsToDeviceContext: true);
                 }
                 else
                 {
