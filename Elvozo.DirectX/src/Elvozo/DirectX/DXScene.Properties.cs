@@ -645,20 +645,21 @@ namespace Elvozo.DirectX
             set
             {
                 // The value is always stored, but a running manager is only asked to shrink, never
-                // to grow.
+                // to grow. A negative (automatic) count shrinks nothing.
                 _maxBackgroundThreadsCount = value;
                 if (this.BackgroundThreadsManager != null)
                 {
-                    if (value < BackgroundThreadsManager.ThreadsCount)
+                    if (value >= 0 && value < BackgroundThreadsManager.ThreadsCount)
                     {
                         BackgroundThreadsManager.SetupThreads(value);
                     }
                 }
                 else if (this.DXDevice != null && this.DXDevice.BackgroundThreadsManager != null)
                 {
-                    // If the scene has no manager but the device has one, the device manager's
-                    // threads are set up with 0, whatever value was assigned.
-                    this.DXDevice.BackgroundThreadsManager.SetupThreads(0);
+                    // If the scene has no manager but the device has one, the device manager is
+                    // shrunk the same way.
+                    if (value >= 0 && value < this.DXDevice.BackgroundThreadsManager.ThreadsCount)
+                        this.DXDevice.BackgroundThreadsManager.SetupThreads(value);
                 }
             }
         }
