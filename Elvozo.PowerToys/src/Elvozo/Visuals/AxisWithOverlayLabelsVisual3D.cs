@@ -336,7 +336,7 @@ public class AxisWithOverlayLabelsVisual3D : BaseAxisWithLabelsVisual3D
         {
             for (int i = 0; i < valueLabelPositions.Count; i++)
             {
-                if (allDataTextBlocks[i] != null)
+                if (allDataTextBlocks.Count > i && allDataTextBlocks[i] != null)
                 {
                     if (i < firstLabelIndex)
                         firstLabelIndex = i;
@@ -631,6 +631,14 @@ public class AxisWithOverlayLabelsVisual3D : BaseAxisWithLabelsVisual3D
 
                     majorTickOverlayLines.Add(overlayLine);
                 }
+            }
+            else
+            {
+                // Keep the same indexes as valueLabelPositions and majorTickPositions
+                allDataTextBlocks.Add(null);
+
+                if (renderOnOverlayCanvas)
+                    majorTickOverlayLines.Add(null);
             }
         }
 
