@@ -305,6 +305,9 @@ public class AxisWithOverlayLabelsVisual3D : BaseAxisWithLabelsVisual3D
             }
         }
 
+        if (majorTickPositions.Count == 0)
+            return;
+
         // Get the projected direction of the axis values
         // (used to adjust the positions of the first and last labels)
         Point        axisValueCenterProjectedOrigin;
