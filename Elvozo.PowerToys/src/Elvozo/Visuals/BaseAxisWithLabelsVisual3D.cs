@@ -1063,7 +1063,7 @@ public abstract class BaseAxisWithLabelsVisual3D : ContentVisual3D
         }
         
         double majorTicksLength = MajorTicksLength;
-        double labelPadding = ValueLabelsPadding / majorTicksLength;
+        double labelDistance = majorTicksLength + ValueLabelsPadding;
         
         for (int i = 0; i < majorTickValues.Count; i++)
         {
@@ -1071,7 +1071,7 @@ public abstract class BaseAxisWithLabelsVisual3D : ContentVisual3D
 
             double relativeValue = (majorTickValue - minimumValue) / valuesRange;
             var majorTickStartPosition = _startPosition + (lineVector * relativeValue);
-            var valueLabelPosition = majorTickStartPosition + (rightDirectionVector3D * majorTicksLength * (1 + labelPadding));
+            var valueLabelPosition = majorTickStartPosition + (rightDirectionVector3D * labelDistance);
 
             majorTickPositions.Add(majorTickStartPosition);
             valueLabelPositions.Add(valueLabelPosition);
