@@ -113,7 +113,7 @@ namespace Elvozo.Visuals
 		/// <summary>
 		/// Occurs when the value of the IsVisible property changes.
 		/// If a subscriber to this event returns true then the property change is marked as handled,
-		/// change won't be applied to the content nor to the child visuals and the 
+		/// change won't be applied to the content (child visuals are still updated) and the 
 		/// OnIsVisibleChanged method won't be called.
 		/// </summary>
 		public event Func<bool, bool> IsVisibleChanged
@@ -166,6 +166,10 @@ namespace Elvozo.Visuals
 		/// <param name="newIsActuallyVisible"></param>
 		protected virtual void OnIsVisibleChanged(bool newIsActuallyVisible)
 		{
+			// Also inform all child BaseVisual3D objects about the changed visibility
+			for (var i = 0; i < this.Children.Count; i++)
+				(this.Children[i] as BaseVisual3D)?.SetInheritedVisibility(newIsActuallyVisible);
+
 			// store true when the content was already restored before the IsVisibleChanged callback
 			bool isCallbackChangedIsVisibleState = false;
 
