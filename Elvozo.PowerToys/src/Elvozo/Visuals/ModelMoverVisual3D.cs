@@ -556,9 +556,12 @@ namespace Elvozo.Visuals
                 _yAxis.SelectedMaterial = value;
                 _zAxis.SelectedMaterial = value;
 
-                _planeYZ.SelectedMaterial = value;
-                _planeXZ.SelectedMaterial = value;
-                _planeXY.SelectedMaterial = value;
+                if (_planeYZ != null)
+                {
+                    _planeYZ.SelectedMaterial = value;
+                    _planeXZ.SelectedMaterial = value;
+                    _planeXY.SelectedMaterial = value;
+                }
             }
         }
 
@@ -574,9 +577,12 @@ namespace Elvozo.Visuals
                 _yAxis.SelectedCursor = value;
                 _zAxis.SelectedCursor = value;
 
-                _planeYZ.SelectedCursor = value;
-                _planeXZ.SelectedCursor = value;
-                _planeXY.SelectedCursor = value;
+                if (_planeYZ != null)
+                {
+                    _planeYZ.SelectedCursor = value;
+                    _planeXZ.SelectedCursor = value;
+                    _planeXY.SelectedCursor = value;
+                }
             }
         }
 
