@@ -690,6 +690,9 @@ namespace Elvozo.Visuals
 
         public void SetRotation(RotateTransform3D rotateTransform)
         {
+            if (!ReferenceEquals(_parentRotateTransform3D, rotateTransform))
+                _allTransforms3D = null; // recreate the group with the new rotate transform
+
             _parentRotateTransform3D = rotateTransform;
 
             if (_xAxis != null)

@@ -575,6 +575,9 @@ namespace Elvozo.Visuals
         /// <param name="rotateTransform">RotateTransform3D</param>
         public void SetRotation(RotateTransform3D rotateTransform)
         {
+            if (!ReferenceEquals(_rotation, rotateTransform))
+                _transformGroup = null; // recreate the group with the new rotate transform
+
             _rotation = rotateTransform;
 
             if (_xScalableAxis != null)
