@@ -878,6 +878,7 @@ namespace Elvozo.Visuals
 
             movablePlane.SelectedMaterial = SelectedMaterial;
             movablePlane.SelectedCursor = SelectedCursor;
+            movablePlane.SetRotation(_parentRotateTransform3D);
 
             var dataTransform = new TranslateTransform3D(Position.X, Position.Y, Position.Z);
             movablePlane.PlaneElement3D.Model.Transform = dataTransform;
