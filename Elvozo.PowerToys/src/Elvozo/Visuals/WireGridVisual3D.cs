@@ -554,7 +554,10 @@ namespace Elvozo.Visuals
         private void OnMajorLineColorPropertyChanged(Color lineColor)
         {
             if (_gridMajorLinesMeshGeometry == null) // Single grid line
+            {
+                _majorLinesMaterial = null; // recreated with the current color when the major lines are created again
                 return;
+            }
 
             var lineUIntColor = Line3DInfo.ColorToUint(lineColor);
 
