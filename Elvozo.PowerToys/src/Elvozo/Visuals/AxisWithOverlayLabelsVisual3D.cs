@@ -305,6 +305,9 @@ public class AxisWithOverlayLabelsVisual3D : BaseAxisWithLabelsVisual3D
             }
         }
 
+        if (majorTickPositions.Count == 0)
+            return;
+
         // Get the projected direction of the axis values
         // (used to adjust the positions of the first and last labels)
         Point        axisValueCenterProjectedOrigin;
@@ -336,7 +339,7 @@ public class AxisWithOverlayLabelsVisual3D : BaseAxisWithLabelsVisual3D
         {
             for (int i = 0; i < valueLabelPositions.Count; i++)
             {
-                if (allDataTextBlocks[i] != null)
+                if (allDataTextBlocks.Count > i && allDataTextBlocks[i] != null)
                 {
                     if (i < firstLabelIndex)
                         firstLabelIndex = i;
@@ -631,6 +634,14 @@ public class AxisWithOverlayLabelsVisual3D : BaseAxisWithLabelsVisual3D
 
                     majorTickOverlayLines.Add(overlayLine);
                 }
+            }
+            else
+            {
+                // Keep the same indexes as valueLabelPositions and majorTickPositions
+                allDataTextBlocks.Add(null);
+
+                if (renderOnOverlayCanvas)
+                    majorTickOverlayLines.Add(null);
             }
         }
 

@@ -556,9 +556,12 @@ namespace Elvozo.Visuals
                 _yAxis.SelectedMaterial = value;
                 _zAxis.SelectedMaterial = value;
 
-                _planeYZ.SelectedMaterial = value;
-                _planeXZ.SelectedMaterial = value;
-                _planeXY.SelectedMaterial = value;
+                if (_planeYZ != null)
+                {
+                    _planeYZ.SelectedMaterial = value;
+                    _planeXZ.SelectedMaterial = value;
+                    _planeXY.SelectedMaterial = value;
+                }
             }
         }
 
@@ -574,9 +577,12 @@ namespace Elvozo.Visuals
                 _yAxis.SelectedCursor = value;
                 _zAxis.SelectedCursor = value;
 
-                _planeYZ.SelectedCursor = value;
-                _planeXZ.SelectedCursor = value;
-                _planeXY.SelectedCursor = value;
+                if (_planeYZ != null)
+                {
+                    _planeYZ.SelectedCursor = value;
+                    _planeXZ.SelectedCursor = value;
+                    _planeXY.SelectedCursor = value;
+                }
             }
         }
 
@@ -684,6 +690,9 @@ namespace Elvozo.Visuals
 
         public void SetRotation(RotateTransform3D rotateTransform)
         {
+            if (!ReferenceEquals(_parentRotateTransform3D, rotateTransform))
+                _allTransforms3D = null; // recreate the group with the new rotate transform
+
             _parentRotateTransform3D = rotateTransform;
 
             if (_xAxis != null)
@@ -869,6 +878,7 @@ namespace Elvozo.Visuals
 
             movablePlane.SelectedMaterial = SelectedMaterial;
             movablePlane.SelectedCursor = SelectedCursor;
+            movablePlane.SetRotation(_parentRotateTransform3D);
 
             var dataTransform = new TranslateTransform3D(Position.X, Position.Y, Position.Z);
             movablePlane.PlaneElement3D.Model.Transform = dataTransform;
