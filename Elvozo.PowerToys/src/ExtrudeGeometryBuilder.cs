@@ -16,6 +16,7 @@ internal class ExtrudeGeometryBuilder
     private readonly Vector3D _normalVector;
 
     private readonly bool _useSmoothedNormals;
+    private readonly bool _initialReverseNormals;
     private bool _reverseNormals;
     private bool _isClosedPath;
     private bool _adjustCornerScale;
@@ -77,6 +78,7 @@ internal class ExtrudeGeometryBuilder
         _outlinePath = outlinePath;
         _useSmoothedNormals = useSmoothedNormals;
         _reverseNormals = reverseNormals;
+        _initialReverseNormals = reverseNormals;
 
         normalVector.Normalize();    // normalVector is used as a direction - it must be normalized
         _normalVector = normalVector;
@@ -149,6 +151,8 @@ internal class ExtrudeGeometryBuilder
                 positions = new Point3DCollection(normalsCount * facesPointsCount);
             }
         }
+
+        _reverseNormals = _initialReverseNormals;
 
         if (_startNormal != null)
         {
@@ -426,7 +430,7 @@ internal class ExtrudeGeometryBuilder
         var vertexCount = _outlinePath.Count;
         var pointsCount = pathPoints.Count;
 
-        var reverseNormals = _reverseNormals;
+        var reverseNormals = _initialReverseNormals;
         var useSmoothedNormals = _useSmoothedNormals;
 
         int positionsCapacity;
