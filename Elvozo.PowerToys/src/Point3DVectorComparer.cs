@@ -104,9 +104,9 @@ internal readonly struct PackedNormal : IEquatable<PackedNormal>
     public readonly int packed;
     private readonly int _hashCode;
 
-    public float X => ((float)((packed & MASK) - SIGN_OFFSET)) / 512f;
-    public float Y => ((float)(((packed & MASK_Y) >> BIT_MOVE_10) - SIGN_OFFSET)) / 512f;
-    public float Z => ((float)(((packed & MASK_Z) >> BIT_MOVE_20) - SIGN_OFFSET)) / 512f;
+    public float X => ((float)((packed & MASK) - SIGN_OFFSET)) / 511f;
+    public float Y => ((float)(((packed & MASK_Y) >> BIT_MOVE_10) - SIGN_OFFSET)) / 511f;
+    public float Z => ((float)(((packed & MASK_Z) >> BIT_MOVE_20) - SIGN_OFFSET)) / 511f;
 
     public PackedNormal(Vector3D vector) : this((float)vector.X, (float)vector.Y, (float)vector.Z)
     {
@@ -115,9 +115,9 @@ internal readonly struct PackedNormal : IEquatable<PackedNormal>
     [MethodImpl(MethodImplOptions.AggressiveOptimization)]
     public PackedNormal(float x, float y, float z)
     {
-        int packedValueX = (int)MathF.Round(x * 512f);
-        int packedValueY = (int)MathF.Round(y * 512f);
-        int packedValueZ = (int)MathF.Round(z * 512f);
+        int packedValueX = (int)MathF.Round(x * 511f);
+        int packedValueY = (int)MathF.Round(y * 511f);
+        int packedValueZ = (int)MathF.Round(z * 511f);
 
         int packedValue = packedValueX + (packedValueY << BIT_MOVE_10) + (packedValueZ << BIT_MOVE_20);
 
