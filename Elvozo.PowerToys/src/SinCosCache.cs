@@ -50,17 +50,17 @@ internal class SinCosCache
                 };
                 mCirclePointsList.Add(cacheEntry);
             }
-        }
 
-        // Calculate values
-        double angle = 0; // Start angle is "3 o'clock" direction
-        double angleStep = (2 * Math.PI) / approxNrPoints;
+            // Calculate values
+            double angle = 0; // Start angle is "3 o'clock" direction
+            double angleStep = (2 * Math.PI) / approxNrPoints;
 
-        for (int i = 0; i < approxNrPoints; i++)
-        {
-            sinValues[i] = Math.Sin(angle);
-            cosValues[i] = Math.Cos(angle);
-            angle += angleStep;
+            for (int i = 0; i < approxNrPoints; i++)
+            {
+                sinValues[i] = Math.Sin(angle);
+                cosValues[i] = Math.Cos(angle);
+                angle += angleStep;
+            }
         }
     }
 }
