@@ -82,7 +82,7 @@ internal class ViewFinder
                     break;
             }
         }
-        else if (typeof(T) == typeof(Viewport3D) && parent.GetType().Name == "Viewport2DVisual3D ")
+        else if (typeof(T) == typeof(Viewport3D) && parent.GetType().Name == "DXViewportView")
         {
             foundElement = DxViewportHelper.FindViewport3D(parent as UIElement) as T;
         }
