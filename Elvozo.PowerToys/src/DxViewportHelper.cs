@@ -207,7 +207,7 @@ internal static class DxViewportHelper
         return VisualTreeHelper.GetDescendantBounds(modelVisual3D);
     }
 
-    private static bool IsDxViewport(FrameworkElement element)
+    public static bool IsDxViewport(FrameworkElement element)
     {
         return element.GetType().Name == DxViewportViewTypeName;
     }

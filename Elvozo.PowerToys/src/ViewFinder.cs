@@ -82,7 +82,7 @@ internal class ViewFinder
                     break;
             }
         }
-        else if (typeof(T) == typeof(Viewport3D) && parent.GetType().Name == "DXViewportView")
+        else if (typeof(T) == typeof(Viewport3D) && parent is FrameworkElement parentElement && DxViewportHelper.IsDxViewport(parentElement))
         {
             foundElement = DxViewportHelper.FindViewport3D(parent as UIElement) as T;
         }
