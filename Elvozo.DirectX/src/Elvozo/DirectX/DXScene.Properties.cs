@@ -644,22 +644,14 @@ namespace Elvozo.DirectX
             get { return _maxBackgroundThreadsCount; }
             set
             {
-                // The value is always stored, but a running manager is only asked to shrink, never
-                // to grow. A negative (automatic) count shrinks nothing.
+                // The value is always stored, but a running manager (the scene's, or else the
+                // device's) is only asked to shrink, never to grow. A negative (automatic) count
+                // shrinks nothing.
                 _maxBackgroundThreadsCount = value;
-                if (this.BackgroundThreadsManager != null)
+                var backgroundThreadsManager = this.BackgroundThreadsManager ?? this.DXDevice?.BackgroundThreadsManager;
+                if (backgroundThreadsManager != null && value >= 0 && value < backgroundThreadsManager.ThreadsCount)
                 {
-                    if (value >= 0 && value < BackgroundThreadsManager.ThreadsCount)
-                    {
-                        BackgroundThreadsManager.SetupThreads(value);
-                    }
-                }
-                else if (this.DXDevice != null && this.DXDevice.BackgroundThreadsManager != null)
-                {
-                    // If the scene has no manager but the device has one, the device manager is
-                    // shrunk the same way.
-                    if (value >= 0 && value < this.DXDevice.BackgroundThreadsManager.ThreadsCount)
-                        this.DXDevice.BackgroundThreadsManager.SetupThreads(value);
+                    backgroundThreadsManager.SetupThreads(value);
                 }
             }
         }
