@@ -42,8 +42,8 @@ class CsgSolid
 
     public CsgSolid Union(CsgSolid other)
     {
-        var thisTree = _bspTree ?? new BspNode(Polygons);
-        var otherTree = other._bspTree ?? new BspNode(other.Polygons);
+        var thisTree = _bspTree ?? new BspNode(Clone().Polygons);
+        var otherTree = other._bspTree ?? new BspNode(other.Clone().Polygons);
 
         thisTree.ClipTo(otherTree);
         otherTree.ClipTo(thisTree);
@@ -57,8 +57,8 @@ class CsgSolid
 
     public CsgSolid Subtract(CsgSolid other, bool addOtherPolygons = true)
     {
-        var thisTree = _bspTree ?? new BspNode(Polygons);
-        var otherTree = other._bspTree ?? new BspNode(other.Polygons);
+        var thisTree = _bspTree ?? new BspNode(Clone().Polygons);
+        var otherTree = other._bspTree ?? new BspNode(other.Clone().Polygons);
 
         thisTree.Invert();
         thisTree.ClipTo(otherTree);
@@ -79,8 +79,8 @@ class CsgSolid
 
     public CsgSolid Intersect(CsgSolid other)
     {
-        var thisTree = _bspTree ?? new BspNode(Polygons);
-        var otherTree = other._bspTree ?? new BspNode(other.Polygons);
+        var thisTree = _bspTree ?? new BspNode(Clone().Polygons);
+        var otherTree = other._bspTree ?? new BspNode(other.Clone().Polygons);
 
         thisTree.Invert();
         otherTree.ClipTo(thisTree);
