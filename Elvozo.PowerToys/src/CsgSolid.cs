@@ -590,6 +590,9 @@ class CsgSolid
             var frontPolygons = new List<Polygon>();
             var backPolygons = new List<Polygon>();
 
+            if (this.polygons == null) // ClipTo leaves null when all of this node's polygons were clipped away
+                this.polygons = new List<Polygon>();
+
             int count = polygons.Count;
             for (int i = 0; i < count; i++)
             {
