@@ -82,6 +82,9 @@ internal class FileOpener
 
         if (uriTry.IsFile || uriTry.IsUnc)
         {
+            if (!throwIfNotFound && !File.Exists(uriTry.LocalPath))
+                return null;
+
             pathToFile = Path.GetDirectoryName(uriTry.LocalPath);
             stream = new FileStream(uriTry.LocalPath, FileMode.Open, FileAccess.Read, FileShare.Read);
         }
