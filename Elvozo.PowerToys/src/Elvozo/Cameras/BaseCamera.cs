@@ -1093,9 +1093,9 @@ namespace Elvozo.Cameras
                         _easingFunctionMultiplier = _easingFunction(_easingFunctionMultiplier);
                 }
 
-                if (_acceleration < 1)
+                if (_acceleration < 0)
                 {
-                    // If accelerationSpeed < 1 then calculate multiplied value so it will start at full speed and decelerate to 0
+                    // If _acceleration < 0 (decelerating after StopRotation) then calculate multiplied value so it will start at full speed and decelerate to 0
                     _easingFunctionMultiplier = 1 - _easingFunctionMultiplier;
 
                     if (_easingFunctionMultiplier < 0.01)
