@@ -1102,6 +1102,9 @@ namespace Elvozo.Utilities
                     if (material.IsFrozen)
                     {
                         // frozen material cannot be changed, so first create a clone the set it as material
+                        if (preserveFrozenMaterial)
+                            return;
+
                         material = material.Clone();
                         geometryModel.Material = material;
                     }
