@@ -30,6 +30,7 @@ namespace Elvozo.Utilities
         /// group's child count.
         /// </summary>
         private List<Material> _groupChildrenMaterials;
+        private List<Material> _groupChildrenBackMaterials; // original back materials, saved and restored like _groupChildrenMaterials
 
         private Cursor _selectedCursor;
 
@@ -143,6 +144,7 @@ namespace Elvozo.Utilities
                     {
                         int childrenCount = model3DGroup.Children.Count;
                         _groupChildrenMaterials = new List<Material>(childrenCount);
+                        _groupChildrenBackMaterials = new List<Material>(childrenCount);
 
                         for (int i = 0; i < childrenCount; i++)
                         {
@@ -151,6 +153,7 @@ namespace Elvozo.Utilities
                             if (geometryModel != null)
                             {
                                 _groupChildrenMaterials.Add(geometryModel.Material);
+                                _groupChildrenBackMaterials.Add(geometryModel.BackMaterial);
                                 geometryModel.Material = _selectedMaterial;
 
                                 // The back face is highlighted only when it already has a
@@ -161,6 +164,7 @@ namespace Elvozo.Utilities
                             else
                             {
                                 _groupChildrenMaterials.Add(null); // keeps the saved materials at their children's indexes
+                                _groupChildrenBackMaterials.Add(null);
                             }
                         }
                     }
@@ -225,12 +229,13 @@ namespace Elvozo.Utilities
                                 geometryModel.Material = _groupChildrenMaterials[i];
 
                                 if (geometryModel.BackMaterial != null)
-                                    geometryModel.BackMaterial = _groupChildrenMaterials[i];
+                                    geometryModel.BackMaterial = _groupChildrenBackMaterials[i];
                             }
                         }
                     }
 
                     _groupChildrenMaterials = null;
+                    _groupChildrenBackMaterials = null;
                 }
             }
 
