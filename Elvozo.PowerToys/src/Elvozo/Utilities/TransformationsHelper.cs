@@ -216,6 +216,10 @@ namespace Elvozo.Utilities
             if (rootVisual3D == finalVisual3D)
             {
                 isVisual3DConnected = true;
+
+                if (addFinalVisualTransformation)
+                    return finalVisual3D.Transform;
+
                 return null;
             }
 
