@@ -642,7 +642,7 @@ namespace Elvozo.Utilities
                         if (posComponent > yMax)
                             yMax = posComponent;
 
-                        orgPos       = orgNextPos;
+                        orgPos       = originalPositionsArray[i]; // the unclipped position, as transformedPos is its unclipped projection
                         prevTransPos = transformedPos;
                     }
                 }
