@@ -150,7 +150,7 @@ namespace Elvozo.Utilities
 
         /// <summary>
         /// Optimizes 3D objects in given ModelVisual3D that share the same Material and sets new content with optimized Model3D.
-        /// This method changes the Content of the given ModelVisual3D.
+        /// This method changes the Content of the given ModelVisual3D and removes its child ModelVisual3D objects, whose models are merged into the new Content.
         /// If no Model3D is combined it does not change the Content.
         /// </summary>
         /// <param name="visual3D">ModelVisual3D</param>
@@ -170,6 +170,13 @@ namespace Elvozo.Utilities
                 return;
 
             visual3D.Content = optimizedModel;
+
+            // The child ModelVisual3D objects were merged into the new Content, so they are removed, else their models are drawn twice
+            for (int i = visual3D.Children.Count - 1; i >= 0; i--)
+            {
+                if (visual3D.Children[i] is ModelVisual3D)
+                    visual3D.Children.RemoveAt(i);
+            }
         }
 
 
@@ -276,7 +283,7 @@ namespace Elvozo.Utilities
 
         /// <summary>
         /// Optimizes 3D objects in ModelVisual3D that share the same Material and sets new content with optimized Model3D.
-        /// This method changes the Content of the given ModelVisual3D.
+        /// This method changes the Content of the given ModelVisual3D and removes its child ModelVisual3D objects, whose models are merged into the new Content.
         /// </summary>
         /// <param name="visual3D">ModelVisual3D</param>
         public static void OptimizeAll(ModelVisual3D visual3D)
