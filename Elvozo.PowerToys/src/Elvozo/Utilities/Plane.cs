@@ -1521,7 +1521,7 @@ public class Plane
 
             if (hasTextureCoorinatesToCopy)
             {
-                Point t = textureCoordinates[i];
+                Point t = i < textureCoordinates.Count ? textureCoordinates[i] : new Point(); // a position without texture coordinates gets (0, 0)
 
                 if (indexInLists > 0)
                     frontTextureCoords.Add(t);
