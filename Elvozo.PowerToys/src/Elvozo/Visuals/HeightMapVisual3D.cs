@@ -458,7 +458,7 @@ namespace Elvozo.Visuals
             {
                 double normalizedValue = (oneValue - MinValue) / (MaxValue - MinValue);
 
-                if (normalizedValue < 0)
+                if (normalizedValue < 0 || double.IsNaN(normalizedValue)) // NaN when MinValue and MaxValue are equal and oneValue is that value
                     normalizedValue = 0;
                 
                 if (normalizedValue > 1)
