@@ -282,7 +282,7 @@ public class HeightMapMesh3D : IMesh3D
                 {
                     var normalizedHeightValue = (_heightData[i, j] - minHeightValue) * oneOverRange;
 
-                    texCoords.Add(new Point(normalizedHeightValue, 0.5));
+                    texCoords.Add(new Point(double.IsNaN(normalizedHeightValue) ? 0 : normalizedHeightValue, 0.5)); // NaN when all heights are equal
                 }
             }
         }
