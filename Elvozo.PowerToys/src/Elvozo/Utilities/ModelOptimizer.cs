@@ -713,11 +713,11 @@ namespace Elvozo.Utilities
                         }
                         else
                         {
-                            // This copies all UVs, not one per position. A mesh whose UV count
-                            // differs from its position count shifts the UV alignment for later
-                            // meshes.
-                            for (int k = 0, textureCount = textures.Count; k < textureCount; k++)
-                            _textures.Add(textures[k]);
+                            // One UV is added per position, so a mesh whose UV count differs from
+                            // its position count does not shift the UV alignment for later meshes;
+                            // a position without a UV gets (0, 0).
+                            for (int k = 0, textureCount = textures.Count; k < currentPositionsCount; k++)
+                            _textures.Add(k < textureCount ? textures[k] : new Point(0, 0));
                         }
                     }
 
