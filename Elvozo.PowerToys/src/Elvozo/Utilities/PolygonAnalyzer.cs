@@ -315,7 +315,8 @@ namespace Elvozo.Utilities
                 double lowerYValue = Math.Min(pointA.Y, pointB.Y);
                 double higherYValue = Math.Max(pointA.Y, pointB.Y);
 
-                if (pointY < lowerYValue || pointY > higherYValue)
+                // An edge holds its lower end but not its upper end, so a vertex at pointY is counted once and a horizontal edge never
+                if (pointY < lowerYValue || pointY >= higherYValue)
                 {
                     currentVertex = currentVertex.Next;
                     continue;
