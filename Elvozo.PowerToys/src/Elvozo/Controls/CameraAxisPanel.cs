@@ -565,7 +565,7 @@ namespace Elvozo.Controls
             foreach (var axis3D in _axes3D)
                 axis3D.Scale = axesLength;
 
-            UpdateAxesPosition(doRebuild: false);
+            UpdateAxesPosition(doRebuild: true);
         }
 
         protected virtual void SetAxisColors(Color xAxisColor, Color yAxisColor, Color zAxisColor)
