@@ -954,7 +954,7 @@ public abstract class BaseAxisWithLabelsVisual3D : ContentVisual3D
         double minimumValue = MinimumValue;
 
         var valueDisplayFormatString = ValueDisplayFormatString;
-        if (!valueDisplayFormatString.Contains("{0}"))
+        if (!valueDisplayFormatString.Contains("{0"))
         {
             valueDisplayFormatString = "{0:" + valueDisplayFormatString + "}";
         }
