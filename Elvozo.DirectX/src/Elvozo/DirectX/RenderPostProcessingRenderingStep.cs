@@ -404,20 +404,24 @@ namespace Elvozo.DirectX
                     Texture2DDescription multisampledTextureDescription;
                     Texture2D nonMultiSampledResource, multisampledResource;
 
-                    // A shader resource view needs the ShaderResource bind flag. If the
-                    // destination lacks it, its content is copied into a temporary texture created
-                    // with that flag and the same size and sample description. That temporary is
-                    // disposed after drawing.
-                    if ((DestinationBackBufferDescription.BindFlags & BindFlags.ShaderResource) == 0)
+                    // A shader resource view needs the ShaderResource bind flag and, as a Texture2D view,
+                    // a texture that is not multisampled. If the destination lacks the flag or is
+                    // multisampled, its content is copied (or resolved) into a temporary non-multisampled
+                    // texture of the same size created with that flag. That temporary is disposed after drawing.
+                    if ((DestinationBackBufferDescription.BindFlags & BindFlags.ShaderResource) == 0 || DestinationBackBufferDescription.SampleDescription.Count > 1)
                     {
                         multisampledTextureDescription = renderingContext.DXDevice.CreateTexture2DDescription(
                             width:          DestinationBackBufferDescription.Width,
                             height:         DestinationBackBufferDescription.Height,
-                            sampleDescription: DestinationBackBufferDescription.SampleDescription,
+                            sampleDescription: DXDevice.NoMultisamplingSampleDescription,
                             createRenderTarget: true, createAsShared: false, createAsCPUReadTexture: false, isShaderResource: true, format: DestinationBackBufferDescription.Format);
 
                         nonMultiSampledResource = renderingContext.DXDevice.CreateTexture2D(multisampledTextureDescription);
-                        renderingContext.DeviceContext.CopyResource(DestinationBackBuffer, nonMultiSampledResource);
+
+                        if (DestinationBackBufferDescription.SampleDescription.Count > 1)
+                            renderingContext.DeviceContext.ResolveSubresource(DestinationBackBuffer, 0, nonMultiSampledResource, 0, DestinationBackBufferDescription.Format);
+                        else
+                            renderingContext.DeviceContext.CopyResource(DestinationBackBuffer, nonMultiSampledResource);
                         multisampledResource = nonMultiSampledResource;
 
                         bindFlagsHasBeenReset = true;
