@@ -154,7 +154,7 @@ namespace Elvozo.Common
 
                                 if (valueAsString.Contains(";component"))
                                 {
-                                    streamResourceInfo = Application.GetRemoteStream(uri);
+                                    streamResourceInfo = Application.GetResourceStream(uri);
                                 }
                                 else
                                 {
