@@ -33,7 +33,7 @@ internal class PointGeometry
     {
         int ptCount = points.Count;
 
-        double tmpValue = points[0].Y;
+        double tmpValue = ptCount > 0 ? points[0].Y : 0;
 
         minValue = tmpValue;
         maxValue = tmpValue;
