@@ -221,14 +221,17 @@ namespace Elvozo
                     {
                         try
                         {
-                            using (Stream textureStream = File.OpenRead(fullTexturePath))
-                            {
-                                bitmapImage = new BitmapImage();
-                                bitmapImage.BeginInit();
-                                bitmapImage.CacheOption = this.BitmapCacheOption;
-                                bitmapImage.StreamSource = textureStream;
-                                bitmapImage.EndInit();
-                            }
+                            Stream textureStream = File.OpenRead(fullTexturePath);
+
+                            bitmapImage = new BitmapImage();
+                            bitmapImage.BeginInit();
+                            bitmapImage.CacheOption = this.BitmapCacheOption;
+                            bitmapImage.StreamSource = textureStream;
+                            bitmapImage.EndInit();
+
+                            // Only OnLoad has decoded the bitmap by now; the other cache options read it from the stream later, so for them it stays open
+                            if (this.BitmapCacheOption == BitmapCacheOption.OnLoad)
+                                textureStream.Dispose();
                         }
                         catch (IOException)
                         {
