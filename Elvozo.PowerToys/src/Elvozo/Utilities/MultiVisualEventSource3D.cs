@@ -169,7 +169,7 @@ namespace Elvozo.Utilities
 
                     visual3D = EventManager.GetNamedObject(visualName) as Visual3D;
 
-                    if (visual3D != null)
+                    if (visual3D != null && !_visualsHash.ContainsKey(visual3D)) // a name given twice is added once
                     {
                         _visualsHash.Add(visual3D, visualName);
                         newTargetVisuals.Add(visual3D);
