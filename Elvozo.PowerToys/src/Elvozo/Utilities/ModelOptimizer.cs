@@ -879,11 +879,11 @@ namespace Elvozo.Utilities
                                 var bitmapImage = imageSource as BitmapImage;
                                 if (bitmapImage != null)
                                 {
-                                    // A BitmapImage with no UriSource at all still counts as
-                                    // textured, but GetTextureUri returns null for it. Its key
-                                    // then depends only on colour, specular and the flags.
-                                    if (bitmapImage.UriSource != null && string.IsNullOrEmpty(bitmapImage.UriSource.AbsolutePath))
-                                        hasher._containsImageBrushWithoutUri = true; // got Uri but the  Uri is empty - we cannot calculate the hash of the image
+                                    // A BitmapImage with no UriSource (for example one loaded
+                                    // from a stream) or with an empty one is unique, as its
+                                    // image cannot be told apart from other such images.
+                                    if (bitmapImage.UriSource == null || string.IsNullOrEmpty(bitmapImage.UriSource.AbsolutePath))
+                                        hasher._containsImageBrushWithoutUri = true; // no Uri or the Uri is empty - we cannot calculate the hash of the image
                                     else
                                         hasher._containsImageBrush = true;
                                 }
