@@ -394,18 +394,29 @@ namespace Elvozo.Utilities
             GeometryBucket geometryItem = null;
 
             var material = geometryModel3D.Material;
-            // Models without a front Material are dropped from the merged result entirely, not
-            // carried over as extra models.
-            if (material == null)
+            // Models without any Material are dropped from the merged result entirely, as nothing
+            // of them is drawn.
+            if (material == null && geometryModel3D.BackMaterial == null)
                 return; // we need a Material that we want to share
 
             var currentTransform = ApplyTransformsAndConvertToNullIfIdentityMatrix(transform, geometryModel3D.Transform);
 
             var backMaterial = geometryModel3D.BackMaterial;
 
-            // A mesh counts as double-sided only when both faces use the same Material instance. A
-            // different BackMaterial instance is not carried into the merged model.
+            // A mesh counts as double-sided only when both faces use the same Material instance.
             bool hasFrontAndBack = backMaterial != null && ReferenceEquals(material, backMaterial);
+
+            // A bucket draws one material, so a model with a BackMaterial of its own (or with only a
+            // BackMaterial) is not joined: like a light, it is added to _extraModels as it is,
+            // wrapped in a group that carries the accumulated parent transform, if there is one.
+            if (backMaterial != null && !hasFrontAndBack)
+            {
+                if (_extraModels == null)
+                    _extraModels = new List<Model3D>();
+
+                _extraModels.Add(transform == null ? geometryModel3D : new Model3DGroup() { Transform = transform, Children = { geometryModel3D } });
+                return;
+            }
 
 
             long hash = CompareMaterialsByHash ? MaterialKey.ComputeHash(material, hasFrontAndBack) : -1;
