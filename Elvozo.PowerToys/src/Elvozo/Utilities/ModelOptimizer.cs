@@ -844,7 +844,7 @@ namespace Elvozo.Utilities
                         {
                             var bitmapImage = imageSource as BitmapImage;
                             if (bitmapImage != null && bitmapImage.UriSource != null)
-                                return bitmapImage.UriSource.AbsolutePath;
+                                return bitmapImage.UriSource.OriginalString;
                         }
                     }
                 }
@@ -893,7 +893,7 @@ namespace Elvozo.Utilities
                                     // A BitmapImage with no UriSource (for example one loaded
                                     // from a stream) or with an empty one is unique, as its
                                     // image cannot be told apart from other such images.
-                                    if (bitmapImage.UriSource == null || string.IsNullOrEmpty(bitmapImage.UriSource.AbsolutePath))
+                                    if (bitmapImage.UriSource == null || string.IsNullOrEmpty(bitmapImage.UriSource.OriginalString))
                                         hasher._containsImageBrushWithoutUri = true; // no Uri or the Uri is empty - we cannot calculate the hash of the image
                                     else
                                         hasher._containsImageBrush = true;
