@@ -940,6 +940,10 @@ namespace Elvozo.Utilities
                             // specular colour alone, with zero power, does not change the key.
                             hasher._currentMaterialSpecularPower = specularMaterial.SpecularPower;
                         }
+                        else
+                        {
+                            hasher._containsImageBrushWithoutUri = true; // an EmissiveMaterial or other material whose look is not in the key - mark it as unique
+                        }
                     }
                 }
             }
