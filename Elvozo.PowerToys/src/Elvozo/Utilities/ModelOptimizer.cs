@@ -429,13 +429,13 @@ namespace Elvozo.Utilities
                         _dictionaryForMaterialsWithTextures = new Dictionary<string, GeometryBucket>();
 
                     string imagePath = MaterialKey.GetTextureUri(material);
-                    // Textured materials are grouped by image path, not by the full hash. Two
-                    // materials with the same image but different colour or specular settings
-                    // share a bucket, and that bucket renders with the first material it saw.
-                    if (imagePath != null && !_dictionaryForMaterialsWithTextures.TryGetValue(imagePath, out geometryItem))
+                    // Textured materials are grouped by image path together with the hash, so only
+                    // materials with the same image and the same colour, specular settings and
+                    // sides share a bucket (that renders with the first material it saw).
+                    if (imagePath != null && !_dictionaryForMaterialsWithTextures.TryGetValue(imagePath + "|" + hash, out geometryItem))
                     {
                         geometryItem = new GeometryBucket(material);
-                        _dictionaryForMaterialsWithTextures.Add(imagePath, geometryItem);
+                        _dictionaryForMaterialsWithTextures.Add(imagePath + "|" + hash, geometryItem);
                     }
                 }
 
