@@ -394,18 +394,29 @@ namespace Elvozo.Utilities
             GeometryBucket geometryItem = null;
 
             var material = geometryModel3D.Material;
-            // Models without a front Material are dropped from the merged result entirely, not
-            // carried over as extra models.
-            if (material == null)
+            // Models without any Material are dropped from the merged result entirely, as nothing
+            // of them is drawn.
+            if (material == null && geometryModel3D.BackMaterial == null)
                 return; // we need a Material that we want to share
 
             var currentTransform = ApplyTransformsAndConvertToNullIfIdentityMatrix(transform, geometryModel3D.Transform);
 
             var backMaterial = geometryModel3D.BackMaterial;
 
-            // A mesh counts as double-sided only when both faces use the same Material instance. A
-            // different BackMaterial instance is not carried into the merged model.
+            // A mesh counts as double-sided only when both faces use the same Material instance.
             bool hasFrontAndBack = backMaterial != null && ReferenceEquals(material, backMaterial);
+
+            // A bucket draws one material, so a model with a BackMaterial of its own (or with only a
+            // BackMaterial) is not joined: like a light, it is added to _extraModels as it is,
+            // wrapped in a group that carries the accumulated parent transform, if there is one.
+            if (backMaterial != null && !hasFrontAndBack)
+            {
+                if (_extraModels == null)
+                    _extraModels = new List<Model3D>();
+
+                _extraModels.Add(transform == null ? geometryModel3D : new Model3DGroup() { Transform = transform, Children = { geometryModel3D } });
+                return;
+            }
 
 
             long hash = CompareMaterialsByHash ? MaterialKey.ComputeHash(material, hasFrontAndBack) : -1;
@@ -418,13 +429,13 @@ namespace Elvozo.Utilities
                         _dictionaryForMaterialsWithTextures = new Dictionary<string, GeometryBucket>();
 
                     string imagePath = MaterialKey.GetTextureUri(material);
-                    // Textured materials are grouped by image path, not by the full hash. Two
-                    // materials with the same image but different colour or specular settings
-                    // share a bucket, and that bucket renders with the first material it saw.
-                    if (imagePath != null && !_dictionaryForMaterialsWithTextures.TryGetValue(imagePath, out geometryItem))
+                    // Textured materials are grouped by image path together with the hash, so only
+                    // materials with the same image and the same colour, specular settings and
+                    // sides share a bucket (that renders with the first material it saw).
+                    if (imagePath != null && !_dictionaryForMaterialsWithTextures.TryGetValue(imagePath + "|" + hash, out geometryItem))
                     {
                         geometryItem = new GeometryBucket(material);
-                        _dictionaryForMaterialsWithTextures.Add(imagePath, geometryItem);
+                        _dictionaryForMaterialsWithTextures.Add(imagePath + "|" + hash, geometryItem);
                     }
                 }
 
@@ -833,7 +844,7 @@ namespace Elvozo.Utilities
                         {
                             var bitmapImage = imageSource as BitmapImage;
                             if (bitmapImage != null && bitmapImage.UriSource != null)
-                                return bitmapImage.UriSource.AbsolutePath;
+                                return bitmapImage.UriSource.OriginalString;
                         }
                     }
                 }
@@ -879,11 +890,11 @@ namespace Elvozo.Utilities
                                 var bitmapImage = imageSource as BitmapImage;
                                 if (bitmapImage != null)
                                 {
-                                    // A BitmapImage with no UriSource at all still counts as
-                                    // textured, but GetTextureUri returns null for it. Its key
-                                    // then depends only on colour, specular and the flags.
-                                    if (bitmapImage.UriSource != null && string.IsNullOrEmpty(bitmapImage.UriSource.AbsolutePath))
-                                        hasher._containsImageBrushWithoutUri = true; // got Uri but the  Uri is empty - we cannot calculate the hash of the image
+                                    // A BitmapImage with no UriSource (for example one loaded
+                                    // from a stream) or with an empty one is unique, as its
+                                    // image cannot be told apart from other such images.
+                                    if (bitmapImage.UriSource == null || string.IsNullOrEmpty(bitmapImage.UriSource.OriginalString))
+                                        hasher._containsImageBrushWithoutUri = true; // no Uri or the Uri is empty - we cannot calculate the hash of the image
                                     else
                                         hasher._containsImageBrush = true;
                                 }
@@ -928,6 +939,10 @@ namespace Elvozo.Utilities
                             // Specular power takes part in the key only when it is above zero, so
                             // specular colour alone, with zero power, does not change the key.
                             hasher._currentMaterialSpecularPower = specularMaterial.SpecularPower;
+                        }
+                        else
+                        {
+                            hasher._containsImageBrushWithoutUri = true; // an EmissiveMaterial or other material whose look is not in the key - mark it as unique
                         }
                     }
                 }
