@@ -815,13 +815,14 @@ public class Triangulator
         var zAxis = p2 - p1;
 
         var planeNormal = Vector3D.CrossProduct(xAxis, zAxis);
+        planeNormal = new Vector3D(Math.Abs(planeNormal.X), Math.Abs(planeNormal.Y), Math.Abs(planeNormal.Z)); // the plane is chosen by the largest absolute component of the normal
 
 
         int positionsCount = positions.Count;
         var optimalyRotatedPositions = new List<Point>(positionsCount);
 
         // Simple optimization - use only Y and Z if the plane normal is pointing in X axis direction
-        if (planeNormal.X > planeNormal.Y && planeNormal.Y > planeNormal.Z)
+        if (planeNormal.X > planeNormal.Y && planeNormal.X > planeNormal.Z)
         {
             for (var i = 0; i < positionsCount; i++)
                 optimalyRotatedPositions.Add(new Point(positions[i].Y, positions[i].Z));
@@ -859,13 +860,14 @@ public class Triangulator
         var zAxis = pos2 - pos1;
 
         var planeNormal = Vector3D.CrossProduct(xAxis, zAxis);
+        planeNormal = new Vector3D(Math.Abs(planeNormal.X), Math.Abs(planeNormal.Y), Math.Abs(planeNormal.Z)); // the plane is chosen by the largest absolute component of the normal
 
 
         int indicesCount = polygonIndices.Count;
         var optimalyRotatedPositions = new List<Point>(indicesCount);
 
         // Simple optimization - use only Y and Z if the plane normal is pointing in X axis direction
-        if (planeNormal.X > planeNormal.Y && planeNormal.Y > planeNormal.Z)
+        if (planeNormal.X > planeNormal.Y && planeNormal.X > planeNormal.Z)
         {
             for (var i = 0; i < indicesCount; i++)
             {
