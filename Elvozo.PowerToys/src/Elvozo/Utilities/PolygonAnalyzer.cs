@@ -242,6 +242,11 @@ namespace Elvozo.Utilities
             if (polygonIndices.Count < 3)
                 throw new ArgumentOutOfRangeException("polygonIndices", "PolygonIndices must have at least 3 items.");
 
+            var originalPoints = new List<Point>(polygonIndices.Count);
+            for (int i = 0; i < polygonIndices.Count; i++)
+                originalPoints.Add(points[polygonIndices[i]]);
+
+            OriginalPoints = originalPoints;
             IsClosed = points[polygonIndices[0]] == points[polygonIndices[polygonIndices.Count - 1]];
             PointsCount = polygonIndices.Count;
 
