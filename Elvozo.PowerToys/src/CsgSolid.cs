@@ -42,8 +42,8 @@ class CsgSolid
 
     public CsgSolid Union(CsgSolid other)
     {
-        var thisTree = _bspTree ?? new BspNode(Clone().Polygons);
-        var otherTree = other._bspTree ?? new BspNode(other.Clone().Polygons);
+        var thisTree = _bspTree?.Clone() ?? new BspNode(Clone().Polygons);
+        var otherTree = other._bspTree?.Clone() ?? new BspNode(other.Clone().Polygons);
 
         thisTree.ClipTo(otherTree);
         otherTree.ClipTo(thisTree);
@@ -57,8 +57,8 @@ class CsgSolid
 
     public CsgSolid Subtract(CsgSolid other, bool addOtherPolygons = true)
     {
-        var thisTree = _bspTree ?? new BspNode(Clone().Polygons);
-        var otherTree = other._bspTree ?? new BspNode(other.Clone().Polygons);
+        var thisTree = _bspTree?.Clone() ?? new BspNode(Clone().Polygons);
+        var otherTree = other._bspTree?.Clone() ?? new BspNode(other.Clone().Polygons);
 
         thisTree.Invert();
         thisTree.ClipTo(otherTree);
@@ -79,8 +79,8 @@ class CsgSolid
 
     public CsgSolid Intersect(CsgSolid other)
     {
-        var thisTree = _bspTree ?? new BspNode(Clone().Polygons);
-        var otherTree = other._bspTree ?? new BspNode(other.Clone().Polygons);
+        var thisTree = _bspTree?.Clone() ?? new BspNode(Clone().Polygons);
+        var otherTree = other._bspTree?.Clone() ?? new BspNode(other.Clone().Polygons);
 
         thisTree.Invert();
         otherTree.ClipTo(thisTree);
@@ -438,9 +438,12 @@ class CsgSolid
         }
 
 
+        /// <summary>
+        /// Deep copy of this BSP tree (nodes and polygons), so that clipping, inverting or building into the copy leaves this tree unchanged.
+        /// </summary>
         public BspNode Clone()
         {
-            return new BspNode(polygons) {planeNormal = planeNormal, planeOffset = planeOffset, hasPlane = hasPlane, front = front, back = back};
+            return new BspNode() {polygons = polygons?.ConvertAll(p => p.Clone()), planeNormal = planeNormal, planeOffset = planeOffset, hasPlane = hasPlane, front = front?.Clone(), back = back?.Clone()};
         }
 
         /// <summary>
