@@ -207,9 +207,9 @@ namespace Elvozo.Controls
 
             _axes3D = new AnchoredLabel[]
             {
-                new AnchoredLabel(new Vector3D(1, 0, 0), "X", Colors.Red,   NAMES_AXIS_LENGTH, true),
-                new AnchoredLabel(new Vector3D(0, 1, 0), "Y", Colors.Green, NAMES_AXIS_LENGTH, true),
-                new AnchoredLabel(new Vector3D(0, 0, 1), "Z", Colors.Blue,  NAMES_AXIS_LENGTH, true)
+                new AnchoredLabel(new Vector3D(1, 0, 0), "X", Colors.Red,   NAMES_AXIS_LENGTH, true) { Rank = 0 },
+                new AnchoredLabel(new Vector3D(0, 1, 0), "Y", Colors.Green, NAMES_AXIS_LENGTH, true) { Rank = 1 },
+                new AnchoredLabel(new Vector3D(0, 0, 1), "Z", Colors.Blue,  NAMES_AXIS_LENGTH, true) { Rank = 2 }
             };
 
             CreateAxesNameTextBlocks();
@@ -291,9 +291,9 @@ namespace Elvozo.Controls
             const bool showLabel = true;
             _axes3D = new AnchoredLabel[]
             {
-                new AnchoredLabel(xAxisVector, xAxisName, xAxisColor, axisLength, showLabel),
-                new AnchoredLabel(yAxisVector, yAxisName, yAxisColor, axisLength, showLabel),
-                new AnchoredLabel(zAxisVector, zAxisName, zAxisColor, axisLength, showLabel)
+                new AnchoredLabel(xAxisVector, xAxisName, xAxisColor, axisLength, showLabel) { Rank = 0 },
+                new AnchoredLabel(yAxisVector, yAxisName, yAxisColor, axisLength, showLabel) { Rank = 1 },
+                new AnchoredLabel(zAxisVector, zAxisName, zAxisColor, axisLength, showLabel) { Rank = 2 }
             };
 
             CreateAxesNameTextBlocks();
@@ -570,9 +570,10 @@ namespace Elvozo.Controls
 
         protected virtual void SetAxisColors(Color xAxisColor, Color yAxisColor, Color zAxisColor)
         {
-            _axes3D.First(a => a.Text == "X").LabelColor = xAxisColor;
-            _axes3D.First(a => a.Text == "Y").LabelColor = yAxisColor;
-            _axes3D.First(a => a.Text == "Z").LabelColor = zAxisColor;
+            // Rank holds the axis index (0 = x, 1 = y, 2 = z): names can be changed by CustomizeAxes and Update2DAxes sorts _axes3D by depth
+            _axes3D.First(a => a.Rank == 0).LabelColor = xAxisColor;
+            _axes3D.First(a => a.Rank == 1).LabelColor = yAxisColor;
+            _axes3D.First(a => a.Rank == 2).LabelColor = zAxisColor;
 
             UpdateAxesPosition(doRebuild: true);
         }
