@@ -454,9 +454,8 @@ namespace Elvozo.DirectX
 
         private void RenderSingleProcess(RenderingContext renderingContext)
         {
-            // There is no depth buffer here and the super-sampling count is fixed at 1. Unlike the
-            // multi-process path, the stored SuperSamplingCount is not used.
-            renderingContext.SetBackBuffer(DestinationBackBuffer, DestinationBackBufferDescription, DestinationRenderTargetView, depthStencilView: null, currentSupersamplingCount: 1, bindNewRenderTargetsToDeviceContext: true);
+            // There is no depth buffer here. As in the multi-process path, the destination is set with the stored SuperSamplingCount.
+            renderingContext.SetBackBuffer(DestinationBackBuffer, DestinationBackBufferDescription, DestinationRenderTargetView, depthStencilView: null, currentSupersamplingCount: SuperSamplingCount, bindNewRenderTargetsToDeviceContext: true);
             PostProcesses[0].Render(renderingContext, SourceShaderResourceView);
 
             // This unbinds the source view so that later steps can use that texture as a render
