@@ -411,10 +411,7 @@ namespace Elvozo.Utilities
             // wrapped in a group that carries the accumulated parent transform, if there is one.
             if (backMaterial != null && !hasFrontAndBack)
             {
-                if (_extraModels == null)
-                    _extraModels = new List<Model3D>();
-
-                _extraModels.Add(transform == null ? geometryModel3D : new Model3DGroup() { Transform = transform, Children = { geometryModel3D } });
+                AddExtraModel(geometryModel3D, transform);
                 return;
             }
 
@@ -522,22 +519,25 @@ namespace Elvozo.Utilities
 
             // lights are added to _extraModels
             if (model3D is Light)
-            {
-                if (_extraModels == null)
-                    _extraModels = new List<Model3D>();
+                AddExtraModel(model3D, transform);
+        }
 
-                if (transform == null)
-                {
-                    _extraModels.Add(model3D);
-                }
-                else
-                {
-                    // A light cannot have its transform baked in, so the accumulated parent
-                    // transform is kept by wrapping the light in a new group.
-                    var modelWithTransform = new Model3DGroup() { Transform = transform };
-                    modelWithTransform.Children.Add(model3D);
-                    _extraModels.Add(modelWithTransform);
-                }
+        private void AddExtraModel(Model3D model3D, Transform3D transform)
+        {
+            if (_extraModels == null)
+                _extraModels = new List<Model3D>();
+
+            if (transform == null)
+            {
+                _extraModels.Add(model3D);
+            }
+            else
+            {
+                // An extra model (a light, or a model that is not joined) does not have its transform
+                // baked in, so the accumulated parent transform is kept by wrapping it in a new group.
+                var modelWithTransform = new Model3DGroup() { Transform = transform };
+                modelWithTransform.Children.Add(model3D);
+                _extraModels.Add(modelWithTransform);
             }
         }
 
