@@ -429,10 +429,11 @@ namespace Elvozo.Utilities
                     // Textured materials are grouped by image path together with the hash, so only
                     // materials with the same image and the same colour, specular settings and
                     // sides share a bucket (that renders with the first material it saw).
-                    if (imagePath != null && !_dictionaryForMaterialsWithTextures.TryGetValue(imagePath + "|" + hash, out geometryItem))
+                    string textureKey = imagePath + "|" + hash;
+                    if (imagePath != null && !_dictionaryForMaterialsWithTextures.TryGetValue(textureKey, out geometryItem))
                     {
                         geometryItem = new GeometryBucket(material);
-                        _dictionaryForMaterialsWithTextures.Add(imagePath + "|" + hash, geometryItem);
+                        _dictionaryForMaterialsWithTextures.Add(textureKey, geometryItem);
                     }
                 }
 
